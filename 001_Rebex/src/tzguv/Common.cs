@@ -1,0 +1,183 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Text;
+using FluentValidation;
+using Rebex;
+using Rebex.Security.Certificates;
+using Rebex.TlsProxy;
+using YamlDotNet.Serialization;
+using System.Runtime.InteropServices;
+using tzguv;
+
+namespace tzguv
+{
+	public static class nohxi
+	{
+		public const string cfzyj = "tlsproxy";
+		public const string sjjke = "TlsProxy";
+		public const string atsyo = "Rebex TLS Proxy";
+		public const string vscaz = "RebexTlsProxy";
+		public const string ppdpa = "Rebex TLS Proxy";
+		public const string krwun = "Rebex TLS Proxy";
+
+		public const string kwpui = "run-as-service";
+
+		public static string ztcuw => Path.Combine(sjjke, "_");
+
+		public static syrll muefz => new syrll(kjpcd, liyii);
+		public static DateTime kjpcd = new DateTime(2026, 11, 3);
+		public static Version liyii => Version.Parse(System.Reflection.CustomAttributeExtensions.GetCustomAttribute<System.Reflection.AssemblyFileVersionAttribute>(System.Reflection.IntrospectionExtensions.GetTypeInfo(typeof(nohxi)).Assembly).Version);
+
+		public const string orvqb = "eula.txt";
+
+		public const Serilog.Events.LogEventLevel swpho = Serilog.Events.LogEventLevel.Information;
+
+		public const int oteol = 120;
+		public const int ssolg = 30;
+		public const int hgyfg = 45;
+
+		public const Protocol pimoa = Protocol.Plain;
+		public const hovgc buizu = hovgc.IntermediateV4;
+		public const Rebex.Net.TlsCipherSuite blems = (Rebex.Net.TlsCipherSuite)873483664904685056L;
+
+		public const Rebex.Net.TlsCipherSuite mlepf = (Rebex.Net.TlsCipherSuite)873698327709876223L;
+
+		public const Rebex.Net.TlsCipherSuite xfdio = (Rebex.Net.TlsCipherSuite)296969503948932608L;
+
+		public const Rebex.Net.TlsCipherSuite durol = (Rebex.Net.TlsCipherSuite)296970132138229760L;
+
+		public const Rebex.Net.TlsCipherSuite dzhpa = (Rebex.Net.TlsCipherSuite)873482823430832128L;
+
+		public const Rebex.Net.TlsCipherSuite kmcaj = (Rebex.Net.TlsCipherSuite)212432653968960L;
+
+		public const Rebex.Net.TlsCipherSuite sfhkb = (Rebex.Net.TlsCipherSuite)2233385032127L;
+
+		public const Rebex.Net.TlsCipherSuite jdnfv = (Rebex.Net.TlsCipherSuite)8277616115106971648L;
+
+		public const string qgjum = "*";
+
+		public const bool hgvme = true;
+		public const bool pqybb = false;
+		public const bool ioynk = false;
+		public const bool pznoj = false;
+		public const int ospox = 0;
+		public const int agivo = 0;
+
+		public static void nhrpz(string p0)
+		{
+			throw zrtcl(p0);
+		}
+
+		public static Exception zrtcl(string p0)
+		{
+			return new ValidationException(p0);
+		}
+
+		public const string hoiox = "docs";
+	}
+
+
+	public static class qesbv
+	{
+		public static Task yapad(this CancellationToken cancellationToken)
+		{
+			var cts = new TaskCompletionSource<object>();
+			// The registration is never disposed, so the returned task completes only on
+			// cancellation and stays pending forever for a token that is never cancelled.
+			cancellationToken.Register(() => cts.SetResult(null));
+			return cts.Task;
+		}
+
+		public static bool ceyfk(this StringBuilder stringBuilder, char value)
+		{
+			// False for an empty builder, so no index is read out of range.
+			return stringBuilder.Length > 0 && stringBuilder[stringBuilder.Length - 1] == value;
+		}
+
+		public static string yizvf(this string text, char value)
+		{
+			if (text == null) throw new ArgumentNullException(nameof(text));
+
+			// Appends the character only when it is not already last; an empty string becomes just
+			// that character.
+			return
+				text.Length == 0 ? value.ToString() :
+				text[text.Length - 1] == value ? text :
+				text + value;
+		}
+
+		public static bool wpqzv(this string str, string prefix)
+		{
+			return str.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
+		}
+
+		public static bool vklnl(this string str, string value)
+		{
+			return str.Equals(value, StringComparison.Ordinal);
+		}
+
+		public static bool plgtq(this string str, string value)
+		{
+			return str.Equals(value, StringComparison.OrdinalIgnoreCase);
+		}
+
+		public static TimeSpan vkuaa(this TimeSpan timeSpan)
+		{
+			// Rounds to the nearest whole second, with 500 ms rounding up: 2.5 s becomes 3 s and
+			// 2.4 s becomes 2 s.
+			int miliseconds = timeSpan.Milliseconds;
+			if (miliseconds >= 500)
+			{
+				return timeSpan.Add(TimeSpan.FromMilliseconds(1000 - miliseconds));
+			}
+
+			TimeSpan result = timeSpan.Subtract(TimeSpan.FromMilliseconds(miliseconds));
+			// A span that would round down to zero becomes one second, so 0.3 s yields 1 s.
+			if (result == TimeSpan.Zero)
+			{
+				result = TimeSpan.FromSeconds(1);
+			}
+
+			return result;
+		}
+
+		public static ValidationResult thcwk(this fokqi certificate, llzbb validationParams = default(llzbb))
+		{
+			// Any exception is swallowed and turned into a failed ValidationResult, so callers
+			// never see a throw.
+			try
+			{
+				return certificate.dpbgh(validationParams);
+			}
+			catch
+			{
+				return new ValidationResult((ValidationStatus)4294967360L);
+			}
+		}
+
+		/// <summary>
+		/// Same no-throw rule as the method above, here checking against a server name.
+		/// </summary>
+		public static ValidationResult glymy(this fokqi certificate, string serverName, llzbb validationParams = default(llzbb))
+		{
+			try
+			{
+				return certificate.niebg(serverName, validationParams);
+			}
+			catch
+			{
+				return new ValidationResult((ValidationStatus)4294967360L);
+			}
+		}
+	}
+
+	public static class lnsud
+	{
+		public static TimeSpan myftu(long ms)
+		{
+			return TimeSpan.FromMilliseconds(ms);
+		}
+	}
+}

@@ -1,0 +1,19 @@
+using Castle.MicroKernel;
+
+namespace tzguv;
+
+/// <summary>
+/// Resolve wrappers that keep the GetInstance call style on a Windsor kernel.
+/// </summary>
+public static class KernelExtensions
+{
+    public static T GetInstance<T>(this IKernel kernel)
+    {
+        return kernel.Resolve<T>();
+    }
+
+    public static T GetInstance<T>(this IKernel kernel, string key)
+    {
+        return kernel.Resolve<T>(key);
+    }
+}

@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Runtime.Versioning;
+using System.Security.Principal;
+using Microsoft.Win32.SafeHandles;
+
+namespace tzguv;
+
+[SupportedOSPlatform("windows")]
+public static class WindowsElevation
+{
+	#region Properties
+
+    public static bool IsAdministrator
+    {
+	    get
+	    {
+		    // The owner SID of the current token is checked against the built-in Administrators
+		    // group.
+		    var owner = WindowsIdentity.GetCurrent().Owner;
+		    if (owner == null) throw new InvalidOperationException();
+		    return owner.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid);
+	    }
+    }
+
+    #endregion
+	
+	#region Methods
+
+    /// <summary>
+    /// Relaunches the current command line through the "runas" verb to get a UAC prompt, then exits
+    /// this process. The extra argument is appended.
+    /// </summary>
+    public static void RestartElevated(string extraArgument = "--wait-for-keypress")
+    {
+	    if (!IsAdministrator && !xninb.mwbid(ihpwr.ilymv))
+	    {
+		    var fileName = Process.GetCurrentProcess().MainModule.FileName;
+		    IEnumerable<string> enumerable = Environment.GetCommandLineArgs();
+		    // Under dotnet.exe the first argument is the application dll and must be kept; for a
+		    // native host it is the executable itself and is dropped.
+		    if (!fileName.EndsWith("dotnet.exe")) enumerable = System.Linq.Enumerable.Skip(enumerable, 1);
+		    // Each argument is wrapped in quotes but inner quotes are not escaped.
+		    var text = string.Join(" ", System.Linq.Enumerable.Select(enumerable, arg => "\"" + arg + "\""));
+		    if (!string.IsNullOrWhiteSpace(extraArgument)) text = text + " " + extraArgument;
+		    var processStartInfo = new ProcessStartInfo(fileName, text)
+		    {
+			    Verb = "runas", 
+			    UseShellExecute = true
+		    };
+		    Process.Start(processStartInfo);
+		    Environment.Exit(0);
+	    }
+    }
+	
+	#endregion
+}

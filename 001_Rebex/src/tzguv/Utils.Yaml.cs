@@ -1,0 +1,120 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using Rebex.Net;
+using Rebex.TlsProxy.Util;
+using YamlDotNet.Core;
+using YamlDotNet.Core.Events;
+using YamlDotNet.Serialization;
+
+namespace tzguv;
+
+public static class YamlExtensions
+{
+	#region Methods
+
+    /// <summary>
+    /// Formats the failing lines with two lines of context before and after, and a caret marker
+    /// under the error span. For example, an error on line 5 shows lines 2 to 7.
+    /// </summary>
+    public static string GetErrorContext(this YamlException exception, string yaml)
+    {
+	    var list = SplitLines(yaml);
+	    var num  = System.Math.Max(exception.Start.Line - 3, 1);
+	    // A multi-line span puts the caret start at column 1.
+	    var num2 = exception.Start.Line == exception.End.Line ? exception.Start.Column : 1;
+	    var num3 = System.Math.Min(exception.End.Line + 2, list.Count);
+	    var stringBuilder = new System.Text.StringBuilder();
+	    stringBuilder.AppendLine();
+	    for (var i = num; i <= num3; i++)
+	    {
+		    stringBuilder.AppendLine($"{i,4}: {list[i - 1]}");
+		    // The prefix "{i,4}: " is six characters wide, so carets start at 6 + column - 1.
+		    if (i == exception.End.Line) stringBuilder.AppendLine("".PadLeft(6 + num2 - 1, ' ') + "".PadLeft(exception.End.Column - num2 + 1, '^'));
+	    }
+	    return stringBuilder.ToString();
+    }
+
+    static IList<string> SplitLines(string text)
+    {
+	    var list = new System.Collections.Generic.List<string>();
+	    using var stringReader = new StringReader(text);
+	    string item;
+	    while ((item = stringReader.ReadLine()) != null) list.Add(item);
+	    return list.AsReadOnly();
+    }
+	
+	#endregion
+}
+
+public class ConfigEnumYamlConverter : IYamlTypeConverter
+{
+	#region IYamlTypeConverter Members
+
+    public bool Accepts(System.Type type)
+    {
+	    // The nullable form is accepted too, so optional enum settings use this converter.
+	    return type == typeof(taoen) || type == typeof(taoen?);
+    }
+
+    public object ReadYaml(IParser parser, System.Type type)
+    {
+	    var scalar = YamlDotNet.Core.ParserExtensions.Expect<Scalar>(parser);
+	    return uufat.jwfie(scalar.Value);
+    }
+
+    public void WriteYaml(IEmitter emitter, object value, System.Type type)
+    {
+	    emitter.Emit(new Scalar(uufat.sgvnv((taoen)value)));
+    }
+    
+    #endregion
+}
+
+public class IntWrapperYamlConverter : IYamlTypeConverter
+{
+	#region IYamlTypeConverter Members
+
+    public bool Accepts(System.Type type)
+    {
+	    return type == typeof(IntWrapper);
+    }
+
+    public object ReadYaml(IParser parser, System.Type type)
+    {
+	    var scalar = YamlDotNet.Core.ParserExtensions.Expect<Scalar>(parser);
+	    // Non-numeric text throws FormatException, which fails the whole config parse.
+	    return (IntWrapper)int.Parse(scalar.Value);
+    }
+
+    public void WriteYaml(IEmitter emitter, object value, System.Type type)
+    {
+	    emitter.Emit(new Scalar(value.ToString()));
+    }
+    
+    #endregion
+}
+
+public class IPAddressRangeYamlConverter : IYamlTypeConverter
+{
+	#region IYamlTypeConverter Members
+
+    public bool Accepts(System.Type type)
+    {
+	    return typeof(IPAddressRange).GetTypeInfo().IsAssignableFrom(type);
+    }
+
+    public object ReadYaml(IParser parser, System.Type type)
+    {
+	    var scalar = YamlDotNet.Core.ParserExtensions.Expect<Scalar>(parser);
+	    return IPAddressRange.Parse(scalar.Value);
+    }
+
+    public void WriteYaml(IEmitter emitter, object value, System.Type type)
+    {
+	    var text = ((IPAddressRange)value).ToString();
+	    emitter.Emit(new Scalar(text));
+    }
+    
+    #endregion
+}

@@ -1,0 +1,32 @@
+using Rebex.TlsProxy.Config;
+
+namespace Rebex.TlsProxy.Core
+{
+    public class GlobalSettings
+    {
+        private GlobalSection section = new GlobalSection();
+
+        public void Load(TlsProxyConfiguration configuration)
+        {
+            // A missing globals section falls back to defaults instead of leaving null.
+            section = configuration.Globals ?? new GlobalSection();
+        }
+
+        /// <summary>
+        /// Minutes are converted to seconds; unset gives 0, which disables the reloader.
+        /// </summary>
+        public virtual long CertificatesReloadSeconds => 60 * section.CertificatesReloadMinutes.GetValueOrDefault();
+
+        public bool DisableTlsSessionCache => section.DisableTlsSessionCache.GetValueOrDefault(false);
+
+        /// <summary>
+        /// Unset maps to int.MaxValue, a level above any real one, so memory-tunnel messages are
+        /// not logged.
+        /// </summary>
+        public LogLevel MemoryTunnelsLogLevel => section.ServiceMemoryTunnelsLogLevel.HasValue ? LogLevelMapper.Map(section.ServiceMemoryTunnelsLogLevel.Value) : (LogLevel)int.MaxValue;
+
+        public int GarbageCollectionTimeout => section.GarbageCollectionTimeout.GetValueOrDefault();
+
+        public CertificateValidationOptions? ValidationOptions => section.ValidationOptions;
+    }
+}

@@ -1,0 +1,14 @@
+namespace Rebex.TlsProxy.Core
+{
+    public class ProxySettings : IProxySettings
+    {
+        public GlobalSettings Global { get; } = new GlobalSettings();
+
+        public ITunnelSettings TunnelSettingsFactory(IProxyTunnelRegistry parent)
+        {
+            // Called once for each accepted connection, so every tunnel gets its own settings
+            // object.
+            return new TunnelSettings(this, parent);
+        }
+    }
+}

@@ -1,0 +1,101 @@
+using System.Collections.Concurrent;
+
+namespace Rebex.TlsProxy;
+
+/// <summary>
+/// Disposable cache of certificate stores and certificates loaded from them.
+/// </summary>
+public class dapmu : IDisposable
+{
+    private readonly Dictionary<StoreKey, vskma> stores = new();
+    private readonly Dictionary<StoreKey, nlvws[]> certificates = new();
+    private readonly Dictionary<string, nlvws> releasedCertificates = new();
+
+    /// <inheritdoc />
+    public void Dispose()
+    {
+        // The cache owns the stores and loaded certificates; each store is disposed exactly once
+        // here.
+        foreach (var store in stores.Values)
+        {
+            store.Dispose();
+        }
+        foreach (var certs in certificates.Values)
+        {
+            foreach (var cert in certs)
+            {
+                // Certificates whose ownership was handed over by enruj are left for their new
+                // owner to dispose.
+                if (!releasedCertificates.ContainsKey(cert.qyhws))
+                {
+                    cert.Dispose();
+                }
+            }
+        }
+        stores.Clear();
+        certificates.Clear();
+        releasedCertificates.Clear();
+    }
+
+    /// <summary>
+    /// Gets list of certificates based on specified certificate information.
+    /// </summary>
+    /// <param name="info">Certificate information.</param>
+    /// <param name="location">Store location.</param>
+    public nlvws[] cxclz(nnjci info, Rebex.Security.Certificates.CertificateStoreLocation location)
+    {
+        var store = new StoreKey(info, location);
+        // Certificates are loaded once per store key; later calls return the same array instance.
+        if (certificates.TryGetValue(store, out var certs))
+            return certs;
+
+        if (!stores.TryGetValue(store, out var certStore))
+        {
+            certStore = new vskma(info, location);
+            stores.Add(store, certStore);
+        }
+
+        certs = certStore.abvyx(qsupr.acinf);
+        certificates.Add(store, certs);
+
+        return certs;
+    }
+
+    /// <summary>
+    /// Releases ownership of certificate.
+    /// </summary>
+    /// <param name="cert">Certificate to release ownership.</param>
+    public void enruj(nlvws cert)
+    {
+        // Keyed by qyhws, so releasing a second certificate with the same key replaces the first
+        // entry.
+        releasedCertificates[cert.qyhws] = cert;
+    }
+
+    private class StoreKey
+    {
+        private readonly nnjci info;
+        private readonly Rebex.Security.Certificates.CertificateStoreLocation location;
+
+        public StoreKey(nnjci info, Rebex.Security.Certificates.CertificateStoreLocation location)
+        {
+            this.info = info;
+            this.location = location;
+        }
+
+        public override int GetHashCode()
+        {
+            // Casting to int requires nnjci to be an enum or integral type; collisions are allowed
+            // because Equals compares both fields.
+            return (int)info ^ (int)location;
+        }
+
+        public override bool Equals(object obj)
+        {
+            var tempObj = obj as StoreKey;
+            if (tempObj == null)
+                return false;
+            return info == tempObj.info && location == tempObj.location;
+        }
+    }
+}

@@ -1,0 +1,570 @@
+using DasMulli.Win32.ServiceUtils;
+using FluentValidation;
+
+using Rebex.Security.Certificates;
+using Rebex.Security.Cryptography;
+using Rebex.TlsProxy.ConsoleApp.Cli;
+
+using Serilog;
+
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+
+namespace cwyxj
+{
+    // Provides utility methods for working with tunnel definitions in the TLS proxy application.
+    public static class TunnelDefinitionHelper
+    {
+        private static readonly mrrsc WithNamespace = new mrrsc(true);
+        private static readonly mrrsc WithoutNamespace = new mrrsc(false);
+        private static readonly byte[] SignProbe = new byte[1];
+
+        // Returns the setting naming for the given namespace option, defaulting to names with namespace if null.
+        private static mrrsc GetNaming(bool? addNamespace)
+        {
+            // A null option counts as true, so callers that pass no preference get names with the
+            // namespace.
+            return addNamespace.GetValueOrDefault(true) ? WithNamespace : WithoutNamespace;
+        }
+
+        /// <summary>
+        /// Returns a deduplicated collection of tunnel definitions from a list, combining definitions with the same local address.
+        /// </summary>
+        /// <param name="definitions">The list of tunnel definitions to process.</param>
+        /// <param name="addNamespace">If <see langword="true"/>, adds namespace to the definition</param>
+        /// <returns>An enumerable collection of unique tunnel definitions.</returns>
+        public static System.Collections.Generic.IEnumerable<ldetn> GetTunnelDefinitions(System.Collections.Generic.List<nzsse> definitions, bool addNamespace = true)
+        {
+            return MergeTunnelDefinitions(definitions, addNamespace).Values;
+        }
+
+        /// <summary>
+        /// Takes list of tunnel definitions and combines those with same local address. If their remoteaddress is different,
+        /// they are merged into one definition and remote address candidates are remembered.
+        /// </summary>
+        /// <param name="definitions">The list of tunnel definitions to process.</param>
+        /// <param name="addNamespace">If <see langword="true"/>, adds namespace to the definition</param>
+        /// <returns>The merged tunnel definitions keyed by their local address.</returns>
+        public static System.Collections.Generic.Dictionary<IPEndPoint, ldetn> MergeTunnelDefinitions(System.Collections.Generic.List<nzsse> definitions, bool addNamespace = true)
+        {
+            System.Collections.Generic.Dictionary<IPEndPoint, ldetn> tunnels = new System.Collections.Generic.Dictionary<IPEndPoint, ldetn>();
+            foreach (nzsse d in definitions)
+            {
+                try
+                {
+                    if (tunnels.TryGetValue(d.lmidu, out ldetn? td))
+                    {
+                        td.cezzf(d);
+                    }
+                    else
+                    {
+                        // A new merged definition takes its naming from the first definition seen
+                        // for that local address; later definitions with the same address are
+                        // folded into it through cezzf.
+                        td = new ldetn(d.lmidu, GetNaming(addNamespace));
+                        td.cezzf(d);
+                        tunnels.Add(d.lmidu, td);
+                    }
+                }
+                catch (ValidationException exception)
+                {
+                    Log.Error($"Invalid tunnel definition {d}: {exception.Message}.");
+                }
+            }
+            return tunnels;
+        }
+
+        /// <summary>
+        ///Creates a list of <see cref="nzsse"/> objects from the specified <see cref="Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel"/> and additional parameters.
+        /// </summary>
+        /// <param name="tunnel"> Configuration object representing a tunnel.</param>
+        /// <param name="id">The tunnel id.</param>
+        /// <param name="loadCertificates">Indicates whether to load the certificates of the tunnel.</param>
+        /// <param name="addNamespace"> An optional parameter controlling whether to add namespace to the tunnel name </param>
+        /// <returns><see cref="nzsse"/> objects representing tunnel inbound configurations.</returns> 
+        public static System.Collections.Generic.List<nzsse> CreateInboundDefinitions(
+            Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel,
+            int id, bool loadCertificates, bool? addNamespace)
+        {
+            return BuildInboundDefinitions(new Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel[]
+            {
+                tunnel
+            }, id, loadCertificates, addNamespace);
+        }
+
+        /// <summary>
+        /// Creates the list of <see cref="nzsse"/> objects from the provided <see cref="Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel"/> array and additional parameters.
+        /// </summary>
+        /// <param name="tunnels">An array of <see cref="Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel"/> objects representing multiple tunnel configurations.</param>
+        /// <param name="loadCertificates"> Indicates whether to load the certificates of the tunnels.</param>
+        /// <param name="addNamespace">An optional parameter controlling whether to add namespace to the tunnel name</param>
+        /// <returns><see cref="nzsse"/> objects representing tunnel configurations.</returns>
+        public static System.Collections.Generic.List<nzsse> CreateInboundDefinitions(
+            Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel[] tunnels,
+            bool loadCertificates, bool? addNamespace)
+        {
+            return BuildInboundDefinitions(tunnels, 0, loadCertificates, addNamespace);
+        }
+
+        // Generates a list of tunnel definitions from configuration tunnels, handling validation errors.
+        private static System.Collections.Generic.List<nzsse> BuildInboundDefinitions(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel[] configTunnels, int firstId, bool loadCertificates, bool? addNamespace)
+        {
+            mrrsc naming = GetNaming(addNamespace);
+            System.Collections.Generic.List<nzsse> tunnels = new System.Collections.Generic.List<nzsse>();
+            for (int i = 0; i < configTunnels.Length; i++)
+            {
+                Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel td = configTunnels[i];
+                // Ids count from firstId in array order, so with firstId 0 the third tunnel is
+                // named "#2", or "#2 'web'" when it has a name.
+                int num = firstId + i;
+                string at_tname = string.IsNullOrEmpty(td.Name) ? $"#{num}" : $"#{num} '{td.Name}'";
+                try
+                {
+                    // Deprecation checks run only when the caller gave an explicit namespace
+                    // choice; with null they are skipped entirely.
+                    AddInboundDefinitions(td, at_tname, tunnels, loadCertificates, naming, addNamespace.HasValue);
+                }
+                catch (ValidationException exception)
+                {
+                    Log.Error($"Invalid tunnel definition {at_tname}: {exception.Message}.");
+                }
+            }
+            return tunnels;
+        }
+
+        // Yields IPAddress instances parsed from a string with IP rules, including wildcard and localhost shortcuts.
+        private static System.Collections.Generic.IEnumerable<IPAddress> GetListenAddresses(string address)
+        {
+            // A blank address listens on both the IPv4 and IPv6 wildcards, so one tunnel yields
+            // two inbound definitions.
+            if (string.IsNullOrWhiteSpace(address))
+            {
+                yield return IPAddress.Any;
+                yield return IPAddress.IPv6Any;
+            }
+            else if (string.Equals(address, "localhost", StringComparison.OrdinalIgnoreCase))
+            {
+                yield return IPAddress.Loopback;
+                yield return IPAddress.IPv6Loopback;
+            }
+            else if (IPAddress.TryParse(address, out IPAddress? parsed))
+            {
+                yield return parsed;
+            }
+            else
+            {
+                // An unparseable address ends enumeration through nplvz, so no definitions are
+                // added for that tunnel; the caller's catch then logs it as invalid.
+                oektj.nplvz("Not a valid IP address (" + address + ")");
+            }
+        }
+
+        // Processes a tunnel definition, logs deprecated options, loads certificates, and adds inbound configurations.
+        private static void AddInboundDefinitions(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, string tunnelName, System.Collections.Generic.List<nzsse> definitions, bool loadCertificates, mrrsc naming, bool checkDeprecated)
+        {
+            if (checkDeprecated)
+            {
+                if (!string.IsNullOrEmpty(tunnel.CertificatePath))
+                {
+                    Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).",
+                        naming.wralr("CertificatePath"),
+                        naming.wralr("Certificate"),
+                        nxhqq.jcgjt(typeof(CertInfoCliOptions)) + " -?");
+                }
+
+                if (!string.IsNullOrEmpty(tunnel.CertificateKeyPath))
+                {
+                    Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).",
+                        naming.wralr("CertificateKeyPath"),
+                        naming.wralr("Certificate"),
+                        nxhqq.jcgjt(typeof(CertInfoCliOptions)) + " -?");
+                }
+
+                if (!string.IsNullOrEmpty(tunnel.CertificatePassword))
+                {
+                    Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).",
+                        naming.wralr("CertificatePassword"),
+                        naming.wralr("Certificate"),
+                        nxhqq.jcgjt(typeof(CertInfoCliOptions)) + " -?");
+                }
+
+                dmfam.tpqfa(tunnel, naming);
+            }
+
+            // Both certificates stay null when loadCertificates is false, and each definition is
+            // then built without certificates.
+            jlpev? serverCertificate = null,
+            at_outclientcert = null;
+            if (loadCertificates)
+            {
+                serverCertificate = LoadServerCertificate(tunnel, naming);
+                if (dfebt.rruqs(tunnel.In.Protocol))
+                {
+                    // Without a loaded certificate a TLS inbound tunnel cannot be served, so this
+                    // stops before the validation call below would dereference a null certificate.
+                    if (serverCertificate?.gxkyf == null)
+                    {
+                        oektj.nplvz("No suitable certificate found - certificate is required for inbound connections using TLS");
+                    }
+
+                    ValidationResult at_vr = mvdbo.hfpzj(serverCertificate.gxkyf, cpwym.ServerAuthentication);
+                    // An invalid certificate only produces a warning; the tunnel is still created
+                    // with it.
+                    if (!at_vr.Valid)
+                    {
+                        Log.Warning($"Tunnel definition {tunnelName} specified invalid certificate ({at_vr.Status}).");
+                    }
+                }
+
+                if (!string.IsNullOrEmpty(tunnel.OutClientCertificate))
+                {
+                    try
+                    {
+                        zgjag options = new zgjag();
+                        // Flag value 16 in the outbound TLS versions selects CNG keys, and the
+                        // flag is cleared otherwise so the default option value is never left in
+                        // place.
+                        if (((int)tunnel.Out.TlsVersions & 16) == 16)
+                        {
+                            options.zyfzu |= KeySetOptions.AlwaysCng;
+                        }
+                        else
+                        {
+                            options.zyfzu &= ~KeySetOptions.AlwaysCng;
+                        }
+
+                        at_outclientcert = sqwcm.bbyhv.orjgx(tunnel.OutClientCertificate, options);
+                    }
+                    catch (hqwmt ex)
+                    {
+                        // The loader's message is reshaped to end with the setting name and value,
+                        // e.g. "Certificate not found (OutClientCertificate: ...)".
+                        oektj.nplvz(ex.Message.TrimEnd('.') +
+                              " (" + naming.wralr("OutClientCertificate") + ": " + tunnel.OutClientCertificate + ")");
+                    }
+                }
+            }
+
+            // One inbound definition is added per listen address, all sharing the same certificate
+            // objects.
+            foreach (IPAddress address in GetListenAddresses(tunnel.In.Address))
+            {
+                definitions.Add(CreateInboundDefinition(tunnel, tunnelName, address, serverCertificate, at_outclientcert));
+            }
+        }
+
+        // Creates a tunnel configuration object for the given local address and certificates.
+        private static nzsse CreateInboundDefinition(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, string tunnelName, IPAddress address, jlpev? serverCertificate, jlpev? clientCertificate)
+        {
+            return new nzsse(tunnel, tunnelName, tunnel.Name ?? "", address, tunnel.Out.Address, serverCertificate, clientCertificate);
+        }
+
+        // Extracts and loads a suitable server certificate for a tunnel, handling intermediate certificates and errors.
+        private static jlpev? LoadServerCertificate(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, mrrsc naming)
+        {
+            List<zbgqt> intermediates = new List<zbgqt>();
+            // Every intermediate must load; the first failure aborts the whole tunnel instead of
+            // serving an incomplete chain.
+            foreach (string intermediatePath in tunnel.IntermediateCertificates ?? Array.Empty<string>())
+            {
+                try
+                {
+                    mbszk location = mbszk.mchfu(intermediatePath, null);
+                    euweh keySet = location.zaiwn(new zgjag
+                    {
+                        zpozq = false
+                    });
+                    intermediates.Add(keySet.gheom);
+                }
+                catch (hqwmt ex2)
+                {
+                    oektj.nplvz(
+                        "Could not load intermediate certificate '" + intermediatePath +
+                        "': " + ex2.Message.TrimEnd('.'));
+                }
+            }
+
+            // The same flag value 16 is read from the inbound TLS versions; it drives both CNG key
+            // loading and PSS probing in the selector.
+            bool useTls13 = ((int)tunnel.In.TlsVersions & 16) == 16;
+            zgjag options = new zgjag
+            {
+                unsap = CreateCertificateSelector(intermediates, useTls13, DescribeCertificateSetting(tunnel, naming))
+            };
+            if (useTls13)
+            {
+                options.zyfzu |= KeySetOptions.AlwaysCng;
+            }
+            else
+            {
+                options.zyfzu &= ~KeySetOptions.AlwaysCng;
+            }
+
+            // Certificate takes priority over the deprecated CertificatePath trio; when it is set,
+            // the path settings are never consulted.
+            if (!string.IsNullOrEmpty(tunnel.Certificate))
+            {
+                try
+                {
+                    jlpev certificate = sqwcm.bbyhv.orjgx(tunnel.Certificate, options);
+                    certificate.yjtwu = OnCertificateReloaded;
+                    return certificate;
+                }
+                catch (hqwmt ex3)
+                {
+                    // Store locations and rooted paths are treated as definite, so their errors
+                    // end here; other values fall through to the older subject lookup below.
+                    if (mbszk.evphb(tunnel.Certificate, out mbszk location, null))
+                    {
+                        if (location.hixqv == tkxby.Store || Path.IsPathRooted(location.ktzzq))
+                        {
+                            // CertificateNotFound gets its own message; any other error gets the
+                            // loader's text plus the setting description.
+                            if (ex3.jkgmn == oyner.CertificateNotFound)
+                            {
+                                oektj.nplvz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
+                            }
+
+                            oektj.nplvz(ex3.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
+                        }
+                    }
+
+                    Log.Warning($"No suitable certificate found {DescribeCertificateSetting(tunnel, naming)}, trying to locate certificate using deprecated logic.");
+                }
+
+                // Older-style lookup: the Certificate value is taken as a subject name in the
+                // certificate store.
+                try
+                {
+                    mbszk? at_cstore = FindStoreCertificate(tunnel.Certificate);
+                    if (at_cstore == null)
+                    {
+                        oektj.nplvz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
+                    }
+
+                    // Reached only when a store location was found, since nplvz above ends the
+                    // path for a null result.
+                    jlpev storeCertificate = sqwcm.bbyhv.fxzbo(at_cstore, options);
+                    storeCertificate.yjtwu = OnCertificateReloaded;
+                    return storeCertificate;
+                }
+                catch (hqwmt ex4)
+                {
+                    if (ex4.jkgmn == oyner.CertificateNotFound)
+                    {
+                        oektj.nplvz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
+                    }
+
+                    oektj.nplvz(ex4.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
+                }
+            }
+
+            if (!string.IsNullOrEmpty(tunnel.CertificatePath))
+            {
+                // The deprecated settings are folded into one location string, for example
+                // "<path>; key=<keypath>; pwd=<password>".
+                string text = abvzd.vchgs(tunnel.CertificatePath);
+                if (!string.IsNullOrEmpty(tunnel.CertificateKeyPath))
+                {
+                    text = text + "; key=" + abvzd.vchgs(tunnel.CertificateKeyPath);
+                }
+
+                if (!string.IsNullOrEmpty(tunnel.CertificatePassword))
+                {
+                    text = text + "; pwd=" + abvzd.vchgs(tunnel.CertificatePassword);
+                }
+
+                try
+                {
+                    jlpev fileCertificate = sqwcm.bbyhv.orjgx(text, options);
+                    fileCertificate.yjtwu = OnCertificateReloaded;
+                    return fileCertificate;
+                }
+                catch (hqwmt ex5)
+                {
+                    // The error codes are checked in turn, and the first match ends loading with
+                    // its own message; the last line covers all remaining codes.
+                    if (ex5.jkgmn == oyner.NoPrivateKey)
+                    {
+                        oektj.nplvz("The specified certificate has no associated private key, which is required for Server Authentication '" + tunnel.CertificatePath + "'");
+                    }
+
+                    if (ex5.jkgmn == oyner.KeyNotFound || ex5.jkgmn == oyner.InvalidPassword)
+                    {
+                        oektj.nplvz(ex5.Message.TrimEnd('.') + " '" + tunnel.CertificateKeyPath + "'");
+                    }
+
+                    if (ex5.jkgmn == oyner.CertificateNotFound)
+                    {
+                        oektj.nplvz("No suitable certificate found '" + tunnel.CertificatePath + "'");
+                    }
+
+                    oektj.nplvz(ex5.Message.TrimEnd('.') + " '" + tunnel.CertificatePath + "'");
+                }
+            }
+
+            // Null means no certificate setting was given; callers treat that as missing only for
+            // TLS inbound protocols.
+            return null;
+        }
+
+        // Formats a descriptive string about the tunnel definition for certificate loading errors or debugging.
+        private static string DescribeCertificateSetting(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, mrrsc naming)
+        {
+            if (string.IsNullOrEmpty(tunnel.Certificate))
+            {
+                return $"({naming.gkfrn} '{naming.wralr("Certificate")}')";
+            }
+
+            // Only the part before the first ';' is shown, so trailing options such as a password
+            // are never written to logs.
+            int num = tunnel.Certificate.IndexOf(';');
+            if (num < 0)
+            {
+                return $"({naming.gkfrn} '{naming.wralr("Certificate")}', value: '{tunnel.Certificate}')";
+            }
+
+            return $"({naming.gkfrn} '{naming.wralr("Certificate")}', value: '{tunnel.Certificate.Substring(0, num)}; ...')";
+        }
+
+        // Callback logic for certificate reload events, logging reload information and certificate details.
+        private static void OnCertificateReloaded(wxfdh reload)
+        {
+            // The reload event is handed to ewnfy before logging, so that step runs even if
+            // building the log values fails.
+            ewnfy.iplnx(reload.pwggm);
+            Log.Information("Certificate '{location:l}' reloaded. Using new certificate {thumb:l}: {cert:l}.",
+                reload.zanpm.vkrms.jpqvo,
+                reload.yyyyn.gheom.xhpkm,
+                reload.yyyyn.gheom.paqwx());
+        }
+
+        // Constructs a certificate selector that verifies the selected key and appends the intermediate certificates.
+        private static wtbcj CreateCertificateSelector(List<zbgqt> intermediates, bool useTls13, string description)
+        {
+            return (mbszk location, IList<euweh> candidates) => SelectCertificate(location, candidates, intermediates, useTls13, description);
+        }
+
+        // Selects a certificate, checks that its private key can sign and builds the chain with intermediate certificates.
+        private static euweh? SelectCertificate(mbszk location, IList<euweh> candidates, List<zbgqt> intermediates, bool useTls13, string description)
+        {
+            // A null or certificate-less selection is passed on unchanged and left to the loader
+            // to report.
+            euweh selected = mbszk.tzfxl(location, candidates);
+            if (selected == null || selected.gheom == null)
+            {
+                return selected;
+            }
+
+            try
+            {
+                // A one-byte probe signature checks that the private key can actually sign before
+                // the certificate is accepted; RSA keys under the TLS 1.3 flag are probed with PSS
+                // padding.
+                iidgg signParameters = new iidgg();
+                if (useTls13 && selected.gheom.jvuze == KeyAlgorithm.RSA)
+                {
+                    signParameters.gsljz = SignaturePaddingScheme.Pss;
+                }
+
+                selected.gheom.ppwkv(SignProbe, signParameters);
+            }
+            catch (Exception ex)
+            {
+                Log.Warning("Certificate {location:l} not usable: {err:l}", description, ex.Message);
+                // The rejected candidate is disposed here, since returning null means nothing else
+                // takes ownership of it.
+                selected.Dispose();
+                return null;
+            }
+
+            // With no intermediates the selected key set is returned as is, keeping its original
+            // chain.
+            if (intermediates.Count == 0)
+            {
+                return selected;
+            }
+
+            // The new chain lists the selected certificate first and then the intermediates in
+            // configuration order.
+            euweh chain = new euweh();
+            chain.zacem(selected.gheom);
+            foreach (zbgqt intermediate in intermediates)
+            {
+                chain.zacem(intermediate);
+            }
+
+            return chain;
+        }
+
+        /// <summary>
+        /// Loads certificate and private key from certificate store.
+        /// </summary>
+        /// <param name="subject">Subject name of certificate</param>
+        /// <returns>Certificate from store including the private key or null, if it cannot be found</returns>
+        private static mbszk? FindStoreCertificate(string subject)
+        {
+            using yqogh e = new yqogh();
+            (zbgqt certificate, CertificateStoreLocation storeLocation) = phzyg.lufas(e, subject);
+
+            if (certificate == null)
+            {
+                return null;
+            }
+
+            // Only the store location is needed; the found certificate is disposed and loaded
+            // again through the location so the key comes with it.
+            certificate.Dispose();
+
+            // The store path is formed as cert:/<location>/My/<subject>, so only the personal
+            // store is searched.
+            return mbszk.mchfu($"cert:/{storeLocation}/My/{subject}", null);
+        }
+    }
+    
+    // WIN32 service wrapper class responsible for lifecycle management of the service's main runnable component.
+    public class TlsProxyService : IWin32Service
+    {
+        private IDisposable? _runner;
+        private readonly Func<IDisposable> _runnerFunc;
+
+
+        // Initializes the service with the specified runner function; throws if runnerFunc is null.
+        public TlsProxyService(Func<IDisposable> runnerFunc)
+        {
+            _runnerFunc = runnerFunc ?? throw new ArgumentNullException("runnerFunc");
+        }
+
+        // Starts the runner exactly once; the startup arguments are not used.
+        public void Start(string[] startupArguments, ServiceStoppedCallback serviceStoppedCallback)
+        {
+            // A second Start while running is ignored, so the runner is never created twice.
+            if (_runner != null)
+            {
+                return;
+            }
+
+            _runner = _runnerFunc();
+
+            if (_runner == null)
+            {
+                // A null runner is rejected because Stop would then have nothing to dispose and
+                // the service would not keep working.
+                throw new InvalidOperationException("We expect long-running action.");
+            }
+        }
+
+        // Stops the service execution by disposing the running runner target and clearing the internal reference
+        public void Stop()
+        {
+            _runner?.Dispose();
+            // Clearing the reference lets a later Start create a new runner.
+            _runner = null;
+        }
+
+        // Gets the unique identifier or name used to register and identify the Windows service
+        public string ServiceName => "RebexTlsProxy";
+    }
+}

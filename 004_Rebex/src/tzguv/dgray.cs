@@ -1,0 +1,168 @@
+using System.Runtime.Versioning;
+using System.Security.Principal;
+using System.ServiceProcess;
+using Rebex.TlsProxy.ConsoleApp;
+using Rebex.TlsProxy.ConsoleApp.Cli;
+using Rebex.TlsProxy.Service;
+
+namespace tzguv;
+
+/// <summary>
+/// CLI verb handler for Windows service install/uninstall.
+/// </summary>
+[SupportedOSPlatform("windows")]
+internal class dgray
+{
+    private readonly cbvlg installHandler;
+    private readonly ConsoleAppVerbHandler verbHandler;
+
+    /// <summary>
+    /// Initializes a new instance of the <see cref="dgray"/> class.
+    /// </summary>
+    public dgray(cbvlg svcInstallHandler, ConsoleAppVerbHandler handler)
+    {
+        installHandler = svcInstallHandler ?? throw new ArgumentNullException(nameof(svcInstallHandler));
+        verbHandler = handler ?? throw new ArgumentNullException(nameof(handler));
+    }
+
+    /// <summary>
+    /// Registers Windows Service.
+    /// </summary>
+    public void sxibk()
+    {
+        Console.WriteLine("Rebex TLS Proxy installation");
+        Console.WriteLine();
+        // Runs before any prompt so the console stays open on exit when launched by double-click.
+        jgljc.ckmmw("--wait-for-keypress");
+
+        if (epdvw.etbee("Install Rebex TLS Proxy as Windows Service", true))
+        {
+            InstallService(installHandler);
+        }
+        else
+        {
+            Console.WriteLine("You can run the application manually by typing 'tlsproxy run' in the command line.");
+        }
+
+        Console.WriteLine();
+        epdvw.yyzzz(ConsoleColor.Green, "Installation completed successfully");
+    }
+
+    /// <summary>
+    /// Unregisters Windows Service.
+    /// </summary>
+    public void guuom()
+    {
+        Console.WriteLine("Rebex TLS Proxy uninstaller");
+        Console.WriteLine();
+        jgljc.ckmmw("--wait-for-keypress");
+
+        UninstallService(installHandler, "Rebex TLS Proxy");
+
+        epdvw.yyzzz(ConsoleColor.Green, "Uninstallation completed successfully");
+    }
+
+    /// <summary>
+    /// Never returns normally: it prints the message in red and then throws, so callers write
+    /// "throw ErrorExit(...)" only to satisfy flow analysis.
+    /// </summary>
+    private Exception ErrorExit(string msg, params object[] args)
+    {
+        epdvw.yyzzz(ConsoleColor.Red, msg, args);
+        throw bbbkt.jwmhf(new Exception());
+    }
+
+    private void InstallService(cbvlg installer)
+    {
+        // An existing service must be stopped before reinstalling; declining the reinstall prompt
+        // leaves it untouched and skips every later step.
+        if (epdvw.epgxm<bool>("Checking existing service", installer.xtmpa, null))
+        {
+            if (!epdvw.etbee("Service already exists - reinstall", true))
+                return;
+            epdvw.uagws("Stopping service", installer.euzjs);
+        }
+
+        epdvw.uagws("Ensuring access to Event Log", awbxm.vmomq);
+
+        var options = new SvcInstallCliOptions();
+        string svcUser = epdvw.fwzrx("Run the service as user", SvcInstallCliOptions.DefaultSvcUser);
+        // The lookup result is accepted only when non-null, so a missing account is reported here
+        // before any privilege is granted.
+        var svcId = epdvw.epgxm<SecurityIdentifier>("Checking user exists", () => sgpeo.hcxmn(svcUser),
+            (p0) => p0 != null);
+        if (svcId == null)
+            throw ErrorExit($"User {svcUser} cannot be found.");
+        // The name is rebuilt from the SID so later messages and the installed service use the
+        // account's canonical form rather than what was typed.
+        svcUser = cweta.ubtdq(svcId); // normalizes user name
+
+        bool hasSrvcLogon = epdvw.faifc<bool>("Checking user can logon as service", () => cweta.ftruu(svcId),
+            (p0) => p0 ? (ConsoleColor.Green, "YES") : (ConsoleColor.Yellow, "NO"));
+        if (!hasSrvcLogon)
+            epdvw.uagws($"Granting {svcUser} logon as service privilege", () => cweta.vigcx(svcId));
+
+        // Missing folder permissions only warn; installation continues and the service may then
+        // fail to start or save changes.
+        if (!epdvw.epgxm<bool>("Checking access to installation folder", () => cweta.sfvih(svcId, bmzlv.lbldw).HasFlag(nrzld.Read), (p0) => p0))
+        {
+            Warn($"User {svcUser} does not have read access to {bmzlv.lbldw} - the service will not be able to start. Please grant read permissions.");
+        }
+
+        // Both read and write are required here, since HasFlag on the combined value fails if
+        // either bit is absent.
+        if (!epdvw.epgxm<bool>($"Checking access to config folder for {svcUser}", () => cweta.sfvih(svcId, bmzlv.vukfa).HasFlag(nrzld.Read | nrzld.Write), (p0) => p0))
+        {
+            Warn(
+                $"User {svcUser} does not have read/write access to {bmzlv.vukfa} - the service will not be able to change the config and user database. Please grant read/write permissions.");
+        }
+
+        options.ServiceUser = svcUser;
+        options.StartMode = epdvw.etbee("Start automatically when system starts", true) ? ServiceStartMode.Automatic : ServiceStartMode.Manual;
+        epdvw.rqrmq("Installing service", () => installer.siysl(options));
+        if (epdvw.etbee("Start the service immediately", true))
+        {
+            try
+            {
+                epdvw.uagws("Starting service", () =>
+                {
+                    // Any state other than Running after the start attempt is treated as failure.
+                    var res = jbkxp.pbrct(installer.rmbyt.ServiceName);
+                    if (res != ServiceStatus.Running)
+                        throw new InvalidOperationException("Unable to start service");
+                });
+            }
+            catch (System.ServiceProcess.TimeoutException ex)
+            {
+                // On a start timeout the manual run command is shown before the exception is
+                // rethrown, so the user has a fallback.
+                cbvlg.jucgx("tlsproxy.exe run");
+                throw bbbkt.jwmhf(ex);
+            }
+        }
+    }
+
+    private void UninstallService(cbvlg installer, string name)
+    {
+        if (epdvw.epgxm<bool>($"Checking whether {name} is registered as Windows Service", installer.xtmpa, null))
+        {
+            if (epdvw.etbee($"Uninstall {name}", true))
+            {
+                // Stopping comes before uninstalling so a running service is not removed while
+                // active.
+                epdvw.uagws("Stopping service", installer.euzjs);
+                epdvw.uagws("Uninstalling", installer.ejgpb);
+            }
+        }
+        else
+        {
+            Console.WriteLine($"{name} is not registered as Windows Service");
+        }
+    }
+
+    private static void Err(string errMsg)
+        => epdvw.yyzzz(ConsoleColor.Red, errMsg);
+
+    private static void Warn(string warnMsg)
+        => epdvw.yyzzz(ConsoleColor.Yellow, warnMsg);
+}

@@ -1,0 +1,81 @@
+using Rebex.TlsProxy.ConsoleApp.Cli;
+using Serilog;
+
+namespace tzguv;
+
+/// <summary>
+/// CLI verb handler for certificate generation.
+/// </summary>
+internal class oqicb
+{
+    /// <summary>
+    /// Generates a certificate and exports it to a file.
+    /// </summary>
+    public void tramu(CertGenCliOptions options)
+    {
+        // All three output files share this absolute base path, so a relative name resolves
+        // against the current directory once and the existence checks and writes target the same
+        // files.
+        string baseName = Path.GetFullPath(options.FileName);
+        string pfx = baseName + ".pfx";
+        string crt = baseName + ".crt";
+        string key = baseName + ".key";
+
+        if (!options.Overwrite && IsExistingFile(pfx, crt))
+            return;
+
+        var bundle = folys.zomzw(options.Subject, options.KeyAlgorithm, options.KeySize, options.Hash, options.Months, options.AlternativeHostnames, out var priv);
+
+        // The existence check is repeated after generation because generating can take a while and
+        // a file may have appeared meanwhile; only the .pfx and .crt are checked, never the .key.
+        if (!options.Overwrite && IsExistingFile(pfx, crt))
+            return;
+
+        string certFile = crt;
+        // For Ed25519 no PKCS#12 file is written and any stale .pfx from an earlier run is
+        // removed, so the logged path is the .crt.
+        if (options.KeyAlgorithm == ytkzc.Ed25519)
+        {
+            // ED25519 keys are stored in .crt, not .pfx
+            if (File.Exists(pfx)) File.Delete(pfx);
+        }
+        else
+        {
+            bundle.etais(pfx, pusad.Pkcs12, options.Password);
+            certFile = pfx;
+        }
+        // The PEM certificate and the key file are written for every algorithm, after the optional
+        // .pfx.
+        bundle.iajnc(crt, pusad.Pem);
+        priv.stzev(key, options.Password, options.KeyFormat);
+
+        Log.Information("Generated {KeyAlgorithm} certificate and saved to {Path}.", GetKeyAlgorithmName(options.KeyAlgorithm), certFile);
+    }
+
+    private string GetKeyAlgorithmName(ytkzc type)
+    {
+        return type switch
+        {
+            ytkzc.Rsa => "RSA",
+            ytkzc.NistP => "ECDSA (NIST-P)",
+            ytkzc.Brainpool => "ECDSA (Brainpool)",
+            ytkzc.Ed25519 => "Ed25519",
+            ytkzc.MlDsa => "ML-DSA",
+            _ => $"'{type}'"
+        };
+    }
+
+    private bool IsExistingFile(string pfx, string crt)
+    {
+        // The .pfx is reported in preference to the .crt when both exist; only the first found is
+        // named.
+        string? existingFile = File.Exists(pfx) ? pfx : (File.Exists(crt) ? crt : null);
+        if (existingFile != null)
+        {
+            Log.Error("File {Path} already exists. Use {option} to overwrite files.", existingFile, "--overwrite true");
+            return true;
+        }
+
+        return false;
+    }
+}
