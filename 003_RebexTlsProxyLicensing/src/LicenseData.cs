@@ -3,6 +3,7 @@ using System.ComponentModel.DataAnnotations;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Rebex.Licensing;
 using Rebex.Security.Cryptography;
 # nullable enable
 

@@ -1,7 +1,7 @@
-using System.Net.Security;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using Rebex.Net;
+using Rebex.TlsProxy;
 
 namespace tzguv;
 
@@ -31,7 +31,7 @@ public class CipherSuiteSetting
     public CipherSuiteSetting(string text)
     {
 	    this.text = text;
-		CipherSuite = uufat.whbze(text);
+		CipherSuite = ProtocolExtensions.ParseCipherSuites(text);
 	}
 
     #endregion

@@ -26,7 +26,7 @@ namespace tzguv
 
 		public static string ztcuw => Path.Combine(sjjke, "_");
 
-		public static syrll muefz => new syrll(kjpcd, liyii);
+		public static Rebex.TlsProxy.Licensing.LicenseCheckContext muefz => new Rebex.TlsProxy.Licensing.LicenseCheckContext(kjpcd, liyii);
 		public static DateTime kjpcd = new DateTime(2026, 11, 3);
 		public static Version liyii => Version.Parse(System.Reflection.CustomAttributeExtensions.GetCustomAttribute<System.Reflection.AssemblyFileVersionAttribute>(System.Reflection.IntrospectionExtensions.GetTypeInfo(typeof(nohxi)).Assembly).Version);
 
@@ -143,13 +143,13 @@ namespace tzguv
 			return result;
 		}
 
-		public static ValidationResult thcwk(this fokqi certificate, llzbb validationParams = default(llzbb))
+		public static ValidationResult thcwk(this CertificateChain certificate, CertificateValidationOptions validationParams = default(CertificateValidationOptions))
 		{
 			// Any exception is swallowed and turned into a failed ValidationResult, so callers
 			// never see a throw.
 			try
 			{
-				return certificate.dpbgh(validationParams);
+				return certificate.Validate(validationParams);
 			}
 			catch
 			{
@@ -160,11 +160,11 @@ namespace tzguv
 		/// <summary>
 		/// Same no-throw rule as the method above, here checking against a server name.
 		/// </summary>
-		public static ValidationResult glymy(this fokqi certificate, string serverName, llzbb validationParams = default(llzbb))
+		public static ValidationResult glymy(this CertificateChain certificate, string serverName, CertificateValidationOptions validationParams = default(CertificateValidationOptions))
 		{
 			try
 			{
-				return certificate.niebg(serverName, validationParams);
+				return certificate.Validate(serverName, validationParams);
 			}
 			catch
 			{

@@ -197,7 +197,7 @@ public class HotReloader<T> : IDisposable, IStartable
             Task.Delay(RetryDelayMs).Wait();
         }
 
-        if (throwOnError) throw bbbkt.ctbqg(new TimeoutException("HotReloader timed out waiting for lock release"), "HotReloader timed out waiting for lock release on {File}", new object[] { FileName });
+        if (throwOnError) throw Rebex.TlsProxy.ExceptionExtensions.Report(new TimeoutException("HotReloader timed out waiting for lock release"), "HotReloader timed out waiting for lock release on {File}", new object[] { FileName });
         return null;
     }
 

@@ -2,10 +2,11 @@ using System;
 using System.Linq;
 using System.Net;
 using Rebex.TlsProxy.Config;
+using Rebex.TlsProxy.Core;
 
 namespace tzguv;
 
-public class IPFilter
+public class IPFilter : IIPFilter
 {
     readonly IPFilterSection config;
 

@@ -1,5 +1,5 @@
 using System.Text;
-using Rebex.CmdParse;
+using Rebex.TlsProxy.Config;
 
 namespace tzguv;
 
@@ -7,7 +7,7 @@ namespace tzguv;
 /// Maps option property names to command-line switches or config-file keys, with fixed spellings
 /// for names whose acronyms would split badly.
 /// </summary>
-public class OptionNameFormatter : fkunn
+public class OptionNameFormatter : INameProvider
 {
     readonly bool commandLine;
     readonly StringBuilder? builder;
@@ -20,7 +20,7 @@ public class OptionNameFormatter : fkunn
 
     public string yqfxx => commandLine ? "option" : "key";
 
-    public string oxwfg(string name)
+    public string GetName(string name)
     {
         switch (name)
         {

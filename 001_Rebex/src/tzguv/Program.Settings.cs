@@ -31,9 +31,9 @@ public static class ProgramSettings
     /// </summary>
     public static string ConfigFilePath => Path.Combine(ConfigDirectory, ConfigFileName);
 
-    static readonly rxmkw defaultInstance;
+    static readonly ProcessProperties defaultInstance;
 
-    public static rxmkw DefaultInstance => defaultInstance;
+    public static ProcessProperties DefaultInstance => defaultInstance;
 
     static readonly string[] licenseFilePaths;
 
@@ -57,7 +57,7 @@ public static class ProgramSettings
 
     static ProgramSettings()
     {
-	    defaultInstance = new rxmkw();
+	    defaultInstance = new ProcessProperties();
 	    quoteChars = new[] { ';', '"' };
 	    var licensePath = Path.Combine(ConfigDirectory, LicenseFileName);
 	    var freeLicensePath = Path.Combine(BaseDirectory, FreeLicenseFileName);
@@ -109,12 +109,12 @@ public static class ProgramSettings
 
 	    // The flags returned are the requested rights the service user lacks; each one is named in
 	    // the warning.
-	    var valueOrDefault = cweta.oajrg(folder, rights).GetValueOrDefault();
+	    var valueOrDefault = Rebex.TlsProxy.Util.Acl.WindowsEffectivePermissions.CalculateServiceFileAccessRights(folder, rights).GetValueOrDefault();
 	    var list           = new System.Collections.Generic.List<string>();
 	    if (valueOrDefault.HasFlag(FileAccessRights.Read)) list.Add("read");
 	    if (valueOrDefault.HasFlag(FileAccessRights.Write)) list.Add("write");
 	    if (valueOrDefault.HasFlag(FileAccessRights.Delete)) list.Add("delete");
-	    if (list.Count > 0) Log.Warning("Service user {User:l} does not have " + string.Join(", ", list) + " access to the specified folder.", opign.ntogb(opign.fngrd(false)));
+	    if (list.Count > 0) Log.Warning("Service user {User:l} does not have " + string.Join(", ", list) + " access to the specified folder.", Rebex.TlsProxy.Service.Services.WindowsServices.GetServiceUserName(Rebex.TlsProxy.Service.Services.WindowsServices.ProductionServiceDefinition(false)));
     }
 
     public static string FormatWithName(string value, string name)

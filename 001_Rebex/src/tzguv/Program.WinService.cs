@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Runtime.Versioning;
 using System.Security.Principal;
 using Microsoft.Win32.SafeHandles;
+using Rebex.TlsProxy.Service.Security;
 
 namespace tzguv;
 
@@ -34,7 +35,7 @@ public static class WindowsElevation
     /// </summary>
     public static void RestartElevated(string extraArgument = "--wait-for-keypress")
     {
-	    if (!IsAdministrator && !xninb.mwbid(ihpwr.ilymv))
+	    if (!IsAdministrator && !ElevationTools.IsRunContext(RunContext.Special))
 	    {
 		    var fileName = Process.GetCurrentProcess().MainModule.FileName;
 		    IEnumerable<string> enumerable = Environment.GetCommandLineArgs();

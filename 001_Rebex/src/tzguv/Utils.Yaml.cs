@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using Rebex.Net;
+using Rebex.TlsProxy;
+using Rebex.TlsProxy.Configuration.Model;
 using Rebex.TlsProxy.Util;
 using YamlDotNet.Core;
 using YamlDotNet.Core.Events;
@@ -54,18 +56,18 @@ public class ConfigEnumYamlConverter : IYamlTypeConverter
     public bool Accepts(System.Type type)
     {
 	    // The nullable form is accepted too, so optional enum settings use this converter.
-	    return type == typeof(taoen) || type == typeof(taoen?);
+	    return type == typeof(ValueEncoding) || type == typeof(ValueEncoding?);
     }
 
     public object ReadYaml(IParser parser, System.Type type)
     {
 	    var scalar = YamlDotNet.Core.ParserExtensions.Expect<Scalar>(parser);
-	    return uufat.jwfie(scalar.Value);
+	    return ProtocolExtensions.ParseValueEncoding(scalar.Value);
     }
 
     public void WriteYaml(IEmitter emitter, object value, System.Type type)
     {
-	    emitter.Emit(new Scalar(uufat.sgvnv((taoen)value)));
+	    emitter.Emit(new Scalar(ProtocolExtensions.GetName((ValueEncoding)value)));
     }
     
     #endregion
@@ -117,4 +119,69 @@ public class IPAddressRangeYamlConverter : IYamlTypeConverter
     }
     
     #endregion
+}
+
+public class CipherSuiteSettingYamlConverter : IYamlTypeConverter
+{
+	#region IYamlTypeConverter Members
+
+    public bool Accepts(System.Type type)
+    {
+	    return type == typeof(CipherSuiteSetting);
+    }
+
+    public object ReadYaml(IParser parser, System.Type type)
+    {
+	    var scalar = YamlDotNet.Core.ParserExtensions.Expect<Scalar>(parser);
+	    return CipherSuiteSetting.Parse(scalar.Value);
+    }
+
+    public void WriteYaml(IEmitter emitter, object value, System.Type type)
+    {
+	    // The text as the user wrote it, so aliases such as SECURE stay aliases.
+	    emitter.Emit(new Scalar(value.ToString()));
+    }
+    
+    #endregion
+}
+
+public class IPEndPointTypeConverter : IYamlTypeConverter
+{
+    public bool Accepts(System.Type type)
+    {
+        return typeof(System.Net.IPEndPoint).GetTypeInfo().IsAssignableFrom(type);
+    }
+
+    public object ReadYaml(IParser parser, System.Type type)
+    {
+        var s = YamlDotNet.Core.ParserExtensions.Expect<Scalar>(parser);
+        return System.Net.IPEndPoint.Parse(s.Value);
+    }
+
+    public void WriteYaml(IEmitter emitter, object? value, System.Type type)
+    {
+        var v = ((System.Net.IPEndPoint)value!).ToString();
+        emitter.Emit(new Scalar(v));
+    }
+}
+
+public class LogLevelTypeConverter : IYamlTypeConverter
+{
+    public bool Accepts(System.Type type)
+    {
+        // Nullable properties are matched too, so an optional level uses the same parsing.
+        return (type == typeof(Serilog.Events.LogEventLevel))
+               || (type == typeof(Serilog.Events.LogEventLevel?));
+    }
+
+    public object ReadYaml(IParser parser, System.Type type)
+    {
+        var s = YamlDotNet.Core.ParserExtensions.Expect<Scalar>(parser);
+        return ProtocolExtensions.ParseLogLevel(s.Value);
+    }
+
+    public void WriteYaml(IEmitter emitter, object? value, System.Type type)
+    {
+        emitter.Emit(new Scalar(((Serilog.Events.LogEventLevel)value!).ToString()));
+    }
 }

@@ -2,6 +2,8 @@ using System;
 using System.Text;
 using System.Runtime.InteropServices;
 using System.ComponentModel;
+using Rebex.TlsProxy;
+using Rebex.TlsProxy.Service.Security;
 
 namespace tzguv
 {
@@ -83,7 +85,7 @@ namespace tzguv
 		{
 			// When the check passes, a preset value is returned and the console is not read at
 			// all.
-			if (xninb.mwbid(ihpwr.rmmjn)) return xninb.njdkt;
+			if (ElevationTools.IsRunContext(RunContext.rmmjn)) return ElevationTools.njdkt;
 			StringBuilder pass = new StringBuilder();
 			while (true)
 			{
@@ -95,7 +97,7 @@ namespace tzguv
 				catch (InvalidOperationException ex)
 				{
 					Console.WriteLine();
-					throw bbbkt.bjdzi(new InvalidOperationException("Unable to read from console - try using winpty.", ex));
+					throw ExceptionExtensions.LogAsError(new InvalidOperationException("Unable to read from console - try using winpty.", ex));
 				}
 
 				switch (key.Key)

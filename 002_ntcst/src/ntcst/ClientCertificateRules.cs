@@ -7,7 +7,9 @@ using Newtonsoft.Json;
 using Rebex.Net;
 using Rebex.Security.Certificates;
 using Rebex.Security.Cryptography;
+using Rebex.TlsProxy;
 using Serilog;
+using tzguv;
 
 namespace ntcst;
 
@@ -23,7 +25,7 @@ public class ClientCertificateRules : qogwz
 		/// These fixed rule sets override the check and never read any rules file, so their
 		/// thumbprint sets stay null.
 		/// </summary>
-		public override TlsCertificateAcceptance nbhlu(abelj connection, string hostName, rdvpu chain)
+		public override TlsCertificateAcceptance nbhlu(abelj connection, string hostName, CertificateChain chain)
 		{
 			return TlsCertificateAcceptance.Other;
 		}
@@ -31,7 +33,7 @@ public class ClientCertificateRules : qogwz
 
 	private class AllowAllRules : ClientCertificateRules
 	{
-		public override TlsCertificateAcceptance nbhlu(abelj connection, string hostName, rdvpu chain)
+		public override TlsCertificateAcceptance nbhlu(abelj connection, string hostName, CertificateChain chain)
 		{
 			return TlsCertificateAcceptance.Accept;
 		}
@@ -39,11 +41,11 @@ public class ClientCertificateRules : qogwz
 
 	private class AllowAnyCertificateRules : ClientCertificateRules
 	{
-		public override TlsCertificateAcceptance nbhlu(abelj connection, string hostName, rdvpu chain)
+		public override TlsCertificateAcceptance nbhlu(abelj connection, string hostName, CertificateChain chain)
 		{
 			// Accepts any chain whose leaf has a thumbprint; a missing chain, leaf or thumbprint
 			// is denied.
-			if (chain?.dyybz?.eotsw != null)
+			if (chain?.LeafCertificate?.Thumbprint != null)
 				return TlsCertificateAcceptance.Accept;
 			else
 				return TlsCertificateAcceptance.Other;
@@ -159,7 +161,7 @@ public class ClientCertificateRules : qogwz
 		{
 			// Wraps both load and parse failures; a failed path is not cached, so the next call
 			// tries again.
-			throw mxaxg.gmwvg("Cannot parse " + kudpn.lmoxw(path, resourceName) + ": " + ex.Message);
+			throw nohxi.zrtcl("Cannot parse " + (resourceName ?? "file") + " '" + path + "': " + ex.Message);
 		}
 	}
 
@@ -189,7 +191,7 @@ public class ClientCertificateRules : qogwz
 		}
 		catch (Exception ex)
 		{
-			throw mxaxg.gmwvg("Cannot parse " + resourceName + ": " + ex.Message);
+			throw nohxi.zrtcl("Cannot parse " + resourceName + ": " + ex.Message);
 		}
 	}
 
@@ -222,13 +224,13 @@ public class ClientCertificateRules : qogwz
 		lock (syncRoot)
 		{
 			lastCheck = Environment.TickCount64;
-			DateTime modified = flbna.samzj(filePath);
+			DateTime modified = FileExtensions.GetWriteTimeSafe(filePath);
 			// Only a timestamp newer than the one already seen triggers a reload; an older one is
 			// ignored.
 			if (modified <= lastModified) return;
 			try
 			{
-				string json = flbna.iuomo(filePath);
+				string json = FileExtensions.ReadFileOrThrow(filePath);
 				ValidateKeys(json);
 				HandlerDefinitions definitions = JsonConvert.DeserializeObject<HandlerDefinitions>(json);
 				Apply(definitions, filePath);
@@ -263,7 +265,7 @@ public class ClientCertificateRules : qogwz
 		foreach (string key in entries.Keys)
 		{
 			if (!KnownKeys.Contains(key))
-				throw mxaxg.gmwvg("Unknown JSON key '" + key + "'");
+				throw nohxi.zrtcl("Unknown JSON key '" + key + "'");
 		}
 	}
 
@@ -272,7 +274,7 @@ public class ClientCertificateRules : qogwz
 	/// </summary>
 	/// <param name="chain">The certificate.</param>
 	/// <returns>true if allowed, false if rejected.</returns>
-	public bool IsAllowed(rdvpu chain)
+	public bool IsAllowed(CertificateChain chain)
 	{
 		// Connection and host name are passed as null; the rule check here ignores them.
 		return nbhlu(null, null, chain) == TlsCertificateAcceptance.Accept;
@@ -285,10 +287,10 @@ public class ClientCertificateRules : qogwz
 	/// <param name="hostName">The server host name.</param>
 	/// <param name="chain">The certificate.</param>
 	/// <returns>A <see cref="TlsCertificateAcceptance"/> value.</returns>
-	public virtual TlsCertificateAcceptance nbhlu(abelj connection, string hostName, rdvpu chain)
+	public virtual TlsCertificateAcceptance nbhlu(abelj connection, string hostName, CertificateChain chain)
 	{
 		ReloadIfModified();
-		string thumbprint = chain?.dyybz?.eotsw;
+		string thumbprint = chain?.LeafCertificate?.Thumbprint;
 		// Deny is evaluated before allow, so a thumbprint in both lists is denied, and a "*" deny
 		// overrides any allow.
 		if (deniedThumbprints.Contains(thumbprint)) return TlsCertificateAcceptance.Other;

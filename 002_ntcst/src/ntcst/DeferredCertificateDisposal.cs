@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Rebex.Security.Certificates;
 using Serilog;
 
 namespace ntcst;
@@ -17,23 +18,23 @@ public static class DeferredCertificateDisposal
 	/// <summary>
 	/// The released certificates ordered by the time of forgetting.
 	/// </summary>
-	private static readonly LinkedList<(DateTime ExpiresAt, cosor Certificate)> pending
+	private static readonly LinkedList<(DateTime ExpiresAt, Certificate Certificate)> pending
 		= new();
 
 	/// <summary>
 	/// Schedules the certificate of the given chain for deferred disposal.
 	/// </summary>
 	/// <param name="chain">The chain holding the certificate.</param>
-	public static void ReleaseChain(rdvpu chain)
+	public static void ReleaseChain(CertificateChain chain)
 	{
-		ReleaseCertificate(chain.dyybz);
+		ReleaseCertificate(chain.LeafCertificate);
 	}
 
 	/// <summary>
 	/// Schedules the given certificate for deferred disposal and disposes the expired ones.
 	/// </summary>
 	/// <param name="certificate">The certificate.</param>
-	public static void ReleaseCertificate(cosor certificate)
+	public static void ReleaseCertificate(Certificate certificate)
 	{
 		// dispose the certificates whose retention time has passed
 		DateTime now = DateTime.Now;
@@ -41,9 +42,9 @@ public static class DeferredCertificateDisposal
 		// retention, so the scan can stop at the first entry that has not expired.
 		while (pending.Count > 0 && pending.First!.Value.ExpiresAt < now)
 		{
-			(DateTime ExpiresAt, cosor Certificate) head = pending.First!.Value;
+			(DateTime ExpiresAt, Certificate Certificate) head = pending.First!.Value;
 			pending.RemoveFirst();
-			Log.Debug("Forgetting unused certificate {thumb:l}: {cert:l}.", head.Certificate.eotsw, head.Certificate.pfiyw());
+			Log.Debug("Forgetting unused certificate {thumb:l}: {cert:l}.", head.Certificate.Thumbprint, head.Certificate.GetSubjectName());
 
 			// Expired certificates are disposed only when a later certificate is released; with no
 			// further releases, they stay alive.

@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Rebex.TlsProxy.Core.Http;
 
 namespace ntcst;
 
@@ -9,7 +10,7 @@ namespace ntcst;
 internal class LineReceiver
 {
 	private const byte LineFeed = 0x0A; // '\n'
-	private readonly hljja receiver;
+	private readonly ProxyStream receiver;
 	private readonly SlidingBuffer buffer;
 
 	/// <summary>
@@ -22,7 +23,7 @@ internal class LineReceiver
 	/// </summary>
 	/// <param name="receiver">The data source.</param>
 	/// <param name="capacity">The buffer capacity.</param>
-	public LineReceiver(hljja receiver, int capacity)
+	public LineReceiver(ProxyStream receiver, int capacity)
 	{
 		this.receiver = receiver ?? throw new ArgumentNullException(nameof(receiver));
 		buffer = new SlidingBuffer(capacity);
@@ -31,7 +32,7 @@ internal class LineReceiver
 	/// <summary>
 	/// Receives the next line, or the buffered data if the buffer is full or the source has ended.
 	/// </summary>
-	public async Task<(npodn Code, ArraySegment<byte> Data)> ReceiveLineAsync()
+	public async Task<(TlsWithMetaStreamReceiveMessageResult Code, ArraySegment<byte> Data)> ReceiveLineAsync()
 	{
 		int start = buffer.Offset, end = buffer.End;
 		for (int position = start; ; position = end)
@@ -49,12 +50,12 @@ internal class LineReceiver
 				}
 				// check if we have some space at the end to receive more data
 				if (buffer.FreeCount == 0)
-					return (npodn.tncop, buffer.Bytes.hhhxl(start, buffer.End));
+					return (TlsWithMetaStreamReceiveMessageResult.ProtocolError, buffer.Bytes.hhhxl(start, buffer.End));
 
 				// receive more data
 				int received = await ReceiveAsync().ConfigureAwait(false);
 				if (received <= 0)
-					return (npodn.fiuom, buffer.Bytes.hhhxl(start, buffer.End));
+					return (TlsWithMetaStreamReceiveMessageResult.EOF, buffer.Bytes.hhhxl(start, buffer.End - start));
 				end = buffer.End;
 			}
 
@@ -74,7 +75,7 @@ internal class LineReceiver
 			// The line includes its trailing line feed. The returned segment points into the
 			// shared array, so it is valid only until the next receive or compaction.
 			buffer.MarkRead(length);
-			return (npodn.gcymq, buffer.Bytes.hhhxl(start, length));
+			return (TlsWithMetaStreamReceiveMessageResult.Ok, buffer.Bytes.hhhxl(start, length));
 		}
 	}
 
@@ -86,7 +87,7 @@ internal class LineReceiver
 	{
 		if (buffer.FreeCount > 0)
 		{
-			int received = await receiver.zwyli(buffer.GetFreeSegment()).ConfigureAwait(false);
+			int received = await receiver.ReadAsync(buffer.GetFreeSegment()).ConfigureAwait(false);
 			if (received > 0)
 				buffer.MarkWritten(received);
 			return received;
@@ -102,7 +103,7 @@ internal class LineReceiver
 	/// <returns>The number of bytes received.</returns>
 	public Task<int> ReceiveDirectAsync(ArraySegment<byte> destination)
 	{
-		return receiver.zwyli(destination);
+		return receiver.ReadAsync(destination);
 	}
 
 	/// <summary>

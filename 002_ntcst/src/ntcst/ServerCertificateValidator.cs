@@ -3,7 +3,10 @@ using System.Net.Security;
 using Rebex.Net;
 using Rebex.Security.Certificates;
 using Rebex.Security.Cryptography;
+using Rebex.TlsProxy;
+using Rebex.TlsProxy.Configuration.Model;
 using Serilog;
+using tzguv;
 
 namespace ntcst;
 
@@ -14,28 +17,28 @@ namespace ntcst;
 internal sealed class ServerCertificateValidator : qogwz
 {
 	private readonly string domainName;
-	private readonly csnmt settings;
+	private readonly CertificateCheck settings;
 
 	/// <summary>
 	/// Initializes a new instance of the <see cref="ServerCertificateValidator"/> class.
 	/// </summary>
 	/// <param name="domainName">The domain name to validate against. If null, the name from the connection is used.</param>
 	/// <param name="settings">The settings to use during the certificate validation.</param>
-	public ServerCertificateValidator(string domainName, csnmt? settings)
+	public ServerCertificateValidator(string domainName, CertificateCheck? settings)
 	{
 		this.domainName = domainName;
 		// A null settings value becomes the default struct, so settings is never null.
 		this.settings = settings.GetValueOrDefault();
 	}
 
-	public TlsCertificateAcceptance nbhlu(abelj connection, string hostName, rdvpu chain)
+	public TlsCertificateAcceptance nbhlu(abelj connection, string hostName, CertificateChain chain)
 	{
 		// check the TrustAll shortcut
-		if (qguoi.medol(settings))
+		if (settings.AcceptsAll())
 			return TlsCertificateAcceptance.Accept;
 
 		// full validation
-		ValidationResult result = xkfqu.uxrbr(chain, domainName ?? hostName, qguoi.eoocf(settings));
+		ValidationResult result = qesbv.glymy(chain, domainName ?? hostName, settings.ToValidationOptions());
 		// An explicit domain name takes precedence over the host name from the connection.
 		return result.Valid ? TlsCertificateAcceptance.Accept : ToAcceptance(result.Status);
 	}

@@ -4,7 +4,6 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
-using Rebex.Networking;
 
 #endregion
 
@@ -16,8 +15,8 @@ namespace ntcst
 
         #region Default implementations
 
-        public EndPoint? hisnc { get => null; }
-        public EndPoint? piwyv { get => null; }
+        public EndPoint? rawRemoteEndPoint { get => null; }
+        public EndPoint? rawLocalEndPoint { get => null; }
 
 
         #endregion
@@ -25,19 +24,19 @@ namespace ntcst
         #endregion
 
         #region Signal flags
-        bool zkzkp { get; }
-        bool vugix { get; }
+        bool connected { get; }
+        bool closed { get; }
 
         #endregion
 
         #region Signal communication
 
-        ArraySegment<byte> sarzt { get; }
-        Task<int> pijkc();
+        ArraySegment<byte> buffer { get; }
+        Task<int> ReadAsync();
 
-        Task kgins(ArraySegment<byte> data);
+        Task WriteAsync(ArraySegment<byte> data);
 
-        Task mhvkb(Task task, TimeSpan timeout);
+        Task DisposeAsync(Task task, TimeSpan timeout);
 
         #endregion
     }

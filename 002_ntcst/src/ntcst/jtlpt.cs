@@ -7,8 +7,8 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using Rebex;
 using Rebex.Net;
-using Rebex.Networking;
 using Rebex.Security.Certificates;
+using Rebex.TlsProxy;
 
 namespace ntcst
 {
@@ -22,9 +22,9 @@ namespace ntcst
 
         EndPoint rawLocalEndPoint { get; }
 
-        mgbny protocol { get; }
+        Protocol protocol { get; }
 
-        rdvpu connectionInfo { get; }
+        CertificateChain connectionInfo { get; }
 
         bool connected { get; }
 

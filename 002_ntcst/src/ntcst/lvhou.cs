@@ -3,6 +3,8 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Rebex.TlsProxy;
+using Rebex.TlsProxy.Core.Http;
 
 #endregion
 
@@ -21,7 +23,7 @@ namespace ntcst
         #endregion
 
         #region Constructors
-        public lvhou(string name, trmkh? owner, int index) : base(name, owner, index)
+        public lvhou(string name, abelj? owner, int index) : base(name, owner, index)
         {
         }
 
@@ -29,11 +31,11 @@ namespace ntcst
 
         #region Public methods
 
-        public void qsfib(pogwi source, zwsqv settings)
+        public void qsfib(pogwi source, TunnelDef settings)
         {
             ditiw = source;
             yifjs = settings;
-            qzklw = new pcebq(kqqeh, sarzt.Count);
+            qzklw = new HttpReader(kqqeh, buffer.Count);
         }
 
         #endregion
@@ -80,7 +82,7 @@ namespace ntcst
 
             olewr.bpzph(null);
 
-            await olewr.fixqj.WaitAsync(fhkef).ConfigureAwait(false);
+            await olewr.fixqj.WaitAsync(closingToken).ConfigureAwait(false);
 
             dxrnk = next;
         }

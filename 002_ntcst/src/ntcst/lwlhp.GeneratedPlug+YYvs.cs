@@ -1,19 +1,16 @@
-using jufwb.paulr;
-using nwudn.jvifq;
-using overt;
-using overt.ygrrh;
 using System;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
-using wny;
+using Rebex;
+using Rebex.Security.Certificates;
+using Rebex.TlsProxy;
+using Rebex.TlsProxy.Configuration.Model;
+using Rebex.TlsProxy.Core.Http;
+using Rebex.TlsProxy.Service.Logging;
 using Rebex.TlsProxy.Util;
 using Serilog.Events;
 
-using mavey.apyxk;
-using aemgr.spsxd;
-using cevan.cxnys;
-using agbum.ysxlx;
 namespace ntcst {
 	internal abstract class lwlhp : mqjpf, dfdys, wqmyv {
 		private static readonly ArraySegment<byte> CrLf;
@@ -21,11 +18,11 @@ namespace ntcst {
 		protected static readonly ArraySegment<byte> covrk;
 		private static readonly ArraySegment<byte> ClientIpPrefix;
 		private static readonly ArraySegment<byte> Separator;
-		protected readonly hljja kqqeh;
+		protected readonly ProxyStream kqqeh;
 		protected pogwi ditiw;
-		protected zwsqv yifjs;
+		protected TunnelDef yifjs;
 		protected khlpv dxrnk;
-		protected pcebq qzklw;
+		protected HttpReader qzklw;
 		private ArraySegment<byte> hostValue;
 		private ArraySegment<byte> clientAddress;
 		private ArraySegment<byte> clientCertificate;
@@ -39,6 +36,7 @@ namespace ntcst {
 		protected bool gpvvc;
 		protected bool zmeyz;
 		protected bool gisqe;
+		public SocketTransclientLogger ztmqg { get; set; }
 		public abstract bool soyzk { get; }
 		public abstract bool pwqab { get; }
 		public abstract string hsjeu { get; }
@@ -72,19 +70,19 @@ namespace ntcst {
 			}
 		}
 		static lwlhp() {
-			CrLf = (ArraySegment<byte>)aluus.cmbcc.GetBytes("\r\n");
-			ClientIpPrefix = (ArraySegment<byte>)aluus.cmbcc.GetBytes("ClientIP/");
-			Separator = (ArraySegment<byte>)aluus.cmbcc.GetBytes("; ");
+			CrLf = (ArraySegment<byte>)TextEncodings.ascii.GetBytes("\r\n");
+			ClientIpPrefix = (ArraySegment<byte>)TextEncodings.ascii.GetBytes("ClientIP/");
+			Separator = (ArraySegment<byte>)TextEncodings.ascii.GetBytes("; ");
 			string body = "<http><body>TLS Proxy was not able to parse the HTTP request.</body></http>";
-			covrk = (ArraySegment<byte>)aluus.cmbcc.GetBytes("HTTP/1.1 400 BAD request not understood by proxy.\r\nConnection: close\r\nContent-Length: " + body.Length + "\r\n" + "\r\n" + body);
+			covrk = (ArraySegment<byte>)TextEncodings.ascii.GetBytes("HTTP/1.1 400 BAD request not understood by proxy.\r\nConnection: close\r\nContent-Length: " + body.Length + "\r\n" + "\r\n" + body);
 		}
 		public lwlhp(string name, abelj settings, int bufferSize) : base(name, settings, bufferSize) {
 			kqqeh = wtnxs.gpwcv(settings);
 		}
-		public override Task<int> pijkc() {
+		public override Task<int> ReadAsync() {
 			// With no parser left the connection is in pass-through mode and raw bytes are copied
 			// straight into the buffer.
-			if (qzklw == null) return kqqeh.zwyli(sarzt); else return ProcessMessagesAsync();
+			if (qzklw == null) return kqqeh.ReadAsync(buffer); else return ProcessMessagesAsync();
 		}
 		private async Task<int> ProcessMessagesAsync() {
 			nlmed = 0;
@@ -92,7 +90,7 @@ namespace ntcst {
 			try {
 				await RunAsync().ConfigureAwait(continueOnCapturedContext: false);
 			} catch (Exception ex) {
-				if (!vugix) {
+				if (!closed) {
 					LogError(ex, "HTTP " + hsjeu + " parser failed");
 				}
 				nlmed = 0;
@@ -107,14 +105,14 @@ namespace ntcst {
 				// dropped parser.
 				if (failed) outcome = ekvws.bmphr; else if (nlmed == 0) outcome = ekvws.hlxbq; else if (qzklw == null) outcome = ekvws.noivk;
 				await CompleteMessagesAsync(outcome).ConfigureAwait(continueOnCapturedContext: false);
-				LogMessage(wktdp.Debug, "Processing finished.");
+				LogMessage(LogLevel.Debug, "Processing finished.");
 			}
 			return nlmed;
 		}
 		private async Task RunAsync() {
 			// Each pass fills the output buffer until it holds more than half its capacity; the
 			// caller flushes nlmed bytes and calls again, so state must survive between calls.
-			while (nlmed <= sarzt.Count / 2) {
+			while (nlmed <= buffer.Count / 2) {
 				// Bytes that did not fit on the previous call are written first, so output order
 				// matches input order even when a header or headline straddles two buffers.
 				if (pendingOutput.Count > 0) {
@@ -220,29 +218,29 @@ namespace ntcst {
 				await sugrf(khlpv.pfhxb, khlpv.ljqgv).ConfigureAwait(continueOnCapturedContext: false);
 				return;
 			}
-			(npodn result, ArraySegment<byte> headline) = await qzklw.bwveh(soyzk).ConfigureAwait(continueOnCapturedContext: false);
+			(TlsWithMetaStreamReceiveMessageResult result, ArraySegment<byte> headline) = await qzklw.readConnection(soyzk).ConfigureAwait(continueOnCapturedContext: false);
 			if (pwqab && !olewr.uytml()) {
 				await sugrf(khlpv.pfhxb, khlpv.ljqgv).ConfigureAwait(continueOnCapturedContext: false);
 				return;
 			}
-			if (result == npodn.fiuom) {
+			if (result == TlsWithMetaStreamReceiveMessageResult.EOF) {
 				if (pwqab) {
 					olewr.ypxoh = ekvws.hlxbq;
 				}
-				if (!wtnxs.xlrdi(headline)) LogMessage(wktdp.Warning, "Connection closed prematurely while receiving headline.");
+				if (!wtnxs.xlrdi(headline)) LogMessage(LogLevel.Warning, "Connection closed prematurely while receiving headline.");
 				dxrnk = khlpv.yqrqk;
-			} else if (result == npodn.tncop) {
+			} else if (result == TlsWithMetaStreamReceiveMessageResult.ProtocolError) {
 				if (pwqab) {
 					olewr.ypxoh = ekvws.ciryd;
 				}
 				dkswp("Cannot parse HTTP " + hsjeu + " headline.");
-				if (IsLogEnabled(wktdp.Debug)) {
+				if (IsLogEnabled(LogLevel.Debug)) {
 					// Long unrecognized headlines are cut to 200 bytes so a binary or garbage
 					// stream cannot flood the debug log.
 					if (headline.Count > 200) {
-						LogMessage(wktdp.Debug, "Unrecognized headline (first 200 bytes): " + jucqd.qbxra.GetString(wtnxs.zotuk(headline, 200L)));
+						LogMessage(LogLevel.Debug, "Unrecognized headline (first 200 bytes): " + jucqd.qbxra.GetString(wtnxs.zotuk(headline, 200L)));
 					} else {
-						LogMessage(wktdp.Debug, "Unrecognized headline: " + jucqd.qbxra.GetString(wtnxs.cijwj(headline)));
+						LogMessage(LogLevel.Debug, "Unrecognized headline: " + jucqd.qbxra.GetString(SegmentHelpers.trimLineEnd(headline)));
 					}
 				}
 				dxrnk = khlpv.gchvh;
@@ -251,25 +249,25 @@ namespace ntcst {
 					olewr.ypxoh = new ekvws(headline);
 				}
 				if (myjei()) {
-					oqher("HTTP " + hsjeu + "(" + olewr?.uvszb + "): " + jucqd.qbxra.GetString(wtnxs.cijwj(headline)));
+					oqher("HTTP " + hsjeu + "(" + olewr?.uvszb + "): " + jucqd.qbxra.GetString(SegmentHelpers.trimLineEnd(headline)));
 				}
 				WriteOutput(headline);
 				dxrnk = khlpv.jyekl;
 			}
 		}
 		private async Task ReadHeaderAsync() {
-			(npodn result, oesuz header) = await qzklw.pejim().ConfigureAwait(continueOnCapturedContext: false);
-			if (result == npodn.fiuom) {
+			(TlsWithMetaStreamReceiveMessageResult result, HttpHeader header) = await qzklw.readHeader().ConfigureAwait(continueOnCapturedContext: false);
+			if (result == TlsWithMetaStreamReceiveMessageResult.EOF) {
 				dxrnk = khlpv.yqrqk;
-				LogMessage(wktdp.Warning, "Connection closed prematurely while parsing HTTP header.");
+				LogMessage(LogLevel.Warning, "Connection closed prematurely while parsing HTTP header.");
 				return;
 			}
-			if (result == npodn.tncop) {
+			if (result == TlsWithMetaStreamReceiveMessageResult.ProtocolError) {
 				dxrnk = khlpv.gchvh;
 				dkswp("Unable to parse HTTP header.");
 				return;
 			}
-			switch (header.yvdww) {
+			switch (header.name) {
 			// An empty name marks the blank line that ends the header block; headers that are
 			// configured but were not seen are injected here, before the terminating CRLF is
 			// written.
@@ -279,7 +277,7 @@ namespace ntcst {
 				if (cylxf && !gpvvc) WriteRealIpHeader();
 				if (wbvwf && !zmeyz) WriteForwardedForHeader();
 				if (csnuw && !gisqe) WriteClientCertificateHeader();
-				WriteOutput(header.yowzi);
+				WriteOutput(header.line);
 				dxrnk = khlpv.qcvdf;
 				break;
 			// When a header is configured for rewriting, the incoming one is dropped and replaced
@@ -288,130 +286,130 @@ namespace ntcst {
 				if (dsabd) {
 					if (!uztpw) WriteHostHeader();
 				} else {
-					WriteOutput(header.yowzi);
+					WriteOutput(header.line);
 				}
 				break;
 			case "user-agent":
 				if (hfsws && !pbdfr) {
-					WriteUserAgentHeader(header.yowzi);
+					WriteUserAgentHeader(header.line);
 				} else {
-					WriteOutput(header.yowzi);
+					WriteOutput(header.line);
 				}
 				break;
 			case "x-real-ip":
 				if (cylxf) {
 					if (!gpvvc) WriteRealIpHeader();
 				} else {
-					WriteOutput(header.yowzi);
+					WriteOutput(header.line);
 				}
 				break;
 			case "x-forwarded-for":
 				if (wbvwf) {
 					if (!zmeyz) WriteForwardedForHeader();
 				} else {
-					WriteOutput(header.yowzi);
+					WriteOutput(header.line);
 				}
 				break;
 			case "x-ssl-cert":
 				if (csnuw) {
 					if (!gisqe) WriteClientCertificateHeader();
 				} else {
-					WriteOutput(header.yowzi);
+					WriteOutput(header.line);
 				}
 				break;
 			case "upgrade":
 				dxivb = true;
-				LogBytes(wktdp.Debug, wtnxs.cijwj(header.yowzi));
-				WriteOutput(header.yowzi);
+				LogBytes(LogLevel.Debug, SegmentHelpers.trimLineEnd(header.line));
+				WriteOutput(header.line);
 				break;
 			case "connection":
 				// For soyzk the connection disposition parsed from this header is copied onto the
 				// message so later keep-alive decisions can see it.
-				if (soyzk) olewr.xtrzr = qzklw.terwg;
-				LogBytes(wktdp.Debug, wtnxs.cijwj(header.yowzi));
-				WriteOutput(header.yowzi);
+				if (soyzk) olewr.xtrzr = qzklw.connectionOptions;
+				LogBytes(LogLevel.Debug, SegmentHelpers.trimLineEnd(header.line));
+				WriteOutput(header.line);
 				break;
 			case "content-length":
 			case "transfer-encoding":
-				LogBytes(wktdp.Debug, wtnxs.cijwj(header.yowzi));
-				WriteOutput(header.yowzi);
+				LogBytes(LogLevel.Debug, SegmentHelpers.trimLineEnd(header.line));
+				WriteOutput(header.line);
 				break;
 			default:
-				WriteOutput(header.yowzi);
+				WriteOutput(header.line);
 				break;
 			}
 		}
 		private async Task ReadContentAsync() {
-			tflmy encoding = qzklw.cqplf;
+			TransferCoding encoding = qzklw.messageTransferCoding;
 			switch (encoding) {
-			case tflmy.ualwg: {
+			case TransferCoding.None: {
 				// Without Content-Length or Transfer-Encoding, only a pwqab message marked
 				// Connection: close is read until the peer closes; anything else is treated as
 				// bodiless.
-				if (!(pwqab && (qzklw.terwg == rbqnk.zwymc || olewr.xtrzr == rbqnk.zwymc))) {
+				if (!(pwqab && (qzklw.connectionOptions == HttpReaderConnectionOptions.Close || olewr.xtrzr == HttpReaderConnectionOptions.Close))) {
 					dxrnk = khlpv.psmsm;
-					if (pwqab) LogMessage(wktdp.Debug, "Content-Length or Transfer-Encoding not specified. Assuming no content.");
+					if (pwqab) LogMessage(LogLevel.Debug, "Content-Length or Transfer-Encoding not specified. Assuming no content.");
 					break;
 				}
 				// A response read to end of stream with no Connection header is marked as closing,
 				// because the connection cannot be reused after such a body.
-				if (qzklw.terwg == rbqnk.qrkmd) {
-					qzklw.terwg = rbqnk.zwymc;
-					LogMessage(wktdp.Debug, "Connection header not specified. Assuming Connection: Close.");
+				if (qzklw.connectionOptions == HttpReaderConnectionOptions.qrkmd) {
+					qzklw.connectionOptions = HttpReaderConnectionOptions.Close;
+					LogMessage(LogLevel.Debug, "Connection header not specified. Assuming Connection: Close.");
 				}
-				int received = await qzklw.neqpr(sarzt.Slice(nlmed)).ConfigureAwait(continueOnCapturedContext: false);
+				int received = await qzklw.readBody(buffer.Slice(nlmed)).ConfigureAwait(continueOnCapturedContext: false);
 				if (received > 0) {
 					nlmed += received;
 				} else {
 					dxrnk = khlpv.yqrqk;
-					LogMessage(wktdp.Debug, "Connection closed. The content reading finished.");
+					LogMessage(LogLevel.Debug, "Connection closed. The content reading finished.");
 				}
 				break;
 			}
-			case tflmy.uwtgt: {
-				// nupiq is the remaining byte count of a fixed-length body; zero means the body is
+			case TransferCoding.Length: {
+				// messageDataLength is the remaining byte count of a fixed-length body; zero means the body is
 				// complete and the next message may start.
-				if (qzklw.nupiq == 0L) {
+				if (qzklw.messageDataLength == 0L) {
 					dxrnk = khlpv.psmsm;
-					LogMessage(wktdp.Debug, "The content read successfully.");
+					LogMessage(LogLevel.Debug, "The content read successfully.");
 					break;
 				}
-				int received = await qzklw.neqpr(sarzt.Slice(nlmed)).ConfigureAwait(continueOnCapturedContext: false);
+				int received = await qzklw.readBody(buffer.Slice(nlmed)).ConfigureAwait(continueOnCapturedContext: false);
 				if (received > 0) {
 					nlmed += received;
 				} else {
 					dxrnk = khlpv.yqrqk;
-					LogMessage(wktdp.Warning, "Connection closed prematurely while receiving " + hsjeu + " content.");
+					LogMessage(LogLevel.Warning, "Connection closed prematurely while receiving " + hsjeu + " content.");
 				}
 				break;
 			}
-			case tflmy.aayrn: {
-				int received = await qzklw.neqpr(sarzt.Slice(nlmed)).ConfigureAwait(continueOnCapturedContext: false);
-				// neqpr reports chunked results by sign: below -1 is a parse error, -1 is the end
+			case TransferCoding.Chunked: {
+				int received = await qzklw.readBody(buffer.Slice(nlmed)).ConfigureAwait(continueOnCapturedContext: false);
+				// readBody reports chunked results by sign: below -1 is a parse error, -1 is the end
 				// of the body, 0 is a closed connection and a positive value is bytes read.
 				if (received < -1) {
 					dxrnk = khlpv.gchvh;
 					dkswp("Failed to receive " + hsjeu + " chunked content.");
 				} else if (received == -1) {
 					dxrnk = khlpv.psmsm;
-					LogMessage(wktdp.Debug, "The content read successfully.");
+					LogMessage(LogLevel.Debug, "The content read successfully.");
 				} else if (received == 0) {
 					dxrnk = khlpv.yqrqk;
-					LogMessage(wktdp.Warning, "Connection closed prematurely while receiving " + hsjeu + " chunked content.");
+					LogMessage(LogLevel.Warning, "Connection closed prematurely while receiving " + hsjeu + " chunked content.");
 				} else {
 					nlmed += received;
 				}
 				break;
 			}
-			case tflmy.fcxyq:
+			case TransferCoding.Conflicting:
 				dxrnk = khlpv.gchvh;
 				dkswp("HTTP " + hsjeu + " specified both Content-Length and Transfer-Encoding headers.");
 				break;
-			case tflmy.pulcm:
+			case TransferCoding.InvalidLength:
 				dxrnk = khlpv.gchvh;
 				dkswp("HTTP " + hsjeu + " specified invalid (or multiple) Content-Length header(s).");
 				break;
-			case tflmy.xhfej:
+			case TransferCoding.UnsupportedEncoding:
 				dxrnk = khlpv.gchvh;
 				dkswp("HTTP " + hsjeu + " specified invalid (or multiple) Transfer-Encoding header(s).");
 				break;
@@ -432,22 +430,22 @@ namespace ntcst {
 		private async Task FinishAsync() {
 			// Bytes the parser has buffered but not yet consumed are flushed before finishing, so
 			// nothing received is lost.
-			if (qzklw.bdvdl) {
-				nlmed += qzklw.fjwdo(sarzt.Slice(nlmed));
+			if (qzklw.moreBytesAvaliable) {
+				nlmed += qzklw.readExisting(buffer.Slice(nlmed));
 			}
 			// If nothing was flushed, the parser is released, and on a closing finish the rest of
 			// the stream is relayed raw through kqqeh.
 			if (nlmed == 0) {
 				qzklw = null;
 				if (dxrnk == khlpv.cxzhi) {
-					LogMessage(wktdp.Debug, "Processing going to finish.");
-					int received = await kqqeh.zwyli(sarzt).ConfigureAwait(continueOnCapturedContext: false);
+					LogMessage(LogLevel.Debug, "Processing going to finish.");
+					int received = await kqqeh.ReadAsync(buffer).ConfigureAwait(continueOnCapturedContext: false);
 					nlmed = received;
 				}
 			}
 		}
 		private void WriteHostHeader() {
-			WriteOutput(pcebq.idqne);
+			WriteOutput(HttpReader.hostHeader);
 			WriteOutput(GetHostValue());
 			WriteOutput(CrLf);
 			uztpw = true;
@@ -455,10 +453,10 @@ namespace ntcst {
 		private void WriteUserAgentHeader(ArraySegment<byte> header) {
 			// Without a configured transform the original header is passed on unchanged; an absent
 			// header stays absent, since Empty writes nothing.
-			if (yifjs.lsrcy.Value != default) {
+			if (yifjs.HttpUserAgentTransform.Value != default) {
 				(bool transformed, ArraySegment<byte> userAgent) = TransformUserAgent(header);
 				if (transformed) {
-					WriteOutput(pcebq.dahhs);
+					WriteOutput(HttpReader.userAgentHeader);
 					WriteOutput(userAgent);
 					WriteOutput(CrLf);
 				} else {
@@ -470,13 +468,13 @@ namespace ntcst {
 			pbdfr = true;
 		}
 		private void WriteRealIpHeader() {
-			WriteOutput(pcebq.uvuiz);
+			WriteOutput(HttpReader.xRealIpHeader);
 			WriteOutput(GetClientAddress());
 			WriteOutput(CrLf);
 			gpvvc = true;
 		}
 		private void WriteForwardedForHeader() {
-			WriteOutput(pcebq.fbplf);
+			WriteOutput(HttpReader.xFowardedForHeader);
 			WriteOutput(GetClientAddress());
 			WriteOutput(CrLf);
 			zmeyz = true;
@@ -484,8 +482,8 @@ namespace ntcst {
 		private void WriteClientCertificateHeader() {
 			// With no certificate format configured, the header is suppressed, but it is still
 			// marked as handled so any incoming copy is dropped.
-			if (yifjs.bnxcm.Value != default) {
-				WriteOutput(pcebq.kycfr);
+			if (yifjs.HttpXCertHeader.Value != default) {
+				WriteOutput(HttpReader.xSslCert);
 				WriteOutput(GetClientCertificate());
 				WriteOutput(CrLf);
 			}
@@ -495,10 +493,10 @@ namespace ntcst {
 			// Copies as much as fits; the remainder is kept in pendingOutput and written by
 			// RunAsync on the next pass. For example, 30 bytes with 10 free copies 10 and keeps
 			// 20.
-			int count = Math.Min(data.Count, sarzt.Count - nlmed);
+			int count = Math.Min(data.Count, buffer.Count - nlmed);
 			if (count < 0) throw new InvalidOperationException("Unexpected buffer count.");
 			if (count > 0) {
-				Array.Copy(data.Array, data.Offset, sarzt.Array, nlmed, count);
+				Array.Copy(data.Array, data.Offset, buffer.Array, nlmed, count);
 				nlmed += count;
 			}
 			if (count != data.Count) {
@@ -513,7 +511,7 @@ namespace ntcst {
 		}
 		private ArraySegment<byte> GetHostValue() {
 			if (hostValue == default) {
-				hostValue = (ArraySegment<byte>)aluus.cmbcc.GetBytes(yifjs.lnikw);
+				hostValue = (ArraySegment<byte>)TextEncodings.ascii.GetBytes(yifjs.HttpHostOverride);
 			}
 			return hostValue;
 		}
@@ -521,7 +519,7 @@ namespace ntcst {
 			ArraySegment<byte> address = GetClientAddress();
 			// With no known client IP address the User-Agent is left as it is.
 			if (!wtnxs.xlrdi(address)) {
-				string text = aluus.cmbcc.GetString(header);
+				string text = TextEncodings.ascii.GetString(header);
 				// The header arrives as a full "Name: value" line; only the value is kept. A
 				// missing header gives empty text, which becomes "Unspecified".
 				if (text.Length > 0) {
@@ -530,15 +528,15 @@ namespace ntcst {
 					text = text.Substring(colon + 1).Trim();
 				}
 				if (text.Length == 0) text = "Unspecified";
-				switch (yifjs.lsrcy.Value) {
-				case HttpHeaderTransform.Append:
+				switch (yifjs.HttpUserAgentTransform.Value) {
+				case HttpHeaderTransform.AppendClientIP:
 					// Append builds "value" + "ClientIP/" + address... the arguments of xhedq are
 					// in reverse order, so the result is the text followed by the prefix,
 					// separator and address as built by xhedq.
-					return (true, wtnxs.xhedq(wtnxs.xhedq(wtnxs.xhedq(address, ClientIpPrefix), Separator), (ArraySegment<byte>)aluus.cmbcc.GetBytes(text)));
-				case HttpHeaderTransform.Prepend:
+					return (true, wtnxs.xhedq(wtnxs.xhedq(wtnxs.xhedq(address, ClientIpPrefix), Separator), (ArraySegment<byte>)TextEncodings.ascii.GetBytes(text)));
+				case HttpHeaderTransform.PrependClientIP:
 					// Prepend gives "ClientIP/<address>; <user agent>".
-					return (true, wtnxs.gmgiw(wtnxs.gmgiw(wtnxs.gmgiw(ClientIpPrefix, address), Separator), (ArraySegment<byte>)aluus.cmbcc.GetBytes(text)));
+					return (true, wtnxs.gmgiw(wtnxs.gmgiw(wtnxs.gmgiw(ClientIpPrefix, address), Separator), (ArraySegment<byte>)TextEncodings.ascii.GetBytes(text)));
 				default:
 					throw new InvalidOperationException("Unknown HttpHeaderTransform.");
 				}
@@ -547,8 +545,8 @@ namespace ntcst {
 		}
 		private ArraySegment<byte> GetClientAddress() {
 			if (clientAddress == default) {
-				if (ycyda.ikpyl is IPEndPoint endPoint) {
-					clientAddress = (ArraySegment<byte>)aluus.cmbcc.GetBytes(endPoint.Address.ToString());
+				if (rawRemoteEndPoint is IPEndPoint endPoint) {
+					clientAddress = (ArraySegment<byte>)TextEncodings.ascii.GetBytes(endPoint.Address.ToString());
 				} else {
 					clientAddress = ArraySegment<byte>.Empty;
 				}
@@ -558,14 +556,14 @@ namespace ntcst {
 		private ArraySegment<byte> GetClientCertificate() {
 			if (clientCertificate == default) {
 				try {
-					if (ycyda.uqjoc?.dyybz is cosor certificate) {
-						clientCertificate = (ArraySegment<byte>)aluus.cmbcc.GetBytes(wtnxs.gspvm(certificate, yifjs.bnxcm.Value));
+					if (connectionInfo?.LeafCertificate is Certificate certificate) {
+						clientCertificate = (ArraySegment<byte>)TextEncodings.ascii.GetBytes(wtnxs.gspvm(certificate, yifjs.HttpXCertHeader.Value));
 					} else {
-						clientCertificate = (ArraySegment<byte>)aluus.cmbcc.GetBytes("");
+						clientCertificate = (ArraySegment<byte>)TextEncodings.ascii.GetBytes("");
 					}
 				} catch (Exception ex) {
-					LogFormat(wktdp.Info, "Failed to read client certificate data: {0}", ex.Message);
-					clientCertificate = (ArraySegment<byte>)aluus.cmbcc.GetBytes("");
+					LogFormat(LogLevel.Info, "Failed to read client certificate data: {0}", ex.Message);
+					clientCertificate = (ArraySegment<byte>)TextEncodings.ascii.GetBytes("");
 				}
 			}
 			return clientCertificate;
@@ -576,7 +574,7 @@ namespace ntcst {
 			if (soyzk) {
 				if (olewr != null) olewr.zxdeb();
 				if (slulr != null) {
-					await slulr.cnhsa.WaitAsync(fhkef).ConfigureAwait(continueOnCapturedContext: false);
+					await slulr.cnhsa.WaitAsync(closingToken).ConfigureAwait(continueOnCapturedContext: false);
 				}
 			} else {
 				await hhrcq(outcome).ConfigureAwait(continueOnCapturedContext: false);
@@ -597,49 +595,49 @@ namespace ntcst {
 				olewr = next;
 			}
 		}
-		bool wqmyv.vgnkv(wktdp level) {
+		bool wqmyv.vgnkv(LogLevel level) {
 			return IsLogEnabled(level);
 		}
-		void wqmyv.bkcpq(wktdp level, string message) {
+		void wqmyv.bkcpq(LogLevel level, string message) {
 			LogMessage(level, message);
 		}
-		private void LogMessage(wktdp level, string message) {
+		private void LogMessage(LogLevel level, string message) {
 			if (IsLogEnabled(level)) {
 				WriteLog(level, "HTTP " + hsjeu + "(" + olewr?.uvszb + "): " + message);
 			}
 		}
-		private void LogFormat(wktdp level, string format, object argument) {
+		private void LogFormat(LogLevel level, string format, object argument) {
 			if (IsLogEnabled(level)) {
 				WriteLog(level, "HTTP " + hsjeu + "(" + olewr?.uvszb + "): " + string.Format(format, argument));
 			}
 		}
-		private void LogBytes(wktdp level, ArraySegment<byte> data) {
+		private void LogBytes(LogLevel level, ArraySegment<byte> data) {
 			if (IsLogEnabled(level)) {
 				WriteLog(level, "HTTP " + hsjeu + "(" + olewr?.uvszb + "): " + jucqd.qbxra.GetString(data));
 			}
 		}
-		private bool IsLogEnabled(wktdp level) {
-			return igtrp?.btuqs <= level;
+		private bool IsLogEnabled(LogLevel level) {
+			return parentTunnel?.Level <= level;
 		}
 		private bool IsDebugLogEnabled() {
-			return ztmqg?.rfzza(LogEventLevel.Debug) ?? false;
+			return ztmqg?.IsLogLevelEnabled(LogEventLevel.Debug) ?? false;
 		}
 		protected bool myjei() {
-			return IsLogEnabled(wktdp.Info) || IsDebugLogEnabled();
+			return IsLogEnabled(LogLevel.Info) || IsDebugLogEnabled();
 		}
 		protected void oqher(string message) {
-			ztmqg?.ibblx(message);
-			WriteLog(wktdp.Info, message);
+			ztmqg?.WriteDebug(message);
+			WriteLog(LogLevel.Info, message);
 		}
 		protected void dkswp(string message) {
-			if (IsDebugLogEnabled()) ztmqg?.ibblx("HTTP " + hsjeu + " parser error.");
-			if (IsLogEnabled(wktdp.Warning)) LogMessage(wktdp.Warning, "Parser error: " + message);
+			if (IsDebugLogEnabled()) ztmqg?.WriteDebug("HTTP " + hsjeu + " parser error.");
+			if (IsLogEnabled(LogLevel.Warning)) LogMessage(LogLevel.Warning, "Parser error: " + message);
 		}
 		private void LogError(Exception error, string message) {
-			igtrp?.ikkfj(error, message);
+			parentTunnel?.LogError(error, message);
 		}
-		private void WriteLog(wktdp level, string message) {
-			igtrp?.sbzjb(level, message);
+		private void WriteLog(LogLevel level, string message) {
+			parentTunnel?.Log(level, message);
 		}
 	}
 }

@@ -1,6 +1,7 @@
 using Rebex;
 using Rebex.Net;
 using Rebex.Security.Certificates;
+using Rebex.TlsProxy.Core;
 
 using System;
 using System.Diagnostics;
@@ -13,7 +14,7 @@ namespace ntcst
     /// <summary>
     /// Base endpoint owning one tunnel, one fixed read buffer and a one-shot close signal.
     /// </summary>
-    internal abstract class mqjpf : qoqeo, dfdys, jtlpt
+    internal abstract class mqjpf : dfdys, jtlpt
     {
         private readonly CancellationTokenSource closeCTS;
         private readonly string connectionName;
@@ -22,7 +23,7 @@ namespace ntcst
         private readonly abelj _tunnel;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private gvmov _logger;
+        private Tunnel _logger;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private readonly ArraySegment<byte> _buffer;
@@ -30,13 +31,13 @@ namespace ntcst
 
         protected abelj tunnel => _tunnel;
 
-        public xhidr parentTunnel
+        public Tunnel parentTunnel
         {
-            get { return (xhidr)tunnel.iteto; }
+            get { return (Tunnel)tunnel.iteto; }
             set { tunnel.iteto = value; }
         }
 
-        public gvmov logger
+        public Tunnel logger
         {
             get { return _logger; }
             set { _logger = value; }
@@ -48,9 +49,9 @@ namespace ntcst
 
         public System.Net.EndPoint rawLocalEndPoint => tunnel.ikpyl;
 
-        public mgbny protocol => tunnel.qijgp;
+        public Rebex.TlsProxy.Protocol protocol => tunnel.qijgp;
 
-        public rdvpu connectionInfo => tunnel.uqjoc;
+        public CertificateChain connectionInfo => tunnel.uqjoc;
 
         /// <summary>
         /// Treats the tunnel as connected while btpab is false.
@@ -127,7 +128,7 @@ namespace ntcst
                 }
                 catch (TimeoutException)
                 {
-                    parentTunnel.sbzjb(wktdp.Debug, $"Waiting for {connectionName} forwarding task timed out.");
+                    parentTunnel.Log(LogLevel.Debug, $"Waiting for {connectionName} forwarding task timed out.");
                 }
                 catch (Exception ex)
                 {

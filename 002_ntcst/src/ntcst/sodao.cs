@@ -114,8 +114,8 @@ namespace ntcst
         /// </summary>
         private async Task<string> WaitForReplyAsync(string command, bool append)
         {
-            if (IsLogEnabled(wktdp.Debug))
-                Log(wktdp.Debug, "SMTPE: Waiting for " + command + " reply.");
+            if (IsLogEnabled(LogLevel.Debug))
+                Log(LogLevel.Debug, "SMTPE: Waiting for " + command + " reply.");
 
             var sb = append ? new StringBuilder() : null;
             while (true)
@@ -150,8 +150,8 @@ namespace ntcst
 
         private Task SendSmtpCommand(string command)
         {
-            if (IsLogEnabled(wktdp.Debug))
-                Log(wktdp.Debug, "SMTPE: Sending " + command + " command.");
+            if (IsLogEnabled(LogLevel.Debug))
+                Log(LogLevel.Debug, "SMTPE: Sending " + command + " command.");
 
             // Writes into the shared buffer, so the command plus CRLF must fit it.
             var n = Encoding.ASCII.GetBytes(command, 0, command.Length, buffer.Array, 0);
@@ -181,15 +181,15 @@ namespace ntcst
         }
 
 
-        private void Log(wktdp level, string message)
+        private void Log(LogLevel level, string message)
         {
-            parentTunnel?.sbzjb(level, message);
+            parentTunnel?.Log(level, message);
         }
 
 
-        private bool IsLogEnabled(wktdp level)
+        private bool IsLogEnabled(LogLevel level)
         {
-            return parentTunnel?.oxzog(level) ?? false;
+            return parentTunnel?.IsLogEnabled(level) ?? false;
         }
 
 

@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Rebex.TlsProxy;
+using Rebex.TlsProxy.Core.Http;
 
 namespace ntcst
 {
@@ -13,25 +15,25 @@ namespace ntcst
         public override bool soyzk { get { return true; } }
         public override bool pwqab { get { return false; } }
 
-        public override bool dsabd { get { return yifjs.hakmv; } }
-        public override bool cylxf { get { return yifjs.qrlex; } }
-        public override bool wbvwf { get { return yifjs.lccbt; } }
+        public override bool dsabd { get { return yifjs.HttpUseHostOverride; } }
+        public override bool cylxf { get { return yifjs.HttpXRealIp; } }
+        public override bool wbvwf { get { return yifjs.HttpXForwardedFor; } }
 
-        public override bool csnuw { get { return yifjs.bnxcm.HasValue; } }
-        public override bool hfsws { get { return yifjs.lsrcy.HasValue; } }
+        public override bool csnuw { get { return yifjs.HttpXCertHeader.HasValue; } }
+        public override bool hfsws { get { return yifjs.HttpUserAgentTransform.HasValue; } }
         #endregion
 
-        public wnpsi(string name, pggrr? owner, int index) : base(name, owner, index)
+        public wnpsi(string name, abelj? owner, int index) : base(name, owner, index)
         {
         }
 
         #region Public methods
 
-        public void ljkau(pogwi source, zwsqv settings)
+        public void ljkau(pogwi source, TunnelDef settings)
         {
             ditiw = source;
             yifjs = settings;
-            qzklw = new pcebq(kqqeh, sarzt.Count);
+            qzklw = new HttpReader(kqqeh, buffer.Count);
         }
 
         #endregion
@@ -42,7 +44,7 @@ namespace ntcst
         {
             if (dxivb == true)
             {
-                await olewr.cnhsa.WaitAsync(fhkef).ConfigureAwait(false);
+                await olewr.cnhsa.WaitAsync(closingToken).ConfigureAwait(false);
             }
 
             olewr.zxdeb();
@@ -78,10 +80,10 @@ namespace ntcst
 
             if (slulr != null)
             {
-                await slulr.cnhsa.WaitAsync(fhkef).ConfigureAwait(false);
+                await slulr.cnhsa.WaitAsync(closingToken).ConfigureAwait(false);
             }
 
-            if ((vugix == false) && (slulr?.ypxoh?.asxzr != true))
+            if ((closed == false) && (slulr?.ypxoh?.asxzr != true))
             {
                 if (myjei() == true)
                 {
@@ -90,7 +92,7 @@ namespace ntcst
 
                 olewr.ypxoh = ekvws.ciryd;
 
-                await kgins(covrk).ConfigureAwait(false);
+                await WriteAsync(covrk).ConfigureAwait(false);
 
                 return;
             }
@@ -102,7 +104,7 @@ namespace ntcst
 
             olewr.zxdeb();
 
-            await olewr.cnhsa.WaitAsync(fhkef).ConfigureAwait(false);
+            await olewr.cnhsa.WaitAsync(closingToken).ConfigureAwait(false);
 
             dxrnk = next;
         }

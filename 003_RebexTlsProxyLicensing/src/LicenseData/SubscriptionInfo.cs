@@ -3,7 +3,7 @@ using System.Diagnostics;
 using Rebex.Licensing;
 using Rebex;
 
-namespace LicenseData
+namespace Rebex.TlsProxy.Licensing
 {
     public class SubscriptionInfo
     {

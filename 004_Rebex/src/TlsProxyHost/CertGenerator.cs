@@ -1,4 +1,6 @@
+using Rebex.Security.Certificates;
 using Rebex.Security.Cryptography;
+using Rebex.TlsProxy;
 using Serilog;
 
 
@@ -15,12 +17,12 @@ internal static class CertGenerator
     private const string OidBrainpoolP512 = "1.3.36.3.3.2.8.1.1.13";
     private const string OidEd25519 = "1.3.101.112";
 
-    public static CertificateBundle GenerateCertificate(string subjectText, KeyAlgorithmType keyAlgorithm, int keySize, HashingAlgorithmId hashAlgorithm, int months, string alternativeNames, out PrivateKeyInfo privateKey)
+    public static CertificateChain GenerateCertificate(string subjectText, KeyAlgorithmType keyAlgorithm, int keySize, HashingAlgorithmId hashAlgorithm, int months, string alternativeNames, out PrivateKeyInfo privateKey)
     {
         SubjectName subject = ParseSubject(subjectText);
         string commonName = subject.GetCommonName();
-        if (string.IsNullOrWhiteSpace(commonName)) throw ExceptionHelper.Track(new NotSupportedException("Invalid subject - missing Common Name (CN)."));
-        if (months < 1) throw ExceptionHelper.Track(new NotSupportedException($"Invalid months - must be positive number: {months}."));
+        if (string.IsNullOrWhiteSpace(commonName)) throw ExceptionExtensions.LogAsError(new NotSupportedException("Invalid subject - missing Common Name (CN)."));
+        if (months < 1) throw ExceptionExtensions.LogAsError(new NotSupportedException($"Invalid months - must be positive number: {months}."));
         // Values above the cap are clamped rather than rejected, so 1500 months becomes 1200 (100
         // years).
         if (months > MaxMonths) months = MaxMonths;
@@ -46,7 +48,7 @@ internal static class CertGenerator
                     case 4096: break;
                     case 8192:
                     case 16384: Log.Warning("Generating key with key size higher than usual can take up to several minutes."); break;
-                    default: throw ExceptionHelper.Track(new NotSupportedException("Invalid key size - RSA keys only accept the following key sizes: 512, 1024, 2048, 4096, 8192, 16384 bits."));
+                    default: throw ExceptionExtensions.LogAsError(new NotSupportedException("Invalid key size - RSA keys only accept the following key sizes: 512, 1024, 2048, 4096, 8192, 16384 bits."));
                 }
                 // A zero hash defaults to SHA-256 for RSA only; ECDSA passes zero on unchanged.
                 if (hashAlgorithm == 0) { hashAlgorithm = HashingAlgorithmId.SHA256; }
@@ -56,10 +58,10 @@ internal static class CertGenerator
                     privateKey = rsa.GetPrivateKey();
                 }
                 break;
-            case KeyAlgorithmType.EcNist:
-            case KeyAlgorithmType.EcBrainpool:
+            case KeyAlgorithmType.NistP:
+            case KeyAlgorithmType.Brainpool:
                 {
-                    bool nist = keyAlgorithm == KeyAlgorithmType.EcNist;
+                    bool nist = keyAlgorithm == KeyAlgorithmType.NistP;
                     string curve;
                     switch (keySize)
                     {
@@ -69,9 +71,9 @@ internal static class CertGenerator
                         // A key size of 521 maps to brainpoolP512 for Brainpool, since that family
                         // has no 521-bit curve.
                         case 521: curve = nist ? OidNistP521 : OidBrainpoolP512; break;
-                        default: throw ExceptionHelper.Track(new NotSupportedException("Invalid key size - ECDSA keys only accept the following key sizes: 256, 384, 521 bits."));
+                        default: throw ExceptionExtensions.LogAsError(new NotSupportedException("Invalid key size - ECDSA keys only accept the following key sizes: 256, 384, 521 bits."));
                     }
-                    if (hashAlgorithm == HashingAlgorithmId.MD5) throw ExceptionHelper.Track(new NotSupportedException("Invalid hash algorithm - ECDSA keys cannot be used with MD-5 hashing algorithm."));
+                    if (hashAlgorithm == HashingAlgorithmId.MD5) throw ExceptionExtensions.LogAsError(new NotSupportedException("Invalid hash algorithm - ECDSA keys cannot be used with MD-5 hashing algorithm."));
                     using (AsymmetricKeyAlgorithm ec = new AsymmetricKeyAlgorithm())
                     {
                         ec.GenerateKey(AsymmetricKeyAlgorithmId.ECDsa, curve);
@@ -84,11 +86,11 @@ internal static class CertGenerator
                 {
                     case 0:
                     case 256: break;
-                    default: throw ExceptionHelper.Track(new NotSupportedException("Invalid key size - Ed25519 keys only accept the following key sizes: 256 bits."));
+                    default: throw ExceptionExtensions.LogAsError(new NotSupportedException("Invalid key size - Ed25519 keys only accept the following key sizes: 256 bits."));
                 }
                 // Zero means no hash was chosen and passes through unchanged; any other value
                 // except SHA-512 is rejected.
-                if (hashAlgorithm != 0 && hashAlgorithm != HashingAlgorithmId.SHA512) throw ExceptionHelper.Track(new NotSupportedException("Invalid hash algorithm - Ed25519 keys can be used with SHA-512 hashing algorithm only."));
+                if (hashAlgorithm != 0 && hashAlgorithm != HashingAlgorithmId.SHA512) throw ExceptionExtensions.LogAsError(new NotSupportedException("Invalid hash algorithm - Ed25519 keys can be used with SHA-512 hashing algorithm only."));
                 using (AsymmetricKeyAlgorithm ed = new AsymmetricKeyAlgorithm())
                 {
                     ed.GenerateKey(AsymmetricKeyAlgorithmId.EdDsa, OidEd25519);
@@ -106,11 +108,11 @@ internal static class CertGenerator
                         case 44:
                         case 65:
                         case 87: parameterSet = $"mldsa{keySize}"; break;
-                        default: throw ExceptionHelper.Track(new NotSupportedException("Invalid key size - ML-DSA keys only accept the following key sizes: 44, 65, 87 bits."));
+                        default: throw ExceptionExtensions.LogAsError(new NotSupportedException("Invalid key size - ML-DSA keys only accept the following key sizes: 44, 65, 87 bits."));
                     }
                     // ML-DSA signs without a separately chosen hash, so any non-zero hash is
                     // refused and zero is stored in the request.
-                    if (hashAlgorithm != 0) throw ExceptionHelper.Track(new NotSupportedException("Invalid use of hash algorithm for ML-DSA key."));
+                    if (hashAlgorithm != 0) throw ExceptionExtensions.LogAsError(new NotSupportedException("Invalid use of hash algorithm for ML-DSA key."));
                     using (AsymmetricKeyAlgorithm ml = new AsymmetricKeyAlgorithm())
                     {
                         ml.GenerateKey(AsymmetricKeyAlgorithmId.MLDsa, parameterSet);
@@ -118,7 +120,7 @@ internal static class CertGenerator
                     }
                     break;
                 }
-            default: throw ExceptionHelper.Track(new NotSupportedException($"Invalid key algorithm ({keyAlgorithm})."));
+            default: throw ExceptionExtensions.LogAsError(new NotSupportedException($"Invalid key algorithm ({keyAlgorithm})."));
         }
         CertificateRequestInfo info = new CertificateRequestInfo();
         info.Subject = subject;
@@ -135,7 +137,7 @@ internal static class CertGenerator
         info.KeyUsage = KeyUsageFlags.DigitalSignature | KeyUsageFlags.KeyEncipherment | KeyUsageFlags.DataEncipherment;
         // The private key is attached after signing so the returned bundle carries it along with
         // the certificate.
-        CertificateBundle chain = CertificateFactory.CreateSelfSigned(info, privateKey);
+        CertificateChain chain = CertificateFactory.CreateSelfSigned(info, privateKey);
         chain.AssociatePrivateKey(privateKey);
         return chain;
     }
@@ -147,7 +149,19 @@ internal static class CertGenerator
         // Any parse failure is rethrown as NotSupportedException containing the rejected text,
         // matching the other validation errors.
         try { return new SubjectName(subjectText); }
-        catch { throw ExceptionHelper.Track(new NotSupportedException($"Invalid subject - cannot parse distinguished name: {subjectText}.")); }
+        catch { throw ExceptionExtensions.LogAsError(new NotSupportedException($"Invalid subject - cannot parse distinguished name: {subjectText}.")); }
     }
     #endregion
+}
+
+/// <summary>
+/// Key algorithms of generated certificates.
+/// </summary>
+public enum KeyAlgorithmType
+{
+    Rsa,
+    NistP,
+    Brainpool,
+    Ed25519,
+    MlDsa
 }

@@ -4,7 +4,9 @@ using FluentValidation;
 using Rebex.TlsProxy;
 using Rebex.TlsProxy.ConsoleApp;
 using Rebex.TlsProxy.Config;
+using Rebex.TlsProxy.Service.Services;
 using System;
+using tzguv;
 
 namespace TlsProxyHost;
 
@@ -17,7 +19,7 @@ public static class DependencyInjection
         {
             // The service control is registered under a name so the Windows verb handler can
             // resolve exactly this instance.
-            container.Register(Component.For<ServiceControl>().Named("RebexTlsProxy").UsingFactoryMethod<ServiceControl>(() => new ServiceControl(ServiceInfo.Default)));
+            container.Register(Component.For<WindowsServiceInstaller>().Named("RebexTlsProxy").UsingFactoryMethod<WindowsServiceInstaller>(() => new WindowsServiceInstaller(WindowsServices.GeneratedServiceDefinition)));
         }
         return container;
     }
@@ -25,15 +27,15 @@ public static class DependencyInjection
     public static IWindsorContainer AddConsoleApp(this IWindsorContainer container)
     {
         container.Register(Component.For<ConsoleAppVerbHandler>(),
-            Component.For<GenerateCertVerbHandler>(), Component.For<ServiceVerbHandler>(), Component.For<CertInfoVerbHandler>(),
-            Component.For<ConfigurationState>().UsingFactoryMethod<ConfigurationState>(() => new ConfigurationState(ConfigurationLoader.Load(ConfigurationPaths.Default, false))),
-            Component.For<TlsProxyConfiguration>().UsingFactoryMethod(() => ConfigurationLoader.Load(ConfigurationPaths.Default, true)).OnlyNewServices().LifestyleSingleton(),
-            Component.For<IServiceRunner>().ImplementedBy<ServiceRunner>().OnlyNewServices());
+            Component.For<oqicb>(),
+            Component.For<wtpzr>().UsingFactoryMethod<wtpzr>(() => new wtpzr(TlsProxyConfigurationFile.Load(ProgramSettings.ConfigFilePath, false))),
+            Component.For<TlsProxyConfiguration>().UsingFactoryMethod(() => TlsProxyConfigurationFile.Load(ProgramSettings.ConfigFilePath, true)).OnlyNewServices().LifestyleSingleton(),
+            Component.For<nqlht>().OnlyNewServices());
         // The Windows handler depends on the named ServiceControl registered by AddServices, so it
         // is registered under the same platform check and AddServices must run first.
         if (OperatingSystem.IsWindows())
         {
-            container.Register(Component.For<WindowsServiceVerbHandler>().UsingFactoryMethod<WindowsServiceVerbHandler>(kernel => new WindowsServiceVerbHandler(KernelHelper.ResolveNamed<ServiceControl>(kernel, "RebexTlsProxy"), KernelHelper.Resolve<ConsoleAppVerbHandler>(kernel))));
+            container.Register(Component.For<dgray>().UsingFactoryMethod<dgray>(kernel => new dgray(KernelExtensions.GetInstance<WindowsServiceInstaller>(kernel, "RebexTlsProxy"), KernelExtensions.GetInstance<ConsoleAppVerbHandler>(kernel))));
         }
         return container;
     }

@@ -1,6 +1,7 @@
 namespace TlsProxyTool;
 
 using Rebex.Security.Certificates;
+using Rebex.TlsProxy;
 using System.Linq;
 using System;
 
@@ -11,8 +12,8 @@ internal static class CertSelection
     /// within each, service, user, then machine stores; the first match wins. Returns (null, 0)
     /// when nothing is found.
     /// </summary>
-    public static (ProxyCertificate foundCertificate, CertificateStoreLocation storeWithCertificate) FindCertificate
-        (CertificateStoreAccess storeAccess, string identifier)
+    public static (Certificate foundCertificate, CertificateStoreLocation storeWithCertificate) FindCertificate
+        (dapmu storeAccess, string identifier)
     {
         foreach (var keySetOption in new[]{
             (includeEphemeralKeySets: true, includePersistKeySets: true),
@@ -25,7 +26,7 @@ internal static class CertSelection
                 (certSource: CertificateSourceKind.UserAndMachine, storeLocation: CertificateStoreLocation.CurrentUser),
                 (certSource: CertificateSourceKind.UserAndMachine, storeLocation: CertificateStoreLocation.LocalMachine) })
             {
-                ProxyCertificate found = FindInStore(storeAccess, location.certSource, location.storeLocation,
+                Certificate found = FindInStore(storeAccess, location.certSource, location.storeLocation,
                     identifier, keySetOption.includeEphemeralKeySets, keySetOption.includePersistKeySets);
                 if (found != null)
                     return (found, location.storeLocation);
@@ -34,15 +35,15 @@ internal static class CertSelection
         return (null, 0);
     }
 
-    private static ProxyCertificate FindInStore(CertificateStoreAccess storeAccess, CertificateSourceKind source,
+    private static Certificate FindInStore(dapmu storeAccess, CertificateSourceKind source,
         CertificateStoreLocation storeLocation, string identifier, bool includeEphemeralKeySets, bool includePersistKeySets)
     {
         // Separators are stripped so "AB:CD-EF..." forms match; only a 40-character result is
         // tried as a thumbprint.
         string normalizedThumbprint = identifier.Replace(" ", "").Replace("-", "").Replace(":", "").Replace(".", "");
 
-        var certificates = storeAccess.LoadCertificates(source, storeLocation);
-        ProxyCertificate result = null;
+        var certificates = storeAccess.cxclz(source, storeLocation);
+        Certificate result = null;
 
         if (normalizedThumbprint.Length == 40)
         {
@@ -67,12 +68,12 @@ internal static class CertSelection
         else
         {
             // The private key is loaded only for the certificate finally chosen.
-            storeAccess.LoadPrivateKey(result);
+            storeAccess.enruj(result);
             return result;
         }
     }
 
-    private static ProxyCertificate SelectBest(System.Collections.Generic.IEnumerable<ProxyCertificate> candidates, bool includeEphemeralKeySets, bool includePersistKeySets)
+    private static Certificate SelectBest(System.Collections.Generic.IEnumerable<Certificate> candidates, bool includeEphemeralKeySets, bool includePersistKeySets)
     {
         // Enumerates candidates more than once; a single candidate is returned even if expired or
         // not for server use.
@@ -82,7 +83,7 @@ internal static class CertSelection
             case 0: return null;
             case 1: return candidates.First();
         }
-        ProxyCertificate result = null;
+        Certificate result = null;
 
         // First choice is the newest certificate that is currently valid and allows server
         // authentication, either explicitly or through any-purpose or absent usage.
@@ -141,9 +142,9 @@ internal static class CertSelection
     /// Picks the latest effective date; on ties the first one seen is kept. Returns null for an
     /// empty sequence.
     /// </summary>
-    private static ProxyCertificate Newest(System.Collections.Generic.IEnumerable<ProxyCertificate> candidates)
+    private static Certificate Newest(System.Collections.Generic.IEnumerable<Certificate> candidates)
     {
-        ProxyCertificate result = null;
+        Certificate result = null;
         foreach (var cert in candidates)
         {
             if (result == null)

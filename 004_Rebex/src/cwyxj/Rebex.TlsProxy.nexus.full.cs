@@ -3,7 +3,12 @@ using FluentValidation;
 
 using Rebex.Security.Certificates;
 using Rebex.Security.Cryptography;
+using Rebex.TlsProxy;
+using Rebex.TlsProxy.Cli;
+using Rebex.TlsProxy.Config;
 using Rebex.TlsProxy.ConsoleApp.Cli;
+using Rebex.TlsProxy.Core;
+using tzguv;
 
 using Serilog;
 
@@ -17,12 +22,12 @@ namespace cwyxj
     // Provides utility methods for working with tunnel definitions in the TLS proxy application.
     public static class TunnelDefinitionHelper
     {
-        private static readonly mrrsc WithNamespace = new mrrsc(true);
-        private static readonly mrrsc WithoutNamespace = new mrrsc(false);
+        private static readonly OptionNameFormatter WithNamespace = new OptionNameFormatter(true);
+        private static readonly OptionNameFormatter WithoutNamespace = new OptionNameFormatter(false);
         private static readonly byte[] SignProbe = new byte[1];
 
         // Returns the setting naming for the given namespace option, defaulting to names with namespace if null.
-        private static mrrsc GetNaming(bool? addNamespace)
+        private static OptionNameFormatter GetNaming(bool? addNamespace)
         {
             // A null option counts as true, so callers that pass no preference get names with the
             // namespace.
@@ -35,7 +40,7 @@ namespace cwyxj
         /// <param name="definitions">The list of tunnel definitions to process.</param>
         /// <param name="addNamespace">If <see langword="true"/>, adds namespace to the definition</param>
         /// <returns>An enumerable collection of unique tunnel definitions.</returns>
-        public static System.Collections.Generic.IEnumerable<ldetn> GetTunnelDefinitions(System.Collections.Generic.List<nzsse> definitions, bool addNamespace = true)
+        public static System.Collections.Generic.IEnumerable<TunnelGroup> GetTunnelDefinitions(System.Collections.Generic.List<TunnelDef> definitions, bool addNamespace = true)
         {
             return MergeTunnelDefinitions(definitions, addNamespace).Values;
         }
@@ -47,25 +52,25 @@ namespace cwyxj
         /// <param name="definitions">The list of tunnel definitions to process.</param>
         /// <param name="addNamespace">If <see langword="true"/>, adds namespace to the definition</param>
         /// <returns>The merged tunnel definitions keyed by their local address.</returns>
-        public static System.Collections.Generic.Dictionary<IPEndPoint, ldetn> MergeTunnelDefinitions(System.Collections.Generic.List<nzsse> definitions, bool addNamespace = true)
+        public static System.Collections.Generic.Dictionary<IPEndPoint, TunnelGroup> MergeTunnelDefinitions(System.Collections.Generic.List<TunnelDef> definitions, bool addNamespace = true)
         {
-            System.Collections.Generic.Dictionary<IPEndPoint, ldetn> tunnels = new System.Collections.Generic.Dictionary<IPEndPoint, ldetn>();
-            foreach (nzsse d in definitions)
+            System.Collections.Generic.Dictionary<IPEndPoint, TunnelGroup> tunnels = new System.Collections.Generic.Dictionary<IPEndPoint, TunnelGroup>();
+            foreach (TunnelDef d in definitions)
             {
                 try
                 {
-                    if (tunnels.TryGetValue(d.lmidu, out ldetn? td))
+                    if (tunnels.TryGetValue(d.InEndPoint, out TunnelGroup? td))
                     {
-                        td.cezzf(d);
+                        td.Add(d);
                     }
                     else
                     {
                         // A new merged definition takes its naming from the first definition seen
                         // for that local address; later definitions with the same address are
                         // folded into it through cezzf.
-                        td = new ldetn(d.lmidu, GetNaming(addNamespace));
-                        td.cezzf(d);
-                        tunnels.Add(d.lmidu, td);
+                        td = new TunnelGroup(d.InEndPoint, GetNaming(addNamespace));
+                        td.Add(d);
+                        tunnels.Add(d.InEndPoint, td);
                     }
                 }
                 catch (ValidationException exception)
@@ -77,16 +82,16 @@ namespace cwyxj
         }
 
         /// <summary>
-        ///Creates a list of <see cref="nzsse"/> objects from the specified <see cref="Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel"/> and additional parameters.
+        ///Creates a list of <see cref="TunnelDef"/> objects from the specified <see cref="Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel"/> and additional parameters.
         /// </summary>
         /// <param name="tunnel"> Configuration object representing a tunnel.</param>
         /// <param name="id">The tunnel id.</param>
         /// <param name="loadCertificates">Indicates whether to load the certificates of the tunnel.</param>
         /// <param name="addNamespace"> An optional parameter controlling whether to add namespace to the tunnel name </param>
-        /// <returns><see cref="nzsse"/> objects representing tunnel inbound configurations.</returns> 
-        public static System.Collections.Generic.List<nzsse> CreateInboundDefinitions(
+        /// <returns><see cref="TunnelDef"/> objects representing tunnel inbound configurations.</returns> 
+        public static System.Collections.Generic.List<TunnelDef> CreateInboundDefinitions(
             Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel,
-            int id, bool loadCertificates, bool? addNamespace)
+            int id, bool loadCertificates, bool? addNamespace = true)
         {
             return BuildInboundDefinitions(new Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel[]
             {
@@ -95,24 +100,24 @@ namespace cwyxj
         }
 
         /// <summary>
-        /// Creates the list of <see cref="nzsse"/> objects from the provided <see cref="Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel"/> array and additional parameters.
+        /// Creates the list of <see cref="TunnelDef"/> objects from the provided <see cref="Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel"/> array and additional parameters.
         /// </summary>
         /// <param name="tunnels">An array of <see cref="Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel"/> objects representing multiple tunnel configurations.</param>
         /// <param name="loadCertificates"> Indicates whether to load the certificates of the tunnels.</param>
         /// <param name="addNamespace">An optional parameter controlling whether to add namespace to the tunnel name</param>
-        /// <returns><see cref="nzsse"/> objects representing tunnel configurations.</returns>
-        public static System.Collections.Generic.List<nzsse> CreateInboundDefinitions(
+        /// <returns><see cref="TunnelDef"/> objects representing tunnel configurations.</returns>
+        public static System.Collections.Generic.List<TunnelDef> CreateInboundDefinitions(
             Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel[] tunnels,
-            bool loadCertificates, bool? addNamespace)
+            bool loadCertificates, bool? addNamespace = true)
         {
             return BuildInboundDefinitions(tunnels, 0, loadCertificates, addNamespace);
         }
 
         // Generates a list of tunnel definitions from configuration tunnels, handling validation errors.
-        private static System.Collections.Generic.List<nzsse> BuildInboundDefinitions(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel[] configTunnels, int firstId, bool loadCertificates, bool? addNamespace)
+        private static System.Collections.Generic.List<TunnelDef> BuildInboundDefinitions(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel[] configTunnels, int firstId, bool loadCertificates, bool? addNamespace)
         {
-            mrrsc naming = GetNaming(addNamespace);
-            System.Collections.Generic.List<nzsse> tunnels = new System.Collections.Generic.List<nzsse>();
+            OptionNameFormatter naming = GetNaming(addNamespace);
+            System.Collections.Generic.List<TunnelDef> tunnels = new System.Collections.Generic.List<TunnelDef>();
             for (int i = 0; i < configTunnels.Length; i++)
             {
                 Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel td = configTunnels[i];
@@ -157,40 +162,40 @@ namespace cwyxj
             {
                 // An unparseable address ends enumeration through nplvz, so no definitions are
                 // added for that tunnel; the caller's catch then logs it as invalid.
-                oektj.nplvz("Not a valid IP address (" + address + ")");
+                nohxi.nhrpz("Not a valid IP address (" + address + ")");
             }
         }
 
         // Processes a tunnel definition, logs deprecated options, loads certificates, and adds inbound configurations.
-        private static void AddInboundDefinitions(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, string tunnelName, System.Collections.Generic.List<nzsse> definitions, bool loadCertificates, mrrsc naming, bool checkDeprecated)
+        private static void AddInboundDefinitions(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, string tunnelName, System.Collections.Generic.List<TunnelDef> definitions, bool loadCertificates, OptionNameFormatter naming, bool checkDeprecated)
         {
             if (checkDeprecated)
             {
                 if (!string.IsNullOrEmpty(tunnel.CertificatePath))
                 {
                     Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).",
-                        naming.wralr("CertificatePath"),
-                        naming.wralr("Certificate"),
-                        nxhqq.jcgjt(typeof(CertInfoCliOptions)) + " -?");
+                        naming.GetName("CertificatePath"),
+                        naming.GetName("Certificate"),
+                        CliParser.GetCommandString(typeof(CertInfoCliOptions)) + " -?");
                 }
 
                 if (!string.IsNullOrEmpty(tunnel.CertificateKeyPath))
                 {
                     Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).",
-                        naming.wralr("CertificateKeyPath"),
-                        naming.wralr("Certificate"),
-                        nxhqq.jcgjt(typeof(CertInfoCliOptions)) + " -?");
+                        naming.GetName("CertificateKeyPath"),
+                        naming.GetName("Certificate"),
+                        CliParser.GetCommandString(typeof(CertInfoCliOptions)) + " -?");
                 }
 
                 if (!string.IsNullOrEmpty(tunnel.CertificatePassword))
                 {
                     Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).",
-                        naming.wralr("CertificatePassword"),
-                        naming.wralr("Certificate"),
-                        nxhqq.jcgjt(typeof(CertInfoCliOptions)) + " -?");
+                        naming.GetName("CertificatePassword"),
+                        naming.GetName("Certificate"),
+                        CliParser.GetCommandString(typeof(CertInfoCliOptions)) + " -?");
                 }
 
-                dmfam.tpqfa(tunnel, naming);
+                TlsProxyConfigurationValidator.ValidateTunnel(tunnel, naming);
             }
 
             // Both certificates stay null when loadCertificates is false, and each definition is
@@ -200,16 +205,16 @@ namespace cwyxj
             if (loadCertificates)
             {
                 serverCertificate = LoadServerCertificate(tunnel, naming);
-                if (dfebt.rruqs(tunnel.In.Protocol))
+                if (ProtocolExtensions.RequiresMultiServerName(tunnel.In.Protocol))
                 {
                     // Without a loaded certificate a TLS inbound tunnel cannot be served, so this
                     // stops before the validation call below would dereference a null certificate.
                     if (serverCertificate?.gxkyf == null)
                     {
-                        oektj.nplvz("No suitable certificate found - certificate is required for inbound connections using TLS");
+                        nohxi.nhrpz("No suitable certificate found - certificate is required for inbound connections using TLS");
                     }
 
-                    ValidationResult at_vr = mvdbo.hfpzj(serverCertificate.gxkyf, cpwym.ServerAuthentication);
+                    ValidationResult at_vr = tzguv.qesbv.thcwk(serverCertificate.gxkyf, CertificateValidationOptions.ServerAuthentication);
                     // An invalid certificate only produces a warning; the tunnel is still created
                     // with it.
                     if (!at_vr.Valid)
@@ -241,8 +246,8 @@ namespace cwyxj
                     {
                         // The loader's message is reshaped to end with the setting name and value,
                         // e.g. "Certificate not found (OutClientCertificate: ...)".
-                        oektj.nplvz(ex.Message.TrimEnd('.') +
-                              " (" + naming.wralr("OutClientCertificate") + ": " + tunnel.OutClientCertificate + ")");
+                        nohxi.nhrpz(ex.Message.TrimEnd('.') +
+                              " (" + naming.GetName("OutClientCertificate") + ": " + tunnel.OutClientCertificate + ")");
                     }
                 }
             }
@@ -256,15 +261,15 @@ namespace cwyxj
         }
 
         // Creates a tunnel configuration object for the given local address and certificates.
-        private static nzsse CreateInboundDefinition(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, string tunnelName, IPAddress address, jlpev? serverCertificate, jlpev? clientCertificate)
+        private static TunnelDef CreateInboundDefinition(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, string tunnelName, IPAddress address, jlpev? serverCertificate, jlpev? clientCertificate)
         {
-            return new nzsse(tunnel, tunnelName, tunnel.Name ?? "", address, tunnel.Out.Address, serverCertificate, clientCertificate);
+            return new TunnelDef(tunnel, tunnelName, tunnel.Name ?? "", address, tunnel.Out.Address, serverCertificate, clientCertificate);
         }
 
         // Extracts and loads a suitable server certificate for a tunnel, handling intermediate certificates and errors.
-        private static jlpev? LoadServerCertificate(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, mrrsc naming)
+        private static jlpev? LoadServerCertificate(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, OptionNameFormatter naming)
         {
-            List<zbgqt> intermediates = new List<zbgqt>();
+            List<Certificate> intermediates = new List<Certificate>();
             // Every intermediate must load; the first failure aborts the whole tunnel instead of
             // serving an incomplete chain.
             foreach (string intermediatePath in tunnel.IntermediateCertificates ?? Array.Empty<string>())
@@ -272,15 +277,15 @@ namespace cwyxj
                 try
                 {
                     mbszk location = mbszk.mchfu(intermediatePath, null);
-                    euweh keySet = location.zaiwn(new zgjag
+                    CertificateChain keySet = location.zaiwn(new zgjag
                     {
                         zpozq = false
                     });
-                    intermediates.Add(keySet.gheom);
+                    intermediates.Add(keySet.LeafCertificate);
                 }
                 catch (hqwmt ex2)
                 {
-                    oektj.nplvz(
+                    nohxi.nhrpz(
                         "Could not load intermediate certificate '" + intermediatePath +
                         "': " + ex2.Message.TrimEnd('.'));
                 }
@@ -324,10 +329,10 @@ namespace cwyxj
                             // loader's text plus the setting description.
                             if (ex3.jkgmn == oyner.CertificateNotFound)
                             {
-                                oektj.nplvz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
+                                nohxi.nhrpz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
                             }
 
-                            oektj.nplvz(ex3.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
+                            nohxi.nhrpz(ex3.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
                         }
                     }
 
@@ -341,7 +346,7 @@ namespace cwyxj
                     mbszk? at_cstore = FindStoreCertificate(tunnel.Certificate);
                     if (at_cstore == null)
                     {
-                        oektj.nplvz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
+                        nohxi.nhrpz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
                     }
 
                     // Reached only when a store location was found, since nplvz above ends the
@@ -354,10 +359,10 @@ namespace cwyxj
                 {
                     if (ex4.jkgmn == oyner.CertificateNotFound)
                     {
-                        oektj.nplvz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
+                        nohxi.nhrpz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
                     }
 
-                    oektj.nplvz(ex4.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
+                    nohxi.nhrpz(ex4.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
                 }
             }
 
@@ -365,15 +370,15 @@ namespace cwyxj
             {
                 // The deprecated settings are folded into one location string, for example
                 // "<path>; key=<keypath>; pwd=<password>".
-                string text = abvzd.vchgs(tunnel.CertificatePath);
+                string text = tzguv.ProgramSettings.QuoteIfNeeded(tunnel.CertificatePath);
                 if (!string.IsNullOrEmpty(tunnel.CertificateKeyPath))
                 {
-                    text = text + "; key=" + abvzd.vchgs(tunnel.CertificateKeyPath);
+                    text = text + "; key=" + tzguv.ProgramSettings.QuoteIfNeeded(tunnel.CertificateKeyPath);
                 }
 
                 if (!string.IsNullOrEmpty(tunnel.CertificatePassword))
                 {
-                    text = text + "; pwd=" + abvzd.vchgs(tunnel.CertificatePassword);
+                    text = text + "; pwd=" + tzguv.ProgramSettings.QuoteIfNeeded(tunnel.CertificatePassword);
                 }
 
                 try
@@ -388,20 +393,20 @@ namespace cwyxj
                     // its own message; the last line covers all remaining codes.
                     if (ex5.jkgmn == oyner.NoPrivateKey)
                     {
-                        oektj.nplvz("The specified certificate has no associated private key, which is required for Server Authentication '" + tunnel.CertificatePath + "'");
+                        nohxi.nhrpz("The specified certificate has no associated private key, which is required for Server Authentication '" + tunnel.CertificatePath + "'");
                     }
 
                     if (ex5.jkgmn == oyner.KeyNotFound || ex5.jkgmn == oyner.InvalidPassword)
                     {
-                        oektj.nplvz(ex5.Message.TrimEnd('.') + " '" + tunnel.CertificateKeyPath + "'");
+                        nohxi.nhrpz(ex5.Message.TrimEnd('.') + " '" + tunnel.CertificateKeyPath + "'");
                     }
 
                     if (ex5.jkgmn == oyner.CertificateNotFound)
                     {
-                        oektj.nplvz("No suitable certificate found '" + tunnel.CertificatePath + "'");
+                        nohxi.nhrpz("No suitable certificate found '" + tunnel.CertificatePath + "'");
                     }
 
-                    oektj.nplvz(ex5.Message.TrimEnd('.') + " '" + tunnel.CertificatePath + "'");
+                    nohxi.nhrpz(ex5.Message.TrimEnd('.') + " '" + tunnel.CertificatePath + "'");
                 }
             }
 
@@ -411,11 +416,11 @@ namespace cwyxj
         }
 
         // Formats a descriptive string about the tunnel definition for certificate loading errors or debugging.
-        private static string DescribeCertificateSetting(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, mrrsc naming)
+        private static string DescribeCertificateSetting(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, OptionNameFormatter naming)
         {
             if (string.IsNullOrEmpty(tunnel.Certificate))
             {
-                return $"({naming.gkfrn} '{naming.wralr("Certificate")}')";
+                return $"({naming.yqfxx} '{naming.GetName("Certificate")}')";
             }
 
             // Only the part before the first ';' is shown, so trailing options such as a password
@@ -423,10 +428,10 @@ namespace cwyxj
             int num = tunnel.Certificate.IndexOf(';');
             if (num < 0)
             {
-                return $"({naming.gkfrn} '{naming.wralr("Certificate")}', value: '{tunnel.Certificate}')";
+                return $"({naming.yqfxx} '{naming.GetName("Certificate")}', value: '{tunnel.Certificate}')";
             }
 
-            return $"({naming.gkfrn} '{naming.wralr("Certificate")}', value: '{tunnel.Certificate.Substring(0, num)}; ...')";
+            return $"({naming.yqfxx} '{naming.GetName("Certificate")}', value: '{tunnel.Certificate.Substring(0, num)}; ...')";
         }
 
         // Callback logic for certificate reload events, logging reload information and certificate details.
@@ -434,26 +439,26 @@ namespace cwyxj
         {
             // The reload event is handed to ewnfy before logging, so that step runs even if
             // building the log values fails.
-            ewnfy.iplnx(reload.pwggm);
+            ntcst.DeferredCertificateDisposal.ReleaseChain(reload.pwggm);
             Log.Information("Certificate '{location:l}' reloaded. Using new certificate {thumb:l}: {cert:l}.",
                 reload.zanpm.vkrms.jpqvo,
-                reload.yyyyn.gheom.xhpkm,
-                reload.yyyyn.gheom.paqwx());
+                reload.yyyyn.LeafCertificate.Thumbprint,
+                reload.yyyyn.LeafCertificate.GetSubjectName());
         }
 
         // Constructs a certificate selector that verifies the selected key and appends the intermediate certificates.
-        private static wtbcj CreateCertificateSelector(List<zbgqt> intermediates, bool useTls13, string description)
+        private static wtbcj CreateCertificateSelector(List<Certificate> intermediates, bool useTls13, string description)
         {
-            return (mbszk location, IList<euweh> candidates) => SelectCertificate(location, candidates, intermediates, useTls13, description);
+            return (mbszk location, IList<CertificateChain> candidates) => SelectCertificate(location, candidates, intermediates, useTls13, description);
         }
 
         // Selects a certificate, checks that its private key can sign and builds the chain with intermediate certificates.
-        private static euweh? SelectCertificate(mbszk location, IList<euweh> candidates, List<zbgqt> intermediates, bool useTls13, string description)
+        private static CertificateChain? SelectCertificate(mbszk location, IList<CertificateChain> candidates, List<Certificate> intermediates, bool useTls13, string description)
         {
             // A null or certificate-less selection is passed on unchanged and left to the loader
             // to report.
-            euweh selected = mbszk.tzfxl(location, candidates);
-            if (selected == null || selected.gheom == null)
+            CertificateChain selected = mbszk.tzfxl(location, candidates);
+            if (selected == null || selected.LeafCertificate == null)
             {
                 return selected;
             }
@@ -463,13 +468,13 @@ namespace cwyxj
                 // A one-byte probe signature checks that the private key can actually sign before
                 // the certificate is accepted; RSA keys under the TLS 1.3 flag are probed with PSS
                 // padding.
-                iidgg signParameters = new iidgg();
-                if (useTls13 && selected.gheom.jvuze == KeyAlgorithm.RSA)
+                SignatureParameters signParameters = new SignatureParameters();
+                if (useTls13 && selected.LeafCertificate.KeyAlgorithm == KeyAlgorithm.RSA)
                 {
-                    signParameters.gsljz = SignaturePaddingScheme.Pss;
+                    signParameters.PaddingScheme = SignaturePaddingScheme.Pss;
                 }
 
-                selected.gheom.ppwkv(SignProbe, signParameters);
+                selected.LeafCertificate.Sign(SignProbe, signParameters);
             }
             catch (Exception ex)
             {
@@ -489,11 +494,11 @@ namespace cwyxj
 
             // The new chain lists the selected certificate first and then the intermediates in
             // configuration order.
-            euweh chain = new euweh();
-            chain.zacem(selected.gheom);
-            foreach (zbgqt intermediate in intermediates)
+            CertificateChain chain = new CertificateChain();
+            chain.Add(selected.LeafCertificate);
+            foreach (Certificate intermediate in intermediates)
             {
-                chain.zacem(intermediate);
+                chain.Add(intermediate);
             }
 
             return chain;
@@ -506,8 +511,8 @@ namespace cwyxj
         /// <returns>Certificate from store including the private key or null, if it cannot be found</returns>
         private static mbszk? FindStoreCertificate(string subject)
         {
-            using yqogh e = new yqogh();
-            (zbgqt certificate, CertificateStoreLocation storeLocation) = phzyg.lufas(e, subject);
+            using Rebex.TlsProxy.dapmu e = new Rebex.TlsProxy.dapmu();
+            (Certificate certificate, CertificateStoreLocation storeLocation) = TlsProxyTool.CertSelection.FindCertificate(e, subject);
 
             if (certificate == null)
             {

@@ -4,6 +4,11 @@ using System.ServiceProcess;
 using Rebex.TlsProxy.ConsoleApp;
 using Rebex.TlsProxy.ConsoleApp.Cli;
 using Rebex.TlsProxy.Service;
+using Rebex.TlsProxy;
+using Rebex.TlsProxy.Config;
+using Rebex.TlsProxy.Logging;
+using Rebex.TlsProxy.Service.Services;
+using Rebex.TlsProxy.Util.Acl;
 
 namespace tzguv;
 
@@ -13,13 +18,13 @@ namespace tzguv;
 [SupportedOSPlatform("windows")]
 internal class dgray
 {
-    private readonly cbvlg installHandler;
+    private readonly WindowsServiceInstaller installHandler;
     private readonly ConsoleAppVerbHandler verbHandler;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="dgray"/> class.
     /// </summary>
-    public dgray(cbvlg svcInstallHandler, ConsoleAppVerbHandler handler)
+    public dgray(WindowsServiceInstaller svcInstallHandler, ConsoleAppVerbHandler handler)
     {
         installHandler = svcInstallHandler ?? throw new ArgumentNullException(nameof(svcInstallHandler));
         verbHandler = handler ?? throw new ArgumentNullException(nameof(handler));
@@ -33,7 +38,7 @@ internal class dgray
         Console.WriteLine("Rebex TLS Proxy installation");
         Console.WriteLine();
         // Runs before any prompt so the console stays open on exit when launched by double-click.
-        jgljc.ckmmw("--wait-for-keypress");
+        WindowsElevation.RestartElevated("--wait-for-keypress");
 
         if (epdvw.etbee("Install Rebex TLS Proxy as Windows Service", true))
         {
@@ -55,7 +60,7 @@ internal class dgray
     {
         Console.WriteLine("Rebex TLS Proxy uninstaller");
         Console.WriteLine();
-        jgljc.ckmmw("--wait-for-keypress");
+        WindowsElevation.RestartElevated("--wait-for-keypress");
 
         UninstallService(installHandler, "Rebex TLS Proxy");
 
@@ -69,57 +74,57 @@ internal class dgray
     private Exception ErrorExit(string msg, params object[] args)
     {
         epdvw.yyzzz(ConsoleColor.Red, msg, args);
-        throw bbbkt.jwmhf(new Exception());
+        throw ExceptionExtensions.Report(new Exception());
     }
 
-    private void InstallService(cbvlg installer)
+    private void InstallService(WindowsServiceInstaller installer)
     {
         // An existing service must be stopped before reinstalling; declining the reinstall prompt
         // leaves it untouched and skips every later step.
-        if (epdvw.epgxm<bool>("Checking existing service", installer.xtmpa, null))
+        if (epdvw.epgxm<bool>("Checking existing service", installer.IsRegistered, null))
         {
             if (!epdvw.etbee("Service already exists - reinstall", true))
                 return;
-            epdvw.uagws("Stopping service", installer.euzjs);
+            epdvw.uagws("Stopping service", installer.Stop);
         }
 
-        epdvw.uagws("Ensuring access to Event Log", awbxm.vmomq);
+        epdvw.uagws("Ensuring access to Event Log", LoggingHelper.CreateWindowsEventLog);
 
         var options = new SvcInstallCliOptions();
         string svcUser = epdvw.fwzrx("Run the service as user", SvcInstallCliOptions.DefaultSvcUser);
         // The lookup result is accepted only when non-null, so a missing account is reported here
         // before any privilege is granted.
-        var svcId = epdvw.epgxm<SecurityIdentifier>("Checking user exists", () => sgpeo.hcxmn(svcUser),
+        var svcId = epdvw.epgxm<SecurityIdentifier>("Checking user exists", () => ServerConfigHelpers.ResolveUserToSecurityIdentifier(svcUser),
             (p0) => p0 != null);
         if (svcId == null)
             throw ErrorExit($"User {svcUser} cannot be found.");
         // The name is rebuilt from the SID so later messages and the installed service use the
         // account's canonical form rather than what was typed.
-        svcUser = cweta.ubtdq(svcId); // normalizes user name
+        svcUser = WindowsEffectivePermissions.AccountSidToWindowsAccountString(svcId); // normalizes user name
 
-        bool hasSrvcLogon = epdvw.faifc<bool>("Checking user can logon as service", () => cweta.ftruu(svcId),
+        bool hasSrvcLogon = epdvw.faifc<bool>("Checking user can logon as service", () => WindowsEffectivePermissions.HasUserLogOnAsServicePrivilege(svcId),
             (p0) => p0 ? (ConsoleColor.Green, "YES") : (ConsoleColor.Yellow, "NO"));
         if (!hasSrvcLogon)
-            epdvw.uagws($"Granting {svcUser} logon as service privilege", () => cweta.vigcx(svcId));
+            epdvw.uagws($"Granting {svcUser} logon as service privilege", () => WindowsEffectivePermissions.GrantUserLogOnAsServicePrivilege(svcId));
 
         // Missing folder permissions only warn; installation continues and the service may then
         // fail to start or save changes.
-        if (!epdvw.epgxm<bool>("Checking access to installation folder", () => cweta.sfvih(svcId, bmzlv.lbldw).HasFlag(nrzld.Read), (p0) => p0))
+        if (!epdvw.epgxm<bool>("Checking access to installation folder", () => WindowsEffectivePermissions.EffectiveFileAccessMask(svcId, ProgramSettings.BaseDirectory).HasFlag(NativeIO.Read), (p0) => p0))
         {
-            Warn($"User {svcUser} does not have read access to {bmzlv.lbldw} - the service will not be able to start. Please grant read permissions.");
+            Warn($"User {svcUser} does not have read access to {ProgramSettings.BaseDirectory} - the service will not be able to start. Please grant read permissions.");
         }
 
         // Both read and write are required here, since HasFlag on the combined value fails if
         // either bit is absent.
-        if (!epdvw.epgxm<bool>($"Checking access to config folder for {svcUser}", () => cweta.sfvih(svcId, bmzlv.vukfa).HasFlag(nrzld.Read | nrzld.Write), (p0) => p0))
+        if (!epdvw.epgxm<bool>($"Checking access to config folder for {svcUser}", () => WindowsEffectivePermissions.EffectiveFileAccessMask(svcId, ProgramSettings.ConfigDirectory).HasFlag(NativeIO.Read | NativeIO.Write), (p0) => p0))
         {
             Warn(
-                $"User {svcUser} does not have read/write access to {bmzlv.vukfa} - the service will not be able to change the config and user database. Please grant read/write permissions.");
+                $"User {svcUser} does not have read/write access to {ProgramSettings.ConfigDirectory} - the service will not be able to change the config and user database. Please grant read/write permissions.");
         }
 
         options.ServiceUser = svcUser;
         options.StartMode = epdvw.etbee("Start automatically when system starts", true) ? ServiceStartMode.Automatic : ServiceStartMode.Manual;
-        epdvw.rqrmq("Installing service", () => installer.siysl(options));
+        epdvw.rqrmq("Installing service", () => installer.Install(options));
         if (epdvw.etbee("Start the service immediately", true))
         {
             try
@@ -127,8 +132,8 @@ internal class dgray
                 epdvw.uagws("Starting service", () =>
                 {
                     // Any state other than Running after the start attempt is treated as failure.
-                    var res = jbkxp.pbrct(installer.rmbyt.ServiceName);
-                    if (res != ServiceStatus.Running)
+                    var res = WindowsServiceManager.DoStartService(installer.Definition.ServiceName);
+                    if (res != ServiceStatus.Started)
                         throw new InvalidOperationException("Unable to start service");
                 });
             }
@@ -136,22 +141,22 @@ internal class dgray
             {
                 // On a start timeout the manual run command is shown before the exception is
                 // rethrown, so the user has a fallback.
-                cbvlg.jucgx("tlsproxy.exe run");
-                throw bbbkt.jwmhf(ex);
+                WindowsServiceInstaller.ReportRuntimeExecutionError("tlsproxy.exe run");
+                throw ExceptionExtensions.Report(ex);
             }
         }
     }
 
-    private void UninstallService(cbvlg installer, string name)
+    private void UninstallService(WindowsServiceInstaller installer, string name)
     {
-        if (epdvw.epgxm<bool>($"Checking whether {name} is registered as Windows Service", installer.xtmpa, null))
+        if (epdvw.epgxm<bool>($"Checking whether {name} is registered as Windows Service", installer.IsRegistered, null))
         {
             if (epdvw.etbee($"Uninstall {name}", true))
             {
                 // Stopping comes before uninstalling so a running service is not removed while
                 // active.
-                epdvw.uagws("Stopping service", installer.euzjs);
-                epdvw.uagws("Uninstalling", installer.ejgpb);
+                epdvw.uagws("Stopping service", installer.Stop);
+                epdvw.uagws("Uninstalling", installer.Uninstall);
             }
         }
         else

@@ -1,7 +1,11 @@
 using System.IO;
 using Rebex.TlsProxy;
 using Rebex.TlsProxy.Config;
-using Rebex.TlsProxy.Config.Serialization;
+using Rebex;
+using Rebex.TlsProxy.Core;
+using Rebex.TlsProxy.Logging;
+using Rebex.TlsProxy.Service.Logging;
+using cwyxj;
 using Serilog;
 using Serilog.Events;
 
@@ -19,8 +23,16 @@ internal class nqlht
         configuration = config ?? throw new ArgumentNullException("config");
     }
 
-    public IDisposable wapru(vqslv options)
+    public IDisposable wapru(ProxySettings options)
     {
+        options.Global.Load(configuration);
+        // While the Service-Memory listener is configured, the log is also kept in memory for it.
+        if (options.Global.MemoryAuditLog != null)
+        {
+            var memoryLogger = LoggingHelper.CreateAuditFileLogger(configuration.Logging.Global.MinLogLevel, options.Global.MemoryAuditLog);
+            Log.Logger = Log.Logger is Serilog.Core.Logger current ? LoggingHelper.Combine(current, memoryLogger) : memoryLogger;
+        }
+
         // An empty tunnel list only warns; the proxy may still start with the optional service
         // memory endpoint.
         if (configuration.Tunnels.Length == 0)
@@ -28,18 +40,18 @@ internal class nqlht
             Log.Warning("No tunnels defined.");
         }
 
-        var tunnels = hdcts.lgips(configuration.Tunnels, true, true);
+        var tunnels = TunnelDefinitionHelper.CreateInboundDefinitions(configuration.Tunnels, true, true);
         // The in-memory service endpoint is appended only when configured, after the regular
         // tunnels.
-        if (configuration.Globals.ServiceMemoryEndPoint != null)
-            tunnels.Add(new yyorb("Service-Memory", ServiceProtocol.Memory, configuration.Globals.ServiceMemoryEndPoint));
+        if (configuration.Globals?.ServiceMemoryEndPoint != null)
+            tunnels.Add(new TunnelDef("Service-Memory", ServiceProtocol.Memory, configuration.Globals.ServiceMemoryEndPoint));
 
-        var listeners = hdcts.strdr(tunnels, true);
-        var proxy = new qdosq(options, new pynfl(configuration.IPFilter), CreateLogger(), new vaaqa(), listeners);
+        var listeners = TunnelDefinitionHelper.GetTunnelDefinitions(tunnels, true);
+        var proxy = new Proxy(options, new IPFilter(configuration.IPFilter), CreateLogger(), new AccessLogger(), listeners);
 
         try
         {
-            proxy.szgwt();
+            proxy.Start();
         }
         catch (Exception ex)
         {
@@ -51,19 +63,19 @@ internal class nqlht
 
         // Zero started listeners is fatal only when the options demand it; otherwise the proxy
         // keeps running with none.
-        if (proxy.joojk == 0 && options.rdeuq)
+        if (proxy.ListeningSockets == 0 && options.rdeuq)
         {
             Log.Fatal("No listeners started, stopping Proxy.");
             proxy.Dispose();
-            throw bbbkt.jwmhf(new InvalidOperationException("No listeners started."));
+            throw ExceptionExtensions.Report(new InvalidOperationException("No listeners started."));
         }
 
         return proxy;
     }
 
-    private volqe CreateLogger()
+    private ILog CreateLogger()
     {
-        var consoleLogger = new fzvpd(awbxm.midky(Serilog.Log.Logger));
+        var consoleLogger = new AccurateLogger(LoggingHelper.GetMinimumLevel(Serilog.Log.Logger));
         var logging = configuration.Logging.Global;
         if (logging.UseRebexLog == true)
         {
@@ -71,8 +83,8 @@ internal class nqlht
             {
                 // With the Rebex log enabled, output goes both to the file and to the console
                 // logger; the Rebex level falls back to the global minimum level when unset.
-                return new nkzlh(new volqe[] {
-                    new uehgh(Path.Combine(logging.Location, "tlsproxy-rebex.log"), awbxm.gvayy(logging.RebexLogLevel ?? logging.MinLogLevel)),
+                return new TeeLogWriter(new ILog[] {
+                    new FileLogWriter(Path.Combine(logging.Location, "tlsproxy-rebex.log"), LoggingHelper.ToImp(logging.RebexLogLevel ?? logging.MinLogLevel)),
                     consoleLogger
                 });
             }

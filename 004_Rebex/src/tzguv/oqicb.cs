@@ -1,5 +1,9 @@
+using Rebex.Security.Certificates;
+using Rebex.Security.Cryptography;
+using Rebex.TlsProxy;
 using Rebex.TlsProxy.ConsoleApp.Cli;
 using Serilog;
+using TlsProxyHost;
 
 namespace tzguv;
 
@@ -24,7 +28,17 @@ internal class oqicb
         if (!options.Overwrite && IsExistingFile(pfx, crt))
             return;
 
-        var bundle = folys.zomzw(options.Subject, options.KeyAlgorithm, options.KeySize, options.Hash, options.Months, options.AlternativeHostnames, out var priv);
+        CertificateChain bundle;
+        PrivateKeyInfo priv;
+        try
+        {
+            bundle = CertGenerator.GenerateCertificate(options.Subject, options.KeyAlgorithm, options.KeySize, options.Hash, options.Months, options.AlternativeHostnames, out priv);
+        }
+        catch (NotSupportedException ex) when (!ex.UpdateIsReported(false))
+        {
+            // what .NET cannot make here (Ed25519, ML-DSA without OpenSSL 3.5, MD5/SHA-1 signatures) ends in one error line
+            throw ex.LogAsError();
+        }
 
         // The existence check is repeated after generation because generating can take a while and
         // a file may have appeared meanwhile; only the .pfx and .crt are checked, never the .key.
@@ -34,33 +48,33 @@ internal class oqicb
         string certFile = crt;
         // For Ed25519 no PKCS#12 file is written and any stale .pfx from an earlier run is
         // removed, so the logged path is the .crt.
-        if (options.KeyAlgorithm == ytkzc.Ed25519)
+        if (options.KeyAlgorithm == KeyAlgorithmType.Ed25519)
         {
             // ED25519 keys are stored in .crt, not .pfx
             if (File.Exists(pfx)) File.Delete(pfx);
         }
         else
         {
-            bundle.etais(pfx, pusad.Pkcs12, options.Password);
+            bundle.Save(pfx, CertificateFormat.Pkcs12, options.Password);
             certFile = pfx;
         }
         // The PEM certificate and the key file are written for every algorithm, after the optional
         // .pfx.
-        bundle.iajnc(crt, pusad.Pem);
-        priv.stzev(key, options.Password, options.KeyFormat);
+        bundle.Save(crt, CertificateFormat.Pem);
+        priv.Save(key, options.Password, options.KeyFormat);
 
         Log.Information("Generated {KeyAlgorithm} certificate and saved to {Path}.", GetKeyAlgorithmName(options.KeyAlgorithm), certFile);
     }
 
-    private string GetKeyAlgorithmName(ytkzc type)
+    private string GetKeyAlgorithmName(KeyAlgorithmType type)
     {
         return type switch
         {
-            ytkzc.Rsa => "RSA",
-            ytkzc.NistP => "ECDSA (NIST-P)",
-            ytkzc.Brainpool => "ECDSA (Brainpool)",
-            ytkzc.Ed25519 => "Ed25519",
-            ytkzc.MlDsa => "ML-DSA",
+            KeyAlgorithmType.Rsa => "RSA",
+            KeyAlgorithmType.NistP => "ECDSA (NIST-P)",
+            KeyAlgorithmType.Brainpool => "ECDSA (Brainpool)",
+            KeyAlgorithmType.Ed25519 => "Ed25519",
+            KeyAlgorithmType.MlDsa => "ML-DSA",
             _ => $"'{type}'"
         };
     }

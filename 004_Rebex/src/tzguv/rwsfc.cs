@@ -8,11 +8,12 @@ using Rebex.TlsProxy.Cli;
 using Rebex.TlsProxy.Config;
 using Rebex.TlsProxy.ConsoleApp;
 using Rebex.TlsProxy.ConsoleApp.Cli;
-using Rebex.TlsProxy.Config.Serialization;
-using Rebex.TlsProxy.Licensing.Cli;
+using Rebex.TlsProxy.Logging;
+using Rebex.TlsProxy.Service.Logging;
 using Serilog;
 using Serilog.Core;
 using Serilog.Formatting.Display;
+using TlsProxyHost;
 
 namespace tzguv;
 
@@ -27,46 +28,46 @@ internal class rwsfc
     static int Main(string[] args)
     {
         // initialize Serilog logger as soon as possible
-        Log.Logger = awbxm.kripd(fwtyo.yxiso(args));
+        Log.Logger = LoggingHelper.CreateStartupLogger(CliParser.IsRunningAsService(args));
 
         bool wasTimedOut = false;
         try
         {
-            var options = fwtyo.atgvq<VerbOptionsBase>(ConsoleAppVerbHandler.SupportedVerbTypes, args);
+            var options = CliParser.Parse<VerbOptionsBase>(ConsoleAppVerbHandler.SupportedVerbTypes, args);
             if (options == null)
             {
                 return -1;
             }
         
-            var kernel = jovhj.vnexr().Kernel;
+            var kernel = DependencyInjection.CreateContainer().Kernel;
             var handler = new ConsoleAppVerbHandler(kernel);
 
             if (options is RunCliOptions)
             {
                 // for run operation, override logging on config side
-                Log.Information("Running: {Location:l} on {MachineName:l}.", bmzlv.kkewl, Environment.MachineName);
-                Log.Information("Loading config: {Config:l}.", bmzlv.shwht);
-                var config = siece.fjfni<TlsProxyConfiguration>(kernel);
+                Log.Information("Running: {Location:l} on {MachineName:l}.", ProgramSettings.ExecutablePath, Environment.MachineName);
+                Log.Information("Loading config: {Config:l}.", ProgramSettings.ConfigFilePath);
+                var config = KernelExtensions.GetInstance<TlsProxyConfiguration>(kernel);
                 // As a service only the configured file log is used; interactively the console
                 // logger is added with the command-line level.
                 Log.Logger = options.RunAsService ?
-                    awbxm.umuzj(config.Logging, DefaultFileName) :
-                    awbxm.qznrj(new Logger[] { awbxm.umuzj(config.Logging, DefaultFileName), awbxm.eibuy(options.LogLevel, LogTemplate) });
+                    LoggingHelper.CreateFileLogger(config.Logging, DefaultFileName) :
+                    LoggingHelper.Combine(new Logger[] { LoggingHelper.CreateFileLogger(config.Logging, DefaultFileName), LoggingHelper.CreateColoredConsoleLogger(options.LogLevel, LogTemplate) });
 
                 // use different configuration for audit
-                vaaqa.odofa = awbxm.xirbd(config.Logging, "tlsproxy-audit-{Date}.log");
+                AccessLogger.ConfiguredLogger = LoggingHelper.CreateAccessFileLogger(config.Logging, "tlsproxy-audit-{Date}.log");
             }
             else
             {
                 // for all other operations, use logging on console side
-                Log.Logger = awbxm.zdctz(options.LogLevel);
+                Log.Logger = LoggingHelper.CreateConsoleLogger(options.LogLevel);
             }
 
             // On Windows the service host drives the verb handler; elsewhere the run-as-service
             // flag only changes how the exit wait behaves.
             if (options.RunAsService && OperatingSystem.IsWindows())
             {
-                var serviceHost = new lbces(() => handler.HandleVerb(options));
+                var serviceHost = new ProxyWindowsService(() => handler.HandleVerb(options));
                 var tlsProxyService = new Win32ServiceHost(serviceHost);
                 tlsProxyService.Run();
             }
@@ -89,13 +90,13 @@ internal class rwsfc
         }
         catch (ValidationException ex)
         {
-            if (!bbbkt.vvrax(ex, true))
+            if (!ExceptionExtensions.UpdateIsReported(ex, true))
                 Log.Error("{ValidationError:l}", ex.Message);
             return -1;
         }
         catch (Exception ex)
         {
-            if (!bbbkt.vvrax(ex, true))
+            if (!ExceptionExtensions.UpdateIsReported(ex, true))
                 Log.Error(ex, ex.Message);
             return -1;
         }

@@ -1,6 +1,8 @@
 using System.Linq;
 using Rebex.TlsProxy;
 using Rebex.TlsProxy.Cli;
+using Rebex.TlsProxy.Config;
+using cwyxj;
 using Rebex.TlsProxy.ConsoleApp.Cli;
 using Serilog;
 using static Rebex.TlsProxy.Config.TlsProxyConfiguration;
@@ -22,10 +24,10 @@ internal class wtpzr
     public void ubryu()
     {
         Log.Information("");
-        Log.Warning("Please restart the service (if installed) to apply the changes (execute '{msg:l}').", fwtyo.joaqb(typeof(SvcRestartCliOptions)));
+        Log.Warning("Please restart the service (if installed) to apply the changes (execute '{msg:l}').", CliParser.GetCommandString(typeof(SvcRestartCliOptions)));
     }
 
-    public void bnbcp(Tunnel newTunnel)
+    public void bnbcp(TlsProxyConfiguration.Tunnel newTunnel)
     {
         bool hasChanged = false;
         int i;
@@ -34,19 +36,19 @@ internal class wtpzr
             // hasChanged is true while the existing configuration is validated, so an error there
             // is blamed on the current configuration; it is cleared before the new tunnel's
             // endpoints are checked.
-            dcetp.khllq(newTunnel, new sqihu(false));
+            TlsProxyConfigurationValidator.ValidateTunnel(newTunnel, new OptionNameFormatter(false));
             hasChanged = true;
 
-            var tunnels = hdcts.lgips(configuration.Tunnels, false);
-            var globalEndpoints = hdcts.euqlm(tunnels, true);
+            var tunnels = TunnelDefinitionHelper.CreateInboundDefinitions(configuration.Tunnels, false);
+            var globalEndpoints = TunnelDefinitionHelper.MergeTunnelDefinitions(tunnels, true);
             hasChanged = false;
             // The new tunnel is indexed as if already appended, at the current array length.
-            foreach (var tunnelPair in hdcts.pmzwz(newTunnel, configuration.Tunnels.Length, false))
+            foreach (var tunnelPair in TunnelDefinitionHelper.CreateInboundDefinitions(newTunnel, configuration.Tunnels.Length, false))
             {
                 // Only existing endpoints are imported to configuration.
-                if (globalEndpoints.TryGetValue(tunnelPair.qfles, out var globalEndpointInfo))
+                if (globalEndpoints.TryGetValue(tunnelPair.InEndPoint, out var globalEndpointInfo))
                 {
-                    globalEndpointInfo.uwuzl(tunnelPair);
+                    globalEndpointInfo.Add(tunnelPair);
                 }
             }
         }
@@ -63,13 +65,13 @@ internal class wtpzr
 
             // Certificate-related validation failures get a hint to generate a self-signed
             // certificate; any other failure points to the tunnel list.
-            if (dcetp.rqsjh(newTunnel))
+            if (TlsProxyConfigurationValidator.IsSpecificCertificateRequired(newTunnel))
             {
-                Log.Information("If you don't have a certificate, you can issue a self-signed certificate (execute '{msg:l}').", fwtyo.joaqb(typeof(CertGenCliOptions)));
+                Log.Information("If you don't have a certificate, you can issue a self-signed certificate (execute '{msg:l}').", CliParser.GetCommandString(typeof(CertGenCliOptions)));
             }
             else
             {
-                Log.Information("Check list of tunnel definitions (execute '{msg:l}').", fwtyo.joaqb(typeof(TunnelListCliOptions)));
+                Log.Information("Check list of tunnel definitions (execute '{msg:l}').", CliParser.GetCommandString(typeof(TunnelListCliOptions)));
             }
 
             return;
@@ -79,7 +81,7 @@ internal class wtpzr
         configuration.Tunnels = configuration.Tunnels.Append(newTunnel).ToArray();
         // The whole configuration is saved to the config file after each change; a restart is
         // needed for a running service to pick it up.
-        qitel.tghzx(bmzlv.shwht, configuration);
+        TlsProxyConfigurationFile.Save(ProgramSettings.ConfigFilePath, configuration);
         Log.Information($"Tunnel definition #{i} '{newTunnel.Name}' added.");
         ubryu();
     }
@@ -117,7 +119,7 @@ internal class wtpzr
             var deletedTunnel = configuration.Tunnels[index];
             // Filters by position so only this entry goes even when another tunnel is equal to it.
             configuration.Tunnels = configuration.Tunnels.Where((_, e) => e != index).ToArray();
-            qitel.tghzx(bmzlv.shwht, configuration);
+            TlsProxyConfigurationFile.Save(ProgramSettings.ConfigFilePath, configuration);
             Log.Information($"Tunnel definition #{index} '{deletedTunnel.Name}' deleted.");
             ubryu();
         }
@@ -156,7 +158,7 @@ internal class wtpzr
         }
     }
 
-    private string GetServerNames(Tunnel tunnel)
+    private string GetServerNames(TlsProxyConfiguration.Tunnel tunnel)
     {
         if (string.IsNullOrWhiteSpace(tunnel.ServerNames))
             return "";
@@ -164,7 +166,7 @@ internal class wtpzr
             return tunnel.ServerNames;
     }
 
-    private string GetCertificateName(Tunnel tunnel)
+    private string GetCertificateName(TlsProxyConfiguration.Tunnel tunnel)
     {
         if (string.IsNullOrWhiteSpace(tunnel.Certificate))
             return "";
@@ -172,11 +174,11 @@ internal class wtpzr
             return tunnel.Certificate;
     }
 
-    private string GetTlsVersionsSuffix(Endpoint ep)
+    private string GetTlsVersionsSuffix(TlsProxyConfiguration.Endpoint ep)
     {
-        if (uufat.kmkmg(ep.Protocol))
+        if (ProtocolExtensions.IsEncrypted(ep.Protocol))
         {
-            return " - " + uufat.souko(ep.TlsVersions, ", ");
+            return " - " + ProtocolExtensions.TlsVersionsToString(ep.TlsVersions, ", ");
         }
         else
         {
@@ -191,7 +193,7 @@ internal class wtpzr
         Console.WriteLine(headerLine);
         Console.WriteLine(header);
         Console.WriteLine(headerLine);
-        foreach (Tunnel t in configuration.Tunnels)
+        foreach (TlsProxyConfiguration.Tunnel t in configuration.Tunnels)
         {
             Console.WriteLine("|{0}|{1}|{2}|", PadColumn(t.Name, 16), FormatEndpoint(t.In, 21), FormatEndpoint(t.Out, 39));
         }
@@ -205,7 +207,7 @@ internal class wtpzr
         Console.WriteLine(headerLine);
         Console.WriteLine(header);
         Console.WriteLine(headerLine);
-        foreach (Tunnel t in configuration.Tunnels)
+        foreach (TlsProxyConfiguration.Tunnel t in configuration.Tunnels)
         {
             Console.WriteLine("|{0}|{1}|{2}|", PadColumn(t.Name, 20), FormatEndpoint(t.In, 40), FormatEndpoint(t.Out, 56));
         }
@@ -220,18 +222,18 @@ internal class wtpzr
         Console.WriteLine(headerLine);
         Console.WriteLine(header);
         Console.WriteLine(headerLine);
-        foreach (Tunnel t in configuration.Tunnels)
+        foreach (TlsProxyConfiguration.Tunnel t in configuration.Tunnels)
         {
             Console.WriteLine("|{0}|{1}|{2}|", PadColumn(t.Name, 30), FormatEndpoint(t.In, 58), FormatEndpoint(t.Out, 68));
         }
         Console.WriteLine(headerLine);
     }
 
-    private static string FormatEndpoint(Endpoint ep, int width)
+    private static string FormatEndpoint(TlsProxyConfiguration.Endpoint ep, int width)
     {
         string address = ep.Address;
         int port = ep.Port;
-        string tlsVersions = uufat.souko(ep.TlsVersions, ",");
+        string tlsVersions = ProtocolExtensions.TlsVersionsToString(ep.TlsVersions, ",");
         // Below 40 characters the space after the protocol tag is dropped to save width.
         bool narrow = width < 40;
         string protoPrefix = narrow ? "" : " ";
@@ -239,19 +241,19 @@ internal class wtpzr
 
         switch (ep.Protocol)
         {
-            case Protocol.Tcp:
+            case Protocol.Plain:
                 text = $"{address}:{port}";
                 break;
-            case Protocol.Http:
+            case Protocol.HTTP:
                 text = $"(HTTP){protoPrefix}{address}:{port}";
                 break;
-            case Protocol.Tls:
+            case Protocol.TLS:
                 text = $"({tlsVersions}){protoPrefix}{address}:{port}";
                 break;
-            case Protocol.Https:
+            case Protocol.HTTPS:
                 text = $"(HTTPS:{tlsVersions}){protoPrefix}{address}:{port}";
                 break;
-            case Protocol.SmtpE:
+            case Protocol.SMTPE:
                 text = $"(SMTPE:{tlsVersions}){protoPrefix}{address}:{port}";
                 break;
             default:

@@ -1,3 +1,4 @@
+using Rebex.Security.Certificates;
 using Rebex.TlsProxy.Configuration.Model;
 
 namespace Rebex.TlsProxy;

@@ -11,7 +11,7 @@ namespace Rebex.TlsProxy
 		public static TlsProxyConfiguration Load(string filename = null, bool wantValidation = true)
 		{
 			// A missing file yields a default configuration instead of an error.
-			filename ??= DefaultSettings.ConfigurationFilePath;
+			filename ??= tzguv.ProgramSettings.ConfigFilePath;
 			if (!File.Exists(filename))
 				return new TlsProxyConfiguration();
 
@@ -42,17 +42,17 @@ namespace Rebex.TlsProxy
 		{
 			// "config.yaml" names the source in parse and validation messages; passing no
 			// validator skips validation.
-			return YamlHelper.FromString<TlsProxyConfiguration>(
+			return TlsProxyConfigurationSerialization.LoadFromYaml<TlsProxyConfiguration>(
 				str,
 				() => new TlsProxyConfigurationNodeOverride(),
-				wantValidation ? new TlsProxyConfigurationYamlValidator() : null,
+				wantValidation ? new TlsProxyConfigurationValidator() : null,
 				"config.yaml");
 		}
 
 		/// <summary>Converts the configuration to a YAML configuration string.</summary>
 		public static string ToYamlString(TlsProxyConfiguration config)
 		{
-			return YamlHelper.ToString<TlsProxyConfiguration>(config);
+			return TlsProxyConfigurationSerialization.SaveToYaml<TlsProxyConfiguration>(config);
 		}
 
 		/// <summary>Saves the specified configuration as a YAML configuration file to the specified location.</summary>

@@ -1,5 +1,6 @@
 using System.Runtime.ExceptionServices;
 using System.Text;
+using tzguv;
 
 namespace Rebex.TlsProxy;
 
@@ -108,7 +109,7 @@ public static class ExceptionExtensions
             exception = exception.InnerException!;
         }
 
-        if (!message.IndexWhere ('.'))
+        if (!message.ceyfk ('.'))
             message.Append ('.');
 
         return message.ToString ();

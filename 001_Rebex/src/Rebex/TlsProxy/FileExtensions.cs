@@ -18,7 +18,7 @@ public static class FileExtensions
         // The not-found helper is expected to throw; if it returned, the read below would still
         // run.
         if (!File.Exists (filePath))
-            ToolService.notFoundException ($"The {BuildInformation.describeFile (filePath, fileType)} not found");
+            throw new FileNotFoundException ($"The {DescribeFile (filePath, fileType)} not found", filePath);
 
         try
         {
@@ -29,11 +29,13 @@ public static class FileExtensions
             // Checked again because the file can be removed between the first check and the read;
             // that case is reported as not found rather than as a read error.
             if (!File.Exists (filePath))
-                ToolService.notFoundException ($"The {BuildInformation.describeFile (filePath, fileType)} not found");
+                throw new FileNotFoundException ($"The {DescribeFile (filePath, fileType)} not found", filePath);
 
-            throw ToolService.createException ($"Cannot read {BuildInformation.describeFile (filePath, fileType)}: {ex.Message}");
+            throw new IOException ($"Cannot read {DescribeFile (filePath, fileType)}: {ex.Message}", ex);
         }
     }
+
+    private static string DescribeFile (string filePath, string? fileType) => (fileType == null ? "file" : fileType + " file") + " '" + filePath + "'";
 
     /// <summary>
     /// Returns last write time of <paramref name="filePath"/>, or <see cref="DateTime.MinValue"/> when that is not known.

@@ -32,3 +32,8 @@ public static class ImmediateThreadAction
         });
     }
 }
+
+/// <summary>An action registered for a thread by <see cref="ImmediateThreadAction"/>.</summary>
+public interface IImmediateThreadAction
+{
+}

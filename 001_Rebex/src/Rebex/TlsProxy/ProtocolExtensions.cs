@@ -2,6 +2,7 @@ using Rebex.Net;
 using Rebex.TlsProxy.Configuration.Model;
 using Serilog.Events;
 using System.Text;
+using tzguv;
 
 namespace Rebex.TlsProxy;
 
@@ -171,7 +172,7 @@ public static class ProtocolExtensions
                 return "HTTP";
             case Protocol.HTTPS:
                 return "HTTPS";
-            case Protocol.ServiceMemory:
+            case (Protocol) ServiceProtocol.Memory:
                 return "service-memory";
             default:
                 throw new ArgumentOutOfRangeException (nameof (value));
@@ -305,7 +306,7 @@ public static class ProtocolExtensions
         {
             if (!cipherSuiteAliases.TryGetValue (name, out TlsCipherSuite cipherSuite))
             {
-                string suiteName = name.HasPrefix ("TLS_") ? name.Remove (0, 4) : name;
+                string suiteName = name.wpqzv ("TLS_") ? name.Remove (0, 4) : name;
                 // An unknown name throws FormatException quoting the entry as written, prefix
                 // included.
                 if (!Enum.TryParse (suiteName, true, out cipherSuite))

@@ -6,6 +6,10 @@ using System.Net;
 
 using Rebex.Net;
 using Rebex.TlsProxy.Config;
+using Rebex.TlsProxy.Configuration.Model;
+using cwyxj;
+using ntcst;
+using tzguv;
 using Rebex.TlsProxy.Util;
 
 namespace Rebex.TlsProxy
@@ -14,7 +18,7 @@ namespace Rebex.TlsProxy
 	/// One configured forwarding route; all settings are fixed at construction except
 	/// LogClientHelloInDebug.
 	/// </summary>
-	public class Tunnel
+	public class TunnelDef
 	{
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)]
 		private readonly string _fullName;
@@ -52,9 +56,9 @@ namespace Rebex.TlsProxy
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)]
 		private readonly TlsCipherSuite _outTlsCipherSuites;
 
-		private PathBuffer _inPathBuffer;
+		private jlpev _serverCertificate;
 
-		private PathBuffer _outPathBuffer;
+		private jlpev _clientCertificate;
 
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)]
 		private readonly bool _outStapling;
@@ -93,7 +97,7 @@ namespace Rebex.TlsProxy
 		private readonly bool _httpXForwardedFor;
 
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)]
-		private readonly CertificateHeaderFormat? _httpXCertHeader;
+		private readonly ValueEncoding? _httpXCertHeader;
 
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)]
 		private readonly HttpHeaderTransform? _httpUserAgentTransform;
@@ -102,7 +106,7 @@ namespace Rebex.TlsProxy
 		private readonly bool _requestClientCertificate;
 
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)]
-		private readonly CertificateCollection _clientCertCollection;
+		private readonly ClientCertificateRules _clientCertCollection;
 
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)]
 		private readonly bool? _ignoreHttpParserErrors;
@@ -111,7 +115,7 @@ namespace Rebex.TlsProxy
 		private readonly bool _waitForNegotiate;
 
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)]
-		private readonly TlsValidationOptions? _validationOptions;
+		private readonly CertificateCheck? _validationOptions;
 
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)]
 		private bool _logClientHelloInDebug;
@@ -175,24 +179,16 @@ namespace Rebex.TlsProxy
 			get { return _outTlsCipherSuites; }
 		}
 
-		public ProxyClient InProxyClient
+		public jlpev ServerCertificate
 		{
-			get
-			{
-				// Null when no path buffer was given, which is always the case for tunnels built
-				// from a name and endpoint.
-				if (_inPathBuffer == null) return null;
-				return _inPathBuffer.ProxyClient;
-			}
+			// Null when the certificates were not loaded, and always for tunnels built from a name
+			// and endpoint.
+			get { return _serverCertificate; }
 		}
 
-		public ProxyClient OutProxyClient
+		public jlpev ClientCertificate
 		{
-			get
-			{
-				if (_outPathBuffer == null) return null;
-				return _outPathBuffer.ProxyClient;
-			}
+			get { return _clientCertificate; }
 		}
 
 		public bool OutStapling
@@ -255,7 +251,7 @@ namespace Rebex.TlsProxy
 			get { return _httpXForwardedFor; }
 		}
 
-		public CertificateHeaderFormat? HttpXCertHeader
+		public ValueEncoding? HttpXCertHeader
 		{
 			get { return _httpXCertHeader; }
 		}
@@ -270,7 +266,7 @@ namespace Rebex.TlsProxy
 			get { return _requestClientCertificate; }
 		}
 
-		public CertificateCollection ClientCertCollection
+		public ClientCertificateRules ClientCertCollection
 		{
 			get { return _clientCertCollection; }
 		}
@@ -285,7 +281,7 @@ namespace Rebex.TlsProxy
 			get { return _waitForNegotiate; }
 		}
 
-		public TlsValidationOptions? ValidationOptions
+		public CertificateCheck? ValidationOptions
 		{
 			get { return _validationOptions; }
 		}
@@ -296,7 +292,7 @@ namespace Rebex.TlsProxy
 			set { _logClientHelloInDebug = value; }
 		}
 
-		public Tunnel(string name, ServiceProtocol protocol, IPEndPoint ep)
+		public TunnelDef(string name, ServiceProtocol protocol, IPEndPoint ep)
 		{
 			if (name == null) throw new ArgumentNullException(nameof(name));
 			_fullName = _shortName = name;
@@ -317,9 +313,9 @@ namespace Rebex.TlsProxy
 			_negotiateTimeout = 45 * 1000;
 		}
 
-		public Tunnel(TlsProxyConfiguration.Tunnel tunnel, string fullName, string shortName,
-			IPAddress inAddress, string outAddress, PathBuffer inPathBuffer,
-			PathBuffer outPathBuffer)
+		public TunnelDef(TlsProxyConfiguration.Tunnel tunnel, string fullName, string shortName,
+			IPAddress inAddress, string outAddress, jlpev serverCertificate,
+			jlpev clientCertificate)
 		{
 			if (fullName == null) throw new ArgumentNullException(nameof(fullName));
 			_fullName = fullName;
@@ -341,16 +337,6 @@ namespace Rebex.TlsProxy
 			_inTlsCipherSuites = tunnel.In.TlsCipherSuites;
 			_outTlsCipherSuites = tunnel.Out.TlsCipherSuites;
 
-			// Only the first matching branch runs, so at most one side is switched from IIS or GEN
-			// to its HTTPS variant, with the in side taking priority.
-			if (InProtocol.IsAuto() || OutProtocol.IsAuto())
-			{
-				if (_inProtocol == Protocol.IIS) _inProtocol = Protocol.HttpsIIS;
-				else if (_inProtocol == Protocol.GEN) _inProtocol = Protocol.HttpsGEN;
-				else if (_outProtocol == Protocol.IIS) _outProtocol = Protocol.HttpsIIS;
-				else if (_outProtocol == Protocol.GEN) _outProtocol = Protocol.HttpsGEN;
-			}
-
 			// other
 			_idleTimeout = (int)tunnel.IdleTimeout <= 0 ? -1 : (int)tunnel.IdleTimeout * 1000;
 			// Configured values are seconds; a missing value falls back to 30 s, e.g. null gives
@@ -359,9 +345,8 @@ namespace Rebex.TlsProxy
 			_negotiateTimeout = (tunnel.NegotiateTimeout ?? 45) * 1000;
 
 			// advanced config
-			_inPathBuffer = inPathBuffer;
-			_outPathBuffer = outPathBuffer;
-			_outStapling = tunnel.OutOcspStapling ?? false;
+			_serverCertificate = serverCertificate;
+			_clientCertificate = clientCertificate;
 			_validationOptions = tunnel.ValidationOptions;
 			_dhKeySize = tunnel.DHKeySize;
 			// Unlike the other flags, preserving the client's name indication defaults to on when
@@ -399,18 +384,18 @@ namespace Rebex.TlsProxy
 			if (string.IsNullOrWhiteSpace(tunnel.ClientCertificatesFile))
 			{
 				// With no file configured the collection is the shared empty instance, never null.
-				_clientCertCollection = CertificateCollection.Empty;
+				_clientCertCollection = ClientCertificateRules.AllowAll;
 			}
 			else
 			{
 				// A relative file name is resolved against the assembly directory; a rooted path
 				// replaces that directory, as Path.Combine does.
 				string clientCertificateFile =
-					Path.Combine(TlsProxyHost.AssemblyDirectory, tunnel.ClientCertificatesFile);
+					Path.Combine(ProgramSettings.BaseDirectory, tunnel.ClientCertificatesFile);
 				// Loading happens in the constructor, so a missing or unreadable file makes the
 				// tunnel fail to build.
 				_clientCertCollection =
-					CertificateCollection.FromFile(clientCertificateFile, null);
+					ClientCertificateRules.FromFile(clientCertificateFile, null);
 			}
 		}
 

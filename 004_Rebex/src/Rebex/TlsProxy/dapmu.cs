@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Rebex.Security.Certificates;
 
 namespace Rebex.TlsProxy;
 
@@ -7,9 +8,9 @@ namespace Rebex.TlsProxy;
 /// </summary>
 public class dapmu : IDisposable
 {
-    private readonly Dictionary<StoreKey, vskma> stores = new();
-    private readonly Dictionary<StoreKey, nlvws[]> certificates = new();
-    private readonly Dictionary<string, nlvws> releasedCertificates = new();
+    private readonly Dictionary<StoreKey, CertificateStore> stores = new();
+    private readonly Dictionary<StoreKey, Certificate[]> certificates = new();
+    private readonly Dictionary<string, Certificate> releasedCertificates = new();
 
     /// <inheritdoc />
     public void Dispose()
@@ -26,7 +27,7 @@ public class dapmu : IDisposable
             {
                 // Certificates whose ownership was handed over by enruj are left for their new
                 // owner to dispose.
-                if (!releasedCertificates.ContainsKey(cert.qyhws))
+                if (!releasedCertificates.ContainsKey(cert.Thumbprint))
                 {
                     cert.Dispose();
                 }
@@ -42,7 +43,7 @@ public class dapmu : IDisposable
     /// </summary>
     /// <param name="info">Certificate information.</param>
     /// <param name="location">Store location.</param>
-    public nlvws[] cxclz(nnjci info, Rebex.Security.Certificates.CertificateStoreLocation location)
+    public Certificate[] cxclz(CertificateSourceKind info, Rebex.Security.Certificates.CertificateStoreLocation location)
     {
         var store = new StoreKey(info, location);
         // Certificates are loaded once per store key; later calls return the same array instance.
@@ -51,11 +52,11 @@ public class dapmu : IDisposable
 
         if (!stores.TryGetValue(store, out var certStore))
         {
-            certStore = new vskma(info, location);
+            certStore = new CertificateStore(info, location);
             stores.Add(store, certStore);
         }
 
-        certs = certStore.abvyx(qsupr.acinf);
+        certs = certStore.GetCertificates();
         certificates.Add(store, certs);
 
         return certs;
@@ -65,19 +66,19 @@ public class dapmu : IDisposable
     /// Releases ownership of certificate.
     /// </summary>
     /// <param name="cert">Certificate to release ownership.</param>
-    public void enruj(nlvws cert)
+    public void enruj(Certificate cert)
     {
         // Keyed by qyhws, so releasing a second certificate with the same key replaces the first
         // entry.
-        releasedCertificates[cert.qyhws] = cert;
+        releasedCertificates[cert.Thumbprint] = cert;
     }
 
     private class StoreKey
     {
-        private readonly nnjci info;
+        private readonly CertificateSourceKind info;
         private readonly Rebex.Security.Certificates.CertificateStoreLocation location;
 
-        public StoreKey(nnjci info, Rebex.Security.Certificates.CertificateStoreLocation location)
+        public StoreKey(CertificateSourceKind info, Rebex.Security.Certificates.CertificateStoreLocation location)
         {
             this.info = info;
             this.location = location;

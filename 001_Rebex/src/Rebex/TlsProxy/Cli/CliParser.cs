@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Rebex.CmdParse;
 using Serilog;
 
 namespace Rebex.TlsProxy.Cli

@@ -1,3 +1,5 @@
+using Rebex.CmdParse;
+
 namespace Rebex.TlsProxy.Cli
 {
 	/// <summary>

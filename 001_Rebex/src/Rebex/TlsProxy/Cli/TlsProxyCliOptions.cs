@@ -5,10 +5,12 @@ using System.Runtime.Versioning;
 using System.ServiceProcess;
 using DasMulli.Win32.ServiceUtils;
 using cwyxj;
+using Rebex.CmdParse;
+using Rebex.TlsProxy.Service.Services;
 
 namespace Rebex.TlsProxy.Cli
 {
-    [fwklg("svc", HelpText = "Install as Windows service.")]
+    [Verb("svc", HelpText = "Install as Windows service.")]
     [SupportedOSPlatform("windows")]
     public abstract class SvcCliOptionsBase : VerbOptionsBase
     {
@@ -17,7 +19,7 @@ namespace Rebex.TlsProxy.Cli
         }
     }
 
-    [fwklg("install", Index = 1)]
+    [Verb("install", Index = 1)]
     [SupportedOSPlatform("windows")]
     public abstract class SvcInstallCliOptionsBase : SvcCliOptionsBase
     {
@@ -26,16 +28,16 @@ namespace Rebex.TlsProxy.Cli
         /// </summary>
         public static readonly string DefaultSvcUser = Win32ServiceCredentials.NetworkService.UserName;
 
-        [gljxh("su")]
+        [Option("su")]
         public string ServiceUser { get; set; }
 
-        [gljxh("sp")]
+        [Option("sp")]
         public string ServicePassword { get; set; }
 
         /// <summary>
         /// A newly installed service starts automatically unless another start mode is given.
         /// </summary>
-        [gljxh("startup")]
+        [Option("startup")]
         public ServiceStartMode StartMode { get; set; } = ServiceStartMode.Automatic;
 
         protected SvcInstallCliOptionsBase()
@@ -43,7 +45,7 @@ namespace Rebex.TlsProxy.Cli
         }
     }
 
-    [fwklg("uninstall", Index = 1)]
+    [Verb("uninstall", Index = 1)]
     [SupportedOSPlatform("windows")]
     public abstract class SvcUninstallCliOptionsBase : SvcCliOptionsBase
     {
@@ -58,20 +60,20 @@ namespace Rebex.TlsProxy.Cli
         /// <summary>
         /// Each start/stop verb forwards to one action on the handler.
         /// </summary>
-        public abstract void Run(uouqs handler);
+        public abstract void Run(WindowsServiceInstaller handler);
 
         protected SvcStartStopCliOptionsBase()
         {
         }
     }
 
-    [fwklg("restart", Index = 1)]
+    [Verb("restart", Index = 1)]
     [SupportedOSPlatform("windows")]
     public abstract class SvcRestartCliOptionsBase : SvcStartStopCliOptionsBase
     {
-        public override void Run(uouqs handler)
+        public override void Run(WindowsServiceInstaller handler)
         {
-            handler.hyurw();
+            handler.Restart();
         }
 
         protected SvcRestartCliOptionsBase()
@@ -79,13 +81,13 @@ namespace Rebex.TlsProxy.Cli
         }
     }
 
-    [fwklg("start", Index = 1)]
+    [Verb("start", Index = 1)]
     [SupportedOSPlatform("windows")]
     public abstract class SvcStartCliOptionsBase : SvcStartStopCliOptionsBase
     {
-        public override void Run(uouqs handler)
+        public override void Run(WindowsServiceInstaller handler)
         {
-            handler.ilbcr();
+            handler.Start();
         }
 
         protected SvcStartCliOptionsBase()
@@ -93,13 +95,13 @@ namespace Rebex.TlsProxy.Cli
         }
     }
 
-    [fwklg("stop", Index = 1)]
+    [Verb("stop", Index = 1)]
     [SupportedOSPlatform("windows")]
     public abstract class SvcStopCliOptionsBase : SvcStartStopCliOptionsBase
     {
-        public override void Run(uouqs handler)
+        public override void Run(WindowsServiceInstaller handler)
         {
-            handler.bjvvl();
+            handler.Stop();
         }
 
         protected SvcStopCliOptionsBase()
@@ -107,7 +109,7 @@ namespace Rebex.TlsProxy.Cli
         }
     }
 
-    [fwklg("tunnel")]
+    [Verb("tunnel")]
     public abstract class TunnelCliOptionsBase : VerbOptionsBase
     {
         public const string DHKeySizeName = "dh-key-size";

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using Rebex.CmdParse;
 using Rebex.TlsProxy.Util;
 using Serilog;
 using Serilog.Events;

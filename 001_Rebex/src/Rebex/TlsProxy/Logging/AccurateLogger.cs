@@ -20,7 +20,7 @@ namespace Rebex.TlsProxy.Logging
 			impLogger = Log.ForContext(LoggingHelper.ImportantProperty, null, false);
 		}
 
-		public override void Inner_Log(Level level, Type type, int instanceId, string instanceText, string message)
+		public override void Inner_Log(LogLevel level, Type type, int instanceId, string instanceText, string message)
 		{
 			if (type == typeof(LoggingHelper.Tunnel))
 			{
@@ -33,31 +33,31 @@ namespace Rebex.TlsProxy.Logging
 			{
 				// None and Max are bounds of the level range, not real levels, so they are
 				// dropped.
-				case Level.None:
+				case LogLevel.None:
 					return;
-				case Level.Trace:
-				case Level.Verbose:
+				case LogLevel.Trace:
+				case LogLevel.Verbose:
 					Log.Verbose(message);
 					return;
-				case Level.Debug:
+				case LogLevel.Debug:
 					Log.Debug(message);
 					return;
-				case Level.Info:
+				case LogLevel.Info:
 					Log.Information(message);
 					return;
-				case Level.Important:
+				case LogLevel.Notice:
 					impLogger.Information(message);
 					return;
-				case Level.Warning:
+				case LogLevel.Warning:
 					Log.Warning(message);
 					return;
-				case Level.Error:
+				case LogLevel.Error:
 					Log.Error(message);
 					return;
-				case Level.Fatal:
+				case LogLevel.Fatal:
 					Log.Fatal(message);
 					return;
-				case Level.Max:
+				case LogLevel.Max:
 					return;
 				default:
 					Log.Information(message);

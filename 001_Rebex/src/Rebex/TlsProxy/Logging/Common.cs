@@ -16,12 +16,13 @@ using Serilog;
 using Serilog.Core;
 using Serilog.Events;
 
-using DasMulli.Win32.ServiceUtils;
 using Rebex.TlsProxy.Util.Serialization;
 using FluentValidation;
 using Rebex.TlsProxy.Util;
 using Rebex.TlsProxy.Licensing;
 using cwyxj;
+using tzguv;
+using Rebex.TlsProxy.Configuration.Model;
 
 using Json = Newtonsoft.Json;
 using YamlDotNet.Serialization.NodeDeserializers;
@@ -110,7 +111,7 @@ namespace Rebex.TlsProxy.Config
         /// </summary>
         public static TlsProxyConfiguration Load(string path = null, bool validate = true)
         {
-            path = path ?? abvzd.avtle;
+            path = path ?? ProgramSettings.ConfigFilePath;
             
             // The file can still vanish between the existence check and the read, so
             // FileNotFoundException is caught below with the same default result.
@@ -142,7 +143,7 @@ namespace Rebex.TlsProxy.Config
         /// </summary>
         public static TlsProxyConfiguration Parse(string yaml, bool validate = true)
         {
-            return zbdut.fnznm<TlsProxyConfiguration>(
+            return TlsProxyConfigurationSerialization.LoadFromYaml<TlsProxyConfiguration>(
                 yaml,
                 () => new TlsProxyConfigurationNodeOverride(),
                 validate ? new TlsProxyConfigurationValidator() : null,
@@ -152,7 +153,7 @@ namespace Rebex.TlsProxy.Config
 
         public static string Serialize(TlsProxyConfiguration configuration)
         {
-            return zbdut.llgsp(configuration);
+            return TlsProxyConfigurationSerialization.SaveToYaml(configuration);
         }
 
         /// <summary>
@@ -162,6 +163,7 @@ namespace Rebex.TlsProxy.Config
         public static void Save(string path, TlsProxyConfiguration configuration)
         {
             string text = Serialize(configuration);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             File.WriteAllText(path, text);
         }
     }
@@ -206,7 +208,7 @@ namespace Rebex.TlsProxy.Config
             /// <summary>
             /// The default idle timeout is 120. The validator accepts only 0 to 2147483.
             /// </summary>
-            public uhmuq IdleTimeout { get; set; } = (uhmuq)120;
+            public IntWrapper IdleTimeout { get; set; } = (IntWrapper)120;
 
             #region Outbound tunnel
             public Endpoint In { get; set; } = new Endpoint();
@@ -226,7 +228,7 @@ namespace Rebex.TlsProxy.Config
 
             [JsonProperty("httpXSslCert")]
             [YamlMember(Alias = "httpXSslCert")]
-            public yliqb? Http_X_Ssl_Cert { get; set; }
+            public ValueEncoding? Http_X_Ssl_Cert { get; set; }
             #endregion
 
             public Endpoint Out { get; set; } = new Endpoint();
@@ -247,7 +249,7 @@ namespace Rebex.TlsProxy.Config
             public int? NegotiateTimeout { get; set; }
             public bool? WaitForNegotiate { get; set; }
 
-            public vzbpe? ValidationOptions { get; set; }
+            public CertificateCheck? ValidationOptions { get; set; }
             public bool? LogClientHelloInDebug { get; set; }
         }
         
@@ -276,22 +278,22 @@ namespace Rebex.TlsProxy.Config
 
             [JsonProperty("tlsVersions")]
             [YamlMember(Alias = "tlsVersions")]
-            public mlxce? TlsVersionsValue { get; set; }
+            public TlsVersions? TlsVersionsValue { get; set; }
             
             [JsonIgnore]
             [YamlIgnore]
-            public mlxce TlsVersions {
-                get { return this.TlsVersionsValue ?? mlxce.Default; }
+            public TlsVersions TlsVersions {
+                get { return this.TlsVersionsValue ?? TlsVersions.Default; }
             }
 
             [JsonProperty("tlsCipherSuites")]
             [YamlMember(Alias = "tlsCipherSuites")]
-            public ylvxj TlsCipherSuitesValue { get; set; }
+            public CipherSuiteSetting TlsCipherSuitesValue { get; set; }
 
             [JsonIgnore]
             [YamlIgnore]
             public TlsCipherSuite TlsCipherSuites {
-                get { return TlsCipherSuitesValue?.cslcj ?? DefaultTlsCipherSuites; }
+                get { return TlsCipherSuitesValue?.CipherSuite ?? DefaultTlsCipherSuites; }
             }
            
             /// <summary>
@@ -305,8 +307,8 @@ namespace Rebex.TlsProxy.Config
     [Obfuscation(Exclude = true, Feature = "applyToPrivate;applyToChildren")]
     public class IPFilterSection
     {
-        public bpszn[] Allow { get; set; } = new bpszn[0];
-        public bpszn[] Deny { get; set; } = new bpszn[0];
+        public IPAddressRange[] Allow { get; set; } = new IPAddressRange[0];
+        public IPAddressRange[] Deny { get; set; } = new IPAddressRange[0];
     }
 
     [Obfuscation(Exclude = true, Feature = "applyToPrivate;applyToChildren")]
@@ -324,8 +326,8 @@ namespace Rebex.TlsProxy.Config
             public string Location {
                 get {
                     // Blank or whitespace-only values become null, meaning no location is set.
-                    // Other values go through abvzd.trzge before use.
-                    return string.IsNullOrWhiteSpace(this.LocationValue) ? null : abvzd.trzge(this.LocationValue);
+                    // Other values go through ProgramSettings.ResolveFromBaseDirectory before use.
+                    return string.IsNullOrWhiteSpace(this.LocationValue) ? null : ProgramSettings.ResolveFromBaseDirectory(this.LocationValue);
                 }
             }
 
@@ -350,6 +352,6 @@ namespace Rebex.TlsProxy.Config
         public int? GarbageCollectionTimeout { get; set; }
         public IPEndPoint ServiceMemoryEndPoint { get; set; }
         public LogEventLevel? ServiceMemoryTunnelsLogLevel { get; set; }
-        public vzbpe? ValidationOptions { get; set; }
+        public CertificateCheck? ValidationOptions { get; set; }
     }
 }

@@ -20,13 +20,13 @@ namespace Rebex.TlsProxy.Logging
 	{
 		public const string ImportantProperty = "LogImportantProperty";
 
-		public const Level None = Level.None;
+		public const LogLevel None = LogLevel.None;
 
-		public const Level Important = Level.Important;
+		public const LogLevel Important = LogLevel.Notice;
 
-		public const Level Warning = Level.Warning;
+		public const LogLevel Warning = LogLevel.Warning;
 
-		public const Level Fatal = Level.Fatal;
+		public const LogLevel Fatal = LogLevel.Fatal;
 
 		private const string DefaultConsoleOutputTemplate = "{Timestamp:HH:mm:ss} {Level:u3} {Message}{NewLine}{Exception}";
 		private const string DefaultRollingFileOutputTemplate = "{Timestamp:yyyy-MM-dd HH:mm:ss.fff} [{Level:u3}] {Message}{NewLine}{Exception}";
@@ -56,22 +56,22 @@ namespace Rebex.TlsProxy.Logging
 		/// Warning maps to Important, not Warning, matching the filter's use of Warning as the
 		/// important level.
 		/// </summary>
-		public static Level ToImp(LogEventLevel level)
+		public static LogLevel ToImp(LogEventLevel level)
 		{
 			switch (level)
 			{
 				case LogEventLevel.Verbose:
-					return Level.Verbose;
+					return LogLevel.Verbose;
 				case LogEventLevel.Debug:
-					return Level.Debug;
+					return LogLevel.Debug;
 				case LogEventLevel.Information:
-					return Level.Info;
+					return LogLevel.Info;
 				case LogEventLevel.Warning:
-					return Level.Important;
+					return LogLevel.Notice;
 				case LogEventLevel.Error:
-					return Level.Error;
+					return LogLevel.Error;
 				case LogEventLevel.Fatal:
-					return Level.Fatal;
+					return LogLevel.Fatal;
 				default:
 					// Values outside the six Serilog levels are rejected rather than mapped.
 					throw new ArgumentOutOfRangeException("level");

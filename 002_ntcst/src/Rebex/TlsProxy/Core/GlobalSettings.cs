@@ -1,4 +1,6 @@
 using Rebex.TlsProxy.Config;
+using Rebex.TlsProxy.Configuration.Model;
+using Rebex.TlsProxy.Logging;
 
 namespace Rebex.TlsProxy.Core
 {
@@ -10,7 +12,14 @@ namespace Rebex.TlsProxy.Core
         {
             // A missing globals section falls back to defaults instead of leaving null.
             section = configuration.Globals ?? new GlobalSection();
+            MemoryAuditLog = section.ServiceMemoryEndPoint != null ? new MemoryAuditLog() : null;
         }
+
+        /// <summary>
+        /// The log text a connection to the Service-Memory listener receives; null when that listener is
+        /// not configured.
+        /// </summary>
+        public MemoryAuditLog MemoryAuditLog { get; private set; }
 
         /// <summary>
         /// Minutes are converted to seconds; unset gives 0, which disables the reloader.
@@ -23,10 +32,10 @@ namespace Rebex.TlsProxy.Core
         /// Unset maps to int.MaxValue, a level above any real one, so memory-tunnel messages are
         /// not logged.
         /// </summary>
-        public LogLevel MemoryTunnelsLogLevel => section.ServiceMemoryTunnelsLogLevel.HasValue ? LogLevelMapper.Map(section.ServiceMemoryTunnelsLogLevel.Value) : (LogLevel)int.MaxValue;
+        public LogLevel MemoryTunnelsLogLevel => section.ServiceMemoryTunnelsLogLevel.HasValue ? LoggingHelper.ToImp(section.ServiceMemoryTunnelsLogLevel.Value) : (LogLevel)int.MaxValue;
 
         public int GarbageCollectionTimeout => section.GarbageCollectionTimeout.GetValueOrDefault();
 
-        public CertificateValidationOptions? ValidationOptions => section.ValidationOptions;
+        public CertificateCheck? ValidationOptions => section.ValidationOptions;
     }
 }

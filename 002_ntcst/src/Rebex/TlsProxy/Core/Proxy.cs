@@ -1,5 +1,6 @@
 using Rebex.Security.Cryptography;
 using Rebex.TlsProxy.Config;
+using ntcst;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,7 +16,7 @@ namespace Rebex.TlsProxy.Core
     /// TLS Proxy implementation.
     /// </summary>
     /// <remarks>
-    /// Creates a <see cref="Socket"/> and <see cref="Tunnel"/> for each proxy tunnel definition (see <see cref="TunnelConfiguration"/>).
+    /// Creates a <see cref="Socket"/> and <see cref="Tunnel"/> for each proxy tunnel definition (see <see cref="TunnelGroup"/>).
     /// </remarks>
     public sealed class Proxy : IDisposable, IProxyTunnelRegistry
     {
@@ -35,7 +36,7 @@ namespace Rebex.TlsProxy.Core
         /// </summary>
         private readonly object syncRoot;
         private readonly IProxySettings settings;
-        private readonly IEnumerable<TunnelConfiguration> tunnelConfigurations;
+        private readonly IEnumerable<TunnelGroup> tunnelConfigurations;
         private readonly Dictionary<int, Socket> listeningSockets;
         private readonly Dictionary<int, Tunnel> tunnels;
         private readonly IIPFilter ipFilter;
@@ -79,7 +80,7 @@ namespace Rebex.TlsProxy.Core
         /// <param name="log">Log.</param>
         /// <param name="accessLog">Access log</param>
         /// <param name="bindings">Tunnel configurations.</param>
-        public Proxy(IProxySettings settings, IIPFilter ipFilter, ILog log, IAccessLog accessLog, IEnumerable<TunnelConfiguration> bindings)
+        public Proxy(IProxySettings settings, IIPFilter ipFilter, ILog log, IAccessLog accessLog, IEnumerable<TunnelGroup> bindings)
         {
             this.settings = settings ?? throw new ArgumentNullException(nameof(settings));
             this.ipFilter = ipFilter ?? throw new ArgumentNullException(nameof(ipFilter));
@@ -118,7 +119,7 @@ namespace Rebex.TlsProxy.Core
                 AsymmetricKeyAlgorithm.Register(MLDsa.Create);
             }
 
-            ProxyCancellationToken cancellationToken;
+            NestedCancellationToken cancellationToken;
 
             lock (syncRoot)
             {
@@ -138,7 +139,7 @@ namespace Rebex.TlsProxy.Core
 
             // Created outside the lock; a concurrent Stop can cancel the token before any tunnel
             // starts, and StartNewTunnel then skips every binding.
-            cancellationToken = new ProxyCancellationToken(cancellationTokenSource.Token);
+            cancellationToken = new NestedCancellationToken(cancellationTokenSource.Token);
 
             foreach (var tunnel in tunnelConfigurations)
             {
@@ -232,7 +233,7 @@ namespace Rebex.TlsProxy.Core
             }
             catch (Exception ex)
             {
-                Log(LogLevel.Error, "An error occurred while stopping proxy: {0}", ex.ToCodeString());
+                Log(LogLevel.Error, "An error occurred while stopping proxy: {0}", ex.GetMessage());
             }
             finally
             {
@@ -302,10 +303,10 @@ namespace Rebex.TlsProxy.Core
             }
         }
 
-        private void StartNewTunnel(TunnelConfiguration configuration, ProxyCancellationToken cancellationToken)
+        private void StartNewTunnel(TunnelGroup configuration, NestedCancellationToken cancellationToken)
         {
             // Ignored definitions get no socket and no entry in listeningSockets.
-            if (configuration.IsIgnored)
+            if (configuration.InconsistentDefinitions)
             {
                 Log(LogLevel.Warning, configuration, "Ignoring tunnel definition due to misconfiguration.");
                 return;
@@ -316,18 +317,18 @@ namespace Rebex.TlsProxy.Core
             lock (listeningSockets)
             {
                 // avoid starting a new socket if cancelation has been requested
-                if (cancellationToken.IsCancellationRequested)
+                if (cancellationToken.IsCanceled)
                 {
                     return;
                 }
 
-                if (!configuration.IsInitialized)
+                if (!configuration.Activated)
                 {
                     // load certificates if not loaded yet
-                    configuration.InitializeCertificates();
+                    configuration.Activate();
                 }
 
-                socket = new Socket(configuration.LocalIPEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                socket = new Socket(configuration.Address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 // Add throws on a duplicate Id, and that exception is not caught inside
                 // StartNewTunnel.
                 listeningSockets.Add(configuration.Id, socket);
@@ -335,21 +336,21 @@ namespace Rebex.TlsProxy.Core
 
             try
             {
-                socket.Bind(configuration.LocalIPEndPoint);
+                socket.Bind(configuration.Address);
 
-                accessLog.NewListener(0, configuration.LocalIPEndPoint.Address, "Listening", configuration.Name);
+                accessLog.NewListener(0, configuration.Address.Address, "Listening", configuration.MemberLogString);
 
-                Log(LogLevel.Info, configuration, $"Listening at {configuration.LocalIPEndPoint} (forwarding to {configuration.Forward}) ...");
+                Log(LogLevel.Info, configuration, $"Listening at {configuration.Address} (forwarding to {configuration.TargetsString}) ...");
 
-                if (!string.IsNullOrEmpty(configuration.DomainsEx))
+                if (!string.IsNullOrEmpty(configuration.ServerNames))
                 {
-                    Log(LogLevel.Info, configuration, "Accepting server names: " + configuration.DomainsEx + ".");
+                    Log(LogLevel.Info, configuration, "Accepting server names: " + configuration.ServerNames + ".");
                 }
 
                 foreach (var d in configuration)
                 {
-                    if (d.ServerEndPoint.IsClientFacing() && d.ServerCertificate is not null) Log(LogLevel.Info, configuration, "Using certificate " + d.ServerCertificate.ToSubject() + ".");
-                    if (d.ClientEndPoint.IsClientFacing() && d.ClientCertificate is not null) Log(LogLevel.Info, configuration, "Using client certificate " + d.ClientCertificate.ToSubject() + ".");
+                    if (d.InProtocol.IsEncrypted() && d.ServerCertificate is not null) Log(LogLevel.Info, configuration, "Using certificate " + d.ServerCertificate.gxkyf.LeafCertificate.GetSubjectName() + ".");
+                    if (d.OutProtocol.IsEncrypted() && d.ClientCertificate is not null) Log(LogLevel.Info, configuration, "Using client certificate " + d.ClientCertificate.gxkyf.LeafCertificate.GetSubjectName() + ".");
                 }
 
                 // start listening and process incoming connections
@@ -360,9 +361,9 @@ namespace Rebex.TlsProxy.Core
             }
             catch (Exception ex)
             {
-                if (!cancellationToken.IsCancellationRequested)
+                if (!cancellationToken.IsCanceled)
                 {
-                    Log(LogLevel.Error, configuration, $"Cannot start listener at {configuration.LocalIPEndPoint} due to {ex}");
+                    Log(LogLevel.Error, configuration, $"Cannot start listener at {configuration.Address} due to {ex}");
                 }
 
                 // remove from listeningSockets, but only if cancellation request was not invoked to avoid InvalidOperationException in Stop() function
@@ -370,7 +371,7 @@ namespace Rebex.TlsProxy.Core
                 {
                     // After cancellation StopAsync owns the dictionary and closes every socket in
                     // it, including this one.
-                    if (cancellationToken.IsCancellationRequested) return;
+                    if (cancellationToken.IsCanceled) return;
                     listeningSockets.Remove(configuration.Id);
                 }
 
@@ -385,7 +386,7 @@ namespace Rebex.TlsProxy.Core
             }
         }
 
-        private AsyncCallback AcceptConnectionCallbackFactory(Socket listener, TunnelConfiguration configuration, ProxyCancellationToken cancellationToken)
+        private AsyncCallback AcceptConnectionCallbackFactory(Socket listener, TunnelGroup configuration, NestedCancellationToken cancellationToken)
         {
             // Declared before assignment so the delegate can pass itself to BeginAccept and keep
             // the accept loop going.
@@ -401,7 +402,7 @@ namespace Rebex.TlsProxy.Core
                 }
                 catch (Exception ex)
                 {
-                    if (!cancellationToken.IsCancellationRequested)
+                    if (!cancellationToken.IsCanceled)
                     {
                         Log(LogLevel.Error, configuration, $"Cannot accept connection due to {ex}");
                     }
@@ -412,7 +413,7 @@ namespace Rebex.TlsProxy.Core
                 {
                     // Runs after failures as well, so one failed accept does not end the loop; it
                     // stops only on cancellation.
-                    if (!cancellationToken.IsCancellationRequested)
+                    if (!cancellationToken.IsCanceled)
                     {
                         listener.BeginAccept(callback, null);
                     }
@@ -426,14 +427,14 @@ namespace Rebex.TlsProxy.Core
             return callback;
         }
 
-        private Action<Task> ContinuationFactory(TunnelConfiguration configuration)
+        private Action<Task> ContinuationFactory(TunnelGroup configuration)
         {
             return delegate (Task task) {
-                if (task.IsFaulted) Log(LogLevel.Error, configuration, "Start tunnel failed with {0}", task.Exception.ToCodeString());
+                if (task.IsFaulted) Log(LogLevel.Error, configuration, "Start tunnel failed with {0}", task.Exception.GetMessage());
             };
         }
 
-        async Task NewConnectionAsync(Socket serverSocket, TunnelConfiguration configuration, ProxyCancellationToken cancellationToken)
+        async Task NewConnectionAsync(Socket serverSocket, TunnelGroup configuration, NestedCancellationToken cancellationToken)
         {
             Tunnel tunnel = null;
             bool started = false;
@@ -448,7 +449,7 @@ namespace Rebex.TlsProxy.Core
                 // blocked by Allow/Deny - ie. by DenyFrom/AllowFrom directives
                 if (!ipFilter.IsAllowed(clientIpEndPoint?.Address))
                 {
-                    accessLog.Request(0, clientIpEndPoint?.Address, "Blocked", configuration.Name);
+                    accessLog.Request(0, clientIpEndPoint?.Address, "Blocked", configuration.MemberLogString);
                     Log(LogLevel.Warning, configuration, "Connection from {0} on {1} blocked by IP filtering rules.", serverSocket.RemoteEndPoint, serverSocket.LocalEndPoint);
                     return;
                 }
@@ -457,7 +458,7 @@ namespace Rebex.TlsProxy.Core
 
                 tunnel = new Tunnel(settings, tunnelSettings, serverSocket, configuration, log, accessLog, TunnelDisposing, cancellationToken);
 
-                accessLog.NewConnection(tunnel.Id, clientIpEndPoint?.Address, "Accepted", configuration.Name);
+                accessLog.NewConnection(tunnel.Id, clientIpEndPoint?.Address, "Accepted", configuration.MemberLogString);
 
                 tunnel.Log(LogLevel.Info, "Connection from {0} accepted on {1}.", serverSocket.RemoteEndPoint, serverSocket.LocalEndPoint);
 
@@ -472,10 +473,10 @@ namespace Rebex.TlsProxy.Core
             }
             catch (Exception ex)
             {
-                if (!cancellationToken.IsCancellationRequested)
+                if (!cancellationToken.IsCanceled)
                 {
                     if (tunnel != null) tunnel.LogError(ex, "Cannot start tunnel due to");
-                    else Log(LogLevel.Error, configuration, $"Cannot start tunnel due to {ex.ToCodeString()}");
+                    else Log(LogLevel.Error, configuration, $"Cannot start tunnel due to {ex.GetMessage()}");
                 }
             }
             // do cleanup of unmanaged resources early when the tunnel has not been started; before GC runs finalizer
@@ -497,15 +498,15 @@ namespace Rebex.TlsProxy.Core
             }
         }
 
-        private bool AddTunnel(Tunnel tunnel, ProxyCancellationToken cancellationToken)
+        private bool AddTunnel(Tunnel tunnel, NestedCancellationToken cancellationToken)
         {
             // The unlocked check skips the lock on the common path; the second check under the
             // lock decides.
-            if (!cancellationToken.IsCancellationRequested)
+            if (!cancellationToken.IsCanceled)
             {
                 lock (syncRoot)
                 {
-                    if (!cancellationToken.IsCancellationRequested)
+                    if (!cancellationToken.IsCanceled)
                     {
                         tunnels.Add(tunnel.Id, tunnel);
                         // Called while syncRoot is held, so a handler that calls back into locked
@@ -519,15 +520,15 @@ namespace Rebex.TlsProxy.Core
             return false;
         }
 
-        private void TunnelDisposing(int id, ProxyCancellationToken cancellationToken)
+        private void TunnelDisposing(int id, NestedCancellationToken cancellationToken)
         {
             // After cancellation StopAsync enumerates and clears the dictionary, so removals are
             // skipped there.
-            if (!cancellationToken.IsCancellationRequested)
+            if (!cancellationToken.IsCanceled)
             {
                 lock (syncRoot)
                 {
-                    if (!cancellationToken.IsCancellationRequested)
+                    if (!cancellationToken.IsCanceled)
                     {
                         tunnels.Remove(id);
                     }
@@ -575,27 +576,27 @@ namespace Rebex.TlsProxy.Core
 
         #region Logging
 
-        void Log(LogLevel level, TunnelConfiguration forwarding, string message, params object[] args)
+        void Log(LogLevel level, TunnelGroup forwarding, string message, params object[] args)
         {
             if (log != null && level >= log.Level)
             {
-                Log(log, level, "Tunnel[" + forwarding.Name + "]: " + string.Format(message, args));
+                Log(log, level, "Tunnel[" + forwarding.MemberLogString + "]: " + string.Format(message, args));
             }
         }
 
-        void Log(LogLevel level, TunnelConfiguration forwarding, string message, object arg0)
+        void Log(LogLevel level, TunnelGroup forwarding, string message, object arg0)
         {
             if (log != null && level >= log.Level)
             {
-                Log(log, level, "Tunnel[" + forwarding.Name + "]: " + string.Format(message, arg0));
+                Log(log, level, "Tunnel[" + forwarding.MemberLogString + "]: " + string.Format(message, arg0));
             }
         }
 
-        void Log(LogLevel level, TunnelConfiguration forwarding, string message)
+        void Log(LogLevel level, TunnelGroup forwarding, string message)
         {
             if (log != null && level >= log.Level)
             {
-                Log(log, level, "Tunnel[" + forwarding.Name + "]: " + message);
+                Log(log, level, "Tunnel[" + forwarding.MemberLogString + "]: " + message);
             }
         }
 
@@ -633,7 +634,7 @@ namespace Rebex.TlsProxy.Core
 
         void ReloaderError(Exception exception)
         {
-            Log(LogLevel.Error, "An error occurred while reloading certificates: {0}", exception.ToMessageString());
+            Log(LogLevel.Error, "An error occurred while reloading certificates: {0}", exception.GetMessage());
         }
 
         #endregion

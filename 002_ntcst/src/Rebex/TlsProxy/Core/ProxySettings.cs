@@ -4,6 +4,11 @@ namespace Rebex.TlsProxy.Core
     {
         public GlobalSettings Global { get; } = new GlobalSettings();
 
+        /// <summary>
+        /// Makes the run fail when no listener could be started.
+        /// </summary>
+        public bool rdeuq { get; set; }
+
         public ITunnelSettings TunnelSettingsFactory(IProxyTunnelRegistry parent)
         {
             // Called once for each accepted connection, so every tunnel gets its own settings

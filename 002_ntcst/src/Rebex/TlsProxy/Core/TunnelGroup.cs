@@ -8,6 +8,8 @@ using System.Threading;
 
 using Rebex.Net;
 using Rebex.TlsProxy;
+using Rebex.TlsProxy.Configuration.Model;
+using tzguv;
 
 
 namespace Rebex.TlsProxy.Core
@@ -35,7 +37,7 @@ namespace Rebex.TlsProxy.Core
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)]
 		private readonly IPEndPoint address;
 
-		private readonly TunnelDefNameTable nameTable;
+		private readonly OptionNameFormatter nameTable;
 
 		// Map from server name to the registered definition. Single entry under
 		// the empty key indicates a server-name-agnostic tunnel.
@@ -60,7 +62,7 @@ namespace Rebex.TlsProxy.Core
 		private bool activated;
 
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)]
-		private TlsVersionSet tlsVersions;
+		private TlsVersions tlsVersions;
 
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)]
 		private Rebex.Net.TlsCipherSuite cipherSuite;
@@ -121,12 +123,6 @@ namespace Rebex.TlsProxy.Core
 			private set { this.hasServerNames = value; }
 		}
 
-		// Settings of the selected definition, or null when none was selected.
-		public TunnelSettings SelectedSettings
-		{
-			get { return selectedDefinition == null ? null : selectedDefinition.Settings; }
-		}
-
 		// True when registration surfaced any incompatible sibling definitions.
 		public bool InconsistentDefinitions
 		{
@@ -144,11 +140,11 @@ namespace Rebex.TlsProxy.Core
 		// Inbound protocol of the first member.
 		public Rebex.TlsProxy.Protocol Protocol
 		{
-			get { return First.Protocol; }
+			get { return First.InProtocol; }
 		}
 
 		// Pooled inbound TLS versions.
-		public TlsVersionSet TlsVersions
+		public TlsVersions TlsVersions
 		{
 			get { return this.tlsVersions; }
 			private set { this.tlsVersions = value; }
@@ -223,7 +219,7 @@ namespace Rebex.TlsProxy.Core
 			get { return MaxServerNames; }
 		}
 
-		public TunnelGroup(IPEndPoint endPoint, TunnelDefNameTable nameTable)
+		public TunnelGroup(IPEndPoint endPoint, OptionNameFormatter nameTable)
 		{
 			// Interlocked makes ids unique across groups created concurrently. The counter starts
 			// at 0, so the first id is 1.
@@ -258,10 +254,8 @@ namespace Rebex.TlsProxy.Core
 
 			if (this.Count == 0) throw new InvalidOperationException("Group is empty.");
 
-			// A bitwise OR of every member's protocol equals the first member's only when no
-			// member adds a flag the first lacks. Members whose protocols are subsets of the
-			// first's still pass this check.
-			if (this.definitions.Aggregate((Rebex.TlsProxy.Protocol)0, (seed, item) => seed | item.Protocol) != First.Protocol)
+			// Every member must use the first member's protocol.
+			if (this.definitions.Exists(item => item.InProtocol != First.InProtocol))
 			{
 				throw new InvalidOperationException("Inconsistent group (protocol).");
 			}
@@ -285,7 +279,7 @@ namespace Rebex.TlsProxy.Core
 
 			if (this.Count == 1)
 			{
-				this.MemberLogString = this.First.LogString;
+				this.MemberLogString = this.First.FullName;
 			}
 			else if (this.InconsistentDefinitions)
 			{
@@ -293,7 +287,7 @@ namespace Rebex.TlsProxy.Core
 			}
 			else
 			{
-				this.Merge<string>(item => item.SharedLogString, (val1, val2) => val1 == val2, delegate (string value)
+				this.Merge<string>(item => item.ShortName, (val1, val2) => val1 == val2, delegate (string value)
 				{
 					this.MemberLogString = value;
 				}, delegate
@@ -309,7 +303,7 @@ namespace Rebex.TlsProxy.Core
 				this.MemberLogString = this.Address.ToString();
 			}
 
-			this.Merge<TlsVersionSet>(item => item.TlsVersions, (val1, val2) => val1 == val2, delegate (TlsVersionSet value)
+			this.Merge<TlsVersions>(item => item.InTlsVersions, (val1, val2) => val1 == val2, delegate (TlsVersions value)
 			{
 				this.TlsVersions = value;
 			}, delegate
@@ -317,7 +311,7 @@ namespace Rebex.TlsProxy.Core
 				throw new InvalidOperationException("Inconsistent group (TLS versions).");
 			});
 
-			this.Merge<Rebex.Net.TlsCipherSuite>(item => item.CipherSuite, (val1, val2) => val1 == val2, delegate (Rebex.Net.TlsCipherSuite value)
+			this.Merge<Rebex.Net.TlsCipherSuite>(item => item.InTlsCipherSuites, (val1, val2) => val1 == val2, delegate (Rebex.Net.TlsCipherSuite value)
 			{
 				this.CipherSuite = value;
 			}, delegate
@@ -325,12 +319,12 @@ namespace Rebex.TlsProxy.Core
 				throw new InvalidOperationException("Inconsistent group (TLS cipher suites).");
 			});
 
-			this.ProtocolString = ProtocolHelper.Format(this.Protocol, this.TlsVersions);
+			this.ProtocolString = ProtocolExtensions.Describe(this.Protocol, this.TlsVersions);
 
 			Rebex.TlsProxy.Protocol? clientProtocol = default(Rebex.TlsProxy.Protocol?);
-			TlsVersionSet? clientVersions = default(TlsVersionSet?);
+			TlsVersions? clientVersions = default(TlsVersions?);
 
-			this.Merge<Rebex.TlsProxy.Protocol>(item => item.ClientProtocol, (val1, val2) => val1 == val2, delegate (Rebex.TlsProxy.Protocol value)
+			this.Merge<Rebex.TlsProxy.Protocol>(item => item.OutProtocol, (val1, val2) => val1 == val2, delegate (Rebex.TlsProxy.Protocol value)
 			{
 				clientProtocol = value;
 			}, delegate
@@ -338,7 +332,7 @@ namespace Rebex.TlsProxy.Core
 				clientProtocol = null;
 			});
 
-			this.Merge<TlsVersionSet>(item => item.ClientTlsVersions, (val1, val2) => val1 == val2, delegate (TlsVersionSet value)
+			this.Merge<TlsVersions>(item => item.OutTlsVersions, (val1, val2) => val1 == val2, delegate (TlsVersions value)
 			{
 				clientVersions = value;
 			}, delegate
@@ -348,11 +342,11 @@ namespace Rebex.TlsProxy.Core
 
 			// "?" is shown when either the outbound protocol or the versions differ between
 			// members.
-			this.ClientProtocolString = (clientProtocol != null && clientVersions != null) ? ProtocolHelper.Format(clientProtocol.Value, clientVersions.Value) : "?";
+			this.ClientProtocolString = (clientProtocol != null && clientVersions != null) ? ProtocolExtensions.Describe(clientProtocol.Value, clientVersions.Value) : "?";
 
 			// The comparison casts to object, so two separately built endpoints with equal address
 			// and port still count as different targets and yield the placeholder text.
-			this.Merge<EndPoint>(item => item.TargetEndPoint, (val1, val2) => (object)val1 == val2, delegate (EndPoint value)
+			this.Merge<EndPoint>(item => item.OutEndPoint, (val1, val2) => (object)val1 == val2, delegate (EndPoint value)
 			{
 				this.TargetsString = value.ToString();
 			}, delegate
@@ -360,7 +354,7 @@ namespace Rebex.TlsProxy.Core
 				this.TargetsString = "targets selected by server name";
 			});
 
-			this.Merge<int?>(item => item.DHParamsSize, (val1, val2) => val1 == val2, delegate (int? value)
+			this.Merge<int?>(item => item.DHKeySize, (val1, val2) => val1 == val2, delegate (int? value)
 			{
 				this.DHParamsSize = value;
 			}, delegate
@@ -368,21 +362,15 @@ namespace Rebex.TlsProxy.Core
 				throw new InvalidOperationException("Inconsistent group (DH key size).");
 			});
 
-			this.Merge<int>(item => item.Timeout, (val1, val2) => val1 == val2, delegate (int value)
+			this.Merge<int>(item => item.NegotiateTimeout, (val1, val2) => val1 == val2, delegate (int value)
 			{
 				this.Timeout = value;
 			}, delegate
 			{
 				// When members disagree, the timeout falls back to the default-selected member's
 				// value. If no member matches the empty key or "*", 45 is used.
-				this.Timeout = definition != null ? definition.Timeout : 45;
+				this.Timeout = definition != null ? definition.NegotiateTimeout : 45;
 			});
-
-			// ClientMode and IncludeTlsStatistics are true when at least one member sets them.
-			// They are not required to agree.
-			this.ClientMode = this.definitions.Aggregate(false, (seed, item) => seed || item.ClientMode);
-
-			this.IncludeTlsStatistics = this.definitions.Aggregate(false, (seed, item) => seed || item.IncludeTlsStatistics);
 
 			this.Activated = true;
 		}
@@ -431,39 +419,38 @@ namespace Rebex.TlsProxy.Core
 
 		// Validates that a candidate definition can be registered into the
 		// group and inserts it. Throws when activation has already run or when
-		// the address doesn't match the group's; warns on incompatible members.
+		// the address doesn't match the group's; rejects incompatible members.
 		public void Add(TunnelDef definition)
 		{
 			if (this.Activated) throw new InvalidOperationException("Cannot modify activated instance.");
 
 			// Definition must not be null: it is dereferenced here before any check.
-			if (!this.Address.Equals(definition.Address)) throw new InvalidOperationException("Binding endpoint mismatch.");
+			if (!this.Address.Equals(definition.InEndPoint)) throw new InvalidOperationException("Binding endpoint mismatch.");
 
-			bool requiresServerName = ProtocolHelper.RequiresServerName(definition.Protocol);
+			bool requiresServerName = ProtocolExtensions.RequiresMultiServerName(definition.InProtocol);
 
 			if (this.Count > 0)
 			{
-				// Sharing an address needs a protocol that carries a server name. This only warns
-				// and sets InconsistentDefinitions, and registration continues.
+				// Sharing an address needs a protocol that carries a server name. This sets
+				// InconsistentDefinitions and rejects the definition.
 				if (!requiresServerName)
 				{
 					this.InconsistentError($"Cannot activate tunnel definition {definition}. " +
-						$"Multiple tunnel definitions (using {nameTable.Lookup("ServerNames")}) " +
-						$"are allowed only for tunnels using {ProtocolHelper.ServerNameProtocolsToString(" or ")} for inbound protocol.");
+						$"Multiple tunnel definitions (using {nameTable.GetName("ServerNames")}) " +
+						$"are allowed only for tunnels using {ProtocolExtensions.GetMultiServerNameProtocols(" or ")} for inbound protocol");
 				}
-				// These checks only warn. Activate re-checks protocol, TLS versions and DH size,
-				// and throws on a mismatch there.
-				this.CheckConsistency(definition, definition.Protocol == First.Protocol,
+				// Activate re-checks protocol, TLS versions and DH size, and throws on a mismatch
+				// there.
+				this.CheckConsistency(definition, definition.InProtocol == First.InProtocol,
 					"inbound 'protocol'");
-				this.CheckConsistency(definition, definition.TlsVersions == First.TlsVersions,
+				this.CheckConsistency(definition, definition.InTlsVersions == First.InTlsVersions,
 					"inbound 'TLS versions'");
-				this.CheckConsistency(definition, definition.DHParamsSize == First.DHParamsSize,
+				this.CheckConsistency(definition, definition.DHKeySize == First.DHKeySize,
 					"'DH key size'");
 			}
 
 			// A definition without server names is stored under the empty key only while the group
-			// is empty. A later one is logged as inconsistent and is still appended to the list,
-			// but it is never reachable by name.
+			// is empty. A later one is rejected as inconsistent.
 			if (!requiresServerName || definition.ServerNames.Count == 0)
 			{
 				if (this.Count == 0)
@@ -474,7 +461,7 @@ namespace Rebex.TlsProxy.Core
 				{
 					this.InconsistentError($"Cannot activate tunnel definition {definition}, " +
 						$"because another definition using the same inbound address:port exists ({definitions[0]}). " +
-						$"To enable multiple definitions for shared inbound address:port, please specify {nameTable.Lookup("ServerNames")}");
+						$"To enable multiple definitions for shared inbound address:port, please specify {nameTable.GetName("ServerNames")}");
 				}
 			}
 			else
@@ -483,14 +470,12 @@ namespace Rebex.TlsProxy.Core
 				foreach (string serverName in definition.ServerNames)
 				{
 					TunnelDef existing;
-					// A duplicate name is only warned about. Dictionary.Add below then throws
-					// ArgumentException for the same key, so registration fails after the warning
-					// is logged.
+					// A duplicate name is rejected like the conflicts above.
 					if (this.definitionsByServerName.TryGetValue(serverName, out existing))
 					{
-						ProxyLog.Warning((string)(
+						this.InconsistentError((string)(
 							$"Cannot activate tunnel definition {definition}, " +
-							$"because another definition ({existing}) already specified the same {nameTable.Lookup("ServerNames")} = '{serverName}'"));
+							$"because another definition ({existing}) already specified the same {nameTable.GetName("ServerNames")} = '{serverName}'"));
 					}
 
 					// This warns once per declared name when an unnamed member already exists. The
@@ -498,10 +483,10 @@ namespace Rebex.TlsProxy.Core
 					// the unnamed one.
 					if (this.definitionsByServerName.TryGetValue(NoServerNameKey, out existing))
 					{
-						ProxyLog.Warning((string)(
+						Serilog.Log.Warning((string)(
 							$"Cannot activate tunnel definition {definition}, " +
 							$"because there is another definition ({existing}), which has disabled " +
-							$"'{nameTable.Lookup("ServerNames")}'"));
+							$"'{nameTable.GetName("ServerNames")}'"));
 					}
 
 					this.definitionsByServerName.Add(serverName, definition);
@@ -520,15 +505,15 @@ namespace Rebex.TlsProxy.Core
 
 			InconsistentError($"Cannot activate tunnel definition {definition}, " +
 				$"because another definition ({First}) already defined different {what}.\n" +
-				$"When using '{nameTable.Lookup("ServerNames")}' all tunnel definitions associated " +
-				$"with the same inbound address ({definition.Address}) have to define the same {what}");
+				$"When using '{nameTable.GetName("ServerNames")}' all tunnel definitions associated " +
+				$"with the same inbound address ({definition.InEndPoint}) have to define the same {what}");
 		}
 
-		// Marks the group as inconsistent and emits the warning.
+		// Marks the group as inconsistent and rejects the definition.
 		private void InconsistentError(string message)
 		{
 			InconsistentDefinitions = true;
-			ProxyLog.Warning(message);
+			nohxi.nhrpz(message);
 		}
 
 		// Resolves the definition to use for the supplied server name.

@@ -4,6 +4,7 @@ using System.Net;
 using System.Runtime.Versioning;
 using System.Security.Principal;
 using Castle.MicroKernel;
+using Rebex.TlsProxy.Core;
 using Serilog;
 using Serilog.Configuration;
 using Serilog.Core;
@@ -14,7 +15,7 @@ using Formatting = Newtonsoft.Json.Formatting;
 
 namespace Rebex.TlsProxy.Service.Logging;
 
-public class AccessLogger
+public class AccessLogger : IAccessLog
 {
     /// <summary>
     /// The message begins with ';', so the timestamp and fields form one semicolon-separated line.
@@ -87,6 +88,12 @@ public class AccessLogger
         {
         } //ignore logging errors
     }
+
+    public void NewListener(int id, IPAddress address, string message, string ruleName) => WriteInfo(id, address, message, ruleName);
+
+    public void NewConnection(int id, IPAddress address, string message, string ruleName) => WriteInfo(id, address, message, ruleName);
+
+    public void Request(int id, IPAddress address, string message, string ruleName) => WriteWarning(id, address, message, ruleName);
 
     private static string FormatRequestToLogContent(int port, IPAddress sourceIp, string message, string ruleName)
     {

@@ -5,8 +5,8 @@ using System.Runtime.Versioning;
 using System.ServiceProcess;
 using DasMulli.Win32.ServiceUtils;
 using Rebex.TlsProxy.Cli;
-using Rebex.TlsProxy.Service.Cli;
-using Rebex.TlsProxy.Service.IO;
+using Rebex.TlsProxy.Config;
+using tzguv;
 using Rebex.TlsProxy.Service.Security;
 using Serilog;
 using ServiceStatus = Rebex.TlsProxy.Service.ServiceStatus;
@@ -43,24 +43,24 @@ public class WindowsServiceInstaller
     public void Install(SvcInstallCliOptionsBase svcInstallCli)
     {
         // First, set preference for this execution.
-        ServiceRunPreferences.ForceInsert("--wait-for-keypress");
+        WindowsElevation.RestartElevated("--wait-for-keypress");
 
         // A blank or whitespace user falls back to the default service account.
         if (string.IsNullOrWhiteSpace(svcInstallCli.ServiceUser))
             svcInstallCli.ServiceUser = SvcInstallCliOptionsBase.DefaultSvcUser;
 
         var credentials =
-            WindowsIdentities.CreateUserAccountDefinition(svcInstallCli.ServiceUser, () =>
+            ServerConfigHelpers.MapAccount(svcInstallCli.ServiceUser, () =>
             {
                 // An explicit password on the command line skips the interactive prompt. A null
                 // from the prompt aborts the install.
                 var pwd = svcInstallCli.ServicePassword ??
-                          ConsoleInputTools.PromptForPasswordWithConfirmation(
+                          bemij.jjdah(
                               $"Enter password for user {svcInstallCli.ServiceUser}: ",
                               "Retype password: ",
                               "Passwords do not match!");
 
-                if (pwd == null) throw ConsolePostMortem.Throw(new InvalidOperationException());
+                if (pwd == null) throw ExceptionExtensions.Report(new InvalidOperationException());
                 return pwd;
             });
 
@@ -68,7 +68,7 @@ public class WindowsServiceInstaller
         // password prompt has already run.
         if (svcInstallCli.StartMode != ServiceStartMode.Automatic &&
             svcInstallCli.StartMode != ServiceStartMode.Manual)
-            throw ConsolePostMortem.Throw(
+            throw ExceptionExtensions.Report(
                 new ArgumentException(
                     "Startup mode can be set only to automatic or manual. " +
                     "Other startup modes are not supported."));
@@ -88,11 +88,11 @@ public class WindowsServiceInstaller
     /// </summary>
     public void Restart()
     {
-        ServiceRunPreferences.ForceInsert("--wait-for-keypress");
+        WindowsElevation.RestartElevated("--wait-for-keypress");
         // Every command first forces the key-press wait for this execution, then throws unless the
         // service reaches the expected state.
         if (WindowsServiceManager.DoRestartService(_definition.ServiceName) != ServiceStatus.Started)
-            throw ConsolePostMortem.Throw(new InvalidOperationException("Unable to restart service"));
+            throw ExceptionExtensions.Report(new InvalidOperationException("Unable to restart service"));
     }
 
     /// <summary>
@@ -100,9 +100,9 @@ public class WindowsServiceInstaller
     /// </summary>
     public void Start()
     {
-        ServiceRunPreferences.ForceInsert("--wait-for-keypress");
+        WindowsElevation.RestartElevated("--wait-for-keypress");
         if (WindowsServiceManager.DoStartService(_definition.ServiceName) != ServiceStatus.Started)
-            throw ConsolePostMortem.Throw(new InvalidOperationException("Unable to start service"));
+            throw ExceptionExtensions.Report(new InvalidOperationException("Unable to start service"));
     }
 
     /// <summary>
@@ -110,9 +110,9 @@ public class WindowsServiceInstaller
     /// </summary>
     public void Stop()
     {
-        ServiceRunPreferences.ForceInsert("--wait-for-keypress");
+        WindowsElevation.RestartElevated("--wait-for-keypress");
         if (WindowsServiceManager.DoStopService(_definition.ServiceName) != ServiceStatus.Stopped)
-            throw ConsolePostMortem.Throw(new InvalidOperationException("Unable to stop service"));
+            throw ExceptionExtensions.Report(new InvalidOperationException("Unable to stop service"));
     }
 
     /// <summary>
@@ -120,7 +120,7 @@ public class WindowsServiceInstaller
     /// </summary>
     public void Uninstall()
     {
-        ServiceRunPreferences.ForceInsert("--wait-for-keypress");
+        WindowsElevation.RestartElevated("--wait-for-keypress");
         // A missing service is only logged as a warning, so uninstalling twice does not throw.
         WindowsServiceManager.DoMarkDelete(_definition.ServiceName);
     }
@@ -142,11 +142,11 @@ public class WindowsServiceInstaller
     /// </summary>
     public static void ReportRuntimeExecutionError(string cliOption)
     {
-        ConsoleEx.WriteLine(ConsoleColor.Red, "Unable to start the service. Please check / try the following:");
-        ConsoleEx.Write(ConsoleColor.White, "- Try starting the application from the command line (");
-        ConsoleEx.Write(ConsoleColor.Cyan, cliOption);
-        ConsoleEx.WriteLine(ConsoleColor.White, ") to see if there are any errors in the configuration file.");
-        ConsoleEx.WriteLine(ConsoleColor.White, "- Ensure the service user has read access to the installation folder and read/write access to 'config' subfolder.");
-        ConsoleEx.WriteLine(ConsoleColor.White, "- Ensure the service user can logon as a service.");
+        epdvw.yyzzz(ConsoleColor.Red, "Unable to start the service. Please check / try the following:");
+        epdvw.jpazc(ConsoleColor.White, "- Try starting the application from the command line (");
+        epdvw.jpazc(ConsoleColor.Cyan, cliOption);
+        epdvw.yyzzz(ConsoleColor.White, ") to see if there are any errors in the configuration file.");
+        epdvw.yyzzz(ConsoleColor.White, "- Ensure the service user has read access to the installation folder and read/write access to 'config' subfolder.");
+        epdvw.yyzzz(ConsoleColor.White, "- Ensure the service user can logon as a service.");
     }
 }

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Runtime.Versioning;
 using System.Security.Principal;
 using DasMulli.Win32.ServiceUtils;
+using Rebex.TlsProxy.Config;
 using Rebex.TlsProxy.Service.Security;
 
 namespace Rebex.TlsProxy.Service.Services;
@@ -87,6 +88,6 @@ public static partial class WindowsServices
     {
         if (sd == null) throw new ArgumentNullException(nameof(sd));
 
-        return WindowsIdentities.VerifyAccountToSid(GetServiceUserName(sd));
+        return ServerConfigHelpers.ResolveUserToSecurityIdentifier(GetServiceUserName(sd));
     }
 }

@@ -1,6 +1,5 @@
 using System.ServiceProcess;
 using DasMulli.Win32.ServiceUtils;
-using Rebex.TlsProxy.Service.Cli;
 
 namespace Rebex.TlsProxy.Service.Services;
 

@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using DasMulli.Win32.ServiceUtils;
+using Rebex.TlsProxy.Config;
 using Rebex.TlsProxy.Service.Security;
 using ServiceStatus = Rebex.TlsProxy.Service.ServiceStatus;
 
@@ -70,7 +71,7 @@ public class WindowsServicesCore
             var definition =
                 new ServiceDefinition(serviceName, qscBlob.lpBinaryPathName)
                 {
-                    Credentials = WindowsIdentities.CreateUserAccountDefinition(qscBlob.lpServiceStartName, null),
+                    Credentials = ServerConfigHelpers.MapAccount(qscBlob.lpServiceStartName, null),
                     DisplayName = qscBlob.lpDisplayName
                 };
             return definition;
@@ -168,7 +169,7 @@ public class WindowsServiceManager : WindowsServicesCore
 
             // Hands the exception to the post-mortem handler, then rethrows it with its original
             // stack.
-            Cli.ConsolePostMortem.Throw(e);
+            ExceptionExtensions.Report(e);
             throw;
         }
     }
@@ -204,7 +205,7 @@ public class WindowsServiceManager : WindowsServicesCore
         {
             // A missing service (1060) is swallowed after logging. Access denied and every other
             // error rethrow.
-            Cli.ConsolePostMortem.Throw(e);
+            ExceptionExtensions.Report(e);
             switch (e.NativeErrorCode)
             {
                 case 5 /*Access is denied*/:

@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Security.Principal;
 using Rebex.TlsProxy.Config;
+using Rebex.TlsProxy.Service.Services;
 
 namespace Rebex.TlsProxy.Util.Acl
 {
@@ -97,8 +98,8 @@ namespace Rebex.TlsProxy.Util.Acl
         /// <returns>The requested file access rights which are not granted or null if the service account configuration is invalid.</returns>
         public static FileAccessRights? CalculateServiceFileAccessRights(string path, FileAccessRights rights)
         {
-            var serviceDefinition = ServiceDefinitionExtensions.GetServiceDefinition(false);
-            var serviceAccount = serviceDefinition?.GetLogOnAccountSecurityIdentifier();
+            var serviceDefinition = WindowsServices.ProductionServiceDefinition(false);
+            var serviceAccount = serviceDefinition?.GetAndVerifyServiceAccountSid();
             // Null means either no service definition or no resolvable log-on account.
             if (serviceAccount == null) return null;
             return CalculateFileAccessRightsByAccountName(path, serviceAccount, rights);

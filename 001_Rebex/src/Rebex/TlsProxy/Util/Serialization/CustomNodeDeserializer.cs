@@ -26,9 +26,9 @@ public class CustomNodeDeserializer<T> : INodeDeserializer
         // Copies the private state of the built-in object deserializer by reflection, so naming,
         // type inspection and unmatched-key handling follow the builder's settings; renaming those
         // fields in YamlDotNet makes GetField return null and this throws.
-        _objectFactory = GetFieldValueNonPublic<IObjectFactory>("_objectFactory");
-        _typeDescriptor = GetFieldValueNonPublic<ITypeInspector>("_typeDescriptor");
-        _ignoreUnmatched = GetFieldValueNonPublic<bool>("_ignoreUnmatched");
+        _objectFactory = GetFieldValueNonPublic<IObjectFactory>("objectFactory");
+        _typeDescriptor = GetFieldValueNonPublic<ITypeInspector>("typeDescriptor");
+        _ignoreUnmatched = GetFieldValueNonPublic<bool>("ignoreUnmatched");
         _nodeOverride = nodeOverride;
 
         TValue GetFieldValueNonPublic<TValue>(string name) =>

@@ -3,7 +3,6 @@ using YamlDotNet.Core;
 using Serilog;
 using Serilog.Events;
 using System.Reflection;
-using YamlDotNet.Serialization.TypeConverters;
 using YamlDotNet.Serialization.NamingConventions;
 using YamlDotNet.Serialization.NodeDeserializers;
 using YamlDotNet.Serialization;

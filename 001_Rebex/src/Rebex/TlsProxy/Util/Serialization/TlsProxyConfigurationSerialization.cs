@@ -10,6 +10,7 @@ using YamlDotNet.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
 using YamlDotNet.Serialization.NodeDeserializers;
 using YamlDotNet.Serialization.NodeTypeResolvers;
+using tzguv;
 
 namespace Rebex.TlsProxy.Util.Serialization;
 
@@ -34,15 +35,19 @@ public class TlsProxyConfigurationSerialization
         }
         catch (YamlException ex)
         {
-            Log.Error(ex.ToStringDemystified());
-            // The unwrapped exception is thrown after the full stack is logged, so callers see the
-            // inner cause.
-            throw ex.Unwrap();
+            // A bad key or value carries its text in the inner exception; a syntax error in its
+            // own message, after the position.
+            Log.Error("Error in {Source:l} at line {Line}, column {Column}: {Error:l}{Context:l}",
+                validationDisplayName, ex.Start.Line, ex.Start.Column,
+                ex.InnerException?.Message ?? ex.Message.Replace($"{ex.Start} - {ex.End}: ", ""),
+                ex.GetErrorContext(yaml));
+            // Thrown as reported, so the caller does not log it again.
+            throw ex.Report();
         }
         catch (SerializationException ex)
         {
-            Log.Error(ex.ToStringDemystified());
-            throw ex.Unwrap();
+            Log.Error("Error in {Source:l}: {Error:l}", validationDisplayName, ex.Message);
+            throw ex.Report();
         }
 
         // An empty document deserializes to null; defaults from the parameterless constructor are
@@ -64,7 +69,7 @@ public class TlsProxyConfigurationSerialization
             // throw exception if needed
             if (!result.IsValid)
             {
-                throw new ValidationException(result.Errors).Unwrap();
+                throw new ValidationException(result.Errors).Report();
             }
         }
 
@@ -78,18 +83,18 @@ public class TlsProxyConfigurationSerialization
             switch (error.Severity)
             {
                 case Severity.Error:
-                    Log.Error("Error in {Source:L} for {PropertyName:L}: {Error:L}",
+                    Log.Error("Error in {Source:l} for {PropertyName:l}: {Error:l}",
                         validationDisplayName, error.PropertyName, error.ErrorMessage);
                     break;
 
                 case Severity.Warning:
-                    Log.Warning("Warning in {Source:L} for {PropertyName:L}: {Warning:L}",
+                    Log.Warning("Warning in {Source:l} for {PropertyName:l}: {Warning:l}",
                         validationDisplayName, error.PropertyName, error.ErrorMessage);
                     break;
 
                 case Severity.Info:
                     // Info-level findings are written at Warning level.
-                    Log.Warning("Info for {PropertyName:L} in {Source:L}: {Info:L}",
+                    Log.Warning("Info for {PropertyName:l} in {Source:l}: {Info:l}",
                        error.PropertyName, validationDisplayName, error.ErrorMessage);
                     break;
             }
@@ -111,14 +116,12 @@ public class TlsProxyConfigurationSerialization
                 ond => new CustomNodeDeserializer<T>((ObjectNodeDeserializer)ond, nodeOverrides),
                 s => s.InsteadOf<ObjectNodeDeserializer>()
             )
-            .WithTypeConverter(new PortRangeTypeConverter())
+            .WithTypeConverter(new IntWrapperYamlConverter())
+            .WithTypeConverter(new IPAddressRangeYamlConverter())
+            .WithTypeConverter(new CipherSuiteSettingYamlConverter())
             .WithTypeConverter(new IPEndPointTypeConverter())
-            .WithTypeConverter(new RelaysTypeConverter())
             .WithTypeConverter(new LogLevelTypeConverter())
-            .WithTypeConverter(new FilterOptionTypeConverter())
-            .WithTypeConverter(new AccountRightOptionTypeConverter())
-            .WithTypeConverter(new AccountTypeOptionTypeConverter())
-            .WithTypeConverter(new HostRestrictionTypeConverter())
+            .WithTypeConverter(new ConfigEnumYamlConverter())
             .WithNamingConvention(CamelCaseNamingConvention.Instance);
 
         return builder.Build();
@@ -129,14 +132,13 @@ public class TlsProxyConfigurationSerialization
         // Registers the same converters as the deserializer so a saved file round-trips through
         // LoadFromYaml.
         var builder = new SerializerBuilder()
-            .WithTypeConverter(new PortRangeTypeConverter())
+            .WithTypeConverter(new IntWrapperYamlConverter())
+            .WithTypeConverter(new IPAddressRangeYamlConverter())
+            .WithTypeConverter(new CipherSuiteSettingYamlConverter())
             .WithTypeConverter(new IPEndPointTypeConverter())
-            .WithTypeConverter(new RelaysTypeConverter())
             .WithTypeConverter(new LogLevelTypeConverter())
-            .WithTypeConverter(new FilterOptionTypeConverter())
-            .WithTypeConverter(new AccountRightOptionTypeConverter())
-            .WithTypeConverter(new AccountTypeOptionTypeConverter())
-            .WithTypeConverter(new HostRestrictionTypeConverter())
+            .WithTypeConverter(new ConfigEnumYamlConverter())
+            .ConfigureDefaultValuesHandling(DefaultValuesHandling.OmitNull)
             .WithNamingConvention(CamelCaseNamingConvention.Instance);
 
         return builder.Build();

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Globalization;
 
 using Rebex.Net;
+using ntcst;
 namespace Rebex.TlsProxy.Core.Http;
 
 internal class HttpReader
@@ -22,7 +23,7 @@ internal class HttpReader
 
     const byte httpSp = (byte)' ';
 
-    private readonly ByteReader byteReader;
+    private readonly LineReceiver byteReader;
 
     private HttpReaderConnectionOptions currentConnectionOptions;
     private TransferCoding currentTransferCoding;
@@ -57,7 +58,7 @@ internal class HttpReader
 
     public HttpReader(ProxyStream stream, int bufferSize)
     {
-        this.byteReader = new ByteReader(stream, bufferSize);
+        this.byteReader = new LineReceiver(stream, bufferSize);
     }
 
     /// <summary>
@@ -65,14 +66,14 @@ internal class HttpReader
     /// </summary>
     public bool moreBytesAvaliable
     {
-        get { return this.byteReader.buffer.count > 0; }
+        get { return this.byteReader.Buffer.Count > 0; }
     }
 
 
     public async Task<(TlsWithMetaStreamReceiveMessageResult, ArraySegment<byte>)> readConnection(bool isRequest)
     {
         this.currentTransferCoding = TransferCoding.None;
-        var (result, consumedReadBuffer) = await this.byteReader.readLine().ConfigureAwait(false);
+        var (result, consumedReadBuffer) = await this.byteReader.ReceiveLineAsync().ConfigureAwait(false);
         if (result != TlsWithMetaStreamReceiveMessageResult.Ok)
         {
             return (result, consumedReadBuffer);
@@ -93,7 +94,7 @@ internal class HttpReader
                 || consumedReadBuffer[++lastSpace] != (byte)'/')
             {
                 // this is not an HTTP request at all
-                this.byteReader.unread(consumedReadBuffer);
+                this.byteReader.PutBack(consumedReadBuffer);
                 return (TlsWithMetaStreamReceiveMessageResult.ProtocolError, consumedReadBuffer);
             }
         }
@@ -109,7 +110,7 @@ internal class HttpReader
                 || consumedReadBuffer[4] != (byte)'/')
             {
                 // this is not an HTTP response at all
-                this.byteReader.unread(consumedReadBuffer);
+                this.byteReader.PutBack(consumedReadBuffer);
                 return (TlsWithMetaStreamReceiveMessageResult.ProtocolError, consumedReadBuffer);
             }
         }
@@ -260,7 +261,7 @@ internal class HttpReader
     public async Task<(TlsWithMetaStreamReceiveMessageResult, HttpHeader)> readHeader()
     {
         var (result, line) =
-            await this.byteReader.readLine().ConfigureAwait(false);
+            await this.byteReader.ReceiveLineAsync().ConfigureAwait(false);
 
         if (result != TlsWithMetaStreamReceiveMessageResult.Ok)
         {
@@ -331,7 +332,7 @@ internal class HttpReader
     private async Task<int> readNewChunkSizeTag(ArraySegment<byte> buffer)
     {
         var readsLine =
-            await this.byteReader.readLine().ConfigureAwait(false);
+            await this.byteReader.ReceiveLineAsync().ConfigureAwait(false);
 
         if (readsLine.Item1 == TlsWithMetaStreamReceiveMessageResult.EOF)
         {
@@ -351,7 +352,7 @@ internal class HttpReader
             || this.expectedRemainingDataLength < 0)
         {
             // Bogus chunk size. Return the line to the reader.
-            this.byteReader.unread(readsLine.Item2);
+            this.byteReader.PutBack(readsLine.Item2);
             return -1;
         }
 
@@ -362,7 +363,7 @@ internal class HttpReader
     private async Task<int> skipCrlf(ArraySegment<byte> destination)
     {
         var eolRead =
-            await this.byteReader.readLine().ConfigureAwait(false);
+            await this.byteReader.ReceiveLineAsync().ConfigureAwait(false);
 
         if (eolRead.Item1 == TlsWithMetaStreamReceiveMessageResult.EOF)
         {
@@ -379,7 +380,7 @@ internal class HttpReader
         if (SegmentHelpers.trimLineEnd(emptyLine).Count > 0)
         {
             // Not the expected empty line. Return it to the reader.
-            this.byteReader.unread(emptyLine);
+            this.byteReader.PutBack(emptyLine);
             return (-1);
         }
 
@@ -389,7 +390,7 @@ internal class HttpReader
 
     public int readExisting(ArraySegment<byte> buffer)
     {
-        return this.byteReader.buffer.read(buffer, null);
+        return this.byteReader.Buffer.CopyTo(buffer, null);
     }
 
 
@@ -397,13 +398,13 @@ internal class HttpReader
     {
         if (this.moreBytesAvaliable)
         {
-            return this.byteReader.buffer.read(buffer, readeLength);
+            return this.byteReader.Buffer.CopyTo(buffer, readeLength);
         }
 
         // How much, at most, can we read? Chunk size, buffer size, whichever is smaller.
         var readingBufferLength = (int)Math.Min(buffer.Count, readeLength);
 
-        var localBytesReadCount = await this.byteReader.readRaw(buffer.Slice(0, readingBufferLength)).ConfigureAwait(false);
+        var localBytesReadCount = await this.byteReader.ReceiveDirectAsync(buffer.Slice(0, readingBufferLength)).ConfigureAwait(false);
         return localBytesReadCount;
     }
 

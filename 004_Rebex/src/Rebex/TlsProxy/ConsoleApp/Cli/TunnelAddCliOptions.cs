@@ -1,10 +1,13 @@
 using System;
 using System.Reflection;
 using FluentValidation;
-using CommandLine;
+using Rebex.CmdParse;
 using Rebex.TlsProxy;
 using Rebex.TlsProxy.Cli;
+using Rebex.TlsProxy.Config;
+using Rebex.TlsProxy.Configuration.Model;
 using Rebex.TlsProxy.Util;
+using tzguv;
 using Protocol = Rebex.TlsProxy.Protocol;
 
 namespace Rebex.TlsProxy.ConsoleApp.Cli;
@@ -119,7 +122,7 @@ public class TunnelAddCliOptions : TunnelCliOptionsBase
     [RegexValidation($"^({AllowedHttpHeaderFormatAll})$", ErrorMessageResourceName = "None|URL-encoded|Base16|Base64")]
     public string? Http_X_Ssl_Cert_Value { get; set; }
 
-    public HttpHeaderFormat? Http_X_Ssl_Cert { get; set; }
+    public ValueEncoding? Http_X_Ssl_Cert { get; set; }
 
     [Option("request-client-certificate", Required = false)]
     [RegexValidation("^(true|false)$", ErrorMessageResourceName = "true|false")]
@@ -170,7 +173,7 @@ public class TunnelAddCliOptions : TunnelCliOptionsBase
     [RegexValidation(@"^( *(AcceptAll|SkipRevocationCheck|IgnoreInvalidTime|IgnoreCommonNameMismatch)( *, *(AcceptAll|SkipRevocationCheck|IgnoreInvalidTime|IgnoreCommonNameMismatch))* *)$", ErrorMessageResourceName = "AcceptAll|SkipRevocationCheck|IgnoreInvalidTime|IgnoreCommonNameMismatch")]
     public string? ValidationOptionsValue { get; set; }
 
-    public ValidationOptions? ValidationOptions { get; set; }
+    public CertificateCheck? ValidationOptions { get; set; }
 
     [Option("log-client-hello-in-debug", Required = false)]
     [RegexValidation("^(true|false)$", ErrorMessageResourceName = "true|false")]
@@ -207,7 +210,7 @@ public class TunnelAddCliOptions : TunnelCliOptionsBase
             Http_X_Forwarded_For = bool.Parse(Http_X_Forwarded_For_Value);
 
         if (!string.IsNullOrEmpty(Http_X_Ssl_Cert_Value))
-            Http_X_Ssl_Cert = Http_X_Ssl_Cert_Value.FromText();
+            Http_X_Ssl_Cert = ProtocolExtensions.ParseValueEncoding(Http_X_Ssl_Cert_Value);
 
         if (!string.IsNullOrEmpty(RequestClientCertificateValue))
             RequestClientCertificate = bool.Parse(RequestClientCertificateValue);
@@ -231,7 +234,7 @@ public class TunnelAddCliOptions : TunnelCliOptionsBase
             WaitForNegotiate = bool.Parse(WaitForNegotiateValue);
 
         if (!string.IsNullOrEmpty(ValidationOptionsValue))
-            ValidationOptions = ValidationOptionsValue.ToValidationOptions();
+            ValidationOptions = ProtocolExtensions.ParseCertificateCheck(ValidationOptionsValue);
 
         if (!string.IsNullOrEmpty(LogClientHelloInDebugValue))
             LogClientHelloInDebug = bool.Parse(LogClientHelloInDebugValue);
@@ -252,8 +255,8 @@ public class TunnelAddCliOptions : TunnelCliOptionsBase
             Address = getHost(endpoint),
             Port = getPort(endpoint),
             Protocol = Enum.Parse<Protocol>(protocol, true),
-            TlsVersions = tlsVersions.ToTlsVersions(),
-            TlsCipherSuites = TlsCipherSuites.Parse(tlsCipherSuites)
+            TlsVersions = ProtocolExtensions.ParseTlsVersions(tlsVersions),
+            TlsCipherSuites = CipherSuiteSetting.Parse(tlsCipherSuites)
         };
     }
 
@@ -287,6 +290,41 @@ public class TunnelAddCliOptions : TunnelCliOptionsBase
 
         return port;
     }
+
+    /// <summary>
+    /// The tunnel as the configuration file stores it.
+    /// </summary>
+    public TlsProxyConfiguration.Tunnel ToTunnel()
+    {
+        return new TlsProxyConfiguration.Tunnel
+        {
+            Name = Name,
+            In = In!.ToConfig(),
+            Out = Out!.ToConfig(),
+            Certificate = Certificate,
+            IdleTimeout = IdleTimeout,
+            DHKeySize = DHKeySize,
+            ServerNames = ServerNames,
+            SniOverride = SniOverride,
+            HttpHostOverride = HttpHostOverride,
+            Http_X_Real_Ip = Http_X_Real_Ip,
+            Http_X_Forwarded_For = Http_X_Forwarded_For,
+            Http_X_Ssl_Cert = Http_X_Ssl_Cert,
+            RequestClientCertificate = RequestClientCertificate,
+            ClientCertificatesFile = ClientCertificatesFile,
+            OutClientCertificate = OutClientCertificate,
+            CertificatePath = CertificatePath,
+            CertificateKeyPath = CertificateKeyPath,
+            CertificatePassword = CertificatePassword,
+            SniPreserve = SniPreserve,
+            ConnectTimeout = ConnectTimeout,
+            NegotiateTimeout = NegotiateTimeout,
+            WaitForNegotiate = WaitForNegotiate,
+            ValidationOptions = ValidationOptions,
+            LogClientHelloInDebug = LogClientHelloInDebug,
+            IgnoreHttpParserErrors = IgnoreHttpParserErrors,
+        };
+    }
 }
 
 /// <summary>
@@ -300,5 +338,17 @@ public class Endpoint
     public int Port { get; set; }
     public Protocol Protocol { get; set; }
     public TlsVersions? TlsVersions { get; set; }
-    public TlsCipherSuites? TlsCipherSuites { get; set; }
+    public CipherSuiteSetting? TlsCipherSuites { get; set; }
+
+    public TlsProxyConfiguration.Endpoint ToConfig()
+    {
+        return new TlsProxyConfiguration.Endpoint
+        {
+            Address = Address,
+            PortValue = Port,
+            Protocol = Protocol,
+            TlsVersionsValue = TlsVersions,
+            TlsCipherSuitesValue = TlsCipherSuites,
+        };
+    }
 }

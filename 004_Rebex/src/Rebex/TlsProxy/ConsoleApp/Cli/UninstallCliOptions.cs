@@ -1,4 +1,4 @@
-using CommandLine;
+using Rebex.CmdParse;
 using Rebex.TlsProxy;
 using Rebex.TlsProxy.Cli;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Security;
 using Rebex;
+using Rebex.CmdParse;
 using Rebex.Net;
 using edish;
 using Rebex.TlsProxy.ConsoleApp;
@@ -15,7 +16,7 @@ namespace Rebex.TlsProxy.ConsoleApp.Cli
     /// <summary>
     /// The verb the deprecation warnings point to as the help for the Certificate syntax.
     /// </summary>
-    [ynlpa("certinfo")]
+    [Verb("certinfo")]
     public class CertInfoCliOptions : Rebex.TlsProxy.Cli.VerbOptionsBase
     {
         public override string ManPageFileName { get { return "TlsProxy-certinfo"; } }
@@ -23,7 +24,7 @@ namespace Rebex.TlsProxy.ConsoleApp.Cli
         /// <summary>
         /// Positional argument at index 0 holding the certificate location to inspect.
         /// </summary>
-        [xaygp("uri", 0, Required = true)]
+        [Value("uri", 0, Required = true)]
         public string Uri { get; set; }
     }
 }
@@ -36,10 +37,10 @@ namespace Rebex.TlsProxy.ConsoleApp.Cli
     /// </summary>
     public class DefaultCliOptions : Rebex.TlsProxy.Cli.VerbOptionsBase
     {
-        [idumq("license", Required = false)]
+        [Option("license", Required = false)]
         public bool ShowLicense { get; set; }
 
-        [idumq("version", Required = false)]
+        [Option("version", Required = false)]
         public bool ShowVersion { get; set; }
 
         public override string ManPageFileName
@@ -54,7 +55,7 @@ namespace Rebex.TlsProxy.ConsoleApp.Cli
 }
 namespace Rebex.TlsProxy.ConsoleApp.Cli
 {
-    [ynlpa("install")]
+    [Verb("install")]
     public class InstallCliOptions : Rebex.TlsProxy.Cli.VerbOptionsBase
     {
         public override string ManPageFileName { get { return "TlsProxy-install"; } }
@@ -66,11 +67,11 @@ namespace Rebex.TlsProxy.ConsoleApp.Cli
     /// <summary>
     /// Two-word verb "__issue trial". The index order fixes the word order.
     /// </summary>
-    [ynlpa("__issue", Index = 0)]
-    [ynlpa("trial", Index = 1)]
+    [Verb("__issue", Index = 0)]
+    [Verb("trial", Index = 1)]
     public class IssueTrialCliOptions : IssueLicenseCliOptions
     {
-        [idumq("validUntil", Required = true)]
+        [Option("validUntil", Required = true)]
         public DateTime ValidUntil { get; set; }
     }
 }
@@ -81,17 +82,17 @@ namespace Rebex.TlsProxy.ConsoleApp.Cli
     /// </summary>
     public class IssueLicenseCliOptions : Rebex.TlsProxy.Cli.VerbOptionsBase
     {
-        [idumq("key", Required = true)]
+        [Option("key", Required = true)]
         public string MasterKeyFile { get; set; }
 
-        [idumq("output", Required = true)]
+        [Option("output", Required = true)]
         public string Output { get; set; }
 
         /// <summary>
         /// The licence version option; it differs from DefaultCliOptions, where --version is only a
         /// flag.
         /// </summary>
-        [idumq("version", Required = true)]
+        [Option("version", Required = true)]
         public Version Version { get; set; }
 
         public override string ManPageFileName
@@ -106,22 +107,22 @@ namespace Rebex.TlsProxy.ConsoleApp.Cli
 }
 namespace Rebex.TlsProxy.ConsoleApp.Cli
 {
-    [ynlpa("__issue", Index = 0)]
-    [ynlpa("free", Index = 1)]
+    [Verb("__issue", Index = 0)]
+    [Verb("free", Index = 1)]
     public class IssueFreeCliOptions : IssueLicenseCliOptions
     {
     }
 }
 namespace Rebex.TlsProxy.ConsoleApp.Cli
 {
-    [ynlpa("__issue", Index = 0)]
-    [ynlpa("pro", Index = 1)]
+    [Verb("__issue", Index = 0)]
+    [Verb("pro", Index = 1)]
     public class IssueProCliOptions : IssueLicenseCliOptions
     {
-        [idumq("company", Required = true)]
+        [Option("company", Required = true)]
         public string Company { get; set; }
 
-        [idumq("email", Required = true)]
+        [Option("email", Required = true)]
         public string Email { get; set; }
 
         /// <summary>
@@ -129,7 +130,7 @@ namespace Rebex.TlsProxy.ConsoleApp.Cli
         /// e.g. "2030-01-31". Any other form throws FormatException, and a missing option leaves
         /// EndOfSupport null.
         /// </summary>
-        [idumq("endOfSupport", Required = false)]
+        [Option("endOfSupport", Required = false)]
         public string EndOfSupportString
         {
             get { return EndOfSupport?.ToString("yyyy-MM-dd"); }
@@ -137,14 +138,14 @@ namespace Rebex.TlsProxy.ConsoleApp.Cli
         }
         public DateTime? EndOfSupport { get; set; }
 
-        [idumq("machines", Required = true)]
+        [Option("machines", Required = true)]
         public int Machines { get; set; }
     }
 }
 
 namespace Rebex.TlsProxy.ConsoleApp.Cli
 {
-    [ynlpa("run")]
+    [Verb("run")]
     public class RunCliOptions : Rebex.TlsProxy.Cli.VerbOptionsBase
     {
         public override string ManPageFileName { get { return "TlsProxy-run"; } }
@@ -192,7 +193,7 @@ namespace Rebex.TlsProxy.ConsoleApp.Cli
 }
 namespace Rebex.TlsProxy.ConsoleApp.Cli
 {
-    [ynlpa("tlsinfo")]
+    [Verb("tlsinfo")]
     public class TlsInfoCliOptions : Rebex.TlsProxy.Cli.VerbOptionsBase
     {
         public override string ManPageFileName { get { return "TlsProxy-tlsinfo"; } }

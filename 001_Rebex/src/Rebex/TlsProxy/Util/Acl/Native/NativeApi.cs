@@ -6,6 +6,25 @@ using System.Security.Principal;
 namespace Rebex.TlsProxy.Util.Acl.Native
 {
 	/// <summary>
+	/// Counted UTF-16 string of the LSA functions; lengths are in bytes, without the terminating zero.
+	/// </summary>
+	[StructLayout(LayoutKind.Sequential)]
+	internal struct LSA_UNICODE_STRING
+	{
+		public ushort Length;
+		public ushort MaximumLength;
+		[MarshalAs(UnmanagedType.LPWStr)]
+		public string Buffer;
+
+		public LSA_UNICODE_STRING(string s)
+		{
+			Buffer = s;
+			Length = (ushort)(s.Length * sizeof(char));
+			MaximumLength = (ushort)(Length + sizeof(char));
+		}
+	}
+
+	/// <summary>
 	/// Sequential layout is required because this struct is passed by reference to LsaOpenPolicy;
 	/// Length is expected to hold its size.
 	/// </summary>

@@ -1,0 +1,10 @@
+namespace tzguv
+{
+	/// <summary>
+	/// TLS settings profile (nohxi.buizu names the default one).
+	/// </summary>
+	public enum hovgc
+	{
+		IntermediateV4,
+	}
+}

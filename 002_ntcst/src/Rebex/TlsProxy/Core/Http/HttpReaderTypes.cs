@@ -1,0 +1,29 @@
+namespace Rebex.TlsProxy.Core.Http;
+
+internal enum TlsWithMetaStreamReceiveMessageResult
+{
+    Ok,
+    EOF,
+    ProtocolError,
+}
+
+internal enum TransferCoding
+{
+    None,
+    Length,
+    Chunked,
+    Conflicting,
+    InvalidLength,
+    UnsupportedEncoding,
+}
+
+/// <summary>
+/// The value of the last Connection header; qrkmd means none was seen.
+/// </summary>
+internal enum HttpReaderConnectionOptions
+{
+    qrkmd,
+    Persistent,
+    Close,
+    Upgrade,
+}

@@ -1,0 +1,10 @@
+namespace Rebex.TlsProxy.Core
+{
+    public static class RuntimeInformation
+    {
+        /// <summary>
+        /// The program's file version.
+        /// </summary>
+        public static string ProductVersion => tzguv.nohxi.liyii.ToString();
+    }
+}

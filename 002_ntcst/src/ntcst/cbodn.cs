@@ -1,0 +1,12 @@
+namespace ntcst
+{
+    /// <summary>
+    /// State of the exchange queue: active, closing (the rest is relayed raw), closed.
+    /// </summary>
+    internal enum cbodn
+    {
+        qkqql,
+        nitej,
+        vqdan,
+    }
+}

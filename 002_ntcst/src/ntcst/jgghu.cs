@@ -1,0 +1,78 @@
+using System.Threading;
+using System.Threading.Tasks;
+using Rebex.TlsProxy.Core.Http;
+
+namespace ntcst
+{
+    /// <summary>
+    /// One request and its response. Either the server's response or the proxy's own answer
+    /// (400) claims it, never both.
+    /// </summary>
+    internal class jgghu
+    {
+        private readonly TaskCompletionSource requestDone = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        private readonly TaskCompletionSource responseDone = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        private int claimed;
+
+        public jgghu(int id)
+        {
+            uvszb = id;
+        }
+
+        /// <summary>
+        /// Number of the exchange on its connection, for the log.
+        /// </summary>
+        public int uvszb { get; }
+
+        /// <summary>
+        /// Status of the response, or the outcome when there was none.
+        /// </summary>
+        public ekvws ypxoh { get; set; }
+
+        /// <summary>
+        /// Connection header of the request.
+        /// </summary>
+        public HttpReaderConnectionOptions xtrzr { get; set; }
+
+        /// <summary>
+        /// Completes when the request has been passed on.
+        /// </summary>
+        public Task fixqj => requestDone.Task;
+
+        /// <summary>
+        /// Completes when the response has been passed on.
+        /// </summary>
+        public Task cnhsa => responseDone.Task;
+
+        /// <summary>
+        /// True while nobody has claimed the response.
+        /// </summary>
+        public bool mygwy => Volatile.Read(ref claimed) == 0;
+
+        /// <summary>
+        /// Claims the response; false when it was claimed already.
+        /// </summary>
+        public bool uytml() => Interlocked.CompareExchange(ref claimed, 1, 0) == 0;
+
+        /// <summary>
+        /// After an interim (1xx) response: the final response is still to come.
+        /// </summary>
+        public void wifxo()
+        {
+            ypxoh = null;
+            Volatile.Write(ref claimed, 0);
+        }
+
+        public void zxdeb() => requestDone.TrySetResult();
+
+        /// <summary>
+        /// Completes the response; an outcome is kept only when no status was known.
+        /// </summary>
+        public void bpzph(ekvws outcome)
+        {
+            if (outcome != null && !responseDone.Task.IsCompleted)
+                ypxoh ??= outcome;
+            responseDone.TrySetResult();
+        }
+    }
+}

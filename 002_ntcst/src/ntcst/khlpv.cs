@@ -1,0 +1,19 @@
+namespace ntcst
+{
+    /// <summary>
+    /// State of an HTTP message processor: start of message, headline, header, content, finish,
+    /// upgrade, finish and relay the rest, stop, parser error.
+    /// </summary>
+    internal enum khlpv
+    {
+        psmsm,
+        pfhxb,
+        jyekl,
+        qcvdf,
+        yqrqk,
+        odcms,
+        cxzhi,
+        ljqgv,
+        gchvh,
+    }
+}

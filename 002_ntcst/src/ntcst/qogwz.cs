@@ -1,0 +1,14 @@
+using Rebex.Net;
+using Rebex.Security.Certificates;
+
+namespace ntcst
+{
+    /// <summary>
+    /// Verifies the certificate chain a TLS peer sent (or null when it sent none); anything but
+    /// <see cref="TlsCertificateAcceptance.Accept"/> refuses the peer.
+    /// </summary>
+    public interface qogwz
+    {
+        TlsCertificateAcceptance nbhlu(abelj connection, string hostName, CertificateChain chain);
+    }
+}

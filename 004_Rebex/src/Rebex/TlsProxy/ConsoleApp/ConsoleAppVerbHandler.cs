@@ -1,0 +1,142 @@
+using Castle.MicroKernel;
+using Rebex.TlsProxy.Cli;
+using Rebex.TlsProxy.Config;
+using Rebex.TlsProxy.ConsoleApp.Cli;
+using Rebex.TlsProxy.Core;
+using Rebex.TlsProxy.Service.Services;
+using tzguv;
+
+namespace Rebex.TlsProxy.ConsoleApp;
+
+/// <summary>
+/// Offers the verbs of the console application and runs the handler of a parsed verb.
+/// </summary>
+public class ConsoleAppVerbHandler
+{
+    /// <summary>
+    /// The verb classes the command line is parsed into; the Windows service verbs only on Windows.
+    /// </summary>
+    public static readonly Type[] SupportedVerbTypes = OperatingSystem.IsWindows()
+        ? [.. CommonVerbTypes(), .. WindowsVerbTypes()]
+        : CommonVerbTypes();
+
+    private static Type[] CommonVerbTypes() =>
+    [
+        typeof(DefaultCliOptions),
+        typeof(RunCliOptions),
+        typeof(TunnelAddCliOptions),
+        typeof(TunnelListCliOptions),
+        typeof(TunnelRemoveCliOptions),
+        typeof(CertGenCliOptions),
+        typeof(CertInfoCliOptions),
+        typeof(TlsInfoCliOptions),
+        typeof(IssueTrialCliOptions),
+        typeof(IssueFreeCliOptions),
+        typeof(IssueProCliOptions),
+    ];
+
+    private static Type[] WindowsVerbTypes() =>
+    [
+        typeof(InstallCliOptions),
+        typeof(UninstallCliOptions),
+        typeof(SvcInstallCliOptions),
+        typeof(SvcUninstallCliOptions),
+        typeof(SvcStartCliOptions),
+        typeof(SvcStopCliOptions),
+        typeof(SvcRestartCliOptions),
+    ];
+
+    private readonly IKernel kernel;
+
+    public ConsoleAppVerbHandler(IKernel kernel)
+    {
+        this.kernel = kernel ?? throw new ArgumentNullException(nameof(kernel));
+    }
+
+    /// <summary>
+    /// Runs the verb. Returns the running proxy for 'run' (disposing it stops the proxy), null for the other verbs.
+    /// </summary>
+    public IDisposable HandleVerb(VerbOptionsBase options)
+    {
+        switch (options)
+        {
+            case DefaultCliOptions o when o.ShowVersion:
+                Console.WriteLine($"{nohxi.atsyo} {nohxi.liyii}");
+                return null;
+            case DefaultCliOptions o when o.ShowLicense:
+                Licensing.Cli.LicenseVerbHandler.ShowLicense();
+                return null;
+            case DefaultCliOptions:
+                VerbOptionsBase.DisplayDefaultHelp();
+                return null;
+
+            case RunCliOptions:
+                Licensing.Cli.LicenseVerbHandler.CheckLicense();
+                return kernel.GetInstance<nqlht>().wapru(new ProxySettings { rdeuq = true });
+
+            case TunnelAddCliOptions o:
+                kernel.GetInstance<wtpzr>().bnbcp(o.ToTunnel());
+                return null;
+            case TunnelListCliOptions o:
+                kernel.GetInstance<wtpzr>().xjqsh(o.Verbose);
+                return null;
+            case TunnelRemoveCliOptions { Name: not null } o:
+                kernel.GetInstance<wtpzr>().roxpz(o.Name);
+                return null;
+            case TunnelRemoveCliOptions { Index: not null } o:
+                kernel.GetInstance<wtpzr>().mavsg(o.Index.Value);
+                return null;
+            case TunnelRemoveCliOptions:
+                throw new FluentValidation.ValidationException("Specify the tunnel to remove by --name or --index.");
+
+            case CertGenCliOptions o:
+                kernel.GetInstance<oqicb>().tramu(o);
+                return null;
+            case CertInfoCliOptions o:
+                new CertInfoVerbHandler().Show(o);
+                return null;
+            case TlsInfoCliOptions:
+                new TlsInfoVerbHandler().Show();
+                return null;
+
+            case IssueLicenseCliOptions o:
+                Licensing.Cli.LicenseVerbHandler.Issue(o);
+                return null;
+        }
+
+        if (OperatingSystem.IsWindows())
+        {
+            switch (options)
+            {
+                case InstallCliOptions:
+                    kernel.GetInstance<dgray>().sxibk();
+                    return null;
+                case UninstallCliOptions:
+                    kernel.GetInstance<dgray>().guuom();
+                    return null;
+                case SvcInstallCliOptionsBase o:
+                    ServiceInstaller().Install(o);
+                    return null;
+                case SvcUninstallCliOptionsBase:
+                    ServiceInstaller().Uninstall();
+                    return null;
+                case SvcStartStopCliOptionsBase o:
+                    o.Run(ServiceInstaller());
+                    return null;
+            }
+        }
+
+        throw new NotSupportedException($"Verb {options.GetType().Name} is not supported.");
+    }
+
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    private WindowsServiceInstaller ServiceInstaller() => kernel.GetInstance<WindowsServiceInstaller>(nohxi.vscaz);
+
+    /// <summary>
+    /// For a command whose handler is not part of this build: one error line, exit code -1.
+    /// </summary>
+    private static IDisposable NotAvailable(string command)
+    {
+        throw new NotSupportedException($"'{command}' is not available in this build.").LogAsError();
+    }
+}

@@ -1,0 +1,290 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Rebex.Security.Certificates;
+
+namespace cwyxj
+{
+    /// <summary>
+    /// Kind of a certificate location.
+    /// </summary>
+    public enum tkxby
+    {
+        File,
+        Store
+    }
+
+    /// <summary>
+    /// A parsed certificate location: <c>&lt;file&gt;[; key=&lt;key file&gt;][; pwd=&lt;password&gt;]</c> or
+    /// <c>cert:/&lt;CurrentUser|LocalMachine|CurrentService&gt;/My/&lt;thumbprint, common name or subject&gt;</c>.
+    /// Values containing ';' or '"' are written in quotes, with '\' escaping '\' and '"'.
+    /// </summary>
+    public class mbszk
+    {
+        private const string StorePrefix = "cert:/";
+
+        private mbszk(string text)
+        {
+            jpqvo = text;
+        }
+
+        /// <summary>The location as written.</summary>
+        public string jpqvo { get; }
+
+        public tkxby hixqv { get; private set; }
+
+        /// <summary>The certificate file as written (for a store location, the whole store path).</summary>
+        public string ktzzq { get; private set; }
+
+        public string? KeyPath { get; private set; }
+
+        public string? Password { get; private set; }
+
+        public CertificateStoreLocation StoreLocation { get; private set; }
+
+        /// <summary>Thumbprint, common name or subject of a store certificate.</summary>
+        public string? Identifier { get; private set; }
+
+        /// <summary>Folder relative file paths are resolved against (the program folder when not given).</summary>
+        public string BaseDirectory { get; private set; }
+
+        /// <summary>
+        /// Parses a location (syntax only, no file or store is touched).
+        /// </summary>
+        public static bool evphb(string text, out mbszk location, string? baseDirectory = null)
+        {
+            location = Parse(text, baseDirectory, out _);
+            return location != null;
+        }
+
+        /// <summary>
+        /// Parses a location; a syntax error throws <see cref="hqwmt"/>.
+        /// </summary>
+        public static mbszk mchfu(string text, string? baseDirectory = null)
+        {
+            return Parse(text, baseDirectory, out string error) ?? throw new hqwmt(oyner.CertificateNotFound, error);
+        }
+
+        private static mbszk? Parse(string text, string? baseDirectory, out string error)
+        {
+            // the text is not repeated in errors, as it may hold a password
+            error = "Invalid certificate location syntax.";
+            if (string.IsNullOrWhiteSpace(text))
+                return null;
+
+            int position = 0;
+            var location = new mbszk(text) { BaseDirectory = baseDirectory ?? AppContext.BaseDirectory };
+            location.ktzzq = ReadValue(text, ref position);
+            if (string.IsNullOrEmpty(location.ktzzq))
+                return null;
+            while (position < text.Length)
+            {
+                int equals = text.IndexOf('=', ++position);
+                if (equals < 0)
+                    return null;
+                string name = text.Substring(position, equals - position).Trim();
+                position = equals + 1;
+                string? value = ReadValue(text, ref position);
+                if (value == null)
+                    return null;
+                if (name.Equals("key", StringComparison.OrdinalIgnoreCase)) location.KeyPath = value;
+                else if (name.Equals("pwd", StringComparison.OrdinalIgnoreCase)) location.Password = value;
+                else
+                {
+                    error = $"Unknown option '{name}' in certificate location.";
+                    return null;
+                }
+            }
+
+            if (location.ktzzq.StartsWith(StorePrefix, StringComparison.OrdinalIgnoreCase))
+            {
+                // cert:/<location>/My/<identifier>; the identifier may itself contain '/'
+                string[] parts = location.ktzzq.Substring(StorePrefix.Length).Split('/', 3);
+                if (parts.Length < 3 || !Enum.TryParse(parts[0], true, out CertificateStoreLocation storeLocation) || !Enum.IsDefined(storeLocation)
+                    || !parts[1].Equals("My", StringComparison.OrdinalIgnoreCase) || parts[2].Trim().Length == 0)
+                {
+                    error = $"Invalid certificate store location '{location.ktzzq}' (expected cert:/<CurrentUser|LocalMachine|CurrentService>/My/<thumbprint or name>).";
+                    return null;
+                }
+                location.hixqv = tkxby.Store;
+                location.StoreLocation = storeLocation;
+                location.Identifier = parts[2].Trim();
+            }
+            return location;
+        }
+
+        /// <summary>
+        /// Reads a bare value up to the next ';' (trimmed), or a quoted value; leaves the position at the ';' or the end.
+        /// Returns null for a bad quoted value.
+        /// </summary>
+        private static string? ReadValue(string text, ref int position)
+        {
+            while (position < text.Length && char.IsWhiteSpace(text[position]))
+                position++;
+            if (position < text.Length && text[position] == '"')
+            {
+                var value = new StringBuilder();
+                for (position++; ; position++)
+                {
+                    if (position >= text.Length)
+                        return null;
+                    char c = text[position];
+                    if (c == '"')
+                        break;
+                    if (c == '\\' && position + 1 < text.Length)
+                        c = text[++position];
+                    value.Append(c);
+                }
+                for (position++; position < text.Length && char.IsWhiteSpace(text[position]); position++) ;
+                return position == text.Length || text[position] == ';' ? value.ToString() : null;
+            }
+
+            int end = text.IndexOf(';', position);
+            if (end < 0)
+                end = text.Length;
+            string bare = text.Substring(position, end - position).Trim();
+            position = end;
+            return bare;
+        }
+
+        /// <summary>
+        /// Loads the certificates at this location and returns the chain the selector of the options
+        /// (or <see cref="tzfxl"/>) picks. Throws <see cref="hqwmt"/> on failure.
+        /// </summary>
+        public CertificateChain zaiwn(zgjag options)
+        {
+            List<CertificateChain> candidates = hixqv == tkxby.Store ? LoadFromStore() : LoadFromFile();
+            if (options.zpozq && candidates.Count > 0 && !candidates.Any(c => c.LeafCertificate.HasPrivateKey()))
+            {
+                candidates.ForEach(c => c.Dispose());
+                throw new hqwmt(oyner.NoPrivateKey, "The certificate has no associated private key.");
+            }
+            if (options.zpozq)
+            {
+                candidates.Where(c => !c.LeafCertificate.HasPrivateKey()).ToList().ForEach(c => c.Dispose());
+                candidates.RemoveAll(c => c.Count == 0);
+            }
+
+            if (candidates.Count == 0)
+                throw new hqwmt(oyner.CertificateNotFound, $"Certificate '{Identifier}' not found in the {StoreLocation}/My store.");
+
+            CertificateChain? selected = (options.unsap ?? tzfxl)(this, candidates);
+            // candidates not selected are disposed, except the certificates the selected chain took over
+            foreach (CertificateChain candidate in candidates.Where(c => c != selected))
+            {
+                foreach (Certificate certificate in candidate.Where(c => selected == null || !selected.Contains(c)))
+                    certificate.Dispose();
+            }
+            if (selected?.LeafCertificate == null)
+                throw new hqwmt(oyner.CertificateNotFound, "No suitable certificate found.");
+            return selected;
+        }
+
+        /// <summary>
+        /// Default selection: the newest certificate that is valid now and usable for TLS server authentication,
+        /// else the newest one.
+        /// </summary>
+        public static CertificateChain? tzfxl(mbszk location, IList<CertificateChain> candidates)
+        {
+            DateTime now = DateTime.Now;
+            return candidates
+                .Where(c => c.LeafCertificate != null)
+                .OrderByDescending(c => c.LeafCertificate.GetEffectiveDate() <= now && now <= c.LeafCertificate.GetExpirationDate()
+                    && (c.LeafCertificate.GetEnhancedUsage() is not { } usage || usage.Contains("2.5.29.37.0") || usage.Contains("1.3.6.1.5.5.7.3.1")))
+                .ThenByDescending(c => c.LeafCertificate.GetEffectiveDate())
+                .FirstOrDefault();
+        }
+
+        private string Resolve(string path) => Path.GetFullPath(path, BaseDirectory);
+
+        private List<CertificateChain> LoadFromStore()
+        {
+            using var stores = new Rebex.TlsProxy.dapmu();
+            Certificate[] all = stores.cxclz(CertificateSourceKind.UserAndMachine, StoreLocation);
+            // a thumbprint (separators ignored), else an exact common name, else an exact subject
+            string thumbprint = Identifier.Replace(" ", "").Replace("-", "").Replace(":", "").Replace(".", "");
+            Certificate[] matching = all.Where(c => thumbprint.Length == 40 && c.Thumbprint.Equals(thumbprint, StringComparison.OrdinalIgnoreCase)).ToArray();
+            if (matching.Length == 0)
+                matching = all.Where(c => c.GetCommonNames().Contains(Identifier)).ToArray();
+            if (matching.Length == 0)
+                matching = all.Where(c => c.GetSubjectName() == Identifier).ToArray();
+            var chains = new List<CertificateChain>();
+            foreach (Certificate certificate in matching)
+            {
+                stores.enruj(certificate);
+                chains.Add(new CertificateChain(new[] { certificate }));
+            }
+            return chains;
+        }
+
+        private List<CertificateChain> LoadFromFile()
+        {
+            string path = Resolve(ktzzq);
+            if (!File.Exists(path))
+                throw new hqwmt(oyner.CertificateNotFound, $"Certificate file '{path}' not found.");
+
+            byte[] data = File.ReadAllBytes(path);
+            var certificates = new X509Certificate2Collection();
+            if (X509Certificate2.GetCertContentType(data) == X509ContentType.Pkcs12)
+            {
+                try
+                {
+                    certificates = X509CertificateLoader.LoadPkcs12Collection(data, Password);
+                }
+                catch (CryptographicException ex)
+                {
+                    throw new hqwmt(oyner.InvalidPassword, $"Invalid password for '{path}'.");
+                }
+            }
+            else
+            {
+                try
+                {
+                    if (Encoding.ASCII.GetString(data).Contains("-----BEGIN ")) certificates.ImportFromPem(Encoding.ASCII.GetString(data));
+                    else certificates.Add(X509CertificateLoader.LoadCertificate(data));
+                }
+                catch (CryptographicException ex)
+                {
+                    throw new hqwmt(oyner.CertificateNotFound, $"Cannot read certificate file '{path}' ({ex.Message.TrimEnd('.')}).");
+                }
+            }
+            if (certificates.Count == 0)
+                throw new hqwmt(oyner.CertificateNotFound, $"No certificate found in '{path}'.");
+
+            // the certificate with the key (or the first one) is the leaf, the others follow it
+            X509Certificate2 leaf = certificates.FirstOrDefault(c => c.HasPrivateKey) ?? certificates[0];
+            var chain = new CertificateChain();
+            chain.Add(new Certificate(KeyPath == null ? leaf : AttachKey(leaf)));
+            foreach (X509Certificate2 certificate in certificates.Where(c => c != leaf))
+                chain.Add(new Certificate(certificate));
+            return new List<CertificateChain> { chain };
+        }
+
+        private X509Certificate2 AttachKey(X509Certificate2 certificate)
+        {
+            string keyPath = Resolve(KeyPath);
+            if (!File.Exists(keyPath))
+                throw new hqwmt(oyner.KeyNotFound, $"Private key file '{keyPath}' not found.");
+
+            string keyPem = File.ReadAllText(keyPath);
+            bool encrypted = keyPem.Contains("-----BEGIN ENCRYPTED PRIVATE KEY-----");
+            try
+            {
+                X509Certificate2 withKey = encrypted
+                    ? X509Certificate2.CreateFromEncryptedPem(certificate.ExportCertificatePem(), keyPem, Password ?? "")
+                    : X509Certificate2.CreateFromPem(certificate.ExportCertificatePem(), keyPem);
+                // Windows TLS needs a key of a PKCS #12 import, not an ephemeral one
+                if (OperatingSystem.IsWindows())
+                    withKey = X509CertificateLoader.LoadPkcs12(withKey.Export(X509ContentType.Pkcs12), null);
+                certificate.Dispose();
+                return withKey;
+            }
+            catch (CryptographicException ex)
+            {
+                throw new hqwmt(encrypted ? oyner.InvalidPassword : oyner.KeyNotFound, encrypted
+                    ? $"Invalid password for private key file '{keyPath}'."
+                    : $"Cannot load private key file '{keyPath}' ({ex.Message.TrimEnd('.')}).");
+            }
+        }
+    }
+}

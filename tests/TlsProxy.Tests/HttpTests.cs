@@ -1,0 +1,339 @@
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.RegularExpressions;
+using ntcst;
+using Rebex.TlsProxy;
+using Rebex.TlsProxy.Config;
+using Rebex.TlsProxy.Configuration.Model;
+using Rebex.TlsProxy.Core;
+using Rebex.TlsProxy.Core.Http;
+using Rebex.TlsProxy.Util;
+using tzguv;
+using Xunit;
+
+namespace TlsProxy.Tests;
+
+/// <summary>
+/// HTTP/HTTPS tunnels and SMTP STARTTLS through the run path (nqlht.wapru), over 127.0.0.1.
+/// </summary>
+public class HttpTests : IDisposable
+{
+    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
+    private readonly string dir = Directory.CreateTempSubdirectory("tlsproxy-http").FullName;
+    private readonly List<IDisposable> running = new();
+    private readonly List<string> received = new();
+
+    public void Dispose()
+    {
+        running.ForEach(d => d.Dispose());
+        Directory.Delete(dir, true);
+    }
+
+    private int StartProxy(int backendPort, Protocol inProtocol, Protocol outProtocol, Action<TlsProxyConfiguration.Tunnel> configure = null)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+
+        var tunnel = new TlsProxyConfiguration.Tunnel
+        {
+            Name = "t",
+            In = new TlsProxyConfiguration.Endpoint { Address = "127.0.0.1", PortValue = port, Protocol = inProtocol },
+            Out = new TlsProxyConfiguration.Endpoint { Address = "127.0.0.1", PortValue = backendPort, Protocol = outProtocol },
+        };
+        configure?.Invoke(tunnel);
+        running.Add(new nqlht(new TlsProxyConfiguration { Tunnels = [tunnel] }).wapru(new ProxySettings()));
+        return port;
+    }
+
+    /// <summary>A server that runs <paramref name="serve"/> for each connection.</summary>
+    private int StartBackend(Func<Stream, Task> serve)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        running.Add(listener);
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var client = await listener.AcceptTcpClientAsync();
+                _ = Task.Run(async () => { using (client) await serve(client.GetStream()); });
+            }
+        });
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    /// <summary>An HTTP server: answers each request (head and Content-Length body, kept in <see cref="received"/>) with respond(request); closes after "Connection: close".</summary>
+    private int StartHttpBackend(Func<string, string> respond) => StartBackend(async stream =>
+    {
+        var pending = "";
+        while (true)
+        {
+            var buffer = new byte[8192];
+            int end;
+            while ((end = pending.IndexOf("\r\n\r\n")) < 0 || pending.Length < end + 4 + ContentLength(pending[..end]))
+            {
+                int n = await stream.ReadAsync(buffer);
+                if (n == 0) return;
+                pending += Encoding.Latin1.GetString(buffer, 0, n);
+            }
+
+            var request = pending[..(end + 4 + ContentLength(pending[..end]))];
+            pending = pending[request.Length..];
+            lock (received) received.Add(request);
+            await stream.WriteAsync(Encoding.Latin1.GetBytes(respond(request)));
+            if (request.Contains("Connection: close")) return;
+        }
+    });
+
+    private static int ContentLength(string head)
+    {
+        var m = Regex.Match(head, @"\r\nContent-Length: *(\d+)", RegexOptions.IgnoreCase);
+        return m.Success ? int.Parse(m.Groups[1].Value) : 0;
+    }
+
+    /// <summary>Sends the bytes and returns all the proxy sends back until it closes.</summary>
+    private static async Task<string> SendAsync(Stream stream, string request)
+    {
+        if (request.Length > 0) await stream.WriteAsync(Encoding.Latin1.GetBytes(request));
+        using var cts = new CancellationTokenSource(Timeout);
+        var output = new MemoryStream();
+        await stream.CopyToAsync(output, cts.Token);
+        return Encoding.Latin1.GetString(output.ToArray());
+    }
+
+    private static async Task<string> SendAsync(int port, string request)
+    {
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, port);
+        return await SendAsync(client.GetStream(), request);
+    }
+
+    private static X509Certificate2 SelfSigned(string subject)
+    {
+        using var rsa = RSA.Create(2048);
+        var request = new CertificateRequest(subject, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var cert = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        return X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null);
+    }
+
+    private const string Ok = "HTTP/1.1 200 OK\r\nContent-Length: 2\r\n\r\nok";
+
+    [Fact]
+    public async Task GetReachesTheBackendWithTheClientAddressInXForwardedFor()
+    {
+        int port = StartProxy(StartHttpBackend(_ => Ok), Protocol.HTTP, Protocol.HTTP, t => t.Http_X_Forwarded_For = true);
+
+        var response = await SendAsync(port, "GET /a HTTP/1.1\r\nHost: b\r\nConnection: close\r\n\r\n");
+
+        Assert.Equal(Ok, response);
+        Assert.Equal("GET /a HTTP/1.1\r\nHost: b\r\nConnection: close\r\nX-Forwarded-For: 127.0.0.1\r\n\r\n", Assert.Single(received));
+    }
+
+    [Fact]
+    public async Task UnparsableRequestGets400AndTheConnectionCloses()
+    {
+        int port = StartProxy(StartHttpBackend(_ => Ok), Protocol.HTTP, Protocol.HTTP);
+
+        var response = await SendAsync(port, "NOT HTTP\r\n\r\n");
+
+        Assert.StartsWith("HTTP/1.1 400 BAD request not understood by proxy.\r\nConnection: close\r\n", response);
+        Assert.EndsWith("<http><body>TLS Proxy was not able to parse the HTTP request.</body></http>", response);
+        Assert.Empty(received);
+    }
+
+    [Fact]
+    public async Task IgnoreHttpParserErrorsPassesTheBytesOnUnchanged()
+    {
+        int port = StartProxy(StartBackend(async s => { var b = new byte[100]; int n = await s.ReadAsync(b); await s.WriteAsync(b.AsMemory(0, n)); }),
+            Protocol.HTTP, Protocol.HTTP, t => t.IgnoreHttpParserErrors = true);
+
+        Assert.Equal("NOT HTTP\r\n\r\n", await SendAsync(port, "NOT HTTP\r\n\r\n"));
+    }
+
+    [Theory]
+    [InlineData(ValueEncoding.Base64)]
+    [InlineData(ValueEncoding.Base16)]
+    [InlineData(ValueEncoding.UrlEncoded)]
+    [InlineData(ValueEncoding.None)]
+    public async Task HttpsRequestCarriesTheClientCertificateInXSslCert(ValueEncoding encoding)
+    {
+        using var server = SelfSigned("CN=localhost");
+        using var clientCert = SelfSigned("CN=client");
+        string pfx = Path.Combine(dir, "server.pfx");
+        File.WriteAllBytes(pfx, server.Export(X509ContentType.Pfx, "pw"));
+        int port = StartProxy(StartHttpBackend(_ => Ok), Protocol.HTTPS, Protocol.HTTP, t =>
+        {
+            t.Certificate = pfx + "; pwd=pw";
+            t.RequestClientCertificate = true;
+            t.Http_X_Ssl_Cert = encoding;
+        });
+
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, port);
+        using var tls = new SslStream(client.GetStream(), false, (_, _, _, _) => true);
+        await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
+        {
+            TargetHost = "localhost",
+            ClientCertificates = new X509CertificateCollection { clientCert },
+        });
+        Assert.Equal(Ok, await SendAsync(tls, "GET / HTTP/1.1\r\nHost: b\r\nX-SSL-Cert: forged\r\nConnection: close\r\n\r\n"));
+
+        string expected = encoding switch
+        {
+            ValueEncoding.Base64 => "X-SSL-CERT: " + Convert.ToBase64String(clientCert.RawData) + "\r\n",
+            ValueEncoding.Base16 => "X-SSL-CERT: " + Convert.ToHexString(clientCert.RawData) + "\r\n",
+            ValueEncoding.UrlEncoded => "X-SSL-CERT: " + Uri.EscapeDataString(clientCert.ExportCertificatePem()) + "\r\n",
+            _ => "",
+        };
+        Assert.Equal("GET / HTTP/1.1\r\nHost: b\r\n" + expected + "Connection: close\r\n\r\n", Assert.Single(received));
+    }
+
+    /// <summary>An SMTP server that offers STARTTLS (or refuses it) and answers EHLO only after TLS.</summary>
+    private int StartSmtpBackend(X509Certificate2 certificate, bool offerStartTls) => StartBackend(async stream =>
+    {
+        var reader = new StreamReader(stream, Encoding.ASCII);
+        async Task Say(Stream s, string text) => await s.WriteAsync(Encoding.ASCII.GetBytes(text + "\r\n"));
+        await Say(stream, "220 backend ready");
+        Assert.StartsWith("EHLO ", await reader.ReadLineAsync());
+        await Say(stream, "250-backend\r\n250 STARTTLS");
+        Assert.Equal("STARTTLS", await reader.ReadLineAsync());
+        if (!offerStartTls)
+        {
+            await Say(stream, "502 not implemented");
+            return;
+        }
+
+        await Say(stream, "220 go ahead");
+        using var tls = new SslStream(stream);
+        await tls.AuthenticateAsServerAsync(certificate);
+        var secure = new StreamReader(tls, Encoding.ASCII);
+        while (await secure.ReadLineAsync() is string line)
+        {
+            await Say(tls, line.StartsWith("QUIT") ? "221 bye" : "250 over TLS: " + line);
+            if (line.StartsWith("QUIT")) return;
+        }
+    });
+
+    [Fact]
+    public async Task SmtpeTalksStartTlsWithTheServerAndPlainSmtpWithTheClient()
+    {
+        using var certificate = SelfSigned("CN=localhost");
+        int port = StartProxy(StartSmtpBackend(certificate, true), Protocol.Plain, Protocol.SMTPE,
+            t => t.ValidationOptions = CertificateCheck.AcceptAll);
+
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, port);
+        var greeting = new byte[19];
+        await client.GetStream().ReadExactlyAsync(greeting).AsTask().WaitAsync(Timeout);
+        Assert.Equal("220 backend ready\r\n", Encoding.ASCII.GetString(greeting));
+        Assert.Equal("250 over TLS: EHLO client\r\n221 bye\r\n", await SendAsync(client.GetStream(), "EHLO client\r\nQUIT\r\n"));
+    }
+
+    [Fact]
+    public async Task SmtpeClosesTheClientWhenTheServerRefusesStartTls()
+    {
+        int port = StartProxy(StartSmtpBackend(null, false), Protocol.Plain, Protocol.SMTPE);
+
+        Assert.Equal("", await SendAsync(port, ""));
+    }
+
+    [Fact]
+    public async Task KeptAliveRequestsGetTheirResponsesInOrderWithLengthChunkedAndCloseBodies()
+    {
+        int port = StartHttpBackend(request => request.Split(' ')[1] switch
+        {
+            "/length" => "HTTP/1.1 200 OK\r\nContent-Length: 6\r\n\r\nlength",
+            "/chunked" => "HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n3\r\nchu\r\n4\r\nnked\r\n0\r\n\r\n",
+            _ => "HTTP/1.1 200 OK\r\nConnection: close\r\n\r\nto close",
+        });
+        port = StartProxy(port, Protocol.HTTP, Protocol.HTTP);
+
+        var response = await SendAsync(port,
+            "POST /length HTTP/1.1\r\nHost: b\r\nContent-Length: 4\r\n\r\nbody" +
+            "GET /chunked HTTP/1.1\r\nHost: b\r\n\r\n" +
+            "GET /close HTTP/1.1\r\nHost: b\r\nConnection: close\r\n\r\n");
+
+        Assert.Equal("HTTP/1.1 200 OK\r\nContent-Length: 6\r\n\r\nlength" +
+            "HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n3\r\nchu\r\n4\r\nnked\r\n0\r\n\r\n" +
+            "HTTP/1.1 200 OK\r\nConnection: close\r\n\r\nto close", response);
+        Assert.Equal(3, received.Count);
+        Assert.EndsWith("\r\n\r\nbody", received[0]);
+    }
+
+    [Fact]
+    public async Task SwitchingProtocolsTurnsTheConnectionIntoARawRelay()
+    {
+        int port = StartProxy(StartBackend(async stream =>
+        {
+            var buffer = new byte[1000];
+            int n = await stream.ReadAsync(buffer);
+            Assert.Contains("Upgrade: echo", Encoding.ASCII.GetString(buffer, 0, n));
+            await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: echo\r\nConnection: Upgrade\r\n\r\n"));
+            while ((n = await stream.ReadAsync(buffer)) > 0) await stream.WriteAsync(buffer.AsMemory(0, n));
+        }), Protocol.HTTP, Protocol.HTTP);
+
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, port);
+        var stream = client.GetStream();
+        await stream.WriteAsync(Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: b\r\nUpgrade: echo\r\nConnection: Upgrade\r\n\r\n"));
+        var head = "";
+        var buffer = new byte[1000];
+        while (!head.EndsWith("\r\n\r\n"))
+            head += Encoding.ASCII.GetString(buffer, 0, await stream.ReadAsync(buffer).AsTask().WaitAsync(Timeout));
+        Assert.StartsWith("HTTP/1.1 101 ", head);
+
+        await stream.WriteAsync(Encoding.ASCII.GetBytes("raw, not HTTP\n"));
+        client.Client.Shutdown(SocketShutdown.Send);
+        Assert.Equal("raw, not HTTP\n", await SendAsync(stream, ""));
+    }
+
+    [Theory]
+    [InlineData(nameof(TlsProxyConfiguration.Tunnel.HttpHostOverride), "Host: b\r\nUser-Agent: u\r\n", "Host: example.test\r\nUser-Agent: u\r\n")]
+    [InlineData(nameof(TlsProxyConfiguration.Tunnel.Http_X_Real_Ip), "Host: b\r\nX-Real-IP: 10.1.1.1\r\n", "Host: b\r\nX-Real-IP: 127.0.0.1\r\n")]
+    [InlineData(nameof(TlsProxyConfiguration.Tunnel.Http_X_Forwarded_For), "Host: b\r\nX-Forwarded-For: 10.1.1.1\r\n", "Host: b\r\nX-Forwarded-For: 127.0.0.1\r\n")]
+    [InlineData(nameof(HttpHeaderTransform.AppendClientIP), "Host: b\r\nUser-Agent: u/1\r\n", "Host: b\r\nUser-Agent: u/1; ClientIP/127.0.0.1\r\n")]
+    [InlineData(nameof(HttpHeaderTransform.PrependClientIP), "Host: b\r\nUser-Agent: u/1\r\n", "Host: b\r\nUser-Agent: ClientIP/127.0.0.1; u/1\r\n")]
+    [InlineData(nameof(HttpHeaderTransform.PrependClientIP), "Host: b\r\n", "Host: b\r\nUser-Agent: ClientIP/127.0.0.1; Unspecified\r\n")]
+    public async Task HeaderOptionsRewriteTheRequest(string option, string headers, string expected)
+    {
+        int port = StartProxy(StartHttpBackend(_ => Ok), Protocol.HTTP, Protocol.HTTP, t =>
+        {
+            switch (option)
+            {
+                case nameof(t.HttpHostOverride): t.HttpHostOverride = "example.test"; break;
+                case nameof(t.Http_X_Real_Ip): t.Http_X_Real_Ip = true; break;
+                case nameof(t.Http_X_Forwarded_For): t.Http_X_Forwarded_For = true; break;
+                default: t.HttpUserAgentTransform = Enum.Parse<HttpHeaderTransform>(option); break;
+            }
+        });
+
+        Assert.Equal(Ok, await SendAsync(port, "GET / HTTP/1.1\r\nConnection: close\r\n" + headers + "\r\n"));
+
+        Assert.Equal("GET / HTTP/1.1\r\nConnection: close\r\n" + expected + "\r\n", Assert.Single(received));
+    }
+
+    private class Source(params string[] parts) : ProxyStream
+    {
+        private readonly Queue<string> parts = new(parts);
+
+        public Task<int> ReadAsync(ArraySegment<byte> buffer) =>
+            Task.FromResult(parts.TryDequeue(out var part) ? Encoding.ASCII.GetBytes(part, buffer) : 0);
+    }
+
+    [Fact]
+    public async Task LineReceiverReturnsTheUnterminatedRestAtTheEnd()
+    {
+        var lines = new LineReceiver(new Source("GET / HTTP/1.1\r\nrest"), 64);
+
+        var (code, line) = await lines.ReceiveLineAsync();
+        Assert.Equal((TlsWithMetaStreamReceiveMessageResult.Ok, "GET / HTTP/1.1\r\n"), (code, Encoding.ASCII.GetString(line)));
+        (code, line) = await lines.ReceiveLineAsync();
+        Assert.Equal((TlsWithMetaStreamReceiveMessageResult.EOF, "rest"), (code, Encoding.ASCII.GetString(line)));
+    }
+}
