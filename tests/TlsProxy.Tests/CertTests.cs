@@ -181,7 +181,7 @@ public class CertTests : IDisposable
         string file = CertGen("small", "-k", "512");
         var tunnel = new TlsProxyConfiguration.Tunnel { Certificate = file + ".pfx" };
         tunnel.In.Address = "127.0.0.1";
-        tunnel.In.PortValue = 0;
+        tunnel.In.PortValue = 1;
         tunnel.In.Protocol = Protocol.TLS;
         tunnel.In.TlsVersionsValue = versions;
         tunnel.Out.Address = "127.0.0.1";

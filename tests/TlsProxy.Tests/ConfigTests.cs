@@ -86,6 +86,20 @@ public class ConfigTests : IDisposable
     }
 
     [Fact]
+    public void TunnelVerbsWorkOnAConfigWithABrokenTunnel()
+    {
+        Directory.CreateDirectory(ProgramSettings.ConfigDirectory);
+        File.WriteAllText(ConfigFile, "tunnels:\n- name: bad\n  in: { address: '' }\n  out: { address: x, port: 1 }\n");
+
+        var (_, output) = CliTests.RunMain("tunnel", "add", "-i", ":8080", "-o", "127.0.0.1:9000");
+        Assert.Contains("Invalid tunnel definition #0 'bad': Inbound 'Port' must be specified.", output);
+        Assert.Contains("Tunnel definition #1 '8080-127.0.0.1:9000' added.", output);
+        (_, output) = CliTests.RunMain("tunnel", "remove", "-n", "bad");
+        Assert.Contains("Tunnel definition #0 'bad' deleted.", output);
+        Assert.Equal("8080-127.0.0.1:9000", TlsProxyConfigurationFile.Load(ConfigFile).Tunnels.Single().Name);
+    }
+
+    [Fact]
     public void EveryTunnelAddOptionIsSavedAndLoadsBack()
     {
         var tunnel = ParseTunnel("-n", "web", "-i", "127.0.0.1:8443", "--in-protocol", "HTTPS", "--in-tls-versions", "TLS13",

@@ -1,4 +1,3 @@
-#nullable enable annotations
 using System.Reactive.Disposables;
 using System.ServiceProcess;
 using DasMulli.Win32.ServiceUtils;

@@ -91,7 +91,7 @@ namespace cwyxj
         /// <returns><see cref="TunnelDef"/> objects representing tunnel inbound configurations.</returns> 
         public static System.Collections.Generic.List<TunnelDef> CreateInboundDefinitions(
             Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel,
-            int id, bool loadCertificates, bool? addNamespace = true)
+            int id, bool loadCertificates, bool? addNamespace = null)
         {
             return BuildInboundDefinitions(new Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel[]
             {
@@ -108,7 +108,7 @@ namespace cwyxj
         /// <returns><see cref="TunnelDef"/> objects representing tunnel configurations.</returns>
         public static System.Collections.Generic.List<TunnelDef> CreateInboundDefinitions(
             Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel[] tunnels,
-            bool loadCertificates, bool? addNamespace = true)
+            bool loadCertificates, bool? addNamespace = null)
         {
             return BuildInboundDefinitions(tunnels, 0, loadCertificates, addNamespace);
         }

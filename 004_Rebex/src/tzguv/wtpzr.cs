@@ -39,7 +39,7 @@ internal class wtpzr
             TlsProxyConfigurationValidator.ValidateTunnel(newTunnel, new OptionNameFormatter(false));
             hasChanged = true;
 
-            var tunnels = TunnelDefinitionHelper.CreateInboundDefinitions(configuration.Tunnels, false);
+            var tunnels = TunnelDefinitionHelper.CreateInboundDefinitions(configuration.Tunnels, false, true);
             var globalEndpoints = TunnelDefinitionHelper.MergeTunnelDefinitions(tunnels, true);
             hasChanged = false;
             // The new tunnel is indexed as if already appended, at the current array length.

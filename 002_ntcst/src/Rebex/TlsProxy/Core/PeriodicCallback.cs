@@ -43,12 +43,16 @@ namespace Rebex.TlsProxy.Core
             }
         }
 
+        /// <summary>
+        /// Stops ticking and forgets the registered callbacks (the next run registers its own).
+        /// </summary>
         public void Stop()
         {
             lock (callbacks)
             {
                 timer?.Dispose();
                 timer = null;
+                callbacks.Clear();
             }
         }
 

@@ -68,7 +68,7 @@ public class WindowsServiceInstaller
         // password prompt has already run.
         if (svcInstallCli.StartMode != ServiceStartMode.Automatic &&
             svcInstallCli.StartMode != ServiceStartMode.Manual)
-            throw ExceptionExtensions.Report(
+            throw ExceptionExtensions.LogAsError(
                 new ArgumentException(
                     "Startup mode can be set only to automatic or manual. " +
                     "Other startup modes are not supported."));

@@ -189,7 +189,7 @@ namespace Rebex.TlsProxy.Util.Acl
                 Marshal.FreeHGlobal(pAccessMask);
                 Marshal.FreeHGlobal(psid);
                 Marshal.FreeHGlobal(result.Error);
-                Marshal.FreeHGlobal(pctxt);
+                AuthzFreeContext(pctxt);
                 LocalFree(sd);
             }
         }
@@ -293,6 +293,9 @@ namespace Rebex.TlsProxy.Util.Acl
             Luid Identitifier, //this is not used and can be set to an all-0 value.
             IntPtr DynamicGroupArgs,
             out IntPtr pAuthzClientContext);
+
+        [DllImport(authzLibrary, EntryPoint = "AuthzFreeContext", SetLastError = true)]
+        private static extern bool AuthzFreeContext(IntPtr hAuthzClientContext);
 
         [DllImport(authzLibrary, EntryPoint = "AuthzFreeResourceManager", SetLastError = true)]
         private static extern bool AuthzFreeResourceManager(IntPtr hAuthzResourceManager);
