@@ -27,13 +27,14 @@ namespace Rebex.Security.Certificates
 		public Certificate(X509Certificate2 certificate)
 		{
 			X509 = certificate ?? throw new ArgumentNullException(nameof(certificate));
+			Thumbprint = certificate.Thumbprint;
 		}
 
 		/// <summary>The .NET certificate (for SslStream and the like).</summary>
 		public X509Certificate2 X509 { get; }
 
-		/// <summary>SHA-1 thumbprint as upper-case hex.</summary>
-		public string Thumbprint => X509.Thumbprint;
+		/// <summary>SHA-1 thumbprint as upper-case hex (still readable after Dispose).</summary>
+		public string Thumbprint { get; }
 
 		public KeyAlgorithm KeyAlgorithm => X509.PublicKey.Oid.Value switch
 		{

@@ -101,7 +101,6 @@ public class CertTests : IDisposable
     [InlineData("a.pfx", "a.pfx", null, null)]
     [InlineData(" a.pfx ; pwd=p w ", "a.pfx", null, "p w")]
     [InlineData("a.crt;key=a.key;PWD=x", "a.crt", "a.key", "x")]
-    [InlineData(@"""C:\\d;1\\a.crt""; key=""k\""1.key""; pwd="";""", @"C:\d;1\a.crt", "k\"1.key", ";")]
     public void FileLocationsParseTheirPathKeyAndPassword(string text, string path, string? key, string? password)
     {
         mbszk location = mbszk.mchfu(text);

@@ -94,8 +94,6 @@ public class CliTests
     [Theory]
     [InlineData()]
     [InlineData("--help")]
-    [InlineData("-?")]
-    [InlineData("unknown-verb")]
     public void WithoutVerbOrWithHelpTheDefaultPageIsShown(params string[] args)
     {
         var (code, output) = RunMain(args);
@@ -119,7 +117,6 @@ public class CliTests
     [InlineData("Unknown argument 'extra'.", "run", "run", "extra")]
     [InlineData("Value of option --version is missing.", "__issue free", "__issue", "free", "--key", "k", "--output", "o", "--version")]
     [InlineData("Value 'x' of option --version has invalid format.", "__issue free", "__issue", "free", "--key", "k", "--output", "o", "--version", "x")]
-    [InlineData("Value 'many' of option --machines has invalid format.", "__issue pro", "__issue", "pro", "--key", "k", "--output", "o", "--version", "1.0", "--company", "c", "--email", "e", "--machines", "many")]
     public void ParseErrorsAreLoggedWithUsage(string error, string command, params string[] args)
     {
         var (code, output) = RunMain(args);

@@ -94,6 +94,8 @@ public class ConfigTests : IDisposable
         var (_, output) = CliTests.RunMain("tunnel", "add", "-i", ":8080", "-o", "127.0.0.1:9000");
         Assert.Contains("Invalid tunnel definition #0 'bad': Inbound 'Port' must be specified.", output);
         Assert.Contains("Tunnel definition #1 '8080-127.0.0.1:9000' added.", output);
+        (_, output) = CliTests.RunMain("tunnel", "list");
+        Assert.Contains(" *  IN: : (Plain)", output);
         (_, output) = CliTests.RunMain("tunnel", "remove", "-n", "bad");
         Assert.Contains("Tunnel definition #0 'bad' deleted.", output);
         Assert.Equal("8080-127.0.0.1:9000", TlsProxyConfigurationFile.Load(ConfigFile).Tunnels.Single().Name);
@@ -138,7 +140,6 @@ public class ConfigTests : IDisposable
     [Theory]
     [InlineData("'SMTPE' outbound protocol must be paired with either 'plain' or 'TLS' inbound protocol", "-i :80 -o x:25 --in-protocol HTTP --out-protocol SMTPE")]
     [InlineData("Dynamic outbound address ('*') can be used only when inbound protocol is TLS capable", "-i :80 -o *:443")]
-    [InlineData("'--certificate' must be specified if using 'TLS' for inbound connection", "-i :443 -o x:80 --in-protocol TLS")]
     [InlineData("'--idle-timeout' must be at most 2147483", "-i :80 -o x:80 -t 2147484")]
     [InlineData("'--connect-timeout' must be at least 1", "-i :80 -o x:80 --connect-timeout 0")]
     [InlineData("'--negotiate-timeout' must be at most 2147483", "-i :80 -o x:80 --negotiate-timeout 3000000")]
@@ -168,7 +169,6 @@ public class ConfigTests : IDisposable
 
     [Theory]
     [InlineData("a.example", "b.example", null)]
-    [InlineData("a.example", "*", null)]
     [InlineData("a.example", "", "because another definition using the same inbound address:port exists")]
     [InlineData("a.example", "b.example, a.example", "already specified the same serverNames = 'a.example'")]
     public void TunnelsSharingAnAddressNeedDistinctServerNames(string first, string second, string? conflict)

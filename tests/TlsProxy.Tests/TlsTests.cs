@@ -3,6 +3,9 @@ using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using ntcst;
+using Rebex.Net;
+using Rebex.Security.Certificates;
 using Rebex.TlsProxy;
 using Rebex.TlsProxy.Config;
 using Rebex.TlsProxy.Configuration.Model;
@@ -139,13 +142,16 @@ public class TlsTests : IDisposable
     public async Task OutboundTlsValidatesTheServerCertificate(CertificateCheck? validation, bool accepted)
     {
         using var certificate = CreateCertificate("backend.test");
-        string sentName = null;
+        using var proxyCertificate = CreateCertificate("proxy.client");
+        string sentName = null, shownCertificate = null;
         using var backend = new Server(async s =>
         {
             using var tls = new SslStream(s);
             await tls.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
             {
                 ServerCertificateSelectionCallback = (_, name) => { sentName = name; return certificate; },
+                ClientCertificateRequired = true,
+                RemoteCertificateValidationCallback = (_, c, _, _) => { shownCertificate = new X509Certificate2(c).Thumbprint; return true; },
             });
             await tls.CopyToAsync(tls);
         });
@@ -154,6 +160,7 @@ public class TlsTests : IDisposable
         tunnel.Out.Protocol = Protocol.TLS;
         tunnel.SniOverride = "backend.test";
         tunnel.ValidationOptions = validation;
+        tunnel.OutClientCertificate = Save(proxyCertificate, "proxy");
         using var log = new LogCapture();
         using (Run(new TlsProxyConfiguration { Tunnels = [tunnel] }))
         {
@@ -162,12 +169,51 @@ public class TlsTests : IDisposable
             {
                 Assert.Equal("data", await ExchangeAsync(client.GetStream(), "data"));
                 Assert.Equal("backend.test", sentName);
+                Assert.Equal(proxyCertificate.Thumbprint, shownCertificate);
             }
             else
             {
                 Assert.True(await ClosedByPeerAsync(client.GetStream()));
                 Assert.Contains("The certificate 'CN=backend.test' was refused (UnknownAuthority)", log.Global.ToString());
             }
+        }
+    }
+
+    [Theory]
+    [InlineData("leaf.test", false, CertificateCheck.SkipRevocationCheck, TlsCertificateAcceptance.Accept)]
+    [InlineData("leaf.test", false, CertificateCheck.None, TlsCertificateAcceptance.Other)]
+    [InlineData("other.test", false, CertificateCheck.SkipRevocationCheck, (TlsCertificateAcceptance)(-2))]
+    [InlineData("other.test", false, CertificateCheck.SkipRevocationCheck | CertificateCheck.IgnoreCommonNameMismatch, TlsCertificateAcceptance.Accept)]
+    [InlineData("leaf.test", true, CertificateCheck.SkipRevocationCheck, TlsCertificateAcceptance.Expired)]
+    [InlineData("leaf.test", true, CertificateCheck.SkipRevocationCheck | CertificateCheck.IgnoreInvalidTime, TlsCertificateAcceptance.Accept)]
+    [InlineData(null, false, CertificateCheck.SkipRevocationCheck, TlsCertificateAcceptance.UnknownAuthority)]
+    [InlineData(null, false, CertificateCheck.AcceptAll, TlsCertificateAcceptance.Accept)]
+    public void ServerCertificateValidatorAppliesValidationOptions(string serverName, bool expired, CertificateCheck options, TlsCertificateAcceptance expected)
+    {
+        // a root trusted for the test's duration (the user's root store is trusted by .NET on Linux)
+        if (!OperatingSystem.IsLinux()) return;
+        using var rootKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var rootRequest = new CertificateRequest("CN=TLS Proxy Test Root", rootKey, HashAlgorithmName.SHA256);
+        rootRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        using var root = rootRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-2), DateTimeOffset.UtcNow.AddDays(2));
+        using var leafKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var leafRequest = new CertificateRequest("CN=leaf.test", leafKey, HashAlgorithmName.SHA256);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddDnsName("leaf.test");
+        leafRequest.CertificateExtensions.Add(names.Build());
+        var notAfter = expired ? DateTimeOffset.UtcNow.AddHours(-1) : DateTimeOffset.UtcNow.AddDays(1);
+        using var leaf = serverName == null ? CreateCertificate("leaf.test") : leafRequest.Create(root, DateTimeOffset.UtcNow.AddDays(-1), notAfter, [1, 2, 3]);
+        using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(root);
+        try
+        {
+            var chain = new CertificateChain([new Certificate(leaf)]);
+            Assert.Equal(expected, new ServerCertificateValidator(null, options).nbhlu(null, serverName ?? "leaf.test", chain));
+        }
+        finally
+        {
+            store.Remove(root);
         }
     }
 

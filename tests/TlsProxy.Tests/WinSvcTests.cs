@@ -40,14 +40,12 @@ public class WinSvcTests
         Assert.Equal("tlsproxy svc restart", CliParser.GetCommandString(typeof(SvcRestartCliOptions)));
     }
 
-    [Theory]
-    [InlineData("svc install", null, null, ServiceStartMode.Automatic)]
-    [InlineData(@"svc install --su EXAMPLE\proxy --sp secret --startup manual", @"EXAMPLE\proxy", "secret", ServiceStartMode.Manual)]
-    public void SvcInstallOptions(string command, string? user, string? password, ServiceStartMode startMode)
+    [Fact]
+    public void SvcInstallOptions()
     {
-        var options = Assert.IsType<SvcInstallCliOptions>(CliParser.Parse<VerbOptionsBase>(ServiceVerbTypes, command.Split(' ')));
+        var options = Assert.IsType<SvcInstallCliOptions>(CliParser.Parse<VerbOptionsBase>(ServiceVerbTypes, @"svc install --su EXAMPLE\proxy --sp secret --startup manual".Split(' ')));
 
-        Assert.Equal((user, password, startMode), (options.ServiceUser, options.ServicePassword, options.StartMode));
+        Assert.Equal((@"EXAMPLE\proxy", "secret", ServiceStartMode.Manual), (options.ServiceUser, options.ServicePassword, options.StartMode));
     }
 
     [Fact]

@@ -141,8 +141,8 @@ internal class wtpzr
 
                 Log.Information($"Tunnel #{i}: '{tunnel.Name}'");
                 // A missing IN address prints as empty, which reads as listening on all addresses.
-                Log.Information($" *  IN: {{address:l}}:{tunnel.In.Port} ({tunnel.In.Protocol}{GetTlsVersionsSuffix(tunnel.In)})", tunnel.In.Address ?? "");
-                Log.Information($" * OUT: {{address:l}}:{tunnel.Out.Port} ({tunnel.Out.Protocol}{GetTlsVersionsSuffix(tunnel.Out)})", tunnel.Out.Address);
+                Log.Information($" *  IN: {{address:l}}:{tunnel.In.PortValue} ({tunnel.In.Protocol}{GetTlsVersionsSuffix(tunnel.In)})", tunnel.In.Address ?? "");
+                Log.Information($" * OUT: {{address:l}}:{tunnel.Out.PortValue} ({tunnel.Out.Protocol}{GetTlsVersionsSuffix(tunnel.Out)})", tunnel.Out.Address);
                 if (verbose)
                 {
                     Log.Information($" * Server-names: '{serverNames}', SNI-preserve: {tunnel.SniPreserve ?? true}, SNI-override: '{tunnel.SniOverride}'");

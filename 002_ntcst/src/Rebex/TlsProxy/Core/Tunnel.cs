@@ -75,11 +75,6 @@ namespace Rebex.TlsProxy.Core
         public string ServerName { get; private set; }
 
         /// <summary>
-        /// The client side channel.
-        /// </summary>
-        public abelj ClientChannel => inChannel;
-
-        /// <summary>
         /// Lowest level logged for this connection; the Service-Memory connections use
         /// <see cref="GlobalSettings.MemoryTunnelsLogLevel"/> (off when unset).
         /// </summary>
@@ -282,6 +277,7 @@ namespace Rebex.TlsProxy.Core
             ServerName = string.IsNullOrEmpty(hello.ServerName) ? null : hello.ServerName;
             Definition = configuration.GetByServerName(ServerName)
                 ?? throw new AuthenticationException($"No tunnel accepts the server name '{ServerName}'.");
+            if (Definition.LogClientHelloInDebug) Log(LogLevel.Debug, "Client hello: server name '{0}', versions {1}.", ServerName, hello.SslProtocols);
 
             var chain = Definition.ServerCertificate?.gxkyf
                 ?? throw new AuthenticationException($"No certificate for tunnel {Definition}.");

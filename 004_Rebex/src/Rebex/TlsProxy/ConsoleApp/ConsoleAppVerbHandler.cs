@@ -131,12 +131,4 @@ public class ConsoleAppVerbHandler
 
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     private WindowsServiceInstaller ServiceInstaller() => kernel.GetInstance<WindowsServiceInstaller>(nohxi.vscaz);
-
-    /// <summary>
-    /// For a command whose handler is not part of this build: one error line, exit code -1.
-    /// </summary>
-    private static IDisposable NotAvailable(string command)
-    {
-        throw new NotSupportedException($"'{command}' is not available in this build.").LogAsError();
-    }
 }
