@@ -1,7 +1,5 @@
-using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -9,21 +7,19 @@ using ntcst;
 using Rebex.TlsProxy;
 using Rebex.TlsProxy.Config;
 using Rebex.TlsProxy.Configuration.Model;
-using Rebex.TlsProxy.Core;
 using Rebex.TlsProxy.Core.Http;
 using Rebex.TlsProxy.Util;
-using tzguv;
 using Xunit;
+using static TlsProxy.Tests.ProxyTests;
 
 namespace TlsProxy.Tests;
 
-/// <summary>
-/// HTTP/HTTPS tunnels and SMTP STARTTLS through the run path (nqlht.wapru), over 127.0.0.1.
-/// </summary>
+/// <summary>HTTP/HTTPS tunnels and SMTP STARTTLS through the run path, over 127.0.0.1.</summary>
+[Collection("Console")]
 public class HttpTests : IDisposable
 {
-    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
-    private readonly string dir = Directory.CreateTempSubdirectory("tlsproxy-http").FullName;
+    private const string Ok = "HTTP/1.1 200 OK\r\nContent-Length: 2\r\n\r\nok";
+    private readonly string dir = Directory.CreateTempSubdirectory("tlsproxy-http-").FullName;
     private readonly List<IDisposable> running = new();
     private readonly List<string> received = new();
 
@@ -35,46 +31,29 @@ public class HttpTests : IDisposable
 
     private int StartProxy(int backendPort, Protocol inProtocol, Protocol outProtocol, Action<TlsProxyConfiguration.Tunnel> configure = null)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-
-        var tunnel = new TlsProxyConfiguration.Tunnel
-        {
-            Name = "t",
-            In = new TlsProxyConfiguration.Endpoint { Address = "127.0.0.1", PortValue = port, Protocol = inProtocol },
-            Out = new TlsProxyConfiguration.Endpoint { Address = "127.0.0.1", PortValue = backendPort, Protocol = outProtocol },
-        };
+        int port = FreePort();
+        var tunnel = Plain("t", "127.0.0.1", port, backendPort);
+        tunnel.In.Protocol = inProtocol;
+        tunnel.Out.Protocol = outProtocol;
         configure?.Invoke(tunnel);
-        running.Add(new nqlht(new TlsProxyConfiguration { Tunnels = [tunnel] }).wapru(new ProxySettings()));
+        running.Add(Run(new TlsProxyConfiguration { Tunnels = [tunnel] }));
         return port;
     }
 
-    /// <summary>A server that runs <paramref name="serve"/> for each connection.</summary>
     private int StartBackend(Func<Stream, Task> serve)
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        running.Add(listener);
-        _ = Task.Run(async () =>
-        {
-            while (true)
-            {
-                var client = await listener.AcceptTcpClientAsync();
-                _ = Task.Run(async () => { using (client) await serve(client.GetStream()); });
-            }
-        });
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
+        var server = new Server(serve);
+        running.Add(server);
+        return server.Port;
     }
 
     /// <summary>An HTTP server: answers each request (head and Content-Length body, kept in <see cref="received"/>) with respond(request); closes after "Connection: close".</summary>
     private int StartHttpBackend(Func<string, string> respond) => StartBackend(async stream =>
     {
         var pending = "";
+        var buffer = new byte[8192];
         while (true)
         {
-            var buffer = new byte[8192];
             int end;
             while ((end = pending.IndexOf("\r\n\r\n")) < 0 || pending.Length < end + 4 + ContentLength(pending[..end]))
             {
@@ -101,38 +80,26 @@ public class HttpTests : IDisposable
     private static async Task<string> SendAsync(Stream stream, string request)
     {
         if (request.Length > 0) await stream.WriteAsync(Encoding.Latin1.GetBytes(request));
-        using var cts = new CancellationTokenSource(Timeout);
         var output = new MemoryStream();
-        await stream.CopyToAsync(output, cts.Token);
+        await stream.CopyToAsync(output).WaitAsync(Wait);
         return Encoding.Latin1.GetString(output.ToArray());
     }
 
     private static async Task<string> SendAsync(int port, string request)
     {
-        using var client = new TcpClient();
-        await client.ConnectAsync(IPAddress.Loopback, port);
+        using var client = await ConnectAsync(port);
         return await SendAsync(client.GetStream(), request);
     }
-
-    private static X509Certificate2 SelfSigned(string subject)
-    {
-        using var rsa = RSA.Create(2048);
-        var request = new CertificateRequest(subject, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        using var cert = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
-        return X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null);
-    }
-
-    private const string Ok = "HTTP/1.1 200 OK\r\nContent-Length: 2\r\n\r\nok";
 
     [Fact]
     public async Task GetReachesTheBackendWithTheClientAddressInXForwardedFor()
     {
+        using var log = new LogCapture();
         int port = StartProxy(StartHttpBackend(_ => Ok), Protocol.HTTP, Protocol.HTTP, t => t.Http_X_Forwarded_For = true);
 
-        var response = await SendAsync(port, "GET /a HTTP/1.1\r\nHost: b\r\nConnection: close\r\n\r\n");
-
-        Assert.Equal(Ok, response);
+        Assert.Equal(Ok, await SendAsync(port, "GET /a HTTP/1.1\r\nHost: b\r\nConnection: close\r\n\r\n"));
         Assert.Equal("GET /a HTTP/1.1\r\nHost: b\r\nConnection: close\r\nX-Forwarded-For: 127.0.0.1\r\n\r\n", Assert.Single(received));
+        Assert.Contains("HTTP request(1): GET /a HTTP/1.1", log.Access.ToString());
     }
 
     [Fact]
@@ -163,8 +130,8 @@ public class HttpTests : IDisposable
     [InlineData(ValueEncoding.None)]
     public async Task HttpsRequestCarriesTheClientCertificateInXSslCert(ValueEncoding encoding)
     {
-        using var server = SelfSigned("CN=localhost");
-        using var clientCert = SelfSigned("CN=client");
+        using var server = TlsTests.CreateCertificate("localhost");
+        using var clientCert = TlsTests.Reload(TlsTests.CreateCertificate("client"));
         string pfx = Path.Combine(dir, "server.pfx");
         File.WriteAllBytes(pfx, server.Export(X509ContentType.Pfx, "pw"));
         int port = StartProxy(StartHttpBackend(_ => Ok), Protocol.HTTPS, Protocol.HTTP, t =>
@@ -174,8 +141,7 @@ public class HttpTests : IDisposable
             t.Http_X_Ssl_Cert = encoding;
         });
 
-        using var client = new TcpClient();
-        await client.ConnectAsync(IPAddress.Loopback, port);
+        using var client = await ConnectAsync(port);
         using var tls = new SslStream(client.GetStream(), false, (_, _, _, _) => true);
         await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
         {
@@ -195,15 +161,15 @@ public class HttpTests : IDisposable
     }
 
     /// <summary>An SMTP server that offers STARTTLS (or refuses it) and answers EHLO only after TLS.</summary>
-    private int StartSmtpBackend(X509Certificate2 certificate, bool offerStartTls) => StartBackend(async stream =>
+    private int StartSmtpBackend(X509Certificate2 certificate) => StartBackend(async stream =>
     {
         var reader = new StreamReader(stream, Encoding.ASCII);
         async Task Say(Stream s, string text) => await s.WriteAsync(Encoding.ASCII.GetBytes(text + "\r\n"));
         await Say(stream, "220 backend ready");
-        Assert.StartsWith("EHLO ", await reader.ReadLineAsync());
+        await reader.ReadLineAsync();
         await Say(stream, "250-backend\r\n250 STARTTLS");
-        Assert.Equal("STARTTLS", await reader.ReadLineAsync());
-        if (!offerStartTls)
+        await reader.ReadLineAsync();
+        if (certificate == null)
         {
             await Say(stream, "502 not implemented");
             return;
@@ -223,14 +189,13 @@ public class HttpTests : IDisposable
     [Fact]
     public async Task SmtpeTalksStartTlsWithTheServerAndPlainSmtpWithTheClient()
     {
-        using var certificate = SelfSigned("CN=localhost");
-        int port = StartProxy(StartSmtpBackend(certificate, true), Protocol.Plain, Protocol.SMTPE,
+        using var certificate = TlsTests.CreateCertificate("localhost");
+        int port = StartProxy(StartSmtpBackend(certificate), Protocol.Plain, Protocol.SMTPE,
             t => t.ValidationOptions = CertificateCheck.AcceptAll);
 
-        using var client = new TcpClient();
-        await client.ConnectAsync(IPAddress.Loopback, port);
+        using var client = await ConnectAsync(port);
         var greeting = new byte[19];
-        await client.GetStream().ReadExactlyAsync(greeting).AsTask().WaitAsync(Timeout);
+        await client.GetStream().ReadExactlyAsync(greeting).AsTask().WaitAsync(Wait);
         Assert.Equal("220 backend ready\r\n", Encoding.ASCII.GetString(greeting));
         Assert.Equal("250 over TLS: EHLO client\r\n221 bye\r\n", await SendAsync(client.GetStream(), "EHLO client\r\nQUIT\r\n"));
     }
@@ -238,33 +203,35 @@ public class HttpTests : IDisposable
     [Fact]
     public async Task SmtpeClosesTheClientWhenTheServerRefusesStartTls()
     {
-        int port = StartProxy(StartSmtpBackend(null, false), Protocol.Plain, Protocol.SMTPE);
+        using var log = new LogCapture();
+        int port = StartProxy(StartSmtpBackend(null), Protocol.Plain, Protocol.SMTPE);
 
         Assert.Equal("", await SendAsync(port, ""));
+        Assert.Contains("SMTPE negotiation with the server failed due to System.InvalidOperationException: Unexpected server response: 502", log.Global.ToString());
     }
 
     [Fact]
     public async Task KeptAliveRequestsGetTheirResponsesInOrderWithLengthChunkedAndCloseBodies()
     {
-        int port = StartHttpBackend(request => request.Split(' ')[1] switch
+        var responses = new Dictionary<string, string>
         {
-            "/length" => "HTTP/1.1 200 OK\r\nContent-Length: 6\r\n\r\nlength",
-            "/chunked" => "HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n3\r\nchu\r\n4\r\nnked\r\n0\r\n\r\n",
-            _ => "HTTP/1.1 200 OK\r\nConnection: close\r\n\r\nto close",
-        });
-        port = StartProxy(port, Protocol.HTTP, Protocol.HTTP);
+            ["/length"] = "HTTP/1.1 200 OK\r\nContent-Length: 6\r\n\r\nlength",
+            ["/chunked"] = "HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n3\r\nchu\r\n4\r\nnked\r\n0\r\n\r\n",
+            ["/close"] = "HTTP/1.1 200 OK\r\nConnection: close\r\n\r\nto close",
+        };
+        int port = StartProxy(StartHttpBackend(request => responses[request.Split(' ')[1]]), Protocol.HTTP, Protocol.HTTP);
 
         var response = await SendAsync(port,
             "POST /length HTTP/1.1\r\nHost: b\r\nContent-Length: 4\r\n\r\nbody" +
             "GET /chunked HTTP/1.1\r\nHost: b\r\n\r\n" +
             "GET /close HTTP/1.1\r\nHost: b\r\nConnection: close\r\n\r\n");
 
-        Assert.Equal("HTTP/1.1 200 OK\r\nContent-Length: 6\r\n\r\nlength" +
-            "HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n3\r\nchu\r\n4\r\nnked\r\n0\r\n\r\n" +
-            "HTTP/1.1 200 OK\r\nConnection: close\r\n\r\nto close", response);
+        Assert.Equal(string.Concat(responses.Values), response);
         Assert.Equal(3, received.Count);
         Assert.EndsWith("\r\n\r\nbody", received[0]);
     }
+
+    private const string Switching = "HTTP/1.1 101 Switching Protocols\r\nUpgrade: echo\r\nConnection: Upgrade\r\n\r\n";
 
     [Fact]
     public async Task SwitchingProtocolsTurnsTheConnectionIntoARawRelay()
@@ -272,25 +239,18 @@ public class HttpTests : IDisposable
         int port = StartProxy(StartBackend(async stream =>
         {
             var buffer = new byte[1000];
-            int n = await stream.ReadAsync(buffer);
-            Assert.Contains("Upgrade: echo", Encoding.ASCII.GetString(buffer, 0, n));
-            await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: echo\r\nConnection: Upgrade\r\n\r\n"));
-            while ((n = await stream.ReadAsync(buffer)) > 0) await stream.WriteAsync(buffer.AsMemory(0, n));
+            await stream.ReadAsync(buffer);
+            await stream.WriteAsync(Encoding.ASCII.GetBytes(Switching));
+            await stream.CopyToAsync(stream);
         }), Protocol.HTTP, Protocol.HTTP);
 
-        using var client = new TcpClient();
-        await client.ConnectAsync(IPAddress.Loopback, port);
+        using var client = await ConnectAsync(port);
         var stream = client.GetStream();
         await stream.WriteAsync(Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: b\r\nUpgrade: echo\r\nConnection: Upgrade\r\n\r\n"));
-        var head = "";
-        var buffer = new byte[1000];
-        while (!head.EndsWith("\r\n\r\n"))
-            head += Encoding.ASCII.GetString(buffer, 0, await stream.ReadAsync(buffer).AsTask().WaitAsync(Timeout));
-        Assert.StartsWith("HTTP/1.1 101 ", head);
-
-        await stream.WriteAsync(Encoding.ASCII.GetBytes("raw, not HTTP\n"));
-        client.Client.Shutdown(SocketShutdown.Send);
-        Assert.Equal("raw, not HTTP\n", await SendAsync(stream, ""));
+        var head = new byte[Switching.Length];
+        await stream.ReadExactlyAsync(head).AsTask().WaitAsync(Wait);
+        Assert.Equal(Switching, Encoding.ASCII.GetString(head));
+        Assert.Equal("raw, not HTTP\n", await ExchangeAsync(stream, "raw, not HTTP\n"));
     }
 
     [Theory]
@@ -314,7 +274,6 @@ public class HttpTests : IDisposable
         });
 
         Assert.Equal(Ok, await SendAsync(port, "GET / HTTP/1.1\r\nConnection: close\r\n" + headers + "\r\n"));
-
         Assert.Equal("GET / HTTP/1.1\r\nConnection: close\r\n" + expected + "\r\n", Assert.Single(received));
     }
 

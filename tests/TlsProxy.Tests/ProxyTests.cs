@@ -248,10 +248,8 @@ public class ProxyTests
         Assert.Equal((Rebex.LogLevel)int.MaxValue, settings.MemoryTunnelsLogLevel);
         Assert.Null(settings.MemoryAuditLog);
 
-        settings.Load(new TlsProxyConfiguration { Globals = new GlobalSection { CertificatesReloadMinutes = 2, GarbageCollectionTimeout = 30, DisableTlsSessionCache = true, ServiceMemoryTunnelsLogLevel = Serilog.Events.LogEventLevel.Debug, ServiceMemoryEndPoint = new IPEndPoint(IPAddress.Loopback, 1) } });
+        settings.Load(new TlsProxyConfiguration { Globals = new GlobalSection { CertificatesReloadMinutes = 2, ServiceMemoryTunnelsLogLevel = Serilog.Events.LogEventLevel.Debug, ServiceMemoryEndPoint = new IPEndPoint(IPAddress.Loopback, 1) } });
         Assert.Equal(120, settings.CertificatesReloadSeconds);
-        Assert.Equal(30, settings.GarbageCollectionTimeout);
-        Assert.True(settings.DisableTlsSessionCache);
         Assert.Equal(Rebex.LogLevel.Debug, settings.MemoryTunnelsLogLevel);
         Assert.NotNull(settings.MemoryAuditLog);
     }

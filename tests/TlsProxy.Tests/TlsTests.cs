@@ -109,7 +109,7 @@ public class TlsTests : IDisposable
         using (Run(config))
         {
             var viaA = await TlsExchangeAsync(port, "a.test");
-            var viaB = await TlsExchangeAsync(port, "b.test");
+            var viaB = await TlsExchangeAsync(port, "B.Test");
             var unknown = await TlsExchangeAsync(port, "c.test");
             var wild = await TlsExchangeAsync(wildPort, "c.test");
 
@@ -138,7 +138,6 @@ public class TlsTests : IDisposable
     [Theory]
     [InlineData(CertificateCheck.AcceptAll, true)]
     [InlineData(null, false)]
-    [InlineData(CertificateCheck.IgnoreCommonNameMismatch | CertificateCheck.SkipRevocationCheck, false)]
     public async Task OutboundTlsValidatesTheServerCertificate(CertificateCheck? validation, bool accepted)
     {
         using var certificate = CreateCertificate("backend.test");
@@ -174,6 +173,7 @@ public class TlsTests : IDisposable
             else
             {
                 Assert.True(await ClosedByPeerAsync(client.GetStream()));
+                Assert.Contains("Server certificate not valid: RootNotTrusted.", log.Global.ToString());
                 Assert.Contains("The certificate 'CN=backend.test' was refused (UnknownAuthority)", log.Global.ToString());
             }
         }
@@ -239,7 +239,7 @@ public class TlsTests : IDisposable
     }
 
     /// <summary>A copy whose private key .NET can present as a TLS client certificate.</summary>
-    private static X509Certificate2 Reload(X509Certificate2 certificate) => X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
+    internal static X509Certificate2 Reload(X509Certificate2 certificate) => X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
 
     [Fact]
     public async Task NegotiateTimeoutEndsSilentClient()

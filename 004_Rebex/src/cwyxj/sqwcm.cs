@@ -51,6 +51,24 @@ namespace cwyxj
 
         /// <summary>Called after the chain was replaced by a reloaded one.</summary>
         public Action<wxfdh>? yjtwu { get; set; }
+
+        /// <summary>
+        /// Loads the chain again; when it changed, new handshakes get the new chain and <see cref="yjtwu"/> is
+        /// called. A failure throws and leaves the current chain in use.
+        /// </summary>
+        public void Reload()
+        {
+            var chain = vkrms.zaiwn(Options);
+            var old = gxkyf;
+            if (chain.Select(c => c.Thumbprint).SequenceEqual(old.Select(c => c.Thumbprint)))
+            {
+                chain.Dispose();
+                return;
+            }
+
+            gxkyf = chain;
+            yjtwu?.Invoke(new wxfdh(this, old, chain));
+        }
     }
 
     /// <summary>

@@ -48,7 +48,7 @@ internal class nqlht
 
         // each loaded certificate is re-read on every tick of the certificate reloader
         foreach (var certificate in tunnels.SelectMany(d => new[] { d.ServerCertificate, d.ClientCertificate }).Where(c => c != null).Distinct())
-            PeriodicCallback.Instance.Register(() => ReloadCertificate(certificate));
+            PeriodicCallback.Instance.Register(certificate.Reload);
 
         var listeners = TunnelDefinitionHelper.GetTunnelDefinitions(tunnels, true);
         var proxy = new Proxy(options, new IPFilter(configuration.IPFilter), CreateLogger(), new AccessLogger(), listeners);
@@ -75,24 +75,6 @@ internal class nqlht
         }
 
         return proxy;
-    }
-
-    /// <summary>
-    /// Loads the certificate again; when it changed, the handle takes the new chain (new handshakes use it)
-    /// and reports the reload. A failure leaves the current chain in use.
-    /// </summary>
-    private static void ReloadCertificate(jlpev certificate)
-    {
-        var chain = certificate.vkrms.zaiwn(certificate.Options);
-        var old = certificate.gxkyf;
-        if (chain.Select(c => c.Thumbprint).SequenceEqual(old.Select(c => c.Thumbprint)))
-        {
-            chain.Dispose();
-            return;
-        }
-
-        certificate.gxkyf = chain;
-        certificate.yjtwu?.Invoke(new wxfdh(certificate, old, chain));
     }
 
     private ILog CreateLogger()

@@ -12,6 +12,7 @@ using ntcst;
 using Rebex.Security.Certificates;
 using Rebex.TlsProxy.Configuration.Model;
 using Rebex.TlsProxy.Logging;
+using Rebex.TlsProxy.Service.Logging;
 
 namespace Rebex.TlsProxy.Core
 {
@@ -168,6 +169,10 @@ namespace Rebex.TlsProxy.Core
                 var queue = new pogwi(Definition.IgnoreHttpParserErrors == true);
                 request.ljkau(queue, Definition);
                 response.qsfib(queue, Definition);
+                if (accessLog is AccessLogger access)
+                {
+                    request.ztmqg = response.ztmqg = new SocketTransclientLogger(access, configuration.MemberLogString, Id, (inChannel.slhqq as IPEndPoint)?.Address);
+                }
             }
 
             inbound.logger = this;
@@ -228,7 +233,10 @@ namespace Rebex.TlsProxy.Core
             catch (Exception ex)
             {
                 // an error after the channels were closed is only the consequence of closing them
-                if (Volatile.Read(ref closed) == 0) Log(LogLevel.Debug, "Forwarding to the {0} ended: {1}", direction, ex.GetMessage());
+                if (Volatile.Read(ref closed) != 0) return false;
+                // a failed STARTTLS exchange with the server is an error, not just a closed connection
+                if (from is sodao && !outChannel.isRaw) LogError(ex, "SMTPE negotiation with the server failed due to");
+                else Log(LogLevel.Debug, "Forwarding to the {0} ended: {1}", direction, ex.GetMessage());
                 return false;
             }
         }

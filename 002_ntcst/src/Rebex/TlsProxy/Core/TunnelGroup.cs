@@ -229,7 +229,7 @@ namespace Rebex.TlsProxy.Core
 
 			this.nameTable = nameTable ?? throw new ArgumentNullException("nameTable");
 
-			this.definitionsByServerName = new Dictionary<string, TunnelDef>();
+			this.definitionsByServerName = new Dictionary<string, TunnelDef>(StringComparer.OrdinalIgnoreCase);
 
 			this.definitions = new List<TunnelDef>();
 
