@@ -76,7 +76,7 @@ namespace Rebex
 			this.writers = writers;
 		}
 
-		public LogLevel Level => writers.Length == 0 ? LogLevel.Max : writers.Min(w => w.Level);
+		public LogLevel Level => writers.Min(w => w.Level);
 
 		public void Log(LogLevel level, Type objectType, int objectId, string area, string message)
 		{

@@ -84,7 +84,7 @@ namespace Rebex.Security.Certificates
 		/// <summary>Signs data with the private key (throws when there is none or it cannot sign).</summary>
 		public byte[] Sign(byte[] data, SignatureParameters parameters)
 		{
-			HashAlgorithmName hash = HashingAlgorithms.ToName(parameters.HashAlgorithm, HashAlgorithmName.SHA256);
+			HashAlgorithmName hash = HashAlgorithmName.SHA256;
 			switch (KeyAlgorithm)
 			{
 				case KeyAlgorithm.RSA:

@@ -90,7 +90,7 @@ namespace Rebex.Security.Certificates
 			return request;
 		}
 
-		internal byte[] GetSerialNumber() => serialNumber ?? Guid.NewGuid().ToByteArray();
+		internal byte[] GetSerialNumber() => serialNumber;
 
 		private HashAlgorithmName SignatureHash(HashAlgorithmName noneValue)
 		{

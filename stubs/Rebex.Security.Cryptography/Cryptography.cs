@@ -36,7 +36,6 @@ namespace Rebex.Security.Cryptography
 	public enum SignaturePaddingScheme
 	{
 		Default = 0,
-		Pkcs1 = 1,
 		Pss = 2,
 	}
 
@@ -44,8 +43,6 @@ namespace Rebex.Security.Cryptography
 	public class SignatureParameters
 	{
 		public SignaturePaddingScheme PaddingScheme { get; set; }
-
-		public HashingAlgorithmId HashAlgorithm { get; set; } = HashingAlgorithmId.SHA256;
 	}
 
 	/// <summary>Generates asymmetric keys.</summary>
@@ -102,6 +99,11 @@ namespace Rebex.Security.Cryptography
 			return PrivateKeyInfo.FromPkcs8(key is AsymmetricAlgorithm a ? a.ExportPkcs8PrivateKey() : ((System.Security.Cryptography.MLDsa)key).ExportPkcs8PrivateKey());
 		}
 
+		/// <summary>The algorithm a parameter set names, e.g. "mlkem768" is MLKemAlgorithm.MLKem768, "mldsa65" MLDsaAlgorithm.MLDsa65.</summary>
+		internal static T ParameterSet<T>(string parameterSet) where T : class =>
+			typeof(T).GetProperty(parameterSet, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.IgnoreCase)?.GetValue(null) as T
+			?? throw new NotSupportedException($"Unknown parameter set {parameterSet}.");
+
 		private void Replace(IDisposable newKey)
 		{
 			key?.Dispose();
@@ -118,33 +120,13 @@ namespace Rebex.Security.Cryptography
 	/// <summary>ML-KEM factory for <see cref="AsymmetricKeyAlgorithm.Register"/>.</summary>
 	public static class MLKem
 	{
-		public static IDisposable Create(string parameterSet)
-		{
-			MLKemAlgorithm algorithm = parameterSet.ToLowerInvariant() switch
-			{
-				"mlkem512" => MLKemAlgorithm.MLKem512,
-				"mlkem768" => MLKemAlgorithm.MLKem768,
-				"mlkem1024" => MLKemAlgorithm.MLKem1024,
-				_ => throw new NotSupportedException($"Unknown ML-KEM parameter set {parameterSet}."),
-			};
-			return System.Security.Cryptography.MLKem.GenerateKey(algorithm);
-		}
+		public static IDisposable Create(string parameterSet) => System.Security.Cryptography.MLKem.GenerateKey(AsymmetricKeyAlgorithm.ParameterSet<MLKemAlgorithm>(parameterSet));
 	}
 
 	/// <summary>ML-DSA factory for <see cref="AsymmetricKeyAlgorithm.Register"/>.</summary>
 	public static class MLDsa
 	{
-		public static IDisposable Create(string parameterSet)
-		{
-			MLDsaAlgorithm algorithm = parameterSet.ToLowerInvariant() switch
-			{
-				"mldsa44" => MLDsaAlgorithm.MLDsa44,
-				"mldsa65" => MLDsaAlgorithm.MLDsa65,
-				"mldsa87" => MLDsaAlgorithm.MLDsa87,
-				_ => throw new NotSupportedException($"Unknown ML-DSA parameter set {parameterSet}."),
-			};
-			return System.Security.Cryptography.MLDsa.GenerateKey(algorithm);
-		}
+		public static IDisposable Create(string parameterSet) => System.Security.Cryptography.MLDsa.GenerateKey(AsymmetricKeyAlgorithm.ParameterSet<MLDsaAlgorithm>(parameterSet));
 	}
 
 	/// <summary>A private key (RSA or ECDSA) that can be saved to a file and attached to a certificate.</summary>

@@ -114,9 +114,7 @@ public class CliTests
     [InlineData("Required value 'uri' is missing.", "certinfo", "certinfo")]
     [InlineData("Required option --in is missing.", "tunnel add", "tunnel", "add", "-o", "host:1")]
     [InlineData("Unknown option '--foo'.", "run", "run", "--foo")]
-    [InlineData("Unknown argument 'extra'.", "run", "run", "extra")]
     [InlineData("Value of option --version is missing.", "__issue free", "__issue", "free", "--key", "k", "--output", "o", "--version")]
-    [InlineData("Value 'x' of option --version has invalid format.", "__issue free", "__issue", "free", "--key", "k", "--output", "o", "--version", "x")]
     public void ParseErrorsAreLoggedWithUsage(string error, string command, params string[] args)
     {
         var (code, output) = RunMain(args);

@@ -163,7 +163,7 @@ public class ConfigTests : IDisposable
     }
 
     private static List<TunnelDef> Definitions(string yaml) =>
-        TunnelDefinitionHelper.CreateInboundDefinitions(TlsProxyConfigurationFile.Parse(yaml).Tunnels, false);
+        TunnelDefinitionHelper.CreateInboundDefinitions(TlsProxyConfigurationFile.Parse(yaml).Tunnels, false, null);
 
     private const string TlsTunnel = "- {{ name: {0}, in: {{ address: 127.0.0.1, port: 8443, protocol: TLS }}, certificate: c.pfx, out: {{ address: 127.0.0.1, port: {1} }}, serverNames: '{2}' }}\n";
 

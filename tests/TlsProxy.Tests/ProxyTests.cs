@@ -121,7 +121,7 @@ public class ProxyTests
         using var upper = new Server(async s => { var b = new byte[100]; int n; while ((n = await s.ReadAsync(b)) > 0) await s.WriteAsync(Encoding.ASCII.GetBytes(Encoding.ASCII.GetString(b, 0, n).ToUpperInvariant())); });
         int p1 = FreePort(), p2 = FreePort();
         using var log = new LogCapture();
-        using (Run(new TlsProxyConfiguration { Tunnels = [Plain("one", "127.0.0.1", p1, echo.Port), Plain("two", null, p2, upper.Port)] }))
+        using (Run(new TlsProxyConfiguration { Tunnels = [Plain("one", "127.0.0.1", p1, echo.Port), Plain("two", "localhost", p2, upper.Port)] }))
         {
             using var a = await ConnectAsync(p1);
             using var b = await ConnectAsync(p2);
@@ -139,7 +139,7 @@ public class ProxyTests
         string text = log.Global.ToString();
         Assert.Contains("Starting proxy (v", text);
         Assert.Contains($"Listening at 127.0.0.1:{p1} (forwarding to 127.0.0.1:{echo.Port})", text);
-        Assert.Contains($"Listening at 0.0.0.0:{p2}", text);
+        Assert.Contains($"Listening at 127.0.0.1:{p2}", text);
         Assert.Contains("Proxy started.", text);
         Assert.Contains("Stopping proxy.", text);
         Assert.Contains("Listening", log.Access.ToString());

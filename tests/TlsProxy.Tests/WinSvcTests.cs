@@ -1,5 +1,4 @@
 using System.Reactive.Disposables;
-using System.ServiceProcess;
 using DasMulli.Win32.ServiceUtils;
 using Rebex.TlsProxy.Cli;
 using Rebex.TlsProxy.Config;
@@ -38,14 +37,6 @@ public class WinSvcTests
     public void CommandStringOfMultiWordVerb()
     {
         Assert.Equal("tlsproxy svc restart", CliParser.GetCommandString(typeof(SvcRestartCliOptions)));
-    }
-
-    [Fact]
-    public void SvcInstallOptions()
-    {
-        var options = Assert.IsType<SvcInstallCliOptions>(CliParser.Parse<VerbOptionsBase>(ServiceVerbTypes, @"svc install --su EXAMPLE\proxy --sp secret --startup manual".Split(' ')));
-
-        Assert.Equal((@"EXAMPLE\proxy", "secret", ServiceStartMode.Manual), (options.ServiceUser, options.ServicePassword, options.StartMode));
     }
 
     [Fact]

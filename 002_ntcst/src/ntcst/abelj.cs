@@ -130,7 +130,6 @@ namespace ntcst
         /// </summary>
         public async Task StartTlsAsync()
         {
-            if (startTlsOptions == null) throw new InvalidOperationException("STARTTLS is not configured for this connection.");
             await AuthenticateAsClientAsync(startTlsOptions, startTlsTimeout).ConfigureAwait(false);
             isRaw = true;
         }

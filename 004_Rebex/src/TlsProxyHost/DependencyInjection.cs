@@ -27,7 +27,7 @@ public static class DependencyInjection
     public static IWindsorContainer AddConsoleApp(this IWindsorContainer container)
     {
         container.Register(Component.For<ConsoleAppVerbHandler>(),
-            Component.For<oqicb>(),
+            Component.For<oqicb>(), Component.For<CertInfoVerbHandler>(),
             Component.For<wtpzr>().UsingFactoryMethod<wtpzr>(() => new wtpzr(TlsProxyConfigurationFile.Load(ProgramSettings.ConfigFilePath, false))),
             Component.For<TlsProxyConfiguration>().UsingFactoryMethod(() => TlsProxyConfigurationFile.Load(ProgramSettings.ConfigFilePath, true)).OnlyNewServices().LifestyleSingleton(),
             Component.For<nqlht>().OnlyNewServices());

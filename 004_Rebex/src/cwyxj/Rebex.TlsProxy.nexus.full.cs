@@ -108,7 +108,7 @@ namespace cwyxj
         /// <returns><see cref="TunnelDef"/> objects representing tunnel configurations.</returns>
         public static System.Collections.Generic.List<TunnelDef> CreateInboundDefinitions(
             Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel[] tunnels,
-            bool loadCertificates, bool? addNamespace = null)
+            bool loadCertificates, bool? addNamespace)
         {
             return BuildInboundDefinitions(tunnels, 0, loadCertificates, addNamespace);
         }

@@ -115,24 +115,7 @@ namespace cwyxj
     }
 
     /// <summary>
-    /// Data of a certificate reload.
+    /// Data of a certificate reload: the reloaded certificate, the replaced chain and the new chain.
     /// </summary>
-    public class wxfdh
-    {
-        public wxfdh(jlpev source, CertificateChain oldChain, CertificateChain newChain)
-        {
-            zanpm = source;
-            pwggm = oldChain;
-            yyyyn = newChain;
-        }
-
-        /// <summary>The reloaded certificate.</summary>
-        public jlpev zanpm { get; }
-
-        /// <summary>The replaced chain.</summary>
-        public CertificateChain pwggm { get; }
-
-        /// <summary>The new chain.</summary>
-        public CertificateChain yyyyn { get; }
-    }
+    public record wxfdh(jlpev zanpm, CertificateChain pwggm, CertificateChain yyyyn);
 }

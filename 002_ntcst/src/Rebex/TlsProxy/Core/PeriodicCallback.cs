@@ -23,11 +23,6 @@ namespace Rebex.TlsProxy.Core
             lock (callbacks) callbacks.Add(callback);
         }
 
-        public void Unregister(Action callback)
-        {
-            lock (callbacks) callbacks.Remove(callback);
-        }
-
         /// <summary>
         /// Starts ticking every <paramref name="interval"/>; the first tick comes at once when
         /// <paramref name="immediately"/> is set, and a tick due while the previous one still runs is

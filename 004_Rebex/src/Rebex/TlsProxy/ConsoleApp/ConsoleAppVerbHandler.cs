@@ -93,7 +93,7 @@ public class ConsoleAppVerbHandler
                 kernel.GetInstance<oqicb>().tramu(o);
                 return null;
             case CertInfoCliOptions o:
-                new CertInfoVerbHandler().Show(o);
+                kernel.GetInstance<CertInfoVerbHandler>().Show(o);
                 return null;
             case TlsInfoCliOptions:
                 new TlsInfoVerbHandler().Show();
