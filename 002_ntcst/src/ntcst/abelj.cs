@@ -78,33 +78,26 @@ namespace ntcst
         /// <summary>
         /// Runs the server handshake; the options are chosen from the client's hello (server name).
         /// </summary>
-        public async Task AuthenticateAsServerAsync(ServerOptionsSelectionCallback selectOptions, TimeSpan timeout)
+        public Task AuthenticateAsServerAsync(ServerOptionsSelectionCallback selectOptions, TimeSpan timeout)
         {
-            var ssl = new SslStream(stream, false);
-            using var cts = new CancellationTokenSource(timeout);
-            try
-            {
-                await ssl.AuthenticateAsServerAsync(selectOptions, null, cts.Token).ConfigureAwait(false);
-            }
-            catch (OperationCanceledException) when (cts.IsCancellationRequested)
-            {
-                throw new TimeoutException($"TLS negotiation did not finish within {timeout.TotalSeconds} seconds.");
-            }
-
-            tls = ssl;
-            stream = ssl;
+            return AuthenticateAsync((ssl, token) => ssl.AuthenticateAsServerAsync(selectOptions, null, token), timeout);
         }
 
         /// <summary>
         /// Runs the client handshake.
         /// </summary>
-        public async Task AuthenticateAsClientAsync(SslClientAuthenticationOptions options, TimeSpan timeout)
+        public Task AuthenticateAsClientAsync(SslClientAuthenticationOptions options, TimeSpan timeout)
+        {
+            return AuthenticateAsync((ssl, token) => ssl.AuthenticateAsClientAsync(options, token), timeout);
+        }
+
+        private async Task AuthenticateAsync(Func<SslStream, CancellationToken, Task> handshake, TimeSpan timeout)
         {
             var ssl = new SslStream(stream, false);
             using var cts = new CancellationTokenSource(timeout);
             try
             {
-                await ssl.AuthenticateAsClientAsync(options, cts.Token).ConfigureAwait(false);
+                await handshake(ssl, cts.Token).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (cts.IsCancellationRequested)
             {

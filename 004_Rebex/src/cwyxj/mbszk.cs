@@ -73,7 +73,7 @@ namespace cwyxj
                 return null;
 
             int position = 0;
-            var location = new mbszk(text) { BaseDirectory = baseDirectory ?? AppContext.BaseDirectory };
+            var location = new mbszk(text) { BaseDirectory = baseDirectory ?? tzguv.ProgramSettings.BaseDirectory };
             location.ktzzq = ReadValue(text, ref position);
             if (string.IsNullOrEmpty(location.ktzzq))
                 return null;
@@ -195,7 +195,7 @@ namespace cwyxj
                 .FirstOrDefault();
         }
 
-        private string Resolve(string path) => Path.GetFullPath(path, BaseDirectory);
+        private string Resolve(string path) => tzguv.ProgramSettings.ResolvePath(BaseDirectory, path);
 
         private List<CertificateChain> LoadFromStore()
         {

@@ -9,17 +9,14 @@ namespace tzguv;
 /// </summary>
 internal class TlsInfoVerbHandler
 {
-    private static readonly string[] CipherSuiteAliases = { "DEFAULT", "ALL", "COMMON", "SECURE", "FAST", "WEAK", "VULNERABLE" };
-
     public void Show()
     {
         TlsVersions versions = Enum.GetValues<TlsVersions>().Aggregate(TlsVersions.None, (all, version) => all | version);
         Console.WriteLine("TLS versions:");
         Console.WriteLine("  " + ProtocolExtensions.TlsVersionsToString(versions, ", "));
 
-        // each alias is checked by the configuration's own parser
         Console.WriteLine("Cipher suite aliases:");
-        Console.WriteLine("  " + string.Join(", ", CipherSuiteAliases.Where(alias => ProtocolExtensions.ParseCipherSuites(alias) != 0)));
+        Console.WriteLine("  " + string.Join(", ", ProtocolExtensions.CipherSuiteAliases));
 
         Console.WriteLine("Cipher suites:");
         foreach (TlsCipherSuite suite in Enum.GetValues<TlsCipherSuite>().Where(suite => suite != TlsCipherSuite.None))

@@ -79,6 +79,8 @@ public static class ProtocolExtensions
         { "VULNERABLE", (TlsCipherSuite) 2233385032127L },
     };
 
+    public static IEnumerable<string> CipherSuiteAliases => cipherSuiteAliases.Keys;
+
     /// <summary>
     /// Joins the names in table order with no leading separator; for example ", " gives "TLS,
     /// HTTPS".
