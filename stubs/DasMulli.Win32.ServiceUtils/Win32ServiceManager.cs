@@ -59,17 +59,18 @@ public sealed class Win32ServiceManager
             var user = definition.Credentials.UserName ?? "LocalSystem";
             var password = definition.Credentials.Password ?? "";
             var service = OpenService(manager, definition.ServiceName, SERVICE_ALL_ACCESS);
-            if (service != IntPtr.Zero)
-                Check(ChangeServiceConfig(service, SERVICE_WIN32_OWN_PROCESS, startType, SERVICE_ERROR_NORMAL,
-                    definition.BinaryPath, null, IntPtr.Zero, null, user, password, definition.DisplayName));
-            else if (Marshal.GetLastPInvokeError() == ERROR_SERVICE_DOES_NOT_EXIST)
+            var exists = service != IntPtr.Zero;
+            if (!exists && Marshal.GetLastPInvokeError() == ERROR_SERVICE_DOES_NOT_EXIST)
                 service = Check(CreateService(manager, definition.ServiceName, definition.DisplayName, SERVICE_ALL_ACCESS,
                     SERVICE_WIN32_OWN_PROCESS, startType, SERVICE_ERROR_NORMAL, definition.BinaryPath, null, IntPtr.Zero,
                     null, user, password));
-            else
+            else if (!exists)
                 throw new Win32Exception();
             try
             {
+                if (exists)
+                    Check(ChangeServiceConfig(service, SERVICE_WIN32_OWN_PROCESS, startType, SERVICE_ERROR_NORMAL,
+                        definition.BinaryPath, null, IntPtr.Zero, null, user, password, definition.DisplayName));
                 var description = new ServiceDescription { Description = definition.Description };
                 Check(ChangeServiceConfig2(service, SERVICE_CONFIG_DESCRIPTION, ref description));
             }

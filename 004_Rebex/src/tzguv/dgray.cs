@@ -115,7 +115,8 @@ internal class dgray
         }
 
         // Both read and write are required here, since HasFlag on the combined value fails if
-        // either bit is absent.
+        // either bit is absent. The folder is made first, as the first config save would make it.
+        Directory.CreateDirectory(ProgramSettings.ConfigDirectory);
         if (!epdvw.epgxm<bool>($"Checking access to config folder for {svcUser}", () => WindowsEffectivePermissions.EffectiveFileAccessMask(svcId, ProgramSettings.ConfigDirectory).HasFlag(NativeIO.Read | NativeIO.Write), (p0) => p0))
         {
             Warn(

@@ -5,7 +5,7 @@ namespace Rebex.TlsProxy.Logging
 {
 	public enum StartupCondition
 	{
-		/// <summary>Started by a user (console), not by the service manager.</summary>
+		/// <summary>Started by a user (console) without admin rights, not by the service manager.</summary>
 		OpenedFromCommandLine,
 	}
 
@@ -13,7 +13,9 @@ namespace Rebex.TlsProxy.Logging
 	{
 		public static bool Check(StartupCondition condition)
 		{
-			return condition == StartupCondition.OpenedFromCommandLine && Environment.UserInteractive;
+			// An elevated start (the install wizard) counts as not from the command line, so it may register the event source.
+			return condition == StartupCondition.OpenedFromCommandLine && Environment.UserInteractive
+				&& !(OperatingSystem.IsWindows() && tzguv.WindowsElevation.IsAdministrator);
 		}
 	}
 

@@ -60,7 +60,7 @@ public class WindowsServiceInstaller
                               "Retype password: ",
                               "Passwords do not match!");
 
-                if (pwd == null) throw ExceptionExtensions.Report(new InvalidOperationException());
+                if (pwd == null) throw ExceptionExtensions.LogAsError(new InvalidOperationException());
                 return pwd;
             });
 
@@ -92,7 +92,7 @@ public class WindowsServiceInstaller
         // Every command first forces the key-press wait for this execution, then throws unless the
         // service reaches the expected state.
         if (WindowsServiceManager.DoRestartService(_definition.ServiceName) != ServiceStatus.Started)
-            throw ExceptionExtensions.Report(new InvalidOperationException("Unable to restart service"));
+            throw ExceptionExtensions.LogAsError(new InvalidOperationException("Unable to restart service"));
     }
 
     /// <summary>
@@ -102,7 +102,7 @@ public class WindowsServiceInstaller
     {
         WindowsElevation.RestartElevated("--wait-for-keypress");
         if (WindowsServiceManager.DoStartService(_definition.ServiceName) != ServiceStatus.Started)
-            throw ExceptionExtensions.Report(new InvalidOperationException("Unable to start service"));
+            throw ExceptionExtensions.LogAsError(new InvalidOperationException("Unable to start service"));
     }
 
     /// <summary>
@@ -112,7 +112,7 @@ public class WindowsServiceInstaller
     {
         WindowsElevation.RestartElevated("--wait-for-keypress");
         if (WindowsServiceManager.DoStopService(_definition.ServiceName) != ServiceStatus.Stopped)
-            throw ExceptionExtensions.Report(new InvalidOperationException("Unable to stop service"));
+            throw ExceptionExtensions.LogAsError(new InvalidOperationException("Unable to stop service"));
     }
 
     /// <summary>
