@@ -106,7 +106,10 @@ namespace Rebex.CmdParse
 				else if (i + 1 < args.Length)
 					Set(value, option.Property, args[++i], optionName, errors, given);
 				else
+				{
 					errors.Add(new ParseError($"Value of {optionName} is missing."));
+					given.Add(option.Property);
+				}
 			}
 
 			foreach (var o in options.Where(o => o.Attribute.Required && !given.Contains(o.Property)))
@@ -137,10 +140,11 @@ namespace Rebex.CmdParse
 
 		private static void Set(object target, PropertyInfo property, string text, string what, List<Error> errors, HashSet<PropertyInfo> given)
 		{
+			// given even when its value is bad, so the format error alone is reported
+			given.Add(property);
 			try
 			{
 				property.SetValue(target, Convert(text, property.PropertyType));
-				given.Add(property);
 			}
 			catch (Exception ex) when (ex is FormatException || ex is OverflowException || ex is ArgumentException || ex is InvalidCastException || ex is TargetInvocationException)
 			{

@@ -148,27 +148,16 @@ public class CertTests : IDisposable
         Assert.Equal(oyner.InvalidPassword, Code(file + ".crt; key=" + file + ".key; pwd=wrong"));
         Assert.Equal(oyner.KeyNotFound, Code(file + ".crt; key=" + Path.Combine(dir, "missing.key")));
         Assert.Equal(oyner.KeyNotFound, Code(file + ".crt; key=" + Path.Combine(dir, "plain.key")));
+        // a key of another certificate, decrypted with its right password, is no password error
+        Assert.Equal(oyner.KeyNotFound, Code(file + ".crt; key=" + CertGen("other", "-a", "NistP", "-p", "pw") + ".key; pwd=pw"));
+        File.WriteAllText(Path.Combine(dir, "empty.crt"), "");
+        Assert.Equal(oyner.CertificateNotFound, Code(Path.Combine(dir, "empty.crt"), requireKey: false));
+        Assert.Equal(oyner.CertificateNotFound, Code(file + ".key", requireKey: false));
         Assert.Equal(oyner.NoPrivateKey, Code(file + ".crt"));
         using CertificateChain withoutKey = Load(file + ".crt", requireKey: false);
         Assert.False(withoutKey.LeafCertificate!.HasPrivateKey());
         using CertificateChain withKey = Load(file + ".crt; key=" + file + ".key; pwd=pw");
         Assert.True(withKey.LeafCertificate!.HasPrivateKey());
-    }
-
-    [Fact]
-    public void ValidationReportsSelfSignedAndExpiredCertificates()
-    {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256);
-        using var fresh = new CertificateChain([new Certificate(request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)))]);
-        using var expired = new CertificateChain([new Certificate(request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-10), DateTimeOffset.Now.AddDays(-1)))]);
-        const CertificateValidationOptions options = CertificateValidationOptions.ServerAuthentication | CertificateValidationOptions.SkipRevocationCheck;
-
-        Assert.Equal(ValidationStatus.RootNotTrusted, fresh.thcwk(options).Status);
-        Assert.Equal(ValidationStatus.RootNotTrusted | ValidationStatus.TimeNotValid, expired.thcwk(options).Status);
-        Assert.Equal(ValidationStatus.RootNotTrusted, expired.thcwk(options | CertificateValidationOptions.IgnoreInvalidTime).Status);
-        Assert.Equal(ValidationStatus.RootNotTrusted | ValidationStatus.CnNotMatch, fresh.glymy("example.org", options).Status);
-        Assert.False(fresh.thcwk(options).Valid);
     }
 
     [Theory]

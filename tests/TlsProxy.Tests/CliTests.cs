@@ -115,11 +115,13 @@ public class CliTests
     [InlineData("Required option --in is missing.", "tunnel add", "tunnel", "add", "-o", "host:1")]
     [InlineData("Unknown option '--foo'.", "run", "run", "--foo")]
     [InlineData("Value of option --version is missing.", "__issue free", "__issue", "free", "--key", "k", "--output", "o", "--version")]
+    [InlineData("Value 'abc' of option --version has invalid format.", "__issue free", "__issue", "free", "--key", "k", "--output", "o", "--version", "abc")]
     public void ParseErrorsAreLoggedWithUsage(string error, string command, params string[] args)
     {
         var (code, output) = RunMain(args);
         Assert.Equal(-1, code);
         Assert.Contains(error, output);
+        Assert.Single(output.Split('\n'), line => line.Contains("ERROR"));
         Assert.Contains("Usage: tlsproxy " + command, output);
         Assert.Contains($"Execute 'tlsproxy {command} --help'", output);
     }

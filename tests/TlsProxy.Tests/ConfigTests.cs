@@ -68,6 +68,7 @@ public class ConfigTests : IDisposable
 
     [Theory]
     [InlineData("tunnels:\n- name: a\n  in:\n    port: 80\n   out: x\n", "at line 5, column 4: While parsing a block mapping, did not find expected key.", "   5:    out: x")]
+    [InlineData("tunnels:\n- name: a\n  in: {port: 1\n  out:\n    port: 2\n", "at line 3, column 7: While scanning a flow collection ('{' or '['), found a line", "   4:   out:")]
     [InlineData("tunnels:\n- name: a\n  foo: 1\n", "Property 'foo' not found on type", "   3:   foo: 1")]
     [InlineData("tunnels:\n- name: a\n  in:\n    protocol: FTP\n", "at line 4, column 15: Requested value 'FTP' was not found.", "                    ^^^^")]
     [InlineData("tunnels:\n- \n", "Error in config.yaml for Tunnels[0]: 'Tunnels' must not be empty.", null)]

@@ -211,11 +211,14 @@ public class HttpTests : IDisposable
     }
 
     [Fact]
-    public async Task KeptAliveRequestsGetTheirResponsesInOrderWithLengthChunkedAndCloseBodies()
+    public async Task KeptAliveRequestsGetTheirResponsesInOrderWithLengthChunkedCloseAndNoBodies()
     {
+        // a response to HEAD, and a 304, has no content whatever its Content-Length says
         var responses = new Dictionary<string, string>
         {
             ["/length"] = "HTTP/1.1 200 OK\r\nContent-Length: 6\r\n\r\nlength",
+            ["/head"] = "HTTP/1.1 200 OK\r\nContent-Length: 11\r\n\r\n",
+            ["/cached"] = "HTTP/1.1 304 Not Modified\r\nContent-Length: 6\r\n\r\n",
             ["/chunked"] = "HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n3\r\nchu\r\n4\r\nnked\r\n0\r\n\r\n",
             ["/close"] = "HTTP/1.1 200 OK\r\nConnection: close\r\n\r\nto close",
         };
@@ -223,11 +226,13 @@ public class HttpTests : IDisposable
 
         var response = await SendAsync(port,
             "POST /length HTTP/1.1\r\nHost: b\r\nContent-Length: 4\r\n\r\nbody" +
+            "HEAD /head HTTP/1.1\r\nHost: b\r\n\r\n" +
+            "GET /cached HTTP/1.1\r\nHost: b\r\n\r\n" +
             "GET /chunked HTTP/1.1\r\nHost: b\r\n\r\n" +
             "GET /close HTTP/1.1\r\nHost: b\r\nConnection: close\r\n\r\n");
 
         Assert.Equal(string.Concat(responses.Values), response);
-        Assert.Equal(3, received.Count);
+        Assert.Equal(5, received.Count);
         Assert.EndsWith("\r\n\r\nbody", received[0]);
     }
 

@@ -9,6 +9,7 @@ using Rebex.Security.Certificates;
 using Rebex.TlsProxy;
 using Rebex.TlsProxy.Config;
 using Rebex.TlsProxy.Configuration.Model;
+using tzguv;
 using Xunit;
 using static TlsProxy.Tests.ProxyTests;
 
@@ -132,6 +133,28 @@ public class TlsTests : IDisposable
         {
             Assert.Null((await TlsExchangeAsync(port, "v.test", protocols: SslProtocols.Tls13)).Answer);
             Assert.Equal("ping", (await TlsExchangeAsync(port, "v.test", protocols: SslProtocols.Tls12)).Answer);
+        }
+    }
+
+    [Fact]
+    public async Task Tls12CipherSuiteWithTheDefaultVersionsServesTls12InAndOut()
+    {
+        using var certificate = CreateCertificate("suite.test");
+        using var backend = new Server(async s =>
+        {
+            using var tls = new SslStream(s);
+            await tls.AuthenticateAsServerAsync(new SslServerAuthenticationOptions { ServerCertificate = certificate, EnabledSslProtocols = SslProtocols.Tls12 });
+            await tls.CopyToAsync(tls);
+        });
+        int port = FreePort();
+        var tunnel = TlsIn("suite", port, backend.Port, Save(certificate, "suite"));
+        tunnel.In.TlsCipherSuitesValue = new CipherSuiteSetting("ECDHE_ECDSA_WITH_AES_128_GCM_SHA256");
+        tunnel.Out.Protocol = Protocol.TLS;
+        tunnel.Out.TlsCipherSuitesValue = new CipherSuiteSetting("ECDHE_ECDSA_WITH_AES_128_GCM_SHA256");
+        tunnel.ValidationOptions = CertificateCheck.AcceptAll;
+        using (Run(new TlsProxyConfiguration { Tunnels = [tunnel] }))
+        {
+            Assert.Equal("ping", (await TlsExchangeAsync(port, "suite.test")).Answer);
         }
     }
 

@@ -43,6 +43,9 @@ namespace ntcst
         /// <summary>An interim response (1xx other than 101); the final one follows.</summary>
         public bool rhnwv => status >= 100 && status < 200 && status != 101;
 
+        /// <summary>A 1xx, 204 or 304 response, which has no content whatever its headers say.</summary>
+        public bool NoContent => (status >= 100 && status < 200) || status == 204 || status == 304;
+
         /// <summary>True when the connection is known to end after this exchange.</summary>
         public bool? asxzr { get; }
     }

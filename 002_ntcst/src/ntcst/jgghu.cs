@@ -30,6 +30,11 @@ namespace ntcst
         public ekvws ypxoh { get; set; }
 
         /// <summary>
+        /// The request was HEAD, so its response has no content.
+        /// </summary>
+        public bool IsHeadRequest { get; set; }
+
+        /// <summary>
         /// Connection header of the request.
         /// </summary>
         public HttpReaderConnectionOptions xtrzr { get; set; }

@@ -247,6 +247,8 @@ namespace ntcst {
 			} else {
 				if (pwqab) {
 					olewr.ypxoh = new ekvws(headline);
+				} else {
+					olewr.IsHeadRequest = jucqd.qbxra.GetString(headline).StartsWith("HEAD ", StringComparison.Ordinal);
 				}
 				if (myjei()) {
 					oqher("HTTP " + hsjeu + "(" + olewr?.uvszb + "): " + jucqd.qbxra.GetString(SegmentHelpers.trimLineEnd(headline)));
@@ -340,6 +342,11 @@ namespace ntcst {
 			}
 		}
 		private async Task ReadContentAsync() {
+			// A response to HEAD, and a 1xx, 204 or 304 response, has no content whatever its headers say.
+			if (pwqab && (olewr.IsHeadRequest || olewr.ypxoh.NoContent)) {
+				dxrnk = khlpv.psmsm;
+				return;
+			}
 			TransferCoding encoding = qzklw.messageTransferCoding;
 			switch (encoding) {
 			case TransferCoding.None: {

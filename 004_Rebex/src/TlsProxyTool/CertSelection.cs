@@ -35,7 +35,7 @@ internal static class CertSelection
         return (null, 0);
     }
 
-    private static Certificate FindInStore(dapmu storeAccess, CertificateSourceKind source,
+    internal static Certificate FindInStore(dapmu storeAccess, CertificateSourceKind source,
         CertificateStoreLocation storeLocation, string identifier, bool includeEphemeralKeySets, bool includePersistKeySets)
     {
         // Separators are stripped so "AB:CD-EF..." forms match; only a 40-character result is

@@ -200,21 +200,9 @@ namespace cwyxj
         private List<CertificateChain> LoadFromStore()
         {
             using var stores = new Rebex.TlsProxy.dapmu();
-            Certificate[] all = stores.cxclz(CertificateSourceKind.UserAndMachine, StoreLocation);
-            // a thumbprint (separators ignored), else an exact common name, else an exact subject
-            string thumbprint = Identifier.Replace(" ", "").Replace("-", "").Replace(":", "").Replace(".", "");
-            Certificate[] matching = all.Where(c => thumbprint.Length == 40 && c.Thumbprint.Equals(thumbprint, StringComparison.OrdinalIgnoreCase)).ToArray();
-            if (matching.Length == 0)
-                matching = all.Where(c => c.GetCommonNames().Contains(Identifier)).ToArray();
-            if (matching.Length == 0)
-                matching = all.Where(c => c.GetSubjectName() == Identifier).ToArray();
-            var chains = new List<CertificateChain>();
-            foreach (Certificate certificate in matching)
-            {
-                stores.enruj(certificate);
-                chains.Add(new CertificateChain(new[] { certificate }));
-            }
-            return chains;
+            // the store search of the definitions builder, in the widest of its passes
+            Certificate? found = TlsProxyTool.CertSelection.FindInStore(stores, CertificateSourceKind.UserAndMachine, StoreLocation, Identifier, false, false);
+            return found == null ? new List<CertificateChain>() : new List<CertificateChain> { new CertificateChain(new[] { found }) };
         }
 
         private List<CertificateChain> LoadFromFile()
@@ -225,7 +213,17 @@ namespace cwyxj
 
             byte[] data = File.ReadAllBytes(path);
             var certificates = new X509Certificate2Collection();
-            if (X509Certificate2.GetCertContentType(data) == X509ContentType.Pkcs12)
+            bool pkcs12;
+            try
+            {
+                pkcs12 = X509Certificate2.GetCertContentType(data) == X509ContentType.Pkcs12;
+            }
+            catch (Exception ex) when (ex is CryptographicException or ArgumentException)
+            {
+                // an empty file, a key or any other text
+                throw new hqwmt(oyner.CertificateNotFound, $"No certificate found in '{path}'.");
+            }
+            if (pkcs12)
             {
                 try
                 {
@@ -279,12 +277,33 @@ namespace cwyxj
                 certificate.Dispose();
                 return withKey;
             }
-            catch (CryptographicException ex)
+            catch (Exception ex) when (ex is CryptographicException or ArgumentException)
             {
-                throw new hqwmt(encrypted ? oyner.InvalidPassword : oyner.KeyNotFound, encrypted
+                // only a key that the password cannot decrypt is a wrong password; one of another certificate is not its key
+                bool wrongPassword = encrypted && !Decrypts(keyPem, Password ?? "");
+                throw new hqwmt(wrongPassword ? oyner.InvalidPassword : oyner.KeyNotFound, wrongPassword
                     ? $"Invalid password for private key file '{keyPath}'."
+                    : encrypted ? $"Private key file '{keyPath}' does not match the certificate."
                     : $"Cannot load private key file '{keyPath}' ({ex.Message.TrimEnd('.')}).");
             }
+        }
+
+        /// <summary>True when the password decrypts the (RSA or ECDSA) key.</summary>
+        private static bool Decrypts(string keyPem, string password)
+        {
+            foreach (Func<AsymmetricAlgorithm> create in new Func<AsymmetricAlgorithm>[] { RSA.Create, ECDsa.Create })
+            {
+                using AsymmetricAlgorithm key = create();
+                try
+                {
+                    key.ImportFromEncryptedPem(keyPem, password);
+                    return true;
+                }
+                catch (CryptographicException)
+                {
+                }
+            }
+            return false;
         }
     }
 }

@@ -290,11 +290,12 @@ namespace Rebex.TlsProxy.Core
             var chain = Definition.ServerCertificate?.gxkyf
                 ?? throw new AuthenticationException($"No certificate for tunnel {Definition}.");
 
+            var suites = ToCipherSuitesPolicy(configuration.CipherSuite);
             var options = new SslServerAuthenticationOptions
             {
                 ServerCertificateContext = GetCertificateContext(chain),
-                EnabledSslProtocols = ToSslProtocols(configuration.TlsVersions),
-                CipherSuitesPolicy = ToCipherSuitesPolicy(configuration.CipherSuite),
+                EnabledSslProtocols = ToSslProtocols(configuration.TlsVersions, suites),
+                CipherSuitesPolicy = suites,
                 AllowTlsResume = !settings.Global.DisableTlsSessionCache,
             };
 
@@ -314,11 +315,12 @@ namespace Rebex.TlsProxy.Core
                 : Definition.SniPreserve && ServerName != null ? ServerName : host;
 
             var verifier = new ServerCertificateValidator(null, Definition.ValidationOptions ?? settings.Global.ValidationOptions);
+            var suites = ToCipherSuitesPolicy(Definition.OutTlsCipherSuites);
             var options = new SslClientAuthenticationOptions
             {
                 TargetHost = targetHost,
-                EnabledSslProtocols = ToSslProtocols(Definition.OutTlsVersions),
-                CipherSuitesPolicy = ToCipherSuitesPolicy(Definition.OutTlsCipherSuites),
+                EnabledSslProtocols = ToSslProtocols(Definition.OutTlsVersions, suites),
+                CipherSuitesPolicy = suites,
                 AllowTlsResume = !settings.Global.DisableTlsSessionCache,
                 RemoteCertificateValidationCallback = outChannel.CreateValidationCallback(verifier, targetHost),
             };
@@ -343,10 +345,13 @@ namespace Rebex.TlsProxy.Core
         }
 
         /// <summary>
-        /// SSL 3.0 is not available in .NET and is left out.
+        /// SSL 3.0 is not available in .NET and is left out, as is a version that none of the chosen suites
+        /// serves (.NET refuses it): TLS 1.3 suites have no "_WITH_" in their names, the older ones do.
         /// </summary>
-        private static SslProtocols ToSslProtocols(TlsVersions versions)
+        private static SslProtocols ToSslProtocols(TlsVersions versions, CipherSuitesPolicy suites)
         {
+            if (suites != null && !suites.AllowedCipherSuites.Any(s => !s.ToString().Contains("_WITH_"))) versions &= ~TlsVersions.Tls13;
+            if (suites != null && !suites.AllowedCipherSuites.Any(s => s.ToString().Contains("_WITH_"))) versions &= TlsVersions.Tls13;
             var protocols = SslProtocols.None;
 #pragma warning disable SYSLIB0039 // TLS 1.0 and 1.1 are obsolete, but the configuration may still ask for them
             if ((versions & TlsVersions.Tls10) != 0) protocols |= SslProtocols.Tls;

@@ -36,10 +36,13 @@ public class TlsProxyConfigurationSerialization
         catch (YamlException ex)
         {
             // A bad key or value carries its text in the inner exception; a syntax error in its
-            // own message, after the position.
+            // own message, after the position. The scanner's one error without a text (a bare
+            // Exception) is a line less indented than the '{' or '[' collection it continues.
             Log.Error("Error in {Source:l} at line {Line}, column {Column}: {Error:l}{Context:l}",
                 validationDisplayName, ex.Start.Line, ex.Start.Column,
-                ex.InnerException?.Message ?? ex.Message.Replace($"{ex.Start} - {ex.End}: ", ""),
+                ex.InnerException?.GetType() == typeof(Exception)
+                    ? "While scanning a flow collection ('{' or '['), found a line indented less than the collection; is it closed?"
+                    : ex.InnerException?.Message ?? ex.Message.Replace($"{ex.Start} - {ex.End}: ", ""),
                 ex.GetErrorContext(yaml));
             // Thrown as reported, so the caller does not log it again.
             throw ex.Report();

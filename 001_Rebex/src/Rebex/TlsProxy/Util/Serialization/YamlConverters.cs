@@ -74,47 +74,6 @@ namespace Rebex.TlsProxy.Util.Serialization
         }
     }
 
-    public class IPEndPointTypeConverter : IYamlTypeConverter
-    {
-        public bool Accepts(Type type)
-        {
-            return typeof(IPEndPoint).GetTypeInfo().IsAssignableFrom(type);
-        }
-
-        public object ReadYaml(IParser parser, Type type)
-        {
-            var s = parser.Expect<Scalar>();
-            return IPEndPoint.Parse(s.Value);
-        }
-
-        public void WriteYaml(IEmitter emitter, object? value, Type type)
-        {
-            var v = ((IPEndPoint)value!).ToString();
-            emitter.Emit(new Scalar(v));
-        }
-    }
-
-    public class LogLevelTypeConverter : IYamlTypeConverter
-    {
-        public bool Accepts(Type type)
-        {
-            // Nullable properties are matched too, so an optional level uses the same parsing.
-            return (type == typeof(LogEventLevel))
-                   || (type == typeof(LogEventLevel?));
-        }
-
-        public object ReadYaml(IParser parser, Type type)
-        {
-            var s = parser.Expect<Scalar>();
-            return OptionExtensions.ParseLogEventLevel(s.Value);
-        }
-
-        public void WriteYaml(IEmitter emitter, object? value, Type type)
-        {
-            emitter.Emit(new Scalar(((LogEventLevel)value!).ToString()));
-        }
-    }
-
     public class FilterOptionTypeConverter : IYamlTypeConverter
     {
         public bool Accepts(Type type)
