@@ -346,12 +346,14 @@ namespace Rebex.TlsProxy.Core
 
         /// <summary>
         /// SSL 3.0 is not available in .NET and is left out, as is a version that none of the chosen suites
-        /// serves (.NET refuses it): TLS 1.3 suites have no "_WITH_" in their names, the older ones do.
+        /// serves (.NET refuses it) while another remains: TLS 1.3 suites have no "_WITH_" in their names, the older ones do.
         /// </summary>
         private static SslProtocols ToSslProtocols(TlsVersions versions, CipherSuitesPolicy suites)
         {
-            if (suites != null && !suites.AllowedCipherSuites.Any(s => !s.ToString().Contains("_WITH_"))) versions &= ~TlsVersions.Tls13;
-            if (suites != null && !suites.AllowedCipherSuites.Any(s => s.ToString().Contains("_WITH_"))) versions &= TlsVersions.Tls13;
+            var served = suites == null ? versions : TlsVersions.None;
+            foreach (var suite in suites?.AllowedCipherSuites ?? [])
+                served |= suite.ToString().Contains("_WITH_") ? ~TlsVersions.Tls13 : TlsVersions.Tls13;
+            if ((versions & served) != TlsVersions.None) versions &= served;
             var protocols = SslProtocols.None;
 #pragma warning disable SYSLIB0039 // TLS 1.0 and 1.1 are obsolete, but the configuration may still ask for them
             if ((versions & TlsVersions.Tls10) != 0) protocols |= SslProtocols.Tls;
