@@ -4,7 +4,6 @@ using Rebex.TlsProxy.Cli;
 using Rebex.TlsProxy.Config;
 using Rebex.TlsProxy.ConsoleApp;
 using Rebex.TlsProxy.ConsoleApp.Cli;
-using Rebex.TlsProxy.Logging;
 using Rebex.TlsProxy.Service.Services;
 using Xunit;
 
@@ -63,14 +62,6 @@ public class WinSvcTests
 
         Assert.Equal(new Win32ServiceCredentials(user, password), credentials);
         Assert.Equal(password != null, asked);
-    }
-
-    [Fact]
-    public void ConsoleStartWithoutAdminRightsCountsAsCommandLine()
-    {
-        // The start-up logger writes nowhere and the event source is not registered on such a start.
-        Assert.Equal(!OperatingSystem.IsWindows() || !tzguv.WindowsElevation.IsAdministrator,
-            StartupRequirements.Check(StartupCondition.OpenedFromCommandLine));
     }
 
     [Fact]

@@ -288,10 +288,10 @@ namespace cwyxj
             }
         }
 
-        /// <summary>True when the password decrypts the (RSA or ECDSA) key.</summary>
+        /// <summary>True when the password decrypts the (RSA, ECDSA or DSA) key.</summary>
         private static bool Decrypts(string keyPem, string password)
         {
-            foreach (Func<AsymmetricAlgorithm> create in new Func<AsymmetricAlgorithm>[] { RSA.Create, ECDsa.Create })
+            foreach (Func<AsymmetricAlgorithm> create in new Func<AsymmetricAlgorithm>[] { RSA.Create, ECDsa.Create, DSA.Create })
             {
                 using AsymmetricAlgorithm key = create();
                 try

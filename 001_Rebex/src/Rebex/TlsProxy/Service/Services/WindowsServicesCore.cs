@@ -169,7 +169,7 @@ public class WindowsServiceManager : WindowsServicesCore
 
             // Hands the exception to the post-mortem handler, then rethrows it with its original
             // stack.
-            ExceptionExtensions.Report(e);
+            ExceptionExtensions.LogAsError(e);
             throw;
         }
     }
@@ -205,7 +205,7 @@ public class WindowsServiceManager : WindowsServicesCore
         {
             // A missing service (1060) is swallowed after logging. Access denied and every other
             // error rethrow.
-            ExceptionExtensions.Report(e);
+            ExceptionExtensions.LogAsError(e);
             switch (e.NativeErrorCode)
             {
                 case 5 /*Access is denied*/:
