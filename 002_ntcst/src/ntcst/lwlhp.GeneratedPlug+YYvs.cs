@@ -248,7 +248,7 @@ namespace ntcst {
 				if (pwqab) {
 					olewr.ypxoh = new ekvws(headline);
 				} else {
-					olewr.IsHeadRequest = jucqd.qbxra.GetString(headline).StartsWith("HEAD ", StringComparison.Ordinal);
+					olewr.IsHeadRequest = headline.AsSpan().StartsWith("HEAD "u8);
 				}
 				if (myjei()) {
 					oqher("HTTP " + hsjeu + "(" + olewr?.uvszb + "): " + jucqd.qbxra.GetString(SegmentHelpers.trimLineEnd(headline)));
