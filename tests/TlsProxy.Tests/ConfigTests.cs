@@ -185,6 +185,9 @@ public class ConfigTests : IDisposable
         else
             Assert.Contains(conflict, Assert.IsType<ValidationException>(exception).Message);
         Assert.Equal(conflict != null, group.InconsistentDefinitions);
+        // a refused definition leaves none of its names behind
+        group.Activate();
+        Assert.Equal(conflict == null, group.GetByServerName("b.example") == definitions[1]);
     }
 
     [Fact]
@@ -210,6 +213,12 @@ public class ConfigTests : IDisposable
         Assert.Empty(configuration.IPFilter.Allow);
         Assert.Equal(Serilog.Events.LogEventLevel.Information, configuration.Logging.Global.MinLogLevel);
         Assert.NotNull(configuration.Logging.Access);
+
+        // sections set to null in code are validation errors, not a crash
+        var result = new TlsProxyConfigurationValidator().Validate(new TlsProxyConfiguration { IPFilter = null, Logging = null });
+        Assert.Equal(["IPFilter", "Logging"], result.Errors.Select(e => e.PropertyName));
+        result = new TlsProxyConfigurationValidator().Validate(new TlsProxyConfiguration { Logging = new() { Access = null } });
+        Assert.Equal("Logging.Access", result.Errors.Single().PropertyName);
     }
 
     [Fact]

@@ -299,5 +299,22 @@ public class HttpTests : IDisposable
         Assert.Equal((TlsWithMetaStreamReceiveMessageResult.Ok, "GET / HTTP/1.1\r\n"), (code, Encoding.ASCII.GetString(line)));
         (code, line) = await lines.ReceiveLineAsync();
         Assert.Equal((TlsWithMetaStreamReceiveMessageResult.EOF, "rest"), (code, Encoding.ASCII.GetString(line)));
+
+        // a line put back after it emptied the buffer is read again
+        lines = new LineReceiver(new Source("GET / HTTP/1.1\r\nNOT HTTP\r\n"), 64);
+        await lines.ReceiveLineAsync();
+        (_, line) = await lines.ReceiveLineAsync();
+        lines.PutBack(line);
+        (code, line) = await lines.ReceiveLineAsync();
+        Assert.Equal((TlsWithMetaStreamReceiveMessageResult.Ok, "NOT HTTP\r\n"), (code, Encoding.ASCII.GetString(line)));
+    }
+
+    [Fact]
+    public async Task ConnectionHeaderIsReadAsAListOfOptions()
+    {
+        var reader = new HttpReader(new Source("Connection: keep-alive, Upgrade\r\n"), 64);
+
+        await reader.readHeader();
+        Assert.Equal(HttpReaderConnectionOptions.Upgrade, reader.connectionOptions);
     }
 }

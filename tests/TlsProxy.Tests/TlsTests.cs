@@ -200,6 +200,11 @@ public class TlsTests : IDisposable
                 Assert.Contains("The certificate 'CN=backend.test' was refused (UnknownAuthority)", log.Global.ToString());
             }
         }
+        // a client certificate that does not load is named in the log without its password
+        tunnel.OutClientCertificate = Path.Combine(dir, "missing.pfx") + "; pwd=secret";
+        Assert.Empty(cwyxj.TunnelDefinitionHelper.CreateInboundDefinitions(tunnel, 0, loadCertificates: true));
+        Assert.Contains("missing.pfx; ...)", log.Global.ToString());
+        Assert.DoesNotContain("secret", log.Global.ToString());
     }
 
     [Theory]

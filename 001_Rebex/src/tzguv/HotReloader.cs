@@ -75,6 +75,7 @@ public class HotReloader<T> : IDisposable, IStartable
 	    {
 		    watcher.EnableRaisingEvents = false;
 		    watcher.Dispose();
+		    hashAlgorithm.Dispose();
 		    watcher  = null;
 		    loadedContent  = null;
 		    readContent  = null;
@@ -110,17 +111,22 @@ public class HotReloader<T> : IDisposable, IStartable
 
         var content = ReadFile(throwOnError);
 
-        // Comparing hashes skips a rebuild when a change event fires but the bytes are identical.
-        var hash = content == null ? EmptyHash : hashAlgorithm!.ComputeHash(content, 0, content.Length);
-		if (lastHash!.SequenceEqual(hash))
-		{
-			Serilog.Log.Debug("'{FileName:l}' content has not changed.", FileName);
-			return;
-		}
-        // The hash is recorded before parsing, so content that fails to parse is not retried until
-        // the file changes again.
-        readContent = content;
-		lastHash = hash;
+        // The hash object and the last hash are shared by the watcher thread and explicit Reload
+        // or Start calls.
+        lock (hashAlgorithm)
+        {
+            // Comparing hashes skips a rebuild when a change event fires but the bytes are identical.
+            var hash = content == null ? EmptyHash : hashAlgorithm!.ComputeHash(content, 0, content.Length);
+            if (lastHash!.SequenceEqual(hash))
+            {
+                Serilog.Log.Debug("'{FileName:l}' content has not changed.", FileName);
+                return;
+            }
+            // The hash is recorded before parsing, so content that fails to parse is not retried until
+            // the file changes again.
+            readContent = content;
+            lastHash = hash;
+        }
         
         try
         {
@@ -175,7 +181,8 @@ public class HotReloader<T> : IDisposable, IStartable
 
     /// <summary>
     /// Retries for up to ten seconds while another process holds the file, polling every 100 ms;
-    /// returns null when the file is missing.
+    /// returns null when the file is missing, and the content read last when the file stays
+    /// locked, so a timeout keeps the current instance.
     /// </summary>
     byte[]? ReadFile(bool throwOnError)
     {
@@ -198,7 +205,7 @@ public class HotReloader<T> : IDisposable, IStartable
         }
 
         if (throwOnError) throw Rebex.TlsProxy.ExceptionExtensions.Report(new TimeoutException("HotReloader timed out waiting for lock release"), "HotReloader timed out waiting for lock release on {File}", new object[] { FileName });
-        return null;
+        return readContent;
     }
 
     void OnFileChanged(System.Reactive.EventPattern<FileSystemEventArgs> e) => Reload(false);

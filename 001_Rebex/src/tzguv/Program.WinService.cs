@@ -42,9 +42,10 @@ public static class WindowsElevation
 		    // Under dotnet.exe the first argument is the application dll and must be kept; for a
 		    // native host it is the executable itself and is dropped.
 		    if (!fileName.EndsWith("dotnet.exe")) enumerable = System.Linq.Enumerable.Skip(enumerable, 1);
-		    // Each argument is wrapped in quotes but inner quotes are not escaped.
-		    var text = string.Join(" ", System.Linq.Enumerable.Select(enumerable, arg => "\"" + arg + "\""));
-		    if (!string.IsNullOrWhiteSpace(extraArgument)) text = text + " " + extraArgument;
+		    // Each argument is handed on as an item of the argument list, so quotes and trailing
+		    // backslashes reach the new process unchanged.
+		    var text = System.Linq.Enumerable.ToList(enumerable);
+		    if (!string.IsNullOrWhiteSpace(extraArgument)) text.Add(extraArgument);
 		    var processStartInfo = new ProcessStartInfo(fileName, text)
 		    {
 			    Verb = "runas", 

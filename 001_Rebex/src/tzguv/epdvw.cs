@@ -97,14 +97,14 @@ namespace tzguv
 		{
 			string suffix = defaultValue != null ? $"(default: {defaultValue}): " : ": ";
 
-			StandardColor.jpazc($"{prompt} {suffix}");
+			StandardColor.jpazc("{0}", $"{prompt} {suffix}");
 
 			(var left, var top) = CursorPosition;
 			string answer = Console.ReadLine();
 			if (string.IsNullOrWhiteSpace(answer) && defaultValue != null)
 			{
 				CursorPosition = (left, top);
-				HighlightColor.yyzzz(defaultValue);
+				HighlightColor.yyzzz("{0}", defaultValue);
 				return defaultValue;
 			}
 			return answer;

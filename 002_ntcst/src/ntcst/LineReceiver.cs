@@ -112,8 +112,7 @@ internal class LineReceiver
 	/// <param name="data">The data to put back.</param>
 	public void PutBack(ArraySegment<byte> data)
 	{
-		// Only the length is used: the data must be the bytes most recently returned from this
-		// buffer.
-		buffer.PutBack(data.Count);
+		// The data must be the bytes most recently returned from this buffer.
+		buffer.PutBack(data.Count, data.Offset);
 	}
 }

@@ -72,15 +72,16 @@ internal class SlidingBuffer
 	/// Moves the specified number of bytes from the read region to the written region.
 	/// </summary>
 	/// <param name="count">The number of bytes to move.</param>
-	public void PutBack(int count)
+	/// <param name="readOffset">Where the bytes to move start in <see cref="Bytes"/>.</param>
+	public void PutBack(int count, int readOffset = 0)
 	{
 		if (Offset < count)
 		{
 			// When the buffer has been fully drained, MarkRead has already reset Offset to 0, so
-			// the put-back bytes are taken to be the first count bytes of the array, where they
-			// were read from.
+			// the put-back bytes are taken from where they were read, which nothing has
+			// overwritten since.
 			if (Offset == 0 && Count == 0)
-				Count = count;
+				(Offset, Count) = (readOffset, count);
 			else
 				throw new InvalidOperationException("Cannot put back more data than was read.");
 		}

@@ -292,8 +292,8 @@ namespace ntcst {
 				}
 				break;
 			case "user-agent":
-				if (hfsws && !pbdfr) {
-					WriteUserAgentHeader(header.line);
+				if (hfsws) {
+					if (!pbdfr) WriteUserAgentHeader(header.line);
 				} else {
 					WriteOutput(header.line);
 				}

@@ -245,9 +245,12 @@ namespace cwyxj
                     catch (hqwmt ex)
                     {
                         // The loader's message is reshaped to end with the setting name and value,
-                        // e.g. "Certificate not found (OutClientCertificate: ...)".
+                        // e.g. "Certificate not found (OutClientCertificate: ...)"; only the part
+                        // before the first ';' is shown, so a password never reaches the log.
+                        int separator = tunnel.OutClientCertificate.IndexOf(';');
                         nohxi.nhrpz(ex.Message.TrimEnd('.') +
-                              " (" + naming.GetName("OutClientCertificate") + ": " + tunnel.OutClientCertificate + ")");
+                              " (" + naming.GetName("OutClientCertificate") + ": " +
+                              (separator < 0 ? tunnel.OutClientCertificate : tunnel.OutClientCertificate.Substring(0, separator) + "; ...") + ")");
                     }
                 }
             }

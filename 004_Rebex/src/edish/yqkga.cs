@@ -189,7 +189,8 @@ namespace edish
                     }
                     catch (uslqg ex)
                     {
-                        gqhbd.tdxwb(ex.Message.TrimEnd('.') + " (" + context.jfllu("OutClientCertificate") + ": " + tunnel.OutClientCertificate + ")");
+                        int separator = tunnel.OutClientCertificate.IndexOf(';');
+                        gqhbd.tdxwb(ex.Message.TrimEnd('.') + " (" + context.jfllu("OutClientCertificate") + ": " + (separator < 0 ? tunnel.OutClientCertificate : tunnel.OutClientCertificate.Substring(0, separator) + "; ...") + ")");
                     }
                 }
             }

@@ -29,12 +29,10 @@ public static class ExceptionExtensions
             if (!reference.TryGetTarget (out Exception? target))
                 exceptionsReported.RemoveAt (i);
             else if (target == exception)
-            {
                 value = true;
-                if (onlyIfReported)
-                    exceptionsReported.RemoveAt (i);
-            }
         }
+        if (!value && !onlyIfReported)
+            exceptionsReported.Add (new WeakReference<Exception> (exception));
         exceptionReportedLocker.ExitWriteLock ();
 
         return value;

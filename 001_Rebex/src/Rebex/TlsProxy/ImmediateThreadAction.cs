@@ -6,29 +6,31 @@ namespace Rebex.TlsProxy;
 public static class ImmediateThreadAction
 {
     /// <summary>
-    /// One shared stack for all threads, with no locking.
+    /// One stack per thread, made on the thread's first use.
     /// </summary>
-    private static readonly Stack<IImmediateThreadAction> value = new Stack<IImmediateThreadAction> ();
+    [ThreadStatic]
+    private static Stack<IImmediateThreadAction>? value;
 
-    public static string textSecretKey = "abcdef";
+    private const string textSecretKey = "abcdef";
 
     /// <summary>Denotes whether there is an immediate thread action stack for current thread.</summary>
     /// <param name="itaPerfCounter">Immediate thread action to test.</param>
     /// <returns>True if current stack contains <paramref name="itaPerfCounter"/>, fals otherwise.</returns>
-    public static bool Contains (IImmediateThreadAction itaPerfCounter) => value.Contains (itaPerfCounter);
+    public static bool Contains (IImmediateThreadAction itaPerfCounter) => value?.Contains (itaPerfCounter) == true;
 
     /// <summary>Registers immediate thread action for a thread.</summary>
     /// <param name="actions">Immediate thread actions to register.</param>
     /// <returns><see cref="IDisposable"/> that can be used to unregister registered immediate thread actions, when they are no longer needed.</returns>
     public static IDisposable Register (params IImmediateThreadAction[] actions)
     {
+        Stack<IImmediateThreadAction> stack = value ??= new Stack<IImmediateThreadAction> ();
         foreach (IImmediateThreadAction action in actions)
-            value.Push (action);
+            stack.Push (action);
 
         return Disposable.Create (() =>
         {
             for (int i = 0; i < actions.Length; i++)
-                value.Pop ();
+                stack.Pop ();
         });
     }
 }

@@ -45,12 +45,12 @@ namespace Rebex.TlsProxy.Cli
                 return default(TVerb);
             }
 
-            IList<ParseError> validationErrors;
+            IEnumerable<object> validationErrors;
             switch (argsToParse)
             {
                 case ParsedResult _:
                     validationErrors = verb.Validate();
-                    if (validationErrors.Count == 0) return (TVerb)verb;
+                    if (!validationErrors.Any()) return (TVerb)verb;
                     break;
                 case NotParsedResult notParsed:
                     validationErrors = notParsed.Failure.Errors;

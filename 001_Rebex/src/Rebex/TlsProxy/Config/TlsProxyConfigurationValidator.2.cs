@@ -19,11 +19,11 @@ public class TlsProxyConfigurationValidator : AbstractValidator<Rebex.TlsProxy.C
             // These NotNull rules guard against sections that YAML explicitly set to null, because
             // such values replace the non-null defaults.
             RuleFor(x => x.IPFilter).NotNull();
-            RuleFor(x => x.IPFilter.Allow).NotNull();
-            RuleFor(x => x.IPFilter.Deny).NotNull();
+            RuleFor(x => x.IPFilter.Allow).NotNull().When(x => x.IPFilter != null);
+            RuleFor(x => x.IPFilter.Deny).NotNull().When(x => x.IPFilter != null);
             RuleFor(x => x.Logging).NotNull();
-            RuleFor(x => x.Logging.Access).NotNull();
-            RuleFor(x => x.Logging.Global).NotNull();
+            RuleFor(x => x.Logging.Access).NotNull().When(x => x.Logging != null);
+            RuleFor(x => x.Logging.Global).NotNull().When(x => x.Logging != null);
             RuleFor(x => x.Tunnels).NotNull();
             RuleForEach(x => x.Tunnels).NotNull();
 
@@ -35,10 +35,10 @@ public class TlsProxyConfigurationValidator : AbstractValidator<Rebex.TlsProxy.C
 
                 // Only the raw text is checked, for characters that Path.GetInvalidPathChars
                 // rejects. An empty location is skipped.
-                if (!string.IsNullOrEmpty(logging.Access.LocationValue) && logging.Access.LocationValue.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
+                if (!string.IsNullOrEmpty(logging?.Access?.LocationValue) && logging.Access.LocationValue.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
                     oektj.nplvz($"'{sectionName}.{"Access"}.{locationName}' contains invalid characters for path.");
 
-                if (!string.IsNullOrEmpty(logging.Global.LocationValue) && logging.Global.LocationValue.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
+                if (!string.IsNullOrEmpty(logging?.Global?.LocationValue) && logging.Global.LocationValue.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
                     oektj.nplvz($"'{sectionName}.{"Global"}.{locationName}' contains invalid characters for path.");
 
                 return true;

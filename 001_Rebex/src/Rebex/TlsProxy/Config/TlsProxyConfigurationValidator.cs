@@ -14,12 +14,12 @@ namespace Rebex.TlsProxy.Config {
         public TlsProxyConfigurationValidator() {
             RuleFor(x => x.IPFilter).NotNull();
             // FluentValidation keeps evaluating later rules after a failed NotNull by default, so
-            // a null IPFilter or Logging can reach these nested selectors.
-            RuleFor(x => x.IPFilter.Allow).NotNull();
-            RuleFor(x => x.IPFilter.Deny).NotNull();
+            // these nested selectors run only when their section is there.
+            RuleFor(x => x.IPFilter.Allow).NotNull().When(x => x.IPFilter != null);
+            RuleFor(x => x.IPFilter.Deny).NotNull().When(x => x.IPFilter != null);
             RuleFor(x => x.Logging).NotNull();
-            RuleFor(x => x.Logging.Access).NotNull();
-            RuleFor(x => x.Logging.Global).NotNull();
+            RuleFor(x => x.Logging.Access).NotNull().When(x => x.Logging != null);
+            RuleFor(x => x.Logging.Global).NotNull().When(x => x.Logging != null);
 
             RuleFor(x => x.Tunnels).NotNull();
             RuleForEach(x => x.Tunnels).NotNull();
@@ -154,8 +154,8 @@ namespace Rebex.TlsProxy.Config {
             string loc = "location";
             // Only characters invalid in any path are caught; a syntactically fine path may still
             // be unusable.
-            if (!string.IsNullOrEmpty(logging.Access.LocationValue) && logging.Access.LocationValue.IndexOfAny(System.IO.Path.GetInvalidPathChars()) >= 0) nohxi.nhrpz($"'{target}.{nameof(logging.Access)}.{loc}' contains invalid characters for path.");
-            if (!string.IsNullOrEmpty(logging.Global.LocationValue) && logging.Global.LocationValue.IndexOfAny(System.IO.Path.GetInvalidPathChars()) >= 0) nohxi.nhrpz($"'{target}.{nameof(logging.Global)}.{loc}' contains invalid characters for path.");
+            if (!string.IsNullOrEmpty(logging?.Access?.LocationValue) && logging.Access.LocationValue.IndexOfAny(System.IO.Path.GetInvalidPathChars()) >= 0) nohxi.nhrpz($"'{target}.{nameof(logging.Access)}.{loc}' contains invalid characters for path.");
+            if (!string.IsNullOrEmpty(logging?.Global?.LocationValue) && logging.Global.LocationValue.IndexOfAny(System.IO.Path.GetInvalidPathChars()) >= 0) nohxi.nhrpz($"'{target}.{nameof(logging.Global)}.{loc}' contains invalid characters for path.");
             return true;
         }
     }

@@ -101,7 +101,7 @@ namespace Rebex.TlsProxy.Config
                         Serilog.Log.Warning("Warning in {Source:L} for {PropertyName:L}: {Warning:L}", source, error.PropertyName, error.ErrorMessage);
                         break;
                     case Severity.Info:
-                        Serilog.Log.Warning("Info for {PropertyName:L} in {Source:L}: {Info:L}", error.PropertyName, source, error.ErrorMessage);
+                        Serilog.Log.Information("Info for {PropertyName:L} in {Source:L}: {Info:L}", error.PropertyName, source, error.ErrorMessage);
                         break;
                 }
             }

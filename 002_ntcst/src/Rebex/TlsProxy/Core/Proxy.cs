@@ -63,9 +63,9 @@ namespace Rebex.TlsProxy.Core
         public int ListeningSockets => listeningSockets.Count;
 
         /// <summary>
-        /// Returns the currently active tunnels.
+        /// Returns a copy of the currently active tunnels, taken under the lock.
         /// </summary>
-        public IReadOnlyCollection<Tunnel> Tunnels => tunnels.Values;
+        public IReadOnlyCollection<Tunnel> Tunnels => ((IProxyTunnelRegistry)this).GetCurrentTunnels();
 
         /// <summary>
         /// Invoked when a new tunnel has been registered.

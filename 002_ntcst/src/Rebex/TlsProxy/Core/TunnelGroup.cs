@@ -344,9 +344,9 @@ namespace Rebex.TlsProxy.Core
 			// members.
 			this.ClientProtocolString = (clientProtocol != null && clientVersions != null) ? ProtocolExtensions.Describe(clientProtocol.Value, clientVersions.Value) : "?";
 
-			// The comparison casts to object, so two separately built endpoints with equal address
-			// and port still count as different targets and yield the placeholder text.
-			this.Merge<EndPoint>(item => item.OutEndPoint, (val1, val2) => (object)val1 == val2, delegate (EndPoint value)
+			// Endpoints are compared by value, so two separately built endpoints with equal address
+			// and port count as one target.
+			this.Merge<EndPoint>(item => item.OutEndPoint, (val1, val2) => Equals(val1, val2), delegate (EndPoint value)
 			{
 				this.TargetsString = value.ToString();
 			}, delegate
@@ -470,9 +470,12 @@ namespace Rebex.TlsProxy.Core
 				foreach (string serverName in definition.ServerNames)
 				{
 					TunnelDef existing;
-					// A duplicate name is rejected like the conflicts above.
+					// A duplicate name is rejected like the conflicts above; the names this
+					// definition added before it are taken back, as the definition is not added.
 					if (this.definitionsByServerName.TryGetValue(serverName, out existing))
 					{
+						foreach (string added in this.definitionsByServerName.Where(pair => pair.Value == definition).Select(pair => pair.Key).ToList())
+							this.definitionsByServerName.Remove(added);
 						this.InconsistentError((string)(
 							$"Cannot activate tunnel definition {definition}, " +
 							$"because another definition ({existing}) already specified the same {nameTable.GetName("ServerNames")} = '{serverName}'"));

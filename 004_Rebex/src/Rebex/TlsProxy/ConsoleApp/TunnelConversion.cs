@@ -190,7 +190,7 @@ public static class TunnelConversion
                     {
                         clientOptions.sktkb &= ~Tls12KeySetOption;
                     }
-                    clientCertificate = zcrfw.ibknl.ccmis(tunnel.OutClientCertificate);
+                    clientCertificate = zcrfw.ibknl.ccmis(tunnel.OutClientCertificate, clientOptions);
                 }
                 catch (mvjqr ex)
                 {

@@ -96,8 +96,7 @@ public class TlsProxyConfigurationSerialization
                     break;
 
                 case Severity.Info:
-                    // Info-level findings are written at Warning level.
-                    Log.Warning("Info for {PropertyName:l} in {Source:l}: {Info:l}",
+                    Log.Information("Info for {PropertyName:l} in {Source:l}: {Info:l}",
                        error.PropertyName, validationDisplayName, error.ErrorMessage);
                     break;
             }

@@ -274,25 +274,29 @@ internal class HttpReader
         {
             case httpHeaderConnection:
             {
-                switch (parsedHeader.value.ToLowerInvariant())
+                // The value is a list of options, e.g. "keep-alive, Upgrade"; each one is read.
+                foreach (string option in parsedHeader.value.ToLowerInvariant().Split(',', StringSplitOptions.TrimEntries))
                 {
-                    case "keep-alive":
+                    switch (option)
                     {
-                        this.currentConnectionOptions = HttpReaderConnectionOptions.Persistent;
-                        break;
+                        case "keep-alive":
+                        {
+                            this.currentConnectionOptions = HttpReaderConnectionOptions.Persistent;
+                            break;
+                        }
+                        case "close":
+                        {
+                            this.currentConnectionOptions = HttpReaderConnectionOptions.Close;
+                            break;
+                        }
+                        case httpHeaderUpgrade:
+                        {
+                            this.currentConnectionOptions = HttpReaderConnectionOptions.Upgrade;
+                            break;
+                        }
+                        default:
+                            break;
                     }
-                    case "close":
-                    {
-                        this.currentConnectionOptions = HttpReaderConnectionOptions.Close;
-                        break;
-                    }
-                    case httpHeaderUpgrade:
-                    {
-                        this.currentConnectionOptions = HttpReaderConnectionOptions.Upgrade;
-                        break;
-                    }
-                    default:
-                        break;
                 }
                 break;
             }
