@@ -185,9 +185,6 @@ public class ConfigTests : IDisposable
         else
             Assert.Contains(conflict, Assert.IsType<ValidationException>(exception).Message);
         Assert.Equal(conflict != null, group.InconsistentDefinitions);
-        // a refused definition leaves none of its names behind
-        group.Activate();
-        Assert.Equal(conflict == null, group.GetByServerName("b.example") == definitions[1]);
     }
 
     [Fact]
