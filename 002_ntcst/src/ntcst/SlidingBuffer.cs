@@ -73,7 +73,7 @@ internal class SlidingBuffer
 	/// </summary>
 	/// <param name="count">The number of bytes to move.</param>
 	/// <param name="readOffset">Where the bytes to move start in <see cref="Bytes"/>.</param>
-	public void PutBack(int count, int readOffset = 0)
+	public void PutBack(int count, int readOffset)
 	{
 		if (Offset < count)
 		{

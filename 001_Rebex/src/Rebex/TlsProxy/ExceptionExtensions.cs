@@ -64,9 +64,7 @@ public static class ExceptionExtensions
     /// <returns>Current <paramref name="exception"/> instance.</returns>
     public static Exception Report (this Exception exception)
     {
-        exceptionReportedLocker.EnterWriteLock ();
-        exceptionsReported.Add (new WeakReference<Exception> (exception));
-        exceptionReportedLocker.ExitWriteLock ();
+        UpdateIsReported (exception, false);
         return exception;
     }
 
