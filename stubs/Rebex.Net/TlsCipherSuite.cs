@@ -1,7 +1,7 @@
 // Stand-in for Rebex.Net.TlsCipherSuite (Rebex TLS library): a flag set of cipher suites, one member per suite,
 // named as IANA names it without the "TLS_" prefix (so the member names also match System.Net.Security.TlsCipherSuite
 // once "TLS_" is put back). The bit places follow the suite-set masks of the program (ProtocolExtensions aliases,
-// tzguv.nohxi constants): VULNERABLE, WEAK, the rest of DEFAULT, and SECURE (forward secrecy with AEAD, and TLS 1.3).
+// nohxi constants): VULNERABLE, WEAK, the rest of DEFAULT, and SECURE (forward secrecy with AEAD, and TLS 1.3).
 namespace Rebex.Net
 {
 	[Flags]

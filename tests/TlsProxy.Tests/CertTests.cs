@@ -1,11 +1,10 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using cwyxj;
+using Rebex.TlsProxy.ConsoleApp;
 using Rebex.Security.Certificates;
 using Rebex.TlsProxy;
 using Rebex.TlsProxy.Config;
 using Rebex.TlsProxy.Configuration.Model;
-using tzguv;
 using Xunit;
 
 namespace TlsProxy.Tests;

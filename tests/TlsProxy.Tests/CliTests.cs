@@ -2,7 +2,7 @@ using System.Reflection;
 using Rebex.TlsProxy.Cli;
 using Rebex.TlsProxy.ConsoleApp;
 using Rebex.TlsProxy.ConsoleApp.Cli;
-using tzguv;
+using Rebex.TlsProxy;
 using Xunit;
 
 namespace TlsProxy.Tests;

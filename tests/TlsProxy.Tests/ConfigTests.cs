@@ -1,16 +1,14 @@
 using System.Net;
-using cwyxj;
+using Rebex.TlsProxy.ConsoleApp;
 using FluentValidation;
 using Rebex.Net;
 using Rebex.TlsProxy;
 using Rebex.TlsProxy.Cli;
 using Rebex.TlsProxy.Config;
 using Rebex.TlsProxy.Configuration.Model;
-using Rebex.TlsProxy.ConsoleApp;
 using Rebex.TlsProxy.ConsoleApp.Cli;
 using Rebex.TlsProxy.Core;
 using Rebex.TlsProxy.Util;
-using tzguv;
 using Xunit;
 
 namespace TlsProxy.Tests;

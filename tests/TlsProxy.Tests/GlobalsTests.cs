@@ -1,12 +1,11 @@
 using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
-using ntcst;
+using Rebex.TlsProxy.Core;
 using Rebex.Security.Certificates;
 using Rebex.TlsProxy;
 using Rebex.TlsProxy.Config;
 using Rebex.TlsProxy.Configuration.Model;
-using Rebex.TlsProxy.Core;
 using Xunit;
 using static TlsProxy.Tests.ProxyTests;
 

@@ -7,7 +7,6 @@ using Rebex.TlsProxy;
 using Rebex.TlsProxy.ConsoleApp;
 using Rebex.TlsProxy.ConsoleApp.Cli;
 using Rebex.TlsProxy.Licensing;
-using tzguv;
 using Xunit;
 
 namespace TlsProxy.Tests;

@@ -2,11 +2,11 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Rebex.TlsProxy;
+using Rebex.TlsProxy.ConsoleApp;
 using Rebex.TlsProxy.Config;
 using Rebex.TlsProxy.Core;
 using Rebex.TlsProxy.Service.Logging;
 using Serilog;
-using tzguv;
 using Xunit;
 
 namespace TlsProxy.Tests;

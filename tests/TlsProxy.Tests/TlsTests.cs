@@ -3,13 +3,13 @@ using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using ntcst;
+using Rebex.TlsProxy.Core;
 using Rebex.Net;
 using Rebex.Security.Certificates;
 using Rebex.TlsProxy;
+using Rebex.TlsProxy.ConsoleApp;
 using Rebex.TlsProxy.Config;
 using Rebex.TlsProxy.Configuration.Model;
-using tzguv;
 using Xunit;
 using static TlsProxy.Tests.ProxyTests;
 
@@ -202,7 +202,7 @@ public class TlsTests : IDisposable
         }
         // a client certificate that does not load is named in the log without its password
         tunnel.OutClientCertificate = Path.Combine(dir, "missing.pfx") + "; pwd=secret";
-        Assert.Empty(cwyxj.TunnelDefinitionHelper.CreateInboundDefinitions(tunnel, 0, loadCertificates: true));
+        Assert.Empty(TunnelDefinitionHelper.CreateInboundDefinitions(tunnel, 0, loadCertificates: true));
         Assert.Contains("missing.pfx; ...)", log.Global.ToString());
         Assert.DoesNotContain("secret", log.Global.ToString());
     }

@@ -3,7 +3,7 @@ using System.Security.Cryptography.X509Certificates;
 using Rebex.Net;
 using Rebex.TlsProxy;
 
-namespace tzguv;
+namespace Rebex.TlsProxy;
 
 /// <summary>
 /// Keeps the configured text alongside the parsed suite, so ToString writes back exactly what the

@@ -9,9 +9,8 @@ using Rebex.Security.Certificates;
 using Rebex.TlsProxy;
 using YamlDotNet.Serialization;
 using System.Runtime.InteropServices;
-using tzguv;
 
-namespace tzguv
+namespace Rebex.TlsProxy
 {
 	public static class nohxi
 	{

@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Castle.Core;
 
-namespace tzguv;
+namespace Rebex.TlsProxy;
 
 /// <summary>
 /// Watches one file and rebuilds an instance of T from its bytes whenever the content hash changes,

@@ -3,7 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using System.Net.Sockets;
 
-namespace tzguv;
+namespace Rebex.TlsProxy;
 
 public static class IPAddressComparer
 {

@@ -4,7 +4,7 @@ using System.Net;
 using Rebex.TlsProxy.Config;
 using Rebex.TlsProxy.Core;
 
-namespace tzguv;
+namespace Rebex.TlsProxy;
 
 public class IPFilter : IIPFilter
 {

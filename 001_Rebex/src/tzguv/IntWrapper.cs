@@ -1,4 +1,4 @@
-namespace tzguv;
+namespace Rebex.TlsProxy;
 
 /// <summary>
 /// Boxes an int so a YAML converter can target it; the parameterless constructor leaves the value

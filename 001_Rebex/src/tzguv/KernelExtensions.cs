@@ -1,6 +1,6 @@
 using Castle.MicroKernel;
 
-namespace tzguv;
+namespace Rebex.TlsProxy;
 
 /// <summary>
 /// Resolve wrappers that keep the GetInstance call style on a Windsor kernel.

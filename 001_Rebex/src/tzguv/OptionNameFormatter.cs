@@ -1,7 +1,7 @@
 using System.Text;
 using Rebex.TlsProxy.Config;
 
-namespace tzguv;
+namespace Rebex.TlsProxy;
 
 /// <summary>
 /// Maps option property names to command-line switches or config-file keys, with fixed spellings

@@ -11,7 +11,7 @@ using System.Security;
 using System.Security.AccessControl;
 using System.Security.Principal;
 
-namespace tzguv;
+namespace Rebex.TlsProxy;
 
 public static class ProgramSettings
 {

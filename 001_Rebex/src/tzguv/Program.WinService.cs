@@ -6,7 +6,7 @@ using System.Security.Principal;
 using Microsoft.Win32.SafeHandles;
 using Rebex.TlsProxy.Service.Security;
 
-namespace tzguv;
+namespace Rebex.TlsProxy;
 
 [SupportedOSPlatform("windows")]
 public static class WindowsElevation

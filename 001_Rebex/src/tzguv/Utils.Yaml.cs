@@ -9,7 +9,7 @@ using YamlDotNet.Core;
 using YamlDotNet.Core.Events;
 using YamlDotNet.Serialization;
 
-namespace tzguv;
+namespace Rebex.TlsProxy;
 
 public static class YamlExtensions
 {

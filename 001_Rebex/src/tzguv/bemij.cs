@@ -5,7 +5,7 @@ using System.ComponentModel;
 using Rebex.TlsProxy;
 using Rebex.TlsProxy.Service.Security;
 
-namespace tzguv
+namespace Rebex.TlsProxy
 {
 	public sealed class bemij
 	{

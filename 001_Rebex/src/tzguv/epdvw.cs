@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using System.Threading;
 
-namespace tzguv
+namespace Rebex.TlsProxy
 {
 	/// <summary>
 	/// ConsoleWriter.

@@ -1,4 +1,4 @@
-namespace tzguv
+namespace Rebex.TlsProxy
 {
 	public static class fohzg
 	{

@@ -1,4 +1,4 @@
-namespace tzguv
+namespace Rebex.TlsProxy
 {
 	/// <summary>
 	/// TLS settings profile (nohxi.buizu names the default one).

@@ -2,9 +2,8 @@ using System;
 using System.ComponentModel.DataAnnotations;
 using YamlDotNet.Serialization;
 using YamlDotNet.Core;
-using tzguv;
 
-namespace tzguv
+namespace Rebex.TlsProxy
 {
 	/// <summary>
 	/// Wraps another node deserializer and runs DataAnnotations validation on every object it

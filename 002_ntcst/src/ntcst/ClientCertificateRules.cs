@@ -9,9 +9,8 @@ using Rebex.Security.Certificates;
 using Rebex.Security.Cryptography;
 using Rebex.TlsProxy;
 using Serilog;
-using tzguv;
 
-namespace ntcst;
+namespace Rebex.TlsProxy.Core;
 
 /// <summary>
 /// Evaluates whether a TLS client certificate is allowed or denied

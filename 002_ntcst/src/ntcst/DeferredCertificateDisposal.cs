@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Rebex.Security.Certificates;
 using Serilog;
 
-namespace ntcst;
+namespace Rebex.TlsProxy.Core;
 
 /// <summary>
 /// Keeps released certificates alive for a while and disposes them once their retention time has passed.

@@ -2,7 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Rebex.TlsProxy.Core.Http;
 
-namespace ntcst;
+namespace Rebex.TlsProxy.Core;
 
 /// <summary>
 /// Provides a simple line-oriented protocol receiver.

@@ -1,6 +1,6 @@
 using System.Threading;
 
-namespace ntcst;
+namespace Rebex.TlsProxy.Core;
 
 /// <summary>
 /// Represents a nestable, custom cancellation token.

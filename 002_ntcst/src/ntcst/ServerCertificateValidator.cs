@@ -6,9 +6,8 @@ using Rebex.Security.Cryptography;
 using Rebex.TlsProxy;
 using Rebex.TlsProxy.Configuration.Model;
 using Serilog;
-using tzguv;
 
-namespace ntcst;
+namespace Rebex.TlsProxy.Core;
 
 /// <summary>
 /// Evaluates whether a TLS server certificate is allowed or denied

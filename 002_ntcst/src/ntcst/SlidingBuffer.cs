@@ -1,6 +1,6 @@
 using System;
 
-namespace ntcst;
+namespace Rebex.TlsProxy.Core;
 
 /// <summary>
 /// Represents a sliding buffer of bytes with explicit position control.

@@ -13,7 +13,7 @@ using Rebex.Security.Certificates;
 using Rebex.TlsProxy;
 using Rebex.TlsProxy.Core;
 
-namespace ntcst
+namespace Rebex.TlsProxy.Core
 {
     /// <summary>
     /// One side of a tunnel: a connected socket, optionally wrapped in TLS (server handshake on the

@@ -1,4 +1,4 @@
-namespace ntcst
+namespace Rebex.TlsProxy.Core
 {
     /// <summary>
     /// State of the exchange queue: active, closing (the rest is relayed raw), closed.

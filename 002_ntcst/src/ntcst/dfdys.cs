@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 #endregion
 
-namespace ntcst
+namespace Rebex.TlsProxy.Core
 {
     public interface dfdys
     {

@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 
-namespace ntcst
+namespace Rebex.TlsProxy.Core
 {
     /// <summary>
     /// Status of an HTTP response, or an outcome of an exchange that got no response from the server.

@@ -2,7 +2,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Rebex.TlsProxy.Core.Http;
 
-namespace ntcst
+namespace Rebex.TlsProxy.Core
 {
     /// <summary>
     /// One request and its response. Either the server's response or the proxy's own answer

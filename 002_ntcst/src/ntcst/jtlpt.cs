@@ -10,7 +10,7 @@ using Rebex.Net;
 using Rebex.Security.Certificates;
 using Rebex.TlsProxy;
 
-namespace ntcst
+namespace Rebex.TlsProxy.Core
 {
     /// <summary>
     /// What a proxy endpoint exposes: addresses, protocol, state, buffered read, full write and

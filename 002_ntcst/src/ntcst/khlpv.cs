@@ -1,4 +1,4 @@
-namespace ntcst
+namespace Rebex.TlsProxy.Core
 {
     /// <summary>
     /// State of an HTTP message processor: start of message, headline, header, content, finish,

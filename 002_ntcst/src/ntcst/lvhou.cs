@@ -8,7 +8,7 @@ using Rebex.TlsProxy.Core.Http;
 
 #endregion
 
-namespace ntcst
+namespace Rebex.TlsProxy.Core
 {
     internal class lvhou : lwlhp, cfkbc
     {

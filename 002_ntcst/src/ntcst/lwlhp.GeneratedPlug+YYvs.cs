@@ -11,7 +11,7 @@ using Rebex.TlsProxy.Service.Logging;
 using Rebex.TlsProxy.Util;
 using Serilog.Events;
 
-namespace ntcst {
+namespace Rebex.TlsProxy.Core {
 	internal abstract class lwlhp : mqjpf, dfdys, wqmyv {
 		private static readonly ArraySegment<byte> CrLf;
 		protected const string exezd = "HTTP/1.1 400 BAD request not understood by proxy.";

@@ -9,7 +9,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace ntcst
+namespace Rebex.TlsProxy.Core
 {
     /// <summary>
     /// Base endpoint owning one tunnel, one fixed read buffer and a one-shot close signal.

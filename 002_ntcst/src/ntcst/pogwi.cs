@@ -2,7 +2,7 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 
-namespace ntcst
+namespace Rebex.TlsProxy.Core
 {
     /// <summary>
     /// The HTTP exchanges of one connection in order: the request side opens one per request and

@@ -1,7 +1,7 @@
 using Rebex.Net;
 using Rebex.Security.Certificates;
 
-namespace ntcst
+namespace Rebex.TlsProxy.Core
 {
     /// <summary>
     /// Verifies the certificate chain a TLS peer sent (or null when it sent none); anything but

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using Rebex;
 using Rebex.Net;
 
-namespace ntcst
+namespace Rebex.TlsProxy.Core
 {
     /// <summary>
     /// Mail endpoint: before the link is raw, the first read runs the SMTP greeting and STARTTLS

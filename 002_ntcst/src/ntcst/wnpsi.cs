@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Rebex.TlsProxy;
 using Rebex.TlsProxy.Core.Http;
 
-namespace ntcst
+namespace Rebex.TlsProxy.Core
 {
     internal class wnpsi : lwlhp, vqnus
     {

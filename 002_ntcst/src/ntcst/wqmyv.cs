@@ -1,4 +1,4 @@
-namespace ntcst
+namespace Rebex.TlsProxy.Core
 {
     /// <summary>
     /// The log of an HTTP message processor.

@@ -5,7 +5,7 @@ using Rebex.Security.Certificates;
 using Rebex.TlsProxy.Configuration.Model;
 using Rebex.TlsProxy.Core.Http;
 
-namespace ntcst
+namespace Rebex.TlsProxy.Core
 {
     /// <summary>
     /// Helpers of the HTTP processors: segments, the channel as a byte source, the client

@@ -6,7 +6,7 @@ using Rebex.Security.Certificates;
 
 using Serilog;
 
-namespace ntcst
+namespace Rebex.TlsProxy.Core
 {
     /// <summary>
     /// Plain endpoint: adds nothing to the base, so reads and writes pass straight through the

@@ -4,7 +4,6 @@ using System.IO;
 using System.Security.Cryptography;
 using Rebex.TlsProxy.ConsoleApp.Cli;
 using Serilog;
-using tzguv;
 
 namespace Rebex.TlsProxy.Licensing.Cli
 {

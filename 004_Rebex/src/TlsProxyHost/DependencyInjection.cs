@@ -6,7 +6,6 @@ using Rebex.TlsProxy.ConsoleApp;
 using Rebex.TlsProxy.Config;
 using Rebex.TlsProxy.Service.Services;
 using System;
-using tzguv;
 
 namespace TlsProxyHost;
 

@@ -8,7 +8,6 @@ using Rebex.TlsProxy.Cli;
 using Rebex.TlsProxy.Config;
 using Rebex.TlsProxy.ConsoleApp.Cli;
 using Rebex.TlsProxy.Core;
-using tzguv;
 
 using Serilog;
 
@@ -17,7 +16,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 
-namespace cwyxj
+namespace Rebex.TlsProxy.ConsoleApp
 {
     // Provides utility methods for working with tunnel definitions in the TLS proxy application.
     public static class TunnelDefinitionHelper
@@ -214,7 +213,7 @@ namespace cwyxj
                         nohxi.nhrpz("No suitable certificate found - certificate is required for inbound connections using TLS");
                     }
 
-                    ValidationResult at_vr = tzguv.qesbv.thcwk(serverCertificate.gxkyf, CertificateValidationOptions.ServerAuthentication);
+                    ValidationResult at_vr = qesbv.thcwk(serverCertificate.gxkyf, CertificateValidationOptions.ServerAuthentication);
                     // An invalid certificate only produces a warning; the tunnel is still created
                     // with it.
                     if (!at_vr.Valid)
@@ -373,15 +372,15 @@ namespace cwyxj
             {
                 // The deprecated settings are folded into one location string, for example
                 // "<path>; key=<keypath>; pwd=<password>".
-                string text = tzguv.ProgramSettings.QuoteIfNeeded(tunnel.CertificatePath);
+                string text = ProgramSettings.QuoteIfNeeded(tunnel.CertificatePath);
                 if (!string.IsNullOrEmpty(tunnel.CertificateKeyPath))
                 {
-                    text = text + "; key=" + tzguv.ProgramSettings.QuoteIfNeeded(tunnel.CertificateKeyPath);
+                    text = text + "; key=" + ProgramSettings.QuoteIfNeeded(tunnel.CertificateKeyPath);
                 }
 
                 if (!string.IsNullOrEmpty(tunnel.CertificatePassword))
                 {
-                    text = text + "; pwd=" + tzguv.ProgramSettings.QuoteIfNeeded(tunnel.CertificatePassword);
+                    text = text + "; pwd=" + ProgramSettings.QuoteIfNeeded(tunnel.CertificatePassword);
                 }
 
                 try
@@ -442,7 +441,7 @@ namespace cwyxj
         {
             // The reload event is handed to ewnfy before logging, so that step runs even if
             // building the log values fails.
-            ntcst.DeferredCertificateDisposal.ReleaseChain(reload.pwggm);
+            DeferredCertificateDisposal.ReleaseChain(reload.pwggm);
             Log.Information("Certificate '{location:l}' reloaded. Using new certificate {thumb:l}: {cert:l}.",
                 reload.zanpm.vkrms.jpqvo,
                 reload.yyyyn.LeafCertificate.Thumbprint,

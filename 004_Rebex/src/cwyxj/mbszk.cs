@@ -3,7 +3,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Rebex.Security.Certificates;
 
-namespace cwyxj
+namespace Rebex.TlsProxy.ConsoleApp
 {
     /// <summary>
     /// Kind of a certificate location.
@@ -73,7 +73,7 @@ namespace cwyxj
                 return null;
 
             int position = 0;
-            var location = new mbszk(text) { BaseDirectory = baseDirectory ?? tzguv.ProgramSettings.BaseDirectory };
+            var location = new mbszk(text) { BaseDirectory = baseDirectory ?? ProgramSettings.BaseDirectory };
             location.ktzzq = ReadValue(text, ref position);
             if (string.IsNullOrEmpty(location.ktzzq))
                 return null;
@@ -195,7 +195,7 @@ namespace cwyxj
                 .FirstOrDefault();
         }
 
-        private string Resolve(string path) => tzguv.ProgramSettings.ResolvePath(BaseDirectory, path);
+        private string Resolve(string path) => ProgramSettings.ResolvePath(BaseDirectory, path);
 
         private List<CertificateChain> LoadFromStore()
         {

@@ -1,6 +1,6 @@
 using Rebex.Security.Certificates;
 
-namespace cwyxj
+namespace Rebex.TlsProxy.ConsoleApp
 {
     /// <summary>
     /// Loads certificates from certificate locations (see <see cref="mbszk"/>).

@@ -5,11 +5,10 @@ using System.Net;
 using Rebex.Net;
 using Rebex.Security.Certificates;
 using Serilog;
-using edish;
 using Rebex;
 using Rebex.Security.Cryptography;
 
-namespace edish
+namespace Rebex.TlsProxy.ConsoleApp
 {
     public static class yqkga
     {

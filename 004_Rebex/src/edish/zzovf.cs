@@ -1,7 +1,7 @@
 using System;
 using DasMulli.Win32.ServiceUtils;
 
-namespace edish
+namespace Rebex.TlsProxy.ConsoleApp
 {
     /// <summary>
     /// Service wrapper whose running work lives for as long as the IDisposable returned by the

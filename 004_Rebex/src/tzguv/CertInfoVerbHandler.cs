@@ -1,10 +1,9 @@
 using System.Security.Cryptography.X509Certificates;
-using cwyxj;
 using Rebex.Security.Certificates;
 using Rebex.TlsProxy;
 using Rebex.TlsProxy.ConsoleApp.Cli;
 
-namespace tzguv;
+namespace Rebex.TlsProxy.ConsoleApp;
 
 /// <summary>
 /// CLI verb handler that shows the certificate at a certificate location.

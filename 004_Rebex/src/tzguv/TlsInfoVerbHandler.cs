@@ -2,7 +2,7 @@ using Rebex.Net;
 using Rebex.TlsProxy;
 using Rebex.TlsProxy.Configuration.Model;
 
-namespace tzguv;
+namespace Rebex.TlsProxy.ConsoleApp;
 
 /// <summary>
 /// CLI verb handler that lists the TLS versions and cipher suites tunnels can be configured with.

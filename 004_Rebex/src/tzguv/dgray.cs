@@ -10,7 +10,7 @@ using Rebex.TlsProxy.Logging;
 using Rebex.TlsProxy.Service.Services;
 using Rebex.TlsProxy.Util.Acl;
 
-namespace tzguv;
+namespace Rebex.TlsProxy.ConsoleApp;
 
 /// <summary>
 /// CLI verb handler for Windows service install/uninstall.

@@ -5,11 +5,10 @@ using Rebex;
 using Rebex.TlsProxy.Core;
 using Rebex.TlsProxy.Logging;
 using Rebex.TlsProxy.Service.Logging;
-using cwyxj;
 using Serilog;
 using Serilog.Events;
 
-namespace tzguv;
+namespace Rebex.TlsProxy.ConsoleApp;
 
 /// <summary>
 /// CLI verb handler for run.

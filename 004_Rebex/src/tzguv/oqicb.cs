@@ -5,7 +5,7 @@ using Rebex.TlsProxy.ConsoleApp.Cli;
 using Serilog;
 using TlsProxyHost;
 
-namespace tzguv;
+namespace Rebex.TlsProxy.ConsoleApp;
 
 /// <summary>
 /// CLI verb handler for certificate generation.

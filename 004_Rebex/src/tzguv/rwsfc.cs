@@ -15,7 +15,7 @@ using Serilog.Core;
 using Serilog.Formatting.Display;
 using TlsProxyHost;
 
-namespace tzguv;
+namespace Rebex.TlsProxy.ConsoleApp;
 
 /// <summary>
 /// Program Entrance

@@ -2,12 +2,11 @@ using System.Linq;
 using Rebex.TlsProxy;
 using Rebex.TlsProxy.Cli;
 using Rebex.TlsProxy.Config;
-using cwyxj;
 using Rebex.TlsProxy.ConsoleApp.Cli;
 using Serilog;
 using static Rebex.TlsProxy.Config.TlsProxyConfiguration;
 
-namespace tzguv;
+namespace Rebex.TlsProxy.ConsoleApp;
 
 /// <summary>
 /// CLI verb handler for config-related stuff.

@@ -11,7 +11,7 @@ namespace Rebex.TlsProxy
 		public static TlsProxyConfiguration Load(string filename = null, bool wantValidation = true)
 		{
 			// A missing file yields a default configuration instead of an error.
-			filename ??= tzguv.ProgramSettings.ConfigFilePath;
+			filename ??= ProgramSettings.ConfigFilePath;
 			if (!File.Exists(filename))
 				return new TlsProxyConfiguration();
 

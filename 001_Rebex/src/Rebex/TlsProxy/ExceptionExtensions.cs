@@ -1,6 +1,5 @@
 using System.Runtime.ExceptionServices;
 using System.Text;
-using tzguv;
 
 namespace Rebex.TlsProxy;
 

@@ -21,12 +21,12 @@ public class ProcessProperties
         {
             this.ServerFilePath = currentProcessFilePath;
             // The dll path becomes a quoted first argument in BuildServerFileArguments.
-            this.ServerFileArguments = Path.Combine (tzguv.ProgramSettings.BaseDirectory, "tlsproxy.dll");
+            this.ServerFileArguments = Path.Combine (ProgramSettings.BaseDirectory, "tlsproxy.dll");
         }
         else
         {
             // ServerFileArguments stays null here, so only the user arguments are passed.
-            this.ServerFilePath = Path.Combine (tzguv.ProgramSettings.BaseDirectory, "tlsproxy.exe");
+            this.ServerFilePath = Path.Combine (ProgramSettings.BaseDirectory, "tlsproxy.exe");
         }
     }
 

@@ -2,7 +2,6 @@ using Rebex.Net;
 using Rebex.TlsProxy.Configuration.Model;
 using Serilog.Events;
 using System.Text;
-using tzguv;
 
 namespace Rebex.TlsProxy;
 

@@ -7,9 +7,8 @@ using System.Net;
 using Rebex.Net;
 using Rebex.TlsProxy.Config;
 using Rebex.TlsProxy.Configuration.Model;
-using cwyxj;
-using ntcst;
-using tzguv;
+using Rebex.TlsProxy.ConsoleApp;
+using Rebex.TlsProxy.Core;
 using Rebex.TlsProxy.Util;
 
 namespace Rebex.TlsProxy

@@ -1,5 +1,4 @@
 using Rebex.CmdParse;
-using tzguv;
 
 namespace Rebex.TlsProxy.Cli
 {

@@ -4,7 +4,7 @@ using Rebex.TlsProxy.Config;
 using System.Runtime.Versioning;
 using System.ServiceProcess;
 using DasMulli.Win32.ServiceUtils;
-using cwyxj;
+using Rebex.TlsProxy.ConsoleApp;
 using Rebex.CmdParse;
 using Rebex.TlsProxy.Service.Services;
 

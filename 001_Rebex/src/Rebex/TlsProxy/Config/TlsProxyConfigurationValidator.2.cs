@@ -10,7 +10,7 @@ using Rebex.TlsProxy.Licensing;
 using System.Linq;
 using System.Net;
 using Rebex.TlsProxy.Cli;
-using cwyxj;
+using Rebex.TlsProxy.ConsoleApp;
 
 namespace Rebex.TlsProxy.Config
 {

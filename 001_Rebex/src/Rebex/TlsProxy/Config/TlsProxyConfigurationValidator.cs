@@ -3,7 +3,6 @@ using Rebex.TlsProxy.Config;
 using System;
 using System.Linq;
 using System.Net;
-using tzguv;
 
 namespace Rebex.TlsProxy.Config {
     /// <summary>

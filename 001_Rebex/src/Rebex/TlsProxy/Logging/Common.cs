@@ -20,8 +20,7 @@ using Rebex.TlsProxy.Util.Serialization;
 using FluentValidation;
 using Rebex.TlsProxy.Util;
 using Rebex.TlsProxy.Licensing;
-using cwyxj;
-using tzguv;
+using Rebex.TlsProxy.ConsoleApp;
 using Rebex.TlsProxy.Configuration.Model;
 
 using Json = Newtonsoft.Json;

@@ -15,7 +15,7 @@ namespace Rebex.TlsProxy.Logging
 		{
 			// An elevated start (the install wizard) counts as not from the command line, so it may register the event source.
 			return condition == StartupCondition.OpenedFromCommandLine && Environment.UserInteractive
-				&& !(OperatingSystem.IsWindows() && tzguv.WindowsElevation.IsAdministrator);
+				&& !(OperatingSystem.IsWindows() && WindowsElevation.IsAdministrator);
 		}
 	}
 

@@ -1,4 +1,3 @@
-using tzguv;
 
 namespace Rebex.TlsProxy.Util
 {

@@ -1,5 +1,4 @@
 using System.IO;
-using tzguv;
 
 namespace Rebex.TlsProxy.Util
 {

@@ -1,6 +1,5 @@
 using Rebex.Security.Cryptography;
 using Rebex.TlsProxy.Config;
-using ntcst;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -5,6 +5,6 @@ namespace Rebex.TlsProxy.Core
         /// <summary>
         /// The program's file version.
         /// </summary>
-        public static string ProductVersion => tzguv.nohxi.liyii.ToString();
+        public static string ProductVersion => nohxi.liyii.ToString();
     }
 }

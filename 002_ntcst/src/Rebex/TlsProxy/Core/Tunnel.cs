@@ -8,7 +8,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using ntcst;
 using Rebex.Security.Certificates;
 using Rebex.TlsProxy.Configuration.Model;
 using Rebex.TlsProxy.Logging;
@@ -370,7 +369,7 @@ namespace Rebex.TlsProxy.Core
         /// </summary>
         private static CipherSuitesPolicy ToCipherSuitesPolicy(Rebex.Net.TlsCipherSuite suites)
         {
-            if (suites == tzguv.nohxi.blems || OperatingSystem.IsWindows()) return null;
+            if (suites == nohxi.blems || OperatingSystem.IsWindows()) return null;
 
             var allowed = new System.Collections.Generic.List<System.Net.Security.TlsCipherSuite>();
             foreach (Rebex.Net.TlsCipherSuite suite in Enum.GetValues(typeof(Rebex.Net.TlsCipherSuite)))

@@ -9,7 +9,6 @@ using System.Threading;
 using Rebex.Net;
 using Rebex.TlsProxy;
 using Rebex.TlsProxy.Configuration.Model;
-using tzguv;
 
 
 namespace Rebex.TlsProxy.Core

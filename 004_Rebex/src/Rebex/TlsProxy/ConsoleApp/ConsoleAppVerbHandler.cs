@@ -4,7 +4,6 @@ using Rebex.TlsProxy.Config;
 using Rebex.TlsProxy.ConsoleApp.Cli;
 using Rebex.TlsProxy.Core;
 using Rebex.TlsProxy.Service.Services;
-using tzguv;
 
 namespace Rebex.TlsProxy.ConsoleApp;
 

@@ -1,4 +1,3 @@
-using tzguv;
 
 namespace Rebex.TlsProxy.Service.Security;
 

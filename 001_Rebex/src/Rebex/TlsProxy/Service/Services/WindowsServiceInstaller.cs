@@ -6,7 +6,6 @@ using System.ServiceProcess;
 using DasMulli.Win32.ServiceUtils;
 using Rebex.TlsProxy.Cli;
 using Rebex.TlsProxy.Config;
-using tzguv;
 using Rebex.TlsProxy.Service.Security;
 using Serilog;
 using ServiceStatus = Rebex.TlsProxy.Service.ServiceStatus;

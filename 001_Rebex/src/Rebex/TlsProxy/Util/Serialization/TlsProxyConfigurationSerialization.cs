@@ -10,7 +10,6 @@ using YamlDotNet.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
 using YamlDotNet.Serialization.NodeDeserializers;
 using YamlDotNet.Serialization.NodeTypeResolvers;
-using tzguv;
 
 namespace Rebex.TlsProxy.Util.Serialization;
 

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using System.Globalization;
 
 using Rebex.Net;
-using ntcst;
+using Rebex.TlsProxy.Core;
 namespace Rebex.TlsProxy.Core.Http;
 
 internal class HttpReader

@@ -7,7 +7,6 @@ using Rebex.TlsProxy.Cli;
 using Rebex.TlsProxy.Config;
 using Rebex.TlsProxy.Configuration.Model;
 using Rebex.TlsProxy.Util;
-using tzguv;
 using Protocol = Rebex.TlsProxy.Protocol;
 
 namespace Rebex.TlsProxy.ConsoleApp.Cli;

@@ -3,8 +3,6 @@ using System.Security;
 using Rebex;
 using Rebex.CmdParse;
 using Rebex.Net;
-using edish;
-using Rebex.TlsProxy.ConsoleApp;
 using Rebex.TlsProxy;
 using System.Globalization;
 using Serilog;
