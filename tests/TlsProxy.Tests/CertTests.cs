@@ -26,7 +26,7 @@ public class CertTests : IDisposable
     }
 
     private static CertificateChain Load(string location, bool requireKey = true) =>
-        mbszk.mchfu(location).zaiwn(new zgjag { zpozq = requireKey });
+        CertificateLocation.Parse(location).LoadChain(new CertificateLoadOptions { RequirePrivateKey = requireKey });
 
     [Fact]
     public void CertgenWritesPfxCrtAndKeyThatLoadBackWithTheKey()
@@ -102,18 +102,18 @@ public class CertTests : IDisposable
     [InlineData("a.crt;key=a.key;PWD=x", "a.crt", "a.key", "x")]
     public void FileLocationsParseTheirPathKeyAndPassword(string text, string path, string? key, string? password)
     {
-        mbszk location = mbszk.mchfu(text);
+        CertificateLocation location = CertificateLocation.Parse(text);
 
-        Assert.Equal((tkxby.File, path, key, password), (location.hixqv, location.ktzzq, location.KeyPath, location.Password));
+        Assert.Equal((CertificateLocationKind.File, path, key, password), (location.Kind, location.FilePath, location.KeyPath, location.Password));
     }
 
     [Fact]
     public void QuotedValuesReadBackWhatQuoteIfNeededWrites()
     {
         string path = @"C:\certs\a;b""c.pfx";
-        mbszk location = mbszk.mchfu(ProgramSettings.QuoteIfNeeded(path) + "; pwd=" + ProgramSettings.QuoteIfNeeded("p;w"));
+        CertificateLocation location = CertificateLocation.Parse(ProgramSettings.QuoteIfNeeded(path) + "; pwd=" + ProgramSettings.QuoteIfNeeded("p;w"));
 
-        Assert.Equal((path, "p;w"), (location.ktzzq, location.Password));
+        Assert.Equal((path, "p;w"), (location.FilePath, location.Password));
     }
 
     [Theory]
@@ -126,11 +126,11 @@ public class CertTests : IDisposable
     [InlineData("\"a.pfx", false, default(CertificateStoreLocation), null)]
     public void StoreLocationsAndSyntaxErrors(string text, bool valid, CertificateStoreLocation store, string? identifier)
     {
-        Assert.Equal(valid, mbszk.evphb(text, out mbszk location));
+        Assert.Equal(valid, CertificateLocation.TryParse(text, out CertificateLocation location));
         if (valid)
-            Assert.Equal((tkxby.Store, store, identifier), (location.hixqv, location.StoreLocation, location.Identifier));
+            Assert.Equal((CertificateLocationKind.Store, store, identifier), (location.Kind, location.StoreLocation, location.Identifier));
         else
-            Assert.Throws<hqwmt>(() => mbszk.mchfu(text));
+            Assert.Throws<CertificateLoadException>(() => CertificateLocation.Parse(text));
     }
 
     [Fact]
@@ -139,20 +139,20 @@ public class CertTests : IDisposable
         string file = CertGen("ec", "-a", "NistP", "-p", "pw");
         File.WriteAllText(Path.Combine(dir, "plain.key"), "-----BEGIN PRIVATE KEY-----\nAAAA\n-----END PRIVATE KEY-----\n");
 
-        oyner Code(string location, bool requireKey = true) =>
-            Assert.Throws<hqwmt>(() => sqwcm.bbyhv.orjgx(location, new zgjag { zpozq = requireKey })).jkgmn;
+        CertificateLoadError Code(string location, bool requireKey = true) =>
+            Assert.Throws<CertificateLoadException>(() => CertificateLoader.Default.Load(location, new CertificateLoadOptions { RequirePrivateKey = requireKey })).ErrorCode;
 
-        Assert.Equal(oyner.CertificateNotFound, Code(Path.Combine(dir, "missing.pfx")));
-        Assert.Equal(oyner.InvalidPassword, Code(file + ".pfx; pwd=wrong"));
-        Assert.Equal(oyner.InvalidPassword, Code(file + ".crt; key=" + file + ".key; pwd=wrong"));
-        Assert.Equal(oyner.KeyNotFound, Code(file + ".crt; key=" + Path.Combine(dir, "missing.key")));
-        Assert.Equal(oyner.KeyNotFound, Code(file + ".crt; key=" + Path.Combine(dir, "plain.key")));
+        Assert.Equal(CertificateLoadError.CertificateNotFound, Code(Path.Combine(dir, "missing.pfx")));
+        Assert.Equal(CertificateLoadError.InvalidPassword, Code(file + ".pfx; pwd=wrong"));
+        Assert.Equal(CertificateLoadError.InvalidPassword, Code(file + ".crt; key=" + file + ".key; pwd=wrong"));
+        Assert.Equal(CertificateLoadError.KeyNotFound, Code(file + ".crt; key=" + Path.Combine(dir, "missing.key")));
+        Assert.Equal(CertificateLoadError.KeyNotFound, Code(file + ".crt; key=" + Path.Combine(dir, "plain.key")));
         // a key of another certificate, decrypted with its right password, is no password error
-        Assert.Equal(oyner.KeyNotFound, Code(file + ".crt; key=" + CertGen("other", "-a", "NistP", "-p", "pw") + ".key; pwd=pw"));
+        Assert.Equal(CertificateLoadError.KeyNotFound, Code(file + ".crt; key=" + CertGen("other", "-a", "NistP", "-p", "pw") + ".key; pwd=pw"));
         File.WriteAllText(Path.Combine(dir, "empty.crt"), "");
-        Assert.Equal(oyner.CertificateNotFound, Code(Path.Combine(dir, "empty.crt"), requireKey: false));
-        Assert.Equal(oyner.CertificateNotFound, Code(file + ".key", requireKey: false));
-        Assert.Equal(oyner.NoPrivateKey, Code(file + ".crt"));
+        Assert.Equal(CertificateLoadError.CertificateNotFound, Code(Path.Combine(dir, "empty.crt"), requireKey: false));
+        Assert.Equal(CertificateLoadError.CertificateNotFound, Code(file + ".key", requireKey: false));
+        Assert.Equal(CertificateLoadError.NoPrivateKey, Code(file + ".crt"));
         using CertificateChain withoutKey = Load(file + ".crt", requireKey: false);
         Assert.False(withoutKey.LeafCertificate!.HasPrivateKey());
         using CertificateChain withKey = Load(file + ".crt; key=" + file + ".key; pwd=pw");
@@ -178,6 +178,6 @@ public class CertTests : IDisposable
 
         Assert.Equal(accepted, definitions.Count == 1);
         if (accepted)
-            Assert.NotNull(definitions[0].ServerCertificate.gxkyf.LeafCertificate);
+            Assert.NotNull(definitions[0].ServerCertificate.Chain.LeafCertificate);
     }
 }

@@ -55,9 +55,9 @@ namespace Rebex.TlsProxy
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)]
 		private readonly TlsCipherSuite _outTlsCipherSuites;
 
-		private jlpev _serverCertificate;
+		private LoadedCertificate _serverCertificate;
 
-		private jlpev _clientCertificate;
+		private LoadedCertificate _clientCertificate;
 
 		[DebuggerBrowsable(DebuggerBrowsableState.Never)]
 		private readonly bool _outStapling;
@@ -178,14 +178,14 @@ namespace Rebex.TlsProxy
 			get { return _outTlsCipherSuites; }
 		}
 
-		public jlpev ServerCertificate
+		public LoadedCertificate ServerCertificate
 		{
 			// Null when the certificates were not loaded, and always for tunnels built from a name
 			// and endpoint.
 			get { return _serverCertificate; }
 		}
 
-		public jlpev ClientCertificate
+		public LoadedCertificate ClientCertificate
 		{
 			get { return _clientCertificate; }
 		}
@@ -313,8 +313,8 @@ namespace Rebex.TlsProxy
 		}
 
 		public TunnelDef(TlsProxyConfiguration.Tunnel tunnel, string fullName, string shortName,
-			IPAddress inAddress, string outAddress, jlpev serverCertificate,
-			jlpev clientCertificate)
+			IPAddress inAddress, string outAddress, LoadedCertificate serverCertificate,
+			LoadedCertificate clientCertificate)
 		{
 			if (fullName == null) throw new ArgumentNullException(nameof(fullName));
 			_fullName = fullName;

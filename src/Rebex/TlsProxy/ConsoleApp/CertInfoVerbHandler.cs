@@ -20,11 +20,11 @@ internal class CertInfoVerbHandler
         try
         {
             // relative paths given on the command line are relative to the current folder
-            chain = mbszk.mchfu(options.Uri, Environment.CurrentDirectory).zaiwn(new zgjag { zpozq = false });
+            chain = CertificateLocation.Parse(options.Uri, Environment.CurrentDirectory).LoadChain(new CertificateLoadOptions { RequirePrivateKey = false });
         }
-        catch (hqwmt ex)
+        catch (CertificateLoadException ex)
         {
-            throw ex.Report("{Code}: {Message:l}", ex.jkgmn, ex.Message);
+            throw ex.Report("{Code}: {Message:l}", ex.ErrorCode, ex.Message);
         }
 
         using (chain)

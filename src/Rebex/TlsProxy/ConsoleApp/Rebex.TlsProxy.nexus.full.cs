@@ -199,7 +199,7 @@ namespace Rebex.TlsProxy.ConsoleApp
 
             // Both certificates stay null when loadCertificates is false, and each definition is
             // then built without certificates.
-            jlpev? serverCertificate = null,
+            LoadedCertificate? serverCertificate = null,
             at_outclientcert = null;
             if (loadCertificates)
             {
@@ -208,12 +208,12 @@ namespace Rebex.TlsProxy.ConsoleApp
                 {
                     // Without a loaded certificate a TLS inbound tunnel cannot be served, so this
                     // stops before the validation call below would dereference a null certificate.
-                    if (serverCertificate?.gxkyf == null)
+                    if (serverCertificate?.Chain == null)
                     {
                         nohxi.nhrpz("No suitable certificate found - certificate is required for inbound connections using TLS");
                     }
 
-                    ValidationResult at_vr = qesbv.thcwk(serverCertificate.gxkyf, CertificateValidationOptions.ServerAuthentication);
+                    ValidationResult at_vr = qesbv.thcwk(serverCertificate.Chain, CertificateValidationOptions.ServerAuthentication);
                     // An invalid certificate only produces a warning; the tunnel is still created
                     // with it.
                     if (!at_vr.Valid)
@@ -226,22 +226,22 @@ namespace Rebex.TlsProxy.ConsoleApp
                 {
                     try
                     {
-                        zgjag options = new zgjag();
+                        CertificateLoadOptions options = new CertificateLoadOptions();
                         // Flag value 16 in the outbound TLS versions selects CNG keys, and the
                         // flag is cleared otherwise so the default option value is never left in
                         // place.
                         if (((int)tunnel.Out.TlsVersions & 16) == 16)
                         {
-                            options.zyfzu |= KeySetOptions.AlwaysCng;
+                            options.KeySetOptions |= KeySetOptions.AlwaysCng;
                         }
                         else
                         {
-                            options.zyfzu &= ~KeySetOptions.AlwaysCng;
+                            options.KeySetOptions &= ~KeySetOptions.AlwaysCng;
                         }
 
-                        at_outclientcert = sqwcm.bbyhv.orjgx(tunnel.OutClientCertificate, options);
+                        at_outclientcert = CertificateLoader.Default.Load(tunnel.OutClientCertificate, options);
                     }
-                    catch (hqwmt ex)
+                    catch (CertificateLoadException ex)
                     {
                         // The loader's message is reshaped to end with the setting name and value,
                         // e.g. "Certificate not found (OutClientCertificate: ...)"; only the part
@@ -263,13 +263,13 @@ namespace Rebex.TlsProxy.ConsoleApp
         }
 
         // Creates a tunnel configuration object for the given local address and certificates.
-        private static TunnelDef CreateInboundDefinition(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, string tunnelName, IPAddress address, jlpev? serverCertificate, jlpev? clientCertificate)
+        private static TunnelDef CreateInboundDefinition(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, string tunnelName, IPAddress address, LoadedCertificate? serverCertificate, LoadedCertificate? clientCertificate)
         {
             return new TunnelDef(tunnel, tunnelName, tunnel.Name ?? "", address, tunnel.Out.Address, serverCertificate, clientCertificate);
         }
 
         // Extracts and loads a suitable server certificate for a tunnel, handling intermediate certificates and errors.
-        private static jlpev? LoadServerCertificate(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, OptionNameFormatter naming)
+        private static LoadedCertificate? LoadServerCertificate(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, OptionNameFormatter naming)
         {
             List<Certificate> intermediates = new List<Certificate>();
             // Every intermediate must load; the first failure aborts the whole tunnel instead of
@@ -278,14 +278,14 @@ namespace Rebex.TlsProxy.ConsoleApp
             {
                 try
                 {
-                    mbszk location = mbszk.mchfu(intermediatePath, null);
-                    CertificateChain keySet = location.zaiwn(new zgjag
+                    CertificateLocation location = CertificateLocation.Parse(intermediatePath, null);
+                    CertificateChain keySet = location.LoadChain(new CertificateLoadOptions
                     {
-                        zpozq = false
+                        RequirePrivateKey = false
                     });
                     intermediates.Add(keySet.LeafCertificate);
                 }
-                catch (hqwmt ex2)
+                catch (CertificateLoadException ex2)
                 {
                     nohxi.nhrpz(
                         "Could not load intermediate certificate '" + intermediatePath +
@@ -296,17 +296,17 @@ namespace Rebex.TlsProxy.ConsoleApp
             // The same flag value 16 is read from the inbound TLS versions; it drives both CNG key
             // loading and PSS probing in the selector.
             bool useTls13 = ((int)tunnel.In.TlsVersions & 16) == 16;
-            zgjag options = new zgjag
+            CertificateLoadOptions options = new CertificateLoadOptions
             {
-                unsap = CreateCertificateSelector(intermediates, useTls13, DescribeCertificateSetting(tunnel, naming))
+                Selector = CreateCertificateSelector(intermediates, useTls13, DescribeCertificateSetting(tunnel, naming))
             };
             if (useTls13)
             {
-                options.zyfzu |= KeySetOptions.AlwaysCng;
+                options.KeySetOptions |= KeySetOptions.AlwaysCng;
             }
             else
             {
-                options.zyfzu &= ~KeySetOptions.AlwaysCng;
+                options.KeySetOptions &= ~KeySetOptions.AlwaysCng;
             }
 
             // Certificate takes priority over the deprecated CertificatePath trio; when it is set,
@@ -315,21 +315,21 @@ namespace Rebex.TlsProxy.ConsoleApp
             {
                 try
                 {
-                    jlpev certificate = sqwcm.bbyhv.orjgx(tunnel.Certificate, options);
-                    certificate.yjtwu = OnCertificateReloaded;
+                    LoadedCertificate certificate = CertificateLoader.Default.Load(tunnel.Certificate, options);
+                    certificate.Reloaded = OnCertificateReloaded;
                     return certificate;
                 }
-                catch (hqwmt ex3)
+                catch (CertificateLoadException ex3)
                 {
                     // Store locations and rooted paths are treated as definite, so their errors
                     // end here; other values fall through to the older subject lookup below.
-                    if (mbszk.evphb(tunnel.Certificate, out mbszk location, null))
+                    if (CertificateLocation.TryParse(tunnel.Certificate, out CertificateLocation location, null))
                     {
-                        if (location.hixqv == tkxby.Store || Path.IsPathRooted(location.ktzzq))
+                        if (location.Kind == CertificateLocationKind.Store || Path.IsPathRooted(location.FilePath))
                         {
                             // CertificateNotFound gets its own message; any other error gets the
                             // loader's text plus the setting description.
-                            if (ex3.jkgmn == oyner.CertificateNotFound)
+                            if (ex3.ErrorCode == CertificateLoadError.CertificateNotFound)
                             {
                                 nohxi.nhrpz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
                             }
@@ -345,7 +345,7 @@ namespace Rebex.TlsProxy.ConsoleApp
                 // certificate store.
                 try
                 {
-                    mbszk? at_cstore = FindStoreCertificate(tunnel.Certificate);
+                    CertificateLocation? at_cstore = FindStoreCertificate(tunnel.Certificate);
                     if (at_cstore == null)
                     {
                         nohxi.nhrpz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
@@ -353,13 +353,13 @@ namespace Rebex.TlsProxy.ConsoleApp
 
                     // Reached only when a store location was found, since nplvz above ends the
                     // path for a null result.
-                    jlpev storeCertificate = sqwcm.bbyhv.fxzbo(at_cstore, options);
-                    storeCertificate.yjtwu = OnCertificateReloaded;
+                    LoadedCertificate storeCertificate = CertificateLoader.Default.Load(at_cstore, options);
+                    storeCertificate.Reloaded = OnCertificateReloaded;
                     return storeCertificate;
                 }
-                catch (hqwmt ex4)
+                catch (CertificateLoadException ex4)
                 {
-                    if (ex4.jkgmn == oyner.CertificateNotFound)
+                    if (ex4.ErrorCode == CertificateLoadError.CertificateNotFound)
                     {
                         nohxi.nhrpz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
                     }
@@ -385,25 +385,25 @@ namespace Rebex.TlsProxy.ConsoleApp
 
                 try
                 {
-                    jlpev fileCertificate = sqwcm.bbyhv.orjgx(text, options);
-                    fileCertificate.yjtwu = OnCertificateReloaded;
+                    LoadedCertificate fileCertificate = CertificateLoader.Default.Load(text, options);
+                    fileCertificate.Reloaded = OnCertificateReloaded;
                     return fileCertificate;
                 }
-                catch (hqwmt ex5)
+                catch (CertificateLoadException ex5)
                 {
                     // The error codes are checked in turn, and the first match ends loading with
                     // its own message; the last line covers all remaining codes.
-                    if (ex5.jkgmn == oyner.NoPrivateKey)
+                    if (ex5.ErrorCode == CertificateLoadError.NoPrivateKey)
                     {
                         nohxi.nhrpz("The specified certificate has no associated private key, which is required for Server Authentication '" + tunnel.CertificatePath + "'");
                     }
 
-                    if (ex5.jkgmn == oyner.KeyNotFound || ex5.jkgmn == oyner.InvalidPassword)
+                    if (ex5.ErrorCode == CertificateLoadError.KeyNotFound || ex5.ErrorCode == CertificateLoadError.InvalidPassword)
                     {
                         nohxi.nhrpz(ex5.Message.TrimEnd('.') + " '" + tunnel.CertificateKeyPath + "'");
                     }
 
-                    if (ex5.jkgmn == oyner.CertificateNotFound)
+                    if (ex5.ErrorCode == CertificateLoadError.CertificateNotFound)
                     {
                         nohxi.nhrpz("No suitable certificate found '" + tunnel.CertificatePath + "'");
                     }
@@ -437,29 +437,29 @@ namespace Rebex.TlsProxy.ConsoleApp
         }
 
         // Callback logic for certificate reload events, logging reload information and certificate details.
-        private static void OnCertificateReloaded(wxfdh reload)
+        private static void OnCertificateReloaded(CertificateReload reload)
         {
             // The reload event is handed to ewnfy before logging, so that step runs even if
             // building the log values fails.
-            DeferredCertificateDisposal.ReleaseChain(reload.pwggm);
+            DeferredCertificateDisposal.ReleaseChain(reload.OldChain);
             Log.Information("Certificate '{location:l}' reloaded. Using new certificate {thumb:l}: {cert:l}.",
-                reload.zanpm.vkrms.jpqvo,
-                reload.yyyyn.LeafCertificate.Thumbprint,
-                reload.yyyyn.LeafCertificate.GetSubjectName());
+                reload.Certificate.Location.Text,
+                reload.NewChain.LeafCertificate.Thumbprint,
+                reload.NewChain.LeafCertificate.GetSubjectName());
         }
 
         // Constructs a certificate selector that verifies the selected key and appends the intermediate certificates.
-        private static wtbcj CreateCertificateSelector(List<Certificate> intermediates, bool useTls13, string description)
+        private static CertificateChainSelector CreateCertificateSelector(List<Certificate> intermediates, bool useTls13, string description)
         {
-            return (mbszk location, IList<CertificateChain> candidates) => SelectCertificate(location, candidates, intermediates, useTls13, description);
+            return (CertificateLocation location, IList<CertificateChain> candidates) => SelectCertificate(location, candidates, intermediates, useTls13, description);
         }
 
         // Selects a certificate, checks that its private key can sign and builds the chain with intermediate certificates.
-        private static CertificateChain? SelectCertificate(mbszk location, IList<CertificateChain> candidates, List<Certificate> intermediates, bool useTls13, string description)
+        private static CertificateChain? SelectCertificate(CertificateLocation location, IList<CertificateChain> candidates, List<Certificate> intermediates, bool useTls13, string description)
         {
             // A null or certificate-less selection is passed on unchanged and left to the loader
             // to report.
-            CertificateChain selected = mbszk.tzfxl(location, candidates);
+            CertificateChain selected = CertificateLocation.SelectDefault(location, candidates);
             if (selected == null || selected.LeafCertificate == null)
             {
                 return selected;
@@ -511,7 +511,7 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// </summary>
         /// <param name="subject">Subject name of certificate</param>
         /// <returns>Certificate from store including the private key or null, if it cannot be found</returns>
-        private static mbszk? FindStoreCertificate(string subject)
+        private static CertificateLocation? FindStoreCertificate(string subject)
         {
             using Rebex.TlsProxy.dapmu e = new Rebex.TlsProxy.dapmu();
             (Certificate certificate, CertificateStoreLocation storeLocation) = TlsProxyTool.CertSelection.FindCertificate(e, subject);
@@ -527,7 +527,7 @@ namespace Rebex.TlsProxy.ConsoleApp
 
             // The store path is formed as cert:/<location>/My/<subject>, so only the personal
             // store is searched.
-            return mbszk.mchfu($"cert:/{storeLocation}/My/{subject}", null);
+            return CertificateLocation.Parse($"cert:/{storeLocation}/My/{subject}", null);
         }
     }
     

@@ -348,8 +348,8 @@ namespace Rebex.TlsProxy.Core
 
                 foreach (var d in configuration)
                 {
-                    if (d.InProtocol.IsEncrypted() && d.ServerCertificate is not null) Log(LogLevel.Info, configuration, "Using certificate " + d.ServerCertificate.gxkyf.LeafCertificate.GetSubjectName() + ".");
-                    if (d.OutProtocol.IsEncrypted() && d.ClientCertificate is not null) Log(LogLevel.Info, configuration, "Using client certificate " + d.ClientCertificate.gxkyf.LeafCertificate.GetSubjectName() + ".");
+                    if (d.InProtocol.IsEncrypted() && d.ServerCertificate is not null) Log(LogLevel.Info, configuration, "Using certificate " + d.ServerCertificate.Chain.LeafCertificate.GetSubjectName() + ".");
+                    if (d.OutProtocol.IsEncrypted() && d.ClientCertificate is not null) Log(LogLevel.Info, configuration, "Using client certificate " + d.ClientCertificate.Chain.LeafCertificate.GetSubjectName() + ".");
                 }
 
                 // start listening and process incoming connections

@@ -286,7 +286,7 @@ namespace Rebex.TlsProxy.Core
                 ?? throw new AuthenticationException($"No tunnel accepts the server name '{ServerName}'.");
             if (Definition.LogClientHelloInDebug) Log(LogLevel.Debug, "Client hello: server name '{0}', versions {1}.", ServerName, hello.SslProtocols);
 
-            var chain = Definition.ServerCertificate?.gxkyf
+            var chain = Definition.ServerCertificate?.Chain
                 ?? throw new AuthenticationException($"No certificate for tunnel {Definition}.");
 
             var suites = ToCipherSuitesPolicy(configuration.CipherSuite);
@@ -324,7 +324,7 @@ namespace Rebex.TlsProxy.Core
                 RemoteCertificateValidationCallback = outChannel.CreateValidationCallback(verifier, targetHost),
             };
 
-            var clientChain = Definition.ClientCertificate?.gxkyf;
+            var clientChain = Definition.ClientCertificate?.Chain;
             if (clientChain != null)
             {
                 options.ClientCertificateContext = GetCertificateContext(clientChain);

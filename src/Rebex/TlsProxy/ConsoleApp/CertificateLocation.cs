@@ -8,7 +8,7 @@ namespace Rebex.TlsProxy.ConsoleApp
     /// <summary>
     /// Kind of a certificate location.
     /// </summary>
-    public enum tkxby
+    public enum CertificateLocationKind
     {
         File,
         Store
@@ -19,22 +19,22 @@ namespace Rebex.TlsProxy.ConsoleApp
     /// <c>cert:/&lt;CurrentUser|LocalMachine|CurrentService&gt;/My/&lt;thumbprint, common name or subject&gt;</c>.
     /// Values containing ';' or '"' are written in quotes, with '\' escaping '\' and '"'.
     /// </summary>
-    public class mbszk
+    public class CertificateLocation
     {
         private const string StorePrefix = "cert:/";
 
-        private mbszk(string text)
+        private CertificateLocation(string text)
         {
-            jpqvo = text;
+            Text = text;
         }
 
         /// <summary>The location as written.</summary>
-        public string jpqvo { get; }
+        public string Text { get; }
 
-        public tkxby hixqv { get; private set; }
+        public CertificateLocationKind Kind { get; private set; }
 
         /// <summary>The certificate file as written (for a store location, the whole store path).</summary>
-        public string ktzzq { get; private set; }
+        public string FilePath { get; private set; }
 
         public string? KeyPath { get; private set; }
 
@@ -51,21 +51,21 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// <summary>
         /// Parses a location (syntax only, no file or store is touched).
         /// </summary>
-        public static bool evphb(string text, out mbszk location, string? baseDirectory = null)
+        public static bool TryParse(string text, out CertificateLocation location, string? baseDirectory = null)
         {
             location = Parse(text, baseDirectory, out _);
             return location != null;
         }
 
         /// <summary>
-        /// Parses a location; a syntax error throws <see cref="hqwmt"/>.
+        /// Parses a location; a syntax error throws <see cref="CertificateLoadException"/>.
         /// </summary>
-        public static mbszk mchfu(string text, string? baseDirectory = null)
+        public static CertificateLocation Parse(string text, string? baseDirectory = null)
         {
-            return Parse(text, baseDirectory, out string error) ?? throw new hqwmt(oyner.CertificateNotFound, error);
+            return Parse(text, baseDirectory, out string error) ?? throw new CertificateLoadException(CertificateLoadError.CertificateNotFound, error);
         }
 
-        private static mbszk? Parse(string text, string? baseDirectory, out string error)
+        private static CertificateLocation? Parse(string text, string? baseDirectory, out string error)
         {
             // the text is not repeated in errors, as it may hold a password
             error = "Invalid certificate location syntax.";
@@ -73,9 +73,9 @@ namespace Rebex.TlsProxy.ConsoleApp
                 return null;
 
             int position = 0;
-            var location = new mbszk(text) { BaseDirectory = baseDirectory ?? ProgramSettings.BaseDirectory };
-            location.ktzzq = ReadValue(text, ref position);
-            if (string.IsNullOrEmpty(location.ktzzq))
+            var location = new CertificateLocation(text) { BaseDirectory = baseDirectory ?? ProgramSettings.BaseDirectory };
+            location.FilePath = ReadValue(text, ref position);
+            if (string.IsNullOrEmpty(location.FilePath))
                 return null;
             while (position < text.Length)
             {
@@ -96,17 +96,17 @@ namespace Rebex.TlsProxy.ConsoleApp
                 }
             }
 
-            if (location.ktzzq.StartsWith(StorePrefix, StringComparison.OrdinalIgnoreCase))
+            if (location.FilePath.StartsWith(StorePrefix, StringComparison.OrdinalIgnoreCase))
             {
                 // cert:/<location>/My/<identifier>; the identifier may itself contain '/'
-                string[] parts = location.ktzzq.Substring(StorePrefix.Length).Split('/', 3);
+                string[] parts = location.FilePath.Substring(StorePrefix.Length).Split('/', 3);
                 if (parts.Length < 3 || !Enum.TryParse(parts[0], true, out CertificateStoreLocation storeLocation) || !Enum.IsDefined(storeLocation)
                     || !parts[1].Equals("My", StringComparison.OrdinalIgnoreCase) || parts[2].Trim().Length == 0)
                 {
-                    error = $"Invalid certificate store location '{location.ktzzq}' (expected cert:/<CurrentUser|LocalMachine|CurrentService>/My/<thumbprint or name>).";
+                    error = $"Invalid certificate store location '{location.FilePath}' (expected cert:/<CurrentUser|LocalMachine|CurrentService>/My/<thumbprint or name>).";
                     return null;
                 }
-                location.hixqv = tkxby.Store;
+                location.Kind = CertificateLocationKind.Store;
                 location.StoreLocation = storeLocation;
                 location.Identifier = parts[2].Trim();
             }
@@ -149,26 +149,26 @@ namespace Rebex.TlsProxy.ConsoleApp
 
         /// <summary>
         /// Loads the certificates at this location and returns the chain the selector of the options
-        /// (or <see cref="tzfxl"/>) picks. Throws <see cref="hqwmt"/> on failure.
+        /// (or <see cref="SelectDefault"/>) picks. Throws <see cref="CertificateLoadException"/> on failure.
         /// </summary>
-        public CertificateChain zaiwn(zgjag options)
+        public CertificateChain LoadChain(CertificateLoadOptions options)
         {
-            List<CertificateChain> candidates = hixqv == tkxby.Store ? LoadFromStore() : LoadFromFile();
-            if (options.zpozq && candidates.Count > 0 && !candidates.Any(c => c.LeafCertificate.HasPrivateKey()))
+            List<CertificateChain> candidates = Kind == CertificateLocationKind.Store ? LoadFromStore() : LoadFromFile();
+            if (options.RequirePrivateKey && candidates.Count > 0 && !candidates.Any(c => c.LeafCertificate.HasPrivateKey()))
             {
                 candidates.ForEach(c => c.Dispose());
-                throw new hqwmt(oyner.NoPrivateKey, "The certificate has no associated private key.");
+                throw new CertificateLoadException(CertificateLoadError.NoPrivateKey, "The certificate has no associated private key.");
             }
-            if (options.zpozq)
+            if (options.RequirePrivateKey)
             {
                 candidates.Where(c => !c.LeafCertificate.HasPrivateKey()).ToList().ForEach(c => c.Dispose());
                 candidates.RemoveAll(c => c.Count == 0);
             }
 
             if (candidates.Count == 0)
-                throw new hqwmt(oyner.CertificateNotFound, $"Certificate '{Identifier}' not found in the {StoreLocation}/My store.");
+                throw new CertificateLoadException(CertificateLoadError.CertificateNotFound, $"Certificate '{Identifier}' not found in the {StoreLocation}/My store.");
 
-            CertificateChain? selected = (options.unsap ?? tzfxl)(this, candidates);
+            CertificateChain? selected = (options.Selector ?? SelectDefault)(this, candidates);
             // candidates not selected are disposed, except the certificates the selected chain took over
             foreach (CertificateChain candidate in candidates.Where(c => c != selected))
             {
@@ -176,7 +176,7 @@ namespace Rebex.TlsProxy.ConsoleApp
                     certificate.Dispose();
             }
             if (selected?.LeafCertificate == null)
-                throw new hqwmt(oyner.CertificateNotFound, "No suitable certificate found.");
+                throw new CertificateLoadException(CertificateLoadError.CertificateNotFound, "No suitable certificate found.");
             return selected;
         }
 
@@ -184,7 +184,7 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// Default selection: the newest certificate that is valid now and usable for TLS server authentication,
         /// else the newest one.
         /// </summary>
-        public static CertificateChain? tzfxl(mbszk location, IList<CertificateChain> candidates)
+        public static CertificateChain? SelectDefault(CertificateLocation location, IList<CertificateChain> candidates)
         {
             DateTime now = DateTime.Now;
             return candidates
@@ -207,9 +207,9 @@ namespace Rebex.TlsProxy.ConsoleApp
 
         private List<CertificateChain> LoadFromFile()
         {
-            string path = Resolve(ktzzq);
+            string path = Resolve(FilePath);
             if (!File.Exists(path))
-                throw new hqwmt(oyner.CertificateNotFound, $"Certificate file '{path}' not found.");
+                throw new CertificateLoadException(CertificateLoadError.CertificateNotFound, $"Certificate file '{path}' not found.");
 
             byte[] data = File.ReadAllBytes(path);
             var certificates = new X509Certificate2Collection();
@@ -221,7 +221,7 @@ namespace Rebex.TlsProxy.ConsoleApp
             catch (Exception ex) when (ex is CryptographicException or ArgumentException)
             {
                 // an empty file, a key or any other text
-                throw new hqwmt(oyner.CertificateNotFound, $"No certificate found in '{path}'.");
+                throw new CertificateLoadException(CertificateLoadError.CertificateNotFound, $"No certificate found in '{path}'.");
             }
             if (pkcs12)
             {
@@ -231,7 +231,7 @@ namespace Rebex.TlsProxy.ConsoleApp
                 }
                 catch (CryptographicException ex)
                 {
-                    throw new hqwmt(oyner.InvalidPassword, $"Invalid password for '{path}'.");
+                    throw new CertificateLoadException(CertificateLoadError.InvalidPassword, $"Invalid password for '{path}'.");
                 }
             }
             else
@@ -243,11 +243,11 @@ namespace Rebex.TlsProxy.ConsoleApp
                 }
                 catch (CryptographicException ex)
                 {
-                    throw new hqwmt(oyner.CertificateNotFound, $"Cannot read certificate file '{path}' ({ex.Message.TrimEnd('.')}).");
+                    throw new CertificateLoadException(CertificateLoadError.CertificateNotFound, $"Cannot read certificate file '{path}' ({ex.Message.TrimEnd('.')}).");
                 }
             }
             if (certificates.Count == 0)
-                throw new hqwmt(oyner.CertificateNotFound, $"No certificate found in '{path}'.");
+                throw new CertificateLoadException(CertificateLoadError.CertificateNotFound, $"No certificate found in '{path}'.");
 
             // the certificate with the key (or the first one) is the leaf, the others follow it
             X509Certificate2 leaf = certificates.FirstOrDefault(c => c.HasPrivateKey) ?? certificates[0];
@@ -262,7 +262,7 @@ namespace Rebex.TlsProxy.ConsoleApp
         {
             string keyPath = Resolve(KeyPath);
             if (!File.Exists(keyPath))
-                throw new hqwmt(oyner.KeyNotFound, $"Private key file '{keyPath}' not found.");
+                throw new CertificateLoadException(CertificateLoadError.KeyNotFound, $"Private key file '{keyPath}' not found.");
 
             string keyPem = File.ReadAllText(keyPath);
             bool encrypted = keyPem.Contains("-----BEGIN ENCRYPTED PRIVATE KEY-----");
@@ -281,7 +281,7 @@ namespace Rebex.TlsProxy.ConsoleApp
             {
                 // only a key that the password cannot decrypt is a wrong password; one of another certificate is not its key
                 bool wrongPassword = encrypted && !Decrypts(keyPem, Password ?? "");
-                throw new hqwmt(wrongPassword ? oyner.InvalidPassword : oyner.KeyNotFound, wrongPassword
+                throw new CertificateLoadException(wrongPassword ? CertificateLoadError.InvalidPassword : CertificateLoadError.KeyNotFound, wrongPassword
                     ? $"Invalid password for private key file '{keyPath}'."
                     : encrypted ? $"Private key file '{keyPath}' does not match the certificate."
                     : $"Cannot load private key file '{keyPath}' ({ex.Message.TrimEnd('.')}).");
