@@ -13,7 +13,7 @@ internal static class CertSelection
     /// when nothing is found.
     /// </summary>
     public static (Certificate foundCertificate, CertificateStoreLocation storeWithCertificate) FindCertificate
-        (dapmu storeAccess, string identifier)
+        (CertificateStoreCache storeAccess, string identifier)
     {
         foreach (var keySetOption in new[]{
             (includeEphemeralKeySets: true, includePersistKeySets: true),
@@ -35,14 +35,14 @@ internal static class CertSelection
         return (null, 0);
     }
 
-    internal static Certificate FindInStore(dapmu storeAccess, CertificateSourceKind source,
+    internal static Certificate FindInStore(CertificateStoreCache storeAccess, CertificateSourceKind source,
         CertificateStoreLocation storeLocation, string identifier, bool includeEphemeralKeySets, bool includePersistKeySets)
     {
         // Separators are stripped so "AB:CD-EF..." forms match; only a 40-character result is
         // tried as a thumbprint.
         string normalizedThumbprint = identifier.Replace(" ", "").Replace("-", "").Replace(":", "").Replace(".", "");
 
-        var certificates = storeAccess.cxclz(source, storeLocation);
+        var certificates = storeAccess.GetCertificates(source, storeLocation);
         Certificate result = null;
 
         if (normalizedThumbprint.Length == 40)
@@ -68,7 +68,7 @@ internal static class CertSelection
         else
         {
             // The private key is loaded only for the certificate finally chosen.
-            storeAccess.enruj(result);
+            storeAccess.ReleaseOwnership(result);
             return result;
         }
     }

@@ -199,7 +199,7 @@ namespace Rebex.TlsProxy.ConsoleApp
 
         private List<CertificateChain> LoadFromStore()
         {
-            using var stores = new Rebex.TlsProxy.dapmu();
+            using var stores = new Rebex.TlsProxy.CertificateStoreCache();
             // the store search of the definitions builder, in the widest of its passes
             Certificate? found = TlsProxyTool.CertSelection.FindInStore(stores, CertificateSourceKind.UserAndMachine, StoreLocation, Identifier, false, false);
             return found == null ? new List<CertificateChain>() : new List<CertificateChain> { new CertificateChain(new[] { found }) };

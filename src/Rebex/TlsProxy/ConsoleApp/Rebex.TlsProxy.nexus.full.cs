@@ -513,7 +513,7 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// <returns>Certificate from store including the private key or null, if it cannot be found</returns>
         private static CertificateLocation? FindStoreCertificate(string subject)
         {
-            using Rebex.TlsProxy.dapmu e = new Rebex.TlsProxy.dapmu();
+            using Rebex.TlsProxy.CertificateStoreCache e = new Rebex.TlsProxy.CertificateStoreCache();
             (Certificate certificate, CertificateStoreLocation storeLocation) = TlsProxyTool.CertSelection.FindCertificate(e, subject);
 
             if (certificate == null)

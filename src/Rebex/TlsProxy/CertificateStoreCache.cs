@@ -6,7 +6,7 @@ namespace Rebex.TlsProxy;
 /// <summary>
 /// Disposable cache of certificate stores and certificates loaded from them.
 /// </summary>
-public class dapmu : IDisposable
+public class CertificateStoreCache : IDisposable
 {
     private readonly Dictionary<StoreKey, CertificateStore> stores = new();
     private readonly Dictionary<StoreKey, Certificate[]> certificates = new();
@@ -25,7 +25,7 @@ public class dapmu : IDisposable
         {
             foreach (var cert in certs)
             {
-                // Certificates whose ownership was handed over by enruj are left for their new
+                // Certificates whose ownership was handed over by ReleaseOwnership are left for their new
                 // owner to dispose.
                 if (!releasedCertificates.ContainsKey(cert.Thumbprint))
                 {
@@ -43,7 +43,7 @@ public class dapmu : IDisposable
     /// </summary>
     /// <param name="info">Certificate information.</param>
     /// <param name="location">Store location.</param>
-    public Certificate[] cxclz(CertificateSourceKind info, Rebex.Security.Certificates.CertificateStoreLocation location)
+    public Certificate[] GetCertificates(CertificateSourceKind info, Rebex.Security.Certificates.CertificateStoreLocation location)
     {
         var store = new StoreKey(info, location);
         // Certificates are loaded once per store key; later calls return the same array instance.
@@ -66,9 +66,9 @@ public class dapmu : IDisposable
     /// Releases ownership of certificate.
     /// </summary>
     /// <param name="cert">Certificate to release ownership.</param>
-    public void enruj(Certificate cert)
+    public void ReleaseOwnership(Certificate cert)
     {
-        // Keyed by qyhws, so releasing a second certificate with the same key replaces the first
+        // Keyed by thumbprint, so releasing a second certificate with the same thumbprint replaces the first
         // entry.
         releasedCertificates[cert.Thumbprint] = cert;
     }
@@ -86,7 +86,7 @@ public class dapmu : IDisposable
 
         public override int GetHashCode()
         {
-            // Casting to int requires nnjci to be an enum or integral type; collisions are allowed
+            // Casting to int requires CertificateSourceKind to be an enum or integral type; collisions are allowed
             // because Equals compares both fields.
             return (int)info ^ (int)location;
         }
