@@ -26,15 +26,15 @@ public static class DependencyInjection
     public static IWindsorContainer AddConsoleApp(this IWindsorContainer container)
     {
         container.Register(Component.For<ConsoleAppVerbHandler>(),
-            Component.For<oqicb>(), Component.For<CertInfoVerbHandler>(),
-            Component.For<wtpzr>().UsingFactoryMethod<wtpzr>(() => new wtpzr(TlsProxyConfigurationFile.Load(ProgramSettings.ConfigFilePath, false))),
+            Component.For<GenerateCertVerbHandler>(), Component.For<CertInfoVerbHandler>(),
+            Component.For<ConfigurationState>().UsingFactoryMethod<ConfigurationState>(() => new ConfigurationState(TlsProxyConfigurationFile.Load(ProgramSettings.ConfigFilePath, false))),
             Component.For<TlsProxyConfiguration>().UsingFactoryMethod(() => TlsProxyConfigurationFile.Load(ProgramSettings.ConfigFilePath, true)).OnlyNewServices().LifestyleSingleton(),
-            Component.For<nqlht>().OnlyNewServices());
+            Component.For<ServiceRunner>().OnlyNewServices());
         // The Windows handler depends on the named ServiceControl registered by AddServices, so it
         // is registered under the same platform check and AddServices must run first.
         if (OperatingSystem.IsWindows())
         {
-            container.Register(Component.For<dgray>().UsingFactoryMethod<dgray>(kernel => new dgray(KernelExtensions.GetInstance<WindowsServiceInstaller>(kernel, "RebexTlsProxy"), KernelExtensions.GetInstance<ConsoleAppVerbHandler>(kernel))));
+            container.Register(Component.For<WindowsServiceVerbHandler>().UsingFactoryMethod<WindowsServiceVerbHandler>(kernel => new WindowsServiceVerbHandler(KernelExtensions.GetInstance<WindowsServiceInstaller>(kernel, "RebexTlsProxy"), KernelExtensions.GetInstance<ConsoleAppVerbHandler>(kernel))));
         }
         return container;
     }

@@ -16,7 +16,7 @@ public class ConsoleCollection
 [Collection("Console")]
 public class CliTests
 {
-    private static readonly MethodInfo MainMethod = typeof(rwsfc).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
+    private static readonly MethodInfo MainMethod = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
 
     /// <summary>Runs the program's Main and returns its exit code and everything it wrote to the console.</summary>
     internal static (int Code, string Output) RunMain(params string[] args)

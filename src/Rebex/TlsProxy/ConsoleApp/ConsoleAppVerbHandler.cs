@@ -71,25 +71,25 @@ public class ConsoleAppVerbHandler
 
             case RunCliOptions:
                 Licensing.Cli.LicenseVerbHandler.CheckLicense();
-                return kernel.GetInstance<nqlht>().wapru(new ProxySettings { rdeuq = true });
+                return kernel.GetInstance<ServiceRunner>().Run(new ProxySettings { rdeuq = true });
 
             case TunnelAddCliOptions o:
-                kernel.GetInstance<wtpzr>().bnbcp(o.ToTunnel());
+                kernel.GetInstance<ConfigurationState>().AddTunnel(o.ToTunnel());
                 return null;
             case TunnelListCliOptions o:
-                kernel.GetInstance<wtpzr>().xjqsh(o.Verbose);
+                kernel.GetInstance<ConfigurationState>().ListTunnels(o.Verbose);
                 return null;
             case TunnelRemoveCliOptions { Name: not null } o:
-                kernel.GetInstance<wtpzr>().roxpz(o.Name);
+                kernel.GetInstance<ConfigurationState>().RemoveTunnelsByName(o.Name);
                 return null;
             case TunnelRemoveCliOptions { Index: not null } o:
-                kernel.GetInstance<wtpzr>().mavsg(o.Index.Value);
+                kernel.GetInstance<ConfigurationState>().RemoveTunnelAt(o.Index.Value);
                 return null;
             case TunnelRemoveCliOptions:
                 throw new FluentValidation.ValidationException("Specify the tunnel to remove by --name or --index.");
 
             case CertGenCliOptions o:
-                kernel.GetInstance<oqicb>().tramu(o);
+                kernel.GetInstance<GenerateCertVerbHandler>().Generate(o);
                 return null;
             case CertInfoCliOptions o:
                 kernel.GetInstance<CertInfoVerbHandler>().Show(o);
@@ -108,10 +108,10 @@ public class ConsoleAppVerbHandler
             switch (options)
             {
                 case InstallCliOptions:
-                    kernel.GetInstance<dgray>().sxibk();
+                    kernel.GetInstance<WindowsServiceVerbHandler>().Install();
                     return null;
                 case UninstallCliOptions:
-                    kernel.GetInstance<dgray>().guuom();
+                    kernel.GetInstance<WindowsServiceVerbHandler>().Uninstall();
                     return null;
                 case SvcInstallCliOptionsBase o:
                     ServiceInstaller().Install(o);

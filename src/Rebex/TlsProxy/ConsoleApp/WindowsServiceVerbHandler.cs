@@ -16,15 +16,15 @@ namespace Rebex.TlsProxy.ConsoleApp;
 /// CLI verb handler for Windows service install/uninstall.
 /// </summary>
 [SupportedOSPlatform("windows")]
-internal class dgray
+internal class WindowsServiceVerbHandler
 {
     private readonly WindowsServiceInstaller installHandler;
     private readonly ConsoleAppVerbHandler verbHandler;
 
     /// <summary>
-    /// Initializes a new instance of the <see cref="dgray"/> class.
+    /// Initializes a new instance of the <see cref="WindowsServiceVerbHandler"/> class.
     /// </summary>
-    public dgray(WindowsServiceInstaller svcInstallHandler, ConsoleAppVerbHandler handler)
+    public WindowsServiceVerbHandler(WindowsServiceInstaller svcInstallHandler, ConsoleAppVerbHandler handler)
     {
         installHandler = svcInstallHandler ?? throw new ArgumentNullException(nameof(svcInstallHandler));
         verbHandler = handler ?? throw new ArgumentNullException(nameof(handler));
@@ -33,7 +33,7 @@ internal class dgray
     /// <summary>
     /// Registers Windows Service.
     /// </summary>
-    public void sxibk()
+    public void Install()
     {
         Console.WriteLine("Rebex TLS Proxy installation");
         Console.WriteLine();
@@ -56,7 +56,7 @@ internal class dgray
     /// <summary>
     /// Unregisters Windows Service.
     /// </summary>
-    public void guuom()
+    public void Uninstall()
     {
         Console.WriteLine("Rebex TLS Proxy uninstaller");
         Console.WriteLine();

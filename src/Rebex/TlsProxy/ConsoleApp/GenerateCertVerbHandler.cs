@@ -10,12 +10,12 @@ namespace Rebex.TlsProxy.ConsoleApp;
 /// <summary>
 /// CLI verb handler for certificate generation.
 /// </summary>
-internal class oqicb
+internal class GenerateCertVerbHandler
 {
     /// <summary>
     /// Generates a certificate and exports it to a file.
     /// </summary>
-    public void tramu(CertGenCliOptions options)
+    public void Generate(CertGenCliOptions options)
     {
         // All three output files share this absolute base path, so a relative name resolves
         // against the current directory once and the existence checks and writes target the same

@@ -13,16 +13,16 @@ namespace Rebex.TlsProxy.ConsoleApp;
 /// <summary>
 /// CLI verb handler for run.
 /// </summary>
-internal class nqlht
+internal class ServiceRunner
 {
     private readonly TlsProxyConfiguration configuration;
 
-    public nqlht(TlsProxyConfiguration config)
+    public ServiceRunner(TlsProxyConfiguration config)
     {
         configuration = config ?? throw new ArgumentNullException("config");
     }
 
-    public IDisposable wapru(ProxySettings options)
+    public IDisposable Run(ProxySettings options)
     {
         options.Global.Load(configuration);
         // While the Service-Memory listener is configured, the log is also kept in memory for it.

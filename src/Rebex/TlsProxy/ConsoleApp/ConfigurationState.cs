@@ -11,22 +11,22 @@ namespace Rebex.TlsProxy.ConsoleApp;
 /// <summary>
 /// CLI verb handler for config-related stuff.
 /// </summary>
-internal class wtpzr
+internal class ConfigurationState
 {
     private readonly Rebex.TlsProxy.Config.TlsProxyConfiguration configuration;
 
-    public wtpzr(Rebex.TlsProxy.Config.TlsProxyConfiguration config)
+    public ConfigurationState(Rebex.TlsProxy.Config.TlsProxyConfiguration config)
     {
         configuration = config ?? throw new ArgumentNullException("config");
     }
 
-    public void ubryu()
+    public void WarnServiceRestart()
     {
         Log.Information("");
         Log.Warning("Please restart the service (if installed) to apply the changes (execute '{msg:l}').", CliParser.GetCommandString(typeof(SvcRestartCliOptions)));
     }
 
-    public void bnbcp(TlsProxyConfiguration.Tunnel newTunnel)
+    public void AddTunnel(TlsProxyConfiguration.Tunnel newTunnel)
     {
         bool hasChanged = false;
         int i;
@@ -82,20 +82,20 @@ internal class wtpzr
         // needed for a running service to pick it up.
         TlsProxyConfigurationFile.Save(ProgramSettings.ConfigFilePath, configuration);
         Log.Information($"Tunnel definition #{i} '{newTunnel.Name}' added.");
-        ubryu();
+        WarnServiceRestart();
     }
 
-    public void roxpz(string name)
+    public void RemoveTunnelsByName(string name)
     {
         bool found = false;
-        // Every tunnel with a matching name is removed, not just the first. mavsg shrinks the
+        // Every tunnel with a matching name is removed, not just the first. RemoveTunnelAt shrinks the
         // array, so i is stepped back to recheck the element that moved into this slot; e.g.
         // duplicates at 1 and 2 are both deleted at index 1.
         for (int i = 0; i < configuration.Tunnels.Length; i++)
         {
             if (configuration.Tunnels[i].Name == name)
             {
-                mavsg(i--);
+                RemoveTunnelAt(i--);
                 found = true;
             }
         }
@@ -106,7 +106,7 @@ internal class wtpzr
         }
     }
 
-    public void mavsg(int index)
+    public void RemoveTunnelAt(int index)
     {
         // An out-of-range index only logs an error, without throwing or saving.
         if (index < 0 || index >= configuration.Tunnels.Length)
@@ -120,11 +120,11 @@ internal class wtpzr
             configuration.Tunnels = configuration.Tunnels.Where((_, e) => e != index).ToArray();
             TlsProxyConfigurationFile.Save(ProgramSettings.ConfigFilePath, configuration);
             Log.Information($"Tunnel definition #{index} '{deletedTunnel.Name}' deleted.");
-            ubryu();
+            WarnServiceRestart();
         }
     }
 
-    public void xjqsh(bool verbose)
+    public void ListTunnels(bool verbose)
     {
         if (configuration.Tunnels.Length == 0)
         {
@@ -185,7 +185,7 @@ internal class wtpzr
         }
     }
 
-    public void vymgr()
+    public void PrintTunnelTable80()
     {
         string headerLine = "+----------------+---------------------+---------------------------------------+";
         string header = "|Tunnel          |IN                   |OUT                                    |";
@@ -199,7 +199,7 @@ internal class wtpzr
         Console.WriteLine(headerLine);
     }
 
-    public void jbsia()
+    public void PrintTunnelTable120()
     {
         string headerLine = "+--------------------+----------------------------------------+--------------------------------------------------------+";
         string header = "|Tunnel              |IN                                      |OUT                                                     |";
@@ -213,7 +213,7 @@ internal class wtpzr
         Console.WriteLine(headerLine);
     }
 
-    public void dhdhp()
+    public void PrintTunnelTable160()
     {
         string headerLine = "+------------------------------+----------------------------------------------------------+--------------------------------------------------------------------+";
         string header = "|Tunnel                        |IN                                                        |OUT                                                                 |";

@@ -20,7 +20,7 @@ namespace Rebex.TlsProxy.ConsoleApp;
 /// <summary>
 /// Program Entrance
 /// </summary>
-internal class rwsfc
+internal class Program
 {
     private const string DefaultFileName = "tlsproxy-{Date}.log";
     private const string LogTemplate = "{Timestamp:HH:mm:ss} {Level:u3} {Message}{NewLine}{Exception}";
