@@ -6,6 +6,7 @@ using Rebex.Security.Cryptography;
 using Rebex.TlsProxy;
 using Rebex.TlsProxy.Cli;
 using Rebex.TlsProxy.Config;
+using Rebex.TlsProxy.Configuration.Model;
 using Rebex.TlsProxy.ConsoleApp.Cli;
 using Rebex.TlsProxy.Core;
 
@@ -66,7 +67,7 @@ namespace Rebex.TlsProxy.ConsoleApp
                     {
                         // A new merged definition takes its naming from the first definition seen
                         // for that local address; later definitions with the same address are
-                        // folded into it through cezzf.
+                        // folded into it through Add.
                         td = new TunnelGroup(d.InEndPoint, GetNaming(addNamespace));
                         td.Add(d);
                         tunnels.Add(d.InEndPoint, td);
@@ -119,20 +120,20 @@ namespace Rebex.TlsProxy.ConsoleApp
             System.Collections.Generic.List<TunnelDef> tunnels = new System.Collections.Generic.List<TunnelDef>();
             for (int i = 0; i < configTunnels.Length; i++)
             {
-                Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel td = configTunnels[i];
+                Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel = configTunnels[i];
                 // Ids count from firstId in array order, so with firstId 0 the third tunnel is
                 // named "#2", or "#2 'web'" when it has a name.
-                int num = firstId + i;
-                string at_tname = string.IsNullOrEmpty(td.Name) ? $"#{num}" : $"#{num} '{td.Name}'";
+                int index = firstId + i;
+                string tunnelName = string.IsNullOrEmpty(tunnel.Name) ? $"#{index}" : $"#{index} '{tunnel.Name}'";
                 try
                 {
                     // Deprecation checks run only when the caller gave an explicit namespace
                     // choice; with null they are skipped entirely.
-                    AddInboundDefinitions(td, at_tname, tunnels, loadCertificates, naming, addNamespace.HasValue);
+                    AddInboundDefinitions(tunnel, tunnelName, tunnels, loadCertificates, naming, addNamespace.HasValue);
                 }
                 catch (ValidationException exception)
                 {
-                    Log.Error($"Invalid tunnel definition {at_tname}: {exception.Message}.");
+                    Log.Error($"Invalid tunnel definition {tunnelName}: {exception.Message}.");
                 }
             }
             return tunnels;
@@ -159,7 +160,7 @@ namespace Rebex.TlsProxy.ConsoleApp
             }
             else
             {
-                // An unparseable address ends enumeration through nplvz, so no definitions are
+                // An unparseable address ends enumeration by throwing, so no definitions are
                 // added for that tunnel; the caller's catch then logs it as invalid.
                 nohxi.nhrpz("Not a valid IP address (" + address + ")");
             }
@@ -200,7 +201,7 @@ namespace Rebex.TlsProxy.ConsoleApp
             // Both certificates stay null when loadCertificates is false, and each definition is
             // then built without certificates.
             LoadedCertificate? serverCertificate = null,
-            at_outclientcert = null;
+            outClientCertificate = null;
             if (loadCertificates)
             {
                 serverCertificate = LoadServerCertificate(tunnel, naming);
@@ -213,12 +214,12 @@ namespace Rebex.TlsProxy.ConsoleApp
                         nohxi.nhrpz("No suitable certificate found - certificate is required for inbound connections using TLS");
                     }
 
-                    ValidationResult at_vr = qesbv.thcwk(serverCertificate.Chain, CertificateValidationOptions.ServerAuthentication);
+                    ValidationResult validation = qesbv.thcwk(serverCertificate.Chain, CertificateValidationOptions.ServerAuthentication);
                     // An invalid certificate only produces a warning; the tunnel is still created
                     // with it.
-                    if (!at_vr.Valid)
+                    if (!validation.Valid)
                     {
-                        Log.Warning($"Tunnel definition {tunnelName} specified invalid certificate ({at_vr.Status}).");
+                        Log.Warning($"Tunnel definition {tunnelName} specified invalid certificate ({validation.Status}).");
                     }
                 }
 
@@ -227,10 +228,10 @@ namespace Rebex.TlsProxy.ConsoleApp
                     try
                     {
                         CertificateLoadOptions options = new CertificateLoadOptions();
-                        // Flag value 16 in the outbound TLS versions selects CNG keys, and the
+                        // TLS 1.3 in the outbound TLS versions selects CNG keys, and the
                         // flag is cleared otherwise so the default option value is never left in
                         // place.
-                        if (((int)tunnel.Out.TlsVersions & 16) == 16)
+                        if ((tunnel.Out.TlsVersions & TlsVersions.Tls13) == TlsVersions.Tls13)
                         {
                             options.KeySetOptions |= KeySetOptions.AlwaysCng;
                         }
@@ -239,7 +240,7 @@ namespace Rebex.TlsProxy.ConsoleApp
                             options.KeySetOptions &= ~KeySetOptions.AlwaysCng;
                         }
 
-                        at_outclientcert = CertificateLoader.Default.Load(tunnel.OutClientCertificate, options);
+                        outClientCertificate = CertificateLoader.Default.Load(tunnel.OutClientCertificate, options);
                     }
                     catch (CertificateLoadException ex)
                     {
@@ -258,7 +259,7 @@ namespace Rebex.TlsProxy.ConsoleApp
             // objects.
             foreach (IPAddress address in GetListenAddresses(tunnel.In.Address))
             {
-                definitions.Add(CreateInboundDefinition(tunnel, tunnelName, address, serverCertificate, at_outclientcert));
+                definitions.Add(CreateInboundDefinition(tunnel, tunnelName, address, serverCertificate, outClientCertificate));
             }
         }
 
@@ -285,17 +286,17 @@ namespace Rebex.TlsProxy.ConsoleApp
                     });
                     intermediates.Add(keySet.LeafCertificate);
                 }
-                catch (CertificateLoadException ex2)
+                catch (CertificateLoadException ex)
                 {
                     nohxi.nhrpz(
                         "Could not load intermediate certificate '" + intermediatePath +
-                        "': " + ex2.Message.TrimEnd('.'));
+                        "': " + ex.Message.TrimEnd('.'));
                 }
             }
 
-            // The same flag value 16 is read from the inbound TLS versions; it drives both CNG key
+            // The same TLS 1.3 flag is read from the inbound TLS versions; it drives both CNG key
             // loading and PSS probing in the selector.
-            bool useTls13 = ((int)tunnel.In.TlsVersions & 16) == 16;
+            bool useTls13 = (tunnel.In.TlsVersions & TlsVersions.Tls13) == TlsVersions.Tls13;
             CertificateLoadOptions options = new CertificateLoadOptions
             {
                 Selector = CreateCertificateSelector(intermediates, useTls13, DescribeCertificateSetting(tunnel, naming))
@@ -319,7 +320,7 @@ namespace Rebex.TlsProxy.ConsoleApp
                     certificate.Reloaded = OnCertificateReloaded;
                     return certificate;
                 }
-                catch (CertificateLoadException ex3)
+                catch (CertificateLoadException ex)
                 {
                     // Store locations and rooted paths are treated as definite, so their errors
                     // end here; other values fall through to the older subject lookup below.
@@ -329,12 +330,12 @@ namespace Rebex.TlsProxy.ConsoleApp
                         {
                             // CertificateNotFound gets its own message; any other error gets the
                             // loader's text plus the setting description.
-                            if (ex3.ErrorCode == CertificateLoadError.CertificateNotFound)
+                            if (ex.ErrorCode == CertificateLoadError.CertificateNotFound)
                             {
                                 nohxi.nhrpz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
                             }
 
-                            nohxi.nhrpz(ex3.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
+                            nohxi.nhrpz(ex.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
                         }
                     }
 
@@ -345,26 +346,26 @@ namespace Rebex.TlsProxy.ConsoleApp
                 // certificate store.
                 try
                 {
-                    CertificateLocation? at_cstore = FindStoreCertificate(tunnel.Certificate);
-                    if (at_cstore == null)
+                    CertificateLocation? storeLocation = FindStoreCertificate(tunnel.Certificate);
+                    if (storeLocation == null)
                     {
                         nohxi.nhrpz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
                     }
 
-                    // Reached only when a store location was found, since nplvz above ends the
+                    // Reached only when a store location was found, since the throw above ends the
                     // path for a null result.
-                    LoadedCertificate storeCertificate = CertificateLoader.Default.Load(at_cstore, options);
+                    LoadedCertificate storeCertificate = CertificateLoader.Default.Load(storeLocation, options);
                     storeCertificate.Reloaded = OnCertificateReloaded;
                     return storeCertificate;
                 }
-                catch (CertificateLoadException ex4)
+                catch (CertificateLoadException ex)
                 {
-                    if (ex4.ErrorCode == CertificateLoadError.CertificateNotFound)
+                    if (ex.ErrorCode == CertificateLoadError.CertificateNotFound)
                     {
                         nohxi.nhrpz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
                     }
 
-                    nohxi.nhrpz(ex4.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
+                    nohxi.nhrpz(ex.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
                 }
             }
 
@@ -389,26 +390,26 @@ namespace Rebex.TlsProxy.ConsoleApp
                     fileCertificate.Reloaded = OnCertificateReloaded;
                     return fileCertificate;
                 }
-                catch (CertificateLoadException ex5)
+                catch (CertificateLoadException ex)
                 {
                     // The error codes are checked in turn, and the first match ends loading with
                     // its own message; the last line covers all remaining codes.
-                    if (ex5.ErrorCode == CertificateLoadError.NoPrivateKey)
+                    if (ex.ErrorCode == CertificateLoadError.NoPrivateKey)
                     {
                         nohxi.nhrpz("The specified certificate has no associated private key, which is required for Server Authentication '" + tunnel.CertificatePath + "'");
                     }
 
-                    if (ex5.ErrorCode == CertificateLoadError.KeyNotFound || ex5.ErrorCode == CertificateLoadError.InvalidPassword)
+                    if (ex.ErrorCode == CertificateLoadError.KeyNotFound || ex.ErrorCode == CertificateLoadError.InvalidPassword)
                     {
-                        nohxi.nhrpz(ex5.Message.TrimEnd('.') + " '" + tunnel.CertificateKeyPath + "'");
+                        nohxi.nhrpz(ex.Message.TrimEnd('.') + " '" + tunnel.CertificateKeyPath + "'");
                     }
 
-                    if (ex5.ErrorCode == CertificateLoadError.CertificateNotFound)
+                    if (ex.ErrorCode == CertificateLoadError.CertificateNotFound)
                     {
                         nohxi.nhrpz("No suitable certificate found '" + tunnel.CertificatePath + "'");
                     }
 
-                    nohxi.nhrpz(ex5.Message.TrimEnd('.') + " '" + tunnel.CertificatePath + "'");
+                    nohxi.nhrpz(ex.Message.TrimEnd('.') + " '" + tunnel.CertificatePath + "'");
                 }
             }
 
@@ -427,19 +428,19 @@ namespace Rebex.TlsProxy.ConsoleApp
 
             // Only the part before the first ';' is shown, so trailing options such as a password
             // are never written to logs.
-            int num = tunnel.Certificate.IndexOf(';');
-            if (num < 0)
+            int separator = tunnel.Certificate.IndexOf(';');
+            if (separator < 0)
             {
                 return $"({naming.yqfxx} '{naming.GetName("Certificate")}', value: '{tunnel.Certificate}')";
             }
 
-            return $"({naming.yqfxx} '{naming.GetName("Certificate")}', value: '{tunnel.Certificate.Substring(0, num)}; ...')";
+            return $"({naming.yqfxx} '{naming.GetName("Certificate")}', value: '{tunnel.Certificate.Substring(0, separator)}; ...')";
         }
 
         // Callback logic for certificate reload events, logging reload information and certificate details.
         private static void OnCertificateReloaded(CertificateReload reload)
         {
-            // The reload event is handed to ewnfy before logging, so that step runs even if
+            // The old chain is handed to DeferredCertificateDisposal before logging, so that step runs even if
             // building the log values fails.
             DeferredCertificateDisposal.ReleaseChain(reload.OldChain);
             Log.Information("Certificate '{location:l}' reloaded. Using new certificate {thumb:l}: {cert:l}.",
@@ -513,8 +514,8 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// <returns>Certificate from store including the private key or null, if it cannot be found</returns>
         private static CertificateLocation? FindStoreCertificate(string subject)
         {
-            using Rebex.TlsProxy.CertificateStoreCache e = new Rebex.TlsProxy.CertificateStoreCache();
-            (Certificate certificate, CertificateStoreLocation storeLocation) = TlsProxyTool.CertSelection.FindCertificate(e, subject);
+            using Rebex.TlsProxy.CertificateStoreCache stores = new Rebex.TlsProxy.CertificateStoreCache();
+            (Certificate certificate, CertificateStoreLocation storeLocation) = TlsProxyTool.CertSelection.FindCertificate(stores, subject);
 
             if (certificate == null)
             {
