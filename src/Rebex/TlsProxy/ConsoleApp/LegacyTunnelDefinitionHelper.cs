@@ -10,7 +10,7 @@ using Rebex.Security.Cryptography;
 
 namespace Rebex.TlsProxy.ConsoleApp
 {
-    public static class yqkga
+    public static class LegacyTunnelDefinitionHelper
     {
         /// <summary>
         /// Key-set flag raised only when the tunnel side allows TLS 1.3 and cleared otherwise, so
@@ -33,9 +33,9 @@ namespace Rebex.TlsProxy.ConsoleApp
         }
         private static readonly bsguv EnabledContext = new bsguv(true);
         private static readonly bsguv DisabledContext = new bsguv(false);
-        public static IEnumerable<smioz> exmde(List<qyast> tunnels, bool validate = true)
+        public static IEnumerable<smioz> GetTunnelDefinitions(List<qyast> tunnels, bool validate = true)
         {
-            return gzlbg(tunnels, validate).Values;
+            return MergeTunnelDefinitions(tunnels, validate).Values;
         }
 
         /// <summary>
@@ -43,7 +43,7 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// endpoint creates it. A tunnel failing validation is logged and skipped, and the rest are
         /// still processed.
         /// </summary>
-        public static Dictionary<IPEndPoint, smioz> gzlbg(List<qyast> tunnels, bool validate = true)
+        public static Dictionary<IPEndPoint, smioz> MergeTunnelDefinitions(List<qyast> tunnels, bool validate = true)
         {
             Dictionary<IPEndPoint, smioz> endpoints = new Dictionary<IPEndPoint, smioz>();
             foreach (qyast tunnel in tunnels)
@@ -76,12 +76,12 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// Parses one tunnel but keeps its position in the configuration, so log messages show the
         /// original index.
         /// </summary>
-        public static List<qyast> ivagu(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, int index, bool loadCertificates, bool? validate)
+        public static List<qyast> CreateInboundDefinitions(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, int index, bool loadCertificates, bool? validate)
         {
             return ParseTunnels(new[] { tunnel }, index, loadCertificates, validate);
         }
 
-        public static List<qyast> gmhei(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel[] tunnels, bool loadCertificates, bool? validate)
+        public static List<qyast> CreateInboundDefinitions(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel[] tunnels, bool loadCertificates, bool? validate)
         {
             return ParseTunnels(tunnels, 0, loadCertificates, validate);
         }

@@ -7,12 +7,12 @@ namespace Rebex.TlsProxy.ConsoleApp
     /// Service wrapper whose running work lives for as long as the IDisposable returned by the
     /// factory.
     /// </summary>
-    public class zzovf : IWin32Service
+    public class RunnerWindowsService : IWin32Service
     {
         private IDisposable runningAction;
         private readonly Func<IDisposable> runnerFactory;
 
-        public zzovf(Func<IDisposable> runnerFunc)
+        public RunnerWindowsService(Func<IDisposable> runnerFunc)
         {
             runnerFactory = runnerFunc ?? throw new ArgumentNullException(nameof(runnerFunc));
         }
