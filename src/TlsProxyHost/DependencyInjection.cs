@@ -16,7 +16,7 @@ public static class DependencyInjection
         container.Register(Component.For<IValidator<TlsProxyConfiguration>>().ImplementedBy<TlsProxyConfigurationValidator>().LifestyleTransient());
         if (OperatingSystem.IsWindows())
         {
-            // The service control is registered under a name so the Windows verb handler can
+            // The service installer is registered under a name so the Windows verb handler can
             // resolve exactly this instance.
             container.Register(Component.For<WindowsServiceInstaller>().Named("RebexTlsProxy").UsingFactoryMethod<WindowsServiceInstaller>(() => new WindowsServiceInstaller(WindowsServices.GeneratedServiceDefinition)));
         }
@@ -30,7 +30,7 @@ public static class DependencyInjection
             Component.For<ConfigurationState>().UsingFactoryMethod<ConfigurationState>(() => new ConfigurationState(TlsProxyConfigurationFile.Load(ProgramSettings.ConfigFilePath, false))),
             Component.For<TlsProxyConfiguration>().UsingFactoryMethod(() => TlsProxyConfigurationFile.Load(ProgramSettings.ConfigFilePath, true)).OnlyNewServices().LifestyleSingleton(),
             Component.For<ServiceRunner>().OnlyNewServices());
-        // The Windows handler depends on the named ServiceControl registered by AddServices, so it
+        // The Windows handler depends on the named WindowsServiceInstaller registered by AddServices, so it
         // is registered under the same platform check and AddServices must run first.
         if (OperatingSystem.IsWindows())
         {
@@ -41,7 +41,7 @@ public static class DependencyInjection
 
     public static WindsorContainer CreateContainer()
     {
-        // The order matters: AddServices registers the named ServiceControl that AddConsoleApp's
+        // The order matters: AddServices registers the named WindowsServiceInstaller that AddConsoleApp's
         // Windows handler resolves.
         return (WindsorContainer)new WindsorContainer().AddServices().AddConsoleApp();
     }

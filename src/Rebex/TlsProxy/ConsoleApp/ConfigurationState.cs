@@ -264,8 +264,7 @@ internal class ConfigurationState
 
     private static string FormatColumn(object arg, int column)
     {
-        string columnContent = arg.ToString();
-        return PadColumn(columnContent, column);
+        return PadColumn(arg.ToString(), column);
     }
 
     /// <summary>

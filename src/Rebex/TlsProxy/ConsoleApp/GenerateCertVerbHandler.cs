@@ -29,10 +29,10 @@ internal class GenerateCertVerbHandler
             return;
 
         CertificateChain bundle;
-        PrivateKeyInfo priv;
+        PrivateKeyInfo privateKey;
         try
         {
-            bundle = CertGenerator.GenerateCertificate(options.Subject, options.KeyAlgorithm, options.KeySize, options.Hash, options.Months, options.AlternativeHostnames, out priv);
+            bundle = CertGenerator.GenerateCertificate(options.Subject, options.KeyAlgorithm, options.KeySize, options.Hash, options.Months, options.AlternativeHostnames, out privateKey);
         }
         catch (NotSupportedException ex) when (!ex.UpdateIsReported(false))
         {
@@ -61,7 +61,7 @@ internal class GenerateCertVerbHandler
         // The PEM certificate and the key file are written for every algorithm, after the optional
         // .pfx.
         bundle.Save(crt, CertificateFormat.Pem);
-        priv.Save(key, options.Password, options.KeyFormat);
+        privateKey.Save(key, options.Password, options.KeyFormat);
 
         Log.Information("Generated {KeyAlgorithm} certificate and saved to {Path}.", GetKeyAlgorithmName(options.KeyAlgorithm), certFile);
     }

@@ -30,7 +30,7 @@ internal class Program
         // initialize Serilog logger as soon as possible
         Log.Logger = LoggingHelper.CreateStartupLogger(CliParser.IsRunningAsService(args));
 
-        bool wasTimedOut = false;
+        bool waitForKeyPress = false;
         try
         {
             var options = CliParser.Parse<VerbOptionsBase>(ConsoleAppVerbHandler.SupportedVerbTypes, args);
@@ -75,7 +75,7 @@ internal class Program
             {
                 // The keypress prompt in finally runs only on the interactive path, even if the
                 // verb later fails.
-                wasTimedOut = options.WaitForKeyPressUponExit;
+                waitForKeyPress = options.WaitForKeyPressUponExit;
                 var proxy = handler.HandleVerb(options);
                 WaitForExit(proxy, options.RunAsService);
             }
@@ -105,7 +105,7 @@ internal class Program
             // Flushed before the optional keypress prompt so every log line is written even if the
             // user closes the window.
             Log.CloseAndFlush();
-            if (wasTimedOut)
+            if (waitForKeyPress)
             {
                 Console.WriteLine("Press any key to exit");
                 Console.ReadKey(true);

@@ -95,7 +95,7 @@ internal class WindowsServiceVerbHandler
         // The lookup result is accepted only when non-null, so a missing account is reported here
         // before any privilege is granted.
         var svcId = epdvw.epgxm<SecurityIdentifier>("Checking user exists", () => ServerConfigHelpers.ResolveUserToSecurityIdentifier(svcUser),
-            (p0) => p0 != null);
+            (sid) => sid != null);
         if (svcId == null)
             throw ErrorExit($"User {svcUser} cannot be found.");
         // The name is rebuilt from the SID so later messages and the installed service use the
@@ -103,13 +103,13 @@ internal class WindowsServiceVerbHandler
         svcUser = WindowsEffectivePermissions.AccountSidToWindowsAccountString(svcId); // normalizes user name
 
         bool hasSrvcLogon = epdvw.faifc<bool>("Checking user can logon as service", () => WindowsEffectivePermissions.HasUserLogOnAsServicePrivilege(svcId),
-            (p0) => p0 ? (ConsoleColor.Green, "YES") : (ConsoleColor.Yellow, "NO"));
+            (hasPrivilege) => hasPrivilege ? (ConsoleColor.Green, "YES") : (ConsoleColor.Yellow, "NO"));
         if (!hasSrvcLogon)
             epdvw.uagws($"Granting {svcUser} logon as service privilege", () => WindowsEffectivePermissions.GrantUserLogOnAsServicePrivilege(svcId));
 
         // Missing folder permissions only warn; installation continues and the service may then
         // fail to start or save changes.
-        if (!epdvw.epgxm<bool>("Checking access to installation folder", () => WindowsEffectivePermissions.EffectiveFileAccessMask(svcId, ProgramSettings.BaseDirectory).HasFlag(NativeIO.Read), (p0) => p0))
+        if (!epdvw.epgxm<bool>("Checking access to installation folder", () => WindowsEffectivePermissions.EffectiveFileAccessMask(svcId, ProgramSettings.BaseDirectory).HasFlag(NativeIO.Read), (hasAccess) => hasAccess))
         {
             Warn($"User {svcUser} does not have read access to {ProgramSettings.BaseDirectory} - the service will not be able to start. Please grant read permissions.");
         }
@@ -117,7 +117,7 @@ internal class WindowsServiceVerbHandler
         // Both read and write are required here, since HasFlag on the combined value fails if
         // either bit is absent. The folder is made first, as the first config save would make it.
         Directory.CreateDirectory(ProgramSettings.ConfigDirectory);
-        if (!epdvw.epgxm<bool>($"Checking access to config folder for {svcUser}", () => WindowsEffectivePermissions.EffectiveFileAccessMask(svcId, ProgramSettings.ConfigDirectory).HasFlag(NativeIO.Read | NativeIO.Write), (p0) => p0))
+        if (!epdvw.epgxm<bool>($"Checking access to config folder for {svcUser}", () => WindowsEffectivePermissions.EffectiveFileAccessMask(svcId, ProgramSettings.ConfigDirectory).HasFlag(NativeIO.Read | NativeIO.Write), (hasAccess) => hasAccess))
         {
             Warn(
                 $"User {svcUser} does not have read/write access to {ProgramSettings.ConfigDirectory} - the service will not be able to change the config and user database. Please grant read/write permissions.");
