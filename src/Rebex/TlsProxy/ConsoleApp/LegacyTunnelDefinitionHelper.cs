@@ -16,7 +16,7 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// Key-set flag raised only when the tunnel side allows TLS 1.3 and cleared otherwise, so
         /// the loaded key matches the protocol versions in use.
         /// </summary>
-        private const Rebex.Security.Certificates.KeySetOptions Tls13KeySetOption = (Rebex.Security.Certificates.KeySetOptions)512;
+        private const Rebex.Security.Certificates.KeySetOptions Tls13KeySetOption = Rebex.Security.Certificates.KeySetOptions.AlwaysCng;
 
         /// <summary>
         /// One-byte buffer signed by the chain selector to prove the private key can actually sign

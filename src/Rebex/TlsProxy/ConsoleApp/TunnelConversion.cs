@@ -18,10 +18,10 @@ namespace Rebex.TlsProxy.ConsoleApp;
 /// </summary>
 public static class TunnelConversion
 {
-    private const TlsVersion Tls12 = (TlsVersion)16;
-    private const KeySetOptions Tls12KeySetOption = (KeySetOptions)512;
-    private const KeyAlgorithm RsaAlgorithm = 0;
-    private const SignaturePaddingScheme Tls12RsaPadding = (SignaturePaddingScheme)2;
+    private const TlsVersion Tls13 = (TlsVersion)16;
+    private const KeySetOptions Tls13KeySetOption = KeySetOptions.AlwaysCng;
+    private const KeyAlgorithm RsaAlgorithm = KeyAlgorithm.RSA;
+    private const SignaturePaddingScheme Tls13RsaPadding = SignaturePaddingScheme.Pss;
 
     private static readonly rdzkd enabledKeys = new rdzkd(true);
     private static readonly rdzkd disabledKeys = new rdzkd(false);
@@ -180,15 +180,15 @@ public static class TunnelConversion
                 try
                 {
                     rapbn clientOptions = new rapbn();
-                    // The key set flag follows the outbound TLS 1.2 setting, mirroring how the
+                    // The key set flag follows the outbound TLS 1.3 setting, mirroring how the
                     // server options are built.
-                    if ((tunnel.Out.TlsVersions & Tls12) == Tls12)
+                    if ((tunnel.Out.TlsVersions & Tls13) == Tls13)
                     {
-                        clientOptions.sktkb |= Tls12KeySetOption;
+                        clientOptions.sktkb |= Tls13KeySetOption;
                     }
                     else
                     {
-                        clientOptions.sktkb &= ~Tls12KeySetOption;
+                        clientOptions.sktkb &= ~Tls13KeySetOption;
                     }
                     clientCertificate = zcrfw.ibknl.ccmis(tunnel.OutClientCertificate, clientOptions);
                 }
@@ -254,20 +254,20 @@ public static class TunnelConversion
                 mjyjt.jleef("Could not load intermediate certificate '" + text + "': " + ex.Message.TrimEnd('.'));
             }
         }
-        // The TLS 1.2 flag is only set when every bit of the TLS 1.2 value is present in the
+        // The TLS 1.3 flag is only set when every bit of the TLS 1.3 value is present in the
         // inbound versions.
-        bool tls12 = (tunnel.In.TlsVersions & Tls12) == Tls12;
+        bool tls13 = (tunnel.In.TlsVersions & Tls13) == Tls13;
         rapbn options = new rapbn
         {
-            knpzn = CreateCertificateSelector(intermediates, tls12, DescribeCertificateSetting(tunnel, keys))
+            knpzn = CreateCertificateSelector(intermediates, tls13, DescribeCertificateSetting(tunnel, keys))
         };
-        if (tls12)
+        if (tls13)
         {
-            options.sktkb |= Tls12KeySetOption;
+            options.sktkb |= Tls13KeySetOption;
         }
         else
         {
-            options.sktkb &= ~Tls12KeySetOption;
+            options.sktkb &= ~Tls13KeySetOption;
         }
         if (!string.IsNullOrEmpty(tunnel.Certificate))
         {
@@ -386,7 +386,7 @@ public static class TunnelConversion
     /// The selector rejects any certificate whose key cannot sign a one-byte test block, so an
     /// unusable key is caught during selection and not during a handshake.
     /// </summary>
-    private static yeerb CreateCertificateSelector(List<hkoko> intermediates, bool tls12, string description)
+    private static yeerb CreateCertificateSelector(List<hkoko> intermediates, bool tls13, string description)
     {
         return (chxip location, IList<wfsmc> candidates) => 
         {
@@ -398,10 +398,10 @@ public static class TunnelConversion
             try
             {
                 abbok signOptions = new abbok();
-                // RSA keys under TLS 1.2 are tested with the padding scheme that TLS 1.2 uses.
-                if (tls12 && chain.qajkk.pdkhh == RsaAlgorithm)
+                // RSA keys under TLS 1.3 are tested with the padding scheme that TLS 1.3 uses.
+                if (tls13 && chain.qajkk.pdkhh == RsaAlgorithm)
                 {
-                    signOptions.vyhll = Tls12RsaPadding;
+                    signOptions.vyhll = Tls13RsaPadding;
                 }
                 chain.qajkk.rgyoa(TestData, signOptions);
             }
