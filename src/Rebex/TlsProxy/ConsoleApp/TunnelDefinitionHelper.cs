@@ -54,31 +54,31 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// <returns>The merged tunnel definitions keyed by their local address.</returns>
         public static System.Collections.Generic.Dictionary<IPEndPoint, TunnelGroup> MergeTunnelDefinitions(System.Collections.Generic.List<TunnelDef> definitions, bool addNamespace = true)
         {
-            System.Collections.Generic.Dictionary<IPEndPoint, TunnelGroup> tunnels = new System.Collections.Generic.Dictionary<IPEndPoint, TunnelGroup>();
-            foreach (TunnelDef d in definitions)
+            System.Collections.Generic.Dictionary<IPEndPoint, TunnelGroup> groups = new System.Collections.Generic.Dictionary<IPEndPoint, TunnelGroup>();
+            foreach (TunnelDef definition in definitions)
             {
                 try
                 {
-                    if (tunnels.TryGetValue(d.InEndPoint, out TunnelGroup? td))
+                    if (groups.TryGetValue(definition.InEndPoint, out TunnelGroup? group))
                     {
-                        td.Add(d);
+                        group.Add(definition);
                     }
                     else
                     {
                         // A new merged definition takes its naming from the first definition seen
                         // for that local address; later definitions with the same address are
                         // folded into it through Add.
-                        td = new TunnelGroup(d.InEndPoint, GetNaming(addNamespace));
-                        td.Add(d);
-                        tunnels.Add(d.InEndPoint, td);
+                        group = new TunnelGroup(definition.InEndPoint, GetNaming(addNamespace));
+                        group.Add(definition);
+                        groups.Add(definition.InEndPoint, group);
                     }
                 }
                 catch (ValidationException exception)
                 {
-                    Log.Error($"Invalid tunnel definition {d}: {exception.Message}.");
+                    Log.Error($"Invalid tunnel definition {definition}: {exception.Message}.");
                 }
             }
-            return tunnels;
+            return groups;
         }
 
         /// <summary>
@@ -280,11 +280,11 @@ namespace Rebex.TlsProxy.ConsoleApp
                 try
                 {
                     CertificateLocation location = CertificateLocation.Parse(intermediatePath, null);
-                    CertificateChain keySet = location.LoadChain(new CertificateLoadOptions
+                    CertificateChain chain = location.LoadChain(new CertificateLoadOptions
                     {
                         RequirePrivateKey = false
                     });
-                    intermediates.Add(keySet.LeafCertificate);
+                    intermediates.Add(chain.LeafCertificate);
                 }
                 catch (CertificateLoadException ex)
                 {
