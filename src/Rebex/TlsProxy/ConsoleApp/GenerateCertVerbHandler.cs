@@ -10,12 +10,12 @@ namespace Rebex.TlsProxy.ConsoleApp;
 /// <summary>
 /// CLI verb handler for certificate generation.
 /// </summary>
-internal class oqicb
+internal class GenerateCertVerbHandler
 {
     /// <summary>
     /// Generates a certificate and exports it to a file.
     /// </summary>
-    public void tramu(CertGenCliOptions options)
+    public void Generate(CertGenCliOptions options)
     {
         // All three output files share this absolute base path, so a relative name resolves
         // against the current directory once and the existence checks and writes target the same
@@ -29,10 +29,10 @@ internal class oqicb
             return;
 
         CertificateChain bundle;
-        PrivateKeyInfo priv;
+        PrivateKeyInfo privateKey;
         try
         {
-            bundle = CertGenerator.GenerateCertificate(options.Subject, options.KeyAlgorithm, options.KeySize, options.Hash, options.Months, options.AlternativeHostnames, out priv);
+            bundle = CertGenerator.GenerateCertificate(options.Subject, options.KeyAlgorithm, options.KeySize, options.Hash, options.Months, options.AlternativeHostnames, out privateKey);
         }
         catch (NotSupportedException ex) when (!ex.UpdateIsReported(false))
         {
@@ -61,7 +61,7 @@ internal class oqicb
         // The PEM certificate and the key file are written for every algorithm, after the optional
         // .pfx.
         bundle.Save(crt, CertificateFormat.Pem);
-        priv.Save(key, options.Password, options.KeyFormat);
+        privateKey.Save(key, options.Password, options.KeyFormat);
 
         Log.Information("Generated {KeyAlgorithm} certificate and saved to {Path}.", GetKeyAlgorithmName(options.KeyAlgorithm), certFile);
     }

@@ -6,6 +6,7 @@ using Rebex.Security.Cryptography;
 using Rebex.TlsProxy;
 using Rebex.TlsProxy.Cli;
 using Rebex.TlsProxy.Config;
+using Rebex.TlsProxy.Configuration.Model;
 using Rebex.TlsProxy.ConsoleApp.Cli;
 using Rebex.TlsProxy.Core;
 
@@ -53,31 +54,31 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// <returns>The merged tunnel definitions keyed by their local address.</returns>
         public static System.Collections.Generic.Dictionary<IPEndPoint, TunnelGroup> MergeTunnelDefinitions(System.Collections.Generic.List<TunnelDef> definitions, bool addNamespace = true)
         {
-            System.Collections.Generic.Dictionary<IPEndPoint, TunnelGroup> tunnels = new System.Collections.Generic.Dictionary<IPEndPoint, TunnelGroup>();
-            foreach (TunnelDef d in definitions)
+            System.Collections.Generic.Dictionary<IPEndPoint, TunnelGroup> groups = new System.Collections.Generic.Dictionary<IPEndPoint, TunnelGroup>();
+            foreach (TunnelDef definition in definitions)
             {
                 try
                 {
-                    if (tunnels.TryGetValue(d.InEndPoint, out TunnelGroup? td))
+                    if (groups.TryGetValue(definition.InEndPoint, out TunnelGroup? group))
                     {
-                        td.Add(d);
+                        group.Add(definition);
                     }
                     else
                     {
                         // A new merged definition takes its naming from the first definition seen
                         // for that local address; later definitions with the same address are
-                        // folded into it through cezzf.
-                        td = new TunnelGroup(d.InEndPoint, GetNaming(addNamespace));
-                        td.Add(d);
-                        tunnels.Add(d.InEndPoint, td);
+                        // folded into it through Add.
+                        group = new TunnelGroup(definition.InEndPoint, GetNaming(addNamespace));
+                        group.Add(definition);
+                        groups.Add(definition.InEndPoint, group);
                     }
                 }
                 catch (ValidationException exception)
                 {
-                    Log.Error($"Invalid tunnel definition {d}: {exception.Message}.");
+                    Log.Error($"Invalid tunnel definition {definition}: {exception.Message}.");
                 }
             }
-            return tunnels;
+            return groups;
         }
 
         /// <summary>
@@ -119,20 +120,20 @@ namespace Rebex.TlsProxy.ConsoleApp
             System.Collections.Generic.List<TunnelDef> tunnels = new System.Collections.Generic.List<TunnelDef>();
             for (int i = 0; i < configTunnels.Length; i++)
             {
-                Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel td = configTunnels[i];
+                Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel = configTunnels[i];
                 // Ids count from firstId in array order, so with firstId 0 the third tunnel is
                 // named "#2", or "#2 'web'" when it has a name.
-                int num = firstId + i;
-                string at_tname = string.IsNullOrEmpty(td.Name) ? $"#{num}" : $"#{num} '{td.Name}'";
+                int index = firstId + i;
+                string tunnelName = string.IsNullOrEmpty(tunnel.Name) ? $"#{index}" : $"#{index} '{tunnel.Name}'";
                 try
                 {
                     // Deprecation checks run only when the caller gave an explicit namespace
                     // choice; with null they are skipped entirely.
-                    AddInboundDefinitions(td, at_tname, tunnels, loadCertificates, naming, addNamespace.HasValue);
+                    AddInboundDefinitions(tunnel, tunnelName, tunnels, loadCertificates, naming, addNamespace.HasValue);
                 }
                 catch (ValidationException exception)
                 {
-                    Log.Error($"Invalid tunnel definition {at_tname}: {exception.Message}.");
+                    Log.Error($"Invalid tunnel definition {tunnelName}: {exception.Message}.");
                 }
             }
             return tunnels;
@@ -159,7 +160,7 @@ namespace Rebex.TlsProxy.ConsoleApp
             }
             else
             {
-                // An unparseable address ends enumeration through nplvz, so no definitions are
+                // An unparseable address ends enumeration by throwing, so no definitions are
                 // added for that tunnel; the caller's catch then logs it as invalid.
                 nohxi.nhrpz("Not a valid IP address (" + address + ")");
             }
@@ -199,8 +200,8 @@ namespace Rebex.TlsProxy.ConsoleApp
 
             // Both certificates stay null when loadCertificates is false, and each definition is
             // then built without certificates.
-            jlpev? serverCertificate = null,
-            at_outclientcert = null;
+            LoadedCertificate? serverCertificate = null,
+            outClientCertificate = null;
             if (loadCertificates)
             {
                 serverCertificate = LoadServerCertificate(tunnel, naming);
@@ -208,17 +209,17 @@ namespace Rebex.TlsProxy.ConsoleApp
                 {
                     // Without a loaded certificate a TLS inbound tunnel cannot be served, so this
                     // stops before the validation call below would dereference a null certificate.
-                    if (serverCertificate?.gxkyf == null)
+                    if (serverCertificate?.Chain == null)
                     {
                         nohxi.nhrpz("No suitable certificate found - certificate is required for inbound connections using TLS");
                     }
 
-                    ValidationResult at_vr = qesbv.thcwk(serverCertificate.gxkyf, CertificateValidationOptions.ServerAuthentication);
+                    ValidationResult validation = qesbv.thcwk(serverCertificate.Chain, CertificateValidationOptions.ServerAuthentication);
                     // An invalid certificate only produces a warning; the tunnel is still created
                     // with it.
-                    if (!at_vr.Valid)
+                    if (!validation.Valid)
                     {
-                        Log.Warning($"Tunnel definition {tunnelName} specified invalid certificate ({at_vr.Status}).");
+                        Log.Warning($"Tunnel definition {tunnelName} specified invalid certificate ({validation.Status}).");
                     }
                 }
 
@@ -226,22 +227,22 @@ namespace Rebex.TlsProxy.ConsoleApp
                 {
                     try
                     {
-                        zgjag options = new zgjag();
-                        // Flag value 16 in the outbound TLS versions selects CNG keys, and the
+                        CertificateLoadOptions options = new CertificateLoadOptions();
+                        // TLS 1.3 in the outbound TLS versions selects CNG keys, and the
                         // flag is cleared otherwise so the default option value is never left in
                         // place.
-                        if (((int)tunnel.Out.TlsVersions & 16) == 16)
+                        if ((tunnel.Out.TlsVersions & TlsVersions.Tls13) == TlsVersions.Tls13)
                         {
-                            options.zyfzu |= KeySetOptions.AlwaysCng;
+                            options.KeySetOptions |= KeySetOptions.AlwaysCng;
                         }
                         else
                         {
-                            options.zyfzu &= ~KeySetOptions.AlwaysCng;
+                            options.KeySetOptions &= ~KeySetOptions.AlwaysCng;
                         }
 
-                        at_outclientcert = sqwcm.bbyhv.orjgx(tunnel.OutClientCertificate, options);
+                        outClientCertificate = CertificateLoader.Default.Load(tunnel.OutClientCertificate, options);
                     }
-                    catch (hqwmt ex)
+                    catch (CertificateLoadException ex)
                     {
                         // The loader's message is reshaped to end with the setting name and value,
                         // e.g. "Certificate not found (OutClientCertificate: ...)"; only the part
@@ -258,18 +259,18 @@ namespace Rebex.TlsProxy.ConsoleApp
             // objects.
             foreach (IPAddress address in GetListenAddresses(tunnel.In.Address))
             {
-                definitions.Add(CreateInboundDefinition(tunnel, tunnelName, address, serverCertificate, at_outclientcert));
+                definitions.Add(CreateInboundDefinition(tunnel, tunnelName, address, serverCertificate, outClientCertificate));
             }
         }
 
         // Creates a tunnel configuration object for the given local address and certificates.
-        private static TunnelDef CreateInboundDefinition(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, string tunnelName, IPAddress address, jlpev? serverCertificate, jlpev? clientCertificate)
+        private static TunnelDef CreateInboundDefinition(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, string tunnelName, IPAddress address, LoadedCertificate? serverCertificate, LoadedCertificate? clientCertificate)
         {
             return new TunnelDef(tunnel, tunnelName, tunnel.Name ?? "", address, tunnel.Out.Address, serverCertificate, clientCertificate);
         }
 
         // Extracts and loads a suitable server certificate for a tunnel, handling intermediate certificates and errors.
-        private static jlpev? LoadServerCertificate(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, OptionNameFormatter naming)
+        private static LoadedCertificate? LoadServerCertificate(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, OptionNameFormatter naming)
         {
             List<Certificate> intermediates = new List<Certificate>();
             // Every intermediate must load; the first failure aborts the whole tunnel instead of
@@ -278,35 +279,35 @@ namespace Rebex.TlsProxy.ConsoleApp
             {
                 try
                 {
-                    mbszk location = mbszk.mchfu(intermediatePath, null);
-                    CertificateChain keySet = location.zaiwn(new zgjag
+                    CertificateLocation location = CertificateLocation.Parse(intermediatePath, null);
+                    CertificateChain chain = location.LoadChain(new CertificateLoadOptions
                     {
-                        zpozq = false
+                        RequirePrivateKey = false
                     });
-                    intermediates.Add(keySet.LeafCertificate);
+                    intermediates.Add(chain.LeafCertificate);
                 }
-                catch (hqwmt ex2)
+                catch (CertificateLoadException ex)
                 {
                     nohxi.nhrpz(
                         "Could not load intermediate certificate '" + intermediatePath +
-                        "': " + ex2.Message.TrimEnd('.'));
+                        "': " + ex.Message.TrimEnd('.'));
                 }
             }
 
-            // The same flag value 16 is read from the inbound TLS versions; it drives both CNG key
+            // The same TLS 1.3 flag is read from the inbound TLS versions; it drives both CNG key
             // loading and PSS probing in the selector.
-            bool useTls13 = ((int)tunnel.In.TlsVersions & 16) == 16;
-            zgjag options = new zgjag
+            bool useTls13 = (tunnel.In.TlsVersions & TlsVersions.Tls13) == TlsVersions.Tls13;
+            CertificateLoadOptions options = new CertificateLoadOptions
             {
-                unsap = CreateCertificateSelector(intermediates, useTls13, DescribeCertificateSetting(tunnel, naming))
+                Selector = CreateCertificateSelector(intermediates, useTls13, DescribeCertificateSetting(tunnel, naming))
             };
             if (useTls13)
             {
-                options.zyfzu |= KeySetOptions.AlwaysCng;
+                options.KeySetOptions |= KeySetOptions.AlwaysCng;
             }
             else
             {
-                options.zyfzu &= ~KeySetOptions.AlwaysCng;
+                options.KeySetOptions &= ~KeySetOptions.AlwaysCng;
             }
 
             // Certificate takes priority over the deprecated CertificatePath trio; when it is set,
@@ -315,26 +316,26 @@ namespace Rebex.TlsProxy.ConsoleApp
             {
                 try
                 {
-                    jlpev certificate = sqwcm.bbyhv.orjgx(tunnel.Certificate, options);
-                    certificate.yjtwu = OnCertificateReloaded;
+                    LoadedCertificate certificate = CertificateLoader.Default.Load(tunnel.Certificate, options);
+                    certificate.Reloaded = OnCertificateReloaded;
                     return certificate;
                 }
-                catch (hqwmt ex3)
+                catch (CertificateLoadException ex)
                 {
                     // Store locations and rooted paths are treated as definite, so their errors
                     // end here; other values fall through to the older subject lookup below.
-                    if (mbszk.evphb(tunnel.Certificate, out mbszk location, null))
+                    if (CertificateLocation.TryParse(tunnel.Certificate, out CertificateLocation location, null))
                     {
-                        if (location.hixqv == tkxby.Store || Path.IsPathRooted(location.ktzzq))
+                        if (location.Kind == CertificateLocationKind.Store || Path.IsPathRooted(location.FilePath))
                         {
                             // CertificateNotFound gets its own message; any other error gets the
                             // loader's text plus the setting description.
-                            if (ex3.jkgmn == oyner.CertificateNotFound)
+                            if (ex.ErrorCode == CertificateLoadError.CertificateNotFound)
                             {
                                 nohxi.nhrpz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
                             }
 
-                            nohxi.nhrpz(ex3.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
+                            nohxi.nhrpz(ex.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
                         }
                     }
 
@@ -345,26 +346,26 @@ namespace Rebex.TlsProxy.ConsoleApp
                 // certificate store.
                 try
                 {
-                    mbszk? at_cstore = FindStoreCertificate(tunnel.Certificate);
-                    if (at_cstore == null)
+                    CertificateLocation? storeLocation = FindStoreCertificate(tunnel.Certificate);
+                    if (storeLocation == null)
                     {
                         nohxi.nhrpz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
                     }
 
-                    // Reached only when a store location was found, since nplvz above ends the
+                    // Reached only when a store location was found, since the throw above ends the
                     // path for a null result.
-                    jlpev storeCertificate = sqwcm.bbyhv.fxzbo(at_cstore, options);
-                    storeCertificate.yjtwu = OnCertificateReloaded;
+                    LoadedCertificate storeCertificate = CertificateLoader.Default.Load(storeLocation, options);
+                    storeCertificate.Reloaded = OnCertificateReloaded;
                     return storeCertificate;
                 }
-                catch (hqwmt ex4)
+                catch (CertificateLoadException ex)
                 {
-                    if (ex4.jkgmn == oyner.CertificateNotFound)
+                    if (ex.ErrorCode == CertificateLoadError.CertificateNotFound)
                     {
                         nohxi.nhrpz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
                     }
 
-                    nohxi.nhrpz(ex4.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
+                    nohxi.nhrpz(ex.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
                 }
             }
 
@@ -385,30 +386,30 @@ namespace Rebex.TlsProxy.ConsoleApp
 
                 try
                 {
-                    jlpev fileCertificate = sqwcm.bbyhv.orjgx(text, options);
-                    fileCertificate.yjtwu = OnCertificateReloaded;
+                    LoadedCertificate fileCertificate = CertificateLoader.Default.Load(text, options);
+                    fileCertificate.Reloaded = OnCertificateReloaded;
                     return fileCertificate;
                 }
-                catch (hqwmt ex5)
+                catch (CertificateLoadException ex)
                 {
                     // The error codes are checked in turn, and the first match ends loading with
                     // its own message; the last line covers all remaining codes.
-                    if (ex5.jkgmn == oyner.NoPrivateKey)
+                    if (ex.ErrorCode == CertificateLoadError.NoPrivateKey)
                     {
                         nohxi.nhrpz("The specified certificate has no associated private key, which is required for Server Authentication '" + tunnel.CertificatePath + "'");
                     }
 
-                    if (ex5.jkgmn == oyner.KeyNotFound || ex5.jkgmn == oyner.InvalidPassword)
+                    if (ex.ErrorCode == CertificateLoadError.KeyNotFound || ex.ErrorCode == CertificateLoadError.InvalidPassword)
                     {
-                        nohxi.nhrpz(ex5.Message.TrimEnd('.') + " '" + tunnel.CertificateKeyPath + "'");
+                        nohxi.nhrpz(ex.Message.TrimEnd('.') + " '" + tunnel.CertificateKeyPath + "'");
                     }
 
-                    if (ex5.jkgmn == oyner.CertificateNotFound)
+                    if (ex.ErrorCode == CertificateLoadError.CertificateNotFound)
                     {
                         nohxi.nhrpz("No suitable certificate found '" + tunnel.CertificatePath + "'");
                     }
 
-                    nohxi.nhrpz(ex5.Message.TrimEnd('.') + " '" + tunnel.CertificatePath + "'");
+                    nohxi.nhrpz(ex.Message.TrimEnd('.') + " '" + tunnel.CertificatePath + "'");
                 }
             }
 
@@ -427,39 +428,39 @@ namespace Rebex.TlsProxy.ConsoleApp
 
             // Only the part before the first ';' is shown, so trailing options such as a password
             // are never written to logs.
-            int num = tunnel.Certificate.IndexOf(';');
-            if (num < 0)
+            int separator = tunnel.Certificate.IndexOf(';');
+            if (separator < 0)
             {
                 return $"({naming.yqfxx} '{naming.GetName("Certificate")}', value: '{tunnel.Certificate}')";
             }
 
-            return $"({naming.yqfxx} '{naming.GetName("Certificate")}', value: '{tunnel.Certificate.Substring(0, num)}; ...')";
+            return $"({naming.yqfxx} '{naming.GetName("Certificate")}', value: '{tunnel.Certificate.Substring(0, separator)}; ...')";
         }
 
         // Callback logic for certificate reload events, logging reload information and certificate details.
-        private static void OnCertificateReloaded(wxfdh reload)
+        private static void OnCertificateReloaded(CertificateReload reload)
         {
-            // The reload event is handed to ewnfy before logging, so that step runs even if
+            // The old chain is handed to DeferredCertificateDisposal before logging, so that step runs even if
             // building the log values fails.
-            DeferredCertificateDisposal.ReleaseChain(reload.pwggm);
+            DeferredCertificateDisposal.ReleaseChain(reload.OldChain);
             Log.Information("Certificate '{location:l}' reloaded. Using new certificate {thumb:l}: {cert:l}.",
-                reload.zanpm.vkrms.jpqvo,
-                reload.yyyyn.LeafCertificate.Thumbprint,
-                reload.yyyyn.LeafCertificate.GetSubjectName());
+                reload.Certificate.Location.Text,
+                reload.NewChain.LeafCertificate.Thumbprint,
+                reload.NewChain.LeafCertificate.GetSubjectName());
         }
 
         // Constructs a certificate selector that verifies the selected key and appends the intermediate certificates.
-        private static wtbcj CreateCertificateSelector(List<Certificate> intermediates, bool useTls13, string description)
+        private static CertificateChainSelector CreateCertificateSelector(List<Certificate> intermediates, bool useTls13, string description)
         {
-            return (mbszk location, IList<CertificateChain> candidates) => SelectCertificate(location, candidates, intermediates, useTls13, description);
+            return (CertificateLocation location, IList<CertificateChain> candidates) => SelectCertificate(location, candidates, intermediates, useTls13, description);
         }
 
         // Selects a certificate, checks that its private key can sign and builds the chain with intermediate certificates.
-        private static CertificateChain? SelectCertificate(mbszk location, IList<CertificateChain> candidates, List<Certificate> intermediates, bool useTls13, string description)
+        private static CertificateChain? SelectCertificate(CertificateLocation location, IList<CertificateChain> candidates, List<Certificate> intermediates, bool useTls13, string description)
         {
             // A null or certificate-less selection is passed on unchanged and left to the loader
             // to report.
-            CertificateChain selected = mbszk.tzfxl(location, candidates);
+            CertificateChain selected = CertificateLocation.SelectDefault(location, candidates);
             if (selected == null || selected.LeafCertificate == null)
             {
                 return selected;
@@ -511,10 +512,10 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// </summary>
         /// <param name="subject">Subject name of certificate</param>
         /// <returns>Certificate from store including the private key or null, if it cannot be found</returns>
-        private static mbszk? FindStoreCertificate(string subject)
+        private static CertificateLocation? FindStoreCertificate(string subject)
         {
-            using Rebex.TlsProxy.dapmu e = new Rebex.TlsProxy.dapmu();
-            (Certificate certificate, CertificateStoreLocation storeLocation) = TlsProxyTool.CertSelection.FindCertificate(e, subject);
+            using Rebex.TlsProxy.CertificateStoreCache stores = new Rebex.TlsProxy.CertificateStoreCache();
+            (Certificate certificate, CertificateStoreLocation storeLocation) = TlsProxyTool.CertSelection.FindCertificate(stores, subject);
 
             if (certificate == null)
             {
@@ -527,7 +528,7 @@ namespace Rebex.TlsProxy.ConsoleApp
 
             // The store path is formed as cert:/<location>/My/<subject>, so only the personal
             // store is searched.
-            return mbszk.mchfu($"cert:/{storeLocation}/My/{subject}", null);
+            return CertificateLocation.Parse($"cert:/{storeLocation}/My/{subject}", null);
         }
     }
     

@@ -20,7 +20,7 @@ namespace Rebex.TlsProxy.ConsoleApp;
 /// <summary>
 /// Program Entrance
 /// </summary>
-internal class rwsfc
+internal class Program
 {
     private const string DefaultFileName = "tlsproxy-{Date}.log";
     private const string LogTemplate = "{Timestamp:HH:mm:ss} {Level:u3} {Message}{NewLine}{Exception}";
@@ -30,7 +30,7 @@ internal class rwsfc
         // initialize Serilog logger as soon as possible
         Log.Logger = LoggingHelper.CreateStartupLogger(CliParser.IsRunningAsService(args));
 
-        bool wasTimedOut = false;
+        bool waitForKeyPress = false;
         try
         {
             var options = CliParser.Parse<VerbOptionsBase>(ConsoleAppVerbHandler.SupportedVerbTypes, args);
@@ -75,7 +75,7 @@ internal class rwsfc
             {
                 // The keypress prompt in finally runs only on the interactive path, even if the
                 // verb later fails.
-                wasTimedOut = options.WaitForKeyPressUponExit;
+                waitForKeyPress = options.WaitForKeyPressUponExit;
                 var proxy = handler.HandleVerb(options);
                 WaitForExit(proxy, options.RunAsService);
             }
@@ -105,7 +105,7 @@ internal class rwsfc
             // Flushed before the optional keypress prompt so every log line is written even if the
             // user closes the window.
             Log.CloseAndFlush();
-            if (wasTimedOut)
+            if (waitForKeyPress)
             {
                 Console.WriteLine("Press any key to exit");
                 Console.ReadKey(true);
