@@ -165,7 +165,7 @@ namespace Rebex.TlsProxy.Core
             // HTTP is parsed only when both sides speak it; a lone HTTP side relays raw bytes.
             if (inbound is wnpsi request && outbound is lvhou response)
             {
-                var queue = new pogwi(Definition.IgnoreHttpParserErrors == true);
+                var queue = new HttpExchangeQueue(Definition.IgnoreHttpParserErrors == true);
                 request.ljkau(queue, Definition);
                 response.qsfib(queue, Definition);
                 if (accessLog is AccessLogger access)

@@ -31,7 +31,7 @@ namespace Rebex.TlsProxy.Core
 
         #region Public methods
 
-        public void qsfib(pogwi source, TunnelDef settings)
+        public void qsfib(HttpExchangeQueue source, TunnelDef settings)
         {
             ditiw = source;
             yifjs = settings;
@@ -44,25 +44,25 @@ namespace Rebex.TlsProxy.Core
 
         protected override Task oficj()
         {
-            if ((olewr.ypxoh == null))
+            if ((olewr.ResponseStatus == null))
             {
                 throw new InvalidOperationException("Invalid Response finish method call.");
             }
 
-            if ((olewr.ypxoh.rhnwv == false))
+            if ((olewr.ResponseStatus.IsInterim == false))
             {
-                olewr.bpzph(null);
+                olewr.CompleteResponse(null);
             }
 
             return Task.CompletedTask;
         }
 
-        protected override async Task<jgghu?> jxpbm()
+        protected override async Task<HttpExchange?> jxpbm()
         {
-            if (olewr != null && !olewr.cnhsa.IsCompleted) throw new InvalidOperationException("Invalid Response init method call.");
+            if (olewr != null && !olewr.ResponseDone.IsCompleted) throw new InvalidOperationException("Invalid Response init method call.");
 
-            jgghu? message = await ditiw.nsbuj().ConfigureAwait(false);
-            if (message == null && ditiw.trqsz == cbodn.qkqql) throw new InvalidOperationException($"Invalid Response state.");
+            HttpExchange? message = await ditiw.NextExchangeAsync().ConfigureAwait(false);
+            if (message == null && ditiw.State == HttpExchangeQueueState.Active) throw new InvalidOperationException($"Invalid Response state.");
 
             return message;
         }
@@ -71,18 +71,18 @@ namespace Rebex.TlsProxy.Core
         {
             nlmed = 0;
 
-            ditiw.xfprj(false);
+            ditiw.Finish(false);
 
-            return hhrcq(ekvws.ciryd);
+            return hhrcq(HttpResponseStatus.ProxyBadRequest);
         }
 
-        protected override async Task sugrf(khlpv expected, khlpv next)
+        protected override async Task sugrf(HttpProcessorState expected, HttpProcessorState next)
         {
             if (dxrnk != expected) throw new InvalidOperationException("Method called on invalid state.");
 
-            olewr.bpzph(null);
+            olewr.CompleteResponse(null);
 
-            await olewr.fixqj.WaitAsync(closingToken).ConfigureAwait(false);
+            await olewr.RequestDone.WaitAsync(closingToken).ConfigureAwait(false);
 
             dxrnk = next;
         }

@@ -19,16 +19,16 @@ namespace Rebex.TlsProxy.Core {
 		private static readonly ArraySegment<byte> ClientIpPrefix;
 		private static readonly ArraySegment<byte> Separator;
 		protected readonly ProxyStream kqqeh;
-		protected pogwi ditiw;
+		protected HttpExchangeQueue ditiw;
 		protected TunnelDef yifjs;
-		protected khlpv dxrnk;
+		protected HttpProcessorState dxrnk;
 		protected HttpReader qzklw;
 		private ArraySegment<byte> hostValue;
 		private ArraySegment<byte> clientAddress;
 		private ArraySegment<byte> clientCertificate;
 		private ArraySegment<byte> pendingOutput;
-		protected jgghu olewr;
-		protected jgghu slulr;
+		protected HttpExchange olewr;
+		protected HttpExchange slulr;
 		protected int nlmed;
 		protected bool dxivb;
 		protected bool uztpw;
@@ -41,9 +41,9 @@ namespace Rebex.TlsProxy.Core {
 		public abstract bool pwqab { get; }
 		public abstract string hsjeu { get; }
 		protected abstract Task oficj();
-		protected abstract Task<jgghu> jxpbm();
+		protected abstract Task<HttpExchange> jxpbm();
 		protected abstract Task piudc();
-		protected abstract Task sugrf(khlpv fromState, khlpv toState);
+		protected abstract Task sugrf(HttpProcessorState fromState, HttpProcessorState toState);
 		public virtual bool dsabd {
 			get {
 				return false;
@@ -100,10 +100,10 @@ namespace Rebex.TlsProxy.Core {
 			// Zero bytes produced or a dropped parser means this stream is done; pending messages
 			// are then completed with an outcome matching the cause.
 			if (nlmed == 0 || qzklw == null) {
-				ekvws outcome = null;
+				HttpResponseStatus outcome = null;
 				// Failure takes precedence over an empty result, which takes precedence over a
 				// dropped parser.
-				if (failed) outcome = ekvws.bmphr; else if (nlmed == 0) outcome = ekvws.hlxbq; else if (qzklw == null) outcome = ekvws.noivk;
+				if (failed) outcome = HttpResponseStatus.ProcessingFailed; else if (nlmed == 0) outcome = HttpResponseStatus.ClosedBeforeResponse; else if (qzklw == null) outcome = HttpResponseStatus.ParsingStopped;
 				await CompleteMessagesAsync(outcome).ConfigureAwait(continueOnCapturedContext: false);
 				LogMessage(LogLevel.Debug, "Processing finished.");
 			}
@@ -122,16 +122,16 @@ namespace Rebex.TlsProxy.Core {
 					continue;
 				}
 				switch (dxrnk) {
-				case khlpv.psmsm:
+				case HttpProcessorState.StartOfMessage:
 					await StartNextMessageAsync().ConfigureAwait(continueOnCapturedContext: false);
 					break;
-				case khlpv.pfhxb:
+				case HttpProcessorState.Headline:
 					await ReadHeadlineAsync().ConfigureAwait(continueOnCapturedContext: false);
 					break;
-				case khlpv.jyekl:
+				case HttpProcessorState.Header:
 					await ReadHeaderAsync().ConfigureAwait(continueOnCapturedContext: false);
 					break;
-				case khlpv.qcvdf:
+				case HttpProcessorState.Content:
 					// Content is only read into an empty buffer, so headline and header bytes
 					// already queued go out before any body bytes are appended.
 					if (nlmed > 0) return;
@@ -140,18 +140,18 @@ namespace Rebex.TlsProxy.Core {
 					// time rather than appended after other output.
 					if (nlmed > 0) return;
 					break;
-				case khlpv.yqrqk:
+				case HttpProcessorState.Finish:
 					await FinishAsync().ConfigureAwait(continueOnCapturedContext: false);
 					return;
-				case khlpv.odcms:
-					dxrnk = khlpv.cxzhi;
+				case HttpProcessorState.Upgrade:
+					dxrnk = HttpProcessorState.FinishAndRelay;
 					break;
-				case khlpv.cxzhi:
+				case HttpProcessorState.FinishAndRelay:
 					await FinishAsync().ConfigureAwait(continueOnCapturedContext: false);
 					return;
-				case khlpv.ljqgv:
+				case HttpProcessorState.Stop:
 					return;
-				case khlpv.gchvh:
+				case HttpProcessorState.ParserError:
 					await HandleParserErrorAsync().ConfigureAwait(continueOnCapturedContext: false);
 					return;
 				default:
@@ -163,39 +163,39 @@ namespace Rebex.TlsProxy.Core {
 			bool readNext = true;
 			if (olewr != null) {
 				await oficj().ConfigureAwait(continueOnCapturedContext: false);
-				// When soyzk is false, a message with ypxoh.yalne ends normal parsing; with rhnwv
+				// When soyzk is false, a message with ResponseStatus.IsSwitchingProtocols ends normal parsing; with IsInterim
 				// the same message object is reused instead of fetching the next one.
 				if (!soyzk) {
-					if (olewr.ypxoh.yalne) {
-						dxrnk = khlpv.odcms;
+					if (olewr.ResponseStatus.IsSwitchingProtocols) {
+						dxrnk = HttpProcessorState.Upgrade;
 						return;
 					}
-					if (olewr.ypxoh.rhnwv) {
-						olewr.wifxo();
+					if (olewr.ResponseStatus.IsInterim) {
+						olewr.ExpectFinalResponse();
 						readNext = false;
 					}
-				} else if (dxivb && olewr.ypxoh?.yalne == true) {
-					dxrnk = khlpv.odcms;
+				} else if (dxivb && olewr.ResponseStatus?.IsSwitchingProtocols == true) {
+					dxrnk = HttpProcessorState.Upgrade;
 					return;
 				}
 			}
 			if (readNext) {
-				jgghu next = await jxpbm().ConfigureAwait(continueOnCapturedContext: false);
-				// No next message: ditiw.trqsz decides between a parser error, a closing finish or
+				HttpExchange next = await jxpbm().ConfigureAwait(continueOnCapturedContext: false);
+				// No next message: ditiw.State decides between a parser error, a closing finish or
 				// a plain stop.
 				if (next == null) {
-					cbodn state = ditiw.trqsz;
+					HttpExchangeQueueState state = ditiw.State;
 					switch (state) {
 					default:
 						throw new InvalidOperationException("Invalid state.");
-					case cbodn.qkqql:
-						dxrnk = khlpv.gchvh;
+					case HttpExchangeQueueState.Active:
+						dxrnk = HttpProcessorState.ParserError;
 						break;
-					case cbodn.nitej:
-						dxrnk = khlpv.cxzhi;
+					case HttpExchangeQueueState.Closing:
+						dxrnk = HttpProcessorState.FinishAndRelay;
 						break;
-					case cbodn.vqdan:
-						dxrnk = khlpv.ljqgv;
+					case HttpExchangeQueueState.Closed:
+						dxrnk = HttpProcessorState.Stop;
 						break;
 					}
 					return;
@@ -211,27 +211,27 @@ namespace Rebex.TlsProxy.Core {
 			gpvvc = false;
 			zmeyz = false;
 			gisqe = false;
-			dxrnk = khlpv.pfhxb;
+			dxrnk = HttpProcessorState.Headline;
 		}
 		private async Task ReadHeadlineAsync() {
-			if (pwqab && !olewr.mygwy) {
-				await sugrf(khlpv.pfhxb, khlpv.ljqgv).ConfigureAwait(continueOnCapturedContext: false);
+			if (pwqab && !olewr.IsResponseUnclaimed) {
+				await sugrf(HttpProcessorState.Headline, HttpProcessorState.Stop).ConfigureAwait(continueOnCapturedContext: false);
 				return;
 			}
 			(TlsWithMetaStreamReceiveMessageResult result, ArraySegment<byte> headline) = await qzklw.readConnection(soyzk).ConfigureAwait(continueOnCapturedContext: false);
-			if (pwqab && !olewr.uytml()) {
-				await sugrf(khlpv.pfhxb, khlpv.ljqgv).ConfigureAwait(continueOnCapturedContext: false);
+			if (pwqab && !olewr.TryClaimResponse()) {
+				await sugrf(HttpProcessorState.Headline, HttpProcessorState.Stop).ConfigureAwait(continueOnCapturedContext: false);
 				return;
 			}
 			if (result == TlsWithMetaStreamReceiveMessageResult.EOF) {
 				if (pwqab) {
-					olewr.ypxoh = ekvws.hlxbq;
+					olewr.ResponseStatus = HttpResponseStatus.ClosedBeforeResponse;
 				}
 				if (!wtnxs.xlrdi(headline)) LogMessage(LogLevel.Warning, "Connection closed prematurely while receiving headline.");
-				dxrnk = khlpv.yqrqk;
+				dxrnk = HttpProcessorState.Finish;
 			} else if (result == TlsWithMetaStreamReceiveMessageResult.ProtocolError) {
 				if (pwqab) {
-					olewr.ypxoh = ekvws.ciryd;
+					olewr.ResponseStatus = HttpResponseStatus.ProxyBadRequest;
 				}
 				dkswp("Cannot parse HTTP " + hsjeu + " headline.");
 				if (IsLogEnabled(LogLevel.Debug)) {
@@ -243,29 +243,29 @@ namespace Rebex.TlsProxy.Core {
 						LogMessage(LogLevel.Debug, "Unrecognized headline: " + jucqd.qbxra.GetString(SegmentHelpers.trimLineEnd(headline)));
 					}
 				}
-				dxrnk = khlpv.gchvh;
+				dxrnk = HttpProcessorState.ParserError;
 			} else {
 				if (pwqab) {
-					olewr.ypxoh = new ekvws(headline);
+					olewr.ResponseStatus = new HttpResponseStatus(headline);
 				} else {
 					olewr.IsHeadRequest = headline.AsSpan().StartsWith("HEAD "u8);
 				}
 				if (myjei()) {
-					oqher("HTTP " + hsjeu + "(" + olewr?.uvszb + "): " + jucqd.qbxra.GetString(SegmentHelpers.trimLineEnd(headline)));
+					oqher("HTTP " + hsjeu + "(" + olewr?.Id + "): " + jucqd.qbxra.GetString(SegmentHelpers.trimLineEnd(headline)));
 				}
 				WriteOutput(headline);
-				dxrnk = khlpv.jyekl;
+				dxrnk = HttpProcessorState.Header;
 			}
 		}
 		private async Task ReadHeaderAsync() {
 			(TlsWithMetaStreamReceiveMessageResult result, HttpHeader header) = await qzklw.readHeader().ConfigureAwait(continueOnCapturedContext: false);
 			if (result == TlsWithMetaStreamReceiveMessageResult.EOF) {
-				dxrnk = khlpv.yqrqk;
+				dxrnk = HttpProcessorState.Finish;
 				LogMessage(LogLevel.Warning, "Connection closed prematurely while parsing HTTP header.");
 				return;
 			}
 			if (result == TlsWithMetaStreamReceiveMessageResult.ProtocolError) {
-				dxrnk = khlpv.gchvh;
+				dxrnk = HttpProcessorState.ParserError;
 				dkswp("Unable to parse HTTP header.");
 				return;
 			}
@@ -280,7 +280,7 @@ namespace Rebex.TlsProxy.Core {
 				if (wbvwf && !zmeyz) WriteForwardedForHeader();
 				if (csnuw && !gisqe) WriteClientCertificateHeader();
 				WriteOutput(header.line);
-				dxrnk = khlpv.qcvdf;
+				dxrnk = HttpProcessorState.Content;
 				break;
 			// When a header is configured for rewriting, the incoming one is dropped and replaced
 			// once; a second occurrence in the same message is dropped without replacement.
@@ -327,7 +327,7 @@ namespace Rebex.TlsProxy.Core {
 			case "connection":
 				// For soyzk the connection disposition parsed from this header is copied onto the
 				// message so later keep-alive decisions can see it.
-				if (soyzk) olewr.xtrzr = qzklw.connectionOptions;
+				if (soyzk) olewr.RequestConnectionOptions = qzklw.connectionOptions;
 				LogBytes(LogLevel.Debug, SegmentHelpers.trimLineEnd(header.line));
 				WriteOutput(header.line);
 				break;
@@ -343,8 +343,8 @@ namespace Rebex.TlsProxy.Core {
 		}
 		private async Task ReadContentAsync() {
 			// A response to HEAD, and a 1xx, 204 or 304 response, has no content whatever its headers say.
-			if (pwqab && (olewr.IsHeadRequest || olewr.ypxoh.NoContent)) {
-				dxrnk = khlpv.psmsm;
+			if (pwqab && (olewr.IsHeadRequest || olewr.ResponseStatus.NoContent)) {
+				dxrnk = HttpProcessorState.StartOfMessage;
 				return;
 			}
 			TransferCoding encoding = qzklw.messageTransferCoding;
@@ -353,8 +353,8 @@ namespace Rebex.TlsProxy.Core {
 				// Without Content-Length or Transfer-Encoding, only a pwqab message marked
 				// Connection: close is read until the peer closes; anything else is treated as
 				// bodiless.
-				if (!(pwqab && (qzklw.connectionOptions == HttpReaderConnectionOptions.Close || olewr.xtrzr == HttpReaderConnectionOptions.Close))) {
-					dxrnk = khlpv.psmsm;
+				if (!(pwqab && (qzklw.connectionOptions == HttpReaderConnectionOptions.Close || olewr.RequestConnectionOptions == HttpReaderConnectionOptions.Close))) {
+					dxrnk = HttpProcessorState.StartOfMessage;
 					if (pwqab) LogMessage(LogLevel.Debug, "Content-Length or Transfer-Encoding not specified. Assuming no content.");
 					break;
 				}
@@ -368,7 +368,7 @@ namespace Rebex.TlsProxy.Core {
 				if (received > 0) {
 					nlmed += received;
 				} else {
-					dxrnk = khlpv.yqrqk;
+					dxrnk = HttpProcessorState.Finish;
 					LogMessage(LogLevel.Debug, "Connection closed. The content reading finished.");
 				}
 				break;
@@ -377,7 +377,7 @@ namespace Rebex.TlsProxy.Core {
 				// messageDataLength is the remaining byte count of a fixed-length body; zero means the body is
 				// complete and the next message may start.
 				if (qzklw.messageDataLength == 0L) {
-					dxrnk = khlpv.psmsm;
+					dxrnk = HttpProcessorState.StartOfMessage;
 					LogMessage(LogLevel.Debug, "The content read successfully.");
 					break;
 				}
@@ -385,7 +385,7 @@ namespace Rebex.TlsProxy.Core {
 				if (received > 0) {
 					nlmed += received;
 				} else {
-					dxrnk = khlpv.yqrqk;
+					dxrnk = HttpProcessorState.Finish;
 					LogMessage(LogLevel.Warning, "Connection closed prematurely while receiving " + hsjeu + " content.");
 				}
 				break;
@@ -395,13 +395,13 @@ namespace Rebex.TlsProxy.Core {
 				// readBody reports chunked results by sign: below -1 is a parse error, -1 is the end
 				// of the body, 0 is a closed connection and a positive value is bytes read.
 				if (received < -1) {
-					dxrnk = khlpv.gchvh;
+					dxrnk = HttpProcessorState.ParserError;
 					dkswp("Failed to receive " + hsjeu + " chunked content.");
 				} else if (received == -1) {
-					dxrnk = khlpv.psmsm;
+					dxrnk = HttpProcessorState.StartOfMessage;
 					LogMessage(LogLevel.Debug, "The content read successfully.");
 				} else if (received == 0) {
-					dxrnk = khlpv.yqrqk;
+					dxrnk = HttpProcessorState.Finish;
 					LogMessage(LogLevel.Warning, "Connection closed prematurely while receiving " + hsjeu + " chunked content.");
 				} else {
 					nlmed += received;
@@ -409,15 +409,15 @@ namespace Rebex.TlsProxy.Core {
 				break;
 			}
 			case TransferCoding.Conflicting:
-				dxrnk = khlpv.gchvh;
+				dxrnk = HttpProcessorState.ParserError;
 				dkswp("HTTP " + hsjeu + " specified both Content-Length and Transfer-Encoding headers.");
 				break;
 			case TransferCoding.InvalidLength:
-				dxrnk = khlpv.gchvh;
+				dxrnk = HttpProcessorState.ParserError;
 				dkswp("HTTP " + hsjeu + " specified invalid (or multiple) Content-Length header(s).");
 				break;
 			case TransferCoding.UnsupportedEncoding:
-				dxrnk = khlpv.gchvh;
+				dxrnk = HttpProcessorState.ParserError;
 				dkswp("HTTP " + hsjeu + " specified invalid (or multiple) Transfer-Encoding header(s).");
 				break;
 			default:
@@ -425,10 +425,10 @@ namespace Rebex.TlsProxy.Core {
 			}
 		}
 		private async Task HandleParserErrorAsync() {
-			// When ditiw.jafkx is set, a parser error ends the connection; otherwise the subclass
+			// When ditiw.IgnoreParserErrors is set, a parser error ends the connection; otherwise the subclass
 			// handles it in piudc.
-			if (ditiw.jafkx) {
-				dxrnk = khlpv.cxzhi;
+			if (ditiw.IgnoreParserErrors) {
+				dxrnk = HttpProcessorState.FinishAndRelay;
 				await FinishAsync().ConfigureAwait(continueOnCapturedContext: false);
 			} else {
 				await piudc().ConfigureAwait(continueOnCapturedContext: false);
@@ -444,7 +444,7 @@ namespace Rebex.TlsProxy.Core {
 			// the stream is relayed raw through kqqeh.
 			if (nlmed == 0) {
 				qzklw = null;
-				if (dxrnk == khlpv.cxzhi) {
+				if (dxrnk == HttpProcessorState.FinishAndRelay) {
 					LogMessage(LogLevel.Debug, "Processing going to finish.");
 					int received = await kqqeh.ReadAsync(buffer).ConfigureAwait(continueOnCapturedContext: false);
 					nlmed = received;
@@ -575,29 +575,29 @@ namespace Rebex.TlsProxy.Core {
 			}
 			return clientCertificate;
 		}
-		private async Task CompleteMessagesAsync(ekvws outcome = null) {
-			ditiw.xfprj(dxrnk == khlpv.cxzhi);
+		private async Task CompleteMessagesAsync(HttpResponseStatus outcome = null) {
+			ditiw.Finish(dxrnk == HttpProcessorState.FinishAndRelay);
 			if (olewr == null) return;
 			if (soyzk) {
-				if (olewr != null) olewr.zxdeb();
+				if (olewr != null) olewr.CompleteRequest();
 				if (slulr != null) {
-					await slulr.cnhsa.WaitAsync(closingToken).ConfigureAwait(continueOnCapturedContext: false);
+					await slulr.ResponseDone.WaitAsync(closingToken).ConfigureAwait(continueOnCapturedContext: false);
 				}
 			} else {
 				await hhrcq(outcome).ConfigureAwait(continueOnCapturedContext: false);
 			}
 		}
-		protected async Task hhrcq(ekvws outcome) {
+		protected async Task hhrcq(HttpResponseStatus outcome) {
 			// Every pending message must receive a definite outcome, so a null outcome is
 			// rejected.
 			if (outcome == null) throw new InvalidOperationException("Invalid method call.");
-			olewr?.bpzph(outcome);
+			olewr?.CompleteResponse(outcome);
 			// Drains all messages still queued in ditiw and gives each the same outcome, so none
 			// are left waiting.
 			while (true) {
-				jgghu next = await ditiw.nsbuj().ConfigureAwait(continueOnCapturedContext: false);
+				HttpExchange next = await ditiw.NextExchangeAsync().ConfigureAwait(continueOnCapturedContext: false);
 				if (next == null) break;
-				next.bpzph(outcome);
+				next.CompleteResponse(outcome);
 				slulr = olewr;
 				olewr = next;
 			}
@@ -610,17 +610,17 @@ namespace Rebex.TlsProxy.Core {
 		}
 		private void LogMessage(LogLevel level, string message) {
 			if (IsLogEnabled(level)) {
-				WriteLog(level, "HTTP " + hsjeu + "(" + olewr?.uvszb + "): " + message);
+				WriteLog(level, "HTTP " + hsjeu + "(" + olewr?.Id + "): " + message);
 			}
 		}
 		private void LogFormat(LogLevel level, string format, object argument) {
 			if (IsLogEnabled(level)) {
-				WriteLog(level, "HTTP " + hsjeu + "(" + olewr?.uvszb + "): " + string.Format(format, argument));
+				WriteLog(level, "HTTP " + hsjeu + "(" + olewr?.Id + "): " + string.Format(format, argument));
 			}
 		}
 		private void LogBytes(LogLevel level, ArraySegment<byte> data) {
 			if (IsLogEnabled(level)) {
-				WriteLog(level, "HTTP " + hsjeu + "(" + olewr?.uvszb + "): " + jucqd.qbxra.GetString(data));
+				WriteLog(level, "HTTP " + hsjeu + "(" + olewr?.Id + "): " + jucqd.qbxra.GetString(data));
 			}
 		}
 		private bool IsLogEnabled(LogLevel level) {

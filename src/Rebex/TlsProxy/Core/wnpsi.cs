@@ -29,7 +29,7 @@ namespace Rebex.TlsProxy.Core
 
         #region Public methods
 
-        public void ljkau(pogwi source, TunnelDef settings)
+        public void ljkau(HttpExchangeQueue source, TunnelDef settings)
         {
             ditiw = source;
             yifjs = settings;
@@ -44,18 +44,18 @@ namespace Rebex.TlsProxy.Core
         {
             if (dxivb == true)
             {
-                await olewr.cnhsa.WaitAsync(closingToken).ConfigureAwait(false);
+                await olewr.ResponseDone.WaitAsync(closingToken).ConfigureAwait(false);
             }
 
-            olewr.zxdeb();
+            olewr.CompleteRequest();
         }
 
-        protected override async Task<jgghu?> jxpbm()
+        protected override async Task<HttpExchange?> jxpbm()
         {
-            if ((olewr != null) && (olewr.fixqj.IsCompleted == false)) throw new InvalidOperationException("Invalid Request init method call.");
+            if ((olewr != null) && (olewr.RequestDone.IsCompleted == false)) throw new InvalidOperationException("Invalid Request init method call.");
 
-            jgghu? message = await ditiw.gueaw().ConfigureAwait(false);
-            if ((message == null) && (ditiw.trqsz == cbodn.qkqql)) throw new InvalidOperationException("Invalid Request state.");
+            HttpExchange? message = await ditiw.OpenExchangeAsync().ConfigureAwait(false);
+            if ((message == null) && (ditiw.State == HttpExchangeQueueState.Active)) throw new InvalidOperationException("Invalid Request state.");
 
             return message;
         }
@@ -64,33 +64,33 @@ namespace Rebex.TlsProxy.Core
         {
             nlmed = 0;
 
-            while (olewr.uytml() == false)
+            while (olewr.TryClaimResponse() == false)
             {
-                ekvws? state = olewr.ypxoh;
-                if ((state == null) || (state.rhnwv == true))
+                HttpResponseStatus? state = olewr.ResponseStatus;
+                if ((state == null) || (state.IsInterim == true))
                 {
                     await Task.Delay(10).ConfigureAwait(false);
                 }
                 else
                 {
-                    await sugrf(khlpv.gchvh, khlpv.gchvh).ConfigureAwait(false);
+                    await sugrf(HttpProcessorState.ParserError, HttpProcessorState.ParserError).ConfigureAwait(false);
                     return;
                 }
             }
 
             if (slulr != null)
             {
-                await slulr.cnhsa.WaitAsync(closingToken).ConfigureAwait(false);
+                await slulr.ResponseDone.WaitAsync(closingToken).ConfigureAwait(false);
             }
 
-            if ((closed == false) && (slulr?.ypxoh?.asxzr != true))
+            if ((closed == false) && (slulr?.ResponseStatus?.ClosesConnection != true))
             {
                 if (myjei() == true)
                 {
-                    oqher($"HTTP response({olewr?.uvszb}): HTTP/1.1 400 BAD request not understood by proxy.");
+                    oqher($"HTTP response({olewr?.Id}): HTTP/1.1 400 BAD request not understood by proxy.");
                 }
 
-                olewr.ypxoh = ekvws.ciryd;
+                olewr.ResponseStatus = HttpResponseStatus.ProxyBadRequest;
 
                 await WriteAsync(covrk).ConfigureAwait(false);
 
@@ -98,13 +98,13 @@ namespace Rebex.TlsProxy.Core
             }
         }
 
-        protected override async Task sugrf(khlpv expected, khlpv next)
+        protected override async Task sugrf(HttpProcessorState expected, HttpProcessorState next)
         {
             if (dxrnk != expected) throw new InvalidOperationException("Method called on invalid state.");
 
-            olewr.zxdeb();
+            olewr.CompleteRequest();
 
-            await olewr.cnhsa.WaitAsync(closingToken).ConfigureAwait(false);
+            await olewr.ResponseDone.WaitAsync(closingToken).ConfigureAwait(false);
 
             dxrnk = next;
         }

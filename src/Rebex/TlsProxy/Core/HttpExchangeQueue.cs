@@ -8,31 +8,31 @@ namespace Rebex.TlsProxy.Core
     /// The HTTP exchanges of one connection in order: the request side opens one per request and
     /// the response side takes them in the same order to pair each response with its request.
     /// </summary>
-    internal class pogwi
+    internal class HttpExchangeQueue
     {
-        private readonly Channel<jgghu> pending = Channel.CreateUnbounded<jgghu>();
+        private readonly Channel<HttpExchange> pending = Channel.CreateUnbounded<HttpExchange>();
         private int lastId;
-        private volatile cbodn state;
+        private volatile HttpExchangeQueueState state;
 
         /// <param name="ignoreParserErrors">Pass the rest of a stream on unchanged after a parser error.</param>
-        public pogwi(bool ignoreParserErrors)
+        public HttpExchangeQueue(bool ignoreParserErrors)
         {
-            jafkx = ignoreParserErrors;
+            IgnoreParserErrors = ignoreParserErrors;
         }
 
-        public bool jafkx { get; }
+        public bool IgnoreParserErrors { get; }
 
-        public cbodn trqsz => state;
+        public HttpExchangeQueueState State => state;
 
         /// <summary>
         /// Opens the exchange of the next request, or returns null once either side has finished.
         /// </summary>
-        public Task<jgghu> gueaw()
+        public Task<HttpExchange> OpenExchangeAsync()
         {
-            if (state != cbodn.qkqql)
-                return Task.FromResult<jgghu>(null);
+            if (state != HttpExchangeQueueState.Active)
+                return Task.FromResult<HttpExchange>(null);
 
-            var exchange = new jgghu(Interlocked.Increment(ref lastId));
+            var exchange = new HttpExchange(Interlocked.Increment(ref lastId));
             pending.Writer.TryWrite(exchange);
             return Task.FromResult(exchange);
         }
@@ -40,7 +40,7 @@ namespace Rebex.TlsProxy.Core
         /// <summary>
         /// Waits for the next exchange that expects a response; null when none is left after finishing.
         /// </summary>
-        public async Task<jgghu> nsbuj()
+        public async Task<HttpExchange> NextExchangeAsync()
         {
             while (await pending.Reader.WaitToReadAsync().ConfigureAwait(false))
             {
@@ -54,10 +54,10 @@ namespace Rebex.TlsProxy.Core
         /// <summary>
         /// One side has finished; closing means the rest of the connection is relayed raw.
         /// </summary>
-        public void xfprj(bool closing)
+        public void Finish(bool closing)
         {
-            if (state == cbodn.qkqql)
-                state = closing ? cbodn.nitej : cbodn.vqdan;
+            if (state == HttpExchangeQueueState.Active)
+                state = closing ? HttpExchangeQueueState.Closing : HttpExchangeQueueState.Closed;
             pending.Writer.TryComplete();
         }
     }

@@ -3,10 +3,10 @@ namespace Rebex.TlsProxy.Core
     /// <summary>
     /// State of the exchange queue: active, closing (the rest is relayed raw), closed.
     /// </summary>
-    internal enum cbodn
+    internal enum HttpExchangeQueueState
     {
-        qkqql,
-        nitej,
-        vqdan,
+        Active,
+        Closing,
+        Closed,
     }
 }

@@ -4,16 +4,16 @@ namespace Rebex.TlsProxy.Core
     /// State of an HTTP message processor: start of message, headline, header, content, finish,
     /// upgrade, finish and relay the rest, stop, parser error.
     /// </summary>
-    internal enum khlpv
+    internal enum HttpProcessorState
     {
-        psmsm,
-        pfhxb,
-        jyekl,
-        qcvdf,
-        yqrqk,
-        odcms,
-        cxzhi,
-        ljqgv,
-        gchvh,
+        StartOfMessage,
+        Headline,
+        Header,
+        Content,
+        Finish,
+        Upgrade,
+        FinishAndRelay,
+        Stop,
+        ParserError,
     }
 }
