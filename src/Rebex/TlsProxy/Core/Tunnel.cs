@@ -141,7 +141,7 @@ namespace Rebex.TlsProxy.Core
             {
                 case Protocol.HTTP:
                 case Protocol.HTTPS:
-                    inbound = new wnpsi("client", inChannel, bufferSize);
+                    inbound = new HttpRequestEndpoint("client", inChannel, bufferSize);
                     break;
                 default:
                     inbound = new xhzib("client", inChannel, bufferSize);
@@ -152,7 +152,7 @@ namespace Rebex.TlsProxy.Core
             {
                 case Protocol.HTTP:
                 case Protocol.HTTPS:
-                    outbound = new lvhou("server", outChannel, bufferSize);
+                    outbound = new HttpResponseEndpoint("server", outChannel, bufferSize);
                     break;
                 case Protocol.SMTPE:
                     outbound = new sodao("server", outChannel, bufferSize);
@@ -163,14 +163,14 @@ namespace Rebex.TlsProxy.Core
             }
 
             // HTTP is parsed only when both sides speak it; a lone HTTP side relays raw bytes.
-            if (inbound is wnpsi request && outbound is lvhou response)
+            if (inbound is HttpRequestEndpoint request && outbound is HttpResponseEndpoint response)
             {
                 var queue = new HttpExchangeQueue(Definition.IgnoreHttpParserErrors == true);
-                request.ljkau(queue, Definition);
-                response.qsfib(queue, Definition);
+                request.AttachQueue(queue, Definition);
+                response.AttachQueue(queue, Definition);
                 if (accessLog is AccessLogger access)
                 {
-                    request.ztmqg = response.ztmqg = new SocketTransclientLogger(access, configuration.MemberLogString, Id, (inChannel.slhqq as IPEndPoint)?.Address);
+                    request.HttpAccessLog = response.HttpAccessLog = new SocketTransclientLogger(access, configuration.MemberLogString, Id, (inChannel.slhqq as IPEndPoint)?.Address);
                 }
             }
 
