@@ -77,7 +77,7 @@ namespace Rebex.TlsProxy.Core {
 			BadRequestResponse = (ArraySegment<byte>)TextEncodings.ascii.GetBytes("HTTP/1.1 400 BAD request not understood by proxy.\r\nConnection: close\r\nContent-Length: " + body.Length + "\r\n" + "\r\n" + body);
 		}
 		public HttpEndpoint(string name, abelj channel, int bufferSize) : base(name, channel, bufferSize) {
-			rawStream = wtnxs.gpwcv(channel);
+			rawStream = HttpProcessorHelpers.CreateStream(channel);
 		}
 		public override Task<int> ReadAsync() {
 			// With no parser left the connection is in pass-through mode and raw bytes are copied
@@ -227,7 +227,7 @@ namespace Rebex.TlsProxy.Core {
 				if (IsResponseSide) {
 					currentExchange.ResponseStatus = HttpResponseStatus.ClosedBeforeResponse;
 				}
-				if (!wtnxs.xlrdi(headline)) LogMessage(LogLevel.Warning, "Connection closed prematurely while receiving headline.");
+				if (!HttpProcessorHelpers.IsEmpty(headline)) LogMessage(LogLevel.Warning, "Connection closed prematurely while receiving headline.");
 				processorState = HttpProcessorState.Finish;
 			} else if (result == TlsWithMetaStreamReceiveMessageResult.ProtocolError) {
 				if (IsResponseSide) {
@@ -238,9 +238,9 @@ namespace Rebex.TlsProxy.Core {
 					// Long unrecognized headlines are cut to 200 bytes so a binary or garbage
 					// stream cannot flood the debug log.
 					if (headline.Count > 200) {
-						LogMessage(LogLevel.Debug, "Unrecognized headline (first 200 bytes): " + jucqd.qbxra.GetString(wtnxs.zotuk(headline, 200L)));
+						LogMessage(LogLevel.Debug, "Unrecognized headline (first 200 bytes): " + HttpLogText.Encoding.GetString(HttpProcessorHelpers.Truncate(headline, 200L)));
 					} else {
-						LogMessage(LogLevel.Debug, "Unrecognized headline: " + jucqd.qbxra.GetString(SegmentHelpers.trimLineEnd(headline)));
+						LogMessage(LogLevel.Debug, "Unrecognized headline: " + HttpLogText.Encoding.GetString(SegmentHelpers.trimLineEnd(headline)));
 					}
 				}
 				processorState = HttpProcessorState.ParserError;
@@ -251,7 +251,7 @@ namespace Rebex.TlsProxy.Core {
 					currentExchange.IsHeadRequest = headline.AsSpan().StartsWith("HEAD "u8);
 				}
 				if (IsTrafficLogEnabled()) {
-					LogTraffic("HTTP " + MessageKind + "(" + currentExchange?.Id + "): " + jucqd.qbxra.GetString(SegmentHelpers.trimLineEnd(headline)));
+					LogTraffic("HTTP " + MessageKind + "(" + currentExchange?.Id + "): " + HttpLogText.Encoding.GetString(SegmentHelpers.trimLineEnd(headline)));
 				}
 				WriteOutput(headline);
 				processorState = HttpProcessorState.Header;
@@ -512,7 +512,7 @@ namespace Rebex.TlsProxy.Core {
 					pendingOutput = data;
 				} else {
 					// An existing remainder is kept ahead of the new data so bytes stay in order.
-					pendingOutput = wtnxs.gmgiw(pendingOutput, data);
+					pendingOutput = HttpProcessorHelpers.Concat(pendingOutput, data);
 				}
 			}
 		}
@@ -525,7 +525,7 @@ namespace Rebex.TlsProxy.Core {
 		private (bool, ArraySegment<byte>) TransformUserAgent(ArraySegment<byte> header) {
 			ArraySegment<byte> address = GetClientAddress();
 			// With no known client IP address the User-Agent is left as it is.
-			if (!wtnxs.xlrdi(address)) {
+			if (!HttpProcessorHelpers.IsEmpty(address)) {
 				string text = TextEncodings.ascii.GetString(header);
 				// The header arrives as a full "Name: value" line; only the value is kept. A
 				// missing header gives empty text, which becomes "Unspecified".
@@ -537,13 +537,13 @@ namespace Rebex.TlsProxy.Core {
 				if (text.Length == 0) text = "Unspecified";
 				switch (definition.HttpUserAgentTransform.Value) {
 				case HttpHeaderTransform.AppendClientIP:
-					// Append builds "value" + "ClientIP/" + address... the arguments of xhedq are
+					// Append builds "value" + "ClientIP/" + address... the arguments of ConcatReversed are
 					// in reverse order, so the result is the text followed by the prefix,
-					// separator and address as built by xhedq.
-					return (true, wtnxs.xhedq(wtnxs.xhedq(wtnxs.xhedq(address, ClientIpPrefix), Separator), (ArraySegment<byte>)TextEncodings.ascii.GetBytes(text)));
+					// separator and address as built by ConcatReversed.
+					return (true, HttpProcessorHelpers.ConcatReversed(HttpProcessorHelpers.ConcatReversed(HttpProcessorHelpers.ConcatReversed(address, ClientIpPrefix), Separator), (ArraySegment<byte>)TextEncodings.ascii.GetBytes(text)));
 				case HttpHeaderTransform.PrependClientIP:
 					// Prepend gives "ClientIP/<address>; <user agent>".
-					return (true, wtnxs.gmgiw(wtnxs.gmgiw(wtnxs.gmgiw(ClientIpPrefix, address), Separator), (ArraySegment<byte>)TextEncodings.ascii.GetBytes(text)));
+					return (true, HttpProcessorHelpers.Concat(HttpProcessorHelpers.Concat(HttpProcessorHelpers.Concat(ClientIpPrefix, address), Separator), (ArraySegment<byte>)TextEncodings.ascii.GetBytes(text)));
 				default:
 					throw new InvalidOperationException("Unknown HttpHeaderTransform.");
 				}
@@ -564,7 +564,7 @@ namespace Rebex.TlsProxy.Core {
 			if (clientCertificate == default) {
 				try {
 					if (connectionInfo?.LeafCertificate is Certificate certificate) {
-						clientCertificate = (ArraySegment<byte>)TextEncodings.ascii.GetBytes(wtnxs.gspvm(certificate, definition.HttpXCertHeader.Value));
+						clientCertificate = (ArraySegment<byte>)TextEncodings.ascii.GetBytes(HttpProcessorHelpers.FormatCertificateHeader(certificate, definition.HttpXCertHeader.Value));
 					} else {
 						clientCertificate = (ArraySegment<byte>)TextEncodings.ascii.GetBytes("");
 					}
@@ -620,7 +620,7 @@ namespace Rebex.TlsProxy.Core {
 		}
 		private void LogBytes(LogLevel level, ArraySegment<byte> data) {
 			if (IsLogEnabled(level)) {
-				WriteLog(level, "HTTP " + MessageKind + "(" + currentExchange?.Id + "): " + jucqd.qbxra.GetString(data));
+				WriteLog(level, "HTTP " + MessageKind + "(" + currentExchange?.Id + "): " + HttpLogText.Encoding.GetString(data));
 			}
 		}
 		private bool IsLogEnabled(LogLevel level) {

@@ -11,16 +11,16 @@ namespace Rebex.TlsProxy.Core
     /// Helpers of the HTTP processors: segments, the channel as a byte source, the client
     /// certificate as a header value.
     /// </summary>
-    internal static class wtnxs
+    internal static class HttpProcessorHelpers
     {
-        public static ProxyStream gpwcv(abelj channel) => new ChannelStream(channel);
+        public static ProxyStream CreateStream(abelj channel) => new ChannelStream(channel);
 
-        public static bool xlrdi(ArraySegment<byte> segment) => segment.Count == 0;
+        public static bool IsEmpty(ArraySegment<byte> segment) => segment.Count == 0;
 
         /// <summary>
         /// The first count bytes at most.
         /// </summary>
-        public static ArraySegment<byte> zotuk(ArraySegment<byte> segment, long count)
+        public static ArraySegment<byte> Truncate(ArraySegment<byte> segment, long count)
         {
             return segment.Count > count ? segment.Slice(0, (int)count) : segment;
         }
@@ -28,7 +28,7 @@ namespace Rebex.TlsProxy.Core
         /// <summary>
         /// first followed by second, in a new array.
         /// </summary>
-        public static ArraySegment<byte> gmgiw(ArraySegment<byte> first, ArraySegment<byte> second)
+        public static ArraySegment<byte> Concat(ArraySegment<byte> first, ArraySegment<byte> second)
         {
             var bytes = new byte[first.Count + second.Count];
             if (first.Count > 0) first.CopyTo(bytes, 0);
@@ -39,12 +39,12 @@ namespace Rebex.TlsProxy.Core
         /// <summary>
         /// second followed by first.
         /// </summary>
-        public static ArraySegment<byte> xhedq(ArraySegment<byte> first, ArraySegment<byte> second) => gmgiw(second, first);
+        public static ArraySegment<byte> ConcatReversed(ArraySegment<byte> first, ArraySegment<byte> second) => Concat(second, first);
 
         /// <summary>
         /// The certificate for the X-SSL-Cert header: URL-encoded PEM, or the DER bytes in Base16 or Base64.
         /// </summary>
-        public static string gspvm(Certificate certificate, ValueEncoding format)
+        public static string FormatCertificateHeader(Certificate certificate, ValueEncoding format)
         {
             var der = certificate.X509.RawData;
             switch (format)
@@ -70,11 +70,11 @@ namespace Rebex.TlsProxy.Core
         }
     }
 
-    internal static class jucqd
+    internal static class HttpLogText
     {
         /// <summary>
         /// Encoding of HTTP text written to the log (one character per byte).
         /// </summary>
-        public static readonly Encoding qbxra = Encoding.Latin1;
+        public static readonly Encoding Encoding = Encoding.Latin1;
     }
 }
