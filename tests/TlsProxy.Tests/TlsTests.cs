@@ -237,7 +237,7 @@ public class TlsTests : IDisposable
         try
         {
             var chain = new CertificateChain([new Certificate(leaf)]);
-            Assert.Equal(expected, new ServerCertificateValidator(null, options).nbhlu(null, serverName ?? "leaf.test", chain));
+            Assert.Equal(expected, new ServerCertificateValidator(null, options).Verify(null, serverName ?? "leaf.test", chain));
         }
         finally
         {

@@ -16,7 +16,7 @@ namespace Rebex.TlsProxy.Core;
 /// Evaluates whether a TLS client certificate is allowed or denied
 /// against the client certificate rules.
 /// </summary>
-public class ClientCertificateRules : qogwz
+public class ClientCertificateRules : ICertificateVerifier
 {
 	private class DenyAllRules : ClientCertificateRules
 	{
@@ -24,7 +24,7 @@ public class ClientCertificateRules : qogwz
 		/// These fixed rule sets override the check and never read any rules file, so their
 		/// thumbprint sets stay null.
 		/// </summary>
-		public override TlsCertificateAcceptance nbhlu(abelj connection, string hostName, CertificateChain chain)
+		public override TlsCertificateAcceptance Verify(TunnelChannel connection, string hostName, CertificateChain chain)
 		{
 			return TlsCertificateAcceptance.Other;
 		}
@@ -32,7 +32,7 @@ public class ClientCertificateRules : qogwz
 
 	private class AllowAllRules : ClientCertificateRules
 	{
-		public override TlsCertificateAcceptance nbhlu(abelj connection, string hostName, CertificateChain chain)
+		public override TlsCertificateAcceptance Verify(TunnelChannel connection, string hostName, CertificateChain chain)
 		{
 			return TlsCertificateAcceptance.Accept;
 		}
@@ -40,7 +40,7 @@ public class ClientCertificateRules : qogwz
 
 	private class AllowAnyCertificateRules : ClientCertificateRules
 	{
-		public override TlsCertificateAcceptance nbhlu(abelj connection, string hostName, CertificateChain chain)
+		public override TlsCertificateAcceptance Verify(TunnelChannel connection, string hostName, CertificateChain chain)
 		{
 			// Accepts any chain whose leaf has a thumbprint; a missing chain, leaf or thumbprint
 			// is denied.
@@ -276,7 +276,7 @@ public class ClientCertificateRules : qogwz
 	public bool IsAllowed(CertificateChain chain)
 	{
 		// Connection and host name are passed as null; the rule check here ignores them.
-		return nbhlu(null, null, chain) == TlsCertificateAcceptance.Accept;
+		return Verify(null, null, chain) == TlsCertificateAcceptance.Accept;
 	}
 
 	/// <summary>
@@ -286,7 +286,7 @@ public class ClientCertificateRules : qogwz
 	/// <param name="hostName">The server host name.</param>
 	/// <param name="chain">The certificate.</param>
 	/// <returns>A <see cref="TlsCertificateAcceptance"/> value.</returns>
-	public virtual TlsCertificateAcceptance nbhlu(abelj connection, string hostName, CertificateChain chain)
+	public virtual TlsCertificateAcceptance Verify(TunnelChannel connection, string hostName, CertificateChain chain)
 	{
 		ReloadIfModified();
 		string thumbprint = chain?.LeafCertificate?.Thumbprint;

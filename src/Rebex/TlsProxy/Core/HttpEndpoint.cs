@@ -12,7 +12,7 @@ using Rebex.TlsProxy.Util;
 using Serilog.Events;
 
 namespace Rebex.TlsProxy.Core {
-	internal abstract class HttpEndpoint : mqjpf, dfdys, IHttpProcessorLog {
+	internal abstract class HttpEndpoint : ProxyEndpoint, IBufferedEndpoint, IHttpProcessorLog {
 		private static readonly ArraySegment<byte> CrLf;
 		protected const string BadRequestHeadline = "HTTP/1.1 400 BAD request not understood by proxy.";
 		protected static readonly ArraySegment<byte> BadRequestResponse;
@@ -76,7 +76,7 @@ namespace Rebex.TlsProxy.Core {
 			string body = "<http><body>TLS Proxy was not able to parse the HTTP request.</body></http>";
 			BadRequestResponse = (ArraySegment<byte>)TextEncodings.ascii.GetBytes("HTTP/1.1 400 BAD request not understood by proxy.\r\nConnection: close\r\nContent-Length: " + body.Length + "\r\n" + "\r\n" + body);
 		}
-		public HttpEndpoint(string name, abelj channel, int bufferSize) : base(name, channel, bufferSize) {
+		public HttpEndpoint(string name, TunnelChannel channel, int bufferSize) : base(name, channel, bufferSize) {
 			rawStream = HttpProcessorHelpers.CreateStream(channel);
 		}
 		public override Task<int> ReadAsync() {

@@ -13,7 +13,7 @@ namespace Rebex.TlsProxy.Core
     /// </summary>
     internal static class HttpProcessorHelpers
     {
-        public static ProxyStream CreateStream(abelj channel) => new ChannelStream(channel);
+        public static ProxyStream CreateStream(TunnelChannel channel) => new ChannelStream(channel);
 
         public static bool IsEmpty(ArraySegment<byte> segment) => segment.Count == 0;
 
@@ -62,9 +62,9 @@ namespace Rebex.TlsProxy.Core
 
         private class ChannelStream : ProxyStream
         {
-            private readonly abelj channel;
+            private readonly TunnelChannel channel;
 
-            public ChannelStream(abelj channel) => this.channel = channel;
+            public ChannelStream(TunnelChannel channel) => this.channel = channel;
 
             public Task<int> ReadAsync(ArraySegment<byte> buffer) => channel.ReadAsync(buffer);
         }

@@ -23,7 +23,7 @@ namespace Rebex.TlsProxy.Core
         public override bool RewriteUserAgent { get { return definition.HttpUserAgentTransform.HasValue; } }
         #endregion
 
-        public HttpRequestEndpoint(string name, abelj? channel, int bufferSize) : base(name, channel, bufferSize)
+        public HttpRequestEndpoint(string name, TunnelChannel? channel, int bufferSize) : base(name, channel, bufferSize)
         {
         }
 

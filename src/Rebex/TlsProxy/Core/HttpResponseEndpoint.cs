@@ -23,7 +23,7 @@ namespace Rebex.TlsProxy.Core
         #endregion
 
         #region Constructors
-        public HttpResponseEndpoint(string name, abelj? channel, int bufferSize) : base(name, channel, bufferSize)
+        public HttpResponseEndpoint(string name, TunnelChannel? channel, int bufferSize) : base(name, channel, bufferSize)
         {
         }
 

@@ -13,7 +13,7 @@ namespace Rebex.TlsProxy.Core;
 /// Evaluates whether a TLS server certificate is allowed or denied
 /// against the CA store and server certificate rules.
 /// </summary>
-internal sealed class ServerCertificateValidator : qogwz
+internal sealed class ServerCertificateValidator : ICertificateVerifier
 {
 	private readonly string domainName;
 	private readonly CertificateCheck settings;
@@ -30,7 +30,7 @@ internal sealed class ServerCertificateValidator : qogwz
 		this.settings = settings.GetValueOrDefault();
 	}
 
-	public TlsCertificateAcceptance nbhlu(abelj connection, string hostName, CertificateChain chain)
+	public TlsCertificateAcceptance Verify(TunnelChannel connection, string hostName, CertificateChain chain)
 	{
 		// check the TrustAll shortcut
 		if (settings.AcceptsAll())
@@ -38,7 +38,7 @@ internal sealed class ServerCertificateValidator : qogwz
 
 		// full validation
 		ValidationResult result = qesbv.glymy(chain, domainName ?? hostName, settings.ToValidationOptions());
-		if (!result.Valid) (connection?.iteto as Rebex.TlsProxy.Core.Tunnel)?.Log(Rebex.LogLevel.Warning, "Server certificate not valid: " + result.Status + ".");
+		if (!result.Valid) (connection?.Owner as Rebex.TlsProxy.Core.Tunnel)?.Log(Rebex.LogLevel.Warning, "Server certificate not valid: " + result.Status + ".");
 		// An explicit domain name takes precedence over the host name from the connection.
 		return result.Valid ? TlsCertificateAcceptance.Accept : ToAcceptance(result.Status);
 	}

@@ -38,10 +38,10 @@ namespace Rebex.TlsProxy.Core
         private readonly string instanceText;
 
         private Socket outSocket;
-        private abelj inChannel;
-        private abelj outChannel;
-        private mqjpf inbound;
-        private mqjpf outbound;
+        private TunnelChannel inChannel;
+        private TunnelChannel outChannel;
+        private ProxyEndpoint inbound;
+        private ProxyEndpoint outbound;
         private Task toServer;
         private Task toClient;
         private long lastActivity;
@@ -92,7 +92,7 @@ namespace Rebex.TlsProxy.Core
         /// </summary>
         public async Task<bool> Start()
         {
-            inChannel = new abelj(settings.CreateChannel(socket), configuration.Protocol) { iteto = this };
+            inChannel = new TunnelChannel(settings.CreateChannel(socket), configuration.Protocol) { Owner = this };
             Touch();
 
             if (configuration.Protocol.IsEncrypted())
@@ -113,7 +113,7 @@ namespace Rebex.TlsProxy.Core
 
             var target = Definition.GetActualOutEndpoint(ServerName);
             outSocket = await ConnectAsync(target).ConfigureAwait(false);
-            outChannel = new abelj(settings.CreateChannel(outSocket), Definition.OutProtocol) { iteto = this };
+            outChannel = new TunnelChannel(settings.CreateChannel(outSocket), Definition.OutProtocol) { Owner = this };
             Log(LogLevel.Info, "Connected to {0}.", target);
 
             if (Definition.OutProtocol == Protocol.TLS || Definition.OutProtocol == Protocol.HTTPS)
@@ -144,7 +144,7 @@ namespace Rebex.TlsProxy.Core
                     inbound = new HttpRequestEndpoint("client", inChannel, bufferSize);
                     break;
                 default:
-                    inbound = new xhzib("client", inChannel, bufferSize);
+                    inbound = new PlainEndpoint("client", inChannel, bufferSize);
                     break;
             }
 
@@ -155,10 +155,10 @@ namespace Rebex.TlsProxy.Core
                     outbound = new HttpResponseEndpoint("server", outChannel, bufferSize);
                     break;
                 case Protocol.SMTPE:
-                    outbound = new sodao("server", outChannel, bufferSize);
+                    outbound = new SmtpStartTlsEndpoint("server", outChannel, bufferSize);
                     break;
                 default:
-                    outbound = new xhzib("server", outChannel, bufferSize);
+                    outbound = new PlainEndpoint("server", outChannel, bufferSize);
                     break;
             }
 
@@ -170,7 +170,7 @@ namespace Rebex.TlsProxy.Core
                 response.AttachQueue(queue, Definition);
                 if (accessLog is AccessLogger access)
                 {
-                    request.HttpAccessLog = response.HttpAccessLog = new SocketTransclientLogger(access, configuration.MemberLogString, Id, (inChannel.slhqq as IPEndPoint)?.Address);
+                    request.HttpAccessLog = response.HttpAccessLog = new SocketTransclientLogger(access, configuration.MemberLogString, Id, (inChannel.RemoteEndPoint as IPEndPoint)?.Address);
                 }
             }
 
@@ -213,7 +213,7 @@ namespace Rebex.TlsProxy.Core
         /// <summary>
         /// Copies what one side sends to the other; false when it ended with an error (a reset connection...).
         /// </summary>
-        private async Task<bool> ForwardAsync(mqjpf from, mqjpf to, abelj toChannel, string direction)
+        private async Task<bool> ForwardAsync(ProxyEndpoint from, ProxyEndpoint to, TunnelChannel toChannel, string direction)
         {
             try
             {
@@ -234,7 +234,7 @@ namespace Rebex.TlsProxy.Core
                 // an error after the channels were closed is only the consequence of closing them
                 if (Volatile.Read(ref closed) != 0) return false;
                 // a failed STARTTLS exchange with the server is an error, not just a closed connection
-                if (from is sodao && !outChannel.isRaw) LogError(ex, "SMTPE negotiation with the server failed due to");
+                if (from is SmtpStartTlsEndpoint && !outChannel.isRaw) LogError(ex, "SMTPE negotiation with the server failed due to");
                 else Log(LogLevel.Debug, "Forwarding to the {0} ended: {1}", direction, ex.GetMessage());
                 return false;
             }

@@ -19,7 +19,7 @@ namespace Rebex.TlsProxy.Core
     /// One side of a tunnel: a connected socket, optionally wrapped in TLS (server handshake on the
     /// client side, client handshake or STARTTLS on the server side).
     /// </summary>
-    public class abelj
+    public class TunnelChannel
     {
         private readonly SocketChannel channel;
         private Stream stream;
@@ -28,42 +28,42 @@ namespace Rebex.TlsProxy.Core
         private TimeSpan startTlsTimeout;
         private int disposed;
 
-        public abelj(SocketChannel channel, Protocol protocol)
+        public TunnelChannel(SocketChannel channel, Protocol protocol)
         {
             this.channel = channel ?? throw new ArgumentNullException(nameof(channel));
             stream = channel.Stream;
-            qijgp = protocol;
-            slhqq = channel.RemoteEndPoint;
-            ikpyl = channel.LocalEndPoint;
+            Protocol = protocol;
+            RemoteEndPoint = channel.RemoteEndPoint;
+            LocalEndPoint = channel.LocalEndPoint;
             isRaw = true;
         }
 
         /// <summary>
         /// Owner of the channel (the tunnel).
         /// </summary>
-        public object iteto { get; set; }
+        public object Owner { get; set; }
 
         /// <summary>
         /// Remote end point.
         /// </summary>
-        public EndPoint slhqq { get; }
+        public EndPoint RemoteEndPoint { get; }
 
         /// <summary>
         /// Local end point.
         /// </summary>
-        public EndPoint ikpyl { get; }
+        public EndPoint LocalEndPoint { get; }
 
-        public Protocol qijgp { get; }
+        public Protocol Protocol { get; }
 
         /// <summary>
         /// Certificate chain the peer sent during the TLS handshake, or null.
         /// </summary>
-        public CertificateChain uqjoc { get; private set; }
+        public CertificateChain PeerCertificateChain { get; private set; }
 
         /// <summary>
         /// True once the channel was disposed.
         /// </summary>
-        public bool btpab => Volatile.Read(ref disposed) != 0;
+        public bool IsDisposed => Volatile.Read(ref disposed) != 0;
 
         /// <summary>
         /// False while a STARTTLS upgrade is pending.
@@ -130,7 +130,7 @@ namespace Rebex.TlsProxy.Core
         /// <summary>
         /// Makes the SslStream callback that passes the peer's chain to the verifier.
         /// </summary>
-        public RemoteCertificateValidationCallback CreateValidationCallback(qogwz verifier, string hostName)
+        public RemoteCertificateValidationCallback CreateValidationCallback(ICertificateVerifier verifier, string hostName)
         {
             return (sender, certificate, chain, errors) =>
             {
@@ -142,8 +142,8 @@ namespace Rebex.TlsProxy.Core
                     peerChain = new CertificateChain(new[] { leaf }.Concat(others).Select(c => new Certificate(new X509Certificate2(c))));
                 }
 
-                uqjoc = peerChain;
-                var acceptance = verifier.nbhlu(this, hostName, peerChain);
+                PeerCertificateChain = peerChain;
+                var acceptance = verifier.Verify(this, hostName, peerChain);
                 if (acceptance != TlsCertificateAcceptance.Accept)
                 {
                     // the reason ends the handshake, so it reaches the log of the failed connection

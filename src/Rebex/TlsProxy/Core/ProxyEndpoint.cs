@@ -12,15 +12,15 @@ using System.Threading.Tasks;
 namespace Rebex.TlsProxy.Core
 {
     /// <summary>
-    /// Base endpoint owning one tunnel, one fixed read buffer and a one-shot close signal.
+    /// Base endpoint owning one channel, one fixed read buffer and a one-shot close signal.
     /// </summary>
-    internal abstract class mqjpf : dfdys, jtlpt
+    internal abstract class ProxyEndpoint : IBufferedEndpoint, IProxyEndpoint
     {
         private readonly CancellationTokenSource closeCTS;
         private readonly string connectionName;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private readonly abelj _tunnel;
+        private readonly TunnelChannel _channel;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private Tunnel _logger;
@@ -29,12 +29,12 @@ namespace Rebex.TlsProxy.Core
         private readonly ArraySegment<byte> _buffer;
 
 
-        protected abelj tunnel => _tunnel;
+        protected TunnelChannel channel => _channel;
 
         public Tunnel parentTunnel
         {
-            get { return (Tunnel)tunnel.iteto; }
-            set { tunnel.iteto = value; }
+            get { return (Tunnel)channel.Owner; }
+            set { channel.Owner = value; }
         }
 
         public Tunnel logger
@@ -45,18 +45,18 @@ namespace Rebex.TlsProxy.Core
 
         public ArraySegment<byte> buffer => _buffer;
 
-        public System.Net.EndPoint rawRemoteEndPoint => tunnel.slhqq;
+        public System.Net.EndPoint rawRemoteEndPoint => channel.RemoteEndPoint;
 
-        public System.Net.EndPoint rawLocalEndPoint => tunnel.ikpyl;
+        public System.Net.EndPoint rawLocalEndPoint => channel.LocalEndPoint;
 
-        public Rebex.TlsProxy.Protocol protocol => tunnel.qijgp;
+        public Rebex.TlsProxy.Protocol protocol => channel.Protocol;
 
-        public CertificateChain connectionInfo => tunnel.uqjoc;
+        public CertificateChain connectionInfo => channel.PeerCertificateChain;
 
         /// <summary>
-        /// Treats the tunnel as connected while btpab is false.
+        /// Treats the channel as connected while IsDisposed is false.
         /// </summary>
-        public bool connected => !tunnel.btpab;
+        public bool connected => !channel.IsDisposed;
 
         /// <summary>
         /// Set once DisposeAsync starts, so a second call returns at once.
@@ -66,18 +66,18 @@ namespace Rebex.TlsProxy.Core
         public CancellationToken closingToken => closeCTS.Token;
 
 
-        public mqjpf(string name, abelj tunnel, int bufferSize)
+        public ProxyEndpoint(string name, TunnelChannel channel, int bufferSize)
         {
             connectionName = name;
             closeCTS = new CancellationTokenSource();
-            _tunnel = tunnel;
+            _channel = channel;
             _buffer = new ArraySegment<byte>(new byte[bufferSize]);
         }
 
 
         public virtual Task<int> ReadAsync()
         {
-            return tunnel.ReadAsync(buffer);
+            return channel.ReadAsync(buffer);
         }
 
 
@@ -85,7 +85,7 @@ namespace Rebex.TlsProxy.Core
         {
             while (buffer.Count > 0)
             {
-                var n = await tunnel.WriteAsync(buffer).ConfigureAwait(false);
+                var n = await channel.WriteAsync(buffer).ConfigureAwait(false);
                 // A partial write resends only the rest; a zero or full write ends the loop.
                 if (n > 0 && n < buffer.Count)
                 {
@@ -99,7 +99,7 @@ namespace Rebex.TlsProxy.Core
 
 
         /// <summary>
-        /// Shuts down once: signals closing, disposes the tunnel, then waits up to closeTimeout for
+        /// Shuts down once: signals closing, disposes the channel, then waits up to closeTimeout for
         /// the forwarding task; log disposal comes last so earlier errors can still be logged.
         /// </summary>
         public virtual async Task DisposeAsync(Task forwardTask, TimeSpan closeTimeout)
@@ -112,7 +112,7 @@ namespace Rebex.TlsProxy.Core
             try
             {
                 // Disposing first lets a forwarding task blocked on I/O finish before the wait.
-                await tunnel.DisposeAsync().ConfigureAwait(false);
+                await channel.DisposeAsync().ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -137,7 +137,7 @@ namespace Rebex.TlsProxy.Core
                 }
             }
 
-            await tunnel.DisposeLoggingAsync().ConfigureAwait(false);
+            await channel.DisposeLoggingAsync().ConfigureAwait(false);
         }
     }
 }

@@ -10,12 +10,12 @@ namespace Rebex.TlsProxy.Core
 {
     /// <summary>
     /// Plain endpoint: adds nothing to the base, so reads and writes pass straight through the
-    /// tunnel.
+    /// channel.
     /// </summary>
-    internal class xhzib : mqjpf
+    internal class PlainEndpoint : ProxyEndpoint
     {
-        public xhzib(string name, abelj tunnel, int bufferSize)
-            : base(name, tunnel, bufferSize)
+        public PlainEndpoint(string name, TunnelChannel channel, int bufferSize)
+            : base(name, channel, bufferSize)
         {
         }
     }

@@ -14,7 +14,7 @@ namespace Rebex.TlsProxy.Core
     /// Mail endpoint: before the link is raw, the first read runs the SMTP greeting and STARTTLS
     /// upgrade instead of returning client data.
     /// </summary>
-    internal class sodao : mqjpf
+    internal class SmtpStartTlsEndpoint : ProxyEndpoint
     {
         private const byte LF = (byte)'\n';
 
@@ -26,8 +26,8 @@ namespace Rebex.TlsProxy.Core
         private ArraySegment<byte> tempBuffer = ArraySegment<byte>.Empty;
 
 
-        public sodao(string name, abelj tunnel, int bufferSize)
-            : base(name, tunnel, bufferSize)
+        public SmtpStartTlsEndpoint(string name, TunnelChannel channel, int bufferSize)
+            : base(name, channel, bufferSize)
         {
         }
 
@@ -36,9 +36,9 @@ namespace Rebex.TlsProxy.Core
 
         public override Task<int> ReadAsync()
         {
-            // Once the tunnel is raw, reads pass through; until then the first read performs the
+            // Once the channel is raw, reads pass through; until then the first read performs the
             // handshake.
-            return tunnel.isRaw ? tunnel.ReadAsync(buffer) : IdentifyAsync();
+            return channel.isRaw ? channel.ReadAsync(buffer) : IdentifyAsync();
         }
 
 
@@ -81,7 +81,7 @@ namespace Rebex.TlsProxy.Core
 
             while (true)
             {
-                var read = await tunnel.ReadAsync(availableBuffer).ConfigureAwait(false);
+                var read = await channel.ReadAsync(availableBuffer).ConfigureAwait(false);
                 // A closed connection before a full line ends the handshake with an error.
                 if (read == 0)
                     throw new InvalidOperationException("Not enough data for SMTPE.");
@@ -173,7 +173,7 @@ namespace Rebex.TlsProxy.Core
             await WaitForReplyAsync("250", false).ConfigureAwait(false);
             await SendSmtpCommand("STARTTLS").ConfigureAwait(false);
             await WaitForReplyAsync("220", false).ConfigureAwait(false);
-            await tunnel.StartTlsAsync().ConfigureAwait(false);
+            await channel.StartTlsAsync().ConfigureAwait(false);
 
             // The greeting is copied after the handshake because the command writes reused the
             // same buffer.

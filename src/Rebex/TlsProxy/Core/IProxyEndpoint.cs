@@ -16,7 +16,7 @@ namespace Rebex.TlsProxy.Core
     /// What a proxy endpoint exposes: addresses, protocol, state, buffered read, full write and
     /// timed shutdown.
     /// </summary>
-    internal interface jtlpt
+    internal interface IProxyEndpoint
     {
         EndPoint rawRemoteEndPoint { get; }
 

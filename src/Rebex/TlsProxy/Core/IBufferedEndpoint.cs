@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 namespace Rebex.TlsProxy.Core
 {
-    public interface dfdys
+    public interface IBufferedEndpoint
     {
         #region Signal header
 

@@ -7,8 +7,8 @@ namespace Rebex.TlsProxy.Core
     /// Verifies the certificate chain a TLS peer sent (or null when it sent none); anything but
     /// <see cref="TlsCertificateAcceptance.Accept"/> refuses the peer.
     /// </summary>
-    public interface qogwz
+    public interface ICertificateVerifier
     {
-        TlsCertificateAcceptance nbhlu(abelj connection, string hostName, CertificateChain chain);
+        TlsCertificateAcceptance Verify(TunnelChannel connection, string hostName, CertificateChain chain);
     }
 }
