@@ -34,7 +34,7 @@ public class ProxyTests
     };
 
     /// <summary>Starts the proxy as ConsoleAppVerbHandler does for 'run' once the licence is checked.</summary>
-    internal static IDisposable Run(TlsProxyConfiguration config) => new nqlht(config).wapru(new ProxySettings { rdeuq = true });
+    internal static IDisposable Run(TlsProxyConfiguration config) => new nqlht(config).wapru(new ProxySettings { FailWithoutListeners = true });
 
     /// <summary>A loopback server that answers each connection through <paramref name="reply"/> (echo by default).</summary>
     internal sealed class Server : IDisposable

@@ -71,7 +71,7 @@ public class ConsoleAppVerbHandler
 
             case RunCliOptions:
                 Licensing.Cli.LicenseVerbHandler.CheckLicense();
-                return kernel.GetInstance<nqlht>().wapru(new ProxySettings { rdeuq = true });
+                return kernel.GetInstance<nqlht>().wapru(new ProxySettings { FailWithoutListeners = true });
 
             case TunnelAddCliOptions o:
                 kernel.GetInstance<wtpzr>().bnbcp(o.ToTunnel());

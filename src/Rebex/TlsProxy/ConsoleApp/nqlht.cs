@@ -66,7 +66,7 @@ internal class nqlht
 
         // Zero started listeners is fatal only when the options demand it; otherwise the proxy
         // keeps running with none.
-        if (proxy.ListeningSockets == 0 && options.rdeuq)
+        if (proxy.ListeningSockets == 0 && options.FailWithoutListeners)
         {
             Log.Fatal("No listeners started, stopping Proxy.");
             proxy.Dispose();

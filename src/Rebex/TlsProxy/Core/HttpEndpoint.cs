@@ -360,7 +360,7 @@ namespace Rebex.TlsProxy.Core {
 				}
 				// A response read to end of stream with no Connection header is marked as closing,
 				// because the connection cannot be reused after such a body.
-				if (reader.connectionOptions == HttpReaderConnectionOptions.qrkmd) {
+				if (reader.connectionOptions == HttpReaderConnectionOptions.NotSpecified) {
 					reader.connectionOptions = HttpReaderConnectionOptions.Close;
 					LogMessage(LogLevel.Debug, "Connection header not specified. Assuming Connection: Close.");
 				}

@@ -50,12 +50,12 @@ internal class LineReceiver
 				}
 				// check if we have some space at the end to receive more data
 				if (buffer.FreeCount == 0)
-					return (TlsWithMetaStreamReceiveMessageResult.ProtocolError, buffer.Bytes.hhhxl(start, buffer.End));
+					return (TlsWithMetaStreamReceiveMessageResult.ProtocolError, buffer.Bytes.ToSegment(start, buffer.End));
 
 				// receive more data
 				int received = await ReceiveAsync().ConfigureAwait(false);
 				if (received <= 0)
-					return (TlsWithMetaStreamReceiveMessageResult.EOF, buffer.Bytes.hhhxl(start, buffer.End - start));
+					return (TlsWithMetaStreamReceiveMessageResult.EOF, buffer.Bytes.ToSegment(start, buffer.End - start));
 				end = buffer.End;
 			}
 
@@ -75,7 +75,7 @@ internal class LineReceiver
 			// The line includes its trailing line feed. The returned segment points into the
 			// shared array, so it is valid only until the next receive or compaction.
 			buffer.MarkRead(length);
-			return (TlsWithMetaStreamReceiveMessageResult.Ok, buffer.Bytes.hhhxl(start, length));
+			return (TlsWithMetaStreamReceiveMessageResult.Ok, buffer.Bytes.ToSegment(start, length));
 		}
 	}
 

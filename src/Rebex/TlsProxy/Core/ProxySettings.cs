@@ -7,7 +7,7 @@ namespace Rebex.TlsProxy.Core
         /// <summary>
         /// Makes the run fail when no listener could be started.
         /// </summary>
-        public bool rdeuq { get; set; }
+        public bool FailWithoutListeners { get; set; }
 
         public ITunnelSettings TunnelSettingsFactory(IProxyTunnelRegistry parent)
         {

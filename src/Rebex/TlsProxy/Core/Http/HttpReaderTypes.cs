@@ -18,11 +18,11 @@ internal enum TransferCoding
 }
 
 /// <summary>
-/// The value of the last Connection header; qrkmd means none was seen.
+/// The value of the last Connection header; NotSpecified means none was seen.
 /// </summary>
 internal enum HttpReaderConnectionOptions
 {
-    qrkmd,
+    NotSpecified,
     Persistent,
     Close,
     Upgrade,

@@ -33,7 +33,7 @@ internal static class SegmentHelpers
         return count == segment.Count ? segment : segment.Slice(0, count);
     }
 
-    public static ArraySegment<byte> hhhxl(this byte[] bytes, int offset, int count)
+    public static ArraySegment<byte> ToSegment(this byte[] bytes, int offset, int count)
     {
         return new ArraySegment<byte>(bytes, offset, count);
     }
