@@ -70,11 +70,11 @@ namespace Rebex.TlsProxy.Core {
 			}
 		}
 		static HttpEndpoint() {
-			CrLf = (ArraySegment<byte>)TextEncodings.ascii.GetBytes("\r\n");
-			ClientIpPrefix = (ArraySegment<byte>)TextEncodings.ascii.GetBytes("ClientIP/");
-			Separator = (ArraySegment<byte>)TextEncodings.ascii.GetBytes("; ");
+			CrLf = TextEncodings.ascii.GetBytes("\r\n");
+			ClientIpPrefix = TextEncodings.ascii.GetBytes("ClientIP/");
+			Separator = TextEncodings.ascii.GetBytes("; ");
 			string body = "<http><body>TLS Proxy was not able to parse the HTTP request.</body></http>";
-			BadRequestResponse = (ArraySegment<byte>)TextEncodings.ascii.GetBytes("HTTP/1.1 400 BAD request not understood by proxy.\r\nConnection: close\r\nContent-Length: " + body.Length + "\r\n" + "\r\n" + body);
+			BadRequestResponse = TextEncodings.ascii.GetBytes("HTTP/1.1 400 BAD request not understood by proxy.\r\nConnection: close\r\nContent-Length: " + body.Length + "\r\n" + "\r\n" + body);
 		}
 		public HttpEndpoint(string name, TunnelChannel channel, int bufferSize) : base(name, channel, bufferSize) {
 			rawStream = HttpProcessorHelpers.CreateStream(channel);
@@ -437,7 +437,7 @@ namespace Rebex.TlsProxy.Core {
 		private async Task FinishAsync() {
 			// Bytes the parser has buffered but not yet consumed are flushed before finishing, so
 			// nothing received is lost.
-			if (reader.moreBytesAvaliable) {
+			if (reader.moreBytesAvailable) {
 				outputLength += reader.readExisting(buffer.Slice(outputLength));
 			}
 			// If nothing was flushed, the parser is released, and on a closing finish the rest of
@@ -446,8 +446,7 @@ namespace Rebex.TlsProxy.Core {
 				reader = null;
 				if (processorState == HttpProcessorState.FinishAndRelay) {
 					LogMessage(LogLevel.Debug, "Processing going to finish.");
-					int received = await rawStream.ReadAsync(buffer).ConfigureAwait(continueOnCapturedContext: false);
-					outputLength = received;
+					outputLength = await rawStream.ReadAsync(buffer).ConfigureAwait(continueOnCapturedContext: false);
 				}
 			}
 		}
@@ -481,7 +480,7 @@ namespace Rebex.TlsProxy.Core {
 			realIpWritten = true;
 		}
 		private void WriteForwardedForHeader() {
-			WriteOutput(HttpReader.xFowardedForHeader);
+			WriteOutput(HttpReader.xForwardedForHeader);
 			WriteOutput(GetClientAddress());
 			WriteOutput(CrLf);
 			forwardedForWritten = true;
@@ -518,7 +517,7 @@ namespace Rebex.TlsProxy.Core {
 		}
 		private ArraySegment<byte> GetHostValue() {
 			if (hostValue == default) {
-				hostValue = (ArraySegment<byte>)TextEncodings.ascii.GetBytes(definition.HttpHostOverride);
+				hostValue = TextEncodings.ascii.GetBytes(definition.HttpHostOverride);
 			}
 			return hostValue;
 		}
@@ -540,10 +539,10 @@ namespace Rebex.TlsProxy.Core {
 					// Append builds "value" + "ClientIP/" + address... the arguments of ConcatReversed are
 					// in reverse order, so the result is the text followed by the prefix,
 					// separator and address as built by ConcatReversed.
-					return (true, HttpProcessorHelpers.ConcatReversed(HttpProcessorHelpers.ConcatReversed(HttpProcessorHelpers.ConcatReversed(address, ClientIpPrefix), Separator), (ArraySegment<byte>)TextEncodings.ascii.GetBytes(text)));
+					return (true, HttpProcessorHelpers.ConcatReversed(HttpProcessorHelpers.ConcatReversed(HttpProcessorHelpers.ConcatReversed(address, ClientIpPrefix), Separator), TextEncodings.ascii.GetBytes(text)));
 				case HttpHeaderTransform.PrependClientIP:
 					// Prepend gives "ClientIP/<address>; <user agent>".
-					return (true, HttpProcessorHelpers.Concat(HttpProcessorHelpers.Concat(HttpProcessorHelpers.Concat(ClientIpPrefix, address), Separator), (ArraySegment<byte>)TextEncodings.ascii.GetBytes(text)));
+					return (true, HttpProcessorHelpers.Concat(HttpProcessorHelpers.Concat(HttpProcessorHelpers.Concat(ClientIpPrefix, address), Separator), TextEncodings.ascii.GetBytes(text)));
 				default:
 					throw new InvalidOperationException("Unknown HttpHeaderTransform.");
 				}
@@ -553,7 +552,7 @@ namespace Rebex.TlsProxy.Core {
 		private ArraySegment<byte> GetClientAddress() {
 			if (clientAddress == default) {
 				if (rawRemoteEndPoint is IPEndPoint endPoint) {
-					clientAddress = (ArraySegment<byte>)TextEncodings.ascii.GetBytes(endPoint.Address.ToString());
+					clientAddress = TextEncodings.ascii.GetBytes(endPoint.Address.ToString());
 				} else {
 					clientAddress = ArraySegment<byte>.Empty;
 				}
@@ -564,13 +563,13 @@ namespace Rebex.TlsProxy.Core {
 			if (clientCertificate == default) {
 				try {
 					if (connectionInfo?.LeafCertificate is Certificate certificate) {
-						clientCertificate = (ArraySegment<byte>)TextEncodings.ascii.GetBytes(HttpProcessorHelpers.FormatCertificateHeader(certificate, definition.HttpXCertHeader.Value));
+						clientCertificate = TextEncodings.ascii.GetBytes(HttpProcessorHelpers.FormatCertificateHeader(certificate, definition.HttpXCertHeader.Value));
 					} else {
-						clientCertificate = (ArraySegment<byte>)TextEncodings.ascii.GetBytes("");
+						clientCertificate = TextEncodings.ascii.GetBytes("");
 					}
 				} catch (Exception ex) {
 					LogFormat(LogLevel.Info, "Failed to read client certificate data: {0}", ex.Message);
-					clientCertificate = (ArraySegment<byte>)TextEncodings.ascii.GetBytes("");
+					clientCertificate = TextEncodings.ascii.GetBytes("");
 				}
 			}
 			return clientCertificate;

@@ -64,7 +64,7 @@ internal class HttpReader
     /// <summary>
     /// Returns true while the reader has any unconsumed buffered bytes
     /// </summary>
-    public bool moreBytesAvaliable
+    public bool moreBytesAvailable
     {
         get { return this.byteReader.Buffer.Count > 0; }
     }
@@ -156,8 +156,7 @@ internal class HttpReader
         {
             case TransferCoding.None:
             {
-                var localBytesReadCount = await this.readDataFromBuffering(buffer, buffer.Count).ConfigureAwait(false);
-                return localBytesReadCount;
+                return await this.readDataFromBuffering(buffer, buffer.Count).ConfigureAwait(false);
             }
 
             // fill buffer by length limited body with the CONTENT LENGTH
@@ -398,24 +397,23 @@ internal class HttpReader
     }
 
 
-    private async Task<int> readDataFromBuffering(ArraySegment<byte> buffer, long readeLength)
+    private async Task<int> readDataFromBuffering(ArraySegment<byte> buffer, long readLength)
     {
-        if (this.moreBytesAvaliable)
+        if (this.moreBytesAvailable)
         {
-            return this.byteReader.Buffer.CopyTo(buffer, readeLength);
+            return this.byteReader.Buffer.CopyTo(buffer, readLength);
         }
 
         // How much, at most, can we read? Chunk size, buffer size, whichever is smaller.
-        var readingBufferLength = (int)Math.Min(buffer.Count, readeLength);
+        var readingBufferLength = (int)Math.Min(buffer.Count, readLength);
 
-        var localBytesReadCount = await this.byteReader.ReceiveDirectAsync(buffer.Slice(0, readingBufferLength)).ConfigureAwait(false);
-        return localBytesReadCount;
+        return await this.byteReader.ReceiveDirectAsync(buffer.Slice(0, readingBufferLength)).ConfigureAwait(false);
     }
 
 
-    public static readonly ArraySegment<byte> hostHeader = (ArraySegment<byte>)TextEncodings.ascii.GetBytes("Host: ");
-    public static readonly ArraySegment<byte> userAgentHeader = (ArraySegment<byte>)TextEncodings.ascii.GetBytes("User-Agent: ");
-    public static readonly ArraySegment<byte> xRealIpHeader = (ArraySegment<byte>)TextEncodings.ascii.GetBytes("X-Real-IP: ");
-    public static readonly ArraySegment<byte> xFowardedForHeader = (ArraySegment<byte>)TextEncodings.ascii.GetBytes("X-Forwarded-For: ");
-    public static readonly ArraySegment<byte> xSslCert = (ArraySegment<byte>)TextEncodings.ascii.GetBytes("X-SSL-CERT: ");
+    public static readonly ArraySegment<byte> hostHeader = TextEncodings.ascii.GetBytes("Host: ");
+    public static readonly ArraySegment<byte> userAgentHeader = TextEncodings.ascii.GetBytes("User-Agent: ");
+    public static readonly ArraySegment<byte> xRealIpHeader = TextEncodings.ascii.GetBytes("X-Real-IP: ");
+    public static readonly ArraySegment<byte> xForwardedForHeader = TextEncodings.ascii.GetBytes("X-Forwarded-For: ");
+    public static readonly ArraySegment<byte> xSslCert = TextEncodings.ascii.GetBytes("X-SSL-CERT: ");
 }
