@@ -562,7 +562,7 @@ namespace Rebex.TlsProxy.Core {
 		private ArraySegment<byte> GetClientCertificate() {
 			if (clientCertificate == default) {
 				try {
-					if (connectionInfo?.LeafCertificate is Certificate certificate) {
+					if (peerCertificateChain?.LeafCertificate is Certificate certificate) {
 						clientCertificate = TextEncodings.ascii.GetBytes(HttpProcessorHelpers.FormatCertificateHeader(certificate, definition.HttpXCertHeader.Value));
 					} else {
 						clientCertificate = TextEncodings.ascii.GetBytes("");

@@ -24,7 +24,7 @@ namespace Rebex.TlsProxy.Core
 
         Protocol protocol { get; }
 
-        CertificateChain connectionInfo { get; }
+        CertificateChain peerCertificateChain { get; }
 
         bool connected { get; }
 

@@ -51,7 +51,7 @@ namespace Rebex.TlsProxy.Core
 
         public Rebex.TlsProxy.Protocol protocol => channel.Protocol;
 
-        public CertificateChain connectionInfo => channel.PeerCertificateChain;
+        public CertificateChain peerCertificateChain => channel.PeerCertificateChain;
 
         /// <summary>
         /// Treats the channel as connected while IsDisposed is false.

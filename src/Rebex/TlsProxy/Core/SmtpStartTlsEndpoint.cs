@@ -38,7 +38,7 @@ namespace Rebex.TlsProxy.Core
         {
             // Once the channel is raw, reads pass through; until then the first read performs the
             // handshake.
-            return channel.isRaw ? channel.ReadAsync(buffer) : IdentifyAsync();
+            return channel.isRaw ? channel.ReadAsync(buffer) : NegotiateStartTlsAsync();
         }
 
 
@@ -166,7 +166,7 @@ namespace Rebex.TlsProxy.Core
         /// Keeps the server's 220 greeting, upgrades to TLS, then places the greeting in buffer as
         /// the first data for the client. Example: a 30-byte greeting returns 30.
         /// </summary>
-        private async Task<int> IdentifyAsync()
+        private async Task<int> NegotiateStartTlsAsync()
         {
             var serverLine = await WaitForReplyAsync("220", true).ConfigureAwait(false);
             await SendSmtpCommand("EHLO Sample-TLS-Proxy").ConfigureAwait(false);
