@@ -307,9 +307,9 @@ namespace Rebex.TlsProxy
 			_outPort = 0;
 			// Defaults in milliseconds: 120 s idle, 30 s connect, 45 s negotiate, matching the
 			// fallbacks used for configuration.
-			_idleTimeout = 120 * 1000;
-			_connectTimeout = 30 * 1000;
-			_negotiateTimeout = 45 * 1000;
+			_idleTimeout = nohxi.oteol * 1000;
+			_connectTimeout = nohxi.ssolg * 1000;
+			_negotiateTimeout = nohxi.hgyfg * 1000;
 		}
 
 		public TunnelDef(TlsProxyConfiguration.Tunnel tunnel, string fullName, string shortName,
@@ -340,8 +340,8 @@ namespace Rebex.TlsProxy
 			_idleTimeout = (int)tunnel.IdleTimeout <= 0 ? -1 : (int)tunnel.IdleTimeout * 1000;
 			// Configured values are seconds; a missing value falls back to 30 s, e.g. null gives
 			// 30000 ms.
-			_connectTimeout = (tunnel.ConnectTimeout ?? 30) * 1000;
-			_negotiateTimeout = (tunnel.NegotiateTimeout ?? 45) * 1000;
+			_connectTimeout = (tunnel.ConnectTimeout ?? nohxi.ssolg) * 1000;
+			_negotiateTimeout = (tunnel.NegotiateTimeout ?? nohxi.hgyfg) * 1000;
 
 			// advanced config
 			_serverCertificate = serverCertificate;
