@@ -71,7 +71,7 @@ public class ConsoleAppVerbHandler
 
             case RunCliOptions:
                 Licensing.Cli.LicenseVerbHandler.CheckLicense();
-                return kernel.GetInstance<ServiceRunner>().Run(new ProxySettings { rdeuq = true });
+                return kernel.GetInstance<ServiceRunner>().Run(new ProxySettings { FailWithoutListeners = true });
 
             case TunnelAddCliOptions o:
                 kernel.GetInstance<ConfigurationState>().AddTunnel(o.ToTunnel());

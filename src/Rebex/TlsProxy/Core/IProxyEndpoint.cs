@@ -16,7 +16,7 @@ namespace Rebex.TlsProxy.Core
     /// What a proxy endpoint exposes: addresses, protocol, state, buffered read, full write and
     /// timed shutdown.
     /// </summary>
-    internal interface jtlpt
+    internal interface IProxyEndpoint
     {
         EndPoint rawRemoteEndPoint { get; }
 
@@ -24,7 +24,7 @@ namespace Rebex.TlsProxy.Core
 
         Protocol protocol { get; }
 
-        CertificateChain connectionInfo { get; }
+        CertificateChain peerCertificateChain { get; }
 
         bool connected { get; }
 
