@@ -73,7 +73,7 @@ public class CliTests
     {
         var (code, output) = RunMain("--version");
         Assert.Equal(0, code);
-        Assert.Contains($"{nohxi.atsyo} {nohxi.liyii}", output);
+        Assert.Contains($"{nohxi.ProductName} {nohxi.liyii}", output);
     }
 
     public static TheoryData<Type> OfferedVerbs() => new(ConsoleAppVerbHandler.SupportedVerbTypes);
@@ -87,7 +87,7 @@ public class CliTests
         Assert.DoesNotContain("`", output);
         Assert.DoesNotContain("\n#", "\n" + output);
         // a verb with its own page names its command there
-        var expected = options.ManPageFileName == null ? nohxi.atsyo : CliParser.GetCommandString(verbType);
+        var expected = options.ManPageFileName == null ? nohxi.ProductName : CliParser.GetCommandString(verbType);
         Assert.Contains(expected, output);
     }
 

@@ -14,48 +14,48 @@ namespace Rebex.TlsProxy
 {
 	public static class nohxi
 	{
-		public const string cfzyj = "tlsproxy";
-		public const string sjjke = "TlsProxy";
-		public const string atsyo = "Rebex TLS Proxy";
-		public const string vscaz = "RebexTlsProxy";
-		public const string ppdpa = "Rebex TLS Proxy";
-		public const string krwun = "Rebex TLS Proxy";
+		public const string CommandName = "tlsproxy";
+		public const string DocsPagePrefix = "TlsProxy";
+		public const string ProductName = "Rebex TLS Proxy";
+		public const string ServiceName = "RebexTlsProxy";
+		public const string ServiceDisplayName = "Rebex TLS Proxy";
+		public const string ServiceDescription = "Rebex TLS Proxy";
 
-		public const string kwpui = "run-as-service";
+		public const string RunAsServiceOption = "run-as-service";
 
-		public static string ztcuw => Path.Combine(sjjke, "_");
+		public static string DefaultDocsPage => Path.Combine(DocsPagePrefix, "_");
 
 		public static Rebex.TlsProxy.Licensing.LicenseCheckContext muefz => new Rebex.TlsProxy.Licensing.LicenseCheckContext(kjpcd, liyii);
 		public static DateTime kjpcd = new DateTime(2026, 11, 3);
 		public static Version liyii => Version.Parse(System.Reflection.CustomAttributeExtensions.GetCustomAttribute<System.Reflection.AssemblyFileVersionAttribute>(System.Reflection.IntrospectionExtensions.GetTypeInfo(typeof(nohxi)).Assembly).Version);
 
-		public const string orvqb = "eula.txt";
+		public const string EulaFileName = "eula.txt";
 
-		public const Serilog.Events.LogEventLevel swpho = Serilog.Events.LogEventLevel.Information;
+		public const Serilog.Events.LogEventLevel DefaultLogLevel = Serilog.Events.LogEventLevel.Information;
 
-		public const int oteol = 120;
-		public const int ssolg = 30;
-		public const int hgyfg = 45;
+		public const int DefaultIdleTimeoutSeconds = 120;
+		public const int DefaultConnectTimeoutSeconds = 30;
+		public const int DefaultNegotiateTimeoutSeconds = 45;
 
-		public const Protocol pimoa = Protocol.Plain;
-		public const hovgc buizu = hovgc.IntermediateV4;
-		public const Rebex.Net.TlsCipherSuite blems = (Rebex.Net.TlsCipherSuite)873483664904685056L;
+		public const Protocol DefaultProtocol = Protocol.Plain;
+		public const hovgc DefaultTlsProfile = hovgc.IntermediateV4;
+		public const Rebex.Net.TlsCipherSuite DefaultCipherSuites = (Rebex.Net.TlsCipherSuite)873483664904685056L;
 
-		public const Rebex.Net.TlsCipherSuite mlepf = (Rebex.Net.TlsCipherSuite)873698327709876223L;
+		public const Rebex.Net.TlsCipherSuite AllCipherSuites = (Rebex.Net.TlsCipherSuite)873698327709876223L;
 
-		public const Rebex.Net.TlsCipherSuite xfdio = (Rebex.Net.TlsCipherSuite)296969503948932608L;
+		public const Rebex.Net.TlsCipherSuite CommonCipherSuites = (Rebex.Net.TlsCipherSuite)296969503948932608L;
 
-		public const Rebex.Net.TlsCipherSuite durol = (Rebex.Net.TlsCipherSuite)296970132138229760L;
+		public const Rebex.Net.TlsCipherSuite FastCipherSuites = (Rebex.Net.TlsCipherSuite)296970132138229760L;
 
-		public const Rebex.Net.TlsCipherSuite dzhpa = (Rebex.Net.TlsCipherSuite)873482823430832128L;
+		public const Rebex.Net.TlsCipherSuite SecureCipherSuites = (Rebex.Net.TlsCipherSuite)873482823430832128L;
 
-		public const Rebex.Net.TlsCipherSuite kmcaj = (Rebex.Net.TlsCipherSuite)212432653968960L;
+		public const Rebex.Net.TlsCipherSuite WeakCipherSuites = (Rebex.Net.TlsCipherSuite)212432653968960L;
 
-		public const Rebex.Net.TlsCipherSuite sfhkb = (Rebex.Net.TlsCipherSuite)2233385032127L;
+		public const Rebex.Net.TlsCipherSuite VulnerableCipherSuites = (Rebex.Net.TlsCipherSuite)2233385032127L;
 
 		public const Rebex.Net.TlsCipherSuite jdnfv = (Rebex.Net.TlsCipherSuite)8277616115106971648L;
 
-		public const string qgjum = "*";
+		public const string FallbackServerName = "*";
 
 		public const bool hgvme = true;
 		public const bool pqybb = false;
@@ -64,23 +64,23 @@ namespace Rebex.TlsProxy
 		public const int ospox = 0;
 		public const int agivo = 0;
 
-		public static void nhrpz(string p0)
+		public static void ThrowValidationError(string message)
 		{
-			throw zrtcl(p0);
+			throw CreateValidationError(message);
 		}
 
-		public static Exception zrtcl(string p0)
+		public static Exception CreateValidationError(string message)
 		{
-			return new ValidationException(p0);
+			return new ValidationException(message);
 		}
 
-		public const string hoiox = "docs";
+		public const string DocsFolderName = "docs";
 	}
 
 
-	public static class qesbv
+	public static class CommonExtensions
 	{
-		public static Task yapad(this CancellationToken cancellationToken)
+		public static Task WhenCanceled(this CancellationToken cancellationToken)
 		{
 			var cts = new TaskCompletionSource<object>();
 			// The registration is never disposed, so the returned task completes only on
@@ -89,13 +89,13 @@ namespace Rebex.TlsProxy
 			return cts.Task;
 		}
 
-		public static bool ceyfk(this StringBuilder stringBuilder, char value)
+		public static bool EndsWith(this StringBuilder stringBuilder, char value)
 		{
 			// False for an empty builder, so no index is read out of range.
 			return stringBuilder.Length > 0 && stringBuilder[stringBuilder.Length - 1] == value;
 		}
 
-		public static string yizvf(this string text, char value)
+		public static string EnsureEndsWith(this string text, char value)
 		{
 			if (text == null) throw new ArgumentNullException(nameof(text));
 
@@ -107,22 +107,22 @@ namespace Rebex.TlsProxy
 				text + value;
 		}
 
-		public static bool wpqzv(this string str, string prefix)
+		public static bool StartsWithIgnoreCase(this string str, string prefix)
 		{
 			return str.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
 		}
 
-		public static bool vklnl(this string str, string value)
+		public static bool EqualsOrdinal(this string str, string value)
 		{
 			return str.Equals(value, StringComparison.Ordinal);
 		}
 
-		public static bool plgtq(this string str, string value)
+		public static bool EqualsIgnoreCase(this string str, string value)
 		{
 			return str.Equals(value, StringComparison.OrdinalIgnoreCase);
 		}
 
-		public static TimeSpan vkuaa(this TimeSpan timeSpan)
+		public static TimeSpan RoundToSeconds(this TimeSpan timeSpan)
 		{
 			// Rounds to the nearest whole second, with 500 ms rounding up: 2.5 s becomes 3 s and
 			// 2.4 s becomes 2 s.
@@ -142,7 +142,7 @@ namespace Rebex.TlsProxy
 			return result;
 		}
 
-		public static ValidationResult thcwk(this CertificateChain certificate, CertificateValidationOptions validationParams = default(CertificateValidationOptions))
+		public static ValidationResult ValidateNoThrow(this CertificateChain certificate, CertificateValidationOptions validationParams = default(CertificateValidationOptions))
 		{
 			// Any exception is swallowed and turned into a failed ValidationResult, so callers
 			// never see a throw.
@@ -159,7 +159,7 @@ namespace Rebex.TlsProxy
 		/// <summary>
 		/// Same no-throw rule as the method above, here checking against a server name.
 		/// </summary>
-		public static ValidationResult glymy(this CertificateChain certificate, string serverName, CertificateValidationOptions validationParams = default(CertificateValidationOptions))
+		public static ValidationResult ValidateNoThrowForServer(this CertificateChain certificate, string serverName, CertificateValidationOptions validationParams = default(CertificateValidationOptions))
 		{
 			try
 			{
@@ -172,9 +172,9 @@ namespace Rebex.TlsProxy
 		}
 	}
 
-	public static class lnsud
+	public static class TimeSpanHelper
 	{
-		public static TimeSpan myftu(long ms)
+		public static TimeSpan FromMilliseconds(long ms)
 		{
 			return TimeSpan.FromMilliseconds(ms);
 		}

@@ -104,7 +104,7 @@ public static class ExceptionExtensions
             exception = exception.InnerException!;
         }
 
-        if (!message.ceyfk ('.'))
+        if (!message.EndsWith ('.'))
             message.Append ('.');
 
         return message.ToString ();

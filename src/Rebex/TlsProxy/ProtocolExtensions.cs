@@ -307,7 +307,7 @@ public static class ProtocolExtensions
         {
             if (!cipherSuiteAliases.TryGetValue (name, out TlsCipherSuite cipherSuite))
             {
-                string suiteName = name.wpqzv ("TLS_") ? name.Remove (0, 4) : name;
+                string suiteName = name.StartsWithIgnoreCase ("TLS_") ? name.Remove (0, 4) : name;
                 // An unknown name throws FormatException quoting the entry as written, prefix
                 // included.
                 if (!Enum.TryParse (suiteName, true, out cipherSuite))

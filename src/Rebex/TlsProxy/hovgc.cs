@@ -1,7 +1,7 @@
 namespace Rebex.TlsProxy
 {
 	/// <summary>
-	/// TLS settings profile (nohxi.buizu names the default one).
+	/// TLS settings profile (nohxi.DefaultTlsProfile names the default one).
 	/// </summary>
 	public enum hovgc
 	{

@@ -33,24 +33,24 @@ namespace Rebex.TlsProxy.Config {
         /// Out must stay checked first because every later step dereferences them.
         /// </summary>
         public static void ValidateTunnel(TlsProxyConfiguration.Tunnel tunnel, INameProvider configValueProvider) {
-            if (tunnel.In == null) nohxi.nhrpz($"'{configValueProvider.GetName(nameof(tunnel.In))}' section must be specified");
-            if (tunnel.Out == null) nohxi.nhrpz($"'{configValueProvider.GetName(nameof(tunnel.Out))}' section must be specified");
+            if (tunnel.In == null) nohxi.ThrowValidationError($"'{configValueProvider.GetName(nameof(tunnel.In))}' section must be specified");
+            if (tunnel.Out == null) nohxi.ThrowValidationError($"'{configValueProvider.GetName(nameof(tunnel.Out))}' section must be specified");
 
             // Legacy certificate settings are rejected outright instead of being ignored, so old
             // configurations fail loudly.
-            if (!String.IsNullOrEmpty(tunnel.CertificatePath)) nohxi.nhrpz($"The '{configValueProvider.GetName(nameof(tunnel.CertificatePath))}' is no longer supported, use '{configValueProvider.GetName(nameof(tunnel.Certificate))}' instead");
-            if (!String.IsNullOrEmpty(tunnel.CertificateKeyPath)) nohxi.nhrpz($"The '{configValueProvider.GetName(nameof(tunnel.CertificateKeyPath))}' is no longer supported, use '{configValueProvider.GetName(nameof(tunnel.Certificate))}' instead");
-            if (!String.IsNullOrEmpty(tunnel.CertificatePassword)) nohxi.nhrpz($"The '{configValueProvider.GetName(nameof(tunnel.CertificatePassword))}' is no longer supported, use '{configValueProvider.GetName(nameof(tunnel.Certificate))}' instead");
+            if (!String.IsNullOrEmpty(tunnel.CertificatePath)) nohxi.ThrowValidationError($"The '{configValueProvider.GetName(nameof(tunnel.CertificatePath))}' is no longer supported, use '{configValueProvider.GetName(nameof(tunnel.Certificate))}' instead");
+            if (!String.IsNullOrEmpty(tunnel.CertificateKeyPath)) nohxi.ThrowValidationError($"The '{configValueProvider.GetName(nameof(tunnel.CertificateKeyPath))}' is no longer supported, use '{configValueProvider.GetName(nameof(tunnel.Certificate))}' instead");
+            if (!String.IsNullOrEmpty(tunnel.CertificatePassword)) nohxi.ThrowValidationError($"The '{configValueProvider.GetName(nameof(tunnel.CertificatePassword))}' is no longer supported, use '{configValueProvider.GetName(nameof(tunnel.Certificate))}' instead");
 
-            if (tunnel.In.Protocol == Protocol.SMTPE) nohxi.nhrpz($"'{ProtocolExtensions.GetName(Protocol.SMTPE)}' is not valid for inbound '{nameof(tunnel.In.Protocol)}'");
+            if (tunnel.In.Protocol == Protocol.SMTPE) nohxi.ThrowValidationError($"'{ProtocolExtensions.GetName(Protocol.SMTPE)}' is not valid for inbound '{nameof(tunnel.In.Protocol)}'");
             // SMTPE outbound is accepted only behind Plain or TLS inbound; any other inbound
             // protocol is refused.
-            if (tunnel.Out.Protocol == Protocol.SMTPE && tunnel.In.Protocol != Protocol.Plain && tunnel.In.Protocol != Protocol.TLS) nohxi.nhrpz($"'{ProtocolExtensions.GetName(Protocol.SMTPE)}' outbound protocol must be paired with either '{ProtocolExtensions.GetName(Protocol.Plain)}' or '{ProtocolExtensions.GetName(Protocol.TLS)}' inbound protocol");
+            if (tunnel.Out.Protocol == Protocol.SMTPE && tunnel.In.Protocol != Protocol.Plain && tunnel.In.Protocol != Protocol.TLS) nohxi.ThrowValidationError($"'{ProtocolExtensions.GetName(Protocol.SMTPE)}' outbound protocol must be paired with either '{ProtocolExtensions.GetName(Protocol.Plain)}' or '{ProtocolExtensions.GetName(Protocol.TLS)}' inbound protocol");
 
             // A "*" outbound address needs a TLS-capable inbound, presumably so the target can
             // come from the handshake.
-            if (tunnel.Out.Address == "*" && !tunnel.In.Protocol.RequiresMultiServerName()) nohxi.nhrpz("Dynamic outbound address ('" + tunnel.Out.Address + "') can be used only when inbound protocol is TLS capable");
-            if (IsSpecificCertificateRequired(tunnel)) nohxi.nhrpz($"'{configValueProvider.GetName(nameof(tunnel.Certificate))}' must be specified if using '{ProtocolExtensions.GetName(tunnel.In.Protocol)}' for inbound connection");
+            if (tunnel.Out.Address == "*" && !tunnel.In.Protocol.RequiresMultiServerName()) nohxi.ThrowValidationError("Dynamic outbound address ('" + tunnel.Out.Address + "') can be used only when inbound protocol is TLS capable");
+            if (IsSpecificCertificateRequired(tunnel)) nohxi.ThrowValidationError($"'{configValueProvider.GetName(nameof(tunnel.Certificate))}' must be specified if using '{ProtocolExtensions.GetName(tunnel.In.Protocol)}' for inbound connection");
 
             // IdleTimeout may be -1 (lowest allowed is 0 after the cast? no: threshold -1 means
             // values from 0 upward), while the other timeouts must be at least 1.
@@ -81,22 +81,22 @@ namespace Rebex.TlsProxy.Config {
             // Empty ServerNames means no filtering and is always valid.
             if (String.IsNullOrEmpty(tunnel.ServerNames)) return;
             if (!tunnel.In.Protocol.RequiresMultiServerName()) {
-                nohxi.nhrpz($"'{configValueProvider.GetName(nameof(tunnel.ServerNames))}' can be used only when using {ProtocolExtensions.GetMultiServerNameProtocols(" or ")} for inbound protocols");
+                nohxi.ThrowValidationError($"'{configValueProvider.GetName(nameof(tunnel.ServerNames))}' can be used only when using {ProtocolExtensions.GetMultiServerNameProtocols(" or ")} for inbound protocols");
             }
             // A lone "*" is the default fallback; surrounding whitespace is ignored for this
             // match.
             if (String.Equals(tunnel.ServerNames.Trim(), "*", StringComparison.Ordinal)) return;
             // Any other use of '*', including wildcards like "*.example", is rejected.
-            if (tunnel.ServerNames.IndexOf('*') >= 0) nohxi.nhrpz("Invalid '" + configValueProvider.GetName(nameof(tunnel.ServerNames)) + "' - names with asterisk '*' are not supported. The asterisk '*' must be used separately only, in such case it means 'default fallback'");
+            if (tunnel.ServerNames.IndexOf('*') >= 0) nohxi.ThrowValidationError("Invalid '" + configValueProvider.GetName(nameof(tunnel.ServerNames)) + "' - names with asterisk '*' are not supported. The asterisk '*' must be used separately only, in such case it means 'default fallback'");
             // Rejects values made only of commas and spaces, e.g. ", ,".
-            if (tunnel.ServerNames.Replace(',', ' ').Trim().Length == 0) nohxi.nhrpz("Invalid '" + configValueProvider.GetName(nameof(tunnel.ServerNames)) + "' value");
+            if (tunnel.ServerNames.Replace(',', ' ').Trim().Length == 0) nohxi.ThrowValidationError("Invalid '" + configValueProvider.GetName(nameof(tunnel.ServerNames)) + "' value");
         }
 
         /// <summary>
         /// Exclusive lower bound: threshold 0 demands at least 1.
         /// </summary>
         private static void ValidateProper(int value, int treshold, string name) {
-            if (value <= treshold) nohxi.nhrpz($"'{name}' must be at least {treshold + 1}");
+            if (value <= treshold) nohxi.ThrowValidationError($"'{name}' must be at least {treshold + 1}");
         }
 
         /// <summary>
@@ -110,7 +110,7 @@ namespace Rebex.TlsProxy.Config {
         /// Exclusive upper bound: threshold 2147484 allows at most 2147483.
         /// </summary>
         private static void ValidateProperUpper(int value, int treshold, string name) {
-            if (value >= treshold) nohxi.nhrpz($"'{name}' must be at most {treshold - 1}");
+            if (value >= treshold) nohxi.ThrowValidationError($"'{name}' must be at most {treshold - 1}");
         }
 
         private static void ValidateProperUpper(int? value, int treshold, string name) {
@@ -123,7 +123,7 @@ namespace Rebex.TlsProxy.Config {
                 var allowed = new[] { 1024, 2048, 3072, 4096, 6144, 8192 };
 
                 if (!allowed.Any(a => a == tunnel.DHKeySize)) {
-                    nohxi.nhrpz("'" + configValueProvider.GetName(nameof(tunnel.DHKeySize)) + "' must be either empty or one of: " + string.Join(",", allowed));
+                    nohxi.ThrowValidationError("'" + configValueProvider.GetName(nameof(tunnel.DHKeySize)) + "' must be either empty or one of: " + string.Join(",", allowed));
                 }
             }
         }
@@ -134,18 +134,18 @@ namespace Rebex.TlsProxy.Config {
                 // as an IPv4 or IPv6 literal. Host names are refused.
                 if (!string.IsNullOrEmpty(endpoint.Address) && !string.Equals(endpoint.Address, "localhost", StringComparison.OrdinalIgnoreCase)) {
                     IPAddress addr;
-                    if (!IPAddress.TryParse(endpoint.Address, out addr)) nohxi.nhrpz("Inbound 'Address' must be either empty or 'localhost' or valid IP address");
+                    if (!IPAddress.TryParse(endpoint.Address, out addr)) nohxi.ThrowValidationError("Inbound 'Address' must be either empty or 'localhost' or valid IP address");
                 }
             } else {
                 // Outbound address is not parsed, so host names and the "*" form pass here.
-                if (string.IsNullOrWhiteSpace(endpoint.Address)) nohxi.nhrpz("Outbound 'Address' must be specified");
+                if (string.IsNullOrWhiteSpace(endpoint.Address)) nohxi.ThrowValidationError("Outbound 'Address' must be specified");
             }
 
             var name = inbound ? "Inbound" : "Outbound";
             // PortValue tells "missing" apart from an out-of-range Port, so each case gets its own
             // message.
-            if (!endpoint.PortValue.HasValue) nohxi.nhrpz(name + " 'Port' must be specified");
-            if (endpoint.Port < 1 || endpoint.Port > 65535) nohxi.nhrpz(name + " 'Port' must be a number between 1 and 65535");
+            if (!endpoint.PortValue.HasValue) nohxi.ThrowValidationError(name + " 'Port' must be specified");
+            if (endpoint.Port < 1 || endpoint.Port > 65535) nohxi.ThrowValidationError(name + " 'Port' must be a number between 1 and 65535");
         }
 
         private static bool HandlePaths(LoggingSection logging) {
@@ -153,8 +153,8 @@ namespace Rebex.TlsProxy.Config {
             string loc = "location";
             // Only characters invalid in any path are caught; a syntactically fine path may still
             // be unusable.
-            if (!string.IsNullOrEmpty(logging?.Access?.LocationValue) && logging.Access.LocationValue.IndexOfAny(System.IO.Path.GetInvalidPathChars()) >= 0) nohxi.nhrpz($"'{target}.{nameof(logging.Access)}.{loc}' contains invalid characters for path.");
-            if (!string.IsNullOrEmpty(logging?.Global?.LocationValue) && logging.Global.LocationValue.IndexOfAny(System.IO.Path.GetInvalidPathChars()) >= 0) nohxi.nhrpz($"'{target}.{nameof(logging.Global)}.{loc}' contains invalid characters for path.");
+            if (!string.IsNullOrEmpty(logging?.Access?.LocationValue) && logging.Access.LocationValue.IndexOfAny(System.IO.Path.GetInvalidPathChars()) >= 0) nohxi.ThrowValidationError($"'{target}.{nameof(logging.Access)}.{loc}' contains invalid characters for path.");
+            if (!string.IsNullOrEmpty(logging?.Global?.LocationValue) && logging.Global.LocationValue.IndexOfAny(System.IO.Path.GetInvalidPathChars()) >= 0) nohxi.ThrowValidationError($"'{target}.{nameof(logging.Global)}.{loc}' contains invalid characters for path.");
             return true;
         }
     }

@@ -43,7 +43,7 @@ internal class CertInfoVerbHandler
                 Console.WriteLine($"  Private key:       {(certificate.HasPrivateKey() ? "yes" : "no")}");
             }
 
-            ValidationResult result = chain.thcwk(CertificateValidationOptions.ServerAuthentication);
+            ValidationResult result = chain.ValidateNoThrow(CertificateValidationOptions.ServerAuthentication);
             Console.WriteLine($"Validation:          {(result.Valid ? "valid" : $"not valid ({result.Status})")}");
         }
     }

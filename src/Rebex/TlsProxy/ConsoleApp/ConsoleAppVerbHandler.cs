@@ -60,7 +60,7 @@ public class ConsoleAppVerbHandler
         switch (options)
         {
             case DefaultCliOptions o when o.ShowVersion:
-                Console.WriteLine($"{nohxi.atsyo} {nohxi.liyii}");
+                Console.WriteLine($"{nohxi.ProductName} {nohxi.liyii}");
                 return null;
             case DefaultCliOptions o when o.ShowLicense:
                 Licensing.Cli.LicenseVerbHandler.ShowLicense();
@@ -129,5 +129,5 @@ public class ConsoleAppVerbHandler
     }
 
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
-    private WindowsServiceInstaller ServiceInstaller() => kernel.GetInstance<WindowsServiceInstaller>(nohxi.vscaz);
+    private WindowsServiceInstaller ServiceInstaller() => kernel.GetInstance<WindowsServiceInstaller>(nohxi.ServiceName);
 }

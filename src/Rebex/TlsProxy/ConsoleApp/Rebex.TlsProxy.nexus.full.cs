@@ -161,7 +161,7 @@ namespace Rebex.TlsProxy.ConsoleApp
             {
                 // An unparseable address ends enumeration through nplvz, so no definitions are
                 // added for that tunnel; the caller's catch then logs it as invalid.
-                nohxi.nhrpz("Not a valid IP address (" + address + ")");
+                nohxi.ThrowValidationError("Not a valid IP address (" + address + ")");
             }
         }
 
@@ -210,10 +210,10 @@ namespace Rebex.TlsProxy.ConsoleApp
                     // stops before the validation call below would dereference a null certificate.
                     if (serverCertificate?.gxkyf == null)
                     {
-                        nohxi.nhrpz("No suitable certificate found - certificate is required for inbound connections using TLS");
+                        nohxi.ThrowValidationError("No suitable certificate found - certificate is required for inbound connections using TLS");
                     }
 
-                    ValidationResult at_vr = qesbv.thcwk(serverCertificate.gxkyf, CertificateValidationOptions.ServerAuthentication);
+                    ValidationResult at_vr = CommonExtensions.ValidateNoThrow(serverCertificate.gxkyf, CertificateValidationOptions.ServerAuthentication);
                     // An invalid certificate only produces a warning; the tunnel is still created
                     // with it.
                     if (!at_vr.Valid)
@@ -247,7 +247,7 @@ namespace Rebex.TlsProxy.ConsoleApp
                         // e.g. "Certificate not found (OutClientCertificate: ...)"; only the part
                         // before the first ';' is shown, so a password never reaches the log.
                         int separator = tunnel.OutClientCertificate.IndexOf(';');
-                        nohxi.nhrpz(ex.Message.TrimEnd('.') +
+                        nohxi.ThrowValidationError(ex.Message.TrimEnd('.') +
                               " (" + naming.GetName("OutClientCertificate") + ": " +
                               (separator < 0 ? tunnel.OutClientCertificate : tunnel.OutClientCertificate.Substring(0, separator) + "; ...") + ")");
                     }
@@ -287,7 +287,7 @@ namespace Rebex.TlsProxy.ConsoleApp
                 }
                 catch (hqwmt ex2)
                 {
-                    nohxi.nhrpz(
+                    nohxi.ThrowValidationError(
                         "Could not load intermediate certificate '" + intermediatePath +
                         "': " + ex2.Message.TrimEnd('.'));
                 }
@@ -331,10 +331,10 @@ namespace Rebex.TlsProxy.ConsoleApp
                             // loader's text plus the setting description.
                             if (ex3.jkgmn == oyner.CertificateNotFound)
                             {
-                                nohxi.nhrpz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
+                                nohxi.ThrowValidationError("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
                             }
 
-                            nohxi.nhrpz(ex3.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
+                            nohxi.ThrowValidationError(ex3.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
                         }
                     }
 
@@ -348,7 +348,7 @@ namespace Rebex.TlsProxy.ConsoleApp
                     mbszk? at_cstore = FindStoreCertificate(tunnel.Certificate);
                     if (at_cstore == null)
                     {
-                        nohxi.nhrpz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
+                        nohxi.ThrowValidationError("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
                     }
 
                     // Reached only when a store location was found, since nplvz above ends the
@@ -361,10 +361,10 @@ namespace Rebex.TlsProxy.ConsoleApp
                 {
                     if (ex4.jkgmn == oyner.CertificateNotFound)
                     {
-                        nohxi.nhrpz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
+                        nohxi.ThrowValidationError("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
                     }
 
-                    nohxi.nhrpz(ex4.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
+                    nohxi.ThrowValidationError(ex4.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
                 }
             }
 
@@ -395,20 +395,20 @@ namespace Rebex.TlsProxy.ConsoleApp
                     // its own message; the last line covers all remaining codes.
                     if (ex5.jkgmn == oyner.NoPrivateKey)
                     {
-                        nohxi.nhrpz("The specified certificate has no associated private key, which is required for Server Authentication '" + tunnel.CertificatePath + "'");
+                        nohxi.ThrowValidationError("The specified certificate has no associated private key, which is required for Server Authentication '" + tunnel.CertificatePath + "'");
                     }
 
                     if (ex5.jkgmn == oyner.KeyNotFound || ex5.jkgmn == oyner.InvalidPassword)
                     {
-                        nohxi.nhrpz(ex5.Message.TrimEnd('.') + " '" + tunnel.CertificateKeyPath + "'");
+                        nohxi.ThrowValidationError(ex5.Message.TrimEnd('.') + " '" + tunnel.CertificateKeyPath + "'");
                     }
 
                     if (ex5.jkgmn == oyner.CertificateNotFound)
                     {
-                        nohxi.nhrpz("No suitable certificate found '" + tunnel.CertificatePath + "'");
+                        nohxi.ThrowValidationError("No suitable certificate found '" + tunnel.CertificatePath + "'");
                     }
 
-                    nohxi.nhrpz(ex5.Message.TrimEnd('.') + " '" + tunnel.CertificatePath + "'");
+                    nohxi.ThrowValidationError(ex5.Message.TrimEnd('.') + " '" + tunnel.CertificatePath + "'");
                 }
             }
 

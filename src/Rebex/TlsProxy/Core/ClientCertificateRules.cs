@@ -160,7 +160,7 @@ public class ClientCertificateRules : qogwz
 		{
 			// Wraps both load and parse failures; a failed path is not cached, so the next call
 			// tries again.
-			throw nohxi.zrtcl("Cannot parse " + (resourceName ?? "file") + " '" + path + "': " + ex.Message);
+			throw nohxi.CreateValidationError("Cannot parse " + (resourceName ?? "file") + " '" + path + "': " + ex.Message);
 		}
 	}
 
@@ -190,7 +190,7 @@ public class ClientCertificateRules : qogwz
 		}
 		catch (Exception ex)
 		{
-			throw nohxi.zrtcl("Cannot parse " + resourceName + ": " + ex.Message);
+			throw nohxi.CreateValidationError("Cannot parse " + resourceName + ": " + ex.Message);
 		}
 	}
 
@@ -264,7 +264,7 @@ public class ClientCertificateRules : qogwz
 		foreach (string key in entries.Keys)
 		{
 			if (!KnownKeys.Contains(key))
-				throw nohxi.zrtcl("Unknown JSON key '" + key + "'");
+				throw nohxi.CreateValidationError("Unknown JSON key '" + key + "'");
 		}
 	}
 

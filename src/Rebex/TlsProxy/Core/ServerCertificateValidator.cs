@@ -37,7 +37,7 @@ internal sealed class ServerCertificateValidator : qogwz
 			return TlsCertificateAcceptance.Accept;
 
 		// full validation
-		ValidationResult result = qesbv.glymy(chain, domainName ?? hostName, settings.ToValidationOptions());
+		ValidationResult result = CommonExtensions.ValidateNoThrowForServer(chain, domainName ?? hostName, settings.ToValidationOptions());
 		if (!result.Valid) (connection?.iteto as Rebex.TlsProxy.Core.Tunnel)?.Log(Rebex.LogLevel.Warning, "Server certificate not valid: " + result.Status + ".");
 		// An explicit domain name takes precedence over the host name from the connection.
 		return result.Valid ? TlsCertificateAcceptance.Accept : ToAcceptance(result.Status);

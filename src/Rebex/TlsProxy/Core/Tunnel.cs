@@ -369,7 +369,7 @@ namespace Rebex.TlsProxy.Core
         /// </summary>
         private static CipherSuitesPolicy ToCipherSuitesPolicy(Rebex.Net.TlsCipherSuite suites)
         {
-            if (suites == nohxi.blems || OperatingSystem.IsWindows()) return null;
+            if (suites == nohxi.DefaultCipherSuites || OperatingSystem.IsWindows()) return null;
 
             var allowed = new System.Collections.Generic.List<System.Net.Security.TlsCipherSuite>();
             foreach (Rebex.Net.TlsCipherSuite suite in Enum.GetValues(typeof(Rebex.Net.TlsCipherSuite)))

@@ -515,7 +515,7 @@ namespace Rebex.TlsProxy.Core
 		private void InconsistentError(string message)
 		{
 			InconsistentDefinitions = true;
-			nohxi.nhrpz(message);
+			nohxi.ThrowValidationError(message);
 		}
 
 		// Resolves the definition to use for the supplied server name.

@@ -6,6 +6,6 @@ namespace Rebex.TlsProxy.Util
 		/// <summary>
 		/// The page shown without a verb (docs/TlsProxy/_.md).
 		/// </summary>
-		public static string DefaultPage => nohxi.ztcuw;
+		public static string DefaultPage => nohxi.DefaultDocsPage;
 	}
 }
