@@ -38,7 +38,7 @@ namespace Rebex.TlsProxy
 		public const int DefaultNegotiateTimeoutSeconds = 45;
 
 		public const Protocol DefaultProtocol = Protocol.Plain;
-		public const hovgc DefaultTlsProfile = hovgc.IntermediateV4;
+		public const TlsProfile DefaultTlsProfile = TlsProfile.IntermediateV4;
 		public const Rebex.Net.TlsCipherSuite DefaultCipherSuites = (Rebex.Net.TlsCipherSuite)873483664904685056L;
 
 		public const Rebex.Net.TlsCipherSuite AllCipherSuites = (Rebex.Net.TlsCipherSuite)873698327709876223L;

@@ -18,18 +18,18 @@ public static class IPAddressComparer
         switch ((first.AddressFamily, second.AddressFamily))
         {
 			case (AddressFamily.InterNetwork, AddressFamily.InterNetwork):
-				return fohzg.xtxvb(first.GetAddressBytes(), second.GetAddressBytes());
+				return BigEndianBytes.Compare(first.GetAddressBytes(), second.GetAddressBytes());
             
 			case (AddressFamily.InterNetwork, AddressFamily.InterNetworkV6) when second.IsIPv4MappedToIPv6:
-				return fohzg.xtxvb(first.GetAddressBytes(), second.MapToIPv4().GetAddressBytes());
+				return BigEndianBytes.Compare(first.GetAddressBytes(), second.MapToIPv4().GetAddressBytes());
             
 			case (AddressFamily.InterNetworkV6, AddressFamily.InterNetwork) when first.IsIPv4MappedToIPv6:
-				return fohzg.xtxvb(first.MapToIPv4().GetAddressBytes(), second.GetAddressBytes());
+				return BigEndianBytes.Compare(first.MapToIPv4().GetAddressBytes(), second.GetAddressBytes());
             
 			// Mapped IPv6 addresses are only compared with other mapped addresses, keeping them
 			// apart from native IPv6.
 			case (AddressFamily.InterNetworkV6, AddressFamily.InterNetworkV6) when first.IsIPv4MappedToIPv6 == second.IsIPv4MappedToIPv6:
-				return fohzg.xtxvb(first.GetAddressBytes(), second.GetAddressBytes());
+				return BigEndianBytes.Compare(first.GetAddressBytes(), second.GetAddressBytes());
         }
         return null;
     }

@@ -40,7 +40,7 @@ internal class dgray
         // Runs before any prompt so the console stays open on exit when launched by double-click.
         WindowsElevation.RestartElevated("--wait-for-keypress");
 
-        if (epdvw.etbee("Install Rebex TLS Proxy as Windows Service", true))
+        if (ConsoleWriter.ReadYesNo("Install Rebex TLS Proxy as Windows Service", true))
         {
             InstallService(installHandler);
         }
@@ -50,7 +50,7 @@ internal class dgray
         }
 
         Console.WriteLine();
-        epdvw.yyzzz(ConsoleColor.Green, "Installation completed successfully");
+        ConsoleWriter.WriteLine(ConsoleColor.Green, "Installation completed successfully");
     }
 
     /// <summary>
@@ -64,7 +64,7 @@ internal class dgray
 
         UninstallService(installHandler, "Rebex TLS Proxy");
 
-        epdvw.yyzzz(ConsoleColor.Green, "Uninstallation completed successfully");
+        ConsoleWriter.WriteLine(ConsoleColor.Green, "Uninstallation completed successfully");
     }
 
     /// <summary>
@@ -73,7 +73,7 @@ internal class dgray
     /// </summary>
     private Exception ErrorExit(string msg, params object[] args)
     {
-        epdvw.yyzzz(ConsoleColor.Red, msg, args);
+        ConsoleWriter.WriteLine(ConsoleColor.Red, msg, args);
         throw ExceptionExtensions.Report(new Exception());
     }
 
@@ -81,20 +81,20 @@ internal class dgray
     {
         // An existing service must be stopped before reinstalling; declining the reinstall prompt
         // leaves it untouched and skips every later step.
-        if (epdvw.epgxm<bool>("Checking existing service", installer.IsRegistered, null))
+        if (ConsoleWriter.RunCheckWithProgress<bool>("Checking existing service", installer.IsRegistered, null))
         {
-            if (!epdvw.etbee("Service already exists - reinstall", true))
+            if (!ConsoleWriter.ReadYesNo("Service already exists - reinstall", true))
                 return;
-            epdvw.uagws("Stopping service", installer.Stop);
+            ConsoleWriter.RunActionWithProgress("Stopping service", installer.Stop);
         }
 
-        epdvw.uagws("Ensuring access to Event Log", LoggingHelper.CreateWindowsEventLog);
+        ConsoleWriter.RunActionWithProgress("Ensuring access to Event Log", LoggingHelper.CreateWindowsEventLog);
 
         var options = new SvcInstallCliOptions();
-        string svcUser = epdvw.fwzrx("Run the service as user", SvcInstallCliOptions.DefaultSvcUser);
+        string svcUser = ConsoleWriter.ReadValue("Run the service as user", SvcInstallCliOptions.DefaultSvcUser);
         // The lookup result is accepted only when non-null, so a missing account is reported here
         // before any privilege is granted.
-        var svcId = epdvw.epgxm<SecurityIdentifier>("Checking user exists", () => ServerConfigHelpers.ResolveUserToSecurityIdentifier(svcUser),
+        var svcId = ConsoleWriter.RunCheckWithProgress<SecurityIdentifier>("Checking user exists", () => ServerConfigHelpers.ResolveUserToSecurityIdentifier(svcUser),
             (p0) => p0 != null);
         if (svcId == null)
             throw ErrorExit($"User {svcUser} cannot be found.");
@@ -102,14 +102,14 @@ internal class dgray
         // account's canonical form rather than what was typed.
         svcUser = WindowsEffectivePermissions.AccountSidToWindowsAccountString(svcId); // normalizes user name
 
-        bool hasSrvcLogon = epdvw.faifc<bool>("Checking user can logon as service", () => WindowsEffectivePermissions.HasUserLogOnAsServicePrivilege(svcId),
+        bool hasSrvcLogon = ConsoleWriter.RunWithProgressResult<bool>("Checking user can logon as service", () => WindowsEffectivePermissions.HasUserLogOnAsServicePrivilege(svcId),
             (p0) => p0 ? (ConsoleColor.Green, "YES") : (ConsoleColor.Yellow, "NO"));
         if (!hasSrvcLogon)
-            epdvw.uagws($"Granting {svcUser} logon as service privilege", () => WindowsEffectivePermissions.GrantUserLogOnAsServicePrivilege(svcId));
+            ConsoleWriter.RunActionWithProgress($"Granting {svcUser} logon as service privilege", () => WindowsEffectivePermissions.GrantUserLogOnAsServicePrivilege(svcId));
 
         // Missing folder permissions only warn; installation continues and the service may then
         // fail to start or save changes.
-        if (!epdvw.epgxm<bool>("Checking access to installation folder", () => WindowsEffectivePermissions.EffectiveFileAccessMask(svcId, ProgramSettings.BaseDirectory).HasFlag(NativeIO.Read), (p0) => p0))
+        if (!ConsoleWriter.RunCheckWithProgress<bool>("Checking access to installation folder", () => WindowsEffectivePermissions.EffectiveFileAccessMask(svcId, ProgramSettings.BaseDirectory).HasFlag(NativeIO.Read), (p0) => p0))
         {
             Warn($"User {svcUser} does not have read access to {ProgramSettings.BaseDirectory} - the service will not be able to start. Please grant read permissions.");
         }
@@ -117,20 +117,20 @@ internal class dgray
         // Both read and write are required here, since HasFlag on the combined value fails if
         // either bit is absent. The folder is made first, as the first config save would make it.
         Directory.CreateDirectory(ProgramSettings.ConfigDirectory);
-        if (!epdvw.epgxm<bool>($"Checking access to config folder for {svcUser}", () => WindowsEffectivePermissions.EffectiveFileAccessMask(svcId, ProgramSettings.ConfigDirectory).HasFlag(NativeIO.Read | NativeIO.Write), (p0) => p0))
+        if (!ConsoleWriter.RunCheckWithProgress<bool>($"Checking access to config folder for {svcUser}", () => WindowsEffectivePermissions.EffectiveFileAccessMask(svcId, ProgramSettings.ConfigDirectory).HasFlag(NativeIO.Read | NativeIO.Write), (p0) => p0))
         {
             Warn(
                 $"User {svcUser} does not have read/write access to {ProgramSettings.ConfigDirectory} - the service will not be able to change the config and user database. Please grant read/write permissions.");
         }
 
         options.ServiceUser = svcUser;
-        options.StartMode = epdvw.etbee("Start automatically when system starts", true) ? ServiceStartMode.Automatic : ServiceStartMode.Manual;
-        epdvw.rqrmq("Installing service", () => installer.Install(options));
-        if (epdvw.etbee("Start the service immediately", true))
+        options.StartMode = ConsoleWriter.ReadYesNo("Start automatically when system starts", true) ? ServiceStartMode.Automatic : ServiceStartMode.Manual;
+        ConsoleWriter.RunActionWithoutSpinner("Installing service", () => installer.Install(options));
+        if (ConsoleWriter.ReadYesNo("Start the service immediately", true))
         {
             try
             {
-                epdvw.uagws("Starting service", () =>
+                ConsoleWriter.RunActionWithProgress("Starting service", () =>
                 {
                     // Any state other than Running after the start attempt is treated as failure.
                     var res = WindowsServiceManager.DoStartService(installer.Definition.ServiceName);
@@ -150,14 +150,14 @@ internal class dgray
 
     private void UninstallService(WindowsServiceInstaller installer, string name)
     {
-        if (epdvw.epgxm<bool>($"Checking whether {name} is registered as Windows Service", installer.IsRegistered, null))
+        if (ConsoleWriter.RunCheckWithProgress<bool>($"Checking whether {name} is registered as Windows Service", installer.IsRegistered, null))
         {
-            if (epdvw.etbee($"Uninstall {name}", true))
+            if (ConsoleWriter.ReadYesNo($"Uninstall {name}", true))
             {
                 // Stopping comes before uninstalling so a running service is not removed while
                 // active.
-                epdvw.uagws("Stopping service", installer.Stop);
-                epdvw.uagws("Uninstalling", installer.Uninstall);
+                ConsoleWriter.RunActionWithProgress("Stopping service", installer.Stop);
+                ConsoleWriter.RunActionWithProgress("Uninstalling", installer.Uninstall);
             }
         }
         else
@@ -167,8 +167,8 @@ internal class dgray
     }
 
     private static void Err(string errMsg)
-        => epdvw.yyzzz(ConsoleColor.Red, errMsg);
+        => ConsoleWriter.WriteLine(ConsoleColor.Red, errMsg);
 
     private static void Warn(string warnMsg)
-        => epdvw.yyzzz(ConsoleColor.Yellow, warnMsg);
+        => ConsoleWriter.WriteLine(ConsoleColor.Yellow, warnMsg);
 }

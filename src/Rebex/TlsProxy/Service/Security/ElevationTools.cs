@@ -7,8 +7,8 @@ public enum RunContext
 {
     /// <summary>Service operations are skipped and reported as done; no elevated restart.</summary>
     Special,
-    /// <summary>Passwords are not read from the console (<see cref="ElevationTools.njdkt"/> is used).</summary>
-    rmmjn,
+    /// <summary>Passwords are not read from the console (<see cref="ElevationTools.PresetPassword"/> is used).</summary>
+    NoConsoleInput,
 }
 
 /// <summary>
@@ -18,6 +18,6 @@ public static class ElevationTools
 {
     public static bool IsRunContext(RunContext context) => false;
 
-    /// <summary>The password used in <see cref="RunContext.rmmjn"/>; none is set.</summary>
-    public static string njdkt => null;
+    /// <summary>The password used in <see cref="RunContext.NoConsoleInput"/>; none is set.</summary>
+    public static string PresetPassword => null;
 }

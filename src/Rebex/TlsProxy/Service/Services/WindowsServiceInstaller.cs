@@ -54,7 +54,7 @@ public class WindowsServiceInstaller
                 // An explicit password on the command line skips the interactive prompt. A null
                 // from the prompt aborts the install.
                 var pwd = svcInstallCli.ServicePassword ??
-                          bemij.jjdah(
+                          ConsoleInputTools.PromptForPasswordWithConfirmation(
                               $"Enter password for user {svcInstallCli.ServiceUser}: ",
                               "Retype password: ",
                               "Passwords do not match!");
@@ -141,11 +141,11 @@ public class WindowsServiceInstaller
     /// </summary>
     public static void ReportRuntimeExecutionError(string cliOption)
     {
-        epdvw.yyzzz(ConsoleColor.Red, "Unable to start the service. Please check / try the following:");
-        epdvw.jpazc(ConsoleColor.White, "- Try starting the application from the command line (");
-        epdvw.jpazc(ConsoleColor.Cyan, cliOption);
-        epdvw.yyzzz(ConsoleColor.White, ") to see if there are any errors in the configuration file.");
-        epdvw.yyzzz(ConsoleColor.White, "- Ensure the service user has read access to the installation folder and read/write access to 'config' subfolder.");
-        epdvw.yyzzz(ConsoleColor.White, "- Ensure the service user can logon as a service.");
+        ConsoleWriter.WriteLine(ConsoleColor.Red, "Unable to start the service. Please check / try the following:");
+        ConsoleWriter.Write(ConsoleColor.White, "- Try starting the application from the command line (");
+        ConsoleWriter.Write(ConsoleColor.Cyan, cliOption);
+        ConsoleWriter.WriteLine(ConsoleColor.White, ") to see if there are any errors in the configuration file.");
+        ConsoleWriter.WriteLine(ConsoleColor.White, "- Ensure the service user has read access to the installation folder and read/write access to 'config' subfolder.");
+        ConsoleWriter.WriteLine(ConsoleColor.White, "- Ensure the service user can logon as a service.");
     }
 }

@@ -9,11 +9,11 @@ namespace Rebex.TlsProxy
 	/// Wraps another node deserializer and runs DataAnnotations validation on every object it
 	/// produces, so invalid YAML nodes fail during loading.
 	/// </summary>
-	public class qhnct : INodeDeserializer
+	public class ValidatingNodeDeserializer : INodeDeserializer
 	{
 		private readonly INodeDeserializer inner;
 
-		public qhnct(INodeDeserializer innerDeserializer)
+		public ValidatingNodeDeserializer(INodeDeserializer innerDeserializer)
 		{
 			inner = innerDeserializer;
 		}

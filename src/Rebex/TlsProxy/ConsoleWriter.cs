@@ -10,7 +10,7 @@ namespace Rebex.TlsProxy
 	/// <summary>
 	/// ConsoleWriter.
 	/// </summary>
-	public static class epdvw
+	public static class ConsoleWriter
 	{
 		/// <summary>
 		/// Standard console color.
@@ -45,29 +45,29 @@ namespace Rebex.TlsProxy
 		/// <param name="question">Yes or no question.</param>
 		/// <param name="defaultAnswer">Default answer or<c>null</c>, if no default answer is defined.</param>
 		/// <returns>Value of the answer.</returns>
-		public static bool etbee(string question, bool? defaultAnswer = null)
+		public static bool ReadYesNo(string question, bool? defaultAnswer = null)
 		{
 			// The uppercase letter marks the default; with no default both letters stay lowercase.
 			string y = defaultAnswer.HasValue && defaultAnswer.Value ? "Y" : "y";
 			string n = !defaultAnswer.HasValue || defaultAnswer.Value ? "n" : "N";
 
-			StandardColor.jpazc($"{question} ({y}/{n})? ");
+			StandardColor.Write($"{question} ({y}/{n})? ");
 
 			while (true)
 			{
 				switch (Console.ReadKey(true).Key)
 				{
 					case ConsoleKey.Y:
-						HighlightColor.yyzzz("Yes");
+						HighlightColor.WriteLine("Yes");
 						return true;
 					case ConsoleKey.N:
-						HighlightColor.yyzzz("No");
+						HighlightColor.WriteLine("No");
 						return false;
 					// Enter is ignored when no default exists, so the loop waits for Y or N.
 					case ConsoleKey.Enter:
 						if (defaultAnswer != null)
 						{
-							HighlightColor.yyzzz(defaultAnswer.Value ? "Yes" : "No");
+							HighlightColor.WriteLine(defaultAnswer.Value ? "Yes" : "No");
 							return defaultAnswer.Value;
 						}
 						break;
@@ -80,9 +80,9 @@ namespace Rebex.TlsProxy
 		/// </summary>
 		/// <param name="prompt">Prompt text.</param>
 		/// <returns>The entered password.</returns>
-		public static string axtfu(string prompt)
+		public static string PromptForPassword(string prompt)
 		{
-			StandardColor.jpazc(prompt);
+			StandardColor.Write(prompt);
 			Console.Write(' ');
 			return ReadMasked('*');
 		}
@@ -93,18 +93,18 @@ namespace Rebex.TlsProxy
 		/// <param name="prompt">Prompt text.</param>
 		/// <param name="defaultValue">Default value or null, if no default value is available.</param>
 		/// <returns>The entered value.</returns>
-		public static string fwzrx(string prompt, string defaultValue = null)
+		public static string ReadValue(string prompt, string defaultValue = null)
 		{
 			string suffix = defaultValue != null ? $"(default: {defaultValue}): " : ": ";
 
-			StandardColor.jpazc("{0}", $"{prompt} {suffix}");
+			StandardColor.Write("{0}", $"{prompt} {suffix}");
 
 			(var left, var top) = CursorPosition;
 			string answer = Console.ReadLine();
 			if (string.IsNullOrWhiteSpace(answer) && defaultValue != null)
 			{
 				CursorPosition = (left, top);
-				HighlightColor.yyzzz("{0}", defaultValue);
+				HighlightColor.WriteLine("{0}", defaultValue);
 				return defaultValue;
 			}
 			return answer;
@@ -119,7 +119,7 @@ namespace Rebex.TlsProxy
 		/// </summary>
 		/// <param name="message">The message.</param>
 		/// <param name="action">The action.</param>
-		public static void rqrmq(string message, Action action)
+		public static void RunActionWithoutSpinner(string message, Action action)
 		{
 			// Runs without the spinner (useTask true) but still prints the dotted line and OK or
 			// FAILED.
@@ -131,9 +131,9 @@ namespace Rebex.TlsProxy
 		/// </summary>
 		/// <param name="message">The message.</param>
 		/// <param name="action">The action.</param>
-		public static void uagws(string message, Action action)
+		public static void RunActionWithProgress(string message, Action action)
 		{
-			epgxm(message, () => { action(); return 0; });
+			RunCheckWithProgress(message, () => { action(); return 0; });
 		}
 
 		/// <summary>
@@ -143,7 +143,7 @@ namespace Rebex.TlsProxy
 		/// <param name="message">The message.</param>
 		/// <param name="function">The function.</param>
 		/// <param name="validator">The result validator, or <c>null</c> for no result validator (the operation cannot fail).</param>
-		public static T epgxm<T>(string message, Func<T> function, Predicate<T> validator = null)
+		public static T RunCheckWithProgress<T>(string message, Func<T> function, Predicate<T> validator = null)
 		{
 			return RunWithProgress(message, function, t =>
 				validator != null && !validator(t)
@@ -158,7 +158,7 @@ namespace Rebex.TlsProxy
 		/// <param name="message">The message.</param>
 		/// <param name="function">The function.</param>
 		/// <param name="result">The result.</param>
-		public static T faifc<T>(string message, Func<T> function, Func<T, (ConsoleColor, string)> result)
+		public static T RunWithProgressResult<T>(string message, Func<T> function, Func<T, (ConsoleColor, string)> result)
 		{
 			return RunWithProgress(message, function, result);
 		}
@@ -201,7 +201,7 @@ namespace Rebex.TlsProxy
 
 				(var color, var endMessage) = result(value);
 
-				RunAtPosition(p, () => color.jpazc($"[{endMessage}]"));
+				RunAtPosition(p, () => color.Write($"[{endMessage}]"));
 				return value;
 			}
 			catch
@@ -223,9 +223,9 @@ namespace Rebex.TlsProxy
 		/// <param name="color">The color.</param>
 		/// <param name="format">The format.</param>
 		/// <param name="parameters">The parameters.</param>
-		public static void jpazc(this ConsoleColor color, string format, params object[] parameters)
+		public static void Write(this ConsoleColor color, string format, params object[] parameters)
 		{
-			dbajk(color, () => Console.Write(format, parameters));
+			RunInColor(color, () => Console.Write(format, parameters));
 		}
 
 		/// <summary>
@@ -234,9 +234,9 @@ namespace Rebex.TlsProxy
 		/// <param name="color">The color.</param>
 		/// <param name="format">The format.</param>
 		/// <param name="parameters">The parameters.</param>
-		public static void yyzzz(this ConsoleColor color, string format, params object[] parameters)
+		public static void WriteLine(this ConsoleColor color, string format, params object[] parameters)
 		{
-			dbajk(color, () => Console.WriteLine(format, parameters));
+			RunInColor(color, () => Console.WriteLine(format, parameters));
 		}
 
 		/// <summary>
@@ -304,7 +304,7 @@ namespace Rebex.TlsProxy
 		/// Runs the action and always calls onCanceled afterwards, and also when Ctrl+C is pressed
 		/// meanwhile, so console state is restored either way.
 		/// </summary>
-		public static void ehbkm(Action onCanceled, Action action)
+		public static void RunWithCleanup(Action onCanceled, Action action)
 		{
 			ConsoleCancelEventHandler handler = (sender, e) => onCanceled();
 			Console.CancelKeyPress += handler;
@@ -323,10 +323,10 @@ namespace Rebex.TlsProxy
 		/// Restores the previous foreground color even if the action throws or the user presses
 		/// Ctrl+C.
 		/// </summary>
-		public static void dbajk(ConsoleColor color, Action action)
+		public static void RunInColor(ConsoleColor color, Action action)
 		{
 			var oldColor = Console.ForegroundColor;
-			ehbkm(() => Console.ForegroundColor = oldColor, () =>
+			RunWithCleanup(() => Console.ForegroundColor = oldColor, () =>
 			{
 				Console.ForegroundColor = color;
 				action();
@@ -339,7 +339,7 @@ namespace Rebex.TlsProxy
 		private static void RunAtPosition((int left, int top) p, Action action)
 		{
 			var pos = CursorPosition;
-			ehbkm(() => CursorPosition = pos, () =>
+			RunWithCleanup(() => CursorPosition = pos, () =>
 			{
 				CursorPosition = p;
 				action();

@@ -7,7 +7,7 @@ using Rebex.TlsProxy.Service.Security;
 
 namespace Rebex.TlsProxy
 {
-	public sealed class bemij
+	public sealed class ConsoleInputTools
 	{
 		#region Win32 API helper functions
 
@@ -20,7 +20,7 @@ namespace Rebex.TlsProxy
 		/// Adaptation of Windows System Function CommandLineToArgvW.
 		/// </summary>
 		/// <param name="commandLine">The command line.</param>
-		public static string[] akfwf(string commandLine)
+		public static string[] CommandLineToArgs(string commandLine)
 		{
 			int argc;
 			// The returned block is one allocation holding both the pointer array and the strings,
@@ -59,16 +59,16 @@ namespace Rebex.TlsProxy
 		/// <param name="confirmTry">Prompt for the confirmation</param>
 		/// <param name="match">Message to display if passwords don't match</param>
 		/// <returns>Password or null if user could not type the same password twice. Takes the nullability into account.</returns>
-		public static string jjdah(string firstTry = "Enter password: ", string confirmTry = "Retype password: ", string match = "Passwords do not match!")
+		public static string PromptForPasswordWithConfirmation(string firstTry = "Enter password: ", string confirmTry = "Retype password: ", string match = "Passwords do not match!")
 		{
 			// Both prompts are right-aligned to the longer one so the input columns line up.
 			int padTo = Math.Max(firstTry.Length, confirmTry.Length);
 
 			Console.Write(firstTry.PadLeft(padTo));
-			string password = tgmpb();
+			string password = ReadPassword();
 
 			Console.Write(confirmTry.PadLeft(padTo));
-			string confirmedPassword = tgmpb();
+			string confirmedPassword = ReadPassword();
 
 			// Returns null on mismatch without retrying; callers must handle null.
 			if (password == confirmedPassword)
@@ -81,11 +81,11 @@ namespace Rebex.TlsProxy
 		/// <summary>
 		/// Reads a password to standard input
 		/// </summary>
-		public static string tgmpb()
+		public static string ReadPassword()
 		{
 			// When the check passes, a preset value is returned and the console is not read at
 			// all.
-			if (ElevationTools.IsRunContext(RunContext.rmmjn)) return ElevationTools.njdkt;
+			if (ElevationTools.IsRunContext(RunContext.NoConsoleInput)) return ElevationTools.PresetPassword;
 			StringBuilder pass = new StringBuilder();
 			while (true)
 			{

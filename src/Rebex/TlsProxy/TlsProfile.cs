@@ -3,7 +3,7 @@ namespace Rebex.TlsProxy
 	/// <summary>
 	/// TLS settings profile (nohxi.DefaultTlsProfile names the default one).
 	/// </summary>
-	public enum hovgc
+	public enum TlsProfile
 	{
 		IntermediateV4,
 	}

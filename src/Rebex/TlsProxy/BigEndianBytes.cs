@@ -1,14 +1,14 @@
 namespace Rebex.TlsProxy
 {
-	public static class fohzg
+	public static class BigEndianBytes
 	{
 		/// <remarks>Leading zeros do not affect the numeric value. One of the arrays can be shorter.</remarks>
-		public static int xtxvb(byte[] a, byte[] b)
+		public static int Compare(byte[] a, byte[] b)
 		{
 			// Swapping keeps the longer array in a, negating the result so the ordering is
 			// preserved.
 			if (a.Length < b.Length)
-				return -xtxvb(b, a);
+				return -Compare(b, a);
 
 			// Any nonzero excess leading byte in the longer array makes it larger.
 			for (int i = 0; i < a.Length - b.Length; i++)
