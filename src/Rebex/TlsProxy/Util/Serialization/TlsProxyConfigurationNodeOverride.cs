@@ -1,53 +1,40 @@
 using System;
-using System.Collections.Generic;
-using System.Reflection;
-using Serilog;
 using YamlDotNet.Core;
+using Serilog;
+using Serilog.Events;
+using System.Reflection;
+using YamlDotNet.Serialization.NamingConventions;
+using YamlDotNet.Serialization.NodeDeserializers;
+using YamlDotNet.Serialization;
 
-namespace Rebex.TlsProxy.Util.Serialization;
+using System.Runtime.CompilerServices;
 
-/// <summary>
-///     Base for YAML node overrides applied while deserializing <typeparamref name="T" />.
-/// </summary>
-public abstract class TlsProxyConfigurationNodeOverride<T>
+
+namespace Rebex.TlsProxy.Util.Serialization
 {
     /// <summary>
-    /// Actions run in the order they were added, after the whole document has been deserialized.
+    ///     Apply YAML overrides for <see cref="Config.TlsProxyConfiguration" />.
     /// </summary>
-    private readonly IList<Action<T>> _actions = new List<Action<T>>();
-
     [Obfuscation(Exclude = true, Feature = "applyToPrivate;applyToChildren")]
-    public abstract bool Override(object obj, string name, IParser parser, Func<IParser, Type, object?> nestedObjectDeserializer);
-
-    /// <summary>
-    /// Runs the queued actions against the finished object, letting overrides act on values read
-    /// from any key regardless of key order.
-    /// </summary>
-    public void Run(T obj)
+    public class TlsProxyConfigurationNodeOverride : TlsProxyConfigurationNodeOverride<Config.TlsProxyConfiguration>
     {
-        foreach (var action in _actions)
+
+        [Obfuscation(Exclude = true, Feature = "applyToPrivate;applyToChildren")]
+        public override bool Override(object obj, string name, IParser parser, Func<IParser, Type, object?> nestedObjectDeserializer)
         {
-            action(obj);
+            // Only TlsProxyConfiguration instances are handled; any other object falls back to
+            // normal property mapping.
+            if (!(obj is Config.TlsProxyConfiguration c))
+            {
+                return false;
+            }
+
+            switch (name)
+            {
+                // No keys are overridden at present, so every key goes through normal property
+                // mapping.
+                default: return false;
+            }
         }
-    }
-
-    protected void LogDeprecatedKey(string key, string newKey, string version)
-    {
-        Log.Warning("Configuration key {Key} is deprecated since version {Version:L} and will be removed in future versions. Please use {NewKey} instead.",
-            key, version, newKey);
-    }
-
-    protected void AddAction(Action<T> action)
-    {
-        _actions.Add(action);
-    }
-
-    /// <summary>
-    /// Reads the value under the current key as TValue; a null YAML value is cast as it stands, so
-    /// value types get their default only through unboxing rules.
-    /// </summary>
-    protected TValue ReadValue<TValue>(IParser parser, Func<IParser, Type, object?> nestedObjectDeserializer)
-    {
-        return (TValue)nestedObjectDeserializer(parser, typeof(TValue))!;
     }
 }
