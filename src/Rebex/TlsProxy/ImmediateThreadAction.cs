@@ -14,9 +14,9 @@ public static class ImmediateThreadAction
     private const string textSecretKey = "abcdef";
 
     /// <summary>Denotes whether there is an immediate thread action stack for current thread.</summary>
-    /// <param name="itaPerfCounter">Immediate thread action to test.</param>
-    /// <returns>True if current stack contains <paramref name="itaPerfCounter"/>, fals otherwise.</returns>
-    public static bool Contains (IImmediateThreadAction itaPerfCounter) => value?.Contains (itaPerfCounter) == true;
+    /// <param name="action">Immediate thread action to test.</param>
+    /// <returns>True if current stack contains <paramref name="action"/>, fals otherwise.</returns>
+    public static bool Contains (IImmediateThreadAction action) => value?.Contains (action) == true;
 
     /// <summary>Registers immediate thread action for a thread.</summary>
     /// <param name="actions">Immediate thread actions to register.</param>

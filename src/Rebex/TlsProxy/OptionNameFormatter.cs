@@ -18,7 +18,7 @@ public class OptionNameFormatter : INameProvider
         builder = new StringBuilder();
     }
 
-    public string yqfxx => commandLine ? "option" : "key";
+    public string SettingKind => commandLine ? "option" : "key";
 
     public string GetName(string name)
     {

@@ -126,13 +126,13 @@ namespace Rebex.TlsProxy
 		{
 			// Rounds to the nearest whole second, with 500 ms rounding up: 2.5 s becomes 3 s and
 			// 2.4 s becomes 2 s.
-			int miliseconds = timeSpan.Milliseconds;
-			if (miliseconds >= 500)
+			int milliseconds = timeSpan.Milliseconds;
+			if (milliseconds >= 500)
 			{
-				return timeSpan.Add(TimeSpan.FromMilliseconds(1000 - miliseconds));
+				return timeSpan.Add(TimeSpan.FromMilliseconds(1000 - milliseconds));
 			}
 
-			TimeSpan result = timeSpan.Subtract(TimeSpan.FromMilliseconds(miliseconds));
+			TimeSpan result = timeSpan.Subtract(TimeSpan.FromMilliseconds(milliseconds));
 			// A span that would round down to zero becomes one second, so 0.3 s yields 1 s.
 			if (result == TimeSpan.Zero)
 			{

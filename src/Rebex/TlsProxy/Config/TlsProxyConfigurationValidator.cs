@@ -52,16 +52,16 @@ namespace Rebex.TlsProxy.Config {
             if (tunnel.Out.Address == "*" && !tunnel.In.Protocol.RequiresMultiServerName()) nohxi.ThrowValidationError("Dynamic outbound address ('" + tunnel.Out.Address + "') can be used only when inbound protocol is TLS capable");
             if (IsSpecificCertificateRequired(tunnel)) nohxi.ThrowValidationError($"'{configValueProvider.GetName(nameof(tunnel.Certificate))}' must be specified if using '{ProtocolExtensions.GetName(tunnel.In.Protocol)}' for inbound connection");
 
-            // IdleTimeout may be -1 (lowest allowed is 0 after the cast? no: threshold -1 means
-            // values from 0 upward), while the other timeouts must be at least 1.
-            ValidateProper((int)tunnel.IdleTimeout, -1, configValueProvider.GetName(nameof(tunnel.IdleTimeout)));
+            // IdleTimeout may be 0 (threshold -1 means values from 0 upward), while the other
+            // timeouts must be at least 1.
+            EnsureGreaterThan((int)tunnel.IdleTimeout, -1, configValueProvider.GetName(nameof(tunnel.IdleTimeout)));
             // Upper bound 2147484 allows at most 2147483; multiplied by 1000 that still fits in an
             // int (2147483000 < 2147483647).
-            ValidateProperUpper((int)tunnel.IdleTimeout, 2147484, configValueProvider.GetName(nameof(tunnel.IdleTimeout)));
-            ValidateProper(tunnel.ConnectTimeout, 0, configValueProvider.GetName(nameof(tunnel.ConnectTimeout)));
-            ValidateProperUpper(tunnel.ConnectTimeout, 2147484, configValueProvider.GetName(nameof(tunnel.ConnectTimeout)));
-            ValidateProper(tunnel.NegotiateTimeout, 0, configValueProvider.GetName(nameof(tunnel.NegotiateTimeout)));
-            ValidateProperUpper(tunnel.NegotiateTimeout, 2147484, configValueProvider.GetName(nameof(tunnel.NegotiateTimeout)));
+            EnsureLessThan((int)tunnel.IdleTimeout, 2147484, configValueProvider.GetName(nameof(tunnel.IdleTimeout)));
+            EnsureGreaterThan(tunnel.ConnectTimeout, 0, configValueProvider.GetName(nameof(tunnel.ConnectTimeout)));
+            EnsureLessThan(tunnel.ConnectTimeout, 2147484, configValueProvider.GetName(nameof(tunnel.ConnectTimeout)));
+            EnsureGreaterThan(tunnel.NegotiateTimeout, 0, configValueProvider.GetName(nameof(tunnel.NegotiateTimeout)));
+            EnsureLessThan(tunnel.NegotiateTimeout, 2147484, configValueProvider.GetName(nameof(tunnel.NegotiateTimeout)));
 
             ValidateDHKeySize(tunnel, configValueProvider);
             ValidateServerNames(tunnel, configValueProvider);
@@ -95,26 +95,26 @@ namespace Rebex.TlsProxy.Config {
         /// <summary>
         /// Exclusive lower bound: threshold 0 demands at least 1.
         /// </summary>
-        private static void ValidateProper(int value, int treshold, string name) {
-            if (value <= treshold) nohxi.ThrowValidationError($"'{name}' must be at least {treshold + 1}");
+        private static void EnsureGreaterThan(int value, int threshold, string name) {
+            if (value <= threshold) nohxi.ThrowValidationError($"'{name}' must be at least {threshold + 1}");
         }
 
         /// <summary>
         /// Null means unset and skips the check.
         /// </summary>
-        private static void ValidateProper(int? value, int treshold, string name) {
-            if (value != null) ValidateProper(value.Value, treshold, name);
+        private static void EnsureGreaterThan(int? value, int threshold, string name) {
+            if (value != null) EnsureGreaterThan(value.Value, threshold, name);
         }
 
         /// <summary>
         /// Exclusive upper bound: threshold 2147484 allows at most 2147483.
         /// </summary>
-        private static void ValidateProperUpper(int value, int treshold, string name) {
-            if (value >= treshold) nohxi.ThrowValidationError($"'{name}' must be at most {treshold - 1}");
+        private static void EnsureLessThan(int value, int threshold, string name) {
+            if (value >= threshold) nohxi.ThrowValidationError($"'{name}' must be at most {threshold - 1}");
         }
 
-        private static void ValidateProperUpper(int? value, int treshold, string name) {
-            if (value != null) ValidateProperUpper(value.Value, treshold, name);
+        private static void EnsureLessThan(int? value, int threshold, string name) {
+            if (value != null) EnsureLessThan(value.Value, threshold, name);
         }
 
         private static void ValidateDHKeySize(TlsProxyConfiguration.Tunnel tunnel, INameProvider configValueProvider) {

@@ -422,7 +422,7 @@ namespace Rebex.TlsProxy.ConsoleApp
         {
             if (string.IsNullOrEmpty(tunnel.Certificate))
             {
-                return $"({naming.yqfxx} '{naming.GetName("Certificate")}')";
+                return $"({naming.SettingKind} '{naming.GetName("Certificate")}')";
             }
 
             // Only the part before the first ';' is shown, so trailing options such as a password
@@ -430,10 +430,10 @@ namespace Rebex.TlsProxy.ConsoleApp
             int num = tunnel.Certificate.IndexOf(';');
             if (num < 0)
             {
-                return $"({naming.yqfxx} '{naming.GetName("Certificate")}', value: '{tunnel.Certificate}')";
+                return $"({naming.SettingKind} '{naming.GetName("Certificate")}', value: '{tunnel.Certificate}')";
             }
 
-            return $"({naming.yqfxx} '{naming.GetName("Certificate")}', value: '{tunnel.Certificate.Substring(0, num)}; ...')";
+            return $"({naming.SettingKind} '{naming.GetName("Certificate")}', value: '{tunnel.Certificate.Substring(0, num)}; ...')";
         }
 
         // Callback logic for certificate reload events, logging reload information and certificate details.

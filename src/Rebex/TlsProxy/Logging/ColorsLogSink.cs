@@ -18,7 +18,7 @@ namespace Rebex.TlsProxy.Logging
 		private const string DefaultConsoleOutputTemplate = "{Level:u} {Message}{NewLine}{Exception}";
 
 		private readonly ILogEventSink consoleLogSink;
-		private readonly ILogEventSink consoleLogSinkForrErrors;
+		private readonly ILogEventSink consoleLogSinkForErrors;
 
 		public ColorsLogSink(ConsoleTheme theme = null)
 		{
@@ -45,7 +45,7 @@ namespace Rebex.TlsProxy.Logging
 			// console.
 			object locker = new object();
 			consoleLogSink = (ILogEventSink)Activator.CreateInstance(consoleSinkType, theme, messageFormatter, null, locker);
-			consoleLogSinkForrErrors = (ILogEventSink)Activator.CreateInstance(consoleSinkType, theme, formatter, null, locker);
+			consoleLogSinkForErrors = (ILogEventSink)Activator.CreateInstance(consoleSinkType, theme, formatter, null, locker);
 		}
 
 		public void Emit(LogEvent logEvent)
@@ -56,7 +56,7 @@ namespace Rebex.TlsProxy.Logging
 				case LogEventLevel.Error:
 				case LogEventLevel.Warning:
 				{
-					consoleLogSinkForrErrors.Emit(logEvent);
+					consoleLogSinkForErrors.Emit(logEvent);
 					return;
 				}
 			}

@@ -72,18 +72,18 @@ namespace Rebex.TlsProxy.Util.Acl
         {
             // The result lists only rights that were requested and not granted. For example,
             // requesting Read|Write when only read is granted returns Write.
-            var effectiv = FileAccessRights.None;
+            var effective = FileAccessRights.None;
             var serviceAccessRights = EffectiveFileAccessMask(usersid, path);
 
             // HasFlag needs every bit of the mask, so Read counts as missing unless all of
             // FILE_GENERIC_READ is granted.
-            effectiv |= GetFlags(FileAccessRights.Read, NativeIO.FILE_GENERIC_READ);
-            effectiv |= GetFlags(FileAccessRights.Write, NativeIO.FILE_GENERIC_WRITE | NativeIO.FILE_APPEND_DATA);
+            effective |= GetFlags(FileAccessRights.Read, NativeIO.FILE_GENERIC_READ);
+            effective |= GetFlags(FileAccessRights.Write, NativeIO.FILE_GENERIC_WRITE | NativeIO.FILE_APPEND_DATA);
             // Delete is tested through FILE_DELETE_CHILD, the right to delete entries inside a
             // directory.
-            effectiv |= GetFlags(FileAccessRights.Delete, NativeIO.FILE_DELETE_CHILD);
+            effective |= GetFlags(FileAccessRights.Delete, NativeIO.FILE_DELETE_CHILD);
 
-            return effectiv;
+            return effective;
 
             FileAccessRights GetFlags(FileAccessRights flag, NativeIO mask) =>
                 rights.HasFlag(flag) && !serviceAccessRights.HasFlag(mask) ? flag : FileAccessRights.None;
