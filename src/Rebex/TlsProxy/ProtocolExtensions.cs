@@ -69,13 +69,13 @@ public static class ProtocolExtensions
     /// </summary>
     private static readonly Dictionary<string, TlsCipherSuite> cipherSuiteAliases = new(StringComparer.OrdinalIgnoreCase)
     {
-        { "DEFAULT", (TlsCipherSuite) 873483664904685056L },
-        { "ALL", (TlsCipherSuite) 873698327709876223L },
-        { "COMMON", (TlsCipherSuite) 296969503948932608L },
-        { "SECURE", (TlsCipherSuite) 873482823430832128L },
-        { "FAST", (TlsCipherSuite) 296970132138229760L },
-        { "WEAK", (TlsCipherSuite) 212432653968960L },
-        { "VULNERABLE", (TlsCipherSuite) 2233385032127L },
+        { "DEFAULT", nohxi.DefaultCipherSuites },
+        { "ALL", nohxi.AllCipherSuites },
+        { "COMMON", nohxi.CommonCipherSuites },
+        { "SECURE", nohxi.SecureCipherSuites },
+        { "FAST", nohxi.FastCipherSuites },
+        { "WEAK", nohxi.WeakCipherSuites },
+        { "VULNERABLE", nohxi.VulnerableCipherSuites },
     };
 
     public static IEnumerable<string> CipherSuiteAliases => cipherSuiteAliases.Keys;

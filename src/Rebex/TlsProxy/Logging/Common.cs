@@ -207,7 +207,7 @@ namespace Rebex.TlsProxy.Config
             /// <summary>
             /// The default idle timeout is 120. The validator accepts only 0 to 2147483.
             /// </summary>
-            public IntWrapper IdleTimeout { get; set; } = (IntWrapper)120;
+            public IntWrapper IdleTimeout { get; set; } = (IntWrapper)nohxi.DefaultIdleTimeoutSeconds;
 
             #region Outbound tunnel
             public Endpoint In { get; set; } = new Endpoint();
@@ -258,7 +258,7 @@ namespace Rebex.TlsProxy.Config
             /// Cipher suites used when the file gives none. The number is a bit set of
             /// TlsCipherSuite flags.
             /// </summary>
-            private const TlsCipherSuite DefaultTlsCipherSuites = (TlsCipherSuite)873483664904685056L;
+            private const TlsCipherSuite DefaultTlsCipherSuites = nohxi.DefaultCipherSuites;
 
             public string Address { get; set; }
 
