@@ -36,9 +36,9 @@ public static class IPAddressComparer
 
     public static int Compare(IPAddress first, IPAddress second)
     {
-	    var num = CompareOrNull(first, second);
-	    if (!num.HasValue) throw new ArgumentException("Invalid combination of IPv4/IPv6 addresses.");
-	    return num.Value;
+	    var comparison = CompareOrNull(first, second);
+	    if (!comparison.HasValue) throw new ArgumentException("Invalid combination of IPv4/IPv6 addresses.");
+	    return comparison.Value;
     }
 	
 	#endregion
@@ -127,15 +127,15 @@ public class IPAddressRange
             return true;
         }
         // The dash is checked before '/', so a string with both is read as a range.
-        var num = s.IndexOfAny(new [] { '-', '–'});
-        if (num >= 0)
+        var dashIndex = s.IndexOfAny(new [] { '-', '–'});
+        if (dashIndex >= 0)
         {
-	        return TryParseRange(s[..num], s[(num + 1)..], out range, out error);
+	        return TryParseRange(s[..dashIndex], s[(dashIndex + 1)..], out range, out error);
         }
-        var num2 = s.IndexOf('/');
-        if (num2 >= 0)
+        var slashIndex = s.IndexOf('/');
+        if (slashIndex >= 0)
         {
-            return TryParseCidr(s[..num2], s[(num2 + 1)..], out range, out error);
+            return TryParseCidr(s[..slashIndex], s[(slashIndex + 1)..], out range, out error);
         }
         range = null;
         error = "Invalid IP address range.";
@@ -157,13 +157,13 @@ public class IPAddressRange
 
     static bool ValidateOrder(IPAddress begin, IPAddress end, [NotNullWhen(false)] out string? error)
     {
-        var num = IPAddressComparer.CompareOrNull(begin, end);
-        if (!num.HasValue)
+        var comparison = IPAddressComparer.CompareOrNull(begin, end);
+        if (!comparison.HasValue)
         {
             error = "Invalid combination of IPv4/IPv6 addresses.";
             return false;
         }
-        if (num.GetValueOrDefault() > 0)
+        if (comparison.GetValueOrDefault() > 0)
         {
             error = "Begin address must precede or be equal to end address.";
             return false;
@@ -180,19 +180,19 @@ public class IPAddressRange
 	    upper = new byte[address.Length];
 	    Array.Copy(address, lower, address.Length);
 	    Array.Copy(address, upper, address.Length);
-	    var num = bits % 8;
-	    if (num > 0)
+	    var partialBits = bits % 8;
+	    if (partialBits > 0)
 	    {
-		    var num2  = bits / 8;
-		    // 0xFF00 >> num keeps the top num bits in the low byte, e.g. num = 4 gives 0xF0.
-		    var num3  = 65280 >> num;
-		    lower[num2] &= (byte)num3;
-		    var num4 = 255 >> num;
-		    upper[num2] |= (byte)num4;
+		    var partialByteIndex  = bits / 8;
+		    // 0xFF00 >> partialBits keeps the top partialBits bits in the low byte, e.g. partialBits = 4 gives 0xF0.
+		    var lowerMask  = 65280 >> partialBits;
+		    lower[partialByteIndex] &= (byte)lowerMask;
+		    var upperMask = 255 >> partialBits;
+		    upper[partialByteIndex] |= (byte)upperMask;
 	    }
 
         // Bytes after the partial byte are entirely host bits.
-        for (var i = bits / 8 + ((num > 0) ? 1 : 0); i < address.Length; i++)
+        for (var i = bits / 8 + ((partialBits > 0) ? 1 : 0); i < address.Length; i++)
         {
             lower[i] = 0;
             upper[i] = 255;
@@ -203,24 +203,24 @@ public class IPAddressRange
     {
 	    range = null;
 	    if (!TryParseAddress(addressText, out var ipAddress, out error)) return false;
-	    if (!int.TryParse(maskText.Trim(), out var num))
+	    if (!int.TryParse(maskText.Trim(), out var maskBits))
 	    {
 		    error = "Invalid CIDR mask " + maskText + ".";
 		    return false;
 	    }
 	    var addressBytes = ipAddress.GetAddressBytes();
-	    if (num > addressBytes.Length * 8)
+	    if (maskBits > addressBytes.Length * 8)
 	    {
-		    error = $"CIDR mask {num} is too large for address {ipAddress}.";
+		    error = $"CIDR mask {maskBits} is too large for address {ipAddress}.";
 		    return false;
 	    }
-	    if (num < 0)
+	    if (maskBits < 0)
 	    {
-		    error = $"CIDR mask {num} cannot be negative.";
+		    error = $"CIDR mask {maskBits} cannot be negative.";
 		    return false;
 	    }
 
-	    GetBounds(addressBytes, num, out var lower, out var upper);
+	    GetBounds(addressBytes, maskBits, out var lower, out var upper);
 	    // GetBounds always gives lower <= upper within one family, so validation is skipped.
 	    range = new IPAddressRange(new IPAddress(lower), new IPAddress(upper), false);
 	    return true;
@@ -230,10 +230,10 @@ public class IPAddressRange
     {
 	    range = null;
 	    error = null;
-		if (!TryParseAddress(beginText, out var ipAddress, out error) || !TryParseAddress(endText, out var ipAddress2, out error)) return false;
-	    if (!ValidateOrder(ipAddress, ipAddress2, out error)) return false;
+		if (!TryParseAddress(beginText, out var beginAddress, out error) || !TryParseAddress(endText, out var endAddress, out error)) return false;
+	    if (!ValidateOrder(beginAddress, endAddress, out error)) return false;
 
-	    range = new IPAddressRange(ipAddress, ipAddress2, false);
+	    range = new IPAddressRange(beginAddress, endAddress, false);
 	    return true;
     }
 

@@ -21,29 +21,29 @@ public static class YamlExtensions
     /// </summary>
     public static string GetErrorContext(this YamlException exception, string yaml)
     {
-	    var list = SplitLines(yaml);
-	    var num  = System.Math.Max(exception.Start.Line - 3, 1);
+	    var lines = SplitLines(yaml);
+	    var firstLine  = System.Math.Max(exception.Start.Line - 3, 1);
 	    // A multi-line span puts the caret start at column 1.
-	    var num2 = exception.Start.Line == exception.End.Line ? exception.Start.Column : 1;
-	    var num3 = System.Math.Min(exception.End.Line + 2, list.Count);
+	    var caretColumn = exception.Start.Line == exception.End.Line ? exception.Start.Column : 1;
+	    var lastLine = System.Math.Min(exception.End.Line + 2, lines.Count);
 	    var stringBuilder = new System.Text.StringBuilder();
 	    stringBuilder.AppendLine();
-	    for (var i = num; i <= num3; i++)
+	    for (var i = firstLine; i <= lastLine; i++)
 	    {
-		    stringBuilder.AppendLine($"{i,4}: {list[i - 1]}");
+		    stringBuilder.AppendLine($"{i,4}: {lines[i - 1]}");
 		    // The prefix "{i,4}: " is six characters wide, so carets start at 6 + column - 1.
-		    if (i == exception.End.Line) stringBuilder.AppendLine("".PadLeft(6 + num2 - 1, ' ') + "".PadLeft(exception.End.Column - num2 + 1, '^'));
+		    if (i == exception.End.Line) stringBuilder.AppendLine("".PadLeft(6 + caretColumn - 1, ' ') + "".PadLeft(exception.End.Column - caretColumn + 1, '^'));
 	    }
 	    return stringBuilder.ToString();
     }
 
     static IList<string> SplitLines(string text)
     {
-	    var list = new System.Collections.Generic.List<string>();
+	    var lines = new System.Collections.Generic.List<string>();
 	    using var stringReader = new StringReader(text);
-	    string item;
-	    while ((item = stringReader.ReadLine()) != null) list.Add(item);
-	    return list.AsReadOnly();
+	    string line;
+	    while ((line = stringReader.ReadLine()) != null) lines.Add(line);
+	    return lines.AsReadOnly();
     }
 	
 	#endregion
