@@ -109,12 +109,12 @@ public static class ProgramSettings
 
 	    // The flags returned are the requested rights the service user lacks; each one is named in
 	    // the warning.
-	    var valueOrDefault = Rebex.TlsProxy.Util.Acl.WindowsEffectivePermissions.CalculateServiceFileAccessRights(folder, rights).GetValueOrDefault();
-	    var list           = new System.Collections.Generic.List<string>();
-	    if (valueOrDefault.HasFlag(FileAccessRights.Read)) list.Add("read");
-	    if (valueOrDefault.HasFlag(FileAccessRights.Write)) list.Add("write");
-	    if (valueOrDefault.HasFlag(FileAccessRights.Delete)) list.Add("delete");
-	    if (list.Count > 0) Log.Warning("Service user {User:l} does not have " + string.Join(", ", list) + " access to the specified folder.", Rebex.TlsProxy.Service.Services.WindowsServices.GetServiceUserName(Rebex.TlsProxy.Service.Services.WindowsServices.ProductionServiceDefinition(false)));
+	    var missingRights = Rebex.TlsProxy.Util.Acl.WindowsEffectivePermissions.CalculateServiceFileAccessRights(folder, rights).GetValueOrDefault();
+	    var missingAccess = new System.Collections.Generic.List<string>();
+	    if (missingRights.HasFlag(FileAccessRights.Read)) missingAccess.Add("read");
+	    if (missingRights.HasFlag(FileAccessRights.Write)) missingAccess.Add("write");
+	    if (missingRights.HasFlag(FileAccessRights.Delete)) missingAccess.Add("delete");
+	    if (missingAccess.Count > 0) Log.Warning("Service user {User:l} does not have " + string.Join(", ", missingAccess) + " access to the specified folder.", Rebex.TlsProxy.Service.Services.WindowsServices.GetServiceUserName(Rebex.TlsProxy.Service.Services.WindowsServices.ProductionServiceDefinition(false)));
     }
 
     public static string FormatWithName(string value, string name)

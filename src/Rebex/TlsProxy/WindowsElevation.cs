@@ -38,15 +38,15 @@ public static class WindowsElevation
 	    if (!IsAdministrator && !ElevationTools.IsRunContext(RunContext.Special))
 	    {
 		    var fileName = Process.GetCurrentProcess().MainModule.FileName;
-		    IEnumerable<string> enumerable = Environment.GetCommandLineArgs();
+		    IEnumerable<string> arguments = Environment.GetCommandLineArgs();
 		    // Under dotnet.exe the first argument is the application dll and must be kept; for a
 		    // native host it is the executable itself and is dropped.
-		    if (!fileName.EndsWith("dotnet.exe")) enumerable = System.Linq.Enumerable.Skip(enumerable, 1);
+		    if (!fileName.EndsWith("dotnet.exe")) arguments = System.Linq.Enumerable.Skip(arguments, 1);
 		    // Each argument is handed on as an item of the argument list, so quotes and trailing
 		    // backslashes reach the new process unchanged.
-		    var text = System.Linq.Enumerable.ToList(enumerable);
-		    if (!string.IsNullOrWhiteSpace(extraArgument)) text.Add(extraArgument);
-		    var processStartInfo = new ProcessStartInfo(fileName, text)
+		    var argumentList = System.Linq.Enumerable.ToList(arguments);
+		    if (!string.IsNullOrWhiteSpace(extraArgument)) argumentList.Add(extraArgument);
+		    var processStartInfo = new ProcessStartInfo(fileName, argumentList)
 		    {
 			    Verb = "runas", 
 			    UseShellExecute = true

@@ -51,14 +51,14 @@ namespace Rebex.TlsProxy.Util.Acl.Native
                 ThrowIfError(result);
                 try
                 {
-                    var result2 = new string[countOfRights];
+                    var rights = new string[countOfRights];
                     // The results form one native array of LSA_UNICODE_STRING entries, indexed by
                     // the managed struct size.
-                    for (var i = 0; i < (long)countOfRights; i++)
+                    for (var i = 0; i < countOfRights; i++)
                     {
-                        result2[i] = Marshal.PtrToStructure<LSA_UNICODE_STRING>(privilegesPtr + Marshal.SizeOf<LSA_UNICODE_STRING>() * i).Buffer;
+                        rights[i] = Marshal.PtrToStructure<LSA_UNICODE_STRING>(privilegesPtr + Marshal.SizeOf<LSA_UNICODE_STRING>() * i).Buffer;
                     }
-                    return result2;
+                    return rights;
                 }
                 finally
                 {
