@@ -186,7 +186,7 @@ public class HotReloader<T> : IDisposable, IStartable
     /// </summary>
     byte[]? ReadFile(bool throwOnError)
     {
-        var deadline = DateTime.Now.Add(readTimeout!);
+        var deadline = DateTime.Now.Add(readTimeout);
         
         while (DateTime.Now < deadline)
         {
