@@ -63,10 +63,10 @@ public class ProcessProperties
     /// <returns>The new <see cref="ProcessStartInfo"/>.</returns>
     public ProcessStartInfo CreateProcessStartInfo (string additionalArguments, bool elevate = false)
     {
-        return customCreateProcessStartInfo (ServerFilePath,
-                                             ServerFileArguments,
-                                             additionalArguments,
-                                             elevate);
+        return BuildProcessStartInfo (ServerFilePath,
+                                      ServerFileArguments,
+                                      additionalArguments,
+                                      elevate);
     }
 
     /// <summary>
@@ -77,7 +77,7 @@ public class ProcessProperties
     /// <param name="additionalArguments">The arguments to pass.</param>
     /// <param name="elevate">To run as an administrator.</param>
     /// <returns>The new <see cref="ProcessStartInfo"/>.</returns>
-    private ProcessStartInfo customCreateProcessStartInfo (
+    private ProcessStartInfo BuildProcessStartInfo (
         string serverFilePath, string? serverFileArguments, string additionalArguments, bool elevate = false)
     {
         ProcessStartInfo processStartInfo = new ProcessStartInfo (serverFilePath, BuildServerFileArguments (serverFileArguments, additionalArguments));

@@ -87,7 +87,7 @@ internal class nqlht
                 // With the Rebex log enabled, output goes both to the file and to the console
                 // logger; the Rebex level falls back to the global minimum level when unset.
                 return new TeeLogWriter(new ILog[] {
-                    new FileLogWriter(Path.Combine(logging.Location, "tlsproxy-rebex.log"), LoggingHelper.ToImp(logging.RebexLogLevel ?? logging.MinLogLevel)),
+                    new FileLogWriter(Path.Combine(logging.Location, "tlsproxy-rebex.log"), LoggingHelper.ToRebexLogLevel(logging.RebexLogLevel ?? logging.MinLogLevel)),
                     consoleLogger
                 });
             }

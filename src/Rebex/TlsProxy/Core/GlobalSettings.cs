@@ -32,7 +32,7 @@ namespace Rebex.TlsProxy.Core
         /// Unset maps to int.MaxValue, a level above any real one, so memory-tunnel messages are
         /// not logged.
         /// </summary>
-        public LogLevel MemoryTunnelsLogLevel => section.ServiceMemoryTunnelsLogLevel.HasValue ? LoggingHelper.ToImp(section.ServiceMemoryTunnelsLogLevel.Value) : (LogLevel)int.MaxValue;
+        public LogLevel MemoryTunnelsLogLevel => section.ServiceMemoryTunnelsLogLevel.HasValue ? LoggingHelper.ToRebexLogLevel(section.ServiceMemoryTunnelsLogLevel.Value) : (LogLevel)int.MaxValue;
 
         public int GarbageCollectionTimeout => section.GarbageCollectionTimeout.GetValueOrDefault();
 

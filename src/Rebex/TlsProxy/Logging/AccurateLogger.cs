@@ -14,7 +14,7 @@ namespace Rebex.TlsProxy.Logging
 
 		public AccurateLogger(LogEventLevel level)
 		{
-			loggingLevel = LoggingHelper.ToImp(level);
+			loggingLevel = LoggingHelper.ToRebexLogLevel(level);
 			// Important messages are tagged with ImportantProperty; the filter lets only tagged
 			// Information events through when the level is Warning.
 			impLogger = Log.ForContext(LoggingHelper.ImportantProperty, null, false);

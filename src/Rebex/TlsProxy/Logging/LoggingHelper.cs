@@ -56,7 +56,7 @@ namespace Rebex.TlsProxy.Logging
 		/// Warning maps to Important, not Warning, matching the filter's use of Warning as the
 		/// important level.
 		/// </summary>
-		public static LogLevel ToImp(LogEventLevel level)
+		public static LogLevel ToRebexLogLevel(LogEventLevel level)
 		{
 			switch (level)
 			{
