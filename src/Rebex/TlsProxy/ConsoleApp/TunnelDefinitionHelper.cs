@@ -162,7 +162,7 @@ namespace Rebex.TlsProxy.ConsoleApp
             {
                 // An unparseable address ends enumeration by throwing, so no definitions are
                 // added for that tunnel; the caller's catch then logs it as invalid.
-                nohxi.nhrpz("Not a valid IP address (" + address + ")");
+                nohxi.ThrowValidationError("Not a valid IP address (" + address + ")");
             }
         }
 
@@ -211,10 +211,10 @@ namespace Rebex.TlsProxy.ConsoleApp
                     // stops before the validation call below would dereference a null certificate.
                     if (serverCertificate?.Chain == null)
                     {
-                        nohxi.nhrpz("No suitable certificate found - certificate is required for inbound connections using TLS");
+                        nohxi.ThrowValidationError("No suitable certificate found - certificate is required for inbound connections using TLS");
                     }
 
-                    ValidationResult validation = qesbv.thcwk(serverCertificate.Chain, CertificateValidationOptions.ServerAuthentication);
+                    ValidationResult validation = CommonExtensions.ValidateNoThrow(serverCertificate.Chain, CertificateValidationOptions.ServerAuthentication);
                     // An invalid certificate only produces a warning; the tunnel is still created
                     // with it.
                     if (!validation.Valid)
@@ -248,7 +248,7 @@ namespace Rebex.TlsProxy.ConsoleApp
                         // e.g. "Certificate not found (OutClientCertificate: ...)"; only the part
                         // before the first ';' is shown, so a password never reaches the log.
                         int separator = tunnel.OutClientCertificate.IndexOf(';');
-                        nohxi.nhrpz(ex.Message.TrimEnd('.') +
+                        nohxi.ThrowValidationError(ex.Message.TrimEnd('.') +
                               " (" + naming.GetName("OutClientCertificate") + ": " +
                               (separator < 0 ? tunnel.OutClientCertificate : tunnel.OutClientCertificate.Substring(0, separator) + "; ...") + ")");
                     }
@@ -288,7 +288,7 @@ namespace Rebex.TlsProxy.ConsoleApp
                 }
                 catch (CertificateLoadException ex)
                 {
-                    nohxi.nhrpz(
+                    nohxi.ThrowValidationError(
                         "Could not load intermediate certificate '" + intermediatePath +
                         "': " + ex.Message.TrimEnd('.'));
                 }
@@ -332,10 +332,10 @@ namespace Rebex.TlsProxy.ConsoleApp
                             // loader's text plus the setting description.
                             if (ex.ErrorCode == CertificateLoadError.CertificateNotFound)
                             {
-                                nohxi.nhrpz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
+                                nohxi.ThrowValidationError("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
                             }
 
-                            nohxi.nhrpz(ex.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
+                            nohxi.ThrowValidationError(ex.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
                         }
                     }
 
@@ -349,7 +349,7 @@ namespace Rebex.TlsProxy.ConsoleApp
                     CertificateLocation? storeLocation = FindStoreCertificate(tunnel.Certificate);
                     if (storeLocation == null)
                     {
-                        nohxi.nhrpz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
+                        nohxi.ThrowValidationError("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
                     }
 
                     // Reached only when a store location was found, since the throw above ends the
@@ -362,10 +362,10 @@ namespace Rebex.TlsProxy.ConsoleApp
                 {
                     if (ex.ErrorCode == CertificateLoadError.CertificateNotFound)
                     {
-                        nohxi.nhrpz("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
+                        nohxi.ThrowValidationError("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
                     }
 
-                    nohxi.nhrpz(ex.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
+                    nohxi.ThrowValidationError(ex.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
                 }
             }
 
@@ -396,20 +396,20 @@ namespace Rebex.TlsProxy.ConsoleApp
                     // its own message; the last line covers all remaining codes.
                     if (ex.ErrorCode == CertificateLoadError.NoPrivateKey)
                     {
-                        nohxi.nhrpz("The specified certificate has no associated private key, which is required for Server Authentication '" + tunnel.CertificatePath + "'");
+                        nohxi.ThrowValidationError("The specified certificate has no associated private key, which is required for Server Authentication '" + tunnel.CertificatePath + "'");
                     }
 
                     if (ex.ErrorCode == CertificateLoadError.KeyNotFound || ex.ErrorCode == CertificateLoadError.InvalidPassword)
                     {
-                        nohxi.nhrpz(ex.Message.TrimEnd('.') + " '" + tunnel.CertificateKeyPath + "'");
+                        nohxi.ThrowValidationError(ex.Message.TrimEnd('.') + " '" + tunnel.CertificateKeyPath + "'");
                     }
 
                     if (ex.ErrorCode == CertificateLoadError.CertificateNotFound)
                     {
-                        nohxi.nhrpz("No suitable certificate found '" + tunnel.CertificatePath + "'");
+                        nohxi.ThrowValidationError("No suitable certificate found '" + tunnel.CertificatePath + "'");
                     }
 
-                    nohxi.nhrpz(ex.Message.TrimEnd('.') + " '" + tunnel.CertificatePath + "'");
+                    nohxi.ThrowValidationError(ex.Message.TrimEnd('.') + " '" + tunnel.CertificatePath + "'");
                 }
             }
 
@@ -423,7 +423,7 @@ namespace Rebex.TlsProxy.ConsoleApp
         {
             if (string.IsNullOrEmpty(tunnel.Certificate))
             {
-                return $"({naming.yqfxx} '{naming.GetName("Certificate")}')";
+                return $"({naming.SettingKind} '{naming.GetName("Certificate")}')";
             }
 
             // Only the part before the first ';' is shown, so trailing options such as a password
@@ -431,10 +431,10 @@ namespace Rebex.TlsProxy.ConsoleApp
             int separator = tunnel.Certificate.IndexOf(';');
             if (separator < 0)
             {
-                return $"({naming.yqfxx} '{naming.GetName("Certificate")}', value: '{tunnel.Certificate}')";
+                return $"({naming.SettingKind} '{naming.GetName("Certificate")}', value: '{tunnel.Certificate}')";
             }
 
-            return $"({naming.yqfxx} '{naming.GetName("Certificate")}', value: '{tunnel.Certificate.Substring(0, separator)}; ...')";
+            return $"({naming.SettingKind} '{naming.GetName("Certificate")}', value: '{tunnel.Certificate.Substring(0, separator)}; ...')";
         }
 
         // Callback logic for certificate reload events, logging reload information and certificate details.
