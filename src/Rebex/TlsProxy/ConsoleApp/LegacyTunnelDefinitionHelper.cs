@@ -27,13 +27,13 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// <summary>
         /// A null validate counts as true, so callers that pass nothing get the validating context.
         /// </summary>
-        private static bsguv GetContext(bool? validate)
+        private static OptionNameFormatter GetContext(bool? validate)
         {
             return validate ?? true ? EnabledContext : DisabledContext;
         }
-        private static readonly bsguv EnabledContext = new bsguv(true);
-        private static readonly bsguv DisabledContext = new bsguv(false);
-        public static IEnumerable<smioz> GetTunnelDefinitions(List<qyast> tunnels, bool validate = true)
+        private static readonly OptionNameFormatter EnabledContext = new OptionNameFormatter(true);
+        private static readonly OptionNameFormatter DisabledContext = new OptionNameFormatter(false);
+        public static IEnumerable<TunnelGroup> GetTunnelDefinitions(List<TunnelDef> tunnels, bool validate = true)
         {
             return MergeTunnelDefinitions(tunnels, validate).Values;
         }
@@ -43,24 +43,24 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// endpoint creates it. A tunnel failing validation is logged and skipped, and the rest are
         /// still processed.
         /// </summary>
-        public static Dictionary<IPEndPoint, smioz> MergeTunnelDefinitions(List<qyast> tunnels, bool validate = true)
+        public static Dictionary<IPEndPoint, TunnelGroup> MergeTunnelDefinitions(List<TunnelDef> tunnels, bool validate = true)
         {
-            Dictionary<IPEndPoint, smioz> endpoints = new Dictionary<IPEndPoint, smioz>();
-            foreach (qyast tunnel in tunnels)
+            Dictionary<IPEndPoint, TunnelGroup> endpoints = new Dictionary<IPEndPoint, TunnelGroup>();
+            foreach (TunnelDef tunnel in tunnels)
             {
                 try
                 {
                     // A later tunnel on an endpoint already seen is added to the existing listener
                     // instead of opening a second one on the same address.
-                    if (endpoints.TryGetValue(tunnel.jmkbr, out smioz listener))
-                        listener.kpgql(tunnel);
+                    if (endpoints.TryGetValue(tunnel.InEndPoint, out TunnelGroup listener))
+                        listener.Add(tunnel);
                     else
                     {
-                        smioz newListener = new smioz(tunnel.jmkbr, GetContext(validate));
-                        newListener.kpgql(tunnel);
-                        // Add runs only after kpgql succeeds, so a tunnel rejected by validation
-                        // leaves no empty listener behind.
-                        endpoints.Add(tunnel.jmkbr, newListener);
+                        TunnelGroup newListener = new TunnelGroup(tunnel.InEndPoint, GetContext(validate));
+                        newListener.Add(tunnel);
+                        // endpoints.Add runs only after newListener.Add succeeds, so a tunnel rejected by
+                        // validation leaves no empty listener behind.
+                        endpoints.Add(tunnel.InEndPoint, newListener);
                     }
                 }
                 catch (FluentValidation.ValidationException ex)
@@ -76,12 +76,12 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// Parses one tunnel but keeps its position in the configuration, so log messages show the
         /// original index.
         /// </summary>
-        public static List<qyast> CreateInboundDefinitions(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, int index, bool loadCertificates, bool? validate)
+        public static List<TunnelDef> CreateInboundDefinitions(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, int index, bool loadCertificates, bool? validate)
         {
             return ParseTunnels(new[] { tunnel }, index, loadCertificates, validate);
         }
 
-        public static List<qyast> CreateInboundDefinitions(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel[] tunnels, bool loadCertificates, bool? validate)
+        public static List<TunnelDef> CreateInboundDefinitions(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel[] tunnels, bool loadCertificates, bool? validate)
         {
             return ParseTunnels(tunnels, 0, loadCertificates, validate);
         }
@@ -90,10 +90,10 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// Descriptions take the form "#3" or "#3 'web'" with index = firstIndex + k. A validation
         /// failure drops only that tunnel; the others are still returned.
         /// </summary>
-        private static List<qyast> ParseTunnels(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel[] tunnels, int firstIndex, bool loadCertificates, bool? validate)
+        private static List<TunnelDef> ParseTunnels(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel[] tunnels, int firstIndex, bool loadCertificates, bool? validate)
         {
-            bsguv context = GetContext(validate);
-            List<qyast> result = new List<qyast>();
+            OptionNameFormatter context = GetContext(validate);
+            List<TunnelDef> result = new List<TunnelDef>();
             for (int k = 0; k < tunnels.Length; ++k)
             {
                 var tunnel = tunnels[k];
@@ -136,39 +136,39 @@ namespace Rebex.TlsProxy.ConsoleApp
                 yield return parsed;
             }
             else
-                gqhbd.tdxwb($"Not a valid IP address ({address})");
+                nohxi.ThrowValidationError($"Not a valid IP address ({address})");
         }
 
         /// <summary>
         /// Appends one tunnel per listen address. Certificates are loaded once and shared by every
         /// address produced from this definition.
         /// </summary>
-        private static void AddTunnel(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, string description, List<qyast> result, bool loadCertificates, bsguv context, bool reportDeprecated)
+        private static void AddTunnel(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, string description, List<TunnelDef> result, bool loadCertificates, OptionNameFormatter context, bool reportDeprecated)
         {
             if (reportDeprecated)
             {
                 // The deprecated settings are still honoured further down; here they are only
                 // reported.
                 if (!string.IsNullOrEmpty(tunnel.CertificatePath))
-                    Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).", context.jfllu("CertificatePath"), context.jfllu("Certificate"), xilid.dhvsc(typeof(Rebex.TlsProxy.ConsoleApp.Cli.CertInfoCliOptions)) + " -?");
+                    Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).", context.GetName("CertificatePath"), context.GetName("Certificate"), CliParser.GetCommandString(typeof(Rebex.TlsProxy.ConsoleApp.Cli.CertInfoCliOptions)) + " -?");
                 if (!string.IsNullOrEmpty(tunnel.CertificateKeyPath))
-                    Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).", context.jfllu("CertificateKeyPath"), context.jfllu("Certificate"), xilid.dhvsc(typeof(Rebex.TlsProxy.ConsoleApp.Cli.CertInfoCliOptions)) + " -?");
+                    Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).", context.GetName("CertificateKeyPath"), context.GetName("Certificate"), CliParser.GetCommandString(typeof(Rebex.TlsProxy.ConsoleApp.Cli.CertInfoCliOptions)) + " -?");
                 if (!string.IsNullOrEmpty(tunnel.CertificatePassword))
-                    Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).", context.jfllu("CertificatePassword"), context.jfllu("Certificate"), xilid.dhvsc(typeof(Rebex.TlsProxy.ConsoleApp.Cli.CertInfoCliOptions)) + " -?");
-                twgvv.hsyph(tunnel, context);
+                    Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).", context.GetName("CertificatePassword"), context.GetName("Certificate"), CliParser.GetCommandString(typeof(Rebex.TlsProxy.ConsoleApp.Cli.CertInfoCliOptions)) + " -?");
+                TlsProxyConfigurationValidator.ValidateTunnel(tunnel, context);
             }
-            yuhgk serverCertificate = null;
-            yuhgk clientCertificate = null;
+            LoadedCertificate serverCertificate = null;
+            LoadedCertificate clientCertificate = null;
             if (loadCertificates)
             {
                 serverCertificate = LoadServerCertificate(tunnel, context);
-                // A TLS inbound protocol needs a server certificate with hzbhi set. A missing one
+                // A TLS inbound protocol needs a server certificate with Chain set. A missing one
                 // fails, while a certificate that fails validation only logs a warning.
-                if (vnstp.jimym(tunnel.In.Protocol))
+                if (ProtocolExtensions.RequiresMultiServerName(tunnel.In.Protocol))
                 {
-                    if (serverCertificate == null || serverCertificate.hzbhi == null)
-                        gqhbd.tdxwb("No suitable certificate found - certificate is required for inbound connections using TLS");
-                    Rebex.Security.Certificates.ValidationResult validation = gxsmy.ykjea(serverCertificate.hzbhi, jsxii.AllowCodeSigning);
+                    if (serverCertificate == null || serverCertificate.Chain == null)
+                        nohxi.ThrowValidationError("No suitable certificate found - certificate is required for inbound connections using TLS");
+                    Rebex.Security.Certificates.ValidationResult validation = CommonExtensions.ValidateNoThrow(serverCertificate.Chain, CertificateValidationOptions.AllowCodeSigning);
                     if (!validation.Valid)
                         Log.Warning($"Tunnel definition {description} specified invalid certificate ({validation.Status}).");
                 }
@@ -178,18 +178,18 @@ namespace Rebex.TlsProxy.ConsoleApp
                 {
                     try
                     {
-                        var options = new tqraq();
+                        var options = new CertificateLoadOptions();
                         if ((tunnel.Out.TlsVersions & Rebex.TlsProxy.TlsVersion.Tls13) == Rebex.TlsProxy.TlsVersion.Tls13)
-                            options.ctbyr |= Tls13KeySetOption;
+                            options.KeySetOptions |= Tls13KeySetOption;
                         else
-                            options.ctbyr &= ~Tls13KeySetOption;
+                            options.KeySetOptions &= ~Tls13KeySetOption;
 
-                        clientCertificate = ywqtr.gdoya.jtjsx(tunnel.OutClientCertificate, options);
+                        clientCertificate = CertificateLoader.Default.Load(tunnel.OutClientCertificate, options);
                     }
-                    catch (uslqg ex)
+                    catch (CertificateLoadException ex)
                     {
                         int separator = tunnel.OutClientCertificate.IndexOf(';');
-                        gqhbd.tdxwb(ex.Message.TrimEnd('.') + " (" + context.jfllu("OutClientCertificate") + ": " + (separator < 0 ? tunnel.OutClientCertificate : tunnel.OutClientCertificate.Substring(0, separator) + "; ...") + ")");
+                        nohxi.ThrowValidationError(ex.Message.TrimEnd('.') + " (" + context.GetName("OutClientCertificate") + ": " + (separator < 0 ? tunnel.OutClientCertificate : tunnel.OutClientCertificate.Substring(0, separator) + "; ...") + ")");
                     }
                 }
             }
@@ -199,67 +199,67 @@ namespace Rebex.TlsProxy.ConsoleApp
             }
         }
 
-        private static qyast CreateTunnel(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, string description, IPAddress address, yuhgk serverCertificate, yuhgk clientCertificate)
+        private static TunnelDef CreateTunnel(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, string description, IPAddress address, LoadedCertificate serverCertificate, LoadedCertificate clientCertificate)
         {
             // A null name becomes an empty string so the tunnel always has a non-null name.
-            return new qyast(tunnel, description, tunnel.Name ?? "", address, tunnel.Out.Address, serverCertificate, clientCertificate);
+            return new TunnelDef(tunnel, description, tunnel.Name ?? "", address, tunnel.Out.Address, serverCertificate, clientCertificate);
         }
 
         /// <summary>
         /// Tries Certificate first, then a legacy certificate-store lookup on the same value, then
         /// the deprecated CertificatePath settings. Returns null when none of them is set.
         /// </summary>
-        private static yuhgk LoadServerCertificate(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, bsguv context)
+        private static LoadedCertificate LoadServerCertificate(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, OptionNameFormatter context)
         {
-            var intermediates = new List<hgvwv>();
-            foreach (string item in tunnel.IntermediateCertificates ?? Array.Empty<string>())
+            var intermediates = new List<Certificate>();
+            foreach (string intermediatePath in tunnel.IntermediateCertificates ?? Array.Empty<string>())
             {
                 try
                 {
-                    // Only the first certificate in each intermediate chain (xmcyh) is kept; the
+                    // Only the first certificate (the leaf) of each intermediate chain is kept; the
                     // chain selector appends them after the leaf.
-                    var source = rixod.hfuvw(item, null);
-                    var chain = source.iwlxx(new tqraq { afjch = false });
+                    var source = CertificateLocation.Parse(intermediatePath, null);
+                    var chain = source.LoadChain(new CertificateLoadOptions { RequirePrivateKey = false });
 
-                    intermediates.Add(chain.xmcyh);
+                    intermediates.Add(chain.LeafCertificate);
                 }
-                catch (uslqg ex)
+                catch (CertificateLoadException ex)
                 {
-                    gqhbd.tdxwb($"Could not load intermediate certificate '{item}': {ex.Message.TrimEnd('.')}");
+                    nohxi.ThrowValidationError($"Could not load intermediate certificate '{intermediatePath}': {ex.Message.TrimEnd('.')}");
                 }
             }
 
             var tls13 = (tunnel.In.TlsVersions & Rebex.TlsProxy.TlsVersion.Tls13) == Rebex.TlsProxy.TlsVersion.Tls13;
-            var options = new tqraq
+            var options = new CertificateLoadOptions
             {
-                rclnw = CreateChainSelector(intermediates, tls13, DescribeCertificateSetting(tunnel, context))
+                Selector = CreateChainSelector(intermediates, tls13, DescribeCertificateSetting(tunnel, context))
             };
             if (tls13)
-                options.ctbyr |= Tls13KeySetOption;
+                options.KeySetOptions |= Tls13KeySetOption;
             else
-                options.ctbyr &= ~Tls13KeySetOption;
+                options.KeySetOptions &= ~Tls13KeySetOption;
 
             if (!string.IsNullOrEmpty(tunnel.Certificate))
             {
                 try
                 {
-                    var certificate = ywqtr.gdoya.jtjsx(tunnel.Certificate, options);
+                    var certificate = CertificateLoader.Default.Load(tunnel.Certificate, options);
                     // Only certificates loaded here get the reload callback, so replacing the
                     // certificate on disk re-logs the new thumbprint.
-                    certificate.xlqea = OnCertificateReloaded;
+                    certificate.Reloaded = OnCertificateReloaded;
                     return certificate;
                 }
-                catch (uslqg ex)
+                catch (CertificateLoadException ex)
                 {
-                    rixod location = null;
+                    CertificateLocation location = null;
                     // A store reference or a rooted path counts as explicit, so its error is
                     // final. Other values fall through to the deprecated store lookup below.
-                    if (rixod.kjpfg(tunnel.Certificate, ref location, null))
-                        if (location.dgiei == svqku.StoreOption || Path.IsPathRooted(location.kmpzq))
+                    if (CertificateLocation.TryParse(tunnel.Certificate, ref location, null))
+                        if (location.Kind == CertificateLocationKind.StoreOption || Path.IsPathRooted(location.FilePath))
                         {
-                            if (ex.qvxgo == wugda.NoSuitableCertificateFound)
-                                gqhbd.tdxwb("No suitable certificate found " + DescribeCertificateSetting(tunnel, context));
-                            gqhbd.tdxwb(ex.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, context));
+                            if (ex.ErrorCode == CertificateLoadError.NoSuitableCertificateFound)
+                                nohxi.ThrowValidationError("No suitable certificate found " + DescribeCertificateSetting(tunnel, context));
+                            nohxi.ThrowValidationError(ex.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, context));
                         }
 
                     Log.Warning("No suitable certificate found " + DescribeCertificateSetting(tunnel, context) + ", trying to locate certificate using deprecated logic.");
@@ -269,47 +269,47 @@ namespace Rebex.TlsProxy.ConsoleApp
                 // certificate stores.
                 try
                 {
-                    var storeCertificate = LocateInCertificateStores(tunnel.Certificate);
-                    if (storeCertificate == null)
-                        gqhbd.tdxwb("No suitable certificate found " + DescribeCertificateSetting(tunnel, context));
-                    var certificate = ywqtr.gdoya.noxvj(storeCertificate, options);
+                    var storeLocation = LocateInCertificateStores(tunnel.Certificate);
+                    if (storeLocation == null)
+                        nohxi.ThrowValidationError("No suitable certificate found " + DescribeCertificateSetting(tunnel, context));
+                    var certificate = CertificateLoader.Default.Load(storeLocation, options);
 
-                    certificate.xlqea = OnCertificateReloaded;
+                    certificate.Reloaded = OnCertificateReloaded;
                     return certificate;
                 }
-                catch (uslqg ex)
+                catch (CertificateLoadException ex)
                 {
-                    if (ex.qvxgo == wugda.NoSuitableCertificateFound)
-                        gqhbd.tdxwb("No suitable certificate found " + DescribeCertificateSetting(tunnel, context));
-                    gqhbd.tdxwb(ex.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, context));
+                    if (ex.ErrorCode == CertificateLoadError.NoSuitableCertificateFound)
+                        nohxi.ThrowValidationError("No suitable certificate found " + DescribeCertificateSetting(tunnel, context));
+                    nohxi.ThrowValidationError(ex.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, context));
                 }
             }
             if (!string.IsNullOrEmpty(tunnel.CertificatePath))
             {
                 // Builds a combined spec, e.g. "a.pem; key=a.key; pwd=x", from the three
                 // deprecated settings.
-                string text = zlxgr.shokl(tunnel.CertificatePath);
+                string text = ProgramSettings.QuoteIfNeeded(tunnel.CertificatePath);
                 if (!string.IsNullOrEmpty(tunnel.CertificateKeyPath))
-                    text = text + "; key=" + zlxgr.shokl(tunnel.CertificateKeyPath);
+                    text = text + "; key=" + ProgramSettings.QuoteIfNeeded(tunnel.CertificateKeyPath);
                 if (!string.IsNullOrEmpty(tunnel.CertificatePassword))
-                    text = text + "; pwd=" + zlxgr.shokl(tunnel.CertificatePassword);
+                    text = text + "; pwd=" + ProgramSettings.QuoteIfNeeded(tunnel.CertificatePassword);
                 try
                 {
-                    var certificate = ywqtr.gdoya.jtjsx(text, options);
-                    certificate.xlqea = OnCertificateReloaded;
-                    return (certificate);
+                    var certificate = CertificateLoader.Default.Load(text, options);
+                    certificate.Reloaded = OnCertificateReloaded;
+                    return certificate;
                 }
-                catch (uslqg ex)
+                catch (CertificateLoadException ex)
                 {
                     // The checks run in order and each may end loading, so the specific messages
                     // are tried before the generic one on the last line.
-                    if (ex.qvxgo == wugda.KeyNotFound)
-                        gqhbd.tdxwb("The specified certificate has no associated private key, which is required for Server Authentication '" + tunnel.CertificatePath + "'");
-                    if (ex.qvxgo == wugda.KeyLoadError || ex.qvxgo == wugda.KeyAlgorithmMismatch)
-                        gqhbd.tdxwb(ex.Message.TrimEnd('.') + " '" + tunnel.CertificateKeyPath + "'");
-                    if (ex.qvxgo == wugda.NoSuitableCertificateFound)
-                        gqhbd.tdxwb("No suitable certificate found '" + tunnel.CertificatePath + "'");
-                    gqhbd.tdxwb(ex.Message.TrimEnd('.') + " '" + tunnel.CertificatePath + "'");
+                    if (ex.ErrorCode == CertificateLoadError.KeyNotFound)
+                        nohxi.ThrowValidationError("The specified certificate has no associated private key, which is required for Server Authentication '" + tunnel.CertificatePath + "'");
+                    if (ex.ErrorCode == CertificateLoadError.KeyLoadError || ex.ErrorCode == CertificateLoadError.KeyAlgorithmMismatch)
+                        nohxi.ThrowValidationError(ex.Message.TrimEnd('.') + " '" + tunnel.CertificateKeyPath + "'");
+                    if (ex.ErrorCode == CertificateLoadError.NoSuitableCertificateFound)
+                        nohxi.ThrowValidationError("No suitable certificate found '" + tunnel.CertificatePath + "'");
+                    nohxi.ThrowValidationError(ex.Message.TrimEnd('.') + " '" + tunnel.CertificatePath + "'");
                 }
             }
             return null;
@@ -320,12 +320,12 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// Anything after the first ';' is shown as "; ..." so values such as passwords in the spec
         /// are kept out of messages.
         /// </summary>
-        private static string DescribeCertificateSetting(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, bsguv context)
+        private static string DescribeCertificateSetting(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, OptionNameFormatter context)
         {
             if (string.IsNullOrEmpty(tunnel.Certificate))
-                return $"({context.iuoin} '{context.jfllu("Certificate")}')";
-            int i = tunnel.Certificate.IndexOf(';');
-            return i < 0 ? $"({context.iuoin} '{context.jfllu("Certificate")}', value: '{tunnel.Certificate}')" : $"({context.iuoin} '{context.jfllu("Certificate")}', value: '{tunnel.Certificate.Substring(0, i)}; ...')";
+                return $"({context.SettingKind} '{context.GetName("Certificate")}')";
+            int separator = tunnel.Certificate.IndexOf(';');
+            return separator < 0 ? $"({context.SettingKind} '{context.GetName("Certificate")}', value: '{tunnel.Certificate}')" : $"({context.SettingKind} '{context.GetName("Certificate")}', value: '{tunnel.Certificate.Substring(0, separator)}; ...')";
         }
 
         /// <summary>
@@ -333,20 +333,20 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// with PSS padding, since that is the padding that protocol needs. A chain that cannot
         /// sign is disposed and rejected with a warning.
         /// </summary>
-        private static vycsz CreateChainSelector(List<hgvwv> intermediates, bool tls13, string location)
+        private static CertificateChainSelector CreateChainSelector(List<Certificate> intermediates, bool tls13, string location)
         {
-            return delegate (rixod source, IList<havyd> chains)
+            return delegate (CertificateLocation source, IList<CertificateChain> chains)
             {
-                var chain = rixod.xdngg(source, chains);
-                if (chain == null || chain.xmcyh == null)
+                var chain = CertificateLocation.SelectDefault(source, chains);
+                if (chain == null || chain.LeafCertificate == null)
                     return chain;
 
                 try
                 {
-                    var parameters = new juvpc();
-                    if (tls13 && chain.xmcyh.cmvfd == Rebex.Security.Certificates.KeyAlgorithm.RSA)
-                        parameters.boqgj = Rebex.Security.Cryptography.SignaturePaddingScheme.Pss;
-                    chain.xmcyh.cfojn(SignatureProbeData, parameters);
+                    var parameters = new SignatureParameters();
+                    if (tls13 && chain.LeafCertificate.KeyAlgorithm == Rebex.Security.Certificates.KeyAlgorithm.RSA)
+                        parameters.PaddingScheme = Rebex.Security.Cryptography.SignaturePaddingScheme.Pss;
+                    chain.LeafCertificate.Sign(SignatureProbeData, parameters);
                 }
                 catch (Exception ex)
                 {
@@ -362,34 +362,34 @@ namespace Rebex.TlsProxy.ConsoleApp
 
                 // The leaf is followed by the configured intermediates in configuration order,
                 // replacing whatever chain came with the source.
-                var fullChain = new havyd();
-                fullChain.etute(chain.xmcyh);
-                foreach (hgvwv intermediate in intermediates)
-                    fullChain.etute(intermediate);
+                var fullChain = new CertificateChain();
+                fullChain.Add(chain.LeafCertificate);
+                foreach (Certificate intermediate in intermediates)
+                    fullChain.Add(intermediate);
                 return fullChain;
             };
         }
-        private static void OnCertificateReloaded(bvfgx args)
+        private static void OnCertificateReloaded(CertificateReload args)
         {
-            ggdry.knbmt(args.duuwx);
+            DeferredCertificateDisposal.ReleaseChain(args.OldChain);
 
-            Log.Information("Certificate '{location:l}' reloaded. Using new certificate {thumb:l}: {cert:l}.", args.npvjr.bltuu.lgvxp, args.ffmat.xmcyh.jglgf, args.ffmat.xmcyh.fquxe());
+            Log.Information("Certificate '{location:l}' reloaded. Using new certificate {thumb:l}: {cert:l}.", args.Certificate.Location.Text, args.NewChain.LeafCertificate.Thumbprint, args.NewChain.LeafCertificate.GetSubjectName());
         }
 
         /// <summary>
         /// The found certificate serves only as an existence check and is disposed. The returned
         /// cert:/ location points at the My store where it was found.
         /// </summary>
-        private static rixod LocateInCertificateStores(string certificateName)
+        private static CertificateLocation LocateInCertificateStores(string certificateName)
         {
-            using (var stores = new avusb())
+            using (var stores = new CertificateStoreCache())
             {
-                var (certificate, storeLocation) = uiuhr.brvnk(stores, certificateName);
+                var (certificate, storeLocation) = TlsProxyTool.CertSelection.FindCertificate(stores, certificateName);
                 if (certificate == null)
                     return null;
 
                 certificate.Dispose();
-                return rixod.hfuvw($"cert:/{storeLocation}/My/{certificateName}", null);
+                return CertificateLocation.Parse($"cert:/{storeLocation}/My/{certificateName}", null);
             }
         }
     }
