@@ -1,5 +1,5 @@
 using System.Net;
-using egurq;
+using Rebex.TlsProxy.Cli;
 using FluentValidation;
 using Rebex.Security.Certificates;
 using static Serilog.Log;
@@ -18,22 +18,22 @@ namespace Rebex.TlsProxy.ConsoleApp;
 /// </summary>
 public static class TunnelConversion
 {
-    private const TlsVersion Tls13 = (TlsVersion)16;
+    private const TlsVersion Tls13 = TlsVersion.Tls13;
     private const KeySetOptions Tls13KeySetOption = KeySetOptions.AlwaysCng;
     private const KeyAlgorithm RsaAlgorithm = KeyAlgorithm.RSA;
     private const SignaturePaddingScheme Tls13RsaPadding = SignaturePaddingScheme.Pss;
 
-    private static readonly rdzkd enabledKeys = new rdzkd(true);
-    private static readonly rdzkd disabledKeys = new rdzkd(false);
+    private static readonly OptionNameFormatter enabledKeys = new OptionNameFormatter(true);
+    private static readonly OptionNameFormatter disabledKeys = new OptionNameFormatter(false);
     
-  private static rdzkd SelectKeys(bool? enabled)
+  private static OptionNameFormatter SelectKeys(bool? enabled)
 	{
 		// A null setting counts as enabled, so only an explicit false selects the disabled key
 		// set.
 		return (!enabled.GetValueOrDefault(true)) ? disabledKeys : enabledKeys;
 	}
 
-    public static IEnumerable<stzyr> GetListeners(List<ftvtu> tunnels, bool useKeys = true)
+    public static IEnumerable<TunnelGroup> GetListeners(List<TunnelDef> tunnels, bool useKeys = true)
     {
         return GroupByEndpoint(tunnels, useKeys).Values;
     }
@@ -43,26 +43,24 @@ public static class TunnelConversion
     /// creates it. A tunnel that fails validation is logged and skipped, and the rest are still
     /// grouped.
     /// </summary>
-    public static Dictionary<IPEndPoint, stzyr> GroupByEndpoint(List<ftvtu> tunnels, bool useKeys = true)
+    public static Dictionary<IPEndPoint, TunnelGroup> GroupByEndpoint(List<TunnelDef> tunnels, bool useKeys = true)
     {
-        Dictionary<IPEndPoint, stzyr> listeners = new Dictionary<IPEndPoint, stzyr>();
-        foreach (ftvtu tunnel in tunnels)
+        Dictionary<IPEndPoint, TunnelGroup> listeners = new Dictionary<IPEndPoint, TunnelGroup>();
+        foreach (TunnelDef tunnel in tunnels)
         {
             try
             {
-                if (listeners.TryGetValue(tunnel.dmvtf, out var listener))
+                if (listeners.TryGetValue(tunnel.InEndPoint, out var listener))
                 {
-                    listener.kkeio(tunnel);
+                    listener.Add(tunnel);
                 }
                 else
                 {
-                    Dictionary<IPEndPoint, stzyr> target = listeners;
-                    IPEndPoint endpoint = tunnel.dmvtf;
                     // The listener is filled before it is added to the map, so a validation
                     // failure here leaves no half-built listener under the endpoint.
-                    stzyr created = new stzyr(tunnel.dmvtf, SelectKeys(useKeys));
-                    created.kkeio(tunnel);
-                    target.Add(endpoint, created);
+                    TunnelGroup created = new TunnelGroup(tunnel.InEndPoint, SelectKeys(useKeys));
+                    created.Add(tunnel);
+                    listeners.Add(tunnel.InEndPoint, created);
                 }
             }
             catch (ValidationException ex)
@@ -73,12 +71,12 @@ public static class TunnelConversion
         return listeners;
     }
 
-    public static List<ftvtu> ConvertTunnel(TlsProxyConfiguration.Tunnel tunnel, int index, bool loadCertificates, bool? useKeys)
+    public static List<TunnelDef> ConvertTunnel(TlsProxyConfiguration.Tunnel tunnel, int index, bool loadCertificates, bool? useKeys)
     {
         return ConvertTunnelsFrom(new TlsProxyConfiguration.Tunnel[1] { tunnel }, index, loadCertificates, useKeys);
     }
 
-    public static List<ftvtu> ConvertTunnels(TlsProxyConfiguration.Tunnel[] tunnels, bool loadCertificates, bool? useKeys)
+    public static List<TunnelDef> ConvertTunnels(TlsProxyConfiguration.Tunnel[] tunnels, bool loadCertificates, bool? useKeys)
     {
         return ConvertTunnelsFrom(tunnels, 0, loadCertificates, useKeys);
     }
@@ -88,10 +86,10 @@ public static class TunnelConversion
     /// configuration when only one tunnel is converted. A failing tunnel is logged and dropped
     /// without stopping the loop.
     /// </summary>
-    private static List<ftvtu> ConvertTunnelsFrom(TlsProxyConfiguration.Tunnel[] tunnels, int firstIndex, bool loadCertificates, bool? useKeys)
+    private static List<TunnelDef> ConvertTunnelsFrom(TlsProxyConfiguration.Tunnel[] tunnels, int firstIndex, bool loadCertificates, bool? useKeys)
     {
-        rdzkd keys = SelectKeys(useKeys);
-        List<ftvtu> result = new List<ftvtu>();
+        OptionNameFormatter keys = SelectKeys(useKeys);
+        List<TunnelDef> result = new List<TunnelDef>();
         for (int k = 0; k < tunnels.Length; k++)
         {
             TlsProxyConfiguration.Tunnel tunnel = tunnels[k];
@@ -124,50 +122,50 @@ public static class TunnelConversion
             yield return IPAddress.Loopback;
             yield return IPAddress.IPv6Loopback;
         }
-        else if (IPAddress.TryParse(address, out var iPAddress))
+        else if (IPAddress.TryParse(address, out var parsed))
         {
-            yield return iPAddress;
+            yield return parsed;
         }
         else
         {
             // A host name other than localhost is not resolved through DNS and is rejected here.
-            mjyjt.jleef("Not a valid IP address (" + address + ")");
+            nohxi.ThrowValidationError("Not a valid IP address (" + address + ")");
         }
     }
 
-    private static void AddTunnel(TlsProxyConfiguration.Tunnel tunnel, string label, List<ftvtu> result, bool loadCertificates, rdzkd keys, bool reportDeprecated)
+    private static void AddTunnel(TlsProxyConfiguration.Tunnel tunnel, string label, List<TunnelDef> result, bool loadCertificates, OptionNameFormatter keys, bool reportDeprecated)
     {
         // Deprecation warnings are only logged when the caller gave an explicit keys preference.
         if (reportDeprecated)
         {
             if (!string.IsNullOrEmpty(tunnel.CertificatePath))
             {
-                Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).", keys.rhgrb("CertificatePath"), keys.rhgrb("Certificate"), lhnpq.yrpsq(typeof(CertInfoCliOptions)) + " -?");
+                Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).", keys.GetName("CertificatePath"), keys.GetName("Certificate"), CliParser.GetCommandString(typeof(CertInfoCliOptions)) + " -?");
             }
             if (!string.IsNullOrEmpty(tunnel.CertificateKeyPath))
             {
-                Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).", keys.rhgrb("CertificateKeyPath"), keys.rhgrb("Certificate"), lhnpq.yrpsq(typeof(CertInfoCliOptions)) + " -?");
+                Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).", keys.GetName("CertificateKeyPath"), keys.GetName("Certificate"), CliParser.GetCommandString(typeof(CertInfoCliOptions)) + " -?");
             }
             if (!string.IsNullOrEmpty(tunnel.CertificatePassword))
             {
-                Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).", keys.rhgrb("CertificatePassword"), keys.rhgrb("Certificate"), lhnpq.yrpsq(typeof(CertInfoCliOptions)) + " -?");
+                Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).", keys.GetName("CertificatePassword"), keys.GetName("Certificate"), CliParser.GetCommandString(typeof(CertInfoCliOptions)) + " -?");
             }
-            wbeci.eekiy(tunnel, keys);
+            TlsProxyConfigurationValidator.ValidateTunnel(tunnel, keys);
         }
-        agtgr serverCertificate = null;
-        agtgr clientCertificate = null;
+        LoadedCertificate serverCertificate = null;
+        LoadedCertificate clientCertificate = null;
         if (loadCertificates)
         {
             serverCertificate = LoadServerCertificate(tunnel, keys);
             // Only inbound TLS protocols need a server certificate. Plain inbound tunnels skip
             // this check even when certificates are loaded.
-            if (uimjt.akmrd(tunnel.In.Protocol))
+            if (ProtocolExtensions.RequiresMultiServerName(tunnel.In.Protocol))
             {
-                if (serverCertificate == null || serverCertificate.iglew == null)
+                if (serverCertificate == null || serverCertificate.Chain == null)
                 {
-                    mjyjt.jleef("No suitable certificate found - certificate is required for inbound connections using TLS");
+                    nohxi.ThrowValidationError("No suitable certificate found - certificate is required for inbound connections using TLS");
                 }
-                ValidationResult validationResult = ndlfh.aqcrx(serverCertificate.iglew);
+                ValidationResult validationResult = CommonExtensions.ValidateNoThrow(serverCertificate.Chain);
                 if (!validationResult.Valid)
                 {
                     // An invalid certificate only produces a warning, and the tunnel is still
@@ -179,20 +177,20 @@ public static class TunnelConversion
             {
                 try
                 {
-                    rapbn clientOptions = new rapbn();
+                    CertificateLoadOptions clientOptions = new CertificateLoadOptions();
                     // The key set flag follows the outbound TLS 1.3 setting, mirroring how the
                     // server options are built.
                     if ((tunnel.Out.TlsVersions & Tls13) == Tls13)
                     {
-                        clientOptions.sktkb |= Tls13KeySetOption;
+                        clientOptions.KeySetOptions |= Tls13KeySetOption;
                     }
                     else
                     {
-                        clientOptions.sktkb &= ~Tls13KeySetOption;
+                        clientOptions.KeySetOptions &= ~Tls13KeySetOption;
                     }
-                    clientCertificate = zcrfw.ibknl.ccmis(tunnel.OutClientCertificate, clientOptions);
+                    clientCertificate = CertificateLoader.Default.Load(tunnel.OutClientCertificate, clientOptions);
                 }
-                catch (mvjqr ex)
+                catch (CertificateLoadException ex)
                 {
                     string clientLocation = tunnel.OutClientCertificate;
                     // Only the part before the first ';' is logged, so options after the
@@ -202,7 +200,7 @@ public static class TunnelConversion
                     {
                         clientLocation = clientLocation.Substring(0, separator) + "; ...";
                     }
-                    mjyjt.jleef($"{ex.Message.TrimEnd('.')} ({keys.rhgrb("OutClientCertificate")}: {clientLocation})");
+                    nohxi.ThrowValidationError($"{ex.Message.TrimEnd('.')} ({keys.GetName("OutClientCertificate")}: {clientLocation})");
                 }
             }
         }
@@ -226,70 +224,68 @@ public static class TunnelConversion
         }
     }
 
-    private static ftvtu CreateTunnel(TlsProxyConfiguration.Tunnel tunnel, string label, IPAddress address, agtgr serverCertificate, agtgr clientCertificate)
+    private static TunnelDef CreateTunnel(TlsProxyConfiguration.Tunnel tunnel, string label, IPAddress address, LoadedCertificate serverCertificate, LoadedCertificate clientCertificate)
     {
-        return new ftvtu(tunnel, label, tunnel.Name ?? "", address, tunnel.Out.Address, serverCertificate, clientCertificate);
+        return new TunnelDef(tunnel, label, tunnel.Name ?? "", address, tunnel.Out.Address, serverCertificate, clientCertificate);
     }
 
-    private static agtgr LoadServerCertificate(TlsProxyConfiguration.Tunnel tunnel, rdzkd keys)
+    private static LoadedCertificate LoadServerCertificate(TlsProxyConfiguration.Tunnel tunnel, OptionNameFormatter keys)
     {
-        chxip location = default(chxip);
-        List<hkoko> intermediates = new List<hkoko>();
+        List<Certificate> intermediates = new List<Certificate>();
         // A missing intermediate list counts as empty. An intermediate that fails to load ends
         // conversion for the whole tunnel.
-        string[] array = tunnel.IntermediateCertificates ?? Array.Empty<string>();
-        foreach (string text in array)
+        foreach (string intermediatePath in tunnel.IntermediateCertificates ?? Array.Empty<string>())
         {
             try
             {
-                chxip intermediateLocation = chxip.thwil(text);
-                wfsmc chain = intermediateLocation.risss(new rapbn
+                CertificateLocation intermediateLocation = CertificateLocation.Parse(intermediatePath);
+                CertificateChain chain = intermediateLocation.LoadChain(new CertificateLoadOptions
                 {
-                    yhbjf = false
+                    RequirePrivateKey = false
                 });
-                intermediates.Add(chain.qajkk);
+                intermediates.Add(chain.LeafCertificate);
             }
-            catch (mvjqr ex)
+            catch (CertificateLoadException ex)
             {
-                mjyjt.jleef("Could not load intermediate certificate '" + text + "': " + ex.Message.TrimEnd('.'));
+                nohxi.ThrowValidationError("Could not load intermediate certificate '" + intermediatePath + "': " + ex.Message.TrimEnd('.'));
             }
         }
         // The TLS 1.3 flag is only set when every bit of the TLS 1.3 value is present in the
         // inbound versions.
         bool tls13 = (tunnel.In.TlsVersions & Tls13) == Tls13;
-        rapbn options = new rapbn
+        CertificateLoadOptions options = new CertificateLoadOptions
         {
-            knpzn = CreateCertificateSelector(intermediates, tls13, DescribeCertificateSetting(tunnel, keys))
+            Selector = CreateCertificateSelector(intermediates, tls13, DescribeCertificateSetting(tunnel, keys))
         };
         if (tls13)
         {
-            options.sktkb |= Tls13KeySetOption;
+            options.KeySetOptions |= Tls13KeySetOption;
         }
         else
         {
-            options.sktkb &= ~Tls13KeySetOption;
+            options.KeySetOptions &= ~Tls13KeySetOption;
         }
         if (!string.IsNullOrEmpty(tunnel.Certificate))
         {
             try
             {
-                agtgr certificate = zcrfw.ibknl.ccmis(tunnel.Certificate, options);
-                certificate.tyqbx = OnCertificateReloaded;
+                LoadedCertificate certificate = CertificateLoader.Default.Load(tunnel.Certificate, options);
+                certificate.Reloaded = OnCertificateReloaded;
                 return certificate;
             }
-            catch (mvjqr ex3)
+            catch (CertificateLoadException ex)
             {
                 // For a store location, or for a rooted file path, the error is final. Other
                 // values fall through to the older store lookup by name.
-                if (chxip.vrzmw(tunnel.Certificate, out location))
+                if (CertificateLocation.TryParse(tunnel.Certificate, out CertificateLocation location))
                 {
-                    if (location.hvgxh == eybze.Store || Path.IsPathRooted(location.eutmg))
+                    if (location.Kind == CertificateLocationKind.Store || Path.IsPathRooted(location.FilePath))
                     {
-                        if (ex3.twdpl == xarov.CertNotFoundOrNoAccess)
+                        if (ex.ErrorCode == CertificateLoadError.CertNotFoundOrNoAccess)
                         {
-                            mjyjt.jleef("No suitable certificate found " + DescribeCertificateSetting(tunnel, keys));
+                            nohxi.ThrowValidationError("No suitable certificate found " + DescribeCertificateSetting(tunnel, keys));
                         }
-                        mjyjt.jleef(ex3.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, keys));
+                        nohxi.ThrowValidationError(ex.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, keys));
                     }
                 }
                 Serilog.Log.Warning("No suitable certificate found " + DescribeCertificateSetting(tunnel, keys) + ", trying to locate certificate using deprecated logic.");
@@ -298,60 +294,60 @@ public static class TunnelConversion
             {
                 // The fallback searches the store by name and rebuilds a
                 // cert:/<location>/My/<name> location from the result.
-                chxip storeLocation = FindCertificateInStore(tunnel.Certificate);
+                CertificateLocation storeLocation = FindCertificateInStore(tunnel.Certificate);
                 if (storeLocation == null)
                 {
-                    mjyjt.jleef("No suitable certificate found " + DescribeCertificateSetting(tunnel, keys));
+                    nohxi.ThrowValidationError("No suitable certificate found " + DescribeCertificateSetting(tunnel, keys));
                 }
-                agtgr certificate2 = zcrfw.ibknl.pwamu(storeLocation, options);
-                certificate2.tyqbx = OnCertificateReloaded;
-                return certificate2;
+                LoadedCertificate storeCertificate = CertificateLoader.Default.Load(storeLocation, options);
+                storeCertificate.Reloaded = OnCertificateReloaded;
+                return storeCertificate;
             }
-            catch (mvjqr ex4)
+            catch (CertificateLoadException ex)
             {
-                if (ex4.twdpl == xarov.CertNotFoundOrNoAccess)
+                if (ex.ErrorCode == CertificateLoadError.CertNotFoundOrNoAccess)
                 {
-                    mjyjt.jleef("No suitable certificate found " + DescribeCertificateSetting(tunnel, keys));
+                    nohxi.ThrowValidationError("No suitable certificate found " + DescribeCertificateSetting(tunnel, keys));
                 }
-                mjyjt.jleef(ex4.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, keys));
+                nohxi.ThrowValidationError(ex.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, keys));
             }
         }
         // This path is only reached when Certificate is empty, because every Certificate branch
         // either returns or throws.
         if (!string.IsNullOrEmpty(tunnel.CertificatePath))
         {
-            string text2 = wdfls.feedz(tunnel.CertificatePath);
+            string text = ProgramSettings.QuoteIfNeeded(tunnel.CertificatePath);
             if (!string.IsNullOrEmpty(tunnel.CertificateKeyPath))
             {
-                text2 = text2 + "; key=" + wdfls.feedz(tunnel.CertificateKeyPath);
+                text = text + "; key=" + ProgramSettings.QuoteIfNeeded(tunnel.CertificateKeyPath);
             }
             if (!string.IsNullOrEmpty(tunnel.CertificatePassword))
             {
-                text2 = text2 + "; pwd=" + wdfls.feedz(tunnel.CertificatePassword);
+                text = text + "; pwd=" + ProgramSettings.QuoteIfNeeded(tunnel.CertificatePassword);
             }
             try
             {
-                agtgr certificate3 = zcrfw.ibknl.ccmis(text2, options);
-                certificate3.tyqbx = OnCertificateReloaded;
-                return certificate3;
+                LoadedCertificate fileCertificate = CertificateLoader.Default.Load(text, options);
+                fileCertificate.Reloaded = OnCertificateReloaded;
+                return fileCertificate;
             }
-            catch (mvjqr ex5)
+            catch (CertificateLoadException ex)
             {
                 // Each error code gets its own message. The last call catches any code not handled
                 // above.
-                if (ex5.twdpl == xarov.KeyNotFound)
+                if (ex.ErrorCode == CertificateLoadError.KeyNotFound)
                 {
-                    mjyjt.jleef("The specified certificate has no associated private key, which is required for Server Authentication '" + tunnel.CertificatePath + "'");
+                    nohxi.ThrowValidationError("The specified certificate has no associated private key, which is required for Server Authentication '" + tunnel.CertificatePath + "'");
                 }
-                if (ex5.twdpl == xarov.FailedToLoadSpecifiedKey || ex5.twdpl == xarov.InvalidPassword)
+                if (ex.ErrorCode == CertificateLoadError.FailedToLoadSpecifiedKey || ex.ErrorCode == CertificateLoadError.InvalidPassword)
                 {
-                    mjyjt.jleef(ex5.Message.TrimEnd('.') + " '" + tunnel.CertificateKeyPath + "'");
+                    nohxi.ThrowValidationError(ex.Message.TrimEnd('.') + " '" + tunnel.CertificateKeyPath + "'");
                 }
-                if (ex5.twdpl == xarov.CertNotFoundOrNoAccess)
+                if (ex.ErrorCode == CertificateLoadError.CertNotFoundOrNoAccess)
                 {
-                    mjyjt.jleef("No suitable certificate found '" + tunnel.CertificatePath + "'");
+                    nohxi.ThrowValidationError("No suitable certificate found '" + tunnel.CertificatePath + "'");
                 }
-                mjyjt.jleef(ex5.Message.TrimEnd('.') + " '" + tunnel.CertificatePath + "'");
+                nohxi.ThrowValidationError(ex.Message.TrimEnd('.') + " '" + tunnel.CertificatePath + "'");
             }
         }
         // A null result means no certificate was configured. Callers that need TLS treat null as
@@ -359,51 +355,51 @@ public static class TunnelConversion
         return null;
     }
 
-    private static string DescribeCertificateSetting(TlsProxyConfiguration.Tunnel tunnel, rdzkd keys)
+    private static string DescribeCertificateSetting(TlsProxyConfiguration.Tunnel tunnel, OptionNameFormatter keys)
     {
         if (string.IsNullOrEmpty(tunnel.Certificate))
         {
-            return $"({keys.veeer} '{keys.rhgrb("Certificate")}')";
+            return $"({keys.SettingKind} '{keys.GetName("Certificate")}')";
         }
-        int num = tunnel.Certificate.IndexOf(';');
-        if (num < 0)
+        int separator = tunnel.Certificate.IndexOf(';');
+        if (separator < 0)
         {
-            return $"({keys.veeer} '{keys.rhgrb("Certificate")}', value: '{tunnel.Certificate}')";
+            return $"({keys.SettingKind} '{keys.GetName("Certificate")}', value: '{tunnel.Certificate}')";
         }
         // As with the client certificate, only the part before ';' is shown, so options after it
         // are not logged.
-        return $"({keys.veeer} '{keys.rhgrb("Certificate")}', value: '{tunnel.Certificate.Substring(0, num)}; ...')";
+        return $"({keys.SettingKind} '{keys.GetName("Certificate")}', value: '{tunnel.Certificate.Substring(0, separator)}; ...')";
     }
 
-    private static void OnCertificateReloaded(hpwle e)
+    private static void OnCertificateReloaded(CertificateReload reload)
     {
         // The reload event is forwarded first, and then the new thumbprint is logged.
-        gtjvz.sveoy(e.lqblj);
-        Information("Certificate '{location:l}' reloaded. Using new certificate {thumb:l}: {cert:l}.", e.melkv.numgc.ltmlv, e.qgsek.qajkk.vletb, e.qgsek.qajkk.ltuky());
+        DeferredCertificateDisposal.ReleaseChain(reload.OldChain);
+        Information("Certificate '{location:l}' reloaded. Using new certificate {thumb:l}: {cert:l}.", reload.Certificate.Location.Text, reload.NewChain.LeafCertificate.Thumbprint, reload.NewChain.LeafCertificate.GetSubjectName());
     }
 
     /// <summary>
     /// The selector rejects any certificate whose key cannot sign a one-byte test block, so an
     /// unusable key is caught during selection and not during a handshake.
     /// </summary>
-    private static yeerb CreateCertificateSelector(List<hkoko> intermediates, bool tls13, string description)
+    private static CertificateChainSelector CreateCertificateSelector(List<Certificate> intermediates, bool tls13, string description)
     {
-        return (chxip location, IList<wfsmc> candidates) => 
+        return (CertificateLocation location, IList<CertificateChain> candidates) => 
         {
-            wfsmc chain = chxip.fojrx(location, candidates);
-            if (chain == null || chain.qajkk == null)
+            CertificateChain chain = CertificateLocation.SelectDefault(location, candidates);
+            if (chain == null || chain.LeafCertificate == null)
             {
                 return chain;
             }
             try
             {
-                abbok signOptions = new abbok();
+                SignatureParameters signOptions = new SignatureParameters();
                 // RSA keys under TLS 1.3 are tested with the padding scheme that TLS 1.3 uses.
-                if (tls13 && chain.qajkk.pdkhh == RsaAlgorithm)
+                if (tls13 && chain.LeafCertificate.KeyAlgorithm == RsaAlgorithm)
                 {
-                    signOptions.vyhll = Tls13RsaPadding;
+                    signOptions.PaddingScheme = Tls13RsaPadding;
                 }
-                chain.qajkk.rgyoa(TestData, signOptions);
+                chain.LeafCertificate.Sign(TestData, signOptions);
             }
             catch (Exception ex)
             {
@@ -419,11 +415,11 @@ public static class TunnelConversion
             // With intermediates configured, a new chain is built from the leaf followed by those
             // intermediates, in list order. Any intermediates in the chain that was found are
             // dropped.
-            wfsmc extendedChain = new wfsmc();
-            extendedChain.ahqrd(chain.qajkk);
-            foreach (hkoko item in intermediates)
+            CertificateChain extendedChain = new CertificateChain();
+            extendedChain.Add(chain.LeafCertificate);
+            foreach (Certificate item in intermediates)
             {
-                extendedChain.ahqrd(item);
+                extendedChain.Add(item);
             }
             return extendedChain;
         };
@@ -431,12 +427,10 @@ public static class TunnelConversion
 
     private static readonly byte[] TestData = new byte[1];
 
-    private static chxip FindCertificateInStore(string name)
+    private static CertificateLocation FindCertificateInStore(string name)
     {
-        using dnmpe store = new dnmpe();
-        var found = sbiyf.xypyq(store, name);
-        var certificate = found.Item1;
-        var storeLocation = found.Item2;
+        using CertificateStoreCache store = new CertificateStoreCache();
+        var (certificate, storeLocation) = TlsProxyTool.CertSelection.FindCertificate(store, name);
         if (certificate == null)
         {
             return null;
@@ -444,6 +438,6 @@ public static class TunnelConversion
         // Only the location is returned, so the certificate found during the search is disposed
         // here.
         certificate.Dispose();
-        return chxip.thwil($"cert:/{storeLocation}/My/{name}");
+        return CertificateLocation.Parse($"cert:/{storeLocation}/My/{name}");
     }
 }
