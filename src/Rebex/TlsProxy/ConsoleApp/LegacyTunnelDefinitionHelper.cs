@@ -25,17 +25,17 @@ namespace Rebex.TlsProxy.ConsoleApp
         private static readonly byte[] SignatureProbeData = new byte[1];
 
         /// <summary>
-        /// A null validate counts as true, so callers that pass nothing get the validating context.
+        /// A null useConfigKeys counts as true, so callers that pass nothing get the config-key naming.
         /// </summary>
-        private static OptionNameFormatter GetContext(bool? validate)
+        private static OptionNameFormatter GetNaming(bool? useConfigKeys)
         {
-            return validate ?? true ? EnabledContext : DisabledContext;
+            return useConfigKeys ?? true ? ConfigKeyNaming : OptionNaming;
         }
-        private static readonly OptionNameFormatter EnabledContext = new OptionNameFormatter(true);
-        private static readonly OptionNameFormatter DisabledContext = new OptionNameFormatter(false);
-        public static IEnumerable<TunnelGroup> GetTunnelDefinitions(List<TunnelDef> tunnels, bool validate = true)
+        private static readonly OptionNameFormatter ConfigKeyNaming = new OptionNameFormatter(true);
+        private static readonly OptionNameFormatter OptionNaming = new OptionNameFormatter(false);
+        public static IEnumerable<TunnelGroup> GetTunnelDefinitions(List<TunnelDef> tunnels, bool useConfigKeys = true)
         {
-            return MergeTunnelDefinitions(tunnels, validate).Values;
+            return MergeTunnelDefinitions(tunnels, useConfigKeys).Values;
         }
 
         /// <summary>
@@ -43,7 +43,7 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// endpoint creates it. A tunnel failing validation is logged and skipped, and the rest are
         /// still processed.
         /// </summary>
-        public static Dictionary<IPEndPoint, TunnelGroup> MergeTunnelDefinitions(List<TunnelDef> tunnels, bool validate = true)
+        public static Dictionary<IPEndPoint, TunnelGroup> MergeTunnelDefinitions(List<TunnelDef> tunnels, bool useConfigKeys = true)
         {
             Dictionary<IPEndPoint, TunnelGroup> endpoints = new Dictionary<IPEndPoint, TunnelGroup>();
             foreach (TunnelDef tunnel in tunnels)
@@ -56,7 +56,7 @@ namespace Rebex.TlsProxy.ConsoleApp
                         listener.Add(tunnel);
                     else
                     {
-                        TunnelGroup newListener = new TunnelGroup(tunnel.InEndPoint, GetContext(validate));
+                        TunnelGroup newListener = new TunnelGroup(tunnel.InEndPoint, GetNaming(useConfigKeys));
                         newListener.Add(tunnel);
                         // endpoints.Add runs only after newListener.Add succeeds, so a tunnel rejected by
                         // validation leaves no empty listener behind.
@@ -76,23 +76,23 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// Parses one tunnel but keeps its position in the configuration, so log messages show the
         /// original index.
         /// </summary>
-        public static List<TunnelDef> CreateInboundDefinitions(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, int index, bool loadCertificates, bool? validate)
+        public static List<TunnelDef> CreateInboundDefinitions(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, int index, bool loadCertificates, bool? useConfigKeys)
         {
-            return ParseTunnels(new[] { tunnel }, index, loadCertificates, validate);
+            return ParseTunnels(new[] { tunnel }, index, loadCertificates, useConfigKeys);
         }
 
-        public static List<TunnelDef> CreateInboundDefinitions(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel[] tunnels, bool loadCertificates, bool? validate)
+        public static List<TunnelDef> CreateInboundDefinitions(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel[] tunnels, bool loadCertificates, bool? useConfigKeys)
         {
-            return ParseTunnels(tunnels, 0, loadCertificates, validate);
+            return ParseTunnels(tunnels, 0, loadCertificates, useConfigKeys);
         }
 
         /// <summary>
         /// Descriptions take the form "#3" or "#3 'web'" with index = firstIndex + k. A validation
         /// failure drops only that tunnel; the others are still returned.
         /// </summary>
-        private static List<TunnelDef> ParseTunnels(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel[] tunnels, int firstIndex, bool loadCertificates, bool? validate)
+        private static List<TunnelDef> ParseTunnels(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel[] tunnels, int firstIndex, bool loadCertificates, bool? useConfigKeys)
         {
-            OptionNameFormatter context = GetContext(validate);
+            OptionNameFormatter naming = GetNaming(useConfigKeys);
             List<TunnelDef> result = new List<TunnelDef>();
             for (int k = 0; k < tunnels.Length; ++k)
             {
@@ -102,8 +102,8 @@ namespace Rebex.TlsProxy.ConsoleApp
                 try
                 {
                     // Deprecation warnings are reported only when the caller passed an explicit
-                    // validate value, not when it passed null.
-                    AddTunnel(tunnel, description, result, loadCertificates, context, validate.HasValue);
+                    // useConfigKeys value, not when it passed null.
+                    AddTunnel(tunnel, description, result, loadCertificates, naming, useConfigKeys.HasValue);
                 }
                 catch (FluentValidation.ValidationException ex)
                 {
@@ -143,25 +143,25 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// Appends one tunnel per listen address. Certificates are loaded once and shared by every
         /// address produced from this definition.
         /// </summary>
-        private static void AddTunnel(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, string description, List<TunnelDef> result, bool loadCertificates, OptionNameFormatter context, bool reportDeprecated)
+        private static void AddTunnel(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, string description, List<TunnelDef> result, bool loadCertificates, OptionNameFormatter naming, bool reportDeprecated)
         {
             if (reportDeprecated)
             {
                 // The deprecated settings are still honoured further down; here they are only
                 // reported.
                 if (!string.IsNullOrEmpty(tunnel.CertificatePath))
-                    Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).", context.GetName("CertificatePath"), context.GetName("Certificate"), CliParser.GetCommandString(typeof(Rebex.TlsProxy.ConsoleApp.Cli.CertInfoCliOptions)) + " -?");
+                    Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).", naming.GetName("CertificatePath"), naming.GetName("Certificate"), CliParser.GetCommandString(typeof(Rebex.TlsProxy.ConsoleApp.Cli.CertInfoCliOptions)) + " -?");
                 if (!string.IsNullOrEmpty(tunnel.CertificateKeyPath))
-                    Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).", context.GetName("CertificateKeyPath"), context.GetName("Certificate"), CliParser.GetCommandString(typeof(Rebex.TlsProxy.ConsoleApp.Cli.CertInfoCliOptions)) + " -?");
+                    Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).", naming.GetName("CertificateKeyPath"), naming.GetName("Certificate"), CliParser.GetCommandString(typeof(Rebex.TlsProxy.ConsoleApp.Cli.CertInfoCliOptions)) + " -?");
                 if (!string.IsNullOrEmpty(tunnel.CertificatePassword))
-                    Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).", context.GetName("CertificatePassword"), context.GetName("Certificate"), CliParser.GetCommandString(typeof(Rebex.TlsProxy.ConsoleApp.Cli.CertInfoCliOptions)) + " -?");
-                TlsProxyConfigurationValidator.ValidateTunnel(tunnel, context);
+                    Log.Error("The {key} is deprecated. Use {cert} instead (run '{help:l}' for syntax details).", naming.GetName("CertificatePassword"), naming.GetName("Certificate"), CliParser.GetCommandString(typeof(Rebex.TlsProxy.ConsoleApp.Cli.CertInfoCliOptions)) + " -?");
+                TlsProxyConfigurationValidator.ValidateTunnel(tunnel, naming);
             }
             LoadedCertificate serverCertificate = null;
             LoadedCertificate clientCertificate = null;
             if (loadCertificates)
             {
-                serverCertificate = LoadServerCertificate(tunnel, context);
+                serverCertificate = LoadServerCertificate(tunnel, naming);
                 // A TLS inbound protocol needs a server certificate with Chain set. A missing one
                 // fails, while a certificate that fails validation only logs a warning.
                 if (ProtocolExtensions.RequiresMultiServerName(tunnel.In.Protocol))
@@ -189,7 +189,7 @@ namespace Rebex.TlsProxy.ConsoleApp
                     catch (CertificateLoadException ex)
                     {
                         int separator = tunnel.OutClientCertificate.IndexOf(';');
-                        nohxi.ThrowValidationError(ex.Message.TrimEnd('.') + " (" + context.GetName("OutClientCertificate") + ": " + (separator < 0 ? tunnel.OutClientCertificate : tunnel.OutClientCertificate.Substring(0, separator) + "; ...") + ")");
+                        nohxi.ThrowValidationError(ex.Message.TrimEnd('.') + " (" + naming.GetName("OutClientCertificate") + ": " + (separator < 0 ? tunnel.OutClientCertificate : tunnel.OutClientCertificate.Substring(0, separator) + "; ...") + ")");
                     }
                 }
             }
@@ -209,7 +209,7 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// Tries Certificate first, then a legacy certificate-store lookup on the same value, then
         /// the deprecated CertificatePath settings. Returns null when none of them is set.
         /// </summary>
-        private static LoadedCertificate LoadServerCertificate(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, OptionNameFormatter context)
+        private static LoadedCertificate LoadServerCertificate(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, OptionNameFormatter naming)
         {
             var intermediates = new List<Certificate>();
             foreach (string intermediatePath in tunnel.IntermediateCertificates ?? Array.Empty<string>())
@@ -232,7 +232,7 @@ namespace Rebex.TlsProxy.ConsoleApp
             var tls13 = (tunnel.In.TlsVersions & Rebex.TlsProxy.TlsVersion.Tls13) == Rebex.TlsProxy.TlsVersion.Tls13;
             var options = new CertificateLoadOptions
             {
-                Selector = CreateChainSelector(intermediates, tls13, DescribeCertificateSetting(tunnel, context))
+                Selector = CreateChainSelector(intermediates, tls13, DescribeCertificateSetting(tunnel, naming))
             };
             if (tls13)
                 options.KeySetOptions |= Tls13KeySetOption;
@@ -258,11 +258,11 @@ namespace Rebex.TlsProxy.ConsoleApp
                         if (location.Kind == CertificateLocationKind.StoreOption || Path.IsPathRooted(location.FilePath))
                         {
                             if (ex.ErrorCode == CertificateLoadError.NoSuitableCertificateFound)
-                                nohxi.ThrowValidationError("No suitable certificate found " + DescribeCertificateSetting(tunnel, context));
-                            nohxi.ThrowValidationError(ex.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, context));
+                                nohxi.ThrowValidationError("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
+                            nohxi.ThrowValidationError(ex.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
                         }
 
-                    Log.Warning("No suitable certificate found " + DescribeCertificateSetting(tunnel, context) + ", trying to locate certificate using deprecated logic.");
+                    Log.Warning("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming) + ", trying to locate certificate using deprecated logic.");
                 }
 
                 // Deprecated lookup that treats the Certificate value as a name inside the
@@ -271,7 +271,7 @@ namespace Rebex.TlsProxy.ConsoleApp
                 {
                     var storeLocation = LocateInCertificateStores(tunnel.Certificate);
                     if (storeLocation == null)
-                        nohxi.ThrowValidationError("No suitable certificate found " + DescribeCertificateSetting(tunnel, context));
+                        nohxi.ThrowValidationError("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
                     var certificate = CertificateLoader.Default.Load(storeLocation, options);
 
                     certificate.Reloaded = OnCertificateReloaded;
@@ -280,8 +280,8 @@ namespace Rebex.TlsProxy.ConsoleApp
                 catch (CertificateLoadException ex)
                 {
                     if (ex.ErrorCode == CertificateLoadError.NoSuitableCertificateFound)
-                        nohxi.ThrowValidationError("No suitable certificate found " + DescribeCertificateSetting(tunnel, context));
-                    nohxi.ThrowValidationError(ex.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, context));
+                        nohxi.ThrowValidationError("No suitable certificate found " + DescribeCertificateSetting(tunnel, naming));
+                    nohxi.ThrowValidationError(ex.Message.TrimEnd('.') + " " + DescribeCertificateSetting(tunnel, naming));
                 }
             }
             if (!string.IsNullOrEmpty(tunnel.CertificatePath))
@@ -320,12 +320,12 @@ namespace Rebex.TlsProxy.ConsoleApp
         /// Anything after the first ';' is shown as "; ..." so values such as passwords in the spec
         /// are kept out of messages.
         /// </summary>
-        private static string DescribeCertificateSetting(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, OptionNameFormatter context)
+        private static string DescribeCertificateSetting(Rebex.TlsProxy.Config.TlsProxyConfiguration.Tunnel tunnel, OptionNameFormatter naming)
         {
             if (string.IsNullOrEmpty(tunnel.Certificate))
-                return $"({context.SettingKind} '{context.GetName("Certificate")}')";
+                return $"({naming.SettingKind} '{naming.GetName("Certificate")}')";
             int separator = tunnel.Certificate.IndexOf(';');
-            return separator < 0 ? $"({context.SettingKind} '{context.GetName("Certificate")}', value: '{tunnel.Certificate}')" : $"({context.SettingKind} '{context.GetName("Certificate")}', value: '{tunnel.Certificate.Substring(0, separator)}; ...')";
+            return separator < 0 ? $"({naming.SettingKind} '{naming.GetName("Certificate")}', value: '{tunnel.Certificate}')" : $"({naming.SettingKind} '{naming.GetName("Certificate")}', value: '{tunnel.Certificate.Substring(0, separator)}; ...')";
         }
 
         /// <summary>
