@@ -27,7 +27,7 @@ public class TlsProxyConfigurationValidator : AbstractValidator<Rebex.TlsProxy.C
             RuleFor(x => x.Tunnels).NotNull();
             RuleForEach(x => x.Tunnels).NotNull();
 
-            // This rule always returns true. Any failure is reported by oektj.nplvz inside the
+            // This rule always returns true. Any failure is reported by nohxi.ThrowValidationError inside the
             // lambda, not by the rule's result.
             RuleFor(x => x.Logging).Must((logging) => {
                 var sectionName = "Logging";
@@ -36,56 +36,56 @@ public class TlsProxyConfigurationValidator : AbstractValidator<Rebex.TlsProxy.C
                 // Only the raw text is checked, for characters that Path.GetInvalidPathChars
                 // rejects. An empty location is skipped.
                 if (!string.IsNullOrEmpty(logging?.Access?.LocationValue) && logging.Access.LocationValue.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
-                    oektj.nplvz($"'{sectionName}.{"Access"}.{locationName}' contains invalid characters for path.");
+                    nohxi.ThrowValidationError($"'{sectionName}.{"Access"}.{locationName}' contains invalid characters for path.");
 
                 if (!string.IsNullOrEmpty(logging?.Global?.LocationValue) && logging.Global.LocationValue.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
-                    oektj.nplvz($"'{sectionName}.{"Global"}.{locationName}' contains invalid characters for path.");
+                    nohxi.ThrowValidationError($"'{sectionName}.{"Global"}.{locationName}' contains invalid characters for path.");
 
                 return true;
             });
         }
 
         /// <summary>
-        /// Checks one tunnel and reports the first problem through oektj.nplvz. The names argument
+        /// Checks one tunnel and reports the first problem through nohxi.ThrowValidationError. The names argument
         /// builds the qualified setting names used in messages.
         /// </summary>
-        public static void ValidateTunnel(TlsProxyConfiguration.Tunnel tunnel, mrrsc names)
+        public static void ValidateTunnel(TlsProxyConfiguration.Tunnel tunnel, OptionNameFormatter names)
         {
             // In and Out are dereferenced further down, so their presence has to be checked before
             // anything else.
-            if (tunnel.In == null) oektj.nplvz("'" + names.wralr("In") + "' section must be specified");
-            if (tunnel.Out == null)  oektj.nplvz("'" + names.wralr("Out") + "' section must be specified");
+            if (tunnel.In == null) nohxi.ThrowValidationError("'" + names.GetName("In") + "' section must be specified");
+            if (tunnel.Out == null)  nohxi.ThrowValidationError("'" + names.GetName("Out") + "' section must be specified");
 
             // The retired certificate settings are rejected outright rather than ignored, so an
             // old file fails loudly.
-            if (!string.IsNullOrEmpty(tunnel.CertificatePath))  oektj.nplvz($"The '{names.wralr("CertificatePath")}' is no longer supported, use '{names.wralr("Certificate")}' instead");
-            if (!string.IsNullOrEmpty(tunnel.CertificateKeyPath))  oektj.nplvz($"The '{names.wralr("CertificateKeyPath")}' is no longer supported, use '{names.wralr("Certificate")}' instead");
-            if (!string.IsNullOrEmpty(tunnel.CertificatePassword)) oektj.nplvz($"The '{names.wralr("CertificatePassword")}' is no longer supported, use '{names.wralr("Certificate")}' instead");
+            if (!string.IsNullOrEmpty(tunnel.CertificatePath))  nohxi.ThrowValidationError($"The '{names.GetName("CertificatePath")}' is no longer supported, use '{names.GetName("Certificate")}' instead");
+            if (!string.IsNullOrEmpty(tunnel.CertificateKeyPath))  nohxi.ThrowValidationError($"The '{names.GetName("CertificateKeyPath")}' is no longer supported, use '{names.GetName("Certificate")}' instead");
+            if (!string.IsNullOrEmpty(tunnel.CertificatePassword)) nohxi.ThrowValidationError($"The '{names.GetName("CertificatePassword")}' is no longer supported, use '{names.GetName("Certificate")}' instead");
 
-            if (tunnel.In.Protocol == Protocol.SMTPE) oektj.nplvz($"'{dfebt.lqnvx(tunnel.In.Protocol)}' is not valid for inbound '{"Protocol"}'");
+            if (tunnel.In.Protocol == Protocol.SMTPE) nohxi.ThrowValidationError($"'{dfebt.lqnvx(tunnel.In.Protocol)}' is not valid for inbound '{"Protocol"}'");
 
             // SMTPE outbound may only be paired with Plain or TLS inbound.
             if (tunnel.Out.Protocol == Protocol.SMTPE && tunnel.In.Protocol != Protocol.Plain && tunnel.In.Protocol != Protocol.TLS) // SMTPE is still just TLS on the wire, be definitely secure
             {
-                oektj.nplvz($"'{dfebt.lqnvx(tunnel.Out.Protocol)}' outbound protocol must be paired with either '{dfebt.lqnvx(Protocol.Plain)}' or '{dfebt.lqnvx(Protocol.TLS)}' inbound protocol");
+                nohxi.ThrowValidationError($"'{dfebt.lqnvx(tunnel.Out.Protocol)}' outbound protocol must be paired with either '{dfebt.lqnvx(Protocol.Plain)}' or '{dfebt.lqnvx(Protocol.TLS)}' inbound protocol");
             }
             // The "*" outbound address is accepted only when the inbound protocol passes
             // dfebt.rruqs.
             if (tunnel.Out.Address == "*" && !dfebt.rruqs(tunnel.In.Protocol))
-                oektj.nplvz($"Dynamic outbound address ('" + tunnel.Out.Address +  "') can be used only when inbound protocol is TLS capable");
+                nohxi.ThrowValidationError($"Dynamic outbound address ('" + tunnel.Out.Address +  "') can be used only when inbound protocol is TLS capable");
 
-            if (IsCertificateMissing(tunnel)) oektj.nplvz($"'{names.wralr("Certificate")}' must be specified if using '{dfebt.lqnvx(tunnel.In.Protocol)}' for inbound connection");
+            if (IsCertificateMissing(tunnel)) nohxi.ThrowValidationError($"'{names.GetName("Certificate")}' must be specified if using '{dfebt.lqnvx(tunnel.In.Protocol)}' for inbound connection");
             
             // Limit is exclusive, so this enforces IdleTimeout >= 0.
-            EnsureGreaterThan((int)tunnel.IdleTimeout, -1, names.wralr("IdleTimeout"));
+            EnsureGreaterThan((int)tunnel.IdleTimeout, -1, names.GetName("IdleTimeout"));
             // The exclusive limit 2147484 caps the value at 2147483.
-            EnsureLessThan((int)tunnel.IdleTimeout, 2147484, names.wralr("IdleTimeout"));
+            EnsureLessThan((int)tunnel.IdleTimeout, 2147484, names.GetName("IdleTimeout"));
             // Connect and negotiate timeouts, when present, must be 1..2147483; unset values are
             // not checked.
-            EnsureOptionalGreaterThan(tunnel.ConnectTimeout, 0, names.wralr("ConnectTimeout"));
-            EnsureOptionalLessThan(tunnel.ConnectTimeout, 2147484, names.wralr("ConnectTimeout"));
-            EnsureOptionalGreaterThan(tunnel.NegotiateTimeout, 0, names.wralr("NegotiateTimeout"));
-            EnsureOptionalLessThan(tunnel.NegotiateTimeout, 2147484, names.wralr("NegotiateTimeout"));
+            EnsureOptionalGreaterThan(tunnel.ConnectTimeout, 0, names.GetName("ConnectTimeout"));
+            EnsureOptionalLessThan(tunnel.ConnectTimeout, 2147484, names.GetName("ConnectTimeout"));
+            EnsureOptionalGreaterThan(tunnel.NegotiateTimeout, 0, names.GetName("NegotiateTimeout"));
+            EnsureOptionalLessThan(tunnel.NegotiateTimeout, 2147484, names.GetName("NegotiateTimeout"));
 
             ValidateDHKeySize(tunnel, names);
             ValidateServerNames(tunnel, names);
@@ -102,20 +102,20 @@ public class TlsProxyConfigurationValidator : AbstractValidator<Rebex.TlsProxy.C
         /// An empty value means the setting is unused. A lone "*" (surrounding spaces ignored) is
         /// accepted as the default fallback.
         /// </summary>
-        private static void ValidateServerNames(TlsProxyConfiguration.Tunnel tunnel, mrrsc names) {
+        private static void ValidateServerNames(TlsProxyConfiguration.Tunnel tunnel, OptionNameFormatter names) {
             if (string.IsNullOrEmpty(tunnel.ServerNames)) return;
 
             if (!dfebt.rruqs(tunnel.In.Protocol))
-                oektj.nplvz($"'{names.wralr("ServerNames")}' can be used only when using {dfebt.yykea(" or ")} for inbound protocols");
+                nohxi.ThrowValidationError($"'{names.GetName("ServerNames")}' can be used only when using {dfebt.yykea(" or ")} for inbound protocols");
 
             if (string.Equals(tunnel.ServerNames.Trim(), "*", System.StringComparison.Ordinal)) return;
 
             if (tunnel.ServerNames.IndexOf('*') >= 0)
-                oektj.nplvz($"Invalid '" + names.wralr("ServerNames") + "' - names with asterisk '*' are not supported. The asterisk '*' must be used separately only, in such case it means 'default fallback'");
+                nohxi.ThrowValidationError($"Invalid '" + names.GetName("ServerNames") + "' - names with asterisk '*' are not supported. The asterisk '*' must be used separately only, in such case it means 'default fallback'");
 
             // Rejects values made only of commas and spaces, e.g. " , ,".
             if (tunnel.ServerNames.Replace(',', ' ').Trim().Length == 0)
-                oektj.nplvz($"Invalid '" + names.wralr("ServerNames") + "' value");
+                nohxi.ThrowValidationError($"Invalid '" + names.GetName("ServerNames") + "' value");
         }
          
         /// <summary>
@@ -125,7 +125,7 @@ public class TlsProxyConfigurationValidator : AbstractValidator<Rebex.TlsProxy.C
         private static void EnsureGreaterThan(int value, int limit, string name) 
         {
             if (value <= limit)
-                oektj.nplvz($"'" + name + "' must be at least " + (limit+1));
+                nohxi.ThrowValidationError($"'" + name + "' must be at least " + (limit+1));
         }
 
         private static void EnsureOptionalGreaterThan(int? value, int limit, string name) {
@@ -139,19 +139,19 @@ public class TlsProxyConfigurationValidator : AbstractValidator<Rebex.TlsProxy.C
         private static void EnsureLessThan(int value, int limit, string name) 
         {
             if (!(value < limit))
-                oektj.nplvz($"'" + name + "' must be at most " + (limit-1));
+                nohxi.ThrowValidationError($"'" + name + "' must be at most " + (limit-1));
         }
 
         private static void EnsureOptionalLessThan(int? value, int limit, string name) {
             if (value.HasValue) EnsureLessThan(value.Value, limit, name);
         }
 
-        private static void ValidateDHKeySize(TlsProxyConfiguration.Tunnel tunnel, mrrsc names) {
+        private static void ValidateDHKeySize(TlsProxyConfiguration.Tunnel tunnel, OptionNameFormatter names) {
             if (tunnel.DHKeySize.HasValue)
             {
                 int[] allowedSizes = { 1024, 2048, 3072, 4096, 6144, 8192 };
                 bool isAllowed = allowedSizes.Any(size => size == tunnel.DHKeySize.GetValueOrDefault());
-                if (!isAllowed) oektj.nplvz($"'" + names.wralr("DHKeySize") + "' must be either empty or one of: " + String.Join(",", allowedSizes));
+                if (!isAllowed) nohxi.ThrowValidationError($"'" + names.GetName("DHKeySize") + "' must be either empty or one of: " + String.Join(",", allowedSizes));
             }
         }
 
@@ -163,20 +163,20 @@ public class TlsProxyConfigurationValidator : AbstractValidator<Rebex.TlsProxy.C
                 if (!string.IsNullOrEmpty(endpoint.Address) && !string.Equals(endpoint.Address, "localhost", StringComparison.OrdinalIgnoreCase)) {
                     IPAddress address;
                     if (!IPAddress.TryParse(endpoint.Address, out address))
-                        oektj.nplvz($"Inbound 'Address' must be either empty or 'localhost' or valid IP address");
+                        nohxi.ThrowValidationError($"Inbound 'Address' must be either empty or 'localhost' or valid IP address");
                 }
             }
             else {
                 if (string.IsNullOrWhiteSpace(endpoint.Address))
-                    oektj.nplvz($"Outbound 'Address' must be specified");
+                    nohxi.ThrowValidationError($"Outbound 'Address' must be specified");
             }
 
             var direction = isInbound ? "Inbound" : "Outbound";
             
-            if (!endpoint.PortValue.HasValue) oektj.nplvz(direction + " 'Port' must be specified");
+            if (!endpoint.PortValue.HasValue) nohxi.ThrowValidationError(direction + " 'Port' must be specified");
             // Port reads PortValue.Value, so this check depends on the presence check above having
             // reported the missing port first.
-            if (endpoint.Port < 1 || endpoint.Port > 65535) oektj.nplvz(direction + " 'Port' must be a number between 1 and 65535");
+            if (endpoint.Port < 1 || endpoint.Port > 65535) nohxi.ThrowValidationError(direction + " 'Port' must be a number between 1 and 65535");
         }
     }
 }
