@@ -62,19 +62,19 @@ public class TlsProxyConfigurationValidator : AbstractValidator<Rebex.TlsProxy.C
             if (!string.IsNullOrEmpty(tunnel.CertificateKeyPath))  nohxi.ThrowValidationError($"The '{names.GetName("CertificateKeyPath")}' is no longer supported, use '{names.GetName("Certificate")}' instead");
             if (!string.IsNullOrEmpty(tunnel.CertificatePassword)) nohxi.ThrowValidationError($"The '{names.GetName("CertificatePassword")}' is no longer supported, use '{names.GetName("Certificate")}' instead");
 
-            if (tunnel.In.Protocol == Protocol.SMTPE) nohxi.ThrowValidationError($"'{dfebt.lqnvx(tunnel.In.Protocol)}' is not valid for inbound '{"Protocol"}'");
+            if (tunnel.In.Protocol == Protocol.SMTPE) nohxi.ThrowValidationError($"'{ProtocolExtensions.GetName(tunnel.In.Protocol)}' is not valid for inbound '{"Protocol"}'");
 
             // SMTPE outbound may only be paired with Plain or TLS inbound.
             if (tunnel.Out.Protocol == Protocol.SMTPE && tunnel.In.Protocol != Protocol.Plain && tunnel.In.Protocol != Protocol.TLS) // SMTPE is still just TLS on the wire, be definitely secure
             {
-                nohxi.ThrowValidationError($"'{dfebt.lqnvx(tunnel.Out.Protocol)}' outbound protocol must be paired with either '{dfebt.lqnvx(Protocol.Plain)}' or '{dfebt.lqnvx(Protocol.TLS)}' inbound protocol");
+                nohxi.ThrowValidationError($"'{ProtocolExtensions.GetName(tunnel.Out.Protocol)}' outbound protocol must be paired with either '{ProtocolExtensions.GetName(Protocol.Plain)}' or '{ProtocolExtensions.GetName(Protocol.TLS)}' inbound protocol");
             }
             // The "*" outbound address is accepted only when the inbound protocol passes
-            // dfebt.rruqs.
-            if (tunnel.Out.Address == "*" && !dfebt.rruqs(tunnel.In.Protocol))
+            // ProtocolExtensions.RequiresMultiServerName.
+            if (tunnel.Out.Address == "*" && !ProtocolExtensions.RequiresMultiServerName(tunnel.In.Protocol))
                 nohxi.ThrowValidationError($"Dynamic outbound address ('" + tunnel.Out.Address +  "') can be used only when inbound protocol is TLS capable");
 
-            if (IsCertificateMissing(tunnel)) nohxi.ThrowValidationError($"'{names.GetName("Certificate")}' must be specified if using '{dfebt.lqnvx(tunnel.In.Protocol)}' for inbound connection");
+            if (IsCertificateMissing(tunnel)) nohxi.ThrowValidationError($"'{names.GetName("Certificate")}' must be specified if using '{ProtocolExtensions.GetName(tunnel.In.Protocol)}' for inbound connection");
             
             // Limit is exclusive, so this enforces IdleTimeout >= 0.
             EnsureGreaterThan((int)tunnel.IdleTimeout, -1, names.GetName("IdleTimeout"));
@@ -95,7 +95,7 @@ public class TlsProxyConfigurationValidator : AbstractValidator<Rebex.TlsProxy.C
         
         public static bool IsCertificateMissing(TlsProxyConfiguration.Tunnel tunnel)
         {
-            return dfebt.rruqs(tunnel.In.Protocol) && string.IsNullOrEmpty(tunnel.Certificate);
+            return ProtocolExtensions.RequiresMultiServerName(tunnel.In.Protocol) && string.IsNullOrEmpty(tunnel.Certificate);
         }
         
         /// <summary>
@@ -105,8 +105,8 @@ public class TlsProxyConfigurationValidator : AbstractValidator<Rebex.TlsProxy.C
         private static void ValidateServerNames(TlsProxyConfiguration.Tunnel tunnel, OptionNameFormatter names) {
             if (string.IsNullOrEmpty(tunnel.ServerNames)) return;
 
-            if (!dfebt.rruqs(tunnel.In.Protocol))
-                nohxi.ThrowValidationError($"'{names.GetName("ServerNames")}' can be used only when using {dfebt.yykea(" or ")} for inbound protocols");
+            if (!ProtocolExtensions.RequiresMultiServerName(tunnel.In.Protocol))
+                nohxi.ThrowValidationError($"'{names.GetName("ServerNames")}' can be used only when using {ProtocolExtensions.GetMultiServerNameProtocols(" or ")} for inbound protocols");
 
             if (string.Equals(tunnel.ServerNames.Trim(), "*", System.StringComparison.Ordinal)) return;
 
